@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+
+namespace Renvevio.DomainModels
+{
+    /// <summary>
+    /// Adds the "code" field to the appid and secret fields it inherits from WeiXinTokenQuery.
+    /// </summary>
+    public class WeiXinCodeQuery : WeiXinTokenQuery
+    {
+        [JsonProperty("code")]
+        public string Code { get; set; }
+
+    }
+}

@@ -1,0 +1,37 @@
+using Newtonsoft.Json;
+
+namespace Renvevio.Options
+{
+    /// <summary>
+    /// Settings for the WeiXin official account API, saved under camel-case JSON keys.
+    /// </summary>
+    public class WeiXinOption
+    {
+        [JsonProperty("appId")]
+        public string AppId { get; set; }
+
+        [JsonProperty("appSecret")]
+        public string AppSecret { get; set; }
+
+        [JsonProperty("messageTemplateId")]
+        public string MessageTemplateId { get; set; }
+
+        [JsonProperty("messageTemplateName")]
+        public string MessageTemplateName { get; set; }
+
+        [JsonProperty("warningTemplateId")]
+        public string WarningTemplateId { get; set; }
+
+        [JsonProperty("warningTemplateName")]
+        public string WarningTemplateName { get; set; }
+
+        [JsonProperty("type")]
+        public int Type { get; set; }
+
+        /// <summary>
+        /// ApiHost is not serialized, so the default host is always used after loading.
+        /// </summary>
+        [JsonIgnore]
+        public string ApiHost { get; set; } = "https://api.weixin.qq.com";
+    }
+}

@@ -1,0 +1,9 @@
+namespace Renvevio.Request
+{
+    /// <summary>
+    /// Plain paging for fields.
+    /// </summary>
+    public class FieldPagingRequest : PagingRequestBase
+    {
+    }
+}

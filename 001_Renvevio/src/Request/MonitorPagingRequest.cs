@@ -1,0 +1,9 @@
+namespace Renvevio.Request
+{
+    /// <summary>
+    /// Plain paging for monitors.
+    /// </summary>
+    public class MonitorPagingRequest : PagingRequestBase
+    {
+    }
+}

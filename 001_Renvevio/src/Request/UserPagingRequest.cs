@@ -1,0 +1,18 @@
+namespace Renvevio.Request
+{
+    /// <summary>
+    /// User paging; Brief defaults to 1.
+    /// </summary>
+    public class UserPagingRequest : PagingRequestBase
+    {
+        public int Brief { get; set; } = 1;
+        public int DeptId { get; set; }
+
+        public int PermissionId { get; set; }
+
+        public int[] ExcludeDeptId { get; set; }
+
+        public string Fields { get; set; }
+
+    }
+}

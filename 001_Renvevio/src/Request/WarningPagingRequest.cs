@@ -1,0 +1,9 @@
+namespace Renvevio.Request
+{
+    /// <summary>
+    /// Plain paging for warnings.
+    /// </summary>
+    public class WarningPagingRequest : PagingRequestBase
+    {
+    }
+}

@@ -1,0 +1,22 @@
+namespace Renvevio.Repository
+{
+    using Renvevio.Interfaces;
+
+    /// <summary>
+    /// OrganizationRepository class
+    /// </summary>
+    public partial class OrganizationRepository : RepositoryBase, IOrganizationRepository
+    {
+        /// <summary>
+        /// Tells department entries from user entries when reading the company directory.
+        /// </summary>
+        private enum OrgUnitType
+        {
+            Dept = 0,
+            /// <summary>
+            /// Takes the value 1, following Dept = 0.
+            /// </summary>
+            User
+        }
+    }
+}

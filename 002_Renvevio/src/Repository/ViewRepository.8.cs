@@ -1,0 +1,586 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Antlr4.Runtime;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Query;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
+using Microsoft.EntityFrameworkCore.Storage;
+using Renvevio.DomainModels;
+using Renvevio.DataAccess;
+using Renvevio.Exceptions;
+using Renvevio.Interfaces;
+using Renvevio.Request;
+using Zennemex.Renvevio.Sql;
+using System.Data;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Zennemex.Renvevio.Sql.Parser;
+using RenvevioDataTable = System.Data.DataTable;
+
+namespace Renvevio.Repository
+{
+    internal partial class ViewRepository : RepositoryBase, IViewRepository
+    {
+        #region Table Converter
+        private static ITableConverter CreateDataConverter(
+            IReadOnlyList<SqlExpression> projects,
+            IReadOnlyDictionary<int, string> mapping)
+        {
+            return new TableConverter(projects, mapping);
+        }
+
+        private class TableConverter : ITableConverter
+        {
+            private readonly IDictionary<int, string> _nameMapping;
+
+            public TableConverter(
+                IReadOnlyList<SqlExpression> projects,
+                IReadOnlyDictionary<int, string> mapping)
+            {
+                var nameMapping = new Dictionary<int, string>();
+                // The key is the projection's position, not its column id, because Convert later
+                // matches result columns by ordinal. That only lines up while the result table
+                // keeps the same column order as the projection list.
+                for (var i = 0; i < projects.Count; i++)
+                {
+                    var expression = projects[i] as ExtSqlColumnExpression;
+                    if (expression != null && mapping.TryGetValue(expression.ColumnId, out var temp))
+                    {
+                        // An empty name in the mapping means the column was requested without an
+                        // alias, so a fixed output name is derived from its kind.
+                        if (string.IsNullOrEmpty(temp))
+                        {
+                            nameMapping[i] = GetOutputName(expression);
+                        }
+                        else
+                        {
+                            nameMapping[i] = temp;
+                        }
+                    }
+                }
+
+                _nameMapping = nameMapping;
+            }
+
+            public object Convert(RenvevioDataTable table)
+            {
+                foreach (DataColumn dataColumn in table.Columns)
+                {
+                    // Columns with no entry keep the name the query produced. The table is renamed
+                    // in place and the same instance is returned.
+                    if (_nameMapping.TryGetValue(dataColumn.Ordinal, out var name))
+                    {
+                        dataColumn.ColumnName = name;
+                    }
+                }
+
+                return table;
+            }
+
+            private static string GetOutputName(ExtSqlColumnExpression expression)
+            {
+                return expression.NormalizedId switch
+                {
+                    ViewFieldType.DbRowId => "rid",
+                    ViewFieldType.Index => "index",
+                    ViewFieldType.Rows => "row",
+                    ViewFieldType.Cols => "col",
+                    ViewFieldType.UserName => "userName",
+                    ViewFieldType.FillDate => "fillDate",
+                    ViewFieldType.FillDeptNo => "dept_name",
+                    ViewFieldType.LastModUser => "lastModUser",
+                    ViewFieldType.LastModDate => "lastModDate",
+                    ViewFieldType.CompleteStatus => "tag",
+                    ViewFieldType.Locked => "lockState",
+                    ViewFieldType.ReportResult => "reportStatus",
+                    ViewFieldType.InProgress => "inWorkflow",
+                    ViewFieldType.FlowStatus => "workflowStatus",
+                    _ => "f_" + expression.ColumnId
+                };
+            }
+        }
+        #endregion
+
+        #region Field Type Mapping
+        private void TransformFieldTypeFromSchema(ViewCombineEntity entity, DataTable dataTable)
+        {
+            // The explicit table wins; the entity's own table is used only when none is passed.
+            var table = dataTable ?? entity.DataTable;
+
+            if (table == null || table.Columns.Count <= 0 || entity.Columns.Count == 0)
+                return;
+
+            foreach (var column in entity.Columns.Where(e => e.RowState != RowState.Deleted))
+            {
+                if (string.IsNullOrEmpty(column.Column))
+                    continue;
+
+                // Looks the column up by name; a name that is missing from the schema gives null
+                // and the field's type is left unchanged.
+                var dataColumn = table.Columns[column.Column];
+
+                // Only .NET types with a registered, non-null factory change the field type. All
+                // other types keep the type already set on the column.
+                if (dataColumn != null && _lazyHandle.Value.TryGetValue(dataColumn.DataType, out var func) && func != null)
+                {
+                    column.Type = func.Invoke();
+                }
+            }
+        }
+        #endregion
+
+        #region Replace View Field Name
+        /// <summary>
+        /// Builds sheet id -&gt; server column name -&gt; distinct view column ids that refer to
+        /// it. Every requested sheet id gets an entry, even when the sheet or field is not found,
+        /// so callers can test by sheet id alone.
+        /// </summary>
+        private async Task<Dictionary<int, Dictionary<string, List<int>>>> GetChangeRefernceInfo(IReadOnlyList<NameChangeInfo> list)
+        {
+            var result = new Dictionary<int, Dictionary<string, List<int>>>();
+            var set = new HashSet<int>(list.Select(e => e.SheetId));
+            var sheets = await DSContext.DataSheet.Where(e => set.Contains(e.Id)).Include(e => e.Children).ToListAsync();
+
+            var dictionary = sheets.ToDictionary(e => e.Id, e => e);
+            foreach (var temp in list)
+            {
+                Dictionary<string, List<int>> nameDictionary;
+                if (!result.TryGetValue(temp.SheetId, out nameDictionary) || nameDictionary == null)
+                {
+                    result.Add(temp.SheetId, nameDictionary = new Dictionary<string, List<int>>());
+                }
+
+                if (dictionary.TryGetValue(temp.SheetId, out var sheet))
+                {
+                    // SingleOrDefault throws if a sheet has two children with the same id.
+                    var field = sheet.Children.SingleOrDefault(e => e.Id == temp.FieldId);
+                    if (field != null)
+                    {
+                        var columnName = field.GetServerColumnName(sheet.Ext);
+                        if (!nameDictionary.TryGetValue(columnName, out var identifiers))
+                        {
+                            identifiers = new List<int>();
+                            nameDictionary.Add(columnName, identifiers);
+                        }
+
+                        // A column id is recorded once per column name even when several changes
+                        // repeat it.
+                        if (!identifiers.Contains(temp.ColumnId))
+                        {
+                            identifiers.Add(temp.ColumnId);
+                        }
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        private async Task ReplaceDataSheetNameReference(
+            IReadOnlyList<NameChangeInfo> changes,
+            Dictionary<int, Dictionary<string, List<int>>> changeDictionary)
+        {
+            var set = new HashSet<int>(changes.Select(e => e.SheetId));
+            var sheets = await DSContext.DataSheet.Where(e => set.Contains(e.Id)).ToListAsync();
+
+            foreach (var sheet in sheets)
+            {
+                if (changeDictionary.TryGetValue(sheet.Id, out var dictionary))
+                {
+                    IDictionary<string, object?> dialect;
+
+                    // The translator context depends on the sheet kind: Core sheets need only the
+                    // dialect, Sql sheets also the server, and all other kinds also region, sheet
+                    // and file name.
+                    switch (sheet.Ext)
+                    {
+                        case DataSheetType.Core:
+                            dialect = new Dictionary<string, object?>
+                            {
+                                { "DialectName", sheet.DialectName }
+                            };
+                            break;
+                        case DataSheetType.Sql:
+                            dialect = new Dictionary<string, object?>
+                            {
+                                { "DialectName", sheet.DialectName },
+                                { "ServerNo", sheet.ServerNo }
+                            };
+                            break;
+                        default:
+                            dialect = new Dictionary<string, object?>
+                            {
+                                { "DialectName", sheet.DialectName },
+                                { "Region", sheet.Region },
+                                { "ServerNo", sheet.ServerNo },
+                                { "Sheet", sheet.Sheet },
+                                { "FileName", sheet.FileName }
+                            };
+                            break;
+                    }
+
+                    // The resolver maps a referenced column name to the view column ids recorded
+                    // for it. Unknown or empty names give an empty list, so they are left as they
+                    // are.
+                    ISqlTranslator translator = new SqlTranslator(dialect, name =>
+                    {
+                        if (!string.IsNullOrEmpty(name))
+                        {
+                            if (dictionary.TryGetValue(name, out var identifiers) && identifiers != null && identifiers.Count > 0)
+                            {
+                                return identifiers;
+                            }
+                        }
+
+                        return Array.Empty<int>();
+                    });
+
+                    var children = sheet.Children;
+                    if (children == null)
+                        continue;
+
+                    // Only the single field named by the first matching change is rewritten; a
+                    // change without UserFieldId maps to 0, which matches no field.
+                    if (changes.Any(e => e.UserSheetId == sheet.Id))
+                    {
+                        int fieldId = changes.Where(e => e.UserSheetId == sheet.Id)
+                            .Select(e => e.UserFieldId ?? 0)
+                            .FirstOrDefault();
+
+                        foreach (var field in children.Where(e => e.Id == fieldId))
+                        {
+                            if (!string.IsNullOrEmpty(field.ComboSpecification))
+                            {
+                                field.ComboSpecification = translator.Translate(field.ComboSpecification);
+                                // Update is called after each rewritten formula; it only marks the
+                                // entity as modified, and nothing is saved until the caller saves
+                                // the context.
+                                DSContext.DataField.Update(field);
+                            }
+
+                            if (!string.IsNullOrEmpty(field.ListSpecification))
+                            {
+                                field.ListSpecification = translator.Translate(field.ListSpecification);
+                                DSContext.DataField.Update(field);
+                            }
+
+                            if (!string.IsNullOrEmpty(field.QueryFormula))
+                            {
+                                field.QueryFormula = translator.Translate(field.QueryFormula);
+                                DSContext.DataField.Update(field);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private async Task ReplaceDataFieldNameReference(
+            IReadOnlyList<NameChangeInfo> changes,
+            Dictionary<int, Dictionary<string, List<int>>> changeDictionary)
+        {
+            var set = new HashSet<int>(changes.Select(e => e.SheetId));
+            var sheets = await DSContext.DataSheet.Where(e => set.Contains(e.Id)).ToListAsync();
+
+            foreach (var sheet in sheets)
+            {
+                if (changeDictionary.TryGetValue(sheet.Id, out var dictionary))
+                {
+                    IDictionary<string, object?> dialect;
+
+                    switch (sheet.Ext)
+                    {
+                        case DataSheetType.Core:
+                            dialect = new Dictionary<string, object?>
+                            {
+                                { "DialectName", sheet.DialectName }
+                            };
+                            break;
+                        case DataSheetType.Sql:
+                            dialect = new Dictionary<string, object?>
+                            {
+                                { "DialectName", sheet.DialectName },
+                                { "ServerNo", sheet.ServerNo }
+                            };
+                            break;
+                        default:
+                            dialect = new Dictionary<string, object?>
+                            {
+                                { "DialectName", sheet.DialectName },
+                                { "Region", sheet.Region },
+                                { "ServerNo", sheet.ServerNo },
+                                { "Sheet", sheet.Sheet },
+                                { "FileName", sheet.FileName }
+                            };
+                            break;
+                    }
+
+                    ISqlTranslator translator = new SqlTranslator(dialect, name =>
+                    {
+                        if (!string.IsNullOrEmpty(name))
+                        {
+                            if (dictionary.TryGetValue(name, out var identifiers) && identifiers != null && identifiers.Count > 0)
+                            {
+                                return identifiers;
+                            }
+                        }
+
+                        return Array.Empty<int>();
+                    });
+
+                    var children = sheet.Children;
+                    if (children == null)
+                        continue;
+
+                    // Unlike the sheet variant, every field of the sheet is retranslated, not just
+                    // one chosen field.
+                    foreach (var field in children)
+                    {
+                        if (!string.IsNullOrEmpty(field.ComboSpecification))
+                        {
+                            field.ComboSpecification = translator.Translate(field.ComboSpecification);
+                            DSContext.DataField.Update(field);
+                        }
+
+                        if (!string.IsNullOrEmpty(field.ListSpecification))
+                        {
+                            field.ListSpecification = translator.Translate(field.ListSpecification);
+                            DSContext.DataField.Update(field);
+                        }
+
+                        if (!string.IsNullOrEmpty(field.QueryFormula))
+                        {
+                            field.QueryFormula = translator.Translate(field.QueryFormula);
+                            DSContext.DataField.Update(field);
+                        }
+                    }
+                }
+            }
+        }
+        #endregion
+        #region Data Check Reference
+        private async Task<string> CheckReferenceInComboSpecification(DataSheetEntity sheet, DataFieldEntity field)
+        {
+            var name = await CheckReferenceInSpecification(sheet, field, e => e.ComboSpecification);
+            // A null result becomes an empty string, so callers can treat an empty string as no
+            // reference found.
+            return name ?? "";
+        }
+
+        private async Task<string> CheckReferenceInListSpecification(DataSheetEntity sheet, DataFieldEntity field)
+        {
+            var name = await CheckReferenceInSpecification(sheet, field, e => e.ListSpecification);
+            return name ?? "";
+        }
+
+        private async Task<string> CheckReferenceInQueryFormula(DataSheetEntity sheet, DataFieldEntity field)
+        {
+            var name = await CheckReferenceInSpecification(sheet, field, e => e.QueryFormula);
+            return name ?? "";
+        }
+        #endregion
+
+        #region Advanced Filter
+        private void BuildAdvancedFilter(
+            SelectContext context,
+            QuerySourceContext queryContext,
+            DataSheetEntity sheet,
+            ViewPagingRequest request)
+        {
+            var filters = request.Filters;
+            var list = new List<SqlExpression>();
+
+            // All filter strings are joined with commas and parsed as one list of predicates.
+            var predicates = PredicateParam.Parse(string.Join(",", filters));
+            var valueObjects = new List<PredicateParam>();
+            var typeMappings = new Dictionary<int, RelationalTypeMapping>();
+
+            // Predicates without an identifier map to 0 here, but the loop below skips them.
+            var idSet = new HashSet<int>(predicates.Select(e => e.Identifier.GetValueOrDefault()));
+            var fieldDictionary = sheet.Children.Where(e => idSet.Contains(e.Id))
+                .ToDictionary(e => e.Id, e => e);
+
+            foreach (var valueObject in predicates)
+            {
+                if (valueObject.Identifier == null)
+                    continue;
+
+                if (fieldDictionary.TryGetValue(valueObject.Identifier.Value, out var field))
+                {
+                    // Unlisted column types fall back to string, and string filters are switched
+                    // to a Like match.
+                    var fieldType = valueObject.Type switch
+                    {
+                        ViewCombineColumnType.Date => DslFieldType.DateType,
+                        ViewCombineColumnType.Time => DslFieldType.DateType,
+                        ViewCombineColumnType.DateTime => DslFieldType.DateType,
+                        ViewCombineColumnType.Double => DslFieldType.NumberType,
+                        ViewCombineColumnType.Fraction => DslFieldType.NumberType,
+                        ViewCombineColumnType.Int => DslFieldType.NumberType,
+                        ViewCombineColumnType.Long => DslFieldType.NumberType,
+                        ViewCombineColumnType.Money => DslFieldType.NumberType,
+                        ViewCombineColumnType.String => DslFieldType.StringType,
+                        ViewCombineColumnType.Text => DslFieldType.StringType,
+                        _ => DslFieldType.StringType,
+                    };
+
+                    // One type mapping per field; later predicates on the same field reuse the
+                    // first one.
+                    if (!typeMappings.ContainsKey(field.Id))
+                    {
+                        typeMappings.Add(field.Id, GetFieldTypeMapping(fieldType));
+                    }
+
+                    if (fieldType == DslFieldType.StringType)
+                    {
+                        valueObject.WithOperation(PredicateOperation.Like);
+                    }
+                    valueObjects.Add(valueObject);
+                }
+            }
+
+            if (valueObjects.Any())
+            {
+                var predicatess =
+                    _sqlExpressionBuilder.BuildPredicate(context, sheet, valueObjects, typeMappings);
+
+                // The field predicates are combined into one group with the same flag, and that
+                // group is then combined again below; nothing is applied when no predicate matched
+                // a field.
+                list.Add(_sqlExpressionBuilder.BuildLogicPredicate(predicatess, true));
+            }
+
+            if (list.Any())
+            {
+                var predicate = _sqlExpressionBuilder.BuildLogicPredicate(list, true);
+                context.SelectExpression.ApplyPredicate(predicate);
+            }
+        }
+        #endregion
+
+        #region Field TypMapping
+        private static IReadOnlyDictionary<int, RelationalTypeMapping> CreateFieldTypeMapping(
+            ISqlExpressionFactory factory) => new Dictionary<int, RelationalTypeMapping>
+            {
+                [DslFieldType.StringType] = factory.FindMapping(typeof(string)),
+                [DslFieldType.IntType] = factory.FindMapping(typeof(int)),
+                [DslFieldType.NumberType] = factory.FindMapping(typeof(double)),
+                [DslFieldType.DateType] = factory.FindMapping(typeof(DateTime)),
+                [DslFieldType.RelationType] = factory.FindMapping(typeof(string)),
+                [DslFieldType.ListType] = factory.FindMapping(typeof(string)),
+                [DslFieldType.BoolType] = factory.FindMapping(typeof(bool)),
+            };
+
+        /// <summary>
+        /// This property builds a new Lazy on every read, so each call to GetFieldTypeMapping
+        /// creates the mapping table again rather than sharing one instance.
+        /// </summary>
+        private Lazy<IReadOnlyDictionary<int, RelationalTypeMapping>> FieldTypeMapping =>
+            new Lazy<IReadOnlyDictionary<int, RelationalTypeMapping>>(() => CreateFieldTypeMapping(this._sqlExpressionBuilder.ExpressionFactory));
+
+        private RelationalTypeMapping GetFieldTypeMapping(int type)
+        {
+            if (!this.FieldTypeMapping.Value.TryGetValue(type, out var mapping))
+            {
+                // Returns null for a field type without a mapping, and callers store that null as
+                // it is.
+                return null;
+            }
+
+            return mapping;
+        }
+        #endregion
+
+        #region Build Sql Struct Sql Command
+        private static StringBuilder BuildViewStructureCommand(string providerName, string tableName, string schema)
+        {
+            var command = new StringBuilder(128);
+            string tablename;
+            // This default condition serves SQL Server, MySQL and PostgreSQL; only the Oracle
+            // branch replaces it, and the schema argument is used only there.
+            string condition = $"table_name = '{EscapeLiteral(tableName)}'";
+            List<string> fields = new List<string>();
+
+            switch (providerName)
+            {
+                case "Microsoft.EntityFrameworkCore.SqlServer":
+                    tablename = "information_schema.columns";
+                    // The aliases give every engine the same result column names, so one reader
+                    // can consume any of them. PRECISION is bracketed here and quoted for MySQL
+                    // because the bare word clashes with a keyword on those engines.
+                    fields.AddRange(new[]
+                    {
+                        "TABLE_CATALOG AS TABLECATALOG",
+                        "TABLE_SCHEMA AS TABLESCHEMA",
+                        "COLUMN_NAME AS COLUMNNAME",
+                        "DATA_TYPE AS DATATYPE",
+                        "CHARACTER_MAXIMUM_LENGTH AS DATALENGTH",
+                        "NUMERIC_PRECISION AS [PRECISION]",
+                        "NUMERIC_SCALE AS SCALE",
+                    });
+                    break;
+                case "Oracle.EntityFrameworkCore":
+                    tablename = "all_tab_columns";
+                    fields.AddRange(new[]
+                    {
+                        "'' AS TABLECATALOG",
+                        "OWNER AS TABLESCHEMA",
+                        "COLUMN_NAME AS COLUMNNAME",
+                        "DATA_TYPE AS DATATYPE",
+                        "DATA_LENGTH AS DATALENGTH",
+                        "DATA_PRECISION AS PRECISION",
+                        "DATA_SCALE AS SCALE",
+                    });
+                    // Oracle keeps its column catalogue per owner and stores unquoted names in
+                    // upper case, so the condition filters by owner and upper-cases the table
+                    // name. The other engines match on table_name alone.
+                    condition = $"OWNER = '{EscapeLiteral(schema)}' and TABLE_NAME = '{EscapeLiteral(tableName.ToUpper())}'";
+                    break;
+                case "Pomelo.EntityFrameworkCore.MySql":
+                    tablename = "information_schema.columns";
+                    fields.AddRange(new[]
+                    {
+                        "TABLE_CATALOG AS TABLECATALOG",
+                        "TABLE_SCHEMA AS TABLESCHEMA",
+                        "COLUMN_NAME AS COLUMNNAME",
+                        "DATA_TYPE AS DATATYPE",
+                        "CHARACTER_MAXIMUM_LENGTH AS DATALENGTH",
+                        "NUMERIC_PRECISION AS 'PRECISION'",
+                        "NUMERIC_SCALE AS SCALE",
+                    });
+                    break;
+                case "Npgsql.EntityFrameworkCore.PostgreSQL":
+                    tablename = "information_schema.columns";
+                    fields.AddRange(new[]
+                    {
+                        "TABLE_CATALOG AS TABLECATALOG",
+                        "TABLE_SCHEMA AS TABLESCHEMA",
+                        "COLUMN_NAME AS COLUMNNAME",
+                        "DATA_TYPE AS DATATYPE",
+                        "CHARACTER_MAXIMUM_LENGTH AS DATALENGTH",
+                        "NUMERIC_PRECISION AS PRECISION",
+                        "NUMERIC_SCALE AS SCALE",
+                    });
+                    break;
+                // The provider name must match an EF Core provider assembly name exactly; any
+                // other provider throws instead of producing a query.
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(providerName));
+            }
+
+            return command.Append(
+                $" SELECT {string.Join<string>(',', fields)} FROM {tablename} WHERE {condition}");
+        }
+
+        /// <summary>
+        /// Doubles every single quote so the value can sit inside a single-quoted SQL literal; for
+        /// example O'Brien becomes O''Brien. A null value gives null, which then appears as an
+        /// empty literal.
+        /// </summary>
+        private static string EscapeLiteral(string value) => value?.Replace("'", "''");
+        #endregion
+    }
+}

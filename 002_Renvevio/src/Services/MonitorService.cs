@@ -1,0 +1,70 @@
+using Zennemex.Renvevio.Sql;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Linq;
+using Renvevio.Interfaces;
+using Renvevio.Repository;
+using Renvevio.DomainModels;
+using Renvevio.Request;
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore.Metadata.Internal;
+using Quartz.Impl.Matchers;
+
+namespace Renvevio.Services
+{
+    public class MonitorService : RepositoryBase, IMonitorService
+    {
+        private readonly IPropertyMappingContainer _mappingContainer;
+        public MonitorService(ILogger<MonitorService> logger, IDbContextProvider provider, IPropertyMappingContainer mappingContainer) : base(logger, provider)
+        {
+            _mappingContainer = mappingContainer;
+        }
+
+        /// <summary>
+        /// With Refresh false every token row is returned; with Refresh true only tokens expiring
+        /// after the local current time.
+        /// </summary>
+        public async Task<PagingResult<IdentityUserTokenEntity>> GetLoginUserAsync(MonitorPagingRequest request)
+        {
+            var now = DateTime.Now;
+            var query = this.EntityQuery<IdentityUserTokenEntity>().Where(h => !request.Refresh || h.Expires > now);
+            // The total is counted before paging so it reflects all matching rows, not just one
+            // page.
+            var total = await query.CountAsync();
+
+            var sort = _mappingContainer.GetMapping<IdentityUserTokenEntity>().Transform(request.SortColumn!, request.SortIndicator);
+
+            var items = await query.OrderByDynamic(sort)
+                .Select(e => new IdentityUserTokenEntity
+                {
+                    Id = e.Id,
+                    LoginName = e.LoginName,
+                    UserName = e.UserName,
+                    LoginIP = e.LoginIP,
+                    LoginAt = e.LoginAt,
+                    LogoutAt = e.LogoutAt,
+                    AuthenticationProperties = e.AuthenticationProperties,
+                    Expires = e.Expires,
+                })
+                .Skip(request.PageSize * (request.PageIndex - 1))
+                .Take(request.PageSize)
+                .ToListAsync();
+
+            return new PagingResult<IdentityUserTokenEntity>(total, items);
+
+
+        }
+
+        /// <summary>
+        /// Only marks the tokens for removal; deletion happens when the caller saves changes.
+        /// </summary>
+        public async Task DeleteLoginUsers(IList<IdentityUserTokenEntity> list)
+        {
+            RemoveRange(list);
+            await Task.CompletedTask;
+        }
+    }
+}

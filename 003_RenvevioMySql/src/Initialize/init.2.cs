@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Renvevio.MySql.Initialize
+{
+    public partial class init : Migration
+    {
+        
+    }
+}

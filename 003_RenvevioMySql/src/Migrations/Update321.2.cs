@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.Extensions.Logging;
+using Renvevio.MySql.Models;
+
+namespace Renvevio.MySql.Migrations{
+    [DbContext(typeof(MySqlDbContext))]
+    [Migration("20210108000000_Update321")]
+    public partial class Update321 : Migration
+    {
+    }
+}

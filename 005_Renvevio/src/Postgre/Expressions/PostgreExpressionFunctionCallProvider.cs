@@ -1,0 +1,178 @@
+using Microsoft.EntityFrameworkCore.Query;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
+using Microsoft.EntityFrameworkCore.Storage;
+using System.Collections.Generic;
+using System.Linq;
+using Renvevio.DomainModels;
+using Renvevio.Expressions;
+
+namespace Renvevio.Postgre.Expressions
+{
+    public class PostgreExpressionFunctionCallProvider : ExpressionFunctionCallProvider
+    {
+        public PostgreExpressionFunctionCallProvider(
+            ISqlExpressionFactory sqlExpressionFactory)
+            : base(sqlExpressionFactory)
+        {
+        }
+
+        /// <summary>
+        /// Maps date-part and date-difference functions to PostgreSQL SQL; any function not matched
+        /// here leaves the result null and is handled by the base provider.
+        /// </summary>
+        public override SqlFunctionExpression GetExpression(
+            SqlExpFunction function, 
+            IReadOnlyList<SqlExpression> arguments)
+        {
+            SqlFunctionExpression result = null;
+
+            switch (function)
+            {
+                case SqlExpFunction.Year:
+                    
+                    result = CreateDatePartFunction(
+                        "'year'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.Month:
+
+                    result = CreateDatePartFunction(
+                        "'month'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                // The part passed here is 'month', the same as for Month.
+                case SqlExpFunction.DayOfMonth:
+
+                    result = CreateDatePartFunction(
+                        "'month'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.DayOfYear:
+
+                    result = CreateDatePartFunction(
+                        "'doy'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.Hour:
+
+                    result = CreateDatePartFunction(
+                        "'hour'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.Minute:
+
+                    result = CreateDatePartFunction(
+                        "'minute'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.Second:
+
+                    result = CreateDatePartFunction(
+                        "'second'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.YearsBetween:
+
+                    result = CreateDateDiffFunction(
+                        "'year'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.MonthsBetween:
+
+                    result = CreateDateDiffFunction(
+                        "'month'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.DaysBetween:
+
+                    result = CreateDateDiffFunction(
+                        "'day'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.HoursBetween:
+
+                    result = CreateDateDiffFunction(
+                        "'hour'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.MinutesBetween:
+
+                    result = CreateDateDiffFunction(
+                        "'minute'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+
+                case SqlExpFunction.SecondsBetween:
+
+                    result = CreateDateDiffFunction(
+                        "'second'",
+                        Check.NotEmpty(arguments, nameof(arguments)));
+
+                    break;
+            }
+
+            // Null means no case above matched, so the base translation is used.
+            return result ?? base.GetExpression(function, arguments);
+        }
+
+        private SqlFunctionExpression CreateDatePartFunction(
+            string part,
+            IEnumerable<SqlExpression> arguments)
+        {
+            // The part name goes in first as a raw quoted fragment, so the call renders as
+            // DATE_PART('year', arg).
+            var args = arguments.Prepend(
+                SqlExpressionFactory.Fragment(part));
+
+            // The result is typed int although PostgreSQL returns a double precision value from
+            // DATE_PART; the value is converted on read.
+            return base.SqlExpressionFactory.Function(
+                "DATE_PART",
+                args,
+                typeof(int),
+                null);
+        }
+
+        /// <summary>
+        /// Builds a call to public._datediff with the part name prepended to the given arguments.
+        /// </summary>
+        private SqlFunctionExpression CreateDateDiffFunction(
+            string part,
+            IEnumerable<SqlExpression> arguments)
+        {
+            var args = arguments.Prepend(
+                SqlExpressionFactory.Fragment(part));
+
+            // Schema-qualified so the function resolves whatever the session search path is.
+            return base.SqlExpressionFactory.Function(
+                "public",
+                "_datediff",
+                args,
+                typeof(int),
+                null);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using NpgsqlTypes;
+using Renvevio.Postgre;
+
+namespace Renvevio.Postgre.Migrations
+{
+    [DbContext(typeof(PostgreDbContext))]
+    partial class PostgreDbContextModelSnapshot : ModelSnapshot
+    {
+        /// <summary>
+        /// Empty constructor: this snapshot declares no model, so the model comparison for the next
+        /// migration starts from an empty schema.
+        /// </summary>
+        public PostgreDbContextModelSnapshot()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Renvevio.SqlServer;
+
+namespace Renvevio.Migrations
+{
+    [DbContext(typeof(SqlServerDbContext))]
+    [Migration("20190929062653_Update212")]
+    public partial class Update212 : Migration 
+    {
+        /// <summary>
+        /// The migrations tool creates this step by reflection, so it needs a parameterless
+        /// constructor.
+        /// </summary>
+        public Update212()
+        {
+        }
+    }
+}

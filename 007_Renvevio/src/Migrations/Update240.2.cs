@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+// ReSharper disable once CheckNamespace
+namespace Renvevio.Migrations
+{
+    // ReSharper disable once InconsistentNaming
+    public partial class Update240 : Migration
+    {
+    }
+}

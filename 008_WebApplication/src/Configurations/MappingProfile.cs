@@ -1,0 +1,14 @@
+using AutoMapper;
+using Zennemex.Renvevio.Models;
+using WebApplication.Models;
+
+namespace WebApplication.Configurations
+{
+    public partial class MappingProfile : Profile
+    {
+        /// <summary>
+        /// Fixed name replaces AutoMapper's default, the profile's full type name.
+        /// </summary>
+        public override string ProfileName => "MappingProfile";
+    }
+}
