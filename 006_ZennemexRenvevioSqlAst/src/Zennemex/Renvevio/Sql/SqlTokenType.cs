@@ -293,6 +293,31 @@ namespace Zennemex.Renvevio.Sql
         CN_CAST = 5020,
         CN_CONVERT_S = 5021,
         CN_CONVERT_T = 5022,
+        /// <summary>
+        /// The names the core's reverse translator gives the same kinds.
+        /// </summary>
+        This = THIS,
+        ThisTable = CN_THIS,
+        SystemVariable = CN_SYS,
+        BooleanAndExpression = CN_AND,
+        Ascending = CN_ASC,
+        Descending = CN_DESC,
+        InPredicate = CN_IN,
+        LikePredicate = CN_LIKE,
+        BooleanNotExpression = CN_NOT,
+        NotInPredicate = CN_NOT_IN,
+        BooleanIsNotNullExpression = CN_NOT_NULL,
+        BooleanIsNullExpression = CN_NULL,
+        BooleanOrExpression = CN_OR,
+        Pi = CN_PI,
+        Avg = CN_AVG,
+        Count = CN_COUNT,
+        CountBig = CN_COUNT_DISTINCT,
+        Max = CN_MAX,
+        Min = CN_MIN,
+        Sum = CN_SUM,
+        NoneConvert = CN_CAST,
+        ConvertToDateTime = CN_CONVERT_T,
     }
 
 }
