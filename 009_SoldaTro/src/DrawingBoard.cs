@@ -113,7 +113,7 @@ namespace SoldaTro
         {
             board = new Bitmap(board.Width, board.Height);
             graphics = Graphics.FromImage(board);
-            graphics.Clear(Color.Gray);
+            graphics.Clear(Color.White);
         }
     }
 }
