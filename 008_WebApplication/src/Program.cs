@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Serilog;
 using Serilog.Events;
-using Renvevio.Entities;
 using WebApplication.Services;
 using Renvevio;
 using Renvevio.DomainModels;
@@ -202,7 +201,7 @@ namespace WebApplication
             {
                 // Disabled solutions are skipped. A failure in one solution disables only that
                 // solution, and the loop goes on.
-                if (solution.Control.State != ProjectState.Disable)
+                if (solution.Control.State != (int)ProjectState.Disable)
                 {
                     using var scope = serviceScopeFactory.CreateScope();
                     try
@@ -211,13 +210,13 @@ namespace WebApplication
                         solution.Control.AuthorizationState = false;
                         // The connection and authorization flags are reset first, so the checks
                         // below reflect this run's inspect result.
-                        solution.Control.AddStateInformation(null, ProjectState.None, DatabaseState.InitialDatabaseCreating);
+                        solution.Control.AddStateInformation(null, ProjectState.Stop, DatabaseState.Unknown);
                         var logger = scope.ServiceProvider.GetService<ILogger<Program>>();
                         var connection = scope.ServiceProvider.GetService<ICurrentDbConnection>();
                         await projectManager.TryRecoverForLocalDb(scope, solution);
                         connection.Inject(solution);
                         await projectManager.InspectAsync(scope, solution);
-                        if (solution.State == ProjectState.Disable)
+                        if (solution.State == (int)ProjectState.Disable)
                         {
                             logger.LogWarning("Solution {key} inspect result in disable, last info {info}", solution.Key, solution.Info.Last());
                             continue;
@@ -238,12 +237,12 @@ namespace WebApplication
                         var task = Task.CompletedTask;
                         // Updating takes precedence over initializing. If neither transition is
                         // entered, the chain starts from a completed task.
-                        if (solution.Control.EnterTransitionalState(ProjectState.InUpdating))
+                        if (solution.Control.EnterTransitionalState(ProjectState.Upgrading))
                         {
                             var updateFactory = projectManager.CreateUpdateTaskFactory(scope, solution);
                             task = task.ContinueWith(_ => updateFactory()).Unwrap();
                         }
-                        else if (solution.Control.EnterTransitionalState(ProjectState.InInitializing))
+                        else if (solution.Control.EnterTransitionalState(ProjectState.Initializing))
                         {
                             var initFactory = projectManager.CreateInitializeTaskFactory(scope, solution);
                             task = task.ContinueWith(_ => initFactory()).Unwrap();
@@ -251,11 +250,11 @@ namespace WebApplication
 
                         // These ContinueWith steps run even when an earlier step faults. The
                         // faulted task is passed on to EnterTransitionalState rather than thrown.
-                        task = task.ContinueWith((task) => solution.Control.EnterTransitionalState(ProjectState.None, task));
+                        task = task.ContinueWith((task) => solution.Control.EnterTransitionalState(ProjectState.Stop, task));
                         var postInitFactory = projectManager.CreatePostInitializeTaskFactory(scope, solution);
                         task = task.ContinueWith(_ => postInitFactory()).Unwrap();
                         task = task.ContinueWith((task) => projectManager.CheckStartupConflict(solution));
-                        task = task.ContinueWith((task) => solution.Control.EnterTransitionalState(ProjectState.Background, task));
+                        task = task.ContinueWith((task) => solution.Control.EnterTransitionalState(ProjectState.Active, task));
                         await task;
                     }
                     catch (Exception e)

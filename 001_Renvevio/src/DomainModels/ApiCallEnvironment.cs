@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Renvevio.DomainModels.Entities;
-
 using Microsoft.EntityFrameworkCore;
 
 namespace Renvevio.DomainModels

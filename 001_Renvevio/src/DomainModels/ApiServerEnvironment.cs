@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
 
-using Renvevio.DomainModels.Entities;
-
 using Microsoft.EntityFrameworkCore;
 
 namespace Renvevio.DomainModels

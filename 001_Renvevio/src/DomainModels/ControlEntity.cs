@@ -3,7 +3,6 @@ namespace Renvevio.DomainModels
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations.Schema;
     using System.Linq;
-    using Renvevio.DomainModels.Constants;
 
     /// <summary>
     /// 任务调度

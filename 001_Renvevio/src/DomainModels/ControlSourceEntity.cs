@@ -1,7 +1,6 @@
 namespace Renvevio.DomainModels
 {
     using System.ComponentModel.DataAnnotations.Schema;
-    using Renvevio.DomainModels.Constants;
 
     /// <summary>
     /// 任务调度数据集

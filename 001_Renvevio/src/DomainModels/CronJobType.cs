@@ -8,6 +8,16 @@ namespace Renvevio.DomainModels
         WriteFormula,
         Ldap,
         WorkWeChat,
-        DingTalk
+        DingTalk,
+
+        // Names the department-sync steps go by elsewhere.
+        DepartmentSyncBelle = Ldap,
+        DepartmentSyncTalmeBex = WorkWeChat,
+        DepartmentSyncIxtetro = DingTalk,
+
+        /// <summary>
+        /// Job Type (not step type) of a job that runs once at its trigger's start time.
+        /// </summary>
+        Onetime = 0,
     }
 }

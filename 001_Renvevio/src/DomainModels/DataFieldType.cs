@@ -17,6 +17,20 @@ namespace Renvevio.DomainModels
         Datetime,//日期时间
         Image,//图片
         Attachment,//附件
-        Boolean//真假
+        Boolean,//真假
+        // Appended for the types the callers switch on beside the ones above
+        Memo,
+        Rich,
+        Json,
+        Identity,
+        Icon,
+        Link,
+        List,
+        Progress,
+        ValueSelect,
+        ValueMultiSelect,
+        Decimal,
+        Guid,
+        Spec
     }
 }

@@ -29,6 +29,24 @@ namespace Renvevio.DomainModels
         /// 数据表
         /// </summary>
         DataTable,
+        // Appended from the callers: storage kinds (object names) and further sheet kinds
+        System,
+        Memory,
+        Compute,
+        Api,
+        Context,
+        Field,
+        Information,
+        Formula,
+        Registerchecker,
+        RemoteMaster,
+        Selection,
+        Lookup,
+        Core,
+        Sql,
+        Datagram,
+        Statistics,
+        Strategy
 
     }
 }

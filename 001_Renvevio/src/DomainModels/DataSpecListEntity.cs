@@ -48,6 +48,17 @@ namespace Renvevio.DomainModels
         [NotMapped]
         public int SpecId { get; set; }
 
+        /// <summary>
+        /// Filled only in the list of template fields that use the specification: the
+        /// specification id, the field's rule id and (TableName) the sheet name. Not stored.
+        /// </summary>
+        [NotMapped]
+        public int LogId { get; set; }
+        [NotMapped]
+        public int FieldId { get; set; }
+        [NotMapped]
+        public string TableName { get; set; }
+
         private IExpressionInfo? _expressionInfo;
 
         /// <summary>

@@ -22,6 +22,10 @@ namespace Renvevio.DomainModels
         Lock = 12,
         State = 13,
         Tag = 14,
-        StringTag = 15
+        StringTag = 15,
+        // 16+ inferred from callers: tree columns of context sheets and the write-formula link column
+        Depth = 16,
+        Seq = 17,
+        LinkId = 18
     }
 }

@@ -13,7 +13,11 @@ namespace Renvevio.DomainModels
         Rid = 0,
         System = 1,
         Field = 2,
-        Strategy = 3
+        Strategy = 3,
+        // Appended from the callers, inferred
+        DataSet = 4,
+        Controller = 5,
+        Variants = 6
     }
 
     public enum ParseRule
@@ -40,7 +44,12 @@ namespace Renvevio.DomainModels
         Self = 4,
         ByCondition = 5,
         ThisUnit = 6,
-        ThisUnitAndSub = 7
+        ThisUnitAndSub = 7,
+        // Appended from the callers, inferred: template scope bounds and the operator-limit category
+        SCOPE_SELF = 8,
+        SCOPE_REPORT = 9,
+        SCOPE_ADMIN = 10,
+        Category = 11
     }
 
     public enum PredicateOperation
@@ -60,7 +69,12 @@ namespace Renvevio.DomainModels
         DayEqual = 12,
         HourEqual = 13,
         MinuteEqual = 14,
-        SecondEqual = 15
+        SecondEqual = 15,
+        // Appended from the callers, inferred
+        After = 16,
+        Before = 17,
+        Attachment = 18,
+        LikeAny = 19
     }
 
     public enum ProjectState
@@ -107,7 +121,10 @@ namespace Renvevio.DomainModels
         None = 0,
         Lock = 1,
         Query = 2,
-        Permission = 3
+        Permission = 3,
+        // Appended from the callers, inferred
+        Update = 4,
+        DataAcquisitionByConfig = 5
     }
 
     public enum SerialCodeState
@@ -257,7 +274,16 @@ namespace Renvevio.DomainModels
         Workflow = 8,
         Form = 9,
         Label = 10,
-        Mail = 11
+        Mail = 11,
+        // Appended from the callers, inferred
+        Jump = 12,
+        ShowTip = 13,
+        ShareTemplate = 14,
+        CreateFile = 15,
+        ReadOnly = 16,
+        ShareReserve = 17,
+        Exchange = 18,
+        ExportReserve = 19
     }
 
     public enum TemplateCodeFunc
@@ -304,7 +330,10 @@ namespace Renvevio.DomainModels
         History = 2,
         DataView = 4,
         Strategy = 5,
-        Api = 6
+        Api = 6,
+        // Appended from the callers, inferred
+        Report = 7,
+        WorkFlowTemplate = 8
     }
 
     public enum TimeSpanType
@@ -350,7 +379,15 @@ namespace Renvevio.DomainModels
         ExtractTable =2,
         ExtractColumn =3,
         Improve = 4,
-        Customize = 5
+        Customize = 5,
+        // Appended: the visitor modes and fragment kinds the callers pass
+        Extract,
+        DependProperty,
+        BindITable,
+        BindIProperty,
+        Aggregate,
+        SubQuerySpecification,
+        TraverseTableReference
     }
 
     public enum WorkFlowAreaType
@@ -412,7 +449,15 @@ namespace Renvevio.DomainModels
         Processing = 1,
         Finished = 2,
         Deletable = 3,
-        Mine = 4
+        Mine = 4,
+        // Appended: the names requests pass (parsed by name), inferred
+        Doing = 5,
+        Complete = 6,
+        Mission = 7,
+        Apply = 8,
+        circulated = 9,
+        circulatedfrom = 10,
+        circulatedto = 11
     }
 
     public enum WorkflowTaskAction
@@ -471,7 +516,15 @@ namespace Renvevio.DomainModels
         Unprocessed,
         Paused,
         Unread,
-        MyUnfinished
+        MyUnfinished,
+        // Appended: the names requests pass (parsed by name)
+        outbox,
+        inbox,
+        todo,
+        circulation,
+        completed,
+        draft,
+        initiated
     }
 
     public enum WriteFormulaType
@@ -490,6 +543,15 @@ namespace Renvevio.DomainModels
         AddRecord = 2,
         DeleteRecord = 4,
         DeleteReport = 8,
-        NewReport = 16
+        NewReport = 16,
+        // Appended from the callers, inferred; powers of two like the rest
+        Insert = 32,
+        Proc = 64,
+        LocalTable = 128,
+        RemoteTable = 256,
+        HybridTable = 512,
+        LocalReport = 1024,
+        RemoteReport = 2048,
+        ProcessEvent = 4096
     }
 }

@@ -35,5 +35,22 @@ namespace Renvevio.DomainModels
 
         Slave = Filter | Column | Relation | Condition,
 
+        // Names the repositories and the syntax tree use for the same bits.
+        Query = Master,
+        RuleFilter = Filter,
+        Where = Filter,
+        Having = Filter,
+        Expression = Column,
+        BasicExpression = Relation,
+        ExecFilter = Condition,
+        DataSearch = Master | Filter,
+        BOTH = Master | Filter,
+        Command = Master | Filter,
+        CommandText = Master | Filter,
+        ActionLock = Master | Filter,
+        All = Master | Slave,
+        Ast = All,
+        Output = All,
+        Body = All,
     }
 }

@@ -4,7 +4,6 @@ namespace Renvevio.DomainModels
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations.Schema;
     using System.Linq;
-    using Renvevio.DomainModels.Constants;
 
     /// <summary>
     /// 消息模板

@@ -29,5 +29,10 @@ namespace Renvevio.DomainModels
         /// Office365登录账号
         /// </summary>
         OpenIdConnect = 0x04,
+
+        /// <summary>
+        /// The built-in account log-in.
+        /// </summary>
+        System = NativeAccount,
     }
 }

@@ -26,6 +26,12 @@ namespace Renvevio.DomainModels
         /// <summary>
         /// 三种
         /// </summary>
-        All = Wechat | WorkWechat | DingTalk
+        All = Wechat | WorkWechat | DingTalk,
+
+        // Names the message sender uses for the same flags.
+        Pending = 0,
+        Weixin = Wechat,
+        WorkWeixin = WorkWechat,
+        Completed = All,
     }
 }

@@ -186,7 +186,7 @@ namespace Renvevio.DomainModels
         /// </summary>
         public void Commit(params Func<Task>[] process)
         {
-            foreach (var method in process.Reverse())
+            foreach (var method in Enumerable.Reverse(process))
             {
                 _stack.Push(method);
             }

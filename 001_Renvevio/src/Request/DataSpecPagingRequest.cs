@@ -28,5 +28,9 @@ namespace Renvevio.Request
         public object FieldSpecObject { get; set; }
 
         public JArray Unique { get; set; }
+        /// <summary>
+        /// Exact name to look for in the spec lists; blank lists them all.
+        /// </summary>
+        public string Keywords { get; set; }
     }
 }

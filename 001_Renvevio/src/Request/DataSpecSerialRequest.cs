@@ -30,5 +30,13 @@ namespace Renvevio.Request
         /// FId 字段Id
         /// </summary>
         public int? FieldId { get; set; }
+
+        /// <summary>
+        /// Flags kept on the request while numbers are issued; ComplateOther is set when released
+        /// numbers covered the whole request.
+        /// </summary>
+        public bool ComplateOther { get; set; }
+
+        public bool ComplateLog { get; set; }
     }
 }

@@ -16,6 +16,10 @@ namespace Renvevio.Request
         public JObject Param { get; set; }
 
         public IList<DataSheetEntity> DataSheets { get; set; }
+        /// <summary>
+        /// Rows of the source form keyed by field id; the first row supplies the link values.
+        /// </summary>
+        public IList<JObject> RecordList { get; set; }
 
     }
 }

@@ -61,5 +61,21 @@ namespace Renvevio.Resources
         public IList<int> CategoryPath { get; set; }
         public int StrategyId { get; set; }
         public IList<MutableNameResource> MutableNames { get; set; }
+        /// <summary>
+        /// Display names of the record id, department and last-editor fields.
+        /// </summary>
+        public string RidDisplayName { get; set; }
+        public string DepartmentDisplayName { get; set; }
+        public string LastEditUserDisplayName { get; set; }
+        /// <summary>
+        /// Ids of the template's system fields (form, add and delete record, start date and
+        /// time, end time); 0 when the template has none.
+        /// </summary>
+        public int FormFieldId { get; set; }
+        public int AddRecordFieldId { get; set; }
+        public int DeleteRecordFieldId { get; set; }
+        public int StartDateFieldId { get; set; }
+        public int StartTimeFieldId { get; set; }
+        public int EndTimeFieldId { get; set; }
     }
 }

@@ -50,7 +50,7 @@ namespace Renvevio.DomainModels
                     var triggerlist = await context2.Set<CronJobTriggerEntity>().AsNoTracking().Where(e => e.Owner == job.Id && e.StartTime <= DateTime.Now).ToListAsync();
                     foreach (var item in triggerlist)
                     {
-                        if (job.Type == CronJobType.Onetime)
+                        if (job.Type == (int)CronJobType.Onetime)
                         {
                             // A one-time task is skipped when its start time is earlier than ten
                             // seconds from now, which, given the filter above, covers every

@@ -1,4 +1,3 @@
-using Renvevio.Metadata.DataField;
 
 namespace Renvevio.DomainModels
 {

@@ -1,4 +1,3 @@
-using Renvevio.Plan.DataSheet;
 
 namespace Renvevio.DomainModels
 {

@@ -14,10 +14,7 @@ using Renvevio.Interfaces;
 using Renvevio.Localization;
 using Renvevio.Options;
 using Renvevio.Request;
-using Renvevio.Storage;
-using Renvevio.UserNotify.Candidates;
-using Renvevio.UserNotify.Interfaces;
-using Renvevio.UserNotify.Managers;
+using ExecuteState = Renvevio.DomainModels.CronJobExecutionState;
 
 namespace Renvevio.DomainModels
 {
@@ -79,7 +76,7 @@ namespace Renvevio.DomainModels
                         // One throwaway user context is shared by whichever sync call runs for
                         // this step.
                         var tmpContext = new UserContext();
-                        if (request.Type == IdentityProviders.LDAP)
+                        if (request.Type == (int)AccountSource.LDAP)
                         {
                             // A failed LDAP check only adds an error log entry; execution still
                             // continues into the sync call below.
@@ -95,7 +92,7 @@ namespace Renvevio.DomainModels
 
                             await _organizationRepository.SyncDepartmentsFromLDAPAsync(request, tmpContext).ConfigureAwait(false);
                         }
-                        else if (request.Type == IdentityProviders.WorkWeChat)
+                        else if (request.Type == (int)AccountSource.WorkWechat)
                         {
                             var options = new WorkWeiXinOption
                             {
@@ -128,7 +125,7 @@ namespace Renvevio.DomainModels
                             await _organizationRepository.SyncDepartmentsFromWorkWeChatAsync(request, tmpContext).ConfigureAwait(false);
                             value = null;
                         }
-                        else if (request.Type == IdentityProviders.DingTalk)
+                        else if (request.Type == (int)AccountSource.DingTalk)
                         {
                             var options = new DingTalkOption
                             {

@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore.Metadata.Conventions.Internal;
 using System.ComponentModel.DataAnnotations.Schema;
 using Renvevio.DomainModels;
-using Renvevio.Domains;
 using Renvevio.Infrastructure;
-using Renvevio.Metadata.Email;
 
 namespace Renvevio.DomainModels
 {

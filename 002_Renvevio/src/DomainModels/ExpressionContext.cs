@@ -65,7 +65,7 @@ namespace Renvevio.DomainModels
         public string GetOrAddVariableBinding(SystemVariable node)
         {
             // Unknown system variables get no parameter; callers receive null.
-            if (node.Id == SystemVariableType.Unknow)
+            if (node.Id == SystemVariableType.None)
             {
                 return null;
             }
@@ -96,8 +96,8 @@ namespace Renvevio.DomainModels
                         // A this-reference to a sheet becomes a temp table only when binding for
                         // that sheet's kind (master or non-master) is disabled; any other
                         // combination has no supported mapping and throws.
-                        if ((sheet.Type == DataSheetType.Master && Option.DisableMasterParameterBinding) ||
-                            (sheet.Type != DataSheetType.Master && Option.DisableNonMasterParameterBinding))
+                        if ((sheet.Type == (int)DataSheetType.Master && Option.DisableMasterParameterBinding) ||
+                            (sheet.Type != (int)DataSheetType.Master && Option.DisableNonMasterParameterBinding))
                         {
                             // One temp table name per sheet id, shared by every reference to the
                             // same sheet in this command.
@@ -141,8 +141,8 @@ namespace Renvevio.DomainModels
                 {
                     if (node.This && !Option.DisableParameterBinding)
                     {
-                        if ((sheet.Type == DataSheetType.Master && Option.DisableMasterParameterBinding) ||
-                            (sheet.Type != DataSheetType.Master && Option.DisableNonMasterParameterBinding))
+                        if ((sheet.Type == (int)DataSheetType.Master && Option.DisableMasterParameterBinding) ||
+                            (sheet.Type != (int)DataSheetType.Master && Option.DisableNonMasterParameterBinding))
                         {
                             if (!_tableParamBinding.TryGetValue(sheet.Id, out var tmpTb))
                             {
@@ -168,7 +168,7 @@ namespace Renvevio.DomainModels
                         else if (!_fieldParamBinding.TryGetValue(field.Id, out param))
                         {
                             var rawParamName = ParameterNameGenerator.GenerateNext();
-                            RelationalCommandBuilder.AddParameter(rawParamName, ParameterType.Data, node, sheet, field);
+                            RelationalCommandBuilder.AddParameter(rawParamName, ParameterType.Field, node, sheet, field);
                             param = RuntimeSqlGenerationHelper.GenerateParameterName(rawParamName);
                             _fieldParamBinding[field.Id] = param;
                         }
@@ -183,8 +183,8 @@ namespace Renvevio.DomainModels
             }
             else if (node.This && sheet != null && !Option.DisableParameterBinding)
             {
-                if ((sheet.Type == DataSheetType.Master && Option.DisableMasterParameterBinding) ||
-                    (sheet.Type != DataSheetType.Master && Option.DisableNonMasterParameterBinding))
+                if ((sheet.Type == (int)DataSheetType.Master && Option.DisableMasterParameterBinding) ||
+                    (sheet.Type != (int)DataSheetType.Master && Option.DisableNonMasterParameterBinding))
                 {
                     if (!_tableParamBinding.TryGetValue(sheet.Id, out var tmpTb))
                     {
@@ -231,7 +231,7 @@ namespace Renvevio.DomainModels
                             if (!_fieldParamBinding.TryGetValue(node.ColumnId, out param))
                             {
                                 var rawParamName = ParameterNameGenerator.GenerateNext();
-                                RelationalCommandBuilder.AddParameter(rawParamName, ParameterType.Const, node, sheet, field);
+                                RelationalCommandBuilder.AddParameter(rawParamName, ParameterType.Field, node, sheet, field);
                                 param = RuntimeSqlGenerationHelper.GenerateParameterName(rawParamName);
                                 _fieldParamBinding[node.ColumnId] = param;
                             }

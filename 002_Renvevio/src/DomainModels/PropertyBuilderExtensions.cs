@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Renvevio.DomainModels;
-using Renvevio.Domains;
 using Renvevio.Infrastructure;
 
 namespace Renvevio.DomainModels

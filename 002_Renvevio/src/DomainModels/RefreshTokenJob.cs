@@ -55,7 +55,7 @@ namespace Renvevio.DomainModels
         private async Task UpdateWeChatToken(IServiceProvider serviceProvider, ILogger logger)
         {
             var repository = serviceProvider.GetService<IConfigurationRepository>();
-            var option = await repository.GetSettingAsync(SystemSetting.WeiXinToken) as WeiXinOption;
+            var option = await repository.GetSettingAsync(SystemSetting.WeChat) as WeiXinOption;
             // Missing configuration counts as an intentional skip, not an error.
             if (string.IsNullOrEmpty(option?.AppId) || string.IsNullOrEmpty(option.AppSecret) || string.IsNullOrEmpty(option.ApiHost))
             {
@@ -76,7 +76,7 @@ namespace Renvevio.DomainModels
             var tokenstring = token.Value<string>();
             // The token is stored before the ticket call. A ticket failure still leaves the new
             // token in place.
-            await repository.UpsertSettingAsync(SystemSetting.WeiXinAccessToken, tokenstring);
+            await repository.UpsertSettingAsync(SystemSetting.WeChatToken, tokenstring);
             result = await api.GetTicketAsync(tokenstring, "jsapi");
             // The token variable is reused here to hold the ticket value.
             if (!result.TryGetValue(PropertyTicket, out token) || result.TryGetValue(PropertyErrorCode, out code) && code.Value<int>() != 0)
@@ -84,7 +84,7 @@ namespace Renvevio.DomainModels
                 logger?.LogError($"Wexin access ticket api return failed, result={result}");
                 return;
             }
-            await repository.UpsertSettingAsync(SystemSetting.WeiXinTicket, token.Value<string>());
+            await repository.UpsertSettingAsync(SystemSetting.WeChatTicket, token.Value<string>());
             logger?.LogInformation("Weixin token update succeeded");
         }
 
@@ -94,7 +94,7 @@ namespace Renvevio.DomainModels
         private async Task UpdateWorkWeiXinToken(IServiceProvider serviceProvider, ILogger logger)
         {
             var repository = serviceProvider.GetService<IConfigurationRepository>();
-            var option = await repository.GetSettingAsync(SystemSetting.WorkWeiXinToken) as WorkWeiXinOption;
+            var option = await repository.GetSettingAsync(SystemSetting.WorkWeXin) as WorkWeiXinOption;
             if (string.IsNullOrEmpty(option?.CorpId) || string.IsNullOrEmpty(option.CorpSecret) || string.IsNullOrEmpty(option.ApiHost))
             {
                 logger?.LogInformation("WorkWeixin token update action skipped due to option value is null or empty");
@@ -108,7 +108,7 @@ namespace Renvevio.DomainModels
                 return;
             }
             var tokenstring = token.Value<string>();
-            await repository.UpsertSettingAsync(SystemSetting.WorkWeiXinAccessToken, tokenstring);
+            await repository.UpsertSettingAsync(SystemSetting.WorkWeXinToken, tokenstring);
             logger?.LogInformation("WorkWeixin token update succeeded");
             result = await api.GetTicketAsync(tokenstring);
             if (!result.TryGetValue(PropertyTicket, out token) || result.TryGetValue(PropertyErrorCode, out code) && code.Value<int>() != 0)
@@ -116,7 +116,7 @@ namespace Renvevio.DomainModels
                 logger?.LogError($"WorkWeixin access ticket api return failed, result={result}");
                 return;
             }
-            await repository.UpsertSettingAsync(SystemSetting.WorkWeiXinTicket, token.Value<string>());
+            await repository.UpsertSettingAsync(SystemSetting.WorkWeXinTicket, token.Value<string>());
             logger?.LogInformation("WorkWeixin ticket update succeeded");
         }
 
@@ -126,7 +126,7 @@ namespace Renvevio.DomainModels
         private async Task UpdateDingTalkToken(IServiceProvider serviceProvider, ILogger logger)
         {
             var repository = serviceProvider.GetService<IConfigurationRepository>();
-            var option = await repository.GetSettingAsync(SystemSetting.DingTokenToken) as DingTalkOption;
+            var option = await repository.GetSettingAsync(SystemSetting.DingTalk) as DingTalkOption;
             if (string.IsNullOrEmpty(option?.AppKey) || string.IsNullOrEmpty(option.AppSecret) || string.IsNullOrEmpty(option.ApiHost))
             {
                 logger?.LogInformation("DingTalk token update action skipped due to option value is null or empty");
@@ -140,7 +140,7 @@ namespace Renvevio.DomainModels
                 return;
             }
             var tokenstring = token.Value<string>();
-            await repository.UpsertSettingAsync(SystemSetting.DingTokenAccessToken, tokenstring);
+            await repository.UpsertSettingAsync(SystemSetting.DingTalkToken, tokenstring);
             logger?.LogInformation("DingTalk token update succeeded");
         }
     }

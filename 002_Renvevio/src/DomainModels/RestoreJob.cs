@@ -58,8 +58,8 @@ namespace Renvevio.DomainModels
                 // no restore but is still logged as success.
                 switch (connection.Type)
                 {
-                    case (int)DBType.MYSQL:
-                    case (int)DBType.KINGBASE:
+                    case (int)DatabaseProviderType.SqlServer:
+                    case (int)DatabaseProviderType.LocalDB:
                         await BuildSqlServerRestoreJobAsync(backUpObject);
                         break;
                     default:

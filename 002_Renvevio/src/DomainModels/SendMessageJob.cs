@@ -10,6 +10,7 @@ using Quartz;
 using Refit;
 using Renvevio.Interfaces;
 using Renvevio.Options;
+using MessageSendFlag = Renvevio.DomainModels.MessageSendType;
 
 namespace Renvevio.DomainModels
 {
@@ -135,13 +136,13 @@ namespace Renvevio.DomainModels
 
                 var settingProvider = serviceProvider.GetService<IConfigurationRepository>();
 
-                var weiXinOption = await settingProvider.GetSettingAsync(SystemSetting.WeiXin) as WeiXinOption;
+                var weiXinOption = await settingProvider.GetSettingAsync(SystemSetting.WeChat) as WeiXinOption;
 
-                var workWeiXinOption = await settingProvider.GetSettingAsync(SystemSetting.WorkWeiXin) as WorkWeiXinOption;
+                var workWeiXinOption = await settingProvider.GetSettingAsync(SystemSetting.WorkWeXin) as WorkWeiXinOption;
 
                 var dingTalkOption = await settingProvider.GetSettingAsync(SystemSetting.DingTalk) as DingTalkOption;
 
-                var tokenLimit = new[] { (int)SystemSetting.WeiXinToken, (int)SystemSetting.WorkWeiXinToken, (int)SystemSetting.DingTalkToken };
+                var tokenLimit = new[] { (int)SystemSetting.WeChatToken, (int)SystemSetting.WorkWeXinToken, (int)SystemSetting.DingTalkToken };
 
                 // Token values are keyed by setting id. A missing row leaves accessToken null, and
                 // each Send method then skips the request without an error.
@@ -208,7 +209,7 @@ namespace Renvevio.DomainModels
 
                             message.ClaimValue = weiXinOpenId.ClaimValue;
 
-                            tokenDic.TryGetValue((int)SystemSetting.WeiXinToken, out string accessToken);
+                            tokenDic.TryGetValue((int)SystemSetting.WeChatToken, out string accessToken);
 
                             await SendWechatMessage(logger, accessToken, message, nameProvider, weiXinApi, weiXinOption);
                         }
@@ -239,7 +240,7 @@ namespace Renvevio.DomainModels
 
                             message.ClaimValue = workWeiXinOpenId.ClaimValue;
 
-                            tokenDic.TryGetValue((int)SystemSetting.WorkWeiXinToken, out string accessToken);
+                            tokenDic.TryGetValue((int)SystemSetting.WorkWeXinToken, out string accessToken);
 
                             await SendWorkWechatMessage(logger, accessToken, message, workWeiXinApi, workWeiXinOption);
                         }

@@ -33,7 +33,7 @@ namespace Renvevio.DomainModels
                 var currentDbConnection = serviceProvider.GetService<ICurrentDbConnection>();
                 // Non-SQL Server databases return here before anything is cleared, so their
                 // existing jobs stay untouched.
-                if (currentDbConnection.Type != DbType.Sqlserver)
+                if (currentDbConnection.Type != (int)DatabaseProviderType.SqlServer)
                     return;
                 //清空以前的sync -job
                 await ClearJobTrigger(context.Scheduler, "SyncJob");

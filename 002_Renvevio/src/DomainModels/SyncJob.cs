@@ -393,20 +393,20 @@ namespace Renvevio.DomainModels
             ISqlGenerationHelper helper;
             switch ((DatabaseServer)linkServer.Type)
             {
-                case DatabaseServer.sqlserver:
+                case DatabaseServer.SQLServer:
                     helper = _sqlGenerationHelperFactory.Create(DatabaseProviderType.SqlServer);
                     break;
-                case DatabaseServer.oracle:
+                case DatabaseServer.Oracle:
                     helper = _sqlGenerationHelperFactory.Create(DatabaseProviderType.Oracle);
                     break;
-                case DatabaseServer.mysql:
+                case DatabaseServer.MySQL:
                     helper = _sqlGenerationHelperFactory.Create(DatabaseProviderType.MySql);
                     break;
-                case DatabaseServer.postgresql:
-                    helper = _sqlGenerationHelperFactory.Create(DatabaseProviderType.PostgreSQL);
+                case DatabaseServer.PostgreSQL:
+                    helper = _sqlGenerationHelperFactory.Create(DatabaseProviderType.PostgreSql);
                     break;
                 default:
-                    helper = _sqlGenerationHelperFactory.Create(DatabaseProviderType.PostgreSQL);
+                    helper = _sqlGenerationHelperFactory.Create(DatabaseProviderType.PostgreSql);
                     break;
             }
 
@@ -452,7 +452,7 @@ namespace Renvevio.DomainModels
             var safeQueryColumns = new List<string>();
             switch ((DatabaseServer)entity.Type)
             {
-                case DatabaseServer.sqlserver:
+                case DatabaseServer.SQLServer:
                     safeTable = "information_schema.columns";
                     safeQueryColumns.AddRange(new[]{"table_catalog as TableCatalog",
                                                                   "table_schema as TableSchema",
@@ -462,7 +462,7 @@ namespace Renvevio.DomainModels
                                                                   "NUMERIC_PRECISION AS [Precision]",
                                                                   "NUMERIC_SCALE AS Scale"});
                     break;
-                case DatabaseServer.oracle:
+                case DatabaseServer.Oracle:
                     safeTable = "all_tab_columns";
                     safeQueryColumns.AddRange(new[]{"'" + entity.Database?.Replace("'", "''") + "' AS TableCatalog",
                                                                   "OWNER AS TableSchema",
@@ -473,7 +473,7 @@ namespace Renvevio.DomainModels
                                                                   "DATA_SCALE AS Scale"});
                     predicate = "OWNER = '" + schema?.Replace("'", "''") + "' and TABLE_NAME = '" + tableName.ToUpper().Replace("'", "''") + "'";
                     break;
-                case DatabaseServer.mysql:
+                case DatabaseServer.MySQL:
                     safeTable = "information_schema.columns";
                     safeQueryColumns.AddRange(new[]{"TABLE_CATALOG AS TableCatalog",
                                                                   "TABLE_SCHEMA AS TableSchema",
@@ -483,7 +483,7 @@ namespace Renvevio.DomainModels
                                                                   "NUMERIC_PRECISION AS 'Precision'",
                                                                   "NUMERIC_SCALE AS Scale"});
                     break;
-                case DatabaseServer.postgresql:
+                case DatabaseServer.PostgreSQL:
                     safeTable = "information_schema.columns";
                     safeQueryColumns.AddRange(new[]{"TABLE_CATALOG AS TableCatalog",
                                                                   "TABLE_SCHEMA AS TableSchema",
@@ -505,16 +505,16 @@ namespace Renvevio.DomainModels
             Regex numberTypeRegex;
             switch ((DatabaseServer)entity.Type)
             {
-                case DatabaseServer.sqlserver:
+                case DatabaseServer.SQLServer:
                     numberTypeRegex = new Regex("decimal|numeric|float|double");
                     break;
-                case DatabaseServer.oracle:
+                case DatabaseServer.Oracle:
                     numberTypeRegex = new Regex("decimal|numeric|float");
                     break;
-                case DatabaseServer.mysql:
+                case DatabaseServer.MySQL:
                     numberTypeRegex = new Regex("decimal|numeric|float");
                     break;
-                case DatabaseServer.postgresql:
+                case DatabaseServer.PostgreSQL:
                     numberTypeRegex = new Regex("decimal|numeric|float");
                     break;
                 default:

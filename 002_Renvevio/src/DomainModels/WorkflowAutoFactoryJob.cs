@@ -57,7 +57,7 @@ namespace Renvevio.DomainModels
                     if (pivotdate < defaultPivotDate)
                         pivotdate = defaultPivotDate;
 
-                    int pending = (int)CarbonCopyStateEnum.Pending;
+                    int pending = (int)WorkflowTaskState.Pending;
                     int carbon = (int)ActivityDealType.CarbonCopy;
 
                     var sp = _serviceProvider.GetService<IDbContextProvider>();

@@ -198,11 +198,11 @@ namespace Renvevio.DomainModels
                         return;
 
                     //第 12 步：更新待办任务状态
-                    if (!await repository.UpdateWorkflowTaskStateAsync(taskId, uid, WorkflowTaskState.Unfinished, WorkflowTaskState.Finished))
+                    if (!await repository.UpdateWorkflowTaskStateAsync(taskId, uid, WorkflowTaskState.Pending, WorkflowTaskState.Finished))
                     {
                         _logger.LogInformation(
                             "Job {key} processing abort, change task state from {from} to {to} failed",
-                            jobkey, WorkflowTaskState.Unfinished, WorkflowTaskState.Finished);
+                            jobkey, WorkflowTaskState.Pending, WorkflowTaskState.Finished);
                         return;
                     }
                 }
@@ -285,7 +285,7 @@ namespace Renvevio.DomainModels
         /// <returns></returns>
         private async Task TryLoadDefaultUserContext(DbContext dbContext)
         {
-            int role = (int)UserRole.WorkflowDesignRole;
+            int role = (int)DefaultRoles.WorkFlowDesigner;
             // The lowest user id holding the workflow design permission becomes the acting user;
             // with no such user the id defaults to 0.
             var uid = await dbContext.Set<UserEntity>().Join(dbContext.Set<UserPermissionEntity>(), u => u.Id, r => r.UserId, (u, r) => new { u, r })
@@ -313,10 +313,10 @@ namespace Renvevio.DomainModels
             if (command == null)
                 return true; //没有设置命令，则也同样视为通过
 
-            if (command.Type != (int)SelfCommandType.ConditionEvaluate) //仅支持条件评估型
+            if (command.Type != (int)SelfCommandType.Query) //仅支持条件评估型
             {
                 _logger.LogInformation("Job {key} processing abort, auto condition command type {type} is incorrect value {v}",
-                    jobkey, command.Type, SelfCommandType.ConditionEvaluate);
+                    jobkey, command.Type, SelfCommandType.Query);
                 return false;
             }
 

@@ -35,7 +35,7 @@ namespace Renvevio.DomainModels
             {
                 DateTime now = DateTime.Now;
                 // Only tasks still in the unfinished state are reminded.
-                int pending = (int)WorkflowTaskState.Unfinished; //未办理 Pending = 0
+                int pending = (int)WorkflowTaskState.Pending; //未办理 Pending = 0
                 var dbcontext = _serviceProvider.GetService<IDbContextProvider>().Context;
                 //获取所有的及时提醒任务和逾期提醒任务，获取在正在办理中的
                 var query = dbcontext.Set<WorkFlowTaskEntity>().AsNoTracking()

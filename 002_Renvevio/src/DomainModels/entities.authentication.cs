@@ -105,6 +105,12 @@ namespace Renvevio.DomainModels
                 ? default(ExtAuthenticationScheme) 
                 : new ExtAuthenticationScheme(sid, name, displayName, handlerType);
         }
+
+        /// <summary>
+        /// Creates the scheme for a LoginProviderType; the same as the int overload.
+        /// </summary>
+        public static ExtAuthenticationScheme Create(string sid, string name, string displayName, LoginProviderType type)
+            => Create(sid, name, displayName, (int)type);
         #endregion
     }
 }

@@ -114,12 +114,12 @@ namespace Renvevio.Excel
             ParserFactory parserFactory = ParserFactory.Create();
             using (excelPackage)
             {
-                var masterSheetEntity = dataSheets.FirstOrDefault(e => e.Type == (int)DataSheetType.Main);
+                var masterSheetEntity = dataSheets.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
                 var parsedDataFactoryDict = new Dictionary<DataSheetEntity, IList<ExcelDataRow>>(dataSheets.Count);
 
                 // Prepend puts the master sheet first, so a missing master fails before any sub
                 // sheet is parsed. Sub sheets absent from the workbook are skipped without error.
-                foreach (var sheet in dataSheets.Where(e => e.Type == (int)DataSheetType.Sub).Prepend(masterSheetEntity))
+                foreach (var sheet in dataSheets.Where(e => e.Type == (int)DataSheetType.Detail).Prepend(masterSheetEntity))
                 {
                     var worksheet = excelPackage.Workbook.Worksheets.FirstOrDefault(e => e.Name == sheet.Name);
                     if (worksheet == null)
@@ -187,7 +187,7 @@ namespace Renvevio.Excel
         /// </summary>
         public async Task<string> GenerateError(IDictionary<DataSheetEntity, IList<ExcelDataRow>> data)
         {
-            var master = data.Where(e => e.Key.Type == (int)DataSheetType.Main).FirstOrDefault();
+            var master = data.Where(e => e.Key.Type == (int)DataSheetType.Master).FirstOrDefault();
             if (master.Key == null)
             {
                 return null;
@@ -299,7 +299,7 @@ namespace Renvevio.Excel
                     case DataFieldType.Text:
                         dataColumn = new DataColumn(field.Column, typeof(string));
                         break;
-                    case DataFieldType.Value:
+                    case DataFieldType.Numeric:
                         dataColumn = new DataColumn(field.Column, typeof(double));
                         break;
                     case DataFieldType.Datetime:
@@ -437,7 +437,7 @@ namespace Renvevio.Excel
                                 datarow[column] = value;
                             }
                             break;
-                        case DataFieldType.Value:
+                        case DataFieldType.Numeric:
                             exception = parserFactory.TryGetNumeric(cell, out double? numValue);
 
                             if (exception == null)

@@ -11,7 +11,7 @@ namespace Renvevio.Expressions
   /// <summary>
   /// 默认值处理
   /// 数据模型在关联另一个表时，允许设置为关联表的BaseType类型的默认值，例如：
-  /// 模型中“工作流ID”的类型一般是字符型（DataFieldType.String），但实际绑定数据库字段是ID（DataFieldType.Integer）
+  /// 模型中“工作流ID”的类型一般是字符型（DataFieldType.Text），但实际绑定数据库字段是ID（DataFieldType.Integer）
   /// </summary>
   public class DefaultFieldValueSource : IParameterValueSource
   {
@@ -46,7 +46,7 @@ namespace Renvevio.Expressions
       // BaseType is an int cast to DataFieldType. Unknown values return false and add nothing.
       switch ((DataFieldType) p.BaseType)
       {
-        case DataFieldType.String:
+        case DataFieldType.Text:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = string.Empty;
           break;
@@ -54,22 +54,22 @@ namespace Renvevio.Expressions
           commandParameter.DbType = DbType.Int32;
           commandParameter.Value = 0;
           break;
-        case DataFieldType.Float:
+        case DataFieldType.Numeric:
           commandParameter.DbType = DbType.Double;
           commandParameter.Value = 0d;
           break;
-        case DataFieldType.Date:
+        case DataFieldType.Datetime:
           commandParameter.DbType = DbType.DateTime;
           // Dates default to 1900-01-01 rather than DBNull.
           commandParameter.Value = new DateTime(1900, 1, 1);
           break;
         // Null and Identity fields are both bound as an empty string.
-        case DataFieldType.Null:
+        case DataFieldType.Unknown:
         case DataFieldType.Identity:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = string.Empty;
           break;
-        case DataFieldType.Logic:
+        case DataFieldType.Boolean:
           commandParameter.DbType = DbType.Boolean;
           commandParameter.Value = false;
           break;

@@ -39,7 +39,7 @@ namespace Renvevio.Expressions
     {
       // Only Count is handled. It always emits COUNT(*) with an int result and ignores the
       // arguments; every other function returns null.
-      if (function == SqlExpFunction.Count)
+      if (function == SqlExpFunction.CountAsterisk)
       {
         return SqlExpressionFactory.Function("COUNT",
           Enumerable.Repeat(SqlExpressionFactory.Fragment("*"), 1),

@@ -4,12 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using Zennemex.Renvevio.Sql.Visitor;
-using Renvevio.Sql;
-using Renvevio.Data;
-using Renvevio.Data.Entities;
 using Renvevio.DomainModels;
-using Renvevio.AppEngine.Dependency;
-using Renvevio.AppEngine.Services;
 using Microsoft.EntityFrameworkCore.Storage;
 namespace Renvevio.Expressions
 {
@@ -45,7 +40,7 @@ namespace Renvevio.Expressions
             return false;
         }
 
-        public virtual (string, Type, object) GetDbParameter(IRelationalParameter parameter)
+        public virtual (string Name, Type Type, object Value) GetDbParameter(IRelationalParameter parameter)
         {
 
             return (null, null, null);
@@ -64,7 +59,7 @@ namespace Renvevio.Expressions
             var result = true;
             switch ((DataFieldType)fieldType)
             {
-                case DataFieldType.String:
+                case DataFieldType.Text:
                     if (token.Type == JTokenType.String || (nullable && token.Type == JTokenType.Null))
                     {
                         parameter.DbType = DbType.String;
@@ -84,7 +79,7 @@ namespace Renvevio.Expressions
                     }
 
                     break;
-                case DataFieldType.Int:
+                case DataFieldType.Integer:
                     if (token.Type == JTokenType.Integer || (nullable && token.Type == JTokenType.Null))
                     {
                         parameter.DbType = DbType.Int32;
@@ -103,7 +98,7 @@ namespace Renvevio.Expressions
                         result = false;
                     }
                     break;
-                case DataFieldType.Double:
+                case DataFieldType.Numeric:
                     // Integer tokens are accepted too, so a value written as 3 in JSON still binds
                     // to a Double field as 3.0.
                     if (token.Type == JTokenType.Integer || token.Type == JTokenType.Float || (nullable && token.Type == JTokenType.Null))
@@ -127,7 +122,7 @@ namespace Renvevio.Expressions
                     }
 
                     break;
-                case DataFieldType.DateTime:
+                case DataFieldType.Datetime:
                     if (token.Type == JTokenType.Date || (nullable && token.Type == JTokenType.Null))
                     {
                         parameter.DbType = DbType.DateTime;
@@ -147,14 +142,14 @@ namespace Renvevio.Expressions
                     }
                     break;
                 // These types skip the token type check and take whatever Value<string>() returns.
-                case DataFieldType.MemoString:
+                case DataFieldType.Memo:
                 case DataFieldType.Json:
                     parameter.DbType = DbType.String;
 
                     parameter.Value = token.Value<string>();
                  
                     break;
-                case DataFieldType.Bool:
+                case DataFieldType.Boolean:
                     if (token.Type == JTokenType.Boolean || (nullable &&  token.Type == JTokenType.Null))
                     {
                         parameter.DbType = DbType.Boolean;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Renvevio.Sql;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Zennemex.Renvevio.Sql;

@@ -3,14 +3,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Data;
 using System.Data.Common;
-using Renvevio.Configurations;
-using Renvevio.Data;
-using Renvevio.Data.Entities;
 using Renvevio.DomainModels;
 using Zennemex.Renvevio.Sql.Visitor;
-using Renvevio.Sql;
-using Zennemex.Renvevio.DataAccess;
-using Zennemex.Renvevio.Infrastructure;
 using Zennemex.Renvevio;
 
 namespace Renvevio.Expressions
@@ -34,7 +28,7 @@ namespace Renvevio.Expressions
 
         public override bool Accept(IRelationalParameter parameter)
         {
-            return parameter is DynamicExpressionParameter p && p.Type == ParameterType.Column && p.Table != null && p.Table.Id<0 && p.Column!=null && p.Column.Id < 0;
+            return parameter is DynamicExpressionParameter p && p.Type == ParameterType.Field && p.Table != null && p.Table.Id<0 && p.Column!=null && p.Column.Id < 0;
         }
 
         public override bool AddDbParameter(DbCommand command, IRelationalParameter parameter)
@@ -81,28 +75,28 @@ namespace Renvevio.Expressions
             var result = true;
             switch ((DataFieldType)fieldType)
             {
-                case DataFieldType.String:
+                case DataFieldType.Text:
                     parameter.DbType = DbType.String;
                     parameter.Value = token.Value<string>();
                     break;
-                case DataFieldType.Int:
+                case DataFieldType.Integer:
                     parameter.DbType = DbType.Int32;
                     parameter.Value = token.Value<int>();
                     break;
-                case DataFieldType.Double:
+                case DataFieldType.Numeric:
                     parameter.DbType = DbType.Decimal;
                     parameter.Value = token.Value<double>();
                     break;
-                case DataFieldType.DateTime:
+                case DataFieldType.Datetime:
                     parameter.DbType = DbType.DateTime;
                     parameter.Value = token.Value<DateTime>();
                     break;
-                case DataFieldType.MemoString:
+                case DataFieldType.Memo:
                 case DataFieldType.Json:
                     parameter.DbType = DbType.String;
                     parameter.Value = token.Value<string>();
                     break;
-                case DataFieldType.Bool:
+                case DataFieldType.Boolean:
                     parameter.DbType = DbType.Boolean;
                     parameter.Value = token.Value<bool>();
                     break;

@@ -87,7 +87,7 @@ namespace Renvevio.Expressions
                 case ParserRuleType.Expression:
                     selector = (SqlParser p) => p.expression();
                     break;
-                case ParserRuleType.SelectListElement:
+                case ParserRuleType.SelectList:
                     selector = (SqlParser p) => p.select_list_elem();
                     break;
                 case ParserRuleType.SearchCondition:

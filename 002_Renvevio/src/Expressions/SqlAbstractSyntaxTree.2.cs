@@ -1,5 +1,4 @@
 using Zennemex.Renvevio.Sql.Ast;
-using Zennemex.Renvevio.Sql.Tools;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -21,7 +21,7 @@ namespace Renvevio.Expressions
         {
             var query = new QuerySpecification
             {
-                UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.None,
+                UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
                 FromClause = entity.AstPackage().From,
                 WhereClause = entity.AstPackage().Where == null ? null : new WhereClause { SearchCondition = entity.AstPackage().Where },
                 HavingClause = entity.AstPackage().Having == null ? null : new HavingClause { SearchCondition = entity.AstPackage().Having }
@@ -87,7 +87,7 @@ namespace Renvevio.Expressions
             //Create base query
             var baseQuery = new QuerySpecification
             {
-                UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.None,
+                UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
                 FromClause = expressionPackage.From,
                 WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = expressionPackage.Where },
                 HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = expressionPackage.Having }
@@ -153,7 +153,7 @@ namespace Renvevio.Expressions
                     {
                         UniqueRowFilter = (entity.Distinct)
                             ? UniqueRowFilter.Distinct
-                            : UniqueRowFilter.None,
+                            : UniqueRowFilter.NotSpecified,
                         FromClause = new FromClause {TableReferences = new List<TableReference> {from}},
                         WhereClause = source.AstPackage().Where == null
                             ? null
@@ -225,7 +225,7 @@ namespace Renvevio.Expressions
                 //Create base query
                 var baseQuery = new QuerySpecification
                 {
-                    UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.None,
+                    UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
                     FromClause = expressionPackage.From,
                     WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = expressionPackage.Where },
                     HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = expressionPackage.Having }
@@ -302,7 +302,7 @@ namespace Renvevio.Expressions
             //Create base query
             var baseQuery = new QuerySpecification
             {
-                UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.None,
+                UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
                 FromClause = expressionPackage.From,
                 WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = expressionPackage.Where },
                 HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = expressionPackage.Having }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renvevio.DomainModels;
-using Renvevio.Extensions;
 using Zennemex.Renvevio.Sql.Ast;
 using Renvevio.Interfaces;
 
@@ -20,7 +19,7 @@ namespace Renvevio.Expressions
             {
                 (int)SelfCommandType.Update => BuildUpdateExpression(entity),
                 (int)SelfCommandType.Query => BuildQueryCommandExpression(entity),
-                (int)SelfCommandType.Reminisce => BuildPermissionCommandExpression(entity),
+                (int)SelfCommandType.Permission => BuildPermissionCommandExpression(entity),
                 _ => null
             };
         }

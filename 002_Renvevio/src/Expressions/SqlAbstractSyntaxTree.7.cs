@@ -1,7 +1,5 @@
 using Zennemex.Renvevio.Sql;
 using Zennemex.Renvevio.Sql.Ast;
-using Zennemex.Renvevio.Sql.Utils;
-using Zennemex.Renvevio.Utils;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Caching.Memory;
@@ -17,7 +15,6 @@ using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Options;
 using Renvevio.Services;
-using Renvevio.Sql;
 
 namespace Renvevio.Expressions
 {
@@ -281,14 +278,14 @@ namespace Renvevio.Expressions
             switch ((DataFieldType)field.BaseType)
             {
                 case DataFieldType.Attachment:
-                case DataFieldType.ShortText:
+                case DataFieldType.Text:
                 case DataFieldType.Image:
                     defaultValue = "''";
                     break;
                 case DataFieldType.Integer:
                     defaultValue = "0";
                     break;
-                case DataFieldType.Date:
+                case DataFieldType.Datetime:
                     defaultValue = "'1900-01-01'";
                     break;
             }

@@ -17,7 +17,7 @@ namespace Renvevio.Expressions
         {
             // The unchecked casts below rely on these checks; call AddDbParameter or
             // GetDbParameter only after Accept returned true.
-            return parameter is DynamicExpressionParameter dep && dep.AstNode is SystemVariable && dep.Type == DomainModels.ParameterType.DbValue;
+            return parameter is DynamicExpressionParameter dep && dep.AstNode is SystemVariable && dep.Type == DomainModels.ParameterType.System;
         }
 
         public bool AddDbParameter(DbCommand command, IRelationalParameter parameter)

@@ -34,7 +34,7 @@ namespace Renvevio.Infrastructure
             {
                 #region "String"
 
-                case DataFieldType.String:
+                case DataFieldType.Text:
                     columns.Add(new AddColumnOperation
                     {
                         Name = field.Column,
@@ -51,7 +51,7 @@ namespace Renvevio.Infrastructure
 
                 #region "Number"
 
-                case DataFieldType.Number:
+                case DataFieldType.Numeric:
                     // A negative or missing scale becomes 0, so a field of length 18 with scale -2
                     // maps to decimal(18,0) on a provider that formats it that way.
                     var scale = Math.Max(0, field.Scale.GetValueOrDefault());
@@ -72,7 +72,7 @@ namespace Renvevio.Infrastructure
 
                 #region "Date"
 
-                case DataFieldType.Date:
+                case DataFieldType.Datetime:
                     columns.Add(new AddColumnOperation
                     {
                         Name = field.Column,
@@ -186,12 +186,12 @@ namespace Renvevio.Infrastructure
 
                         switch ((DataFieldType)field.BaseType)
                         {
-                            case DataFieldType.Number:
+                            case DataFieldType.Numeric:
                             case DataFieldType.Integer:
                                 row[targetId] = defaultNumber;
                                 break;
 
-                            case DataFieldType.Date:
+                            case DataFieldType.Datetime:
                                 // The default row leaves dates null, unlike the input path, which
                                 // uses defaultDate.
                                 row[targetId] = DBNull.Value;
@@ -245,7 +245,7 @@ namespace Renvevio.Infrastructure
                     {
                         #region "Number"
 
-                        case DataFieldType.Number:
+                        case DataFieldType.Numeric:
                         case DataFieldType.Integer:
 
                             // Only JSON integers and floats count; numeric strings fall back to
@@ -262,7 +262,7 @@ namespace Renvevio.Infrastructure
 
                         #region "Date"
 
-                        case DataFieldType.Date:
+                        case DataFieldType.Datetime:
                             // Only tokens parsed as JSON dates are used, so a date left as a plain
                             // string falls back to defaultDate.
                             var dt = type == JTokenType.Date

@@ -39,6 +39,6 @@ namespace Renvevio.Interfaces
         /// tried.
         /// </summary>
         bool AddDbParameter(System.Data.Common.DbCommand command, IRelationalParameter parameter);
-        (string, System.Type, object) GetDbParameter(IRelationalParameter parameter);
+        (string Name, System.Type Type, object Value) GetDbParameter(IRelationalParameter parameter);
     }
 }

@@ -16,12 +16,12 @@ namespace Renvevio.Interfaces
         IEnumerable<Match> AnalyseSystemVariable(string input);
         IEnumerable<Match> AnalyseFunction(string input);
         void AnalyseKeyword(string input, StringBuilder builder);
-        ValueTuple<string,string> GetDataFieldMatchInfo(Match match);
-        ValueTuple<int, string> GetFunctionMatchInfo(Match match);
+        (string tableName, string fieldName) GetDataFieldMatchInfo(Match match);
+        (int functionType, string functionName) GetFunctionMatchInfo(Match match);
         /// <summary>
         /// Resolves a system variable to a value and picks one of the given int, date or string
         /// mappings as its type.
         /// </summary>
-        ValueTuple<object, RelationalTypeMapping> GetSystemVariableInfo(Match match, IUserContextAccessor accessor, RelationalTypeMapping intMapping, RelationalTypeMapping dateMapping, RelationalTypeMapping stringMapping);
+        (object value, RelationalTypeMapping mapping) GetSystemVariableInfo(Match match, IUserContextAccessor accessor, RelationalTypeMapping intMapping, RelationalTypeMapping dateMapping, RelationalTypeMapping stringMapping);
     }
 }

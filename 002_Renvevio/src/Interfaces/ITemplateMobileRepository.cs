@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using Renvevio.DomainModels;
 using Renvevio.Resources;
 using Renvevio.Request;
-using Renvevio.Extensions;
 
 namespace Renvevio.Interfaces
 {

@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using Renvevio.DomainModels;
 using Renvevio.Resources;
 using Renvevio.Request;
-using Renvevio.Extensions;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -21,7 +21,7 @@ namespace Renvevio.Interfaces
 		/// </summary>
 		void FormatEntityOutput(TemplateStyleActionEntity entity);
 		Task CompressEntityAsync(TemplateStyleActionEntity entity);
-		Task DecompressEntityAsync(TemplateStyleActionEntity entity, int slave);
+		Task DecompressEntityAsync(TemplateStyleActionEntity entity, int slave = 2);
 		Task AddStyleActionAsync(TemplateStyleActionEntity entity);
 		Task UpdateStyleActionAsync(TemplateStyleActionEntity entity);
 		Task PatchStyleActionAsync(int id, int state);

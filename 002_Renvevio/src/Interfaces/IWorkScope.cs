@@ -1,7 +1,6 @@
 using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Renvevio.Data;
 
 namespace Renvevio.Interfaces
 {

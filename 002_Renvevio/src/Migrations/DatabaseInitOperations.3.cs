@@ -222,7 +222,7 @@ namespace Renvevio.Migrations
                 Column = "id",
                 NormalizedId = 0,
                 NormalizedName = "id",
-                DataType = (int)DataFieldType.Int,
+                DataType = (int)DataFieldType.Integer,
                 DbAccess = (int)DbAccess.Read,
                 DbOption = (int)DbOption.NotNull,
                 OrderBy = (int)DbOrderBy.ASC,
@@ -238,7 +238,7 @@ namespace Renvevio.Migrations
                 Column = "id",
                 NormalizedId = 0,
                 NormalizedName = "id",
-                DataType = (int)DataFieldType.DateTime,
+                DataType = (int)DataFieldType.Datetime,
                 DbAccess = (int)DbAccess.Read,
                 DbOption = (int)DbOption.NotNull,
                 OrderBy = (int)DbOrderBy.ASC,
@@ -256,7 +256,7 @@ namespace Renvevio.Migrations
                     Column = "id",
                     NormalizedId = 0,
                     NormalizedName = "id",
-                    DataType = (int)DataFieldType.Int,
+                    DataType = (int)DataFieldType.Integer,
                     DbAccess = (int)DbAccess.Read,
                     DbOption = (int)DbOption.NotNull,
                     OrderBy = (int)DbOrderBy.ASC,
@@ -272,7 +272,7 @@ namespace Renvevio.Migrations
                     Column = "parent_id",
                     NormalizedId = 0,
                     NormalizedName = "parent_id",
-                    DataType = (int)DataFieldType.Int,
+                    DataType = (int)DataFieldType.Integer,
                     DbAccess = (int)DbAccess.Read,
                     DbOption = (int)DbOption.NotNull,
                     OrderBy = (int)DbOrderBy.ASC,
@@ -288,7 +288,7 @@ namespace Renvevio.Migrations
                     Column = "name",
                     NormalizedId = 0,
                     NormalizedName = "name",
-                    DataType = (int)DataFieldType.String,
+                    DataType = (int)DataFieldType.Text,
                     DbAccess = (int)DbAccess.Read,
                     DbOption = (int)DbOption.NotNull,
                     OrderBy = (int)DbOrderBy.ASC,
@@ -353,13 +353,13 @@ namespace Renvevio.Migrations
 
             var viewDataFields = new[]
             {
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Int,Name = "用户ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "用户昵称"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "用户账号"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "用户电话"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "用户邮箱"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Int,Name = "部门ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "部门名称"}
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "用户ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户昵称"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户账号"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户电话"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户邮箱"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "部门ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "部门名称"}
             };
             // Fields receive consecutive generated Ids and a Seq equal to their array position,
             // which is the order the view SQL relies on.
@@ -478,11 +478,11 @@ namespace Renvevio.Migrations
 
             var viewDataFields = new[]
             {
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Int,Name = "部门ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "部门编号"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "部门名称"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Int,Name = "上级部门ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.String,Name = "上级部门名称"}
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "部门ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "部门编号"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "部门名称"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "上级部门ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "上级部门名称"}
             };
             // Seq follows array order, which must match the SELECT list in BuildDeptViewCommand.
             for (var i = 0; i < viewDataFields.Length; i++)

@@ -626,7 +626,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
             limit.Clear();
             limit.AddRange(
                 entity.Nodes
-                    .Where(e => e.Type == (int)TemplateActionType.QueryFormula && e.ActionId > 0)
+                    .Where(e => e.Type == (int)TemplateActionType.Query && e.ActionId > 0)
                     .Select(e => e.ActionId.GetValueOrDefault())
             );
             // With no referenced query formula the query becomes null, and no query actions are
@@ -674,7 +674,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
         limit.Clear();
         limit.AddRange(
             entity.Nodes
-                .Where(e => e.Type == (int)TemplateActionType.WriteFormula && e.ActionId > 0)
+                .Where(e => e.Type == (int)TemplateActionType.Update && e.ActionId > 0)
                 .Select(e => e.ActionId.GetValueOrDefault()));
         if (limit.Any())
         {
@@ -709,7 +709,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
                 foreach (var q in queryActions)
                 {
                     var jObject = BuildQueryFormulaActionParam(q, dataSheets);
-                    jObject.Add("type", (int)TemplateActionType.QueryFormula);
+                    jObject.Add("type", (int)TemplateActionType.Query);
                     jObject.Add("tooltip", null);
                     jObject.Add("condition", null);
                     items.Add(jObject);
@@ -751,7 +751,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
                 JObject? jObject = null;
                 switch ((TemplateActionType)node.Type)
                 {
-                    case TemplateActionType.QueryFormula:
+                    case TemplateActionType.Query:
                         {
                             var queryFormula = queryActions?.FirstOrDefault(e => e.Id == node.ActionId);
                             if (queryFormula is not null)
@@ -760,7 +760,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
                             }
                             break;
                         }
-                    case TemplateActionType.WriteFormula:
+                    case TemplateActionType.Update:
                         {
                             var writeFormula = writeActions?.FirstOrDefault(e => e.Id == node.ActionId);
                             if (writeFormula is not null)

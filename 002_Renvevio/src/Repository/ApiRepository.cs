@@ -207,7 +207,7 @@ namespace Renvevio.Repository
             foreach (var mapping in entity.Mappings)
             {
                 var fieldId = await fieldIdGenerator.NextAsync();
-                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName(DataFieldType.Column, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
+                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName(DataSheetType.Api, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
 
                 // FieldId ties the mapping to its column. CollectionApiCallDataAsync uses it as
                 // the DataTable column name.
@@ -293,7 +293,7 @@ namespace Renvevio.Repository
                 foreach (var mapping in addMappings)
                 {
                     var fieldId = await fieldIdGenerator.NextAsync();
-                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName(DataFieldType.Column, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
+                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName(DataSheetType.Api, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
 
                     mapping.FieldId = dataField.Id;
 

@@ -1,5 +1,4 @@
 using Renvevio.Interfaces;
-using Renvevio.Repository.Builder;
 using Renvevio.Resources;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
@@ -16,7 +15,6 @@ using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Logging;
 using Renvevio.Options;
-using Renvevio.Repository.Infrastructure;
 using Zennemex.Renvevio.Sql.Ast;
 
 namespace Renvevio.Repository
@@ -193,10 +191,10 @@ namespace Renvevio.Repository
             // to the translator.
             switch ((SelfCommandType)entity.Type)
             {
-                case SelfCommandType.DataModification:
+                case SelfCommandType.Update:
                     select = BuildCheckUpdateCommandExpression(entity);
                     break;
-                case SelfCommandType.DataAcquisitionByRule:
+                case SelfCommandType.Query:
                 case SelfCommandType.DataAcquisitionByConfig:
                     select = BuildCheckQueryCommandExpression(entity);
                     break;
@@ -408,13 +406,13 @@ namespace Renvevio.Repository
         /// This dispatches on command type. Unknown types return (0, null), which reports no error
         /// and no count.
         /// </summary>
-        public async Task<(int count, string error)> ExecuteCommandEntityAstAsync(CommandEntity entity, UserContext profile)
+        public async Task<(int result, string message)> ExecuteCommandEntityAstAsync(CommandEntity entity, UserContext profile)
         {
             switch ((SelfCommandType)entity.Type)
             {
-                case SelfCommandType.DataModification:
+                case SelfCommandType.Update:
                     return await ExecuteUpdateCommandEntityAstAsync(entity, profile);
-                case SelfCommandType.DataAcquisitionByRule:
+                case SelfCommandType.Query:
                 case SelfCommandType.DataAcquisitionByConfig:
                     return await ExecuteQueryCommandEntityAstAsync(entity, profile);
             }
@@ -564,13 +562,13 @@ namespace Renvevio.Repository
         /// This dispatches like the overload above, but binds execution to the single record whose
         /// primary key equals key.
         /// </summary>
-        public async Task<(int count, string error)> ExecuteCommandEntityAstAsync(CommandEntity entity, int key)
+        public async Task<(int result, string message)> ExecuteCommandEntityAstAsync(CommandEntity entity, int key)
         {
             switch ((SelfCommandType)entity.Type)
             {
-                case SelfCommandType.DataModification:
+                case SelfCommandType.Update:
                     return await ExecuteUpdateCommandEntityAstAsync(entity, key);
-                case SelfCommandType.DataAcquisitionByRule:
+                case SelfCommandType.Query:
                 case SelfCommandType.DataAcquisitionByConfig:
                     return await ExecuteQueryCommandEntityAstAsync(entity, key);
             }
@@ -609,7 +607,7 @@ namespace Renvevio.Repository
                     primaryKeyColumnReference.MultiPartIdentifier.Identifiers.Add(
                         new Identifier()
                         {
-                            Value = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.PrimaryKey),
+                            Value = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id),
                             QuoteType = QuoteType.DoubleQuote,
                         });
 
@@ -772,7 +770,7 @@ namespace Renvevio.Repository
                 var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
                 {
                     Identifier tableIdentifier = new Identifier { Value = me.TableName, QuoteType = QuoteType.DoubleQuote };
-                    Identifier columnIdentifier = new Identifier { Value = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.PrimaryKey), QuoteType = QuoteType.DoubleQuote };
+                    Identifier columnIdentifier = new Identifier { Value = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), QuoteType = QuoteType.DoubleQuote };
 
                     // This flags the key column as belonging to the anchoring sheet and quotes the
                     // table and column names directly, so translation does not need a field id
@@ -953,7 +951,7 @@ namespace Renvevio.Repository
             // This throws if the owner template has no Type 0 sheet among the given sheets.
             var thisMasterSheet = currentSheets.FirstOrDefault(e => e.Type == 0);
             var table0Exp = new ExtSqlTableExpression(thisMasterSheet.Id, thisMasterSheet.TableName, thisMasterSheet.TableName);
-            var normalizedRid = (int)DefinedColumn.PrimaryKey;
+            var normalizedRid = (int)DefinedColumn.Id;
             var currentPrimaryKeyField = thisMasterSheet.Children.First(e => e.NormalizedId == normalizedRid);
             var currentPrimaryKeyColExp = new ExtSqlColumnExpression(currentPrimaryKeyField.Id, currentPrimaryKeyField.Column, table0Exp, normalizedRid);
             expressionBuilder.SelectFromTable(rowsSelectExpression, table0Exp);

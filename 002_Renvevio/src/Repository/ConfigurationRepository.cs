@@ -160,16 +160,16 @@ namespace Renvevio.Repository
             ISettingConverter converter;
             switch (setting)
             {
-                case SystemSetting.WeiXinConfig:
+                case SystemSetting.WeChat:
                     converter = new ObjectValueConverter<WeiXinOption>(logger, setting);
                     break;
-                case SystemSetting.WorkWeiXinConfig:
+                case SystemSetting.WorkWeXin:
                     converter = new ObjectValueConverter<WWin>(logger, setting);
                     break;
-                case SystemSetting.DingTalkConfig:
+                case SystemSetting.DingTalk:
                     converter = new ObjectValueConverter<DingTalkOption>(logger, setting);
                     break;
-                case SystemSetting.AccountStrategyConfig:
+                case SystemSetting.AccountSecurity:
                     converter = new ObjectValueConverter<AccountStrategy>(logger, setting);
                     break;
                 default:

@@ -69,7 +69,7 @@ namespace Renvevio.Repository
         {
             TimeSpans = new Dictionary<TimeSpanType, TimeSpan>
                         {
-                            { TimeSpanType.NaturalHour, NaturalHour },
+                            { TimeSpanType.OneHour, NaturalHour },
                             { TimeSpanType.HalfWorkingDay, HalfWorkingDay },
                             { TimeSpanType.WorkingDay, WorkingDay },
                             { TimeSpanType.HalfNaturalDay, HalfNaturalDay },

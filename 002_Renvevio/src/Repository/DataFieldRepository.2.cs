@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.QueryModels;
 using Renvevio.Request;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 

@@ -5,11 +5,9 @@ using System.Text;
 using System.Threading.Tasks;
 using Zennemex.Renvevio.Sql;
 using Microsoft.EntityFrameworkCore;
-using Renvevio.Common.Utils;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.RepositoryModels.View;
 
 // ReSharper disable once CheckNamespace
 namespace Renvevio.Repository

@@ -5,11 +5,8 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using Renvevio.DataObjects;
 using Renvevio.DomainModels;
-using Renvevio.Helpers;
 using Renvevio.Interfaces;
-using Renvevio.Sql;
 
 namespace Renvevio.Repository
 {

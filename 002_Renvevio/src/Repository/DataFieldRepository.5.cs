@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.Exceptions;
 
 namespace Renvevio.Repository {
     public partial class DataFieldRepository : RepositoryBase, IDataFieldRepository

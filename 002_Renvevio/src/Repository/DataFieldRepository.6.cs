@@ -5,27 +5,9 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using TopSdk.Model.Product;
-using Renvevio.BusinessLogic;
-using Renvevio.Common;
 using Renvevio.DomainModels;
-using Renvevio.Entity.DomainModels.AI;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.Models;
-using Renvevio.Models.APIModel;
-using Renvevio.Models.Common;
-using Renvevio.Models.ERP;
-using Renvevio.Models.ERP.Request;
-using Renvevio.Models.ERP.Response;
-using Renvevio.Models.ERP.Tops;
-using Renvevio.Models.IndustryManage;
-using Renvevio.Models.IndustryManage.Response;
-using Renvevio.Models.Report;
-using Renvevio.Models.WorkflowDesignModels;
-using static TopSdk.Executor.BaseExecutor;
-using Renvevio.APIModels;
-using Renvevio.Helpers;
 
 namespace Renvevio.Repository
 {

@@ -9,9 +9,7 @@ using Microsoft.Extensions.Localization;
 using Microsoft.EntityFrameworkCore;
 using Renvevio.Interfaces;
 using Renvevio.DomainModels;
-using Renvevio.Auditing;
 using Renvevio.Logging;
-using Renvevio.Utilities;
 
 
 namespace Renvevio.Repository

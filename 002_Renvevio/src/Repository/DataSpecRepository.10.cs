@@ -393,20 +393,21 @@ namespace Renvevio.Repository
         /// </summary>
         public async Task<PagingResult<DataSpecTreeEntity>> GetTreeEntityPageListAsync(DataSpecPagingRequest request)
         {
-            var result = await _pagingService.GetPageListAsync<DataSpecTreeEntity, DataSpecSummaryEntity>(request,
-                null, e => new DataSpecSummaryEntity { Id = e.Id, Name = e.Name, Type = e.Type, SpecId = e.SpecId });
+            var query = EntityQuery<DataSpecTreeEntity>(false).OrderBy(e => e.Id);
+            var result = new PagingResult<DataSpecTreeEntity>(request.PageIndex, request.PageSize, await query.CountAsync(), await query.PagingQuery(request.PageIndex, request.PageSize).ToListAsync());
             // Relations of every row on the page are loaded in one query, then grouped by Owner to
             // attach to their trees.
-            var list = await GetListByIdAsync<DataSpecTreeRelationEntity>(result.Data.SelectMany(e => e.Relations).Select(e => e.Id).ToList());
+            var owners = result.Select(e => e.Id).ToList();
+            var list = await EntityQuery<DataSpecTreeRelationEntity>(false).Where(e => owners.Contains(e.Owner)).ToListAsync();
             var group = list.GroupBy(e => e.Owner).ToDictionary(e => e.Key, e => e.ToList());
-            foreach (DataSpecTreeEntity tree in result.Data)
+            foreach (DataSpecTreeEntity tree in result)
             {
                 // Trees with no loaded relations keep whatever Relations they already had.
                 if (!group.TryGetValue(tree.Id, out var relationList))
                 {
                     continue;
                 }
-                tree.Relations.From(relationList);
+                tree.Relations = relationList;
             }
             return result;
         }
@@ -488,10 +489,10 @@ namespace Renvevio.Repository
         {
             // Children are found by Owner among the given ids. Ids that match nothing remove
             // nothing, and the related summary rows are not touched here.
-            Remove(await GetListAsync<DataSpecTreeEntity>(e => list.Contains(e.Id)));
-            Remove(await GetListAsync<DataSpecTreeFieldEntity>(e => list.Contains(e.Owner)));
-            Remove(await GetListAsync<DataSpecTreeSourceEntity>(e => list.Contains(e.Owner)));
-            Remove(await GetListAsync<DataSpecTreeRelationEntity>(e => list.Contains(e.Owner)));
+            RemoveRange(await EntityQuery<DataSpecTreeEntity>().Where(e => list.Contains(e.Id)).ToListAsync());
+            RemoveRange(await EntityQuery<DataSpecTreeFieldEntity>().Where(e => list.Contains(e.Owner)).ToListAsync());
+            RemoveRange(await EntityQuery<DataSpecTreeSourceEntity>().Where(e => list.Contains(e.Owner)).ToListAsync());
+            RemoveRange(await EntityQuery<DataSpecTreeRelationEntity>().Where(e => list.Contains(e.Owner)).ToListAsync());
         }
     }
 }

@@ -1,6 +1,5 @@
 using Zennemex.Renvevio.Sql.Ast;
 using Zennemex.Renvevio.Sql.Parser;
-using Zennemex.Renvevio.Sql.Tools;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;

@@ -11,13 +11,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Renvevio.Request;
-using Renvevio.ViewModels;
 using TemplateFieldSpecEntity = Renvevio.DomainModels.TemplateFieldSpecEntity;
 using Zennemex.Renvevio.Sql;
 using Zennemex.Renvevio.Sql.Ast;
@@ -25,7 +23,6 @@ using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;
 using Microsoft.EntityFrameworkCore.Storage;
-using JsonSerializer = Zennemex.Renvevio.Sql.JsonSerializer;
 
 namespace Renvevio.Repository
 {

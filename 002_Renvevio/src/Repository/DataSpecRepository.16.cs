@@ -6,13 +6,10 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Zennemex.Renvevio.Sql.Ast;
 using Renvevio.Interfaces;
-using Renvevio.Utility;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Zennemex.Renvevio.Sql;
-using Renvevio.Utility.Extensions;
-using Renvevio.Models.Response;
 using Renvevio.DomainModels;
 using Renvevio.Request;
 
@@ -163,7 +160,7 @@ namespace Renvevio.Repository
                 var cid = new Identifier() { Value = col.Id.ToString(), QuoteType = QuoteType.DoubleQuote };
                 var sqry = new QuerySpecification()
                 {
-                    UniqueRowFilter = UniqueRowFilter.DISTINCT,
+                    UniqueRowFilter = UniqueRowFilter.Distinct,
                     FromClause = new FromClause(),
                 };
                 var multiParts = new MultiPartIdentifier();
@@ -184,13 +181,13 @@ namespace Renvevio.Repository
                 sqry.SelectElements.Add(new SelectScalarExpression() { Expression = colRef });
                 OrderByClause orderByClause = null;
                 // Any SortOrder value other than ASC, including unset, gives descending order.
-                if (col.SortOrder == (int)SortOrder.ASC)
+                if (col.SortOrder == (int)SortOrder.Ascending)
                 {
                     orderByClause = new OrderByClause();
                     orderByClause.OrderByElements.Add(new ExpressionWithSortOrder()
                     {
                         Expression = colRef,
-                        SortOrder = SortOrder.ASC,
+                        SortOrder = SortOrder.Ascending,
                     });
                 }
                 else
@@ -199,7 +196,7 @@ namespace Renvevio.Repository
                     orderByClause.OrderByElements.Add(new ExpressionWithSortOrder()
                     {
                         Expression = colRef,
-                        SortOrder = SortOrder.DESC,
+                        SortOrder = SortOrder.Descending,
                     });
                 }
                 sqry.OrderByClause = orderByClause;

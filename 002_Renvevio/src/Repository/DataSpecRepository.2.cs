@@ -1,5 +1,4 @@
 using Zennemex.Renvevio.Sql.Ast;
-using Zennemex.Renvevio.Sql.Generator;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -8,7 +7,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
-using Renvevio.Framework;
 using Renvevio.Interfaces;
 using Renvevio.Request;
 
@@ -468,7 +466,7 @@ namespace Renvevio.Repository
                 // ORDER BY.
                 if (entity.SortOrder == (int)OrderByType.Asc || entity.SortOrder == (int)OrderByType.Desc)
                 {
-                    var sortOrder = entity.SortOrder == (int)OrderByType.Desc ? SortOrder.Desecnding : SortOrder.Ascending;
+                    var sortOrder = entity.SortOrder == (int)OrderByType.Desc ? SortOrder.Descending : SortOrder.Ascending;
                     var sortElement = new ExpressionWithSortOrder
                     {
                         Expression = sortColumnReferenceExpression,

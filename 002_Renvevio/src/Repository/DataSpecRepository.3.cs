@@ -16,7 +16,7 @@ namespace Renvevio.Repository
     /// summary row matched on Type and SpecId. Removals here mark entities on the context; only the
     /// log deletions run against the database at once.
     /// </summary>
-    public class DataSpecRepository : RepositoryBase, IDataSpecRepository
+    public partial class DataSpecRepository : RepositoryBase, IDataSpecRepository
     {
         #region 操作单据数据结构
 
@@ -190,7 +190,7 @@ namespace Renvevio.Repository
             #endregion
 
             #region 更新统计
-            var snoRule = entity.Rules.FirstOrDefault(e => e.Type == (int)SerialRuleType.SerialNumber);
+            var snoRule = entity.Rules.FirstOrDefault(e => e.Type == (int)SerialRuleType.Sequence);
             // In advanced mode the serial's SeqLength follows the serial-number rule.
             if (entity.Advanced && snoRule != null)
                 entity.SeqLength = snoRule.SeqLength;

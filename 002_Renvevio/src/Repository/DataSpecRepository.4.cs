@@ -660,10 +660,7 @@ namespace Renvevio.Repository
 
         public async Task<PagingResult<DataSpecSwitchEntity>> GetDataSpecSwitchListAsync(DataSpecPagingRequest request)
         {
-            var data = await CurrentContext.Set<DataSpecSwitchEntity>().AsQueryable()
-                                        .PaginationAsync(request.Filter(), request.GetOrderCondition(), request.Page, request.Limit, request.Start);
-
-            return new PagingResult<DataSpecSwitchEntity>(data);
+            return await GetSwitchListAsync(request);
         }
         /// <summary>
         /// 按条件查找单笔开关
@@ -756,10 +753,7 @@ namespace Renvevio.Repository
 
         public async Task<PagingResult<DataSpecReference>> GetDataSpecReferenceListAsync(DataSpecPagingRequest request)
         {
-            var data = await CurrentContext.Set<DataSpecReference>().AsQueryable()
-                                        .PaginationAsync(request.Filter(), request.GetOrderCondition(), request.Page, request.Limit, request.Start);
-
-            return new PagingResult<DataSpecReference>(data);
+            return await GetReferenceListAsync(request);
         }
 
         public async Task<DataSpecReference> CheckDataSpecReferenceAsync(IList<int> list, DataSpecification type)
@@ -802,10 +796,7 @@ namespace Renvevio.Repository
 
         public async Task<PagingResult<DataSpecCheckEntity>> GetDataSpecCheckList(DataSpecPagingRequest request)
         {
-            var data = await CurrentContext.Set<DataSpecCheckEntity>().AsQueryable()
-                .PaginationAsync(request.Filter(), request.GetOrderCondition(), request.Page, request.Limit, request.Start);
-
-            return new PagingResult<DataSpecCheckEntity>(data);
+            return await GetCheckListAsync(request);
         }
 
         public async Task AddCheckEntityAsync(DataSpecCheckEntity entity)

@@ -11,10 +11,7 @@ using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.Models;
-using Renvevio.Naming;
 using Renvevio.Request;
-using Renvevio.ViewModels;
 using Z.EntityFramework.Plus;
 
 namespace Renvevio.Repository

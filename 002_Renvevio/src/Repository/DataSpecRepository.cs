@@ -10,7 +10,6 @@ using Zennemex.Renvevio.Sql.Ast;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
-using Renvevio.DAL;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;

@@ -7,7 +7,6 @@ namespace Renvevio.Repository
     using System.Linq.Expressions;
     using System.Threading.Tasks;
     using Renvevio.DomainModels;
-    using Renvevio.Exceptions;
     using Renvevio.Interfaces;
 
     public class DataTypeRepository : IDataTypeRepository

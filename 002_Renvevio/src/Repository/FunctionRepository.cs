@@ -6,7 +6,6 @@ namespace Renvevio.Repository
     using System.Linq.Expressions;
     using System.Threading.Tasks;
     using Renvevio.DomainModels;     
-    using Renvevio.Exceptions;
     using Renvevio.Interfaces;
 
     public class FunctionRepository : IFunctionRepository

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.Repository.DBContext;
 using Renvevio.Request;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

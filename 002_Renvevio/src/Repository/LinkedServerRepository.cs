@@ -32,7 +32,7 @@ namespace Renvevio.Repository
             _linkedServerHelper = linkedServerHelper;
         }
 
-        public async Task<PagingResult> GetLinkServerListAsync(Request.LinkServerPagingRequest request)
+        public async Task<PagingResult<LinkedServerEntity>> GetLinkServerListAsync(Request.LinkServerPagingRequest request)
         {
             var query = CurrentContext.Set<LinkedServerEntity>().AsQueryable();
 
@@ -61,7 +61,7 @@ namespace Renvevio.Repository
             var entities = await query.Skip(skip).Take(request.PageSize).ToListAsync();
 
 
-            return new PagingResult(request.PageIndex, request.PageSize,
+            return new PagingResult<LinkedServerEntity>(request.PageIndex, request.PageSize,
                 total, entities);
         }
 

@@ -14,7 +14,7 @@ namespace Renvevio.Repository
 {
     public partial class OrganizationRepository : RepositoryBase, IOrganizationRepository
     {
-        public async Task<Tuple<object, string, string>> SyncUserDataAsync(DingTalkRequest request, UserInfo profile)
+        public async Task<Tuple<object, string, string>> SyncUserDataAsync(DingTalkRequest request, UserContext profile)
         {
             string message = default;
 

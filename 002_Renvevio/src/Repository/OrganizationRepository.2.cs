@@ -5,8 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using System.Threading.Tasks;
-using Zennemex.Renvevio.Sql.Commands;
-using Zennemex.Renvevio.Sql.Expressions;
 using LiteDB;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -1,11 +1,6 @@
 using Newtonsoft.Json;
-using Renvevio.Common;
-using Renvevio.DbAccess;
 using Renvevio.DomainModels;
-using Renvevio.EntityFrameworkCore;
 using Renvevio.Interfaces;
-using Renvevio.Models;
-using Renvevio.Sql;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using Oracle.ManagedDataAccess.Client;
@@ -361,6 +356,7 @@ namespace Renvevio.Repository
             return filename;
         }
 
+#if REPEATED_PIECE // merged into OrgUnit in OrganizationRepository.6.cs
         class OrgUnit
         {
             /// <summary>
@@ -388,6 +384,7 @@ namespace Renvevio.Repository
             public DepartmentEntity Department { get; }
             public IList<OrgUnit> SubUnits => _childUnits.Value;
         }
+#endif
         #endregion
     }
 }

@@ -1,9 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using System.Security.Claims;
-using Renvevio.Shared;
 using Renvevio.Request;
-using Renvevio.Response;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Microsoft.EntityFrameworkCore;

@@ -6,7 +6,6 @@ using System.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using Renvevio.DomainModels;
-using Renvevio.Models;
 using Renvevio.Interfaces;
 using Newtonsoft.Json.Linq;
 
@@ -338,6 +337,27 @@ namespace Renvevio.Repository
         /// </summary>
         public class OrgUnit
         {
+            // From the directory-reading piece (OrganizationRepository.3.cs): the constructor and
+            // SubUnits, created only on first access and never null.
+            readonly static Func<IList<OrgUnit>> Factory = () => new List<OrgUnit>();
+            readonly Lazy<IList<OrgUnit>> _childUnits = new Lazy<IList<OrgUnit>>(Factory);
+
+            public OrgUnit(object id, DepartmentEntity department, UserEntity user)
+            {
+                Id = id ?? throw new ArgumentNullException(nameof(id));
+
+                User = user;
+                Department = department;
+                // A unit given no department is typed as User, even if user is also null.
+                Type = department != null ? OrgUnitType.Dept : OrgUnitType.User;
+            }
+
+            public OrgUnit(UserEntity user) : this(user.Id, null, user)
+            {
+            }
+
+            public IList<OrgUnit> SubUnits => _childUnits.Value;
+
             public OrgUnitType Type { get; set; }
 
             public DepartmentEntity Department { get; set; }

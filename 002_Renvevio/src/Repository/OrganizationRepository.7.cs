@@ -8,14 +8,12 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using Zennemex.Renvevio.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.Models;
 
 namespace Renvevio.Repository
 {
@@ -26,7 +24,7 @@ namespace Renvevio.Repository
         /// links, and returns the change counts, a message and the CSV path; a message is set only
         /// when the directory could not be read, and the CSV path is then null.
         /// </summary>
-        public async Task<Tuple<object, string, string>> Upsync(UpsyncRequest request, UserProfile profile)
+        public async Task<Tuple<object, string, string>> Upsync(UpsyncRequest request, UserContext profile)
         {
             JObject stat = new JObject
             {

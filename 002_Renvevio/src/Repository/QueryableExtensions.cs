@@ -189,7 +189,7 @@ namespace Renvevio.Repository
                     // term asked for.
                     if (type == typeof(string))
                     {
-                        param.WithOperation(PredicateOperation.Contains);
+                        param.WithOperation(PredicateOperation.Contain);
                     }
 
                     // The placeholder index equals the number of values collected so far, matching
@@ -204,22 +204,22 @@ namespace Renvevio.Repository
                         case PredicateOperation.NotEqual:
                             sqlConditions.Add(string.Format("{0} != @{1}", keyProp[0].Name, paramIndex));
                             break;
-                        case PredicateOperation.GreaterThan:
+                        case PredicateOperation.Greater:
                             sqlConditions.Add(string.Format("{0} > @{1}", keyProp[0].Name, paramIndex));
                             break;
-                        case PredicateOperation.GreaterThanOrEqual:
+                        case PredicateOperation.GreaterEqual:
                         case PredicateOperation.After:
                             sqlConditions.Add(string.Format("{0} >= @{1}", keyProp[0].Name, paramIndex));
                             break;
-                        case PredicateOperation.LessThan:
+                        case PredicateOperation.Less:
                             sqlConditions.Add(string.Format("{0} < @{1}", keyProp[0].Name, paramIndex));
                             break;
-                        case PredicateOperation.LessThanOrEqual:
+                        case PredicateOperation.LessEqual:
                         case PredicateOperation.Before:
                             sqlConditions.Add(string.Format("{0} <= @{1}", keyProp[0].Name, paramIndex));
                             break;
                         case PredicateOperation.Like:
-                        case PredicateOperation.Contains:
+                        case PredicateOperation.Contain:
                             // Numeric properties cannot use Contains, so a like or contains term
                             // on them becomes an exact match.
                             if (type == typeof(double) || type == typeof(decimal) || type == typeof(short) || type == typeof(int) || type == typeof(long))

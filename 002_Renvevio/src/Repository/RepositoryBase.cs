@@ -60,7 +60,7 @@ namespace Renvevio.Repository
         /// </summary>
         /// <typeparam name="TEntity"></typeparam>
         /// <returns></returns>
-        protected IQueryable<TEntity> EntityQuery<TEntity>(bool tracking) where TEntity : class
+        protected IQueryable<TEntity> EntityQuery<TEntity>(bool tracking = true) where TEntity : class
         {
             DbSet<TEntity> set = CurrentContext.Set<TEntity>();
             Check.NotNull(set, nameof(set));
@@ -89,7 +89,7 @@ namespace Renvevio.Repository
             }
             return -1;
         }
-        public IValueGenerator<int> CreateGenerator<T>(int num) where T : class
+        public IValueGenerator<int> CreateGenerator<T>(int num = 1) where T : class
         {
             return _generatorFactory.Value.Create<T>(num, _logger);
         }

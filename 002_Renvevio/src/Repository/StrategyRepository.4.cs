@@ -300,6 +300,7 @@ namespace Renvevio.Repository
             .Where(e => e != null)
             .ToList();
         }
+#if REPEATED_PIECE // repeat of StrategyRepository.10.cs, which fits StrategyPermissionGroup
         /// <summary>
         /// A group with SystemId &gt; 0 becomes a single role item; any other group contributes its
         /// Users. Rows not matched by any item are removed, unmatched items are added, and matched
@@ -363,6 +364,7 @@ namespace Renvevio.Repository
             }
             await Task.CompletedTask;
         }
+#endif
         /// <summary>
         /// Loads only the sheets named in entity.Sources, with display fields, and attaches the
         /// resulting expression context to the entity. Each expression is then parsed and its

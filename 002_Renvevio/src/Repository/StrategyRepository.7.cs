@@ -457,7 +457,7 @@ namespace Renvevio.Repository
         /// <param name="request">分页请求参数</param>
         /// <param name="profile">用户信息</param>
         /// <returns>表格纯内容</returns>
-        public async Task<List<(DataTable Content, int)>> GetStrategyLinkOutPutAsync(
+        public async Task<List<(DataTable, int)>> GetStrategyLinkOutPutAsync(
             StrategyLinkEntity entity,
             StrategyPagingRequest request,
             UserContext profile)

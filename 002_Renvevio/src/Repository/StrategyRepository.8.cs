@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.MutliTenant;
 using Renvevio.Request;
 
 namespace Renvevio.Repository

@@ -11,9 +11,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using TopSdk.Apsaras.Response;
 using Renvevio.DomainModels;
-using Renvevio.DomainServices;
 using Renvevio.Interfaces;
 
 namespace Renvevio.Repository

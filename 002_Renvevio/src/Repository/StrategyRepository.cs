@@ -1,6 +1,5 @@
 using Antlr4.Runtime.Tree;
 using Zennemex.Renvevio.Sql.Ast;
-using Zennemex.Renvevio.Sql.Grammar;
 using Zennemex.Renvevio.Sql.Parser;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -18,7 +17,7 @@ using Renvevio.Options;
 
 namespace Renvevio.Repository
 {
-    internal class StrategyRepository : RepositoryBase, IStrategyRepository
+    internal partial class StrategyRepository : RepositoryBase, IStrategyRepository
     {
         private readonly ISqlAbstractSyntaxTree _sqlAbstractSyntaxTree;
         private readonly IStringLocalizer _localizer;

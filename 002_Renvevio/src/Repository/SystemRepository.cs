@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Renvevio.DbExtensions;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Request;

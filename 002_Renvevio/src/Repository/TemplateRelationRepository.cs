@@ -15,12 +15,9 @@ using System.Threading.Tasks;
 using System.Text;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json.Linq;
-using Renvevio.Envelopes;
 using Microsoft.EntityFrameworkCore.Metadata;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Query;
-using Renvevio.Constants;
-using Renvevio.ExtSqlGenerator;
 using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Renvevio.Expressions;
 using Renvevio.Infrastructure;
@@ -30,7 +27,7 @@ using Renvevio.Logging;
 
 namespace Renvevio.Repository
 {
-    public class TemplateRelationRepository : RepositoryBase, ITemplateRelationRepository
+    public partial class TemplateRelationRepository : RepositoryBase, ITemplateRelationRepository
     {
         public TemplateRelationRepository(ILogger<TemplateRelationRepository> logger, IDbContextProvider provider) : base(logger, provider)
         {
@@ -782,7 +779,7 @@ namespace Renvevio.Repository
                     if(typeMapping.TryAdd(pair.Value.Id, GetFieldTypeMapping(pair.Value.BaseType)) &&
                         dataRow.ContainsKey(pair.Value.Id.ToString()))
                     {
-                        predictParams.Add(new PredicateParam(pair.Value.Id.ToString(), PredicateOperation.Eq, dataRow[pair.Value.Id.ToString()].ToString(), pair.Value.Id, pair.Value.BaseType));
+                        predictParams.Add(new PredicateParam(pair.Value.Id.ToString(), PredicateOperation.Equal, dataRow[pair.Value.Id.ToString()].ToString(), pair.Value.Id, pair.Value.BaseType));
                     }
                 }
 
@@ -846,7 +843,7 @@ namespace Renvevio.Repository
                         }
                         
                         // 构造主表查询条件
-                        predictParams.Add(new PredicateParam(right.Id.ToString(), PredicateOperation.Eq, dataRow2[right.Id.ToString()].ToString(), right.Id, right.BaseType));
+                        predictParams.Add(new PredicateParam(right.Id.ToString(), PredicateOperation.Equal, dataRow2[right.Id.ToString()].ToString(), right.Id, right.BaseType));
                     }
                 }
 
@@ -1319,7 +1316,7 @@ namespace Renvevio.Repository
                     {
                         predictTypeMapping.Add(filter.Id, GetFieldTypeMapping(filter.BaseType));
                     }
-                    predicates.Add(new PredicateParam(filter.Id.ToString(), PredicateOperation.Eq, row[filter.Id.ToString()].ToString(), filter.Id, filter.BaseType));
+                    predicates.Add(new PredicateParam(filter.Id.ToString(), PredicateOperation.Equal, row[filter.Id.ToString()].ToString(), filter.Id, filter.BaseType));
                 }
             }
 

@@ -1,5 +1,4 @@
 using Zennemex.Renvevio;
-using Zennemex.Renvevio.Sql.Repository;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System;
@@ -10,14 +9,9 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Web;
 using Renvevio.DomainModels;
-using Renvevio.Dto;
-using Renvevio.Dto.QueryView;
-using Renvevio.Enums;
-using Renvevio.Framework.Data;
 using Renvevio.Interfaces;
 using Renvevio.Repository;
 using Renvevio.Request;
-using Renvevio.Response;
 
 namespace Renvevio.Repository
 {

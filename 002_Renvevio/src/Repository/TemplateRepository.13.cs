@@ -5,13 +5,11 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
-using Renvevio.Exceptions;
 using Renvevio.Interfaces;
 using Renvevio.Request;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Caching.Memory;
 using EPPlus = OfficeOpenXml;
-using Renvevio.Database;
 using System.Linq.Expressions;
 
 namespace Renvevio.Repository

@@ -6,11 +6,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 
-using Renvevio.Constants;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.ModelAttributes;
-using Renvevio.Models;
 using Renvevio.Resources;
 
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,3 @@
-using Zennemex.Renvevio.Sql.Log;
-using Renvevio.Constant;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Microsoft.EntityFrameworkCore;
@@ -11,7 +9,7 @@ using Renvevio.Resources;
 
 namespace Renvevio.Repository
 {
-    public class TemplateRepository : RepositoryBase, ITemplateRepository
+    public partial class TemplateRepository : RepositoryBase, ITemplateRepository
     {
         /// <summary>
         /// Get template resource by Id.

@@ -9,11 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
-using Renvevio.Helpers.Exceptions;
-using Renvevio.Identity.Exceptions;
 using Renvevio.Interfaces;
-using Renvevio.Models;
-using Renvevio.Shared.Persistence;
 
 namespace Renvevio.Repository
 {
@@ -32,7 +28,7 @@ namespace Renvevio.Repository
         /// <param name="entities">模板表单资料</param>
         /// <param name="profile">当前登录人资料</param>
         /// <returns>二维表模板数据配置内容</returns>
-        public async Task<JObject> GetTemplateSpecAsync(IEnumerable<DataSheetEntity> entities, UserProfile profile)
+        public async Task<JObject> GetTemplateSpecAsync(IEnumerable<DataSheetEntity> entities, UserContext profile)
         {
             // select specification   
             var fields = entities.SelectMany(s => s.Children.Where(e => !string.IsNullOrEmpty(e.SpecId))).ToList();

@@ -15,10 +15,8 @@ using System.Text;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Expressions;
-using Renvevio.FormulaLibrary;
 using Renvevio.Interfaces;
 using Renvevio.Resources;
-using Renvevio.Utility;
 
 namespace Renvevio.Repository
 {

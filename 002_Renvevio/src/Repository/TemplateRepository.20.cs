@@ -55,10 +55,12 @@ namespace Renvevio.Repository
             return await this.GetAllListAsync(predicate);
         }
 
+#if REPEATED_PIECE // repeat of TemplateRepository.cs
         public async Task<TemplateEntity> GetTemplateById(int id)
         {
             return await this.GetOneAsync(id);
         }
+#endif
 
         public async Task<PagingResult<ControlEntity>> GetControlListAsync(ControlPagingRequest request)
         {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.Repository.Common;
 
 namespace Renvevio.Repository
 {

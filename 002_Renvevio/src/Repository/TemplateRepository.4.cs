@@ -16,7 +16,6 @@ using Renvevio.Services;
 using System.Data;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Renvevio.Request;
-using Renvevio.SqlBuilder;
 
 namespace Renvevio.Repository
 {
@@ -114,10 +113,10 @@ namespace Renvevio.Repository
             // number or date time is tested as varchar.
             switch ((DataFieldType)request.BaseType)
             {
-                case DataFieldType.Number:
+                case DataFieldType.Numeric:
                     sqlBuilder.Append(" SELECT CAST(" + field.Column + " AS decimal(19,6)) from " + sheet.TableName + " where " + field.Column + " is not null");
                     break;
-                case DataFieldType.DateTime:
+                case DataFieldType.Datetime:
                     sqlBuilder.Append(" SELECT CAST(" + field.Column + " AS datetime) from " + sheet.TableName + " where " + field.Column + " is not null");
                     break;
                 default:

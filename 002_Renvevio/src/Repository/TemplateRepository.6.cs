@@ -8,7 +8,7 @@ using Renvevio.DomainModels;
 
 namespace Renvevio.Repository
 {
-    public class TemplateRepository : RepositoryBase, ITemplateRepository
+    public partial class TemplateRepository : RepositoryBase, ITemplateRepository
     {
 		/// <summary>
 		/// 模板超链接查询

@@ -9,10 +9,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Antlr4.Runtime;
 using Renvevio.DomainModels;
 using Renvevio.Expressions;
-using Renvevio.Antlr.QueryParser;
 using Renvevio.Interfaces;
-using Renvevio.Language;
-using Renvevio.LanguageSharp;
 using System.Text.RegularExpressions;
 
 namespace Renvevio.Repository
@@ -33,7 +30,7 @@ namespace Renvevio.Repository
                 SelectContext selectContext = DbContextProvider.GetService<ISqlExpressionBuilder>()
                     .SelectMasterRows(
                     table,
-                    new DefinedColumn[] { DefinedColumn.Id, DefinedColumn.FillUid, DefinedColumn.FillOrg, DefinedColumn.Checked },
+                    new DefinedColumn[] { DefinedColumn.Id, DefinedColumn.FillUid, DefinedColumn.FillOid, DefinedColumn.State },
                     id, 1);
                 //获取主表一行数据的构建上下文
 
@@ -92,10 +89,10 @@ namespace Renvevio.Repository
             {
                 switch (selector(permission))
                 {
-                    case PermissionType.Anyone:
+                    case PermissionType.All:
                         return true;
-                    case PermissionType.Peer:
-                    case PermissionType.Sub:
+                    case PermissionType.ThisDept:
+                    case PermissionType.ThisDeptAndSub:
                         if (permission.DeptId == entity.FillOrg)
                         {
                             return true;
@@ -125,10 +122,10 @@ namespace Renvevio.Repository
             string identifier = null;
             switch ((DataSheetType)type)
             {
-                case DataSheetType.Main:
+                case DataSheetType.Master:
                     identifier = string.Format("_MT{0}", id);
                     break;
-                case DataSheetType.Body:
+                case DataSheetType.Detail:
                     identifier = string.Format("_CT{0}", id);
                     break;
                 default:
@@ -380,7 +377,7 @@ namespace Renvevio.Repository
                     .Where(e => dataSheets.Contains(e.TableId)).Select(e => e.Owner);
 
                 entity = await CurrentContext.Set<ViewEntity>().AsNoTracking()
-                    .Where(e => query.Contains(e.Id) && e.Type == (int)ViewType.Simple)
+                    .Where(e => query.Contains(e.Id) && e.Type == (int)ViewType.Normal)
                     .Select(e => new ViewEntity { Id = e.Id, NativeName = e.NativeName }).FirstOrDefaultAsync();
             }
 
@@ -392,15 +389,15 @@ namespace Renvevio.Repository
             var table = CurrentContext.Set<ViewSourceEntity>();
             // A Main source stores the template id in TableId, while Body sources store sheet ids,
             // so the two cases are matched separately and concatenated.
-            var query = table.Where(e => e.Type == (int)DataSheetType.Main && e.TableId == template.Id)
+            var query = table.Where(e => e.Type == (int)DataSheetType.Master && e.TableId == template.Id)
                 .Select(e => e.Owner);
-            query = query.Concat(table.Where(e => e.Type == (int)DataSheetType.Body)
+            query = query.Concat(table.Where(e => e.Type == (int)DataSheetType.Detail)
                 .Where(e => CurrentContext.Set<DataSheetEntity>()
                 .Where(e => e.Created && e.Owner == template.Id).Select(e => e.Id).Contains(e.TableId))
                 .Select(e => e.Owner));
 
             var entity = await CurrentContext.Set<ViewEntity>().AsNoTracking()
-                .Where(e => query.Contains(e.Id) && e.Type == (int)ViewType.Union)
+                .Where(e => query.Contains(e.Id) && e.Type == (int)ViewType.Combine)
                 .Select(e => new ViewEntity { Id = e.Id, NativeName = e.NativeName }).FirstOrDefaultAsync();
 
             return entity != null ? $@"视图来源表[{entity.NativeName}]中引用了[{template.Name}]" : string.Empty;

@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Expressions;
 using Renvevio.Interfaces;
-using Renvevio.Model;
 using Renvevio.Request;
 
 namespace Renvevio.Repository
@@ -843,7 +842,7 @@ namespace Renvevio.Repository
             var provider = DbContextProvider;
             // Columns are requested as Id, FillUser, FillOrg, which is why the reader below takes
             // indexes 1 and 2.
-            var selectContext = provider.GetService<ISqlExpressionBuilder>().SelectMasterRows(sheet, new[] { DefinedColumn.Id, DefinedColumn.FillUser, DefinedColumn.FillOrg }, reportId, 1);
+            var selectContext = provider.GetService<ISqlExpressionBuilder>().SelectMasterRows(sheet, new[] { DefinedColumn.Id, DefinedColumn.FillUid, DefinedColumn.FillOid }, reportId, 1);
             var command = provider.GetService<IInnerService<ISqlGeneratorFactory>>().Service.CreateExtQueryGenerator().GetCommand(selectContext.SelectExpression);
             var parameterObject = provider.CreateParameterObject(selectContext.ParameterValues);
             var dataTable = new DataTable();
@@ -874,7 +873,7 @@ namespace Renvevio.Repository
             var all = new List<DepartmentEntity> { };
             // The department tree is loaded only when some rule expands into sub-departments; only
             // active departments take part.
-            if (permissions.Any(e => e.View == (int)PermissionType.Recursion) || permissions.Any(e => e.Modify == (int)PermissionType.Recursion) || permissions.Any(e => e.Delete == (int)PermissionType.Recursion))
+            if (permissions.Any(e => e.View == (int)PermissionType.ThisDeptAndSub) || permissions.Any(e => e.Modify == (int)PermissionType.ThisDeptAndSub) || permissions.Any(e => e.Delete == (int)PermissionType.ThisDeptAndSub))
             {
                 var departmentQuery = CurrentContext.Set<DepartmentEntity>().AsQueryable();
                 departmentQuery = departmentQuery.Where(e => e.State == true);
@@ -918,12 +917,12 @@ namespace Renvevio.Repository
                         case PermissionType.All:
                             flag = true;
                             break;
-                        case PermissionType.Include:
+                        case PermissionType.ThisDept:
                             {
                                 owner.Add(p.DeptId);
                                 break;
                             }
-                        case PermissionType.Recursion:
+                        case PermissionType.ThisDeptAndSub:
                             {
                                 // The visited set is reset for each recursive rule, but owner
                                 // keeps growing, so departments from several rules add up and may
@@ -943,7 +942,7 @@ namespace Renvevio.Repository
 
                                 break;
                             }
-                        case PermissionType.Denied:
+                        case PermissionType.None:
                         default:
                             break;
                     }

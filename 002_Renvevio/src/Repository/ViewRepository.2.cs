@@ -30,7 +30,7 @@ namespace Renvevio.Repository
             {
                 Id = templateId,
                 Owner = -1001,
-                Type = (int)TemplateType.DataSheets,
+                Type = (int)TemplateType.DataView,
                 Name = _localizer.GetString(CoreString.SmartSheet) + "-" + entity.NativeName,
                 Seq = -templateId,
                 State = true,
@@ -43,7 +43,7 @@ namespace Renvevio.Repository
                 Id = entity.Id, //Must keep the same id
                 Owner = templateId,
                 Name = entity.NativeName,
-                Type = (int)DataSheetType.View,
+                Type = (int)DataSheetType.DataView,
                 Hide = false,
                 Seq = 0,
                 State = true,
@@ -134,7 +134,7 @@ namespace Renvevio.Repository
             {
                 Id = templateId,
                 Owner = -1001,
-                Type = (int)TemplateType.DataSheets,
+                Type = (int)TemplateType.DataView,
                 Name = _localizer.GetString(CoreString.Combination) + "-" + entity.NativeName,
                 Seq = -templateId,
                 State = true,
@@ -147,7 +147,7 @@ namespace Renvevio.Repository
                 Id = entity.Id, //Must keep the same id
                 Owner = templateId,
                 Name = entity.NativeName,
-                Type = (int)DataSheetType.View,
+                Type = (int)DataSheetType.DataView,
                 Hide = false,
                 Seq = 0,
                 State = true,

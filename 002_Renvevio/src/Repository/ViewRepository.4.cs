@@ -168,7 +168,7 @@ namespace Renvevio.Repository
                     // its sheet share one id space, and it is tied to the combined view by Owner.
                     e.Id = sheetGenerator.Next();
                     e.Owner = entity.Id;
-                    e.Type = DataSheetType.View;
+                    e.Type = DataSheetType.DataView;
                     return true;
                 });
                 await AddRangeAsync(addViews);
@@ -225,7 +225,7 @@ namespace Renvevio.Repository
             {
                 int viewId = updateView.Id;
                 updateView.Owner = entity.Id;
-                updateView.Type = DataSheetType.View;
+                updateView.Type = DataSheetType.DataView;
                 // New columns may hold negative temporary ids, while new sources and relations are
                 // recognised only by id 0.
                 var addColumns = updateView.Columns.Where(e => e.Id <= 0).ToList();

@@ -12,8 +12,6 @@ using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.Shared;
-using Renvevio.Sql;
 
 namespace Renvevio.Repository
 {

@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Microsoft.EntityFrameworkCore.Storage;
 using Renvevio.DomainModels;
-using Renvevio.DataAccess;
-using Renvevio.Exceptions;
 using Renvevio.Interfaces;
 using Renvevio.Request;
 using Zennemex.Renvevio.Sql;

@@ -1,5 +1,3 @@
-using Zennemex.Renvevio.Infrastructure.DomainModels;
-using Zennemex.Renvevio.Infrastructure.Response;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -11,7 +9,6 @@ using System.Threading.Tasks;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Request;
-using Renvevio.Util;
 
 namespace Renvevio.Repository
 {

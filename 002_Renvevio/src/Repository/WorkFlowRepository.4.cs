@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using LogLevel = Renvevio.DomainModels.LogLevel;
 using Zennemex.Renvevio.Sql;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
@@ -13,7 +12,7 @@ using Renvevio.Resources;
 
 namespace Renvevio.Repository
 {
-    internal class WorkFlowRepository : RepositoryBase, IWorkFlowRepository
+    internal partial class WorkFlowRepository : RepositoryBase, IWorkFlowRepository
     {
         public async Task<PagingResult<WorkFlowTaskEntity>> GetWorkFlowTaskPageAsync(WorkflowTaskPagingRequest request, System.Linq.Expressions.Expression<Func<WorkFlowTaskEntity, bool>> predicate)
         {
@@ -264,7 +263,7 @@ namespace Renvevio.Repository
                 q = from m in q
                     join p in EntityQuery<WorkFlowTaskEntity>()
                         on m.Id equals p.InstanceId
-                    where m.Name.Contains(filter) || p.CreateUser == request.Uid || p.ExecUser == request.Uid || p.Note.Contains(filter) || m.StartUser == request.Uid
+                    where m.Name.Contains(filter) || p.CreateUser == request.Uid || p.ExecUser.Contains("," + request.Uid + ",") || p.Note.Contains(filter) || m.StartUser == request.Uid
                     select m;
             }
 

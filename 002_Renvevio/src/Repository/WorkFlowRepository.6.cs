@@ -5,11 +5,10 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using Renvevio.Interfaces;
 using Renvevio.DomainModels;
-using Renvevio.Kernel.Utils;
 
 namespace Renvevio.Repository
 {
-    class WorkFlowRepository : RepositoryBase, IWorkFlowRepository
+    partial class WorkFlowRepository : RepositoryBase, IWorkFlowRepository
     {
         public async Task<int> AddWorkFlow(WorkFlowEntity entity)
         {

@@ -5,15 +5,13 @@ using Renvevio.Interfaces;
 using Renvevio.DomainModels;
 using Renvevio.Resources;
 using System.Threading.Tasks;
-using Renvevio.Lib;
 using Microsoft.EntityFrameworkCore;
 using static System.FormattableString;
 using Renvevio.Request;
-using Renvevio.Enums;
 
 namespace Renvevio.Repository
 {
-    internal class WorkFlowRepository : RepositoryBase, IWorkFlowRepository, IRepositoryBase
+    internal partial class WorkFlowRepository : RepositoryBase, IWorkFlowRepository, IRepositoryBase
     {
         public async Task<PagingResult<WorkFlowInstanceEntity>> GetByPage( WorkflowInstancePagingRequest request)
         {

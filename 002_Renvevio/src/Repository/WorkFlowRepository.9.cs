@@ -36,8 +36,8 @@ namespace Renvevio.Repository
                 {
                     Id = e.c.Id,
                     WorkFlowId = e.c.WorkFlowId,
-                    RoleId = e.p.RoleId,
-                    DeptId = e.p.DeptId,
+                    RoleId = e.p.RoleId ?? 0,
+                    DeptId = e.p.DeptId ?? 0,
                     PermissionId = e.c.PermissionId
                 }).ToListAsync();
             var addList = new List<int>();
@@ -144,7 +144,7 @@ namespace Renvevio.Repository
             builder.Append(" WHERE ");
             // Filters on the ID column of the head table, qualified by the table name. The value
             // is passed as a parameter, not pasted into the text.
-            builder.Append(commandBuilderFactory.DelimitIdentifier(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.ID), sheet.TableName));
+            builder.Append(commandBuilderFactory.DelimitIdentifier(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), sheet.TableName));
             builder.Append(" = ").Append(commandBuilderFactory.GenerateParameterName(paramName));
             // The raw parameter declares the name and type. The value actually sent comes from
             // parameterValues below, so both must use the same paramName.

@@ -167,7 +167,7 @@ namespace Renvevio.Repository
 
         public async Task<IList<IdNameUnitResource>> GetWorkFlowPermission(int id)
         {
-            var ids = await EntityQuery<WorkFlowPermissionEntity>(true).Where(e => e.WorkId == id).Select(e => e.RoleId).ToArrayAsync();
+            var ids = await EntityQuery<WorkFlowPermissionEntity>(true).Where(e => e.WorkFlowId == id).Select(e => e.RoleId).ToArrayAsync();
             return await EntityQuery<RoleEntity>(false).Where(e => ids.Contains(e.Id)).Select(e => new IdNameUnitResource
             {
                 Id = e.Id,
@@ -194,7 +194,7 @@ namespace Renvevio.Repository
                     // that match no role are dropped silently.
                     await DbContextProvider.Context.Set<WorkFlowPermissionEntity>().AddRangeAsync(EntityQuery<RoleEntity>(false).Where(e => ids.Contains(e.Id)).Select(e => new WorkFlowPermissionEntity
                     {
-                        WorkId = id,
+                        WorkFlowId = id,
                         RoleId = e.Id,
                         RoleName = e.Name
                     }).ToList());
@@ -277,7 +277,7 @@ namespace Renvevio.Repository
                                 // The target form sheet only names the filled table below, and at
                                 // this point it is also what decides whether any transfer happens
                                 // at all.
-                                var template = dataSheets.FirstOrDefault(e => e.Owner == currentTask.TemplateId && e.Type == (int)DataSheetType.FORM);
+                                var template = dataSheets.FirstOrDefault(e => e.Owner == currentTask.TemplateId && e.Type == (int)DataSheetType.Master);
                                 if (template == null)
                                 {
                                     // When the current template has no FORM sheet, an empty

@@ -18,11 +18,11 @@ namespace Renvevio.Repository
         private SqlStatement BuildDeleteReportExpression(WriteFormulaEntity entity,
             IReadOnlyCollection<DataSheetEntity> dataSheets)
         {
-            string uniqueColumn = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator().GenerateNormalizedColumnName(DefinedColumn.UniqueRowId);
+            string uniqueColumn = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator().GenerateNormalizedColumnName(DefinedColumn.Id);
             List<DataSheetEntity> sheetsInScope = dataSheets.Where(e => e.Owner == entity.Owner).ToList();
             List<DataSheetEntity> destSheetsInScope = dataSheets.Where(e => e.Owner == entity.TargetId).ToList();
-            DataSheetEntity destMasterSheet = destSheetsInScope.First(e => e.Type == DataSheet.MasterSheet);
-            DataSheetEntity thisMasterSheet = sheetsInScope.First(e => e.Type == DataSheet.MasterSheet);
+            DataSheetEntity destMasterSheet = destSheetsInScope.First(e => e.Type == (int)DataSheetType.Master);
+            DataSheetEntity thisMasterSheet = sheetsInScope.First(e => e.Type == (int)DataSheetType.Master);
 
             Identifier thisMasterSheetIdentifier = new Identifier()
             { Value = thisMasterSheet.TableName, QuoteType = QuoteType.DoubleQuote };
@@ -157,10 +157,10 @@ namespace Renvevio.Repository
 
         private SqlStatement BuildAddReportExpression(WriteFormulaEntity entity, IReadOnlyCollection<DataSheetEntity> dataSheets)
         {
-            string uniqueColumn = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator().GenerateNormalizedColumnName(DefinedColumn.UniqueRowId);
+            string uniqueColumn = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator().GenerateNormalizedColumnName(DefinedColumn.Id);
             List<DataSheetEntity> sheetsInScope = dataSheets.Where(e => e.Owner == entity.Owner).ToList();
-            DataSheetEntity thisMasterSheet = sheetsInScope.First(e => e.Type == DataSheet.MasterSheet);
-            DataSheetEntity destMasterSheet = dataSheets.First(e => e.Owner == entity.TargetId && e.Type == DataSheet.MasterSheet);
+            DataSheetEntity thisMasterSheet = sheetsInScope.First(e => e.Type == (int)DataSheetType.Master);
+            DataSheetEntity destMasterSheet = dataSheets.First(e => e.Owner == entity.TargetId && e.Type == (int)DataSheetType.Master);
 
             Identifier thisMasterSheetIdentifier = new Identifier()
             { Value = thisMasterSheet.TableName, QuoteType = QuoteType.DoubleQuote };

@@ -76,25 +76,25 @@ namespace Renvevio.Repository
             var col = new DataColumn(field.Id.ToString());
             switch (field.BaseType)
             {
-                case FieldDataBaseType.字串:
-                case FieldDataBaseType.長集合_單選:
-                case FieldDataBaseType.長集合_多選:
+                case (int)DataFieldType.Text:
+                case (int)DataFieldType.ValueSelect:
+                case (int)DataFieldType.ValueMultiSelect:
                     col.DataType = typeof(string);
                     col.DefaultValue = "";
                     break;
-                case FieldDataBaseType.整數:
+                case (int)DataFieldType.Integer:
                     col.DataType = typeof(int);
                     col.DefaultValue = "0";
                     break;
-                case FieldDataBaseType.數字:
+                case (int)DataFieldType.Numeric:
                     col.DataType = typeof(decimal);
                     col.DefaultValue = "0";
                     break;
-                case FieldDataBaseType.日期時間:
+                case (int)DataFieldType.Datetime:
                     col.DataType = typeof(DateTime);
                     col.DefaultValue = "1900-01-01";
                     break;
-                case FieldDataBaseType.布林:
+                case (int)DataFieldType.Boolean:
                     col.DataType = typeof(bool);
                     col.DefaultValue = "0";
                     break;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using Renvevio.Datasource;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 
@@ -21,16 +20,16 @@ namespace Renvevio.Repository
 
             IQueryable<DataFieldEntity> query = EntityQuery<DataFieldEntity>();
 
-            if (entity.WriteType == WriteFormula.Types.WriteTable)
+            if (entity.WriteType == (int)WriteType.NewReport)
             {
                 // For table writes, the fields come from every form-type sheet owned by the
                 // target.
                 query = query.Join(EntityQuery<DataSheetEntity>(), f => f.Owner, t => t.Id,
                     (f, t) => new { f, t })
-                    .Where(e => e.t.Owner == target && e.t.Type == DataSheetEntity.Types.Form)
+                    .Where(e => e.t.Owner == target && e.t.Type == (int)DataSheetType.Master)
                     .Select(e => e.f);
             }
-            else if (entity.WriteType == WriteFormula.Types.WriteFormField || entity.WriteType == WriteFormula.Types.WriteHintField)
+            else if (entity.WriteType == (int)WriteType.UpdateRecord || entity.WriteType == (int)WriteType.AddRecord)
             {
                 query = query.Where(e => e.Owner == target);
             }
@@ -89,8 +88,8 @@ namespace Renvevio.Repository
             }
 
             string nativeName = string.Empty;
-            if (entity.WriteType == WriteFormula.Types.WriteTable 
-                || entity.WriteType == WriteFormula.Types.WriteTemplate)
+            if (entity.WriteType == (int)WriteType.NewReport 
+                || entity.WriteType == (int)WriteType.DeleteReport)
             {
                 // Query filters are bypassed so a target hidden by global filters still yields its
                 // name.

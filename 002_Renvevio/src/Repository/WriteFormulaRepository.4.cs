@@ -17,7 +17,7 @@ using Renvevio.Interfaces;
 using Renvevio.Localization;
 using Renvevio.Logging;
 using Renvevio.Options;
-using static SqlAbstractSyntaxTree;
+using static Renvevio.Expressions.SqlAbstractSyntaxTree;
 
 namespace Renvevio.Repository
 {
@@ -260,7 +260,7 @@ namespace Renvevio.Repository
             // off, so the column names come from the plain query.
             _ = expContext.WithOption(new ExpressionContextOption(cachingKey: true, enableWriteTransform: false, hasParameters: false) { EnableExtendIn = true });
             _ = expContext.WithTranslatorPlugin(new IExpressionFragmentTranslator[] { new ExpressionVariableTranslator(0) });
-            _ = Translator.Translate(select, expContext);
+            Translator.Translate(select, expContext);
             String error = null;
             try
             {
@@ -332,7 +332,7 @@ namespace Renvevio.Repository
                     var typeType = Type.GetType(dataRow["DataType"].ToString());
                     switch ((DataFieldType)field.BaseType)
                     {
-                        case DataFieldType.Number:
+                        case DataFieldType.Numeric:
                             // Number fields accept any integral or floating CLR type; Single and
                             // Byte are not in the list and are rejected.
                             if (typeType != typeof(Double) && typeType != typeof(Decimal) && typeType != typeof(Int16) && typeType != typeof(Int32) && typeType != typeof(Int64))
@@ -340,7 +340,7 @@ namespace Renvevio.Repository
                                 error = Localizer.GetString(LoggingEvents.FillOutputTypeInvalId, field.Name, "数值");
                             }
                             break;
-                        case DataFieldType.Date:
+                        case DataFieldType.Datetime:
                             // DBNull is accepted because a column that is only NULL reports that
                             // type.
                             if (typeType != typeof(DateTime) && typeType != typeof(DBNull))
@@ -403,7 +403,7 @@ namespace Renvevio.Repository
             // same shape as the one that runs later.
             _ = expContext.WithOption(new ExpressionContextOption(cachingKey: false, enableWriteTransform: true, hasParameters: true) { EnableExtendIn = true });
             _ = expContext.WithTranslatorPlugin(new IExpressionFragmentTranslator[] { new ExpressionVariableTranslator(0) });
-            _ = Translator.Translate(select, expContext);
+            Translator.Translate(select, expContext);
             String error = null;
             DataTable schemaTable = new DataTable();
             try
@@ -441,18 +441,18 @@ namespace Renvevio.Repository
             Int32 templateId = 0;
             switch ((WriteType)entity.WriteType)
             {
-                case WriteType.LocalTable:
-                case WriteType.RemoteTable:
-                case WriteType.HybridTable:
+                case WriteType.UpdateRecord:
+                case WriteType.AddRecord:
+                case WriteType.DeleteRecord:
                     // For table targets TargetId is a sheet id, looked up below to find its
                     // template; for report targets it already is the template id.
                     tableId = entity.TargetId.GetValueOrDefault();
                     break;
-                case WriteType.LocalReport:
-                case WriteType.RemoteReport:
+                case WriteType.DeleteReport:
+                case WriteType.NewReport:
                     templateId = entity.TargetId.GetValueOrDefault();
                     break;
-                case WriteType.ProcessEvent:
+                case WriteType.None:
                     break;
                 default:
                     break;

@@ -37,7 +37,7 @@ namespace Renvevio.Repository
                 // グループ記録削除
                 // グループ記録追加
                 case WriteType.DeleteReport:
-                case WriteType.AddGroupReport:
+                case WriteType.NewReport:
                     var targetType = EntityQuery<TemplateEntity>()
                         .Where(e => e.Id == entity.TargetId)
                         .Select(e => e.Type)
@@ -107,7 +107,7 @@ namespace Renvevio.Repository
                     }
                     break;
                 // グループ記録追加
-                case WriteType.AddGroupReport:
+                case WriteType.NewReport:
                     if (isRemote)
                     {
                         expression = BuildAddRemoteReportExpression(entity, dataSheets, target);
@@ -171,7 +171,7 @@ namespace Renvevio.Repository
                     expression = BuildDeleteCronJobReportExpression(entity, dataSheets, target);
                     break;
                 // グループ記録追加
-                case WriteType.AddGroupReport:
+                case WriteType.NewReport:
                     expression = BuildAddCronJobReportExpression(entity, dataSheets, target);
                     isSyncRecordsToHost = true;
                     break;
@@ -201,7 +201,7 @@ namespace Renvevio.Repository
             var destSheetAlias = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
 
             var id = destSheetAlias.GenerateNormalizedColumnName(DefinedColumn.Id);
-            var updateUser = destSheetAlias.GenerateNormalizedColumnName(DefinedColumn.UpdateUser);
+            var updateUser = destSheetAlias.GenerateNormalizedColumnName(DefinedColumn.ModUid);
             var destTableName = new Identifier() { Value = destSheet.TableName, QuoteType = QuoteType.NotQuoted };
             var idIdentifier = new Identifier() { Value = id, QuoteType = QuoteType.NotQuoted };
 

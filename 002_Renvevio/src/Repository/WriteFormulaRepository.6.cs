@@ -1,20 +1,12 @@
 using Zennemex.Renvevio;
 using Zennemex.Renvevio.Sql;
 using Zennemex.Renvevio.Sql.Ast;
-using Zennemex.Renvevio.Sql.Visitors.Expressions;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Renvevio.Constants;
-using Renvevio.DbContexts;
-using Renvevio.DbContexts.Helper;
 using Renvevio.DomainModels;
-using Renvevio.Extensions;
 using Renvevio.Interfaces;
-using Renvevio.Repository.Infrastructures;
-using Renvevio.Sql.Utils;
-using Renvevio.ViewModels;
 
 namespace Renvevio.Repository
 {
@@ -30,8 +22,8 @@ namespace Renvevio.Repository
         private SqlStatement BuildDeleteCronJobRecordExpression(WriteFormulaEntity entity, IReadOnlyCollection<DataSheetEntity> outerDataSheets, DataSheetEntity destSheet)
         {
             var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
-            var columnPKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.OuterRowIndex);
-            var columnFKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.InnerRefIndex);
+            var columnPKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id);
+            var columnFKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.LinkId);
 
             var destTable = new Identifier
             {
@@ -190,7 +182,7 @@ namespace Renvevio.Repository
         private SqlStatement BuildDeleteCronJobReportExpression(WriteFormulaEntity entity, IReadOnlyCollection<DataSheetEntity> outerDataSheets, DataSheetEntity destSheet)
         {
             var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
-            var columnPKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.OuterRowIndex);
+            var columnPKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id);
 
             var destTable = new Identifier
             {
@@ -355,7 +347,7 @@ namespace Renvevio.Repository
         private SqlStatement BuildAddCronJobReportExpression(WriteFormulaEntity entity, IReadOnlyCollection<DataSheetEntity> outerDataSheets, DataSheetEntity destSheet)
         {
             var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
-            var columnPKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.OuterRowIndex);
+            var columnPKey = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id);
 
             var destSheetTable = destSheet;
             var destTable = new Identifier

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zennemex.Renvevio.Sql.Ast;
 using Renvevio.DomainModels;
-using Renvevio.Extensions;
 using Renvevio.Interfaces;
 
 namespace Renvevio.Repository
@@ -19,7 +18,7 @@ namespace Renvevio.Repository
             var nameGenFactory = DbContextProvider.GetService<INameGeneratorFactory>();
             var nameGen = nameGenFactory.CreateObjectNameGenerator();
             var rowIdColumnName = nameGen
-                .GenerateNormalizedColumnName(DefinedColumn.RowId);
+                .GenerateNormalizedColumnName(DefinedColumn.Id);
 
             var dataSheetsOfSameOwner = dataSheets
                 .Where((DataSheetEntity e) => e.Owner == entity.Owner)
@@ -27,7 +26,7 @@ namespace Renvevio.Repository
 
             // First throws if the owner has no master sheet. The master is the base of the join
             // and the source of the @RID key.
-            var thisMasterSheet = dataSheetsOfSameOwner.First((DataSheetEntity e) => e.Type == DataSheetType.Master);
+            var thisMasterSheet = dataSheetsOfSameOwner.First((DataSheetEntity e) => e.Type == (int)DataSheetType.Master);
 
             var destDatasheet = destsheet;
             // Despite its name, this identifier holds the master sheet's table name. Both the left
@@ -243,14 +242,14 @@ namespace Renvevio.Repository
             var nameGenFactory = DbContextProvider.GetService<INameGeneratorFactory>();
             var nameGen = nameGenFactory.CreateObjectNameGenerator();
             var rowIdColumnName = nameGen
-                .GenerateNormalizedColumnName(DefinedColumn.RowId);
+                .GenerateNormalizedColumnName(DefinedColumn.Id);
 
             var dataSheetsOfSameOwner = dataSheets
                 .Where((DataSheetEntity e) => e.Owner == entity.Owner)
                 .ToList();
 
             // Throws if the owner has no master sheet.
-            var thisMasterSheet = dataSheetsOfSameOwner.First((DataSheetEntity e) => e.Type == DataSheetType.Master);
+            var thisMasterSheet = dataSheetsOfSameOwner.First((DataSheetEntity e) => e.Type == (int)DataSheetType.Master);
 
             var destDatasheet = destsheet;
             // Holds the master table name, not the destination's, even though the name suggests

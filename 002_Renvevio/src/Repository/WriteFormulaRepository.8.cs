@@ -20,7 +20,7 @@ namespace Renvevio.Repository
         private SqlStatement BuildUpdateRemoteRecordExpression(WriteFormulaEntity entity, IReadOnlyCollection<DataSheetEntity> dataSheets, DataSheetEntity destsheet)
         {
             var generator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
-            var columnNameRid = generator.GenerateNormalizedColumnName(DefinedColumn.RecordId);
+            var columnNameRid = generator.GenerateNormalizedColumnName(DefinedColumn.Id);
 
             // Only sheets with the formula's owner take part in the master-side joins. First
             // throws if that owner has no master sheet.
@@ -28,7 +28,7 @@ namespace Renvevio.Repository
                 .Where(e => e.Owner == entity.Owner)
                 .ToList();
 
-            var thisMasterSheet = allSheetEntities.First(e => e.Type == DataSheetType.Master);
+            var thisMasterSheet = allSheetEntities.First(e => e.Type == (int)DataSheetType.Master);
             var thisDestSheet = destsheet;
 
             var destTableIdentifier = new Identifier() { Value = thisMasterSheet.TableName, QuoteType = QuoteType.DoubleQuote };
@@ -171,14 +171,14 @@ namespace Renvevio.Repository
         {
             INameGeneratorFactory factory = DbContextProvider.GetService<INameGeneratorFactory>();
             var generator = factory.CreateObjectNameGenerator();
-            var columnNameRid = generator.GenerateNormalizedColumnName(DefinedColumn.RecordId);
+            var columnNameRid = generator.GenerateNormalizedColumnName(DefinedColumn.Id);
             var columnNameLinked = generator.GenerateNormalizedColumnName(DefinedColumn.LinkId);
 
             var allSheetEntities = dataSheets
                 .Where(e => e.Owner == entity.Owner)
                 .ToList();
 
-            var thisMasterSheet = allSheetEntities.First(e => e.Type == DataSheetType.Master);
+            var thisMasterSheet = allSheetEntities.First(e => e.Type == (int)DataSheetType.Master);
             // The target sheet is searched across all sheets, not only the owner's, so it may
             // belong to another owner. First throws if TargetId matches none.
             var thisDestSheet = dataSheets.First(e => e.Id == entity.TargetId);
@@ -203,7 +203,7 @@ namespace Renvevio.Repository
             querySpecification.SelectElements.Add(new SelectScalarExpression { Expression = selectRid });
             // Only Main and Sub destination sheets carry a link-id column in the select list,
             // placed right after the record id. Readers that use positions depend on this order.
-            if (thisDestSheet.Type == DataSheetType.Main || thisDestSheet.Type == DataSheetType.Sub)
+            if (thisDestSheet.Type == (int)DataSheetType.Master || thisDestSheet.Type == (int)DataSheetType.Detail)
             {
                 var columnLinked = new Identifier() { Value = columnNameLinked, QuoteType = QuoteType.DoubleQuote };
                 var selectLinkId = new ColumnReferenceExpression

@@ -4,7 +4,6 @@ using System.Linq;
 using Zennemex.Renvevio.Sql.Ast;
 using Microsoft.EntityFrameworkCore;
 using Renvevio.DomainModels;
-using Renvevio.Exceptions;
 using Renvevio.Interfaces;
 
 namespace Renvevio.Repository
@@ -16,13 +15,13 @@ namespace Renvevio.Repository
             var factory = DbContextProvider.GetService<INameGeneratorFactory>();
 
             var generator = factory.CreateObjectNameGenerator();
-            var destRidColumnName = generator.GenerateNormalizedColumnName(DefinedColumn.RecordId);
+            var destRidColumnName = generator.GenerateNormalizedColumnName(DefinedColumn.Id);
 
             // Get data sheet entity for this context and destination context.
             var userAsmSheets = dataSheets.Where(e => e.Owner == entity.Owner).ToList();
-            var thisMasterSheet = userAsmSheets.First(e => e.Type == DefinedSheetType.Master);
+            var thisMasterSheet = userAsmSheets.First(e => e.Type == (int)DataSheetType.Master);
             var destSheet = dataSheets.First(e => e.Id == entity.TargetId);
-            var destMasterSheet = dataSheets.First(e => e.Owner == destSheet.Owner && e.Type == DefinedSheetType.Master);
+            var destMasterSheet = dataSheets.First(e => e.Owner == destSheet.Owner && e.Type == (int)DataSheetType.Master);
             
             // Build FROM clause.
             var thisMasterTableName = new Identifier { Value = thisMasterSheet.TableName, QuoteType = QuoteType.DoubleQuote };
@@ -188,7 +187,7 @@ namespace Renvevio.Repository
             if (whereExpressions.Any())
             {
                 var whereClause = queryExpression.WhereClause ?? new WhereClause();
-                whereClause.SearchCondition = SqlAbstractSyntaxTree.CombineBooleanExpressions(whereExpressions, useBoolean: true);
+                whereClause.SearchCondition = SqlAbstractSyntaxTree.CombineBooleanExpressions(whereExpressions, true);
                 if (!ReferenceEquals(whereClause, queryExpression.WhereClause))
                 {
                     queryExpression.WhereClause = whereClause;
@@ -208,14 +207,14 @@ namespace Renvevio.Repository
             var factory = DbContextProvider.GetService<INameGeneratorFactory>();
 
             var generator = factory.CreateObjectNameGenerator();
-            var thisRidColumnName = generator.GenerateNormalizedColumnName(DefinedColumn.RecordId);
+            var thisRidColumnName = generator.GenerateNormalizedColumnName(DefinedColumn.Id);
             // Two names are built here. RecordId is used for the source id and the join key, and
             // RelatedRecordId for the link stored in the target rows.
-            var destRidColumnName = generator.GenerateNormalizedColumnName(DefinedColumn.RelatedRecordId);
+            var destRidColumnName = generator.GenerateNormalizedColumnName(DefinedColumn.LinkId);
 
             // Get data sheet entity for this context and destination context.
             var userAsmSheets = dataSheets.Where(e => e.Owner == entity.Owner).ToList();
-            var thisMasterSheet = userAsmSheets.First(e => e.Type == DefinedSheetType.Master);
+            var thisMasterSheet = userAsmSheets.First(e => e.Type == (int)DataSheetType.Master);
             var destSheet = dataSheets.First(e => e.Id == entity.TargetId);
             
             // Build FROM clause.
@@ -376,7 +375,7 @@ namespace Renvevio.Repository
             if (whereExpressions.Any())
             {
                 var whereClause = queryExpression.WhereClause ?? new WhereClause();
-                whereClause.SearchCondition = SqlAbstractSyntaxTree.CombineBooleanExpressions(whereExpressions, useBoolean: true);
+                whereClause.SearchCondition = SqlAbstractSyntaxTree.CombineBooleanExpressions(whereExpressions, true);
                 if (!ReferenceEquals(whereClause, queryExpression.WhereClause))
                 {
                     queryExpression.WhereClause = whereClause;

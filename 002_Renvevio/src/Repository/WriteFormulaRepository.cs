@@ -20,7 +20,7 @@ using Renvevio.Expressions;
 using Renvevio.Infrastructure;
 using Renvevio.Interfaces;
 using Renvevio.Options;
-using static Zennemex.Renvevio.Sql.Ast.SqlAbstractSyntaxTree;
+using static Renvevio.Expressions.SqlAbstractSyntaxTree;
 
 namespace Renvevio.Repository
 {
@@ -63,7 +63,7 @@ namespace Renvevio.Repository
             bool manual = workScope.WorkContextProvider.RecordId <= 0;
             // Max mode applies only to an Add write that is driven by a record; a manual run never
             // uses it.
-            bool max = !manual && entity.WriteType == (int)WriteType.Add;
+            bool max = !manual && entity.WriteType == (int)WriteType.NewReport;
             expContext.WithOption(new ExpressionContextOption(max, true, true)
             {
                 EnableExtendIn = true
@@ -124,7 +124,7 @@ namespace Renvevio.Repository
                 }
 
                 DataSheetEntity destsheet = dataSheets.Where(GetDestSheetPredicateOfEntity(entity)).FirstOrDefault();
-                if (destsheet?.Type == (int)SheetType.LinkServer)
+                if (destsheet?.Type == (int)DataSheetType.RemoteMaster)
                 {
                     LinkedServerEntity linkedServer = null;
                     var registration = await EntityQuery<LinkServerObjectRegistration>(false).Where(e => e.SheetId == destsheet.Id).FirstOrDefaultAsync();
@@ -173,21 +173,21 @@ namespace Renvevio.Repository
                     // of statement.
                     switch ((WriteType)entity.WriteType)
                     {
-                        case WriteType.Update:
+                        case WriteType.UpdateRecord:
                             if (MarkRowState(dataTable, repeatRows, uniqueColumns, DataRowState.Modified))
                             {
                                 BuildRemoteUpdateReportCommand(entity, dataTable, destsheet, dt0, dependencies, dc);
                                 da.UpdateCommand = dc;
                             }
                             break;
-                        case WriteType.Clear:
+                        case WriteType.DeleteReport:
                             if (MarkRowState(dataTable, repeatRows, uniqueColumns, DataRowState.Deleted))
                             {
                                 BuildRemoteDeleteReportCommand(entity, dataTable, destsheet, dt0, dependencies, dc);
                                 da.DeleteCommand = dc;
                             }
                             break;
-                        case WriteType.Add:
+                        case WriteType.NewReport:
                             if (MarkRowState(dataTable, repeatRows, uniqueColumns, DataRowState.Added))
                             {
                                 BuildRemoteAddReportCommand(entity, dataTable, destsheet, dt0, dependencies, dc);
@@ -223,19 +223,19 @@ namespace Renvevio.Repository
                 {
                     switch ((WriteType)entity.WriteType)
                     {
-                        case WriteType.Update:
+                        case WriteType.UpdateRecord:
                             error = ExecuteUpdateRecordCommand(entity, adapter, dataTable);
                             break;
-                        case WriteType.Insert:
+                        case WriteType.AddRecord:
                             error = await ExecuteAddRecordCommandAsync(entity, adapter, dataTable);
                             break;
-                        case WriteType.Delete:
+                        case WriteType.DeleteRecord:
                             error = ExecuteDeleteRecordCommand(entity, adapter, dataTable);
                             break;
-                        case WriteType.Clear:
+                        case WriteType.DeleteReport:
                             error = ExecuteDeleteReportCommand(entity, adapter, dataTable);
                             break;
-                        case WriteType.Add:
+                        case WriteType.NewReport:
                             error = await ExecuteAddReportCommandAsync(entity, adapter, dataTable, workScope);
                             break;
                         default:

@@ -52,14 +52,14 @@ namespace Renvevio.Services
                     columnMapper.Add(DefinedColumn.Id, BuildField_Id);
                     columnMapper.Add(DefinedColumn.FillUid, BuildField_FillUid);
                     columnMapper.Add(DefinedColumn.FillOid, BuildField_FillOid);
-                    columnMapper.Add(DefinedColumn.FillDate, BuildField_FillDate);
+                    columnMapper.Add(DefinedColumn.FiilDate, BuildField_FillDate);
                     columnMapper.Add(DefinedColumn.ModUid, BuildField_ModUid);
                     columnMapper.Add(DefinedColumn.ModDate, BuildField_ModDate);
                     columnMapper.Add(DefinedColumn.Workflow, BuildField_Workflow);
                     columnMapper.Add(DefinedColumn.Lock, BuildField_Lock);
                     columnMapper.Add(DefinedColumn.State, BuildField_State);
-                    columnMapper.Add(DefinedColumn.Flags, BuildField_Tag);
-                    columnMapper.Add(DefinedColumn.Tag, BuildField_StringTag);
+                    columnMapper.Add(DefinedColumn.Tag, BuildField_Tag);
+                    columnMapper.Add(DefinedColumn.StringTag, BuildField_StringTag);
                     break;
 
                 case SheetType.Detail:

@@ -29,10 +29,10 @@ namespace Renvevio.Services
             var iRet = -1;
             switch (mode)
             {
-                case ValidateMode.Create:
+                case ValidateMode.Creation:
                     iRet = ValidateJsonInCreate(sheets, jObject);
                     break;
-                case ValidateMode.Modify:
+                case ValidateMode.Modification:
                     iRet = ValidateJosnInModify(sheets, jObject);
                     break;
                 default:
@@ -53,7 +53,7 @@ namespace Renvevio.Services
             // 表格只允许读取第一行数据 对于整数类型1.0 后台读1而前台要求1
             // 导致的问题时前台字符串化为"1.0"导致后台报错 Cannot convert 1.0 to Int32
             // 因为后台只有第一行有用 所以将第一行数据中小数为0的去除小数点即可
-            foreach (var sheet in sheets.Where(e => e.Type == (int) DataSheetType.Table || e.Type == (int) DataSheetType.Pivot))
+            foreach (var sheet in sheets.Where(e => e.Type == (int) DataSheetType.DataTable || e.Type == (int) DataSheetType.Cross))
             {
                 var sheetId = sheet.Id;
                 var jToken = jObject.SelectToken($"$.{sheetId}[0]");
@@ -64,7 +64,7 @@ namespace Renvevio.Services
                 if (jRow0 == null && jRowAdd0 == null) continue;
                 // Fields with Scale null or 0 are validated as integers elsewhere, so only scaled
                 // floats are rewritten here.
-                foreach (var field in sheet.Children.Where(e => e.BaseType == (int) DataFieldType.Float
+                foreach (var field in sheet.Children.Where(e => e.BaseType == (int) DataFieldType.Numeric
                                                                 && e.Scale != null && e.Scale > 0))
                 {
                     var key = field.Id.ToString();
@@ -89,7 +89,7 @@ namespace Renvevio.Services
         private int ValidateJsonInCreate(IList<DataSheetEntity> sheets, JObject jObject)
         {
             // 验证数据
-            if (ValidateJsonDataSet(sheets, jObject, ValidateMode.Create) != 0)
+            if (ValidateJsonDataSet(sheets, jObject, ValidateMode.Creation) != 0)
             {
                 _logger.LogError("Validate record table schema failed.");
                 return -1;
@@ -107,7 +107,7 @@ namespace Renvevio.Services
                 // Only Table sheets must be present. Missing Field or Pivot sheets are skipped.
                 if (jToken == null)
                 {
-                    if (sheet.Type != (int) DataSheetType.Table)
+                    if (sheet.Type != (int) DataSheetType.DataTable)
                         continue;
                     _logger.LogError($"Validate data error, token is null or non array type.[sheet={sheet.Id}],[name={sheet.TableName}]");
                     return -1;
@@ -122,7 +122,7 @@ namespace Renvevio.Services
                 }
 
                 // In Create mode, Pivot rows must also carry "row" and "col".
-                if (ValidateJsonDataTable(sheet.Children, jArray, ValidateMode.Create, sheet.Type) != 0)
+                if (ValidateJsonDataTable(sheet.Children, jArray, ValidateMode.Creation, sheet.Type) != 0)
                 {
                     _logger.LogError($"Validate record data schema failed. [sheet={sheet.Id}],[name={sheet.TableName}]");
                     return -1;
@@ -135,7 +135,7 @@ namespace Renvevio.Services
         private int ValidateJosnInModify(IList<DataSheetEntity> sheets, JObject jObject)
         {
             // 验证数据
-            if (ValidateJsonDataSet(sheets, jObject, ValidateMode.Modify) != 0)
+            if (ValidateJsonDataSet(sheets, jObject, ValidateMode.Modification) != 0)
             {
                 _logger.LogError("Validate record table schema failed.");
                 return -1;
@@ -147,7 +147,7 @@ namespace Renvevio.Services
                 var jToken = jObject[$"{sheet.Id}"];
                 if (jToken == null)
                 {
-                    if (sheet.Type != (int) DataSheetType.Table)
+                    if (sheet.Type != (int) DataSheetType.DataTable)
                         continue;
                     _logger.LogError($"Validate data error, token is null or non array type.[sheet={sheet.Id}],[name={sheet.TableName}]");
                     return -1;
@@ -156,16 +156,16 @@ namespace Renvevio.Services
                 var lField = sheet.Children;
                 // In Modify mode only Table and Field sheets get row checks. Table rows must carry
                 // an "id" of at least 1.
-                if (sheet.Type == (int) DataSheetType.Table)
+                if (sheet.Type == (int) DataSheetType.DataTable)
                 {
                     if (jArray.Count < 1)
                         continue;
-                    iRet = ValidateJsonDataTable(lField, jArray, ValidateMode.Modify, sheet.Type); // 编辑状态的数据验证 
+                    iRet = ValidateJsonDataTable(lField, jArray, ValidateMode.Modification, sheet.Type); // 编辑状态的数据验证 
                 }
                 else if (sheet.Type == (int) DataSheetType.Field) // 修改数据包含 原始索引 新增 删除
                 {
                     if (jArray.Count > 0)
-                        iRet = ValidateJsonDataTable(lField, jArray, ValidateMode.Modify, sheet.Type); // 编辑状态的数据验证 
+                        iRet = ValidateJsonDataTable(lField, jArray, ValidateMode.Modification, sheet.Type); // 编辑状态的数据验证 
                     // Added rows are checked with the Create rules, so they need no "index".
                     if (iRet == 0) // 验证新增
                     {
@@ -175,7 +175,7 @@ namespace Renvevio.Services
                         if (jTokenAdd != null && ((JArray) jTokenAdd).Count > 0)
                         {
                             iRet = ValidateJsonDataTable(lField, (JArray) jTokenAdd,
-                                ValidateMode.Create, sheet.Type); // 新增状态的数据验证
+                                ValidateMode.Creation, sheet.Type); // 新增状态的数据验证
                         }
                     }
 
@@ -217,7 +217,7 @@ namespace Renvevio.Services
                 strBuilder.Append($"'{sheet.Id}':{{'type':'array'}},");
 
                 // 修改除了返回全量数据外还提交需要删除或修改的数据
-                if (mode != ValidateMode.Modify || sheet.Type != (int) DataSheetType.Field) continue;
+                if (mode != ValidateMode.Modification || sheet.Type != (int) DataSheetType.Field) continue;
                 strBuilder.Append($"'{sheet.Id}_add':{{'type':'array'}},");
                 strBuilder.Append($"'{sheet.Id}_del':{{'type':'array'}},");
             }
@@ -228,7 +228,7 @@ namespace Renvevio.Services
 
             // Only the first Table sheet is required at the top level. Other Table sheets are
             // enforced by the loop in the callers.
-            var firstTable = sheets.FirstOrDefault(s => s.Type == (int) DataSheetType.Table);
+            var firstTable = sheets.FirstOrDefault(s => s.Type == (int) DataSheetType.DataTable);
             if (firstTable != null)
                 strBuilder.Append($",'required':['{firstTable.Id}']");
             strBuilder.Append('}');
@@ -252,25 +252,25 @@ namespace Renvevio.Services
             var strBuilder = new StringBuilder("{'type':'object','properties':{", 256);
             switch (mode)
             {
-                case ValidateMode.Create:
+                case ValidateMode.Creation:
                     // 创建时有行和列坐标
-                    if (sheetType == (int) DataSheetType.Pivot)
+                    if (sheetType == (int) DataSheetType.Cross)
                     {
                         strBuilder.Append("'row':{'type':'integer','minimum':0,'required':true},");
                         strBuilder.Append("'col':{'type':'integer','minimum':0,'required':true},");
                     }
 
                     break;
-                case ValidateMode.Modify:
+                case ValidateMode.Modification:
                     switch ((DataSheetType) sheetType)
                     {
-                        case DataSheetType.Table:
+                        case DataSheetType.DataTable:
                             strBuilder.Append("'id':{'type':'integer','minimum':1,'required':true},");    // 底表数据至少为1 因为第0行用于插入空行 问题1
                             break;
                         case DataSheetType.Field:
                             strBuilder.Append("'index':{'type':'integer','minimum':0,'required':true},");// 字段表
                             break;
-                        case DataSheetType.Pivot: // 交叉表有索引行列
+                        case DataSheetType.Cross: // 交叉表有索引行列
                             strBuilder.Append("'index':{'type':'integer','minimum':0,'required':true},");
                             strBuilder.Append("'row':{'type':'integer','minimum':0,'required':true},");
                             strBuilder.Append("'col':{'type':'integer','minimum':0,'required':true},");
@@ -291,13 +291,13 @@ namespace Renvevio.Services
                 // constrained.
                 switch (field.BaseType) // 非null即为required
                 {
-                    case (int) DataFieldType.String:
+                    case (int) DataFieldType.Text:
                         // Optional text fields also accept JSON null.
                         strBuilder.Append(!required // 后台处理 不能为空则判null 以空代入
                             ? $"'{field.Id}':{{'type':['string','null'],'maxLength':{length}}},"
                             : $"'{field.Id}':{{'type':'string','maxLength':{length},'required':true}},");
                         break;
-                    case (int) DataFieldType.Float:
+                    case (int) DataFieldType.Numeric:
                         // No scale means whole numbers only. With Scale 0, 3 passes and 3.5 fails.
                         if (field.Scale == null || field.Scale < 1)
                         {

@@ -40,7 +40,7 @@ namespace Renvevio.Services
                 case EndPointType.Wechat:
                     // The pattern check skips the call when the setting is absent or of another
                     // type.
-                    if (await _repository.GetSettingAsync(SystemSetting.WechatSetting) is WeiXinOption options)
+                    if (await _repository.GetSettingAsync(SystemSetting.WeChat) is WeiXinOption options)
                     {
                         var api = RestService.For<IWeiXinApi>(options.ApiHost);
                         var query = new WeiXinCodeQuery { AppId = options.AppId, Secret = options.AppSecret, Code = code };
@@ -52,11 +52,11 @@ namespace Renvevio.Services
                     }
                     break;
                 case EndPointType.WorkWechat:
-                    if (await _repository.GetSettingAsync(SystemSetting.WorkWechatSetting) is WorkWeiXinOption woption)
+                    if (await _repository.GetSettingAsync(SystemSetting.WorkWeXin) is WorkWeiXinOption woption)
                     {
                         var api = RestService.For<IWorkWeiXin>(woption.ApiHost);
                         // The stored token is reused for both the user-info and openid calls.
-                        token = await _repository.GetSettingAsync(SystemSetting.WorkWechatToken) as string;
+                        token = await _repository.GetSettingAsync(SystemSetting.WorkWeXinToken) as string;
                         json = await api.GetUserInfoAsync(code, token);
                         // The key is case-sensitive: "UserId" here, "userid" for DingTalk below.
                         if (json.TryGetValue("UserId", out JToken value))
@@ -73,7 +73,7 @@ namespace Renvevio.Services
                     }
                     break;
                 case EndPointType.Dingtalk:
-                    var dtoption = await _repository.GetSettingAsync(SystemSetting.DingTalkSetting);
+                    var dtoption = await _repository.GetSettingAsync(SystemSetting.DingTalk);
                     token = await _repository.GetSettingAsync(SystemSetting.DingTalkToken) as string;
                     if (dtoption is DingTalkOption doption)
                     {
@@ -142,7 +142,7 @@ namespace Renvevio.Services
         /// </summary>
         public async Task<string> GetLdapIdAsync(string userName, string password)
         {
-            var setting = await _repository.GetSettingAsync(SystemSetting.AdSetting);
+            var setting = await _repository.GetSettingAsync(SystemSetting.Ldap);
             DirectoryEntry entry = new DirectoryEntry($"LDAP://{setting}", userName, password);
             DirectorySearcher searcher = new DirectorySearcher(entry)
             {

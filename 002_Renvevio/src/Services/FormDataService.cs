@@ -47,21 +47,21 @@ namespace Renvevio.Services
             {
                 IEnumerable<string> columnProvider(DataSheetEntity sheet)
                 {
-                    var columns = new List<DefinedColumn>() { DefinedColumn.Primary };
+                    var columns = new List<DefinedColumn>() { DefinedColumn.Id };
                     switch ((DataSheetType)sheet.Type)
                     {
                         case DataSheetType.Master:
                             // On add, the master schema includes all audit columns so they can be
                             // stamped below.
-                            columns.AddRange(new DefinedColumn[] { DefinedColumn.Creator, DefinedColumn.CreateDept, DefinedColumn.CreateTime, DefinedColumn.Modifier, DefinedColumn.ModifyTime, DefinedColumn.Update, DefinedColumn.Lock, DefinedColumn.Deleted });
+                            columns.AddRange(new DefinedColumn[] { DefinedColumn.FillUid, DefinedColumn.FillOid, DefinedColumn.FiilDate, DefinedColumn.ModUid, DefinedColumn.ModDate, DefinedColumn.Workflow, DefinedColumn.Lock, DefinedColumn.State });
                             break;
-                        case DataSheetType.List:
+                        case DataSheetType.Detail:
                             columns.Add(DefinedColumn.Index);
                             break;
-                        case DataSheetType.Matrix:
+                        case DataSheetType.Cross:
                             columns.Add(DefinedColumn.Index);
-                            columns.Add(DefinedColumn.RowIndex);
-                            columns.Add(DefinedColumn.ColumnIndex);
+                            columns.Add(DefinedColumn.RIndex);
+                            columns.Add(DefinedColumn.CIndex);
                             break;
                     }
                     return columns.Select(e => ObjectNameGen(e));
@@ -87,13 +87,13 @@ namespace Renvevio.Services
             // The master row from ConvertAddTable is reused when present. Otherwise a row holding
             // only the audit values is added.
             var masterRow = masterTable.Rows.Count < 1 ? masterTable.NewRow() : masterTable.Rows[0];
-            masterRow[ObjectNameGen(DefinedColumn.Creator)] = profile.Id;
-            masterRow[ObjectNameGen(DefinedColumn.CreateDept)] = profile.DeptId;
-            masterRow[ObjectNameGen(DefinedColumn.CreateTime)] = DateTime.Now;
-            masterRow[ObjectNameGen(DefinedColumn.Modifier)] = 0;
-            masterRow[ObjectNameGen(DefinedColumn.Update)] = workflow;
+            masterRow[ObjectNameGen(DefinedColumn.FillUid)] = profile.Id;
+            masterRow[ObjectNameGen(DefinedColumn.FillOid)] = profile.DeptId;
+            masterRow[ObjectNameGen(DefinedColumn.FiilDate)] = DateTime.Now;
+            masterRow[ObjectNameGen(DefinedColumn.ModUid)] = 0;
+            masterRow[ObjectNameGen(DefinedColumn.Workflow)] = workflow;
             masterRow[ObjectNameGen(DefinedColumn.Lock)] = 1;
-            masterRow[ObjectNameGen(DefinedColumn.Deleted)] = 0;
+            masterRow[ObjectNameGen(DefinedColumn.State)] = 0;
             if (masterTable.Rows.Count < 1)
             {
                 masterTable.Rows.Add(masterRow);
@@ -131,22 +131,22 @@ namespace Renvevio.Services
             {
                 IEnumerable<string> columnProvider(DataSheetEntity sheet)
                 {
-                    var columns = new List<DefinedColumn>() { DefinedColumn.Primary };
+                    var columns = new List<DefinedColumn>() { DefinedColumn.Id };
                     switch ((DataSheetType)sheet.Type)
                     {
                         case DataSheetType.Master:
                             // Among the audit columns, the update schema holds only Modifier and
                             // ModifyTime. Creator fields therefore never appear in the returned
                             // master table.
-                            columns.AddRange(new DefinedColumn[] { DefinedColumn.Modifier, DefinedColumn.ModifyTime });
+                            columns.AddRange(new DefinedColumn[] { DefinedColumn.ModUid, DefinedColumn.ModDate });
                             break;
-                        case DataSheetType.List:
+                        case DataSheetType.Detail:
                             columns.Add(DefinedColumn.Index);
                             break;
-                        case DataSheetType.Matrix:
+                        case DataSheetType.Cross:
                             columns.Add(DefinedColumn.Index);
-                            columns.Add(DefinedColumn.RowIndex);
-                            columns.Add(DefinedColumn.ColumnIndex);
+                            columns.Add(DefinedColumn.RIndex);
+                            columns.Add(DefinedColumn.CIndex);
                             break;
                     }
                     return columns.Select(e => ObjectNameGen(e));
@@ -164,10 +164,10 @@ namespace Renvevio.Services
             // Rows[0] throws. The record id is read back from the primary column copied from the
             // input "id" column.
             var masterRow = masterTable.Rows[0];
-            masterRow[ObjectNameGen(DefinedColumn.Modifier)] = profile.Id;
-            masterRow[ObjectNameGen(DefinedColumn.ModifyTime)] = DateTime.Now;
+            masterRow[ObjectNameGen(DefinedColumn.ModUid)] = profile.Id;
+            masterRow[ObjectNameGen(DefinedColumn.ModDate)] = DateTime.Now;
 
-            var recordId = Convert.ToInt32(masterRow[ObjectNameGen(DefinedColumn.Primary)]);
+            var recordId = Convert.ToInt32(masterRow[ObjectNameGen(DefinedColumn.Id)]);
             var indexs = await GetFormRecordIndex(_contextProvider.Context.Database.GetDbConnection(), template, recordId);
             // The order matters. Existing indexes are read before new rows are added, and
             // FixRecordIdentifier runs last so added rows are numbered above the stored maximum.
@@ -196,8 +196,8 @@ namespace Renvevio.Services
             object valueFrom = from[field.Id.ToString()];
             switch ((DataFieldType)field.BaseType)
             {
-                case DataFieldType.Char: dest[column] = valueFrom?.ToString() ?? String.Empty; break;
-                case DataFieldType.Number:
+                case DataFieldType.Text: dest[column] = valueFrom?.ToString() ?? String.Empty; break;
+                case DataFieldType.Numeric:
                     // A DBNull cell gives an empty string, which fails to parse and stores 0. An
                     // unparsable value also stores 0.
                     if (Double.TryParse(valueFrom.ToString(), out double valueNum))
@@ -245,7 +245,7 @@ namespace Renvevio.Services
         /// </summary>
         private void ConvertAddTable(IList<DataSheetEntity> template, Func<DataSheetEntity, string> table, DataSet input, DataSet output)
         {
-            Func<DataSheetEntity, bool> filter = e => e.Type == (int)DataSheetType.Master || e.Type == (int)DataSheetType.List || e.Type == (int)DataSheetType.Matrix;
+            Func<DataSheetEntity, bool> filter = e => e.Type == (int)DataSheetType.Master || e.Type == (int)DataSheetType.Detail || e.Type == (int)DataSheetType.Cross;
             foreach (var sheet in template.Where(filter))
             {
                 var tableInput = table.Invoke(sheet);
@@ -262,7 +262,7 @@ namespace Renvevio.Services
                 var nameGenerator = _nameGeneratorFactory.CreateObjectNameGenerator();
                 string ColumnName(DefinedColumn e) => nameGenerator.GenerateNormalizedColumnName(e);
 
-                var custom = sheet.Type == (int)DataSheetType.Matrix;
+                var custom = sheet.Type == (int)DataSheetType.Cross;
                 var tableOutput = output.Tables[sheet.TableName];
                 foreach (DataRow rowInput in tableAdd.Rows)
                 {
@@ -273,8 +273,8 @@ namespace Renvevio.Services
                     if (custom)
                     {
                         // Matrix input rows must carry "row" and "col" columns.
-                        rowOutput[ColumnName(DefinedColumn.RowIndex)] = rowInput["row"];
-                        rowOutput[ColumnName(DefinedColumn.ColumnIndex)] = rowInput["col"];
+                        rowOutput[ColumnName(DefinedColumn.RIndex)] = rowInput["row"];
+                        rowOutput[ColumnName(DefinedColumn.CIndex)] = rowInput["col"];
                     }
                     tableOutput.Rows.Add(rowOutput);
                 }
@@ -286,7 +286,7 @@ namespace Renvevio.Services
         /// </summary>
         private void ConvertUpdateTable(IList<DataSheetEntity> template, Func<DataSheetEntity, string> table, DataSet input, DataSet output)
         {
-            Func<DataSheetEntity, bool> filter = e => e.Type == (int)DataSheetType.Master || e.Type == (int)DataSheetType.List || e.Type == (int)DataSheetType.Matrix;
+            Func<DataSheetEntity, bool> filter = e => e.Type == (int)DataSheetType.Master || e.Type == (int)DataSheetType.Detail || e.Type == (int)DataSheetType.Cross;
             foreach (var sheet in template.Where(filter))
             {
                 var tableInput = table.Invoke(sheet);
@@ -303,10 +303,10 @@ namespace Renvevio.Services
                 var nameGenerator = _nameGeneratorFactory.CreateObjectNameGenerator();
                 string ColumnName(DefinedColumn e) => nameGenerator.GenerateNormalizedColumnName(e);
 
-                var custom = sheet.Type == (int)DataSheetType.Matrix;
+                var custom = sheet.Type == (int)DataSheetType.Cross;
                 // Master rows are matched by the input "id" column, detail rows by "index".
                 var inputPrimary = sheet.Type == (int)DataSheetType.Master ? "id" : "index";
-                var outputPrimary = sheet.Type == (int)DataSheetType.Master ? ColumnName(DefinedColumn.Primary) : ColumnName(DefinedColumn.Index);
+                var outputPrimary = sheet.Type == (int)DataSheetType.Master ? ColumnName(DefinedColumn.Id) : ColumnName(DefinedColumn.Index);
 
                 var tableOutput = output.Tables[sheet.TableName];
                 foreach (DataRow rowInput in tableUpdate.Rows)
@@ -316,8 +316,8 @@ namespace Renvevio.Services
                     sheet.Children.All(field => { ConvertDataFieldValue(field, rowInput, rowOutput); return true; });
                     if (custom)
                     {
-                        rowOutput[ColumnName(DefinedColumn.RowIndex)] = rowInput["row"];
-                        rowOutput[ColumnName(DefinedColumn.ColumnIndex)] = rowInput["col"];
+                        rowOutput[ColumnName(DefinedColumn.RIndex)] = rowInput["row"];
+                        rowOutput[ColumnName(DefinedColumn.CIndex)] = rowInput["col"];
                     }
                     tableOutput.Rows.Add(rowOutput);
                     // Accepting first makes the row Unchanged, because SetModified only works on
@@ -338,7 +338,7 @@ namespace Renvevio.Services
             string ColumnName(DefinedColumn e) => nameGenerator.GenerateNormalizedColumnName(e);
 
             // Only List and Matrix rows are marked for deletion; the master row never is.
-            Func<DataSheetEntity, bool> filter = e => e.Type == (int)DataSheetType.List || e.Type == (int)DataSheetType.Matrix;
+            Func<DataSheetEntity, bool> filter = e => e.Type == (int)DataSheetType.Detail || e.Type == (int)DataSheetType.Cross;
             foreach (var sheet in template.Where(filter))
             {
                 var tableInput = table.Invoke(sheet);
@@ -356,7 +356,7 @@ namespace Renvevio.Services
                 foreach (DataRow rowInput in tableDelete.Rows)
                 {
                     var row = tableOutput.NewRow();
-                    row[ColumnName(DefinedColumn.Primary)] = recordId;
+                    row[ColumnName(DefinedColumn.Id)] = recordId;
                     // The deleted row is identified by the record id plus the index sent by the
                     // client.
                     row[ColumnName(DefinedColumn.Index)] = Convert.ToInt32(rowInput["index"]);
@@ -382,13 +382,13 @@ namespace Renvevio.Services
         {
             // fixing corrosponding columns with the system predefined identifier   
             var nameGenerator = _nameGeneratorFactory.CreateObjectNameGenerator();
-            var recordIdentifier = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Primary);
+            var recordIdentifier = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id);
             var indexIdentifier = nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Index);
             foreach (var sheet in template)
             {
                 var tempTable = dataSet.Tables[sheet.TableName];
                 if (tempTable.IsNullOrEmpty()) { continue; }
-                var additional = sheet.Type == (int)DataSheetType.List || sheet.Type == (int)DataSheetType.Matrix;
+                var additional = sheet.Type == (int)DataSheetType.Detail || sheet.Type == (int)DataSheetType.Cross;
                 // The starting index is the stored maximum for this detail table, or -1 when there
                 // is no index table (add) or the sheet is the master. With a stored maximum of 4,
                 // new rows get 5, 6 and so on; in add mode the first row gets 0.
@@ -499,7 +499,7 @@ namespace Renvevio.Services
                     .Append(helper.DelimitIdentifier(nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Index)))
                     .Append(")")
                     .Append(" FROM ").Append(helper.DelimitIdentifier(sheet.TableName))
-                    .Append(" WHERE ").Append(helper.DelimitIdentifier(nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Primary)))
+                    .Append(" WHERE ").Append(helper.DelimitIdentifier(nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id)))
                     .Append(" = ").Append(helper.GenerateParameterName(paramPrimary))
                     .Append(" ) ")
                     .Append(" AS ").Append(helper.DelimitIdentifier(sheet.TableName));

@@ -12,6 +12,7 @@ namespace Renvevio.Services
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.Extensions.Logging;
     using Renvevio.DomainModels;
+    using Renvevio.DomainModels.Core;
     using Renvevio.Interfaces;
 
     internal sealed class LicenseHelper : ILicenseHelper
@@ -230,7 +231,7 @@ namespace Renvevio.Services
             return result;
         }
 
-        public (bool Success, string ErrorMessage) ValidateConnection(DbConnection dbConnection, DatabaseProviderType type)
+        public (bool result, string connection) ValidateConnection(DbConnection dbConnection, DatabaseProviderType type)
         {
             DatabaseLicense license = GetDatabaseLicense(type);
             if (license == null)

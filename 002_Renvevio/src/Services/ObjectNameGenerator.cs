@@ -50,7 +50,7 @@ namespace Renvevio.Services {
 				[(int)DataSheetType.System] = STableFormat,
 					[(int)DataSheetType.Memory] = MTableFormat,
 					[(int)DataSheetType.Compute] = CTableFormat,
-					[(int)DataSheetType.View] = VTableFormat,
+					[(int)DataSheetType.DataView] = VTableFormat,
 					[(int)DataSheetType.Api] = ATableFormat
 			});
 
@@ -60,7 +60,7 @@ namespace Renvevio.Services {
 				[(int)DataSheetType.System] = SColumnFormat,
 					[(int)DataSheetType.Memory] = MColumnFormat,
 					[(int)DataSheetType.Compute] = CColumnFormat,
-					[(int)DataSheetType.View] = VColumnFormat,
+					[(int)DataSheetType.DataView] = VColumnFormat,
 					[(int)DataSheetType.Api] = AColumnFormat
 			});
 
@@ -90,39 +90,39 @@ namespace Renvevio.Services {
 		/// </summary>
 		public IReadOnlyDictionary<int, string> NativeNames => LazyInitializer.EnsureInitialized(ref _nativeNames,
 			() => new Dictionary<int, string> {
-				[(int)DefinedColumn.Rid] = "@RID",
-					[(int)DefinedColumn.OID] = "@index",
-					[(int)DefinedColumn.RINDEX] = "@row",
-					[(int)DefinedColumn.CINDEX] = "@column",
-					[(int)DefinedColumn.FILLUSERID] = "@填报人ID",
-					[(int)DefinedColumn.FILLORGID] = "@填报人部门ID",
-					[(int)DefinedColumn.FILLDATE] = "@填报日期",
-					[(int)DefinedColumn.LASTMODUSER] = "@最后修改人ID",
-					[(int)DefinedColumn.LASTMODDATE] = "@最后修改时间",
-					[(int)DefinedColumn.ISINWF] = "@流程标识",
-					[(int)DefinedColumn.LOCKSTATE] = "@锁定标识",
-					[(int)DefinedColumn.REPORTSTATUS] = "@表单状态",
-					[(int)DefinedColumn.TAG] = "@错误标识",
-					[(int)DefinedColumn.WORKFLOWSTATUS] = "@流程描述"
+				[(int)DefinedColumn.Id] = "@RID",
+					[(int)DefinedColumn.Index] = "@index",
+					[(int)DefinedColumn.RIndex] = "@row",
+					[(int)DefinedColumn.CIndex] = "@column",
+					[(int)DefinedColumn.FillUid] = "@填报人ID",
+					[(int)DefinedColumn.FillOid] = "@填报人部门ID",
+					[(int)DefinedColumn.FiilDate] = "@填报日期",
+					[(int)DefinedColumn.ModUid] = "@最后修改人ID",
+					[(int)DefinedColumn.ModDate] = "@最后修改时间",
+					[(int)DefinedColumn.Workflow] = "@流程标识",
+					[(int)DefinedColumn.Lock] = "@锁定标识",
+					[(int)DefinedColumn.State] = "@表单状态",
+					[(int)DefinedColumn.Tag] = "@错误标识",
+					[(int)DefinedColumn.StringTag] = "@流程描述"
 			});
 
 		public IReadOnlyDictionary<int, string> NormalNames =>
 		LazyInitializer.EnsureInitialized(ref _normalNames,
 			() => new Dictionary<int, string> {
-				[(int)DefinedColumn.Rid] = "RID",
-					[(int)DefinedColumn.OID] = "OBYID",
-					[(int)DefinedColumn.RINDEX] = "RINDEX",
-					[(int)DefinedColumn.CINDEX] = "CINDEX",
-					[(int)DefinedColumn.FILLUSERID] = "FILLUSERID",
-					[(int)DefinedColumn.FILLORGID] = "FILLORGID",
-					[(int)DefinedColumn.FILLDATE] = "FILLDATE",
-					[(int)DefinedColumn.LASTMODUSER] = "LASTMODUSER",
-					[(int)DefinedColumn.LASTMODDATE] = "LASTMODDATE",
-					[(int)DefinedColumn.ISINWF] = "ISINWF",
-					[(int)DefinedColumn.LOCKSTATE] = "LOCKSTATE",
-					[(int)DefinedColumn.REPORTSTATUS] = "REPORTSTATUS",
-					[(int)DefinedColumn.TAG] = "TAG",
-					[(int)DefinedColumn.WORKFLOWSTATUS] = "WORKFLOWSTATUS"
+				[(int)DefinedColumn.Id] = "RID",
+					[(int)DefinedColumn.Index] = "OBYID",
+					[(int)DefinedColumn.RIndex] = "RINDEX",
+					[(int)DefinedColumn.CIndex] = "CINDEX",
+					[(int)DefinedColumn.FillUid] = "FILLUSERID",
+					[(int)DefinedColumn.FillOid] = "FILLORGID",
+					[(int)DefinedColumn.FiilDate] = "FILLDATE",
+					[(int)DefinedColumn.ModUid] = "LASTMODUSER",
+					[(int)DefinedColumn.ModDate] = "LASTMODDATE",
+					[(int)DefinedColumn.Workflow] = "ISINWF",
+					[(int)DefinedColumn.Lock] = "LOCKSTATE",
+					[(int)DefinedColumn.State] = "REPORTSTATUS",
+					[(int)DefinedColumn.Tag] = "TAG",
+					[(int)DefinedColumn.StringTag] = "WORKFLOWSTATUS"
 			});
 
 		/// <summary>

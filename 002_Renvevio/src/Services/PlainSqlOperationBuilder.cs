@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.Utilities;
 using System.Data;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
@@ -65,7 +64,7 @@ namespace Renvevio.Services
                         }
                         break;
                     // 数值类型需要设置精度和刻度信息
-                    case (int)DataFieldType.Number:
+                    case (int)DataFieldType.Numeric:
                         {
                             // A null or negative scale becomes 0. For example, Scale -2 with
                             // length 10 gives precision 10 and scale 0.
@@ -123,7 +122,7 @@ namespace Renvevio.Services
                             IsNullable = !field.PrimaryKey && field.NormalizedId != (int)DataFieldId.RID
                         });
                         break;
-                    case (int)DataFieldType.Bool:
+                    case (int)DataFieldType.Boolean:
                         columns.Add(new AddColumnOperation
                         {
                             Name = field.Column,
@@ -355,7 +354,7 @@ namespace Renvevio.Services
                                     });
                                 }
                                 break;
-                            case (int)DataFieldType.Number:
+                            case (int)DataFieldType.Numeric:
                                 {
                                     // 根据原始数据类型信息,生成新的数据类型
                                     int scale = Math.Max(0, field.Scale ?? 0); // 在有的数据库中小数位数不允许小于0 (PostgreSql=[0,31]; MSSLQ=[0,38])
@@ -426,7 +425,7 @@ namespace Renvevio.Services
                             });
                         }
                         break;
-                    case (int)DataFieldType.Number:
+                    case (int)DataFieldType.Numeric:
                         {
                             int scale = Math.Max(0, field.Scale ?? 0); // 在有的数据库中小数位数不允许小于0 (PostgreSql=[0,31]; MSSLQ=[0,38])
                             var mapping = decimalMapping.Clone(field.FieldLength, scale);

@@ -93,7 +93,7 @@ namespace Renvevio.Services
             // Falls back to a default policy when the stored setting is missing or of another
             // type.
             var strategy = (await _dbContextProvider.GetService<IConfigurationRepository>()
-                .GetSettingAsync(SystemSetting.AccountStrategy)) as AccountStrategy ?? new AccountStrategy();
+                .GetSettingAsync(SystemSetting.AccountSecurity)) as AccountStrategy ?? new AccountStrategy();
 
             project.Control["account.security"] = strategy;
 

@@ -666,7 +666,7 @@ namespace Renvevio.Services
         {
             var columns = new List<DefinedColumn>
             {
-                DefinedColumn.Rid, DefinedColumn.FillUid, DefinedColumn.FillOrg,
+                DefinedColumn.Id, DefinedColumn.FillUid, DefinedColumn.FillOid,
                 DefinedColumn.Workflow, DefinedColumn.State
             };
             // Only master rows that are in the requested ids, not locked, and within the user's
@@ -677,13 +677,13 @@ namespace Renvevio.Services
             var masterTable = context.SelectExpression.Tables.First();
             // Assumes the master sheet has RID, FillUid and FillOrg fields. A missing one leads to
             // a NullReferenceException.
-            var fieldProperty = sheet.Children.FirstOrDefault(e => e.NormalizedId == (int) DefinedColumn.Rid);
+            var fieldProperty = sheet.Children.FirstOrDefault(e => e.NormalizedId == (int) DefinedColumn.Id);
             var rid = new ExtSqlColumnExpression(fieldProperty.Id, fieldProperty.Column, masterTable,
                 fieldProperty.NormalizedId);
             fieldProperty = sheet.Children.FirstOrDefault(e => e.NormalizedId == (int) DefinedColumn.FillUid);
             var fillUid = new ExtSqlColumnExpression(fieldProperty.Id,
                 fieldProperty.Column, masterTable, fieldProperty.NormalizedId);
-            fieldProperty = sheet.Children.FirstOrDefault(e => e.NormalizedId == (int) DefinedColumn.FillOrg);
+            fieldProperty = sheet.Children.FirstOrDefault(e => e.NormalizedId == (int) DefinedColumn.FillOid);
             var fillOrg = new ExtSqlColumnExpression(fieldProperty.Id,
                 fieldProperty.Column, masterTable, fieldProperty.NormalizedId);
             var queryContext = new QuerySourceContext(masterTable, null, rid, fillUid, fillOrg, null, null);
@@ -875,7 +875,7 @@ namespace Renvevio.Services
                             var nameGenerator = _nameGeneratorFactory.CreateObjectNameGenerator();
                             var table = unionSelect.Tables.First();
                             var idColumn = new ExtSqlColumnExpression(0,
-                                nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Rid), table, 0);
+                                nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), table, 0);
                             unionSelect.AddToProjection(idColumn);
                             if (table is UnionExpression tableExpression)
                             {
@@ -891,7 +891,7 @@ namespace Renvevio.Services
                                 {
                                     var primary = unionExpression.Source1.Tables.First();
                                     var primeryId = new ExtSqlColumnExpression(0,
-                                        nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Rid), primary, 0);
+                                        nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), primary, 0);
                                     unionExpression.Source1.AddToProjection(primeryId);
                                     if (primary is UnionExpression superExpression)
                                     {
@@ -900,7 +900,7 @@ namespace Renvevio.Services
 
                                     var source = unionExpression.Source2.Tables.First();
                                     var sourceId = new ExtSqlColumnExpression(0,
-                                        nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Rid), source, 0);
+                                        nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), source, 0);
                                     unionExpression.Source2.AddToProjection(sourceId);
                                     return;
                                 }
@@ -909,7 +909,7 @@ namespace Renvevio.Services
                                 {
                                     var primary = selectExpression.Tables.First();
                                     var primeryId = new ExtSqlColumnExpression(0,
-                                        nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Rid), primary, 0);
+                                        nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), primary, 0);
                                     selectExpression.AddToProjection(primeryId);
                                 }
                             }
@@ -917,10 +917,10 @@ namespace Renvevio.Services
                             var mapping = _sqlExpressionBuilder.ExpressionFactory.FindMapping(typeof(bool));
                             var primaryTable = unionSelect.Tables.First();
                             var primaryKey = new ExtSqlColumnExpression(0,
-                                nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Rid), primaryTable, 0);
+                                nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), primaryTable, 0);
                             var secondaryTable = context.SelectExpression.Tables.First();
                             var secondaryKey = new ExtSqlColumnExpression(0,
-                                nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Rid), secondaryTable, 0);
+                                nameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id), secondaryTable, 0);
                             var equalExpression = _sqlExpressionBuilder.ExpressionFactory.MakeBinary(
                                 ExpressionType.Equal, secondaryKey, primaryKey, mapping);
                             context.SelectExpression.AddLeftJoin(unionSelect, equalExpression, null);
@@ -995,8 +995,8 @@ namespace Renvevio.Services
                     // Filler user, filler org and last modifier are matched as text with LikeAny,
                     // because they are searched by name rather than by stored id.
                     var isApprove = fieldProperty.NormalizedId == (int) DefinedColumn.FillUid ||
-                                    fieldProperty.NormalizedId == (int) DefinedColumn.FillOrg ||
-                                    fieldProperty.NormalizedId == (int) DefinedColumn.LastModifier;
+                                    fieldProperty.NormalizedId == (int) DefinedColumn.FillOid ||
+                                    fieldProperty.NormalizedId == (int) DefinedColumn.ModUid;
                     if (!typeMapping.ContainsKey(fieldProperty.Id))
                     {
                         var baseType = isApprove ? 1 : fieldProperty.BaseType;
@@ -1039,7 +1039,7 @@ namespace Renvevio.Services
                         {
                             static bool DataFieldPredicate(DataFieldEntity e)
                             {
-                                return e.NormalizedId == (int) DefinedColumn.Rid;
+                                return e.NormalizedId == (int) DefinedColumn.Id;
                             }
 
                             RelationalTypeMapping DataFieldMapping(DataFieldEntity e)
@@ -1303,17 +1303,17 @@ namespace Renvevio.Services
                     commandState = EntityState.Added;
                     // Inserts write the reserved columns for the sheet type alongside every user
                     // field.
-                    properties.Add(ReservedField[DefinedColumn.Rid]);
+                    properties.Add(ReservedField[DefinedColumn.Id]);
                     if (sheet.Type == DataSheetType.Master)
                     {
                         properties.Add(ReservedField[DefinedColumn.FillUid]);
-                        properties.Add(ReservedField[DefinedColumn.FillOrg]);
+                        properties.Add(ReservedField[DefinedColumn.FillOid]);
                         properties.Add(ReservedField[DefinedColumn.Workflow]);
-                        properties.Add(ReservedField[DefinedColumn.FillDate]);
+                        properties.Add(ReservedField[DefinedColumn.FiilDate]);
                         properties.Add(ReservedField[DefinedColumn.State]);
                         properties.Add(ReservedField[DefinedColumn.Tag]);
                     }
-                    else if (sheet.Type == DataSheetType.Slave)
+                    else if (sheet.Type == DataSheetType.Detail)
                     {
                         properties.Add(ReservedField[DefinedColumn.Index]);
                     }
@@ -1329,11 +1329,11 @@ namespace Renvevio.Services
                     break;
                 case DataRowState.Deleted:
                     commandState = EntityState.Deleted;
-                    properties.Add(ReservedField[DefinedColumn.Rid]);
+                    properties.Add(ReservedField[DefinedColumn.Id]);
                     // The negative ids are the reserved RID (-1) and Index (-2) fields. They form
                     // the WHERE key for update and delete.
                     condFields.Add(-1);
-                    if (sheet.Type == DataSheetType.Slave || sheet.Type == DataSheetType.Context)
+                    if (sheet.Type == DataSheetType.Detail || sheet.Type == DataSheetType.Context)
                     {
                         properties.Add(ReservedField[DefinedColumn.Index]);
                         condFields.Add(-2);
@@ -1342,14 +1342,14 @@ namespace Renvevio.Services
                     break;
                 case DataRowState.Modified:
                     commandState = EntityState.Modified;
-                    properties.Add(ReservedField[DefinedColumn.Rid]);
+                    properties.Add(ReservedField[DefinedColumn.Id]);
                     condFields.Add(-1);
                     if (sheet.Type == DataSheetType.Master)
                     {
-                        properties.Add(ReservedField[DefinedColumn.LastModifier]);
-                        properties.Add(ReservedField[DefinedColumn.LastModifyDate]);
+                        properties.Add(ReservedField[DefinedColumn.ModUid]);
+                        properties.Add(ReservedField[DefinedColumn.ModDate]);
                     }
-                    else if (sheet.Type == DataSheetType.Slave || sheet.Type == DataSheetType.Context)
+                    else if (sheet.Type == DataSheetType.Detail || sheet.Type == DataSheetType.Context)
                     {
                         properties.Add(ReservedField[DefinedColumn.Index]);
                         condFields.Add(-2);
@@ -1401,7 +1401,7 @@ namespace Renvevio.Services
             foreach (var i in Enumerable.Range(1, 15))
             {
                 var defined = (DefinedColumn) i;
-                if (defined == DefinedColumn.Attachment)
+                if (defined == DefinedColumn.ModOid)
                 {
                     continue;
                 }
@@ -1498,11 +1498,11 @@ namespace Renvevio.Services
 
             var reservedColumns = new[]
             {
-                DefinedColumn.Rid, DefinedColumn.FillUid, DefinedColumn.FillOrg,
-                DefinedColumn.FillDate, DefinedColumn.Workflow,
+                DefinedColumn.Id, DefinedColumn.FillUid, DefinedColumn.FillOid,
+                DefinedColumn.FiilDate, DefinedColumn.Workflow,
                 DefinedColumn.State, DefinedColumn.Tag
             };
-            var detailColumns = new[] {DefinedColumn.Rid, DefinedColumn.Index};
+            var detailColumns = new[] {DefinedColumn.Id, DefinedColumn.Index};
 
             foreach (var (key, value) in tableSource)
             {
@@ -1793,7 +1793,7 @@ namespace Renvevio.Services
             {
                 switch (key)
                 {
-                    case DefinedColumn.Rid:
+                    case DefinedColumn.Id:
                         row.DataRow[value] = source.Rid;
                         break;
                     case DefinedColumn.Index:
@@ -1802,10 +1802,10 @@ namespace Renvevio.Services
                     case DefinedColumn.FillUid:
                         row.DataRow[value] = source.FillUid;
                         break;
-                    case DefinedColumn.FillOrg:
+                    case DefinedColumn.FillOid:
                         row.DataRow[value] = source.FillOrg;
                         break;
-                    case DefinedColumn.FillDate:
+                    case DefinedColumn.FiilDate:
                         row.DataRow[value] = source.FillDate;
                         break;
                     case DefinedColumn.Workflow:
@@ -1835,13 +1835,13 @@ namespace Renvevio.Services
                 DataColumn column = null;
                 switch (defined)
                 {
-                    case DefinedColumn.Rid:
+                    case DefinedColumn.Id:
                     case DefinedColumn.Index:
                     case DefinedColumn.Depth:
                     case DefinedColumn.Seq:
                     case DefinedColumn.FillUid:
-                    case DefinedColumn.FillOrg:
-                    case DefinedColumn.LastModifier:
+                    case DefinedColumn.FillOid:
+                    case DefinedColumn.ModUid:
                     case DefinedColumn.State:
                     case DefinedColumn.Tag:
                         column = table.Columns.Add(ReservedField[defined].DataField.Column, typeof(int));
@@ -1849,8 +1849,8 @@ namespace Renvevio.Services
                     case DefinedColumn.Workflow:
                         column = table.Columns.Add(ReservedField[defined].DataField.Column, typeof(bool));
                         break;
-                    case DefinedColumn.FillDate:
-                    case DefinedColumn.LastModifyDate:
+                    case DefinedColumn.FiilDate:
+                    case DefinedColumn.ModDate:
                         column = table.Columns.Add(ReservedField[defined].DataField.Column, typeof(DateTime));
                         break;
                 }

@@ -7,8 +7,6 @@ namespace Renvevio.Migrations
     /// <summary>
     /// SqlServer 更新
     /// </summary>
-    [DbContext(typeof(SqlServerDbContext))]
-    [Migration("20190419075700_Update112")]
     public partial class Update112 : Migration
     {
         /// <summary>

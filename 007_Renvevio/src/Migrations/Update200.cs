@@ -8,5 +8,14 @@ namespace Renvevio.Migrations
     [Migration("20190727032203_Update200")]
     public partial class Update200 : Migration
     {
+        /// <summary>
+        /// The operations of this step are not in the sources, so it refuses to run rather than
+        /// record itself as applied without changing the schema.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            throw new System.NotSupportedException("The operations of migration Update200 are not available.");
+        }
+
     }
 }

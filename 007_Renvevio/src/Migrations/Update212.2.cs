@@ -5,8 +5,6 @@ using Renvevio.SqlServer;
 
 namespace Renvevio.Migrations
 {
-    [DbContext(typeof(SqlServerDbContext))]
-    [Migration("20190929062653_Update212")]
     public partial class Update212 : Migration 
     {
         /// <summary>

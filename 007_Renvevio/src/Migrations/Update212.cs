@@ -9,7 +9,7 @@ namespace Renvevio.Migrations
 {
     [DbContext(typeof(SqlServerDbContext))]
     [Migration("20190929062653_Update212")]
-    public class Update212 : Migration
+    public partial class Update212 : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

@@ -6,8 +6,6 @@ using Renvevio.SqlServer;
 
 namespace Renvevio.Migrations
 {
-    [DbContext(typeof(SqlServerDbContext))]
-    [Migration("20191008092522_Update221")]
     public partial class Update221 : Migration
     {
     }

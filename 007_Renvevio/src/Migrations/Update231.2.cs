@@ -1,12 +1,9 @@
-using Zennemex.Renvevio.Core;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Renvevio.SqlServer;
 
 namespace Renvevio.Migrations
 {
-    [DbContext(typeof(SqlServerDbContext))]
-    [Migration("20191130071658_Update231")]
     public partial class Update231 : Migration
     {
         /// <summary>

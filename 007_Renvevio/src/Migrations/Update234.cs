@@ -7,5 +7,15 @@ namespace Renvevio.Migrations
 {
     [DbContext(typeof(SqlServerDbContext))]
     [Migration("20191227065440_Update234")]
-    public partial class Update234 : Migration { }
+    public partial class Update234 : Migration
+    {
+        /// <summary>
+        /// The operations of this step are not in the sources, so it refuses to run rather than
+        /// record itself as applied without changing the schema.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            throw new System.NotSupportedException("The operations of migration Update234 are not available.");
+        }
+    }
 }

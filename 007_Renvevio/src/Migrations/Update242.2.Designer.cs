@@ -6,8 +6,6 @@ using Renvevio.SqlServer;
 
 namespace Renvevio.Migrations
 {
-    [DbContext(typeof(SqlServerDbContext))]
-    [Migration("20200613055430_Update242")]
     public partial class Update242 : Migration
     {
     }

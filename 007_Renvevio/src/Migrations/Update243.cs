@@ -4,8 +4,6 @@ using Renvevio.SqlServer;
 
 namespace Renvevio.Migrations
 {
-    [DbContext(typeof(SqlServerDbContext))]
-    [Migration("20200707064013_Update243")]
     public partial class Update243 : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -9,5 +9,14 @@ namespace Renvevio.Migrations
     [Migration("20200811065101_Update251")]
     public partial class Update251 : Migration
     {
+        /// <summary>
+        /// The operations of this step are not in the sources, so it refuses to run rather than
+        /// record itself as applied without changing the schema.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            throw new System.NotSupportedException("The operations of migration Update251 are not available.");
+        }
+
     }
 }

@@ -7,9 +7,7 @@ using Renvevio.SqlServer;
 
 namespace Renvevio.Migrations
 {
-    [DbContext(typeof(SqlServerDbContext))]
 
-    [Migration("20210108000000_Update321")]
     public partial class Update321 : Migration
     {
     }

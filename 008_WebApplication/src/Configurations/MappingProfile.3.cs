@@ -1,4 +1,3 @@
-using Zennemex.Renvevio.Metadata;
 using System;
 using Renvevio.Resources;
 using System.Collections.Generic;

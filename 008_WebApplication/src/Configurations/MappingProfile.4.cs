@@ -9,7 +9,7 @@ namespace WebApplication.Configurations
     /// <summary>
     /// Sets up the AutoMapper maps between stored entities, domain models and client resources.
     /// </summary>
-    public class MappingProfile : Profile
+    public partial class MappingProfile : Profile
     {
         public MappingProfile()
         {

@@ -1,5 +1,4 @@
 using AutoMapper;
-using Zennemex.Renvevio.Models;
 using WebApplication.Models;
 
 namespace WebApplication.Configurations

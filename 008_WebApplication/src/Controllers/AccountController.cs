@@ -81,6 +81,7 @@ namespace WebApplication.Controllers
             {
                 return BadRequest();
             }
+            login.ConvertPassword();
             await EnsureInitialized(login, connection);
       
             var method = "login";
@@ -232,7 +233,7 @@ namespace WebApplication.Controllers
             await EnsureInitialized(login, connection);
 
             // 获取通过接口服务查询获取的钉钉的对应的 边缘用户Id
-            var openId = await loginHandler.GetOpenIdAsync(login.Client, login.Code, EndPointType.DingTalk);
+            var openId = await loginHandler.GetOpenIdAsync(login.Client, login.Code, EndPointType.AppDingDing);
             var errorData = new JObject { { "open_id", openId } };
             if (string.IsNullOrEmpty(openId))
             {
@@ -309,7 +310,7 @@ namespace WebApplication.Controllers
             await EnsureInitialized(login, connection);
 
             // 获取通过接口服务查询获取的企业微信的对应的 边缘用户Id
-            var openId = await loginHandler.GetOpenIdAsync(login.Client, login.Code, EndPointType.WorkWeChat);
+            var openId = await loginHandler.GetOpenIdAsync(login.Client, login.Code, EndPointType.AppWorkWeiXin);
             var errorData = new JObject { { "open_id", openId } };
             if (string.IsNullOrEmpty(openId))
             {
@@ -386,7 +387,7 @@ namespace WebApplication.Controllers
             await EnsureInitialized(login, connection);
 
             // 获取微信的OpenId
-            var openId = await loginHandler.GetOpenIdAsync(login.Client, login.Code, EndPointType.WeChat);
+            var openId = await loginHandler.GetOpenIdAsync(login.Client, login.Code, EndPointType.AppWeiXin);
             var errorData = new JObject { { "open_id", openId } };
             if (string.IsNullOrEmpty(openId))
             {
@@ -604,7 +605,7 @@ namespace WebApplication.Controllers
         {
             if (string.IsNullOrEmpty(login.Solution) || string.IsNullOrEmpty(login.State))
             {
-                return BadRequest(_localizer.GetString(MessageId.Params));
+                return BadRequest(_localizer.GetString(MessageId.ParameterError));
             }
             await EnsureInitialized(login, connection);
 
@@ -615,7 +616,7 @@ namespace WebApplication.Controllers
             var authorization = await _repository.GetEntityAsync<CredentialEntity>(e => e.Hash == login.State && e.Type == authorization_code_type && e.ExpiredDate > now, tracking: true);
             if (authorization == null)
             {
-                return NotFound(_localizer.GetString(MessageId.FailedToGetUserOpenId));
+                return NotFound(_localizer.GetString(MessageId.LoginSchemeChallengeFailed));
             }
 
             // Remove the authorization
@@ -625,7 +626,7 @@ namespace WebApplication.Controllers
             var provder = await _repository.GetEntityAsync<LoginProviderEntity>(e => e.Id == id);
             if (provder == null)
             {
-                return BadRequest(_localizer.GetString(MessageId.Params));
+                return BadRequest(_localizer.GetString(MessageId.ParameterError));
             }
 
             // Find the Binding Item
@@ -633,7 +634,7 @@ namespace WebApplication.Controllers
             var bindingClaim = await _repository.GetEntityAsync<IdentityUserClaimEntity>(e => e.UserId == authorization.UserId && e.ClaimType == claimType);
             if (bindingClaim == null)
             {
-                return NotFound(_localizer.GetString(MessageId.NotFoundOpenIdBinding));
+                return NotFound(_localizer.GetString(MessageId.LoginBindingMissing));
             }
 
             var openId = bindingClaim.ClaimValue;
@@ -643,7 +644,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<UserEntity>(e => e.Id == authorization.UserId);
             if (entity == null)
             {
-                return Ok(DataResult.Error(_localizer.GetRawString(MessageId.NotFoundUser), json));
+                return Ok(DataResult.Error(_localizer.GetRawString(MessageId.LoginProviderUserClaimNotFound), json));
             }
             if (!entity.State)
             {
@@ -662,7 +663,7 @@ namespace WebApplication.Controllers
                     break;
                 default:
                     json["target"] = authorization.Target;
-                    return Ok(DataResult.Error(_localizer.GetRawString(MessageId.Params), json));
+                    return Ok(DataResult.Error(_localizer.GetRawString(MessageId.ParameterError), json));
             }
 
             var tokenRequest = CreateTokenRequest(entity, login);
@@ -745,7 +746,7 @@ namespace WebApplication.Controllers
             // Add Quit Log
             var log = new LogEntity()
             {
-                Operation = _localizer.GetString(CoreString.AccountExit),
+                Operation = _localizer.GetString(CoreString.OpUserLogout),
                 Description = (string)HttpContext.Request.Headers[HeaderNames.UserAgent]
             };
             await _repository.AddSystemLog(log);
@@ -855,7 +856,7 @@ namespace WebApplication.Controllers
 
                 var log = new LogEntity()
                 {
-                    Operation = _localizer.GetString(CoreString.AccountLogin)
+                    Operation = _localizer.GetString(CoreString.OpUserLogin)
                 };
                 await _repository.AddSystemLog(log, profile);
             }
@@ -911,13 +912,13 @@ namespace WebApplication.Controllers
             string name = null;
             switch (type)
             {
-                case EndPointType.WeChat:
+                case EndPointType.AppWeiXin:
                     name = "wechat_open_id";
                     break;
-                case EndPointType.WorkWeChat:
+                case EndPointType.AppWorkWeiXin:
                     name = "work_wechat_open_id";
                     break;
-                case EndPointType.DingTalk:
+                case EndPointType.AppDingDing:
                     name = "ding_talk_open_id";
                     break;
                 case EndPointType.Ldap:

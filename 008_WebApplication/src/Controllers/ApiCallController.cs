@@ -61,9 +61,9 @@ namespace WebApplication.Controllers
         {
             switch (Client)
             {
-                case "web": return (int)EndPointType.Web;
+                case "web": return (int)EndPointType.Application;
                 case "designer": return (int)EndPointType.Designer;
-                case "app": return (int)EndPointType.APP;
+                case "app": return (int)EndPointType.App;
                 default: return 0;
             }
         }
@@ -78,12 +78,12 @@ namespace WebApplication.Controllers
 
             switch (Client)
             {
-                case "web": return EndPointType.Web;
+                case "web": return EndPointType.Application;
                 case "designer": return EndPointType.Designer;
-                case "app": return EndPointType.APP;
+                case "app": return EndPointType.App;
                 // Unlike GetClientEndPoint, a null or unrecognized client falls back to Web
                 // instead of 0.
-                default: return EndPointType.Web;
+                default: return EndPointType.Application;
             }
         }
     }

@@ -1,11 +1,9 @@
 using AutoMapper;
 using Zennemex.Renvevio;
-using Zennemex.Renvevio.DomainModels;
-using Zennemex.Renvevio.Interceptors;
-using Zennemex.Renvevio.Interfaces;
-using Zennemex.Renvevio.Request;
-using Zennemex.Renvevio.Resources;
-using Zennemex.Renvevio.Serialization;
+using Renvevio.DomainModels;
+using Renvevio.Interfaces;
+using Renvevio.Request;
+using Renvevio.Resources;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -23,8 +21,8 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using WebApplication.Filters;
 using WebApplication.Models;
-using static Zennemex.Renvevio.Localization.MessageId;
-using AttributesLoggingEvents = Zennemex.Renvevio.Logging.LoggingEvents;
+using static Renvevio.Localization.MessageId;
+using AttributesLoggingEvents = Renvevio.Logging.LoggingEvents;
  
 namespace WebApplication.Controllers
 {
@@ -83,7 +81,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetApiEntityAsync(e => e.Id == long.Parse(id));
             if (entity is null || entity.Id < 0)
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
 
             var model = _mapper.Map<ApiServerResource>(entity);
@@ -104,7 +102,7 @@ namespace WebApplication.Controllers
             {
                 if (await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id != entity.Id && e.Name == entity.Name))
                 {
-                    return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.TokenType_ApiServer));
+                    return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.ApiServer));
                 }
             }
             entity.State = true;
@@ -114,14 +112,14 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Operation_Add, CoreString.TokenType_ApiServer),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.ApiServer),
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.AddServerError, CoreString.TokenType_ApiServer));
+                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.AddServerError, CoreString.ApiServer));
             }
             _logger.LogInformation("Api {id} {name} created by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
@@ -144,11 +142,11 @@ namespace WebApplication.Controllers
             entity.Id = long.Parse(id);
             if (!await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id == entity.Id))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
             if (await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id != entity.Id && e.Name == entity.Name))
             {
-                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.TokenType_ApiServer));
+                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.ApiServer));
             }
 
             await _repository.UpdateApiServerAsync(entity);
@@ -156,14 +154,14 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Operation_Update, CoreString.TokenType_ApiServer),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.ApiServer),
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.UpdateServerError, CoreString.TokenType_ApiServer));
+                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.UpdateServerError, CoreString.ApiServer));
             }
             _logger.LogInformation("Api {id} {name} updated by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
@@ -183,7 +181,7 @@ namespace WebApplication.Controllers
             var entity = (await _repository.GetApiEntityAsync(e => e.Id == long.Parse(id)));
             if (entity is null)
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
             if (await _repository.CheckConflictAsync<ApiCallEntity>(e => e.Owner == entity.Id && e.Type != 1))
             {
@@ -195,14 +193,14 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Operation_Delete, CoreString.TokenType_ApiServer),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.ApiServer),
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.DeleteServerError, CoreString.TokenType_ApiServer));
+                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.DeleteServerError, CoreString.ApiServer));
             }
             _logger.LogInformation("Api {id} {name} deleted by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
@@ -222,7 +220,7 @@ namespace WebApplication.Controllers
         {
             if (!await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id == long.Parse(id)))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
             request.Owner = long.Parse(id);
             var entities = await _repository.GetApiCallListAsync(request);
@@ -245,18 +243,18 @@ namespace WebApplication.Controllers
         {
             if (!await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id == long.Parse(id)))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
             // 检查是否存在api 调用
             if  (!await _repository.CheckConflictAsync<ApiCallEntity>(e => e.Id == long.Parse(callId)))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_Api));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiCall));
             }
 
             var entity = await _repository.GetApiCallEntityAsync(e => e.Id == long.Parse(callId) && e.Type != 1);
             if (entity is null || entity.Id < 0)
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_Api));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiCall));
             }
             var model = _mapper.Map<ApiCallResource>(entity);
             return Ok(model);
@@ -274,11 +272,11 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<ApiCallEntity>(resource);
             if (!await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id == long.Parse(id)))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
             if (await _repository.CheckConflictAsync<ApiCallEntity>(e => e.Name == resource.Name))
             {
-                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.TokenType_Api));
+                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.ApiCall));
             }
 
             entity.Owner = long.Parse(id);
@@ -288,14 +286,14 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Operation_Add, CoreString.TokenType_Api),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.ApiCall),
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.AddServerError, CoreString.TokenType_Api));
+                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.AddServerError, CoreString.ApiCall));
             }
             _logger.LogInformation("ApiCall {id} {name} created by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
@@ -317,17 +315,17 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<ApiCallEntity>(resource);
             if (!await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id == long.Parse(id)))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
             if (await _repository.CheckConflictAsync<ApiCallEntity>(e => e.Id != long.Parse(callId) && e.Name == resource.Name))
             {
-                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.TokenType_Api));
+                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.ApiCall));
             }
             var sheet = await _repository.GetApiCallFakeSheet(entity);
             if (sheet != null && await _repository.CheckConflictAsync<DataSheetEntity>(
                 e=>e.Id!=sheet.Id && e.Name == entity.Name))
             {
-                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.TokenType_DataSheet));
+                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.NameConflict, CoreString.Sheet));
             }
 
             entity.Id = long.Parse(callId);
@@ -339,14 +337,14 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Operation_Update, CoreString.TokenType_Api),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.ApiCall),
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.AddServerError, CoreString.TokenType_Api));
+                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.AddServerError, CoreString.ApiCall));
             }
 
             // 起动作业或删除作业
@@ -376,7 +374,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetApiCallEntityAsync(e => e.Id == long.Parse(callId));
             if (entity is null)
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_Api));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiCall));
             }
             var sheet = await _repository.GetApiCallFakeSheet(entity);
             if (sheet is not null)
@@ -394,14 +392,14 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Operation_Delete, CoreString.TokenType_Api),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.ApiCall),
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.DeleteServerError, CoreString.TokenType_Api));
+                return this.ServerError(_stringLocalizer.GetString(AttributesLoggingEvents.DeleteServerError, CoreString.ApiCall));
             }
             await _repository.DeleteApiCallTableAsync(sheet);
             _logger.LogInformation("ApiCall {id} {name} deleted by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
@@ -465,11 +463,11 @@ namespace WebApplication.Controllers
         {
             if (!await _repository.CheckConflictAsync<ApiServerEntity>(e => e.Id == long.Parse(id)))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_ApiServer));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiServer));
             }
             if (!await _repository.CheckConflictAsync<ApiCallEntity>(e => e.Id == long.Parse(callId)))
             {
-                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.TokenType_Api));
+                return NotFound(_stringLocalizer.GetString(AttributesLoggingEvents.NotExist, CoreString.ApiCall));
             }
 
             var entity = await _repository.GetApiCallEntityAsync(e => e.Id == long.Parse(callId));

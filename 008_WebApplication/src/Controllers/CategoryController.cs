@@ -103,7 +103,7 @@ namespace WebApplication.Controllers
 
             LogEntity log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OperationAdd, CoreString.Category),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Category),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -206,7 +206,7 @@ namespace WebApplication.Controllers
             //写入日志
             LogEntity log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OperationUpdate, CoreString.Category),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Category),
                 ObjectId = id,
                 ObjectName = entity.Name
             };
@@ -293,7 +293,7 @@ namespace WebApplication.Controllers
             //写入日志
             LogEntity log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OperationDelete, CoreString.Category),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Category),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };

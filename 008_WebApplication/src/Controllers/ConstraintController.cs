@@ -40,7 +40,7 @@ namespace WebApplication.Controllers
         {
             if (id <= 0) return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
-            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Constraint));
+            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
 
             var entity = await _repository.GetControlEntityAsync(id, false);
 
@@ -72,7 +72,7 @@ namespace WebApplication.Controllers
 
             if (controlResource.From > 0)
             {
-                if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == controlResource.From)) return NotFound(_stringLocalizer.GetString(LoggingEvents.FromNotExist, CoreString.Constraint));
+                if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == controlResource.From)) return NotFound(_stringLocalizer.GetString(LoggingEvents.FromNotExist, CoreString.Control));
                 entity = await _repository.GetControlEntityAsync(controlResource.From, false);
                 copy = true;
             }
@@ -82,7 +82,7 @@ namespace WebApplication.Controllers
                 entity.Id = 0;
             }
 
-            error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Constraint | CredentialType.Write);
+            error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (error != null) return Conflict(error);
 
             var copyFilter = default(System.Linq.Expressions.Expression<System.Func<ControlEntity, bool>>);
@@ -90,7 +90,7 @@ namespace WebApplication.Controllers
 
             if (entity.Id == 0 && await _repository.CheckConflictAsync<ControlEntity>(copyFilter))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Constraint));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Control));
             }
 
             if (!copy)
@@ -109,10 +109,10 @@ namespace WebApplication.Controllers
                 await _repository.CompressControlEntityAsync(entity);
             }
 
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.AddNew, CoreString.Constraint), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Control), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Constraint));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Control));
 
             var result = _mapper.Map<ControlResource>(entity);
 
@@ -125,21 +125,21 @@ namespace WebApplication.Controllers
         [HttpDelete("{id}")]
         public async Task<IActionResult> DeleteConstraint(int id)
         {
-            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Constraint));
+            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
 
             var entity = await _repository.GetControlEntityAsync(id, false);
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Constraint | CredentialType.Write);
+            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (error != null) return Conflict(error);
 
             await _repository.DeleteControl(entity);
 
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.Remove, CoreString.Constraint), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Control), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Constraint));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Control));
 
             _logger.LogInformation("Control {id} {name} delete by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
@@ -156,14 +156,14 @@ namespace WebApplication.Controllers
 
             var entity = _mapper.Map<ControlEntity>(controlResource);
 
-            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == entity.Id)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Constraint));
+            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == entity.Id)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
 
-            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Constraint | CredentialType.Write);
+            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (error != null) return Conflict(error);
 
             if (await _repository.CheckConflictAsync<ControlEntity>(e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name && e.ApplyTime <= 0))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Constraint));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Control));
             }
 
             error = await _repository.ParseControlEntityAsync(entity);
@@ -174,10 +174,10 @@ namespace WebApplication.Controllers
             await _repository.UpdateControl(entity);
             await _repository.CompressControlEntityAsync(entity);
 
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.Modify, CoreString.Constraint), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Control), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Constraint));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
 
             _logger.LogInformation("Control {id} {name} update by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
@@ -217,19 +217,19 @@ namespace WebApplication.Controllers
         [HttpPut("{id}/seq")]
         public async Task<IActionResult> UpdateConstraintSeq(int id, [FromBody] ControlUpdateResource request)
         {
-            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Constraint));
+            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
             request.Id = id;
             var entity = _mapper.Map<ControlEntity>(request);
 
-            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Constraint | CredentialType.Write);
+            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (error != null) return Conflict(error);
 
             await _repository.UpdateControlSeq(entity, e => e.Owner == entity.Owner && e.Id != entity.Id && e.ApplyTime <= 0);
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Constraint));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
 
             _logger.LogInformation("Control {id} {name} update Seq {seq} by {uid} {username} in {solution}", entity.Id, entity.Name, request.Seq, profile.Id, profile.Name, profile.Solution);
 
@@ -243,11 +243,11 @@ namespace WebApplication.Controllers
             if (patchdoc == null || !ModelState.IsValid) return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
             var entity = await _repository.GetControlEntityAsync(id, false);
-            if (entity == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Constraint));
+            if (entity == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Constraint | CredentialType.Write);
+            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (error != null) return Conflict(error);
 
             var originalOwner = entity.Owner;
@@ -259,21 +259,21 @@ namespace WebApplication.Controllers
 
             if (entity.Owner != originalOwner)
             {
-                error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Constraint | CredentialType.Write);
+                error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
                 if (error != null) return Conflict(error);
             }
 
             if (await _repository.CheckConflictAsync<ControlEntity>(e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name && e.ApplyTime <= 0))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Constraint));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Control));
             }
 
             await _repository.PatchControl(entity);
 
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.Modify, CoreString.Constraint), Description = $"state change to {entity.State}", ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Control), Description = $"state change to {entity.State}", ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Constraint));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
 
             return NoContent();
         }
@@ -288,7 +288,7 @@ namespace WebApplication.Controllers
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Constraint | CredentialType.Write);
+            var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (error != null) return Conflict(error);
 
             await _repository.PatchControlAsync(id, state);

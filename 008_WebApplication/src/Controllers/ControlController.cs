@@ -95,7 +95,7 @@ namespace WebApplication.Controllers
             }
 
             //凭证
-            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (report != null)
             {
                 return Conflict(report);
@@ -135,7 +135,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.Control),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Control),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -143,7 +143,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Control));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Control));
             }
 
             var controlResourceToReturn = _mapper.Map<ControlResource>(entity);
@@ -165,7 +165,7 @@ namespace WebApplication.Controllers
 
             //凭证
             var profile = ((UserPrincipal)HttpContext.User).Profile;
-            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (report != null)
             {
                 return Conflict(report);
@@ -175,7 +175,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Control),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Control),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -183,7 +183,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Control));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Control));
             }
 
             _logger.LogInformation("Control {id} {name} delete by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
@@ -208,7 +208,7 @@ namespace WebApplication.Controllers
             }
 
             //凭证
-            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (report != null)
             {
                 return Conflict(report);
@@ -241,7 +241,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Edit, CoreString.Control),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Control),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -249,7 +249,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
             }
 
             _logger.LogInformation("Control {id} {name} update by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
@@ -312,7 +312,7 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<ControlEntity>(request);
 
             //凭证
-            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (report != null)
             {
                 return Conflict(report);
@@ -322,7 +322,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
             }
 
             _logger.LogInformation("Control {id} {name} update Seq {seq} by {uid} {username} in {solution}", entity.Id, entity.Name, request.Seq, profile.Id, profile.Name, profile.Solution);
@@ -346,7 +346,7 @@ namespace WebApplication.Controllers
 
             //凭证
             var profile = ((UserPrincipal)HttpContext.User).Profile;
-            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (report != null)
             {
                 return Conflict(report);
@@ -366,7 +366,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Edit, CoreString.Control),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Control),
                 Description = $"state change to {entity.State}",
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
@@ -375,7 +375,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Control));
             }
 
             return NoContent();

@@ -72,7 +72,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Credential));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Credential));
             }
 
             return Ok(Id);

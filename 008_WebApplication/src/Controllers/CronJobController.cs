@@ -108,7 +108,7 @@ namespace WebApplication.Controllers
             await _repository.AddCronJobAsync(entity);
             LogEntity log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OpearateAdd, CoreString.CronJob),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.CronJob),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -153,7 +153,7 @@ namespace WebApplication.Controllers
             await _repository.DeleteCronJobAsync(entity);
             LogEntity log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OpearateDelete, CoreString.CronJob),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.CronJob),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -208,7 +208,7 @@ namespace WebApplication.Controllers
             await _repository.UpdateCronJobAsync(entity);
             LogEntity log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OpearateModify, CoreString.CronJob),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.CronJob),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -376,7 +376,7 @@ namespace WebApplication.Controllers
             // The audit entry for a purge has no object id or name, only the operation.
             LogEntity log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OpearateDelete, CoreString.Log)
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Log)
             };
             await _repository.AddSystemLog(log);
             if (await _repository.SaveAsync() <= 0)

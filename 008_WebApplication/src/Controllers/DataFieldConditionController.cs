@@ -51,7 +51,7 @@ namespace WebApplication.Controllers
 
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Condition));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataFieldCondition));
             }
 
             if (entity.AstFilter != null)
@@ -81,7 +81,7 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<DataFieldConditionEntity>(conditionResource);
             entity.Id = 0;
             entity.CreateDate = DateTime.Now;
-            var conflictMessage = await _credential.Validate(user.Id,entity.TemplateId, CredentialType.FullControl);
+            var conflictMessage = await _credential.Validate(user.Id,entity.TemplateId, CredentialType.Template);
             if (conflictMessage != null)
             {
                 return Conflict(conflictMessage);
@@ -90,7 +90,7 @@ namespace WebApplication.Controllers
 
             if (entity.Id == 0 && await _repository.CheckConflictAsync(predicate))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Condition));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.DataFieldCondition));
             }
             
             conflictMessage = await _repository.ParseEntityAsync(entity);
@@ -100,7 +100,7 @@ namespace WebApplication.Controllers
             await _repository.CompressEntityAsync(entity);
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Create, CoreString.Condition),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.DataFieldCondition),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -108,7 +108,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Condition));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.DataFieldCondition));
             }
 
             var result = _mapper.Map<DataFieldConditionResource>(entity);
@@ -127,11 +127,11 @@ namespace WebApplication.Controllers
             Expression<Func<DataFieldConditionEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Condition));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataFieldCondition));
             }
             var entity = await _repository.GetFieldCondition(id);
             var user = ((UserPrincipal) HttpContext.User).Profile;
-            var conflictMessage = await _credential.Validate(user.Id,entity.TemplateId, CredentialType.FullControl);
+            var conflictMessage = await _credential.Validate(user.Id,entity.TemplateId, CredentialType.Template);
             if (conflictMessage != null)
             {
                 return Conflict(conflictMessage);
@@ -139,7 +139,7 @@ namespace WebApplication.Controllers
             await _repository.DeleteFieldCondition(entity);
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Condition),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.DataFieldCondition),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -147,7 +147,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Condition));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.DataFieldCondition));
             }
             _logger.LogInformation("field condition {id} {name} delete by {uid} {username} in {solution}", entity.Id,entity.Name,user.Id,user.Name,user.Solution);
             return NoContent();
@@ -165,15 +165,15 @@ namespace WebApplication.Controllers
             Expression<Func<DataFieldConditionEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Condition));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataFieldCondition));
             }
             var user = ((UserPrincipal) HttpContext.User).Profile;
             var stored = await _repository.GetFieldCondition(id);
             if (stored == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Condition));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataFieldCondition));
             }
-            var conflictMessage = await _credential.Validate(user.Id, stored.TemplateId, CredentialType.FullControl);
+            var conflictMessage = await _credential.Validate(user.Id, stored.TemplateId, CredentialType.Template);
             if (conflictMessage != null)
             {
                 return Conflict(conflictMessage);
@@ -182,7 +182,7 @@ namespace WebApplication.Controllers
             entity.Id = id;
             if (entity.TemplateId != stored.TemplateId)
             {
-                conflictMessage = await _credential.Validate(user.Id, entity.TemplateId, CredentialType.FullControl);
+                conflictMessage = await _credential.Validate(user.Id, entity.TemplateId, CredentialType.Template);
                 if (conflictMessage != null)
                 {
                     return Conflict(conflictMessage);
@@ -191,7 +191,7 @@ namespace WebApplication.Controllers
             predicate = e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(predicate))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Condition));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.DataFieldCondition));
             }
 
             conflictMessage = await _repository.ParseEntityAsync(entity);
@@ -202,7 +202,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Condition),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.DataFieldCondition),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -210,7 +210,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Condition));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.DataFieldCondition));
             }
             _logger.LogInformation("field condition {id} {name} update by {uid} {username} in {solution}", entity.Id,entity.Name,user.Id,user.Name,user.Solution);
 
@@ -244,13 +244,13 @@ namespace WebApplication.Controllers
             Expression<Func<DataFieldConditionEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Condition));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataFieldCondition));
             }
 
             var user = ((UserPrincipal)HttpContext.User).Profile;
             request.Id = id;
             var entity = _mapper.Map<DataFieldConditionEntity>(request);
-            var conflictMessage = await _credential.Validate(user.Id, entity.Owner, CredentialType.FullControl);
+            var conflictMessage = await _credential.Validate(user.Id, entity.Owner, CredentialType.Template);
             if (conflictMessage != null)
             {
                 return Conflict(conflictMessage);
@@ -260,7 +260,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Condition),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.DataFieldCondition),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -268,7 +268,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Condition));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.DataFieldCondition));
             }
             _logger.LogInformation("field condition {id} {name} update Seq {seq} by {uid} {username} in {solution}", entity.Id, entity.Name, request.Seq, user.Id, user.Name, user.Solution);
 

@@ -138,7 +138,7 @@ namespace WebApplication.Controllers
         {
             var fieldSpec = await _repository.GetFieldSpecificationAsync(e => e.Id == id && e.SpecId == specId && e.SpecType == specType);
             if (fieldSpec == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.FieldDataSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateFieldDataSpec));
 
             // A stored AST filter is decompressed first and then reversed back to editable text,
             // and the order matters because the reverse step reads the decompressed AST; specs
@@ -242,7 +242,7 @@ namespace WebApplication.Controllers
             if (await _repository.SaveAsync() <= 0)
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.FieldDataSpecHaveChanged));
 
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.UPDATE, CoreString.FieldDataSpec), 
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.TemplateFieldDataSpec), 
                     ObjectId = id };
 
             // The log is saved in a second call, so it is written only after the spec save has
@@ -277,7 +277,7 @@ namespace WebApplication.Controllers
 
             await _repository.DeleteFieldSpecificationAsync(id, predicate);
 
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.CLEAR, CoreString.FieldDataSpec), 
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.TemplateFieldDataSpec), 
                         ObjectId = id };
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
@@ -338,7 +338,7 @@ namespace WebApplication.Controllers
             if (await _repository.SaveAsync() <= 0)
                 return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Field));
 
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.UPDATE, CoreString.Field), 
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Field), 
                         ObjectId = id };
             await _repository.AddSystemLog(log);
             await _repository.SaveAsync();

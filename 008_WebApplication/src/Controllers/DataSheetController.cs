@@ -78,7 +78,7 @@ namespace WebApplication.Controllers
 
             if (!check)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.EN_ENTITYNAME_DATASHEET));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Sheet));
             }
             var fields = await _templateRepository.GetSheetFields(id);
             var fieldsView = _mapper.Map<IList<ShortDataFieldResource>>(fields);
@@ -107,7 +107,7 @@ namespace WebApplication.Controllers
 
             if (!checkTemplate)
             {
-                var response = _stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.EN_ENTITYNAME_TEMPLATE);
+                var response = _stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Template);
                 return NotFound(response);
             }
             if (id != 0)
@@ -116,7 +116,7 @@ namespace WebApplication.Controllers
 
                 if (!checkSheet)
                 {
-                    var response = _stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.EN_ENTITYNAME_DATASHEET);
+                    var response = _stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Sheet);
                     return NotFound(response);
                 }
             }
@@ -127,14 +127,14 @@ namespace WebApplication.Controllers
 
                 if (checkSheet)
                 {
-                    var response = _stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.EN_ENTITYNAME_DATASHEET);
+                    var response = _stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Sheet);
                     return Conflict(response);
                 }
             }
             var uid = ((UserPrincipal)HttpContext.User).Profile.Id;
             // A non-null result means the template's design credential cannot be granted to this
             // user. That result is returned as the conflict body.
-            var credential = await _credential.Validate(uid, updateResource.Owner, CredentialType.TemplateDesign, TimeSpan.Zero);
+            var credential = await _credential.Validate(uid, updateResource.Owner, CredentialType.Template, TimeSpan.Zero);
 
             if (credential != null)
             {
@@ -198,7 +198,7 @@ namespace WebApplication.Controllers
             // Zero affected rows counts as a failed save, not as a no-op.
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.EN_ENTITYNAME_DATASHEET));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Sheet));
             }
             // Only children whose NormalizedId is 0 are kept for the response.
             sheetEntity.Children = new List<DataFieldEntity>(sheetEntity.Children.Where(e => e.NormalizedId == 0));
@@ -216,7 +216,7 @@ namespace WebApplication.Controllers
 
             if (sheet == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.EN_ENTITYNAME_DATASHEET));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Sheet));
             }
             var reference = await _repository.CheckSheetReference(sheet);
 

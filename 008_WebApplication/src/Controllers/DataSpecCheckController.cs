@@ -89,7 +89,7 @@ namespace WebApplication.Controllers
             // check conflict
             Expression<Func<DataSpecCheckEntity, bool>> expresssion = e => e.Id != entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(expresssion))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.CheckSpec));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Check));
 
             // SourceType 1 means the values come from a query, which must parse and pass the
             // command check before anything is written.
@@ -115,7 +115,7 @@ namespace WebApplication.Controllers
             // append system log
             LogEntity log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.CheckSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Check),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -126,7 +126,7 @@ namespace WebApplication.Controllers
             // A save that reports zero affected rows is treated as failure.
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.CheckSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Check));
             }
 
             var returnDataSpecCheck = _mapper.Map<DataSpecCheckResource>(entity);
@@ -159,14 +159,14 @@ namespace WebApplication.Controllers
             // append system log
             LogEntity log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.CheckSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Check),
                 ObjectName = String.Join(',', list)
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.CheckSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Check));
             }
 
             return this.Ok();
@@ -185,7 +185,7 @@ namespace WebApplication.Controllers
 
             var entity = await _repository.GetCheckEntityAsync(id, displayNodes, true);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.CheckSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Check));
             // Query-sourced rules are decompressed and translated back into their editable form;
             // node-sourced rules only need output formatting.
             if (entity.AstQuery != null)
@@ -214,7 +214,7 @@ namespace WebApplication.Controllers
             // Nodes are loaded with the entity so the delete can act on them.
             var dataSpec = await _repository.GetCheckEntityAsync(id, true, false);
             if (dataSpec == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.CheckSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Check));
 
             var user = ((UserPrincipal)HttpContext.User).Profile;
 
@@ -227,7 +227,7 @@ namespace WebApplication.Controllers
             // append system log
             LogEntity log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.CheckSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Check),
                 ObjectId = dataSpec.Id,
                 ObjectName = dataSpec.Name
             };
@@ -235,7 +235,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.CheckSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Check));
             }
 
             return this.Ok();
@@ -259,7 +259,7 @@ namespace WebApplication.Controllers
             // check conflict
             Expression<Func<DataSpecCheckEntity, bool>> expresssion = e => e.Id != entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(expresssion))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.CheckSpec));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Check));
 
             bool useAst = entity.SourceType == 1;
             // When the rule takes its values from nodes, the query-related table and field
@@ -292,7 +292,7 @@ namespace WebApplication.Controllers
             // append system log
             LogEntity log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.CheckSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Check),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -300,7 +300,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.CheckSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Check));
             }
 
 
@@ -312,7 +312,7 @@ namespace WebApplication.Controllers
         {
             var entity = await _repository.GetCheckEntityAsync(id, false, false);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.CheckSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Check));
 
             // Only entities carrying a compressed query are decompressed; node-sourced rules have
             // no query to restore. The second argument differs from the one used by GetCheckAsync.

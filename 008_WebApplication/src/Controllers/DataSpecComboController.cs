@@ -85,7 +85,7 @@ namespace WebApplication.Controllers {
 
             // conflict
             if (await _repository.CheckConflictAsync<DataSpecComboEntity> (e => e.Id != entity.Id && e.Name == entity.Name)) {
-                return Conflict (_stringLocalizer.GetString (LoggingEvents.NameConflict, CoreString.DataSpecCombo));
+                return Conflict (_stringLocalizer.GetString (LoggingEvents.NameConflict, CoreString.Combo));
             }
 
             // validate
@@ -107,7 +107,7 @@ namespace WebApplication.Controllers {
 
             // log
             var log = new LogEntity {
-                Operation = _stringLocalizer.GetString (CoreString.OperationAdd, CoreString.DataSpecCombo),
+                Operation = _stringLocalizer.GetString (CoreString.OpObjectCreate, CoreString.Combo),
                     ObjectId = entity.Id,
                     ObjectName = entity.Name,
             };
@@ -115,7 +115,7 @@ namespace WebApplication.Controllers {
 
             // save
             if (await _repository.SaveAsync () <= 0) {
-                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.AddServerError, CoreString.DataSpecCombo));
+                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.AddServerError, CoreString.Combo));
             }
             var targetResource = _mapper.Map<DataSpecComboResource> (entity);
             // The route name must match the Name on GetComboAsync, or the Location header cannot
@@ -150,13 +150,13 @@ namespace WebApplication.Controllers {
             // log
             var principal = ((UserPrincipal) HttpContext.User).Profile;
             var log = new LogEntity {
-                Operation = _stringLocalizer.GetString (CoreString.OperationDel, CoreString.DataSpecCombo),
+                Operation = _stringLocalizer.GetString (CoreString.OpObjectDelete, CoreString.Combo),
                     ObjectName = string.Join (',', list),
             };
             await _repository.AddSystemLog (log);
 
             if (await _repository.SaveAsync () <= 0) {
-                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.DeleteServerError, CoreString.DataSpecCombo));
+                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.DeleteServerError, CoreString.Combo));
             }
             return Ok ();
         }
@@ -176,7 +176,7 @@ namespace WebApplication.Controllers {
             var detail = fields == null ? true : fields.Contains ("combonode");
             var entity = await _repository.GetComboEntityAsync (id, detail, true);
             if (entity == null) {
-                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.DataSpecCombo));
+                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.Combo));
             }
             // Query-based specs are decompressed and then turned back into editable form, while
             // the rest only need output formatting.
@@ -204,7 +204,7 @@ namespace WebApplication.Controllers {
             // rather than a conflict.
             var entity = await _repository.GetComboEntityAsync (id, true, false);
             if (entity == null) {
-                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.DataSpecCombo));
+                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.Combo));
             }
             var principal = ((UserPrincipal) HttpContext.User).Profile;
 
@@ -217,14 +217,14 @@ namespace WebApplication.Controllers {
 
             // log
             var log = new LogEntity {
-                Operation = _stringLocalizer.GetString (CoreString.OperationDel, CoreString.DataSpecCombo),
+                Operation = _stringLocalizer.GetString (CoreString.OpObjectDelete, CoreString.Combo),
                     ObjectId = entity.Id,
                     ObjectName = entity.Name,
             };
             await _repository.AddSystemLog (log);
 
             if (await _repository.SaveAsync () <= 0) {
-                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.DeleteServerError, CoreString.DataSpecCombo));
+                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.DeleteServerError, CoreString.Combo));
             }
             return Ok ();
         }
@@ -248,7 +248,7 @@ namespace WebApplication.Controllers {
 
             // conflict
             if (await _repository.CheckConflictAsync<DataSpecComboEntity> (e => e.Id != entity.Id && e.Name == entity.Name)) {
-                return Conflict (_stringLocalizer.GetString (LoggingEvents.NameConflict, CoreString.DataSpecCombo));
+                return Conflict (_stringLocalizer.GetString (LoggingEvents.NameConflict, CoreString.Combo));
             }
 
             // validate
@@ -266,14 +266,14 @@ namespace WebApplication.Controllers {
 
             // log
             var log = new LogEntity {
-                Operation = _stringLocalizer.GetString (CoreString.OperationUpdate, CoreString.Record),
+                Operation = _stringLocalizer.GetString (CoreString.OpObjectUpdate, CoreString.Combo),
                     ObjectId = entity.Id,
                     ObjectName = entity.Name,
             };
             await _repository.AddSystemLog (log);
 
             if (await _repository.SaveAsync () <= 0) {
-                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.UpdateServerError, CoreString.DataSpecCombo));
+                return this.ServerError (_stringLocalizer.GetString (LoggingEvents.UpdateServerError, CoreString.Combo));
             }
 
             return Ok ();
@@ -294,7 +294,7 @@ namespace WebApplication.Controllers {
             num = Math.Max (1, Math.Min (num, 100));
             var entity = await _repository.GetComboEntityAsync (id, false, false);
             if (entity == null) {
-                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.DataSpecCombo));
+                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.Combo));
             }
             var principal = ((UserPrincipal) HttpContext.User).Profile;
             if (entity.AstQuery != null) {
@@ -340,7 +340,7 @@ namespace WebApplication.Controllers {
             // below.
             var entity = await _repository.GetComboEntityAsync (id, false, false);
             if (entity == null) {
-                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.DataSpecCombo));
+                return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.Combo));
             }
             if (entity.AstQuery != null) {
                 await _repository.DecompressEntityAsync (entity, 1);

@@ -107,7 +107,7 @@ namespace WebApplication.Controllers
             await _repository.AddEntityAsync(entity);
             await _repository.CompressEntityAsync(entity);
             var log = new LogEntity {
-                Operation = _localizer.GetString(CoreString.Create, CoreString.DataSpec),
+                Operation = _localizer.GetString(CoreString.OpObjectCreate, CoreString.DataSpec),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -146,7 +146,7 @@ namespace WebApplication.Controllers
             await _repository.DeleteSpecList(list);
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity {
-                Operation = _localizer.GetString(CoreString.Delete, CoreString.DataSpec),
+                Operation = _localizer.GetString(CoreString.OpObjectDelete, CoreString.DataSpec),
                 ObjectName = String.Join(',', list),
             };
             await _repository.AddSystemLog(log);
@@ -174,7 +174,7 @@ namespace WebApplication.Controllers
             await _repository.DeleteEntityAsync(entity);
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity {
-                Operation = _localizer.GetString(CoreString.Delete, CoreString.DataSpec),
+                Operation = _localizer.GetString(CoreString.OpObjectDelete, CoreString.DataSpec),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -236,7 +236,7 @@ namespace WebApplication.Controllers
             await _repository.UpdateEntityAsync(entity);
             await _repository.CompressEntityAsync(entity);
             var log = new LogEntity {
-                Operation = _localizer.GetString(CoreString.Update, CoreString.DataSpec),
+                Operation = _localizer.GetString(CoreString.OpObjectUpdate, CoreString.DataSpec),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };

@@ -96,14 +96,14 @@ namespace WebApplication.Controllers
             // patch.
             System.Linq.Expressions.Expression<System.Func<DataSpecSerialEntity, bool>> expression = e => e.Id!=entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(expression))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.SerialSpec));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Serial));
 
             await _repository.AddDataSpecSerial(entity);
 
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.AddObject, CoreString.SerialSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Serial),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -112,7 +112,7 @@ namespace WebApplication.Controllers
             // Adding the rule and writing the log entry are both saved by this one call, so
             // neither is committed when it reports zero rows and the client gets a server error.
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.SerialSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Serial));
 
             resource = _mapper.Map<DataSpecSerialResource>(entity);
             // Returns 201 with a Location header built from the route named "GetSerialAsync", so
@@ -150,13 +150,13 @@ namespace WebApplication.Controllers
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.DeleteObject, CoreString.SerialSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Serial),
                 ObjectName = string.Join(',', list)
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.SerialSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Serial));
 
             return NoContent();
         }
@@ -173,7 +173,7 @@ namespace WebApplication.Controllers
         {
             var entity = await _repository.GetSerialEntityAsync(id);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.SerialSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Serial));
 
             // The reference check runs before the delete so that a rule still used by a table
             // field cannot be removed.
@@ -186,14 +186,14 @@ namespace WebApplication.Controllers
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.DeleteObject, CoreString.SerialSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Serial),
                 ObjectId=entity.Id,
                 ObjectName=entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.SerialSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Serial));
             // Unlike the batch delete, which answers 204, this answers 200 with no body.
             return Ok();
         }
@@ -208,7 +208,7 @@ namespace WebApplication.Controllers
         {
             var specEntity = await _repository.GetSerialEntityAsync(id);
             if (specEntity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.SerialSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Serial));
 
             var resource = _mapper.Map<DataSpecSerialResource>(specEntity);
             return Ok(resource);
@@ -229,7 +229,7 @@ namespace WebApplication.Controllers
 
             var entity = await _repository.GetSerialEntityAsync(id);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.SerialSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Serial));
 
             var resource = _mapper.Map<DataSpecSerialResource>(entity);
             // The patch is applied to a resource mapped from the stored entity and then mapped
@@ -242,11 +242,11 @@ namespace WebApplication.Controllers
             // name another rule already uses is rejected with 409.
             System.Linq.Expressions.Expression<System.Func<DataSpecSerialEntity, bool>> expression = e => e.Id!=entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(expression))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.SerialSpec));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Serial));
             await _repository.PatchSerial(entity);
             // This path writes no system log, unlike create, update, reset and delete.
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.SerialSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Serial));
 
             return NoContent();
         }
@@ -274,21 +274,21 @@ namespace WebApplication.Controllers
             entity.Type = (int)DataSpecification.Serial;
             System.Linq.Expressions.Expression<System.Func<DataSpecSerialEntity, bool>> expression = e => e.Id!=entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(expression))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.SerialSpec));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Serial));
 
             await _repository.UpdateSerial(entity);
 
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.ModifyObject, CoreString.SerialSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Serial),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.SerialSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Serial));
 
             // Runs only after the save has succeeded, so the cycle cleanup never happens for an
             // update that was not stored. It is awaited after SaveAsync, so whatever it changes is
@@ -309,14 +309,14 @@ namespace WebApplication.Controllers
         {
             var entity = await _repository.GetSerialEntityAsync(id);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.SerialSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Serial));
 
             await _repository.ResetSpecSerial(entity);
 
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.ResetObject, CoreString.SerialSpec),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectReSet, CoreString.Serial),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -339,7 +339,7 @@ namespace WebApplication.Controllers
         {
             var entity = await _repository.GetSerialEntityAsync(id);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.SerialSpec));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Serial));
 
             // The state and record count are set here whatever the query string held, so a caller
             // cannot choose them. The recordId read from the query is echoed back with the
@@ -351,7 +351,7 @@ namespace WebApplication.Controllers
             // A null list from the repository is the only failure signal here and is reported as a
             // server error. An empty list is still returned as 200.
             if (list == null)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.SerialSpec));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Serial));
 
             return Ok(new {recordId=request.RecordId,serialNumbers=list }); 
             

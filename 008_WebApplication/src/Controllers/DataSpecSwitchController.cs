@@ -105,18 +105,18 @@ namespace WebApplication.Controllers
             // and nothing is written.
             if (await _repository.CheckConflictAsync<DataSpecSwitchEntity>(e => e.Id != entity.Id && e.Name == entity.Name))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.DataSpecSwitchEntity));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Switch));
             }
             await _repository.AddSwitchEntityAsync(entity);
 
             // The audit entry is queued before SaveAsync, so the entity and its log row are
             // committed in the same save.
-            await _repository.AddSystemLog(new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OperationAdd, CoreString.DataSpecSwitchEntity), ObjectId = entity.Id, ObjectName = entity.Name });
+            await _repository.AddSystemLog(new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Switch), ObjectId = entity.Id, ObjectName = entity.Name });
             // A save result of zero or less means no rows were written, and the request is
             // reported as a server error.
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.DataSpecSwitchEntity));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Switch));
             }
             // The response is mapped back from the entity so it carries the server-set Type and
             // creator fields, not the raw request body.
@@ -159,12 +159,12 @@ namespace WebApplication.Controllers
             // "3,7".
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OperationDelete, CoreString.DataSpecSwitchEntity),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Switch),
                 ObjectName = string.Join(',', list)
             });
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.DataSpecSwitchEntity));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Switch));
             }
             return Ok();
         }
@@ -181,7 +181,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetSwitchEntityAsync(e => e.Id == id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataSpecSwitchEntity));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Switch));
             }
             var resource = _mapper.Map<DataSpecSwitchResource>(entity);
             return Ok(resource);
@@ -198,7 +198,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetSwitchEntityAsync(e => e.Id == id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataSpecSwitchEntity));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Switch));
             }
             var userProfile = ((Models.UserPrincipal)HttpContext.User).Profile;
             // The single id is wrapped in a list to reuse the batch reference check, so single and
@@ -210,10 +210,10 @@ namespace WebApplication.Controllers
             }
             // Deletion happens only after both the existence check and the reference check pass.
             await _repository.DeleteSwitchEntityAsync(entity);
-            await _repository.AddSystemLog(new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OperationDelete, CoreString.DataSpecSwitchEntity), ObjectId = entity.Id, ObjectName = entity.Name });
+            await _repository.AddSystemLog(new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Switch), ObjectId = entity.Id, ObjectName = entity.Name });
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.DataSpecSwitchEntity));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Switch));
             }
             return Ok();
         }
@@ -242,15 +242,15 @@ namespace WebApplication.Controllers
             // name is not a conflict. Taking another entity's name is.
             if (await _repository.CheckConflictAsync<DataSpecSwitchEntity>(e => e.Id != entity.Id && e.Name == entity.Name))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.DataSpecSwitchEntity));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Switch));
             }
             await _repository.UpdateSwitchEntityAsync(entity);
             // As in Create, the log is queued before the single SaveAsync so the update and its
             // audit entry are committed together.
-            await _repository.AddSystemLog(new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OperationUpdate, CoreString.DataSpecSwitchEntity), ObjectId = entity.Id, ObjectName = entity.Name });
+            await _repository.AddSystemLog(new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Switch), ObjectId = entity.Id, ObjectName = entity.Name });
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.DataSpecSwitchEntity));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Switch));
             }
             return Ok();
         }

@@ -88,7 +88,7 @@ namespace WebApplication.Controllers
             // have non-zero ids.
             if (await _repository.CheckConflictAsync<DataSpecTreeEntity>(e =>
                 e.Id != entity.Id && e.Name == entity.Name))
-                return Conflict(_stringLocalizer.GetString(Logging.LoggingEvents.NameConflict, CoreString.Specification));
+                return Conflict(_stringLocalizer.GetString(Logging.LoggingEvents.NameConflict, CoreString.DataSpec));
 
             // The entity must parse before its command is checked against the user's profile; each
             // step returns an empty string on success and a message on failure.
@@ -105,7 +105,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.Specification),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.DataSpec),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -116,7 +116,7 @@ namespace WebApplication.Controllers
             // Zero affected rows counts as a failure, even though the add and the log were already
             // queued.
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.AddServerError, CoreString.Specification));
+                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.AddServerError, CoreString.DataSpec));
 
             resource = _mapper.Map<DataSpecTreeResource>(entity);
             // The Location header points at GetTreeAsync by route name; renaming that route breaks
@@ -149,13 +149,13 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Specification),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.DataSpec),
                 ObjectName = string.Join(',', list),
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.DeleteServerError, CoreString.Specification));
+                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.DeleteServerError, CoreString.DataSpec));
 
             return Ok();
         }
@@ -168,7 +168,7 @@ namespace WebApplication.Controllers
             // this form.
             var entity = await _repository.GetTreeEntityAsync(id, true);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(Logging.LoggingEvents.NotExist, CoreString.Specification));
+                return NotFound(_stringLocalizer.GetString(Logging.LoggingEvents.NotExist, CoreString.DataSpec));
 
             var reference =
                 await _repository.CheckDataSpecReferenceAsync(new List<int> {id}, DataSpecification.Tree);
@@ -183,14 +183,14 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Specification),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.DataSpec),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.DeleteServerError, CoreString.Specification));
+                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.DeleteServerError, CoreString.DataSpec));
 
             return Ok();
         }
@@ -201,7 +201,7 @@ namespace WebApplication.Controllers
         {
             var entity = await _repository.GetTreeEntityAsync(id, false);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(Logging.LoggingEvents.NotExist, CoreString.Specification));
+                return NotFound(_stringLocalizer.GetString(Logging.LoggingEvents.NotExist, CoreString.DataSpec));
 
             // Specifications saved with a query are stored compressed and must be decompressed
             // before they are translated back into editable form; ones without a query only need
@@ -232,7 +232,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.CheckConflictAsync<DataSpecTreeEntity>(e =>
                 e.Id != entity.Id && e.Name == entity.Name))
-                return Conflict(_stringLocalizer.GetString(Logging.LoggingEvents.NameConflict, CoreString.Specification));
+                return Conflict(_stringLocalizer.GetString(Logging.LoggingEvents.NameConflict, CoreString.DataSpec));
 
             var message = await _repository.ParseEntityAsync(entity);
             if (!string.IsNullOrWhiteSpace(message)) return Conflict(message);
@@ -248,14 +248,14 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Change, CoreString.Specification),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.DataSpec),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.UpdateServerError, CoreString.Specification));
+                return this.ServerError(_stringLocalizer.GetString(Logging.LoggingEvents.UpdateServerError, CoreString.DataSpec));
 
             return Ok();
         }
@@ -288,7 +288,7 @@ namespace WebApplication.Controllers
         {
             var entity = await _repository.GetTreeEntityAsync(id, false);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(Logging.LoggingEvents.NotExist, CoreString.Specification));
+                return NotFound(_stringLocalizer.GetString(Logging.LoggingEvents.NotExist, CoreString.DataSpec));
 
             Tuple<DataTable, int> tuple = null;
 

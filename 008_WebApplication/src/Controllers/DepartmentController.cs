@@ -32,7 +32,7 @@ namespace WebApplication.Controllers
     /// </summary>
     [Route("api/v1/departments")]
     [ApiController]
-    [Authorize(AuthenticationSchemes = JwtBearerDefaults.AuthenticationScheme)]
+    [Microsoft.AspNetCore.Authorization.Authorize(AuthenticationSchemes = JwtBearerDefaults.AuthenticationScheme)]
     [TypeFilter(typeof(TokenFilterAttribute), IsReusable = true)]
     [TypeFilter(typeof(KnownExceptionFilterAttribute), IsReusable = true)]
     public class DepartmentController : Controller
@@ -77,7 +77,7 @@ namespace WebApplication.Controllers
             if (root == null)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist,
-                    CoreString.Organization));
+                    CoreString.Department));
             }
 
             var queue = new Queue<DepartmentResource>();
@@ -146,7 +146,7 @@ namespace WebApplication.Controllers
             await _repository.AddDepartment(entity);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OrgCreate, CoreString.Department),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Department),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -195,7 +195,7 @@ namespace WebApplication.Controllers
             // 添加日志
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OrgUpdate, CoreString.Department),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Department),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -255,7 +255,7 @@ namespace WebApplication.Controllers
                 }
                 log = new LogEntity
                 {
-                    Operation = _stringLocalizer.GetString(CoreString.OrgUpdate, CoreString.Department),
+                    Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Department),
                     Description = entity.Name + " => " + patchDepartment.Name,
                     ObjectId = entity.Id,
                     ObjectName = entity.Name
@@ -276,7 +276,7 @@ namespace WebApplication.Controllers
             {
                 log = new LogEntity
                 {
-                    Operation = _stringLocalizer.GetString(CoreString.OrgUpdate, CoreString.Department),
+                    Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Department),
                     Description = $"{entity.Seq} => {patchDepartment.Seq}",
                     ObjectId = entity.Id,
                     ObjectName = entity.Name
@@ -296,7 +296,7 @@ namespace WebApplication.Controllers
                 var targetParent = await _repository.GetDepartmentByIdAsync(patchDepartment.ParentId);
                 if (targetParent == null)
                 {
-                    return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist, CoreString.Organization));
+                    return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist, CoreString.Department));
                 }
                 if(await _repository.CheckConflictAsync<DepartmentEntity>(e =>
                                                             e.Id != entity.Id && e.Name == entity.Name && e.ParentId == targetParent.Id))
@@ -310,7 +310,7 @@ namespace WebApplication.Controllers
                 
                 log = new LogEntity
                 {
-                    Operation = _stringLocalizer.GetString(CoreString.OrgUpdate, CoreString.Department),
+                    Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Department),
                     Description = $"{entity.ParentId} => {patchDepartment.ParentId} ; {entity.Seq} => {patchDepartment.Seq}",
                     ObjectId = entity.Id,
                     ObjectName = entity.Name
@@ -386,7 +386,7 @@ namespace WebApplication.Controllers
             // 添加日志
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OrgDelete, CoreString.Department),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Department),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -479,7 +479,7 @@ namespace WebApplication.Controllers
             var defaultParent = await _repository.GetDepartmentByIdAsync(id);
             if (defaultParent == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist, CoreString.Organization));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist, CoreString.Department));
             }
 
             return await BatchUpdateDepartment(originDepartments, importDepartments, defaultParent);
@@ -594,7 +594,7 @@ namespace WebApplication.Controllers
             var defaultParent = await _repository.GetDepartmentByIdAsync(id);
             if (defaultParent == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist, CoreString.Organization));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist, CoreString.Department));
             }
             
             return await BatchUpdateDepartment(originDepartments, importDepartments, defaultParent);
@@ -632,7 +632,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.LdapApiOrgUpdate),
+                Operation = _stringLocalizer.GetString(CoreString.SyncOrganizationLog),
                 ObjectName = import.Item3
             };
             await _repository.AddSystemLog(log);
@@ -690,7 +690,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.LdapApiOrgUpdate),
+                Operation = _stringLocalizer.GetString(CoreString.SyncOrganizationLog),
                 ObjectName = import.Item3
             };
             await _repository.AddSystemLog(log);
@@ -744,7 +744,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.LdapApiOrgUpdate),
+                Operation = _stringLocalizer.GetString(CoreString.SyncOrganizationLog),
                 ObjectName = import.Item3
             };
             await _repository.AddSystemLog(log);
@@ -760,7 +760,7 @@ namespace WebApplication.Controllers
         [HttpGet("downloadsynclog")]
         public async Task<IActionResult> DownloadSyncCsv()
         {
-            var log = await _repository.GetExportLdapLogAsync(e => e.Operation == _stringLocalizer.GetString(CoreString.LdapApiOrgUpdate));
+            var log = await _repository.GetExportLdapLogAsync(e => e.Operation == _stringLocalizer.GetString(CoreString.SyncOrganizationLog));
 
             if (log == null)
                 return Ok();
@@ -963,7 +963,7 @@ namespace WebApplication.Controllers
                     var parent = addEntitys.FirstOrDefault(e => e.Name == parentName);
                     if (parent == null)
                     {
-                        return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Organization));
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Department));
                     }
                     parentdict.Add(item, parent);
 
@@ -980,7 +980,7 @@ namespace WebApplication.Controllers
             // 添加日志
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OrgImport, CoreString.Department),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectImport, CoreString.Department),
                 ObjectName = string.Join(',', addEntitys.Select(e => e.Name)) ?? ""
             };
             await _repository.AddSystemLog(log);
@@ -1119,7 +1119,7 @@ namespace WebApplication.Controllers
                 return string.IsNullOrWhiteSpace(d.LoginName);
             }))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.EmptyConflict, CoreString.Account));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.EmptyConflict, CoreString.UserName));
             }
 
             // 是否有重复名称
@@ -1200,7 +1200,7 @@ namespace WebApplication.Controllers
             // 添加日志
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.OrgImport, CoreString.User),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectImport, CoreString.User),
                 ObjectName = string.Join(',', importUsers.Select(e => e.Name)) ?? ""
             };
             await _repository.AddSystemLog(log);

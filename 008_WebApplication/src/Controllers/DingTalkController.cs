@@ -21,7 +21,7 @@ namespace WebApplication.Controllers
     [ApiController]
     [Route("api/v1/dingtalk")]
     [Produces("application/json")]
-    [Authorize(AuthenticationSchemes = "Bearer")]
+    [Microsoft.AspNetCore.Authorization.Authorize(AuthenticationSchemes = "Bearer")]
     [TypeFilter(typeof(KnownExceptionFilterAttribute), IsReusable = true)]
     public class DingTalkController : Controller
     {
@@ -61,7 +61,7 @@ namespace WebApplication.Controllers
             // Projects are matched by key against the sid query value; an unknown sid or a project
             // not in the Run state leaves CorpId null rather than failing.
             var project = projectMananger.FirstOrDefault(e => e.Key == sid);
-            if (project?.State == (int)ProjectState.Run)
+            if (project?.State == (int)ProjectState.Active)
             {
                 // The connection key must be set before the settings read so the repository reads
                 // this project's settings.

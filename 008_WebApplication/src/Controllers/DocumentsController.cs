@@ -83,7 +83,7 @@ namespace WebApplication.Controllers
             var ret = await templateRepository.ValidatePermission(userId, (int)TemplatePermission.Edit, templateId, recordId);
             if (ret != 0)
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.Document));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.File));
             }
 
             // Metadata and the stored blob are checked separately, so a row whose blob file is
@@ -155,7 +155,7 @@ namespace WebApplication.Controllers
                     int.TryParse(id, out var fileId);
                     // The entity is read without tracking because it is used only to locate the
                     // blob to overwrite.
-                    var entity = await _repository.GetEntityAsync(e => e.Id == fileId, navigationPropertyPath: null, noTraking: true);
+                    var entity = await _repository.GetEntityAsync(e => e.Id == fileId, selector: null, tracking: false);
                     var entityMiss = entity == null;
                     if (entityMiss)
                     {

@@ -6,13 +6,11 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Renvevio.DomainModels;
-using Renvevio.DomainModels.Graph;
 using Renvevio.Interfaces;
 using WebApplication.Filters;
 using Renvevio.Logging;
 using Microsoft.Extensions.Logging;
 using Renvevio;
-using Renvevio.Parser.Arbiter;
 
 namespace WebApplication.Controllers
 {

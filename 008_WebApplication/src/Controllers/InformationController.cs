@@ -8,9 +8,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Renvevio.Ast;
 using Renvevio.DomainModels;
-using Renvevio.DomainModels.Graph;
 using Renvevio.Interfaces;
 using WebApplication.Filters;
 using WebApplication.Models;
@@ -116,7 +114,7 @@ namespace WebApplication.Controllers
             }
 
             string conflict;
-            conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Designer);
+            conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Template);
             if (conflict != null)
             {
                 return Conflict(conflict);
@@ -143,7 +141,7 @@ namespace WebApplication.Controllers
 
             LogEntity logEntity = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.Information),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Information),
                 ObjectId = information.Id,
                 ObjectName = information.Name
             };
@@ -167,7 +165,7 @@ namespace WebApplication.Controllers
 
             var information = await _repository.GetInformationEntityAsync(id);
             var profile = ((UserPrincipal)HttpContext.User).Profile;
-            string conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Designer);
+            string conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Template);
             if (conflict != null)
             {
                 return Conflict(conflict);
@@ -176,7 +174,7 @@ namespace WebApplication.Controllers
             await _repository.DeleteInformationAsync(information);
             LogEntity logEntity = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Information),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Information),
                 ObjectId = information.Id,
                 ObjectName = information.Name
             };
@@ -210,7 +208,7 @@ namespace WebApplication.Controllers
             }
             // 1.CREDENTIAL CHECK
             string conflict;
-            conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Designer);
+            conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Template);
             if (conflict != null)
             {
                 return Conflict(conflict);
@@ -239,7 +237,7 @@ namespace WebApplication.Controllers
 
             LogEntity logEntity = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Information),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Information),
                 ObjectId = information.Id,
                 ObjectName = information.Name
             };
@@ -283,7 +281,7 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
             string conflict;
-            conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Designer);
+            conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Template);
             if (conflict != null)
             {
                 return Conflict(conflict);

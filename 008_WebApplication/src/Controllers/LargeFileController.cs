@@ -74,7 +74,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<LargeFileEntity>(predict, selector, false);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.LargeFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             ShortLargeFileResource resource = _mapper.Map<ShortLargeFileResource>(entity);
@@ -88,7 +88,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync(predict, null, true);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.LargeFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             IFileInfo fileInfo = null;
@@ -135,7 +135,7 @@ namespace WebApplication.Controllers
                 if (await _repository.SaveAsync() <= 0)
                 {
                     return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError,
-                        CoreString.LargeFile));
+                        CoreString.File));
                 }
             }
 
@@ -177,7 +177,7 @@ namespace WebApplication.Controllers
             var files = await _repository.GetEntityListAsync(predict, selector, false);
             if (!files.Any())
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.LargeFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             UserContext userContext = ((UserPrincipal) HttpContext.User).Profile;
@@ -243,7 +243,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.LargeFile),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.File),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -251,7 +251,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.LargeFile));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.File));
             }
 
             IFileInfo fileInfo = await _blobFileProvider.WriteFileAsync(file, entity);
@@ -272,13 +272,13 @@ namespace WebApplication.Controllers
             var file = await _repository.GetEntityAsync<LargeFileEntity>(e => e.Id == id, e => new LargeFileEntity {Id = e.Id}, true);
             if (file == null)
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.LargeFile));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             await _repository.DeleteEntityAsync(file);
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.LargeFile),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.File),
                 ObjectId = id,
             };
             await _repository.AddSystemLog(log);
@@ -286,7 +286,7 @@ namespace WebApplication.Controllers
             if (await _repository.SaveAsync() < 0)
             {
                 return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError,
-                    CoreString.LargeFile));
+                    CoreString.File));
             }
 
             return NoContent();
@@ -303,7 +303,7 @@ namespace WebApplication.Controllers
             var data = await _repository.CreateEmptyRecords(n, ((UserPrincipal) HttpContext.User).Profile.Id);
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.LargeFile));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.File));
             }
 
             return Ok(data);
@@ -325,7 +325,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<LargeFileEntity>(e => e.Id == id, null, true);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.LargeFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             if (entity.Owner != user.Id || entity.Type != Int32.MaxValue || entity.Size > 0)
@@ -341,7 +341,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Edit, CoreString.LargeFile),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.File),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -350,7 +350,7 @@ namespace WebApplication.Controllers
             if (await _repository.SaveAsync() <= 0)
             {
                 return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError,
-                    CoreString.LargeFile));
+                    CoreString.File));
             }
 
             IFileInfo fileInfo = await _blobFileProvider.WriteFileAsync(file, entity);

@@ -112,7 +112,7 @@ namespace WebApplication.Controllers
             var slog = new LogEntity
             {
                 // operation : create a linked server *whose id is * and name is
-                Operation  = _stringLocalizer.GetString( CoreString.LogOperationCreate, CoreString.LinkServer ),
+                Operation  = _stringLocalizer.GetString( CoreString.OpObjectCreate, CoreString.LinkServer ),
                 ObjectId   = newLinkServer.Id,
                 ObjectName = newLinkServer.Name,
             };
@@ -155,7 +155,7 @@ namespace WebApplication.Controllers
             }
 
             // exist, go ahead to select them.
-            var linkServer = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, noTracking : false );
+            var linkServer = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true );
             var serverRsc  = _mapper.Map<LinkServerResource>( linkServer );
 
             return Ok( serverRsc );
@@ -172,7 +172,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> UpdateLinkServer( int id, [FromBody] LinkServerResource resource )
         {
             // Object not existed check
-            var oldEntity = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, noTracking : false );
+            var oldEntity = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true );
             if ( oldEntity == null )
             {
                 return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServer ) );
@@ -216,7 +216,7 @@ namespace WebApplication.Controllers
             var profile = ( ( Models.UserPrincipal )HttpContext.User ).Profile;
             var slog = new LogEntity
             {
-                Operation  = _stringLocalizer.GetString( CoreString.LogOperationUpdate, CoreString.LinkServer ),
+                Operation  = _stringLocalizer.GetString( CoreString.OpObjectUpdate, CoreString.LinkServer ),
                 ObjectId   = id,
                 ObjectName = entity.Name,
             };
@@ -244,7 +244,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> DeleteLinkServer( int id )
         {
             // Object not existed check
-            var linkServer = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, noTracking : false ); 
+            var linkServer = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true ); 
             var entity     = linkServer;
             if ( entity == null )
             {
@@ -261,7 +261,7 @@ namespace WebApplication.Controllers
             var profile = ( ( Models.UserPrincipal ) HttpContext.User ).Profile;
             var slog    = new LogEntity
             {
-                Operation  = _stringLocalizer.GetString( CoreString.LogOperationDelete, CoreString.LinkServer ),
+                Operation  = _stringLocalizer.GetString( CoreString.OpObjectDelete, CoreString.LinkServer ),
                 ObjectId   = id,
                 ObjectName = entity.Name,
             };
@@ -295,7 +295,7 @@ namespace WebApplication.Controllers
                 return BadRequest( _stringLocalizer.GetString( LoggingEvents.ParameterError ) );
             }
 
-            var entity  = id > 0 ? await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, noTracking : false ) : null;
+            var entity  = id > 0 ? await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true ) : null;
             var current = _mapper.Map<LinkedServerEntity>( resource );
 
             // Input is invalid.
@@ -338,7 +338,7 @@ namespace WebApplication.Controllers
                 return BadRequest( _stringLocalizer.GetString( LoggingEvents.ParameterError ) );
             }
 
-            var entity  = id > 0 ? await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, noTracking : false ) : null;
+            var entity  = id > 0 ? await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true ) : null;
             var current = _mapper.Map<LinkedServerEntity>( resource );
 
             // Input is invalid.
@@ -407,7 +407,7 @@ namespace WebApplication.Controllers
             }
 
             // Object conflict check
-            var current = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, noTracking : false );
+            var current = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true );
             if ( current == null )
             {
                 return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServer ) );
@@ -417,7 +417,7 @@ namespace WebApplication.Controllers
             {
                 var exist = await _repository.CheckConflictAsync<LinkServerObjectRegistration>( e => e.Id == objectId );
                 if ( !exist )
-                    return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServerObject ) );
+                    return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.RegisteredObject ) );
             
                 var objectEntity = await _repository.GetRegisteredObjectAsync( e => e.Id == objectId, false );
 
@@ -493,7 +493,7 @@ namespace WebApplication.Controllers
 
             var objectEntity = await _repository.GetRegisteredObjectAsync( e => e.Id == objectId, false );
             if ( objectEntity == null )
-                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServerObject ) );
+                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.RegisteredObject ) );
 
 
             var objectRsc = _mapper.Map<LinkServerObjectCollectionResource>( objectEntity );
@@ -522,10 +522,10 @@ namespace WebApplication.Controllers
 
             if ( !exists )
             {
-                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServerObject ) );
+                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.RegisteredObject ) );
             }
 
-            var linkEntity = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, noTracking : false );
+            var linkEntity = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true );
 
             if ( !await _repository.IsSupportCollectAsync( linkEntity ) )
             {
@@ -647,7 +647,7 @@ namespace WebApplication.Controllers
 
             if ( !exists )
             {
-                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServerObject ) );
+                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.RegisteredObject ) );
             }
 
             var entity = await _repository.GetRegisteredObjectAsync( e => e.Id == objectId,false );
@@ -676,7 +676,7 @@ namespace WebApplication.Controllers
 
             var entity = await _repository.GetRegisteredObjectAsync( e => e.Id == objectId, false );
             if ( entity == null )
-                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServerObject ) );
+                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.RegisteredObject ) );
 
 
             var objectRsc = _mapper.Map<LinkServerObjectResource>( entity );
@@ -705,7 +705,7 @@ namespace WebApplication.Controllers
 
             // Object name conflict
             if ( await _repository.CheckConflictAsync<DataSheetEntity>( e => e.Name == entity.NativeName ) )
-                return Conflict( _stringLocalizer.GetString( LoggingEvents.NameConflict, CoreString.DataSheet ) );
+                return Conflict( _stringLocalizer.GetString( LoggingEvents.NameConflict, CoreString.Sheet ) );
 
             // Object conflict
             if ( await _repository.CheckConflictAsync<LinkServerObjectRegistration>( e => e.NativeName == entity.NativeName && e.Schema == entity.Schema ) )
@@ -730,7 +730,7 @@ namespace WebApplication.Controllers
             // save
             if ( await _repository.SaveAsync() <= 0 )
             {
-                return this.ServerError( _stringLocalizer.GetString( LoggingEvents.RegisterServerError, CoreString.LinkServerObject ) );
+                return this.ServerError( _stringLocalizer.GetString( LoggingEvents.RegisterServerError, CoreString.RegisteredObject ) );
             }
 
             if ( guard() )
@@ -772,7 +772,7 @@ namespace WebApplication.Controllers
             var oldEntity = await _repository.GetRegisteredObjectAsync( e => e.Id == objectId, (false) );
             if ( oldEntity == null )
             {
-                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServerObject ) );
+                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.RegisteredObject ) );
             }
 
             //restore columns
@@ -784,7 +784,7 @@ namespace WebApplication.Controllers
 
             // Object name conflict
             if ( sheet != null && await _repository.CheckConflictAsync<DataSheetEntity>( e => e.Id != sheet.Id && ( e.Name == entity.NativeName || e.TableName == entity.View || e.TableName == entity.Table) ) )
-                return Conflict( _stringLocalizer.GetString( LoggingEvents.NameConflict, CoreString.DataSheet ) );
+                return Conflict( _stringLocalizer.GetString( LoggingEvents.NameConflict, CoreString.Sheet ) );
 
             // Object conflict
             if ( await _repository.CheckConflictAsync<LinkServerObjectRegistration>( e => e.Id != entity.Id && e.NativeName == entity.NativeName && e.Schema == entity.Schema ) )
@@ -798,7 +798,7 @@ namespace WebApplication.Controllers
             // save
             if ( await _repository.SaveAsync() <= 0 )
             {
-                return this.ServerError( _stringLocalizer.GetString( LoggingEvents.RegisterServerError, CoreString.LinkServerObject ) );
+                return this.ServerError( _stringLocalizer.GetString( LoggingEvents.RegisterServerError, CoreString.RegisteredObject ) );
             }
 
             // 处理动态链接新建方式冲突
@@ -839,7 +839,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetRegisteredObjectAsync( e => e.Id == objectId, false );
             if ( entity == null )
             {
-                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServerObject ) );
+                return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.RegisteredObject ) );
             }
 
             // Fake sheet delete check
@@ -860,7 +860,7 @@ namespace WebApplication.Controllers
             // save
             if ( await _repository.SaveAsync() <= 0 )
             {
-                return this.ServerError( _stringLocalizer.GetString( LoggingEvents.UpdateServerError, CoreString.DataSheet ) );
+                return this.ServerError( _stringLocalizer.GetString( LoggingEvents.UpdateServerError, CoreString.Sheet ) );
             }
 
             // 处理动态链接新建方式冲突

@@ -153,7 +153,7 @@ namespace WebApplication.Controllers
 
             var entity = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.DeleteLog, CoreString.Log),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Log),
             };
 
             // The deletion itself is recorded as a new audit entry, saved in the same SaveAsync

@@ -67,9 +67,9 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> Create([FromBody] LoginProviderResource resource, [FromServices] ICurrentDbConnection connection, [FromServices] IExtAuthenticationSchemeProvider schemeProvider)
         {
             // The System provider cannot be created through this endpoint.
-            if (resource.Type == LoginProviderType.System)
+            if (resource.Type == (int)LoginProviderType.NativeAccount)
             {
-                return BadRequest(_localizer.GetString(MessageId.Login_Add_System_Forbid));
+                return BadRequest(_localizer.GetString(MessageId.InvalidOperation));
             }
 
             var entity = _mapper.Map<LoginProviderEntity>(resource);
@@ -80,7 +80,7 @@ namespace WebApplication.Controllers
             {
             if (await _repository.CheckConflictAsync<LoginProviderEntity>(e => e.IdentityName == entity.IdentityName))
             {
-                return Conflict(_localizer.GetString(MessageId.Field_Conflict_Detail, MessageId.Field_IdentityName));
+                return Conflict(_localizer.GetString(MessageId.NameConflict, MessageId.LoginProviderIdentity));
             }
             }
 
@@ -90,11 +90,11 @@ namespace WebApplication.Controllers
             {
                 if (!await _repository.CheckConflictAsync<DepartmentEntity>(e => e.Id == entity.DeptId))
                 {
-                    return Conflict(_localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Department));
+                    return Conflict(_localizer.GetString(MessageId.NotExist, MessageId.Department));
                 }
                 if (!await _repository.CheckConflictAsync<RoleEntity>(e => e.Id == entity.RoleId))
                 {
-                    return Conflict(_localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Role));
+                    return Conflict(_localizer.GetString(MessageId.NotExist, MessageId.Role));
                 }
             }
 
@@ -104,7 +104,7 @@ namespace WebApplication.Controllers
             {
                 if (await _repository.CheckConflictAsync<LoginProviderEntity>(e => e.Type == entity.Type))
                 {
-                    return Conflict(_localizer.GetString(MessageId.Login_Add_TypeExist));
+                    return Conflict(_localizer.GetString(MessageId.LoginProviderTypeCountLimited));
                 }
             }
 
@@ -119,7 +119,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() < 1)
             {
-                var msg = _localizer.GetString(MessageId.Add_Server_Error, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.AddServerError, MessageId.User);
                 return StatusCode(StatusCodes.Status500InternalServerError, msg);
             }
 
@@ -148,7 +148,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<LoginProviderEntity>(e => e.Id == id, null, true);
             if (entity == null)
             {
-                var msg = _localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.NotExist, MessageId.User);
                 return NotFound(msg);
             }
             // Option is rebuilt from the stored BSON; a null OptionValue gives a null Option.
@@ -176,7 +176,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<LoginProviderEntity>(e => e.Id == id, null, true);
             if (entity == null)
             {
-                var msg = _localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.NotExist, MessageId.User);
                 return NotFound(msg);
             }
             // The scheme is fetched under the old IdentityName before mapping, because the mapping
@@ -191,11 +191,11 @@ namespace WebApplication.Controllers
             {
                 if (!await _repository.CheckConflictAsync<DepartmentEntity>(e => e.Id == entity.DeptId))
                 {
-                    return Conflict(_localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Department));
+                    return Conflict(_localizer.GetString(MessageId.NotExist, MessageId.Department));
                 }
                 if (!await _repository.CheckConflictAsync<RoleEntity>(e => e.Id == entity.RoleId))
                 {
-                    return Conflict(_localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Role));
+                    return Conflict(_localizer.GetString(MessageId.NotExist, MessageId.Role));
                 }
             }
 
@@ -211,13 +211,13 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() < 1)
             {
-                var msg = _localizer.GetString(MessageId.Update_Server_Error, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.UpdateServerError, MessageId.User);
                 return StatusCode(StatusCodes.Status500InternalServerError, msg);
             }
 
             // The System provider has no external scheme; only its registration flag goes on the
             // connection annotation.
-            if (entity.Type == LoginProviderType.System)
+            if (entity.Type == LoginProviderType.NativeAccount)
             {
                 connection.SetAnnotation("register", entity.Registration);
             }
@@ -271,7 +271,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<LoginProviderEntity>(e => e.Id == id, null, true);
             if (entity == null)
             {
-                var msg = _localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.NotExist, MessageId.User);
                 return NotFound(msg);
             }
 
@@ -279,7 +279,7 @@ namespace WebApplication.Controllers
             // is always allowed.
             if (!entity.State && state > 0 && string.IsNullOrEmpty(entity.IdentityName))
             {
-                var msg = _localizer.GetString(MessageId.Login_Identity_Empty_Detail, MessageId.Field_IdentityName);
+                var msg = _localizer.GetString(MessageId.EmptyConflict, MessageId.LoginProviderIdentity);
                 return Conflict(msg);
             }
 
@@ -290,7 +290,7 @@ namespace WebApplication.Controllers
             // unchanged state that saves zero rows still succeeds.
             if (await _repository.SaveAsync() < 0)
             {
-                var msg = _localizer.GetString(MessageId.Update_Server_Error, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.UpdateServerError, MessageId.User);
                 return StatusCode(StatusCodes.Status500InternalServerError, msg);
             }
 
@@ -315,21 +315,21 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<LoginProviderEntity>(e => e.Id == id, null, true);
             if (entity == null)
             {
-                var msg = _localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.NotExist, MessageId.User);
                 return NotFound(msg);
             }
 
             // The System provider can never be deleted.
-            if (entity.Type == LoginProviderType.System)
+            if (entity.Type == LoginProviderType.NativeAccount)
             {
-                return Conflict(_localizer.GetString(MessageId.Login_Delete_System_Forbid));
+                return Conflict(_localizer.GetString(MessageId.InvalidOperation));
             }
 
             _repository.Remove(entity);
 
             if (await _repository.SaveAsync() < 1)
             {
-                var msg = _localizer.GetString(MessageId.Delete_Server_Error, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.DeleteServerError, MessageId.User);
                 return StatusCode(StatusCodes.Status500InternalServerError, msg);
             }
 
@@ -361,17 +361,17 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<LoginProviderEntity>(e => e.Id == id, null, true);
             if (entity == null)
             {
-                var msg = _localizer.GetString(MessageId.NotFound_Id_Value, MessageId.Field_Account);
+                var msg = _localizer.GetString(MessageId.NotExist, MessageId.User);
                 return NotFound(msg);
             }
             // Without an identity name there is no route to build, so this returns 409 before the
             // System check.
             if (string.IsNullOrEmpty(entity.IdentityName))
             {
-                var msg = _localizer.GetString(MessageId.Login_Identity_Empty_Detail, MessageId.Field_IdentityName);
+                var msg = _localizer.GetString(MessageId.EmptyConflict, MessageId.LoginProviderIdentity);
                 return Conflict(msg);
             }
-            else if (entity.Type == LoginProviderType.System)
+            else if (entity.Type == LoginProviderType.NativeAccount)
             {
                 // The System provider has no external entry addresses, so an empty list is
                 // returned.

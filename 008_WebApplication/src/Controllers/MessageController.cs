@@ -71,7 +71,7 @@ namespace WebApplication.Controllers
             
             if (message == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Messages));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
 
             var resource = _mapper.Map<MessageResource>(message);
@@ -92,7 +92,7 @@ namespace WebApplication.Controllers
             
             if (message == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Messages));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
 
             var resource = _mapper.Map<MessageResource>(message);
@@ -104,12 +104,12 @@ namespace WebApplication.Controllers
             var user = ((UserPrincipal)HttpContext.User).Profile;
             await _repository.AddSystemLog(new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Messages)
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Information)
             });
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Messages));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Information));
             }
             
             return NoContent();
@@ -133,12 +133,12 @@ namespace WebApplication.Controllers
             var user = ((UserPrincipal)HttpContext.User).Profile;
             await _repository.AddSystemLog(new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Messages)
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Information)
             });
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Messages));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Information));
             }
             
             return NoContent();
@@ -151,7 +151,7 @@ namespace WebApplication.Controllers
 
             if (message == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Messages));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
 
             var user = ((UserPrincipal)HttpContext.User).Profile;

@@ -95,7 +95,7 @@ namespace WebApplication.Controllers
             
             await _monitor.AddSystemLog(new LogEntity()
             {
-                Operation = _localizer.GetString(CoreString.Delete, CoreString.Monitors),
+                Operation = _localizer.GetString(CoreString.OpObjectDelete, CoreString.LoginUser),
                 ObjectName = string.Join(',', list)
             });
 
@@ -125,7 +125,7 @@ namespace WebApplication.Controllers
 
             if (await _monitor.SaveAsync() <= 0)
             {
-                return this.ServerError(_localizer.GetString(LoggingEvents.DeleteServerError, CoreString.Monitors));
+                return this.ServerError(_localizer.GetString(LoggingEvents.DeleteServerError, CoreString.LoginUser));
             }
 
             _logger.LogInformation($"user {user.Id} kick out users :{string.Join(",", entity.Select(e => e.UserId))}");

@@ -150,7 +150,7 @@ namespace WebApplication.Controllers
             // call below, so a failed save keeps neither.
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Permission),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Permission),
                 ObjectId = id
             });
             await _repository.DeletePermissionList(new[] { id });
@@ -190,7 +190,7 @@ namespace WebApplication.Controllers
             var uc = ((UserPrincipal)HttpContext.User).Profile;
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Permission),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Permission),
                 ObjectName = string.Join(',', id) ?? ""
             });
             await _repository.DeletePermissionList(id);
@@ -234,7 +234,7 @@ namespace WebApplication.Controllers
             await _repository.UpdateUserPermission(id, add, remove, uc.Id);
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Set, CoreString.UserPermission),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.UserPermission),
                 Description = "add permission with user id:" + string.Join(',', add) + ";remove permission with user id: " + string.Join(',', remove)
             });
 
@@ -318,7 +318,7 @@ namespace WebApplication.Controllers
             // returns 200.
             if (await repository.SaveAsync() < 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateEntity));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Template));
             }
 
             return Ok();

@@ -165,7 +165,7 @@ namespace WebApplication.Controllers
             await _repository.UpdateRoleDepartments(id, depts.ToList());
             // The log names the department ids joined by commas, for example [3,7] gives "3,7".
             // The log entry joins the same SaveAsync as the department change.
-            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.create,CoreString.RoleDepartment), ObjectId = id, ObjectName = string.Join<int>(',', depts) ?? "" };
+            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate,CoreString.RoleDepartment), ObjectId = id, ObjectName = string.Join<int>(',', depts) ?? "" };
           await _repository.AddSystemLog(log);
                 // If the save reports zero or fewer changed rows the response is 204, not an
                 // error.
@@ -201,7 +201,7 @@ namespace WebApplication.Controllers
             // gets 409, not 404.
             if(!(await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == entity.Owner&& e.Type == (int)CoreCategory.Department)))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist,CoreString.Dept));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist,CoreString.Department));
             }
             // Role names must be unique across all roles. Since Id is 0 here, every existing role
             // is compared.
@@ -212,7 +212,7 @@ namespace WebApplication.Controllers
             await _repository.AddRole(entity);
             // entity.Id is read before SaveAsync, so the log's ObjectId depends on AddRole having
             // already set it.
-            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.create, CoreString.Role), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Role), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
             // When Depts is null no department links are written. When it is an empty list, the
             // empty list is passed on.
@@ -279,7 +279,7 @@ namespace WebApplication.Controllers
 
             }
             // When Depts is null the description reads "deptments:" with nothing after it.
-            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.update, CoreString.Role), Description= "deptments:"+string.Join<int>(',',request.Depts ?? Enumerable.Empty<int>()), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Role), Description= "deptments:"+string.Join<int>(',',request.Depts ?? Enumerable.Empty<int>()), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
             if (await _repository.SaveAsync() <= 0)
             {
@@ -309,7 +309,7 @@ namespace WebApplication.Controllers
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.NotDeleteDefaultRole));
             }
             await _repository.DeleteRole(entity);
-            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.delete, CoreString.Role), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Role), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
             // The delete and its log entry are committed together. Zero changed rows is treated as
@@ -370,7 +370,7 @@ namespace WebApplication.Controllers
                 // The new owner must be an existing department category, as on create.
                 if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == patch.Owner &&(int)CoreCategory.Department ==e.Type ))
                 {
-                    return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist,CoreString.Dept));
+                    return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist,CoreString.Department));
                 }
                 // Seq is set before Owner so that UpdateRolePositionAsync sees the target position
                 // and the new owner together.
@@ -382,7 +382,7 @@ namespace WebApplication.Controllers
             {
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
-            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.update, CoreString.Role), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Role), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
             // Unlike the other writes, only a negative result counts as a failure here. Zero
             // changed rows still returns 200 with the role.

@@ -68,7 +68,7 @@ namespace WebApplication.Controllers
                                                         IExtAuthenticationSchemeProvider schemeProvider)
         {
             if (string.IsNullOrWhiteSpace(project) || string.IsNullOrWhiteSpace(scheme)) {
-                return BadRequest(_localizer.GetString(MessageId.BadRequest));
+                return BadRequest(_localizer.GetString(MessageId.ParameterError));
             }
 
             var spaceProject = _projects.FirstOrDefault(e => project.Equals(e.Key, StringComparison.OrdinalIgnoreCase));
@@ -76,14 +76,14 @@ namespace WebApplication.Controllers
                 var message = _localizer.GetString(MessageId.NotExist, MessageId.Project);
                 return NotFound(message);
             }
-            if (spaceProject.Control.State != (int)ProjectState.Launching) {
-                return Conflict(_localizer.GetString(MessageId.SoItemNotOpen));
+            if (spaceProject.Control.State != (int)ProjectState.Active) {
+                return Conflict(_localizer.GetString(MessageId.ProjectNotActive));
             }
 
             connection.Inject(spaceProject);
             if (!(await schemeProvider.GetSchemeAsync(project, scheme) is ExtAuthenticationScheme authScheme)
                 || !authScheme.Available()) {
-                return Conflict(_localizer.GetString(MessageId.SsoSchemeNotAvailable, scheme));
+                return Conflict(_localizer.GetString(MessageId.LoginSchemeNotFoundOrUnavaliable, scheme));
             }
 
             string callback = Url.Action(nameof(CallBack), new { project, scheme });
@@ -103,12 +103,12 @@ namespace WebApplication.Controllers
             }
             catch (Exception ex) {
                 _logger.LogError(ex, "Login scheme {scheme} challenge error on project {project}", scheme, project);
-                return StatusCode(StatusCodes.Status500InternalServerError, _localizer.GetString(MessageId.SsoChallengeError, scheme));
+                return StatusCode(StatusCodes.Status500InternalServerError, _localizer.GetString(MessageId.LoginSchemeChallengeError, scheme));
             }
 
             if (HttpContext.Response.StatusCode != StatusCodes.Status302Found) {
                 _logger.LogInformation("Login scheme {scheme} challenge failed on project {project}, return statuscode {code}", scheme, project, HttpContext.Response.StatusCode);
-                return Conflict(_localizer.GetString(MessageId.SsoChallengeFailed, scheme));
+                return Conflict(_localizer.GetString(MessageId.LoginSchemeChallengeFailed, scheme));
             }
 
             return StatusCode(StatusCodes.Status302Found);
@@ -124,7 +124,7 @@ namespace WebApplication.Controllers
         {
             if (string.IsNullOrWhiteSpace(project) || string.IsNullOrWhiteSpace(scheme)) {
                 _logger.LogInformation("Parameter Error: {project}, {scheme}", project, scheme);
-                return BadRequest(_localizer.GetString(MessageId.BadRequest));
+                return BadRequest(_localizer.GetString(MessageId.ParameterError));
             }
 
             var spaceProject = _projects.FirstOrDefault(e => project.Equals(e.Key, StringComparison.OrdinalIgnoreCase));
@@ -133,16 +133,16 @@ namespace WebApplication.Controllers
                 var message = _localizer.GetString(MessageId.NotExist, MessageId.Project);
                 return NotFound(message);
             }
-            if (spaceProject.Control.State != (int)ProjectState.Launching) {
+            if (spaceProject.Control.State != (int)ProjectState.Active) {
                 _logger.LogInformation("Login project {project} is not active", project);
-                return Conflict(_localizer.GetString(MessageId.SoItemNotOpen));
+                return Conflict(_localizer.GetString(MessageId.ProjectNotActive));
             }
 
             connection.Inject(spaceProject);
             if (!(await schemeProvider.GetSchemeAsync(project, scheme) is ExtAuthenticationScheme authScheme)
                 || !authScheme.Available()) {
                 _logger.LogInformation("Login scheme {scheme} is null or not available", scheme);
-                return Conflict(_localizer.GetString(MessageId.SsoSchemeNotAvailable, scheme));
+                return Conflict(_localizer.GetString(MessageId.LoginSchemeNotFoundOrUnavaliable, scheme));
             }
 
             try {
@@ -155,20 +155,20 @@ namespace WebApplication.Controllers
                 var result = await _authenticationService.HandleRequestAsync(HttpContext, project, scheme);
                 if (!result.Succeeded) {
                     _logger.LogInformation(result.Failure, "Login scheme {scheme} handle callback request not succeeded", scheme);
-                    return Conflict(_localizer.GetString(MessageId.NotSuccess));
+                    return Conflict(_localizer.GetString(MessageId.LoginSchemeChallengeFailed));
                 }
 
                 int target = -1;
                 var ticket = result.Ticket;
                 if (!ticket.Properties.Items.TryGetValue(LoginTarget, out string value) || !int.TryParse(value, out target) || (target != WebTarget && target != AppTarget)) {
                     _logger.LogInformation("Login target parameter not found from authenticatoin ticket or value {target} is invalid.", target);
-                    return BadRequest(_localizer.GetString(MessageId.BadRequest));
+                    return BadRequest(_localizer.GetString(MessageId.ParameterError));
                 }
 
                 var nameIdentifier = ticket.Principal.FindFirst(ClaimTypes.NameIdentifier);
                 if (string.IsNullOrEmpty(nameIdentifier?.Value)) {
                     _logger.LogInformation("Claim NameIdentifier's value is null or empty");
-                    return BadRequest(_localizer.GetString(MessageId.BadRequest));
+                    return BadRequest(_localizer.GetString(MessageId.ParameterError));
                 }
 
                 var provider = await repository.GetEntityAsync<LoginProviderEntity>(e => e.IdentityName == scheme);
@@ -189,11 +189,11 @@ namespace WebApplication.Controllers
                 if (user == null) {
                     if (!provider.Registration) {
                         _logger.LogInformation("Login provider {scheme} registration disable", scheme);
-                        return Conflict(_localizer.GetString(MessageId.AuthenticationRegistrationDisable, provider?.IdentityName));
+                        return Conflict(_localizer.GetString(MessageId.LoginProviderRegistrationDisable, provider?.IdentityName));
                     }
                 }
                 else if (!user.State) {
-                    return Conflict(_localizer.GetString(MessageId.DeletedState));
+                    return Conflict(_localizer.GetString(MessageId.AccountDisabled));
                 }
 
                 if (user == null) {
@@ -214,7 +214,7 @@ namespace WebApplication.Controllers
                     };
 
                     if (await repository.CheckConflictAsync<UserEntity>(e => e.LoginName == user.LoginName)) {
-                        return Conflict(_localizer.GetString(MessageId.AlreadyExist, MessageId.Name));
+                        return Conflict(_localizer.GetString(MessageId.NameExist, MessageId.LoginProvider));
                     }
 
                     await repository.RegisterUser(user, provider);
@@ -229,11 +229,11 @@ namespace WebApplication.Controllers
                     await repository.AddEntityAsync(userClaim);
                 }
 
-                var authorization = await credential.Add(user.Id, target, CredentialType.AuthProvider, string.Empty, TimeSpan.FromMinutes(5));
+                var authorization = await credential.Add(user.Id, target, CredentialType.LoginState, string.Empty, TimeSpan.FromMinutes(5));
 
                 if (await repository.SaveAsync() < 1) {
                     _logger.LogError("Saving login scheme {scheme} sso data error", scheme);
-                    return StatusCode(StatusCodes.Status500InternalServerError, _localizer.GetString(MessageId.NotSuccess));
+                    return StatusCode(StatusCodes.Status500InternalServerError, _localizer.GetString(MessageId.LoginSchemeChallengeFailed));
                 }
 
                 var parameters = new Dictionary<string, string> {
@@ -260,7 +260,7 @@ namespace WebApplication.Controllers
             }
             catch (Exception ex) {
                 _logger.LogError(ex, "Login scheme {scheme} callback internal error", scheme);
-                return StatusCode(StatusCodes.Status500InternalServerError, _localizer.GetString(MessageId.NotSuccess));
+                return StatusCode(StatusCodes.Status500InternalServerError, _localizer.GetString(MessageId.LoginSchemeChallengeFailed));
             }
         }
     }

@@ -45,7 +45,7 @@ namespace WebApplication.Controllers
         {
             var entities = await _repository.GetSmallFileList(request);
             if (entities == null) {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TableName_SmallFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             var result = _mapper.Map<System.Collections.Generic.IList<ShortSmallFileResource>>(entities);
@@ -62,7 +62,7 @@ namespace WebApplication.Controllers
 
             var entities = await _repository.GetSmallFileById(request);
             if (entities == null) {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TableName_SmallFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             var result = _mapper.Map<SmallFileResource>(entities);
@@ -79,7 +79,7 @@ namespace WebApplication.Controllers
 
             var entities = await _repository.GetSmallFileById(request);
             if (entities == null) {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TableName_SmallFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             var result = _mapper.Map<SmallFileResource>(entities);
@@ -124,7 +124,7 @@ namespace WebApplication.Controllers
 
             await _repository.AddSmallFile(entity);
             if (await _repository.SaveAsync() <= 0) {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.TableName_SmallFile));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.File));
             }
 
             var result = _mapper.Map<ShortSmallFileResource>(entity);
@@ -154,7 +154,7 @@ namespace WebApplication.Controllers
             request.Id = id;
             var entity = await _repository.GetSmallFileById(request);
             if (entity == null) {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TableName_SmallFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             var hasType = srcFiles.FileName.LastIndexOf('.');
@@ -168,7 +168,7 @@ namespace WebApplication.Controllers
 
             await _repository.UpdateSmallFile(entity);
             if (await _repository.SaveAsync() <= 0) {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TableName_SmallFile));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.File));
             }
 
             return NoContent();
@@ -180,12 +180,12 @@ namespace WebApplication.Controllers
         {
             var entity = await _repository.GetSmallFileById(id);
             if (entity == null) {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TableName_SmallFile));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.File));
             }
 
             await _repository.DeleteSmallFile(entity);
             if (await _repository.SaveAsync() <= 0) {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.TableName_SmallFile));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.File));
             }
 
             return NoContent();

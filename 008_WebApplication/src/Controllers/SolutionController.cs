@@ -198,8 +198,8 @@ namespace WebApplication.Controllers
             if (state != null)
             {
                 // Every state from the "Wechat" or DingTalk branch is stored as
-                // CredentialType.Wechat with zero ids and a zero lifetime.
-                await credential.Add(0, 0, CredentialType.Wechat, state, TimeSpan.Zero);
+                // CredentialType.LoginState with zero ids and a zero lifetime.
+                await credential.Add(0, 0, CredentialType.LoginState, state, TimeSpan.Zero);
                 await repository.SaveAsync();
             }
             return Ok(result);

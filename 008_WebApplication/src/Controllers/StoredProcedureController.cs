@@ -13,7 +13,6 @@ using Renvevio.DomainModels;
 using Renvevio.Logging;
 using WebApplication.Extensions;
 using WebApplication.Filters;
-using WebApplication.Authorizations;
 using Microsoft.AspNetCore.Authorization;
 using WebApplication.Models;
 using Microsoft.AspNetCore.JsonPatch;
@@ -152,7 +151,7 @@ namespace WebApplication.Controllers
                 procedure.Id = 0;
             }
 
-            string credential2 = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Update);
+            string credential2 = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
             if (credential2 != null)
                 return Conflict(credential2);
 
@@ -163,7 +162,7 @@ namespace WebApplication.Controllers
             await _repository.AddStoredProcedure(procedure);
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.CreateOperation, CoreString.StoredProcedure),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.StoredProcedure),
                 ObjectId = procedure.Id,
                 ObjectName = procedure.Name,
             });
@@ -194,14 +193,14 @@ namespace WebApplication.Controllers
             }
             var procedure = await _repository.GetStoredProcedure(id, true);
             var context = ((UserPrincipal)HttpContext.User).Profile;
-            string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Update);
+            string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
             if (credential != null)
                 return Conflict(credential);
 
             await _repository.DeleteStoredProcedure(procedure);
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.DeleteOperation, CoreString.StoredProcedure),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.StoredProcedure),
                 ObjectId = procedure.Id,
                 ObjectName = procedure.Name,
             });
@@ -241,7 +240,7 @@ namespace WebApplication.Controllers
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
             }
             
-            string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Update);
+            string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
             if (credential != null)
                 return Conflict(credential);
 
@@ -253,7 +252,7 @@ namespace WebApplication.Controllers
             await _repository.UpdateStoredProcedure(procedure);
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.UpdateOperation, CoreString.StoredProcedure),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.StoredProcedure),
                 ObjectId = procedure.Id,
                 ObjectName = procedure.Name,
             });
@@ -288,7 +287,7 @@ namespace WebApplication.Controllers
             var context = ((UserPrincipal)HttpContext.User).Profile;
             request.Id = id;
             var procedure = _mapper.Map<StoredProcedureEntity>(request);
-            string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Update);
+            string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
             if (credential != null)
                 return Conflict(credential);
 
@@ -330,7 +329,7 @@ namespace WebApplication.Controllers
             
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.UpdateOperation, CoreString.StoredProcedure),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.StoredProcedure),
                 Description = string.Format("state change to {0}", entity.State),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,

@@ -125,7 +125,7 @@ namespace WebApplication.Controllers
             await repository.AddCategoryAsync(entity);
 
             var log = new LogEntity {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.Category),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Category),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -168,7 +168,7 @@ namespace WebApplication.Controllers
             }
 
             // Tracked so that the changes to Name or Seq are written by SaveAsync.
-            var entity = await repository.GetEntityAsync<CategoryEntity>(e => e.Id == id && e.Type == 3, autoTrack: true);
+            var entity = await repository.GetEntityAsync<CategoryEntity>(e => e.Id == id && e.Type == 3, tracking: true);
             if (entity == null)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
@@ -237,7 +237,7 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
             var log = new LogEntity {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Category),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Category),
                 ObjectId = id,
                 ObjectName = entity.Name
             };
@@ -256,24 +256,24 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> DeleteCategory(int id)
         {
             // Tracked so DeleteEntityAsync can remove the loaded instance.
-            var entity = await _repository.GetEntityAsync<CategoryEntity>(e => e.Id == id && e.Type == 3, autoTrack: true);
+            var entity = await _repository.GetEntityAsync<CategoryEntity>(e => e.Id == id && e.Type == 3, tracking: true);
             if (entity == null)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
             }
             // A category can only be deleted when it has neither child categories nor strategies
             // of Type 3; both cases return the same message.
-            if (await _repository.CheckConflictAsync<CategoryEntity>(selector: e => e.ParentId == entity.Id && e.Type == 3))
+            if (await _repository.CheckConflictAsync<CategoryEntity>(predicate: e => e.ParentId == entity.Id && e.Type == 3))
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.CategoryHasChildrenNode));
             }
-            if (await _repository.CheckConflictAsync<StrategyEntity>(selector: e => e.Owner == entity.Id && e.Type == 3))
+            if (await _repository.CheckConflictAsync<StrategyEntity>(predicate: e => e.Owner == entity.Id && e.Type == 3))
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.CategoryHasChildrenNode));
             }
             await _repository.DeleteEntityAsync(entity);
             var log = new LogEntity {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Category),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Category),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };

@@ -60,7 +60,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> CreateStrategy([FromBody] StrategyResource resource)
         {
             var entity = _mapper.Map<StrategyEntity>(resource);
-            if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == entity.Owner && e.Type == CategoryType.Strategy))
+            if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == entity.Owner && e.Type == (int)CategoryType.Strategy))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
             }
@@ -78,7 +78,7 @@ namespace WebApplication.Controllers
             await _credential.Add(entity.CreateUser, entity.Id, CredentialType.Strategy);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Create, CoreString.Strategy),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Strategy),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -161,7 +161,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> UpdateStrategy(int id, [FromBody] StrategyResource resource)
         {
             var entity = _mapper.Map<StrategyEntity>(resource);
-            if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == entity.Owner && e.Type == CategoryType.Strategy))
+            if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == entity.Owner && e.Type == (int)CategoryType.Strategy))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
             }
@@ -216,7 +216,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Strategy),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Strategy),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -239,7 +239,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> DeleteStrategy(int id)
         {
             var time = DateTime.UtcNow;
-            Expression<Func<CredentialEntity, bool>> credential = e => e.Type == CredentialType.Strategy && e.Target == id && e.ExpiredDate > time;
+            Expression<Func<CredentialEntity, bool>> credential = e => e.Type == (int)CredentialType.Strategy && e.Target == id && e.ExpiredDate > time;
             if (await _repository.CheckConflictAsync(credential))
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DeleteWithCredentialConflict, CoreString.Strategy));
@@ -247,7 +247,7 @@ namespace WebApplication.Controllers
 
             var entity = await _repository.GetStrategyEntityAsync(e => e.Id == id);
             if (entity == null) { return NotFound(); }
-            var referenced = await _repository.GetEntityAsync<TemplateEntity>(e => e.Type == TemplateType.Strategy && e.StrategyId == id && e.State, null, false);
+            var referenced = await _repository.GetEntityAsync<TemplateEntity>(e => e.Type == (int)TemplateType.Strategy && e.StrategyId == id && e.State, null, false);
             if (referenced != null)
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.TemplateStrategyReferenced, entity.Name, referenced.Name));
@@ -256,7 +256,7 @@ namespace WebApplication.Controllers
             await _repository.DeleteEntityAsync(entity);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Strategy),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Strategy),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -312,7 +312,7 @@ namespace WebApplication.Controllers
             }
             else if (patchEntity.ParentId != entity.Owner)
             {
-                if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == patchEntity.ParentId && e.Type == CategoryType.Strategy))
+                if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == patchEntity.ParentId && e.Type == (int)CategoryType.Strategy))
                 {
                     return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
                 }
@@ -327,7 +327,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Strategy),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Strategy),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -371,7 +371,7 @@ namespace WebApplication.Controllers
 
             var time = DateTime.UtcNow;
             var profile = (HttpContext.User as UserPrincipal).Profile;
-            Expression<Func<CredentialEntity, bool>> predicate = e => e.UserId == profile.Id && e.Type == CredentialType.Strategy && e.ExpiredDate > time && sources.Contains(e.Target);
+            Expression<Func<CredentialEntity, bool>> predicate = e => e.UserId == profile.Id && e.Type == (int)CredentialType.Strategy && e.ExpiredDate > time && sources.Contains(e.Target);
             try
             {
                 var ret = await _credential.DeleteCredential(predicate);
@@ -435,7 +435,7 @@ namespace WebApplication.Controllers
             await _repository.UpdateStrategyPermission(id, permission);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Strategy),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Strategy),
                 ObjectId = id
             };
             await _repository.AddSystemLog(log);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Mime;
 using System.Threading.Tasks;
-using Zennemex.Renvevio.Core.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -150,7 +149,7 @@ namespace WebApplication.Controllers
 
           if (await _repository.SaveAsync() <= 0)
           {
-            return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.品牌图标));
+            return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkSetting));
           }
         }
       }

@@ -54,7 +54,7 @@ namespace WebApplication.Controllers
             entity.Id = 0;
             entity.Reserve = false;
                         
-            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.TemplateDesign);
+            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (msg != null)
             {
                 return Conflict(msg);
@@ -63,13 +63,13 @@ namespace WebApplication.Controllers
             await _repository.AddTemplateActionAsync(entity);
             await _repository.AddSystemLog(new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Core_OperationInsert, CoreString.Menu_TemplateAction),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.TemplateAction),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             });
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Menu_TemplateAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.TemplateAction));
             }
 
             resource = _mapper.Map<TemplateActionResource>(entity);
@@ -91,7 +91,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetTemplateActionAsync(e => e.Id == id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Menu_TemplateAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }
 
             var resource = _mapper.Map<TemplateActionResource>(entity);
@@ -105,7 +105,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetTemplateActionAsync(e => e.Id == id, true);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Menu_TemplateAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }
 
             if (entity.Reserve)
@@ -114,7 +114,7 @@ namespace WebApplication.Controllers
             }
 
             var profile = ((UserPrincipal)HttpContext.User).Profile; 
-            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.TemplateDesign);
+            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (msg != null)
             {
                 return Conflict(msg);
@@ -123,13 +123,13 @@ namespace WebApplication.Controllers
             await _repository.DeleteTemplateActionAsync(entity);
             await _repository.AddSystemLog(new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Core_OperationDelete, CoreString.Menu_TemplateAction),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.TemplateAction),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             });
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Menu_TemplateAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.TemplateAction));
             }
 
             _logger.LogInformation("template action {id} {name} delete by {uid} {username} in {solution}",
@@ -149,13 +149,13 @@ namespace WebApplication.Controllers
 
             if (!await _repository.CheckConflictAsync<TemplateActionEntity>(e => e.Id == id))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Menu_TemplateAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<TemplateActionEntity>(resource);
             
-            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.TemplateDesign);
+            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (msg != null)
             {
                 return Conflict(msg);
@@ -164,13 +164,13 @@ namespace WebApplication.Controllers
             await _repository.UpdateTemplateActionAsync(entity);
             await _repository.AddSystemLog(new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.Core_OperationUpdate, CoreString.Menu_TemplateAction),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.TemplateAction),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             });
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Menu_TemplateAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateAction));
             }
 
             _logger.LogInformation("template action {id} {name} update by {uid} {username} in {solution}",
@@ -185,14 +185,14 @@ namespace WebApplication.Controllers
         {
             if (!await _repository.CheckConflictAsync<TemplateActionEntity>(e => e.Id == id))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Menu_TemplateAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }
 
             resource.Id = id;
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<TemplateActionEntity>(resource);
 
-            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.TemplateDesign);
+            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (msg != null)
             {
                 return Conflict(msg);
@@ -201,7 +201,7 @@ namespace WebApplication.Controllers
             await _repository.UpdateTemplateActionSeqAsync(entity);
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Menu_TemplateAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateAction));
             }
 
             _logger.LogInformation("template action {id} {name} set {seq} by {uid} {username} in {solution}",
@@ -217,11 +217,11 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetTemplateActionAsync(e => e.Id == id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Menu_TemplateAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
-            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.TemplateDesign);
+            var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (msg != null)
             {
                 return Conflict(msg);
@@ -245,7 +245,7 @@ namespace WebApplication.Controllers
             var action = await _repository.GetTemplateActionAsync(e => e.Id == id);
             if (action == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Menu_TemplateAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }
                   
             Expression<Func<DataSheetEntity, DataSheetEntity>> projection = e => new DataSheetEntity()
@@ -294,7 +294,7 @@ namespace WebApplication.Controllers
                 var templateAction = await _repository.GetTemplateActionAsync(e => e.Id == id);
                 if (templateAction == null)
                 {
-                    return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Menu_TemplateAction));
+                    return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
                 }
 
                 if (templateAction.Owner != templateId)

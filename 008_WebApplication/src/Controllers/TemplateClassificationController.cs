@@ -77,7 +77,7 @@ namespace WebApplication.Controllers
 
             entity.Id = 0;
 
-            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.DesignCenter);
+            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (validation != null)
             {
                 return Conflict(validation);
@@ -94,7 +94,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.Classification),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Classification),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -128,7 +128,7 @@ namespace WebApplication.Controllers
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.DesignCenter);
+            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
 
             if (validation != null)
             {
@@ -139,7 +139,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Classification),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Classification),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -176,7 +176,7 @@ namespace WebApplication.Controllers
 
             var entity = _mapper.Map<ClassificationEntity>(classificationResource);
 
-            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.DesignCenter);
+            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (validation != null)
             {
                 return Conflict(validation);
@@ -192,7 +192,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Modify, CoreString.Classification),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Classification),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name,
             };
@@ -226,7 +226,7 @@ namespace WebApplication.Controllers
 
             var entity = _mapper.Map<ClassificationEntity>(request);
 
-            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.DesignCenter);
+            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (validation != null)
             {
                 return Conflict(validation);
@@ -259,7 +259,7 @@ namespace WebApplication.Controllers
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.DesignCenter);
+            var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (validation != null)
             {
                 return Conflict(validation);

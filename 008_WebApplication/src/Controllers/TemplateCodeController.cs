@@ -65,7 +65,7 @@ namespace WebApplication.Controllers
 			var entity = _mapper.Map<TemplateCodeEntity>(resource);
 			entity.Id = 0;
 
-			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Designer);
+			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
 
 			int id = entity.Id;
@@ -74,7 +74,7 @@ namespace WebApplication.Controllers
 
 			await _repository.AddTemplateCodeAsync(entity);
 
-			var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OperationAdd, CoreString.Template), ObjectId = entity.Id, ObjectName = entity.Name };
+			var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Template), ObjectId = entity.Id, ObjectName = entity.Name };
 
 			await _repository.AddSystemLog(log);
 
@@ -101,12 +101,12 @@ namespace WebApplication.Controllers
 
 			var entity = await _repository.GetTemplateCodeAsync(id, true);
 			var context = ((Models.UserPrincipal)HttpContext.User).Profile;
-			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Designer);
+			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
 
 			await _repository.DeleteTemplateCodeAsync(entity);
 
-			var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OperationDelete, CoreString.Template), ObjectId = entity.Id, ObjectName = entity.Name };
+			var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Template), ObjectId = entity.Id, ObjectName = entity.Name };
 
 			await _repository.AddSystemLog(log);
 
@@ -136,7 +136,7 @@ namespace WebApplication.Controllers
 			var context = ((Models.UserPrincipal)HttpContext.User).Profile;
 			var entity = _mapper.Map<TemplateCodeEntity>(resource);
 
-			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Designer);
+			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
 
 			if (await _repository.CheckConflictAsync<TemplateCodeEntity>(e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name))
@@ -144,7 +144,7 @@ namespace WebApplication.Controllers
 
 			await _repository.UpdateTemplateCodeAsync(entity);
 
-			var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OperationUpdate, CoreString.Template), ObjectId = entity.Id, ObjectName = entity.Name };
+			var log = new LogEntity() { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Template), ObjectId = entity.Id, ObjectName = entity.Name };
 
 			await _repository.AddSystemLog(log);
 
@@ -172,7 +172,7 @@ namespace WebApplication.Controllers
 			var context = ((Models.UserPrincipal)HttpContext.User).Profile;
 			var entity = _mapper.Map<TemplateCodeEntity>(resource);
 
-			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Designer);
+			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
 
 			await _repository.UpdateTemplateCodeSeqAsync(entity);
@@ -199,7 +199,7 @@ namespace WebApplication.Controllers
 
 			var entity = await _repository.GetTemplateCodeAsync(id, false);
 			var context = ((Models.UserPrincipal)HttpContext.User).Profile;
-			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Designer);
+			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
 
 			await _repository.PatchTemplateCodeAsync(id, state);
@@ -222,7 +222,7 @@ namespace WebApplication.Controllers
 				return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
 			var context = ((Models.UserPrincipal)HttpContext.User).Profile;
-			var conflict = await _credential.Validate(context.Id, templateId, CredentialType.Designer);
+			var conflict = await _credential.Validate(context.Id, templateId, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
 
 			var entity = new TemplateFieldCodeEntity() { Id = 0, Owner = templateId, CodeId = id };
@@ -253,7 +253,7 @@ namespace WebApplication.Controllers
 				return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Template));
 
 			var context = ((Models.UserPrincipal)HttpContext.User).Profile;
-			var conflict = await _credential.Validate(context.Id, code.Owner, CredentialType.Designer);
+			var conflict = await _credential.Validate(context.Id, code.Owner, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
 
 			await _repository.DeleteTemplateCodeBindingAsync(bindId);

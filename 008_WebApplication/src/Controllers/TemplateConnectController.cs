@@ -107,7 +107,7 @@ namespace WebApplication.Controllers
             // Step 5. log
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.LogAdd, CoreString.TemplateConnect),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.TemplateConnect),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -144,7 +144,7 @@ namespace WebApplication.Controllers
             await _repository.DeleteTemplateConnectAsync(entity);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.LogDelete, CoreString.TemplateConnect),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.TemplateConnect),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -198,7 +198,7 @@ namespace WebApplication.Controllers
             await _repository.CompressEntityAsync(entity);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.LogUpdate, CoreString.TemplateConnect),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.TemplateConnect),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };

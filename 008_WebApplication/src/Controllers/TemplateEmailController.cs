@@ -51,7 +51,7 @@ namespace WebApplication.Controllers
 
             Expression<Func<TemplateEmailEntity, bool>> condition = e => e.Id == id;
             TemplateEmailEntity entity = await _repository.GetEmailAsync(condition, false);
-            if (entity == null) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (entity == null) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
             if (entity.AstQuery != null)
             {
@@ -73,7 +73,7 @@ namespace WebApplication.Controllers
             if (resource.From > 0)
             {
                 Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == resource.From;
-                if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.FromNotExist, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+                if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.FromNotExist, CoreString.TemplateEmail)); }
 
                 entity = await _repository.GetEntityAsync(e => e.Id == resource.From);
                 copy = true;
@@ -87,11 +87,11 @@ namespace WebApplication.Controllers
             //檢查資料完整性 檢查企業防火牆 檢查樣板郵件參數
             entity.CreateUser = profile.Id;
             entity.CreateDate = DateTime.Now;
-            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (message != null) { return Conflict(message); }
 
             Expression<Func<TemplateEmailEntity, bool>> condition = e => e.Id != entity.Id && e.Name == entity.Name && e.Owner == entity.Owner;
-            if (entity.Id == default && await _repository.CheckConflictAsync(condition)) { return Conflict(_localizer.GetString(LoggingEvents.NameConflict, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (entity.Id == default && await _repository.CheckConflictAsync(condition)) { return Conflict(_localizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateEmail)); }
 
             if (!copy)
             {
@@ -105,10 +105,10 @@ namespace WebApplication.Controllers
             await _repository.AddEmailAsync(entity);
             await _repository.CompressEntityAsync(entity);
 
-            LogEntity log = new LogEntity() { Operation = _localizer.GetString(CoreString.OPERATION_ADD, CoreString.RESOURCE_TEMPLATE_EMAIL), ObjectId = entity.Id, ObjectName = entity.Name };
+            LogEntity log = new LogEntity() { Operation = _localizer.GetString(CoreString.OpObjectCreate, CoreString.TemplateEmail), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.AddServerError, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.AddServerError, CoreString.TemplateEmail)); }
             TemplateEmailResource result = _mapper.Map<TemplateEmailResource>(entity);
             _logger.LogInformation("template email {id} {name} create by {uid} {username} in {solution}", result.Id, result.Name, profile.Id, profile.Name, profile.Solution);
 
@@ -120,21 +120,21 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> DeleteTemplateEmail(int id)
         {
             Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
-            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
             TemplateEmailEntity entity = await _repository.GetEntityAsync(e => e.Id == id, e => new TemplateEmailEntity { Id = e.Id, Owner = e.Owner, Name = e.Name }, true);
 
             //檢查企業防火牆
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
-            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (message != null) { return Conflict(message); }
 
             await _repository.DeleteEntityAsync(entity);
 
-            LogEntity log = new LogEntity() { Operation = _localizer.GetString(CoreString.OPERATION_DELETE, CoreString.RESOURCE_TEMPLATE_EMAIL), ObjectId = entity.Id, ObjectName = entity.Name };
+            LogEntity log = new LogEntity() { Operation = _localizer.GetString(CoreString.OpObjectDelete, CoreString.TemplateEmail), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.DeleteServerError, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.DeleteServerError, CoreString.TemplateEmail)); }
             _logger.LogInformation("template email {id} {name} delete by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
             return Ok();
@@ -147,16 +147,16 @@ namespace WebApplication.Controllers
             if (resource == null || !ModelState.IsValid) { return BadRequest(_localizer.GetString(LoggingEvents.ParameterError)); }
 
             Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
-            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
             //檢查資料完整性 檢查企業防火牆
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
             TemplateEmailEntity entity = _mapper.Map<TemplateEmailEntity>(resource);
-            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (message != null) { return Conflict(message); }
 
             Expression<Func<TemplateEmailEntity, bool>> condition = e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name;
-            if (await _repository.CheckConflictAsync(condition)) { return Conflict(_localizer.GetString(LoggingEvents.NameConflict, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (await _repository.CheckConflictAsync(condition)) { return Conflict(_localizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateEmail)); }
 
             message = await _repository.ParseEntityAsync(entity);
             if (!string.IsNullOrWhiteSpace(message)) { return Conflict(message); }
@@ -167,10 +167,10 @@ namespace WebApplication.Controllers
             await _repository.UpdateEmailAsync(entity);
             await _repository.CompressEntityAsync(entity);
 
-            LogEntity log = new LogEntity() { Operation = _localizer.GetString(CoreString.OPERATION_UPDATE, CoreString.RESOURCE_TEMPLATE_EMAIL), ObjectId = entity.Id, ObjectName = entity.Name };
+            LogEntity log = new LogEntity() { Operation = _localizer.GetString(CoreString.OpObjectUpdate, CoreString.TemplateEmail), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateEmail)); }
             _logger.LogInformation("template email {id} {name} update by {uid} {username} in {solution}", entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
 
             return Ok();
@@ -181,17 +181,17 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> UpdateTemplateEmailSeq(int id, [FromBody] ShortTemplateEmailResource request)
         {
             Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
-            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
             request.Id = id;
 
             //更新排序 檢查企業防火牆
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
             TemplateEmailEntity entity = _mapper.Map<TemplateEmailEntity>(request);
-            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (message != null) { return Conflict(message); }
 
             await _repository.UpdateTemplateEmailSeqAsync(entity);
-            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (await _repository.SaveAsync() <= 0) { return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateEmail)); }
             _logger.LogInformation("template email {id} {name} set {seq} by {uid} {username} in {solution}", entity.Id, entity.Name, entity.Seq, profile.Id, profile.Name, profile.Solution);
 
             return Ok();
@@ -202,13 +202,13 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> UpdateTemplateEmailState(int id, [FromQuery]int state)
         {
             Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
-            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
             TemplateEmailEntity entity = await _repository.GetEntityAsync(e => e.Id == id, e => new TemplateEmailEntity { Id = e.Id, Owner = e.Owner, Name = e.Name }, true);
 
             //檢查企業防火牆
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
-            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer);
+            string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (message != null) { return Conflict(message); }
 
             await _repository.PatchTemplateEmailAsync(id, state);
@@ -239,7 +239,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> GetEmailOutput(int id, [FromQuery] EmailPagingRequest request, [FromBody] JObject data)
         {
             TemplateEmailEntity entity = await _repository.GetEntityAsync(e => e.Id == id);
-            if (entity == null) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.RESOURCE_TEMPLATE_EMAIL)); }
+            if (entity == null) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
 

@@ -60,7 +60,7 @@ namespace WebApplication.Controllers
             if (id <= 0) return BadRequest(_localizer.GetString(LoggingEvents.ParameterError));
 
             var entity = await _repository.GetEntityAsync<TemplateLabelEntity>(e => e.Id == id);
-            if (entity == null) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabelNoun));
+            if (entity == null) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabel));
 
             var resource = _mapper.Map<TemplateLabelResource>(entity);
 
@@ -75,7 +75,7 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<TemplateLabelEntity>(resource);
             entity.Id = 0;
 
-            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Design);
+            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Template);
             if (conflictMessage != null) return Conflict(conflictMessage);
 
 
@@ -87,19 +87,19 @@ namespace WebApplication.Controllers
 
 
             if (entity.Id == 0 && await _repository.CheckConflictAsync(nameValidation))
-                return Conflict(_localizer.GetString(LoggingEvents.NameConflict, c.TemplateLabelNoun));
+                return Conflict(_localizer.GetString(LoggingEvents.NameConflict, c.TemplateLabel));
 
             await _repository.AddLabelAsync(entity);
             var log = new LogEntity()
             {
-                Operation = _localizer.GetString(c.Insert, c.TemplateLabelNoun),
+                Operation = _localizer.GetString(c.OpObjectCreate, c.TemplateLabel),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_localizer.GetString(LoggingEvents.AddServerError, c.TemplateLabelNoun));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_localizer.GetString(LoggingEvents.AddServerError, c.TemplateLabel));
 
             var result = _mapper.Map<TemplateLabelResource>(entity);
             _logger.LogInformation("template label {id} {name} create by {uid} {username} in {solution}", result.Id, result.Name, requestor.Id, requestor.Name, requestor.Solution);
@@ -113,7 +113,7 @@ namespace WebApplication.Controllers
             Expression<Func<TemplateLabelEntity, bool>> idValidation = e => e.Id == id;
 
             bool existed = await _repository.CheckConflictAsync(idValidation);
-            if (!existed) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabelNoun));
+            if (!existed) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabel));
 
             var entity = await _repository.GetEntityAsync<TemplateLabelEntity>(
                 e => e.Id == id,
@@ -121,20 +121,20 @@ namespace WebApplication.Controllers
                 tracking: true);
 
             var requestor = ((UserPrincipal)HttpContext.User).Profile;
-            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Design);
+            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Template);
             if (conflictMessage != null) return Conflict(conflictMessage);
 
 
             await _repository.DeleteEntityAsync(entity);
             var log = new LogEntity()
             {
-                Operation = _localizer.GetString(c.Delete, c.TemplateLabelNoun),
+                Operation = _localizer.GetString(c.OpObjectDelete, c.TemplateLabel),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_localizer.GetString(LoggingEvents.DeleteServerError, c.TemplateLabelNoun));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_localizer.GetString(LoggingEvents.DeleteServerError, c.TemplateLabel));
 
             _logger.LogInformation("template label {id} {name} delete by {uid} {username} in {solution}", entity.Id, entity.Name, requestor.Id, requestor.Name, requestor.Solution);
             return Ok();
@@ -149,12 +149,12 @@ namespace WebApplication.Controllers
             Expression<Func<TemplateLabelEntity, bool>> idValidation = e => e.Id == id;
 
             bool existed = await _repository.CheckConflictAsync(idValidation);
-            if (!existed) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabelNoun));
+            if (!existed) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabel));
 
             var requestor = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<TemplateLabelEntity>(resource);
 
-            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Design);
+            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Template);
             if (conflictMessage != null) return Conflict(conflictMessage);
 
             Expression<Func<TemplateLabelEntity, bool>> nameValidation = e =>
@@ -163,18 +163,18 @@ namespace WebApplication.Controllers
                             && e.Name == entity.Name
                             ;
             var equals = await _repository.CheckConflictAsync(nameValidation);
-            if (equals) return Conflict(_localizer.GetString(LoggingEvents.NameConflict, c.TemplateLabelNoun));
+            if (equals) return Conflict(_localizer.GetString(LoggingEvents.NameConflict, c.TemplateLabel));
 
             await _repository.UpdateLabelAsync(entity);
             var log = new LogEntity()
             {
-                Operation = _localizer.GetString(c.Modify, c.TemplateLabelNoun),
+                Operation = _localizer.GetString(c.OpObjectUpdate, c.TemplateLabel),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(log);
 
-            if (await _repository.SaveAsync() <= 0) return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, c.TemplateLabelNoun));
+            if (await _repository.SaveAsync() <= 0) return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, c.TemplateLabel));
 
             _logger.LogInformation("template label {id} {name} update by {uid} {username} in {solution}", entity.Id, entity.Name, requestor.Id, requestor.Name, requestor.Solution);
             return Ok();
@@ -187,13 +187,13 @@ namespace WebApplication.Controllers
             Expression<Func<TemplateLabelEntity, bool>> idValidation = e => e.Id == id;
 
             bool existed = await _repository.CheckConflictAsync(idValidation);
-            if (!existed) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabelNoun));
+            if (!existed) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabel));
 
             var entity = await _repository.GetEntityAsync<TemplateLabelEntity>(e => e.Id == id);
-            if (entity == null) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabelNoun));
+            if (entity == null) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabel));
 
             var requestor = ((UserPrincipal)HttpContext.User).Profile;
-            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Design);
+            var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Template);
             if (conflictMessage != null) return Conflict(conflictMessage);
 
             await _repository.PatchTemplateLabelAsync(id, state);

@@ -58,7 +58,7 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
             if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.实体级关联));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
 
             var entity = await _repository.GetTemplateLinkAsync(id, false);
@@ -102,13 +102,13 @@ namespace WebApplication.Controllers
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer, TimeSpan.Zero);
+            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template, TimeSpan.Zero);
             if (mask != null)
                 return Conflict(mask);
 
             if (await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(
                      e => e.Id != entity.Id && e.Name == entity.Name && e.Owner == entity.Owner && e.HyperLinkType == HyperLinkType.Link))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.实体级关联));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateLink));
 
             if (!string.IsNullOrWhiteSpace(entity.ExecFilter))
             {
@@ -126,13 +126,13 @@ namespace WebApplication.Controllers
 
             await _repository.AddSystemLog(log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.新增, CoreString.实体级关联),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.TemplateLink),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             });
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.实体级关联));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.TemplateLink));
 
             connectResource = _mapper.Map<TemplateConnectResource>(entity);
 
@@ -153,13 +153,13 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> DeleteTemplateLink(int id)
         {
             if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.实体级关联));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             var entity = await _repository.GetTemplateLinkAsync(id, false);
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer, TimeSpan.Zero);
+            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template, TimeSpan.Zero);
             if (mask != null)
                 return Conflict(mask);
 
@@ -167,13 +167,13 @@ namespace WebApplication.Controllers
 
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.删除, CoreString.实体级关联),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.TemplateLink),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             });
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.实体级关联));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.TemplateLink));
 
             _logger.LogInformation("template link {id} {name} delete by {uid} {username} in {solution}",
                                    entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
@@ -197,7 +197,7 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
             if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.实体级关联));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
@@ -215,12 +215,12 @@ namespace WebApplication.Controllers
                     .Split(',', StringSplitOptions.RemoveEmptyEntries)
                     .Select(int.Parse).ToList();
 
-            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer, TimeSpan.Zero);
+            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template, TimeSpan.Zero);
             if (mask != null)
                 return Conflict(mask);
             if (await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(
                     e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name && e.HyperLinkType == HyperLinkType.Link))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.实体级关联));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateLink));
 
             if (!string.IsNullOrWhiteSpace(entity.ExecFilter))
             {
@@ -236,13 +236,13 @@ namespace WebApplication.Controllers
 
             await _repository.AddSystemLog(new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.更新, CoreString.实体级关联),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.TemplateLink),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             });
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.实体级关联));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateLink));
 
             _logger.LogInformation("template link {id} {name} update by {uid} {username} in {solution}",
                                    entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
@@ -262,7 +262,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> UpdateTemplateLinkSeq(int id, [FromBody] ShortTemplateConnectResource request)
         {
             if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.实体级关联));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             request.Id = id;
 
@@ -270,14 +270,14 @@ namespace WebApplication.Controllers
 
             var entity = _mapper.Map<TemplateHyperLinkEntity>(request);
 
-            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer, TimeSpan.Zero);
+            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template, TimeSpan.Zero);
             if (mask != null)
                 return Conflict(mask);
 
             await _repository.UpdateTemplateLinkSeqAsync(entity);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.实体级关联));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateLink));
 
             _logger.LogInformation("template link {id} {name} set {seq} by {uid} {username} in {solution}",
                                    entity.Id, entity.Name, entity.Seq, profile.Id, profile.Name, profile.Solution);
@@ -305,7 +305,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetTemplateLinkAsync(id, false);
 
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.实体级关联));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             Expression<Func<DataSheetEntity, DataSheetEntity>> sheetSelector = e => new DataSheetEntity
             {
@@ -360,13 +360,13 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> UpdateTemplateLinkState(int id, [FromQuery] int state)
         {
             if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.实体级关联));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             var entity = await _repository.GetTemplateLinkAsync(id, false);
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Designer, TimeSpan.Zero);
+            var mask = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template, TimeSpan.Zero);
             if (mask != null)
                 return Conflict(mask);
 

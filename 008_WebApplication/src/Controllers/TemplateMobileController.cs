@@ -93,12 +93,12 @@ namespace WebApplication.Controllers
 
             await _repository.AddSystemLog(log = new LogEntity
             {
-                Operation = _localizer.GetString(CoreString.更新, CoreString.移动端配置),
+                Operation = _localizer.GetString(CoreString.OpObjectUpdate, CoreString.TemplateMobile),
                 ObjectId = id
             });
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, CoreString.移动端配置));
+                return this.ServerError(_localizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateMobile));
 
             _logger.LogInformation("template mobile {id} update by {uid} {username} in {solution}", id, profile.Id, profile.Name, profile.Solution);
 

@@ -80,7 +80,7 @@ namespace WebApplication.Controllers
             Expression<System.Func<TemplatePermissionEntity, bool>> where = e => e.Id == id;
 
             if (!await _repository.CheckConflictAsync(where))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.权限条目));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Permission));
 
             await _repository.DeleteTemplatePermissionAsync(where, null);
 

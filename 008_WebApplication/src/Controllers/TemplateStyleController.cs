@@ -7,7 +7,6 @@ using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
 using WebApplication.Models;
-using WebApplication.Resources;
 using WebApplication.Filters;
 using Microsoft.AspNetCore.Mvc;
 using Renvevio.Resources;
@@ -57,7 +56,7 @@ namespace WebApplication.Controllers
 
             Expression<Func<TemplateStyleActionEntity, bool>> exp = e => e.Id != item.Id && e.Name == item.Name && e.Owner == item.Owner;
             if (item.Id == 0 && await _repository.CheckConflictAsync(exp))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TextStyleAction));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateStyle));
 
             error_details = await _repository.ParseEntityAsync(item);
             if (!string.IsNullOrEmpty(error_details))
@@ -65,11 +64,11 @@ namespace WebApplication.Controllers
 
             await _repository.AddStyleActionAsync(item);
             await _repository.CompressEntityAsync(item);
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.LogCreate, CoreString.TextStyleAction), ObjectId = item.Id, ObjectName = item.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.TemplateStyle), ObjectId = item.Id, ObjectName = item.Name };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.TextStyleAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.TemplateStyle));
 
             var retuen_resource = _mapper.Map<TemplateStyleActionResource>(item);
             _logger.LogInformation("StyleAction {id} {name} create by {uid} {username} in {solution}", retuen_resource.Id, retuen_resource.Name, user.Id, user.Name, user.Solution);
@@ -91,7 +90,7 @@ namespace WebApplication.Controllers
 
             var entity = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id);
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TextStyleAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateStyle));
 
             if (entity.AstFilter != null)
             {
@@ -123,7 +122,7 @@ namespace WebApplication.Controllers
 
             Expression<Func<TemplateStyleActionEntity, bool>> exp = e => e.Id != item.Id && e.Name == item.Name && e.Owner == item.Owner;
             if (item.Id == 0 && await _repository.CheckConflictAsync(exp))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TextStyleAction));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateStyle));
 
             error_details = await _repository.ParseEntityAsync(item);
             if (!string.IsNullOrEmpty(error_details))
@@ -131,11 +130,11 @@ namespace WebApplication.Controllers
 
             await _repository.UpdateStyleActionAsync(item);
             await _repository.CompressEntityAsync(item);
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.LogUpdate, CoreString.TextStyleAction), ObjectId = item.Id, ObjectName = item.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.TemplateStyle), ObjectId = item.Id, ObjectName = item.Name };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TextStyleAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateStyle));
 
             return Ok();
         }
@@ -151,19 +150,19 @@ namespace WebApplication.Controllers
         {
             Expression<Func<TemplateStyleActionEntity, bool>> exp = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(exp))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TextStyleAction));
-            TemplateStyleActionEntity item = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id, track: true);
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateStyle));
+            TemplateStyleActionEntity item = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id, tracking: true);
             UserContext user = ((UserPrincipal)this.HttpContext.User).Profile;
             var error_details = await credential.Validate(user.Id, item.Owner, CredentialType.Template);
             if (error_details != null)
                 return Conflict(error_details);
 
             await _repository.DeleteEntityAsync(item);
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.LogDelete, CoreString.TextStyleAction), ObjectId = item.Id, ObjectName = item.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.TemplateStyle), ObjectId = item.Id, ObjectName = item.Name };
             await _repository.AddSystemLog(log);
 
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.TextStyleAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.TemplateStyle));
 
             _logger.LogInformation("StyleAction {id} {name} delete by {uid} {username} in {solution}", item.Id, item.Name, user.Id, user.Name, user.Solution);
 
@@ -182,10 +181,10 @@ namespace WebApplication.Controllers
         {
             Expression<Func<TemplateStyleActionEntity, bool>> exp = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(exp))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TextStyleAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateStyle));
 
             UserContext user = ((UserPrincipal)this.HttpContext.User).Profile;
-            TemplateStyleActionEntity item = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id, track: true);
+            TemplateStyleActionEntity item = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id, tracking: true);
             item.Seq = seq;
             var error_details = await credential.Validate(user.Id, item.Owner, CredentialType.Template);
             if (error_details != null)
@@ -193,7 +192,7 @@ namespace WebApplication.Controllers
 
             await _repository.UpdateStyleActionSeqAsync(item);
             if (await _repository.SaveAsync() <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TextStyleAction));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TemplateStyle));
 
             _logger.LogInformation("Style actoin {id} {name} set {seq} by {uid} {username} in {solution}", item.Id, item.Name, item.Seq, user.Id, user.Name, user.Solution);
 
@@ -212,7 +211,7 @@ namespace WebApplication.Controllers
         {
             Expression<Func<TemplateStyleActionEntity, bool>> exp = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(exp))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TextStyleAction));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateStyle));
 
             UserContext user = ((UserPrincipal)this.HttpContext.User).Profile;
             TemplateStyleActionEntity item = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id);

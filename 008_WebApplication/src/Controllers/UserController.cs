@@ -17,7 +17,6 @@ using EPP = OfficeOpenXml;
 using Microsoft.Extensions.Logging;
 using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json;
-using Renvevio.Extensions;
 using Renvevio.Interfaces;
 using Renvevio.DomainModels;
 using Renvevio.Request;
@@ -166,7 +165,7 @@ namespace WebApplication.Controllers
             var profile = (HttpContext.User as UserPrincipal).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.User),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.User),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -227,7 +226,7 @@ namespace WebApplication.Controllers
             var profile = userContextAccessor.UserContext;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.User),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.User),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -279,7 +278,7 @@ namespace WebApplication.Controllers
                 var profile = (HttpContext.User as UserPrincipal).Profile;
                 var log = new LogEntity
                 {
-                    Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.User),
+                    Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.User),
                     Description = $"state change to {entity.State}",
                     ObjectId = entity.Id,
                     ObjectName = entity.Name
@@ -384,7 +383,7 @@ namespace WebApplication.Controllers
 
                 var log = new LogEntity
                 {
-                    Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.User),
+                    Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.User),
                     Description = $"password changed",
                     ObjectId = entity.Id,
                     ObjectName = entity.Name
@@ -453,7 +452,7 @@ namespace WebApplication.Controllers
 
                 var log = new LogEntity
                 {
-                    Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.User),
+                    Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.User),
                     Description = $"name changed " + entity.Name,
                     ObjectId = entity.Id,
                     ObjectName = entity.Name
@@ -499,7 +498,7 @@ namespace WebApplication.Controllers
             var profile = (HttpContext.User as UserPrincipal).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.User),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.User),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -534,13 +533,13 @@ namespace WebApplication.Controllers
             // 不能删除管理员
             if (await _repository.CheckAdministratorPermissionAsync(list))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.DeleteConflict, CoreString.Component));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.DeleteConflict, CoreString.User));
             }
 
             var profile = (HttpContext.User as UserPrincipal).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.User),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.User),
                 ObjectName = string.Join(',', list) ?? ""
             };
 
@@ -576,7 +575,7 @@ namespace WebApplication.Controllers
             var profile = (HttpContext.User as UserPrincipal).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Permission),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Permission),
                 Description = $"user ids:{string.Join(',', batchUpdate.Users)};permission:{string.Join(',', batchUpdate.Permissions)}"
             };
 
@@ -679,7 +678,7 @@ namespace WebApplication.Controllers
             var profile = (HttpContext.User as UserPrincipal).Profile;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Avatar),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Avatar),
                 ObjectId = id
             };
 
@@ -774,7 +773,7 @@ namespace WebApplication.Controllers
             _repository.Attach(user).Property(e=>e.Signature).IsModified = true;
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Add, CoreString.Signature),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Avatar),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -1284,16 +1283,16 @@ namespace WebApplication.Controllers
             switch(taskType){
                 case WorkflowTaskType.Todo:
                 predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
-                || (e.State == WorkflowTaskState.Processing && e.DealUser == id));
+                || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id));
                 break;
 
                 case WorkflowTaskType.Unfinished:
-                predicate = e=> e.State == WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid);
+                predicate = e=> e.State == (int)WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid);
                 break;
 
                 case WorkflowTaskType.Done:
                 predicate = e=> e.State == WorkflowTaskState.NotStart;
-                dealPredicate = e=> e.State == WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid);
+                dealPredicate = e=> e.State == (int)WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid);
                 break;
 
                 case WorkflowTaskType.Verify:
@@ -1302,7 +1301,7 @@ namespace WebApplication.Controllers
 
                 case WorkflowTaskType.Sign:
                 predicate = e=> e.Type == 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
-                || (e.State == WorkflowTaskState.Processing && e.DealUser == id));
+                || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id));
                 break;
 
                 case WorkflowTaskType.InProcessing:
@@ -1358,12 +1357,12 @@ namespace WebApplication.Controllers
             switch(taskType){
                 case WorkflowTaskType.Todo:
                 predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
-                || (e.State == WorkflowTaskState.Processing && e.DealUser == id)); 
+                || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id)); 
                 break;
 
                 case WorkflowTaskType.Unfinished:
                 case WorkflowTaskType.Done:
-                predicate = e=> e.State == WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid); 
+                predicate = e=> e.State == (int)WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid); 
                 break;
 
                 case WorkflowTaskType.Verify:
@@ -1372,7 +1371,7 @@ namespace WebApplication.Controllers
 
                 case WorkflowTaskType.Sign:
                 predicate = e=> e.Type == 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
-                || (e.State == WorkflowTaskState.Processing && e.DealUser == id)); 
+                || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id)); 
                 break;
 
                 case WorkflowTaskType.InProcessing:
@@ -1655,7 +1654,7 @@ namespace WebApplication.Controllers
                 }
             }catch(Exception e){
                 _logger.LogError(e, "Error create user and send email", connection.TenantName);
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.OperateError, CoreString.Mail));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.OperateError, CoreString.Email));
             }
 
             return Ok();
@@ -1723,7 +1722,7 @@ namespace WebApplication.Controllers
                     await client.DisconnectAsync(true);
                 }
                 //insert token into db
-                await credentialRepository.Add(0, user.Id, CredentialType.ActiveAccount, code, TimeSpan.FromMinutes(5));
+                await credentialRepository.Add(0, user.Id, CredentialType.RegisterActivation, code, TimeSpan.FromMinutes(5));
             }catch(Exception e){
                 _logger.LogError(e, "Send password reset email error.");
             }
@@ -1741,7 +1740,7 @@ namespace WebApplication.Controllers
             CredentialEntity token = null;
             try{
                 connection.Key = request.Sid;
-                Expression<Func<CredentialEntity,bool>> predicate = e=>e.Type == (int)CredentialType.ActiveAccount && e.Hash == request.Code && e.UserId == 0 && e.Target > 0;
+                Expression<Func<CredentialEntity,bool>> predicate = e=>e.Type == (int)CredentialType.RegisterActivation && e.Hash == request.Code && e.UserId == 0 && e.Target > 0;
                 var credentialEntity = await _repository.GetEntityAsync<CredentialEntity>(predicate);
                 token = credentialEntity;
             }catch(Exception e){
@@ -1778,13 +1777,13 @@ namespace WebApplication.Controllers
         static string GetEndPointClaimType(EndPointType type){
             string claimType = null;
             switch(type){
-                case EndPointType.WeChat:
+                case EndPointType.AppWeiXin:
                 claimType = "wechat_open_id"; break;
-                case EndPointType.WorkWx:
+                case EndPointType.AppWorkWeiXin:
                 claimType = "work_wechat_open_id"; break;
-                case EndPointType.DingTalk:
+                case EndPointType.AppDingDing:
                 claimType = "ding_talk_open_id"; break;
-                case EndPointType.LDap:
+                case EndPointType.Ldap:
                 claimType = "ldap_id"; break;
             }
             return claimType;

@@ -12,7 +12,6 @@ using Newtonsoft.Json.Serialization;
 using Renvevio;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using Renvevio.Internal;
 using Renvevio.Logging;
 using Renvevio.Request;
 using Renvevio.Resources;
@@ -64,7 +63,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetCombineViewAsync(e => e.Id == id).ConfigureAwait(false);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Text_View));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
             }
             await _repository.DecompressEntityAsync(entity).ConfigureAwait(false);
             await _repository.ReverseUpdateEntityAsync(entity, translator).ConfigureAwait(false);
@@ -88,7 +87,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.CheckConflictAsync<ViewCombineEntity>(e => e.Id != entity.Id && e.NativeName == entity.NativeName))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Text_View));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.View));
             }
 
             // Views and data sheets share one name space, so a view's native name must not match
@@ -96,7 +95,7 @@ namespace WebApplication.Controllers
             // a sheet.
             if (await _repository.CheckConflictAsync<DataSheetEntity>(e => e.Id != entity.Id && e.Name == entity.NativeName))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Text_Sheet));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Sheet));
             }
 
             // Parsing runs before the query check because the query check works on what parsing
@@ -121,7 +120,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Req_Create, CoreString.Text_View),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.View),
                 ObjectId = entity.Id,
                 ObjectName = entity.NativeName
             };
@@ -131,7 +130,7 @@ namespace WebApplication.Controllers
             // untouched. Zero or fewer affected rows counts as a failure.
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Text_View));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.View));
             }
 
             // The view table is rebuilt only after the definition is saved, so it is never built
@@ -154,7 +153,7 @@ namespace WebApplication.Controllers
 
             // The edit lock is checked against resource.Id from the body, not the route id. A
             // non-null result is the lock holder's message and ends the request with 409.
-            var conflict = await credentialRepository.Validate(profile.Id, resource.Id, CredentialType.ViewDesigner);
+            var conflict = await credentialRepository.Validate(profile.Id, resource.Id, CredentialType.DataView);
             if (conflict != null)
             {
                 return Conflict(conflict);
@@ -166,17 +165,17 @@ namespace WebApplication.Controllers
             // id.
             if (await _repository.CheckConflictAsync<ViewCombineEntity>(e => e.Id == entity.Id) == false)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Text_View));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
             }
 
             if (await _repository.CheckConflictAsync<ViewCombineEntity>(e => e.Id != entity.Id && e.NativeName == entity.NativeName))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Text_View));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.View));
             }
 
             if (await _repository.CheckConflictAsync<DataSheetEntity>(e => e.Id != entity.Id && e.Name == entity.NativeName))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Text_Sheet));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Sheet));
             }
 
             conflict = await _repository.ParseEntityAsync(entity).ConfigureAwait(false);
@@ -204,7 +203,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Req_Update, CoreString.Text_View),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.View),
                 ObjectId = entity.Id,
                 ObjectName = entity.NativeName
             };
@@ -212,7 +211,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Text_View));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.View));
             }
 
             // As in create, the table is rebuilt only after a successful save.
@@ -227,7 +226,7 @@ namespace WebApplication.Controllers
         {
             // Delete is refused while another designer holds an unexpired edit lock. ExpiredDate
             // is compared with UTC time, so lock dates must be stored in UTC.
-            var lockEntity = await credentialRepository.Get(e => e.Target == id && e.Type == CredentialType.ViewDesigner && e.ExpiredDate > DateTime.UtcNow);
+            var lockEntity = await credentialRepository.Get(e => e.Target == id && e.Type == CredentialType.DataView && e.ExpiredDate > DateTime.UtcNow);
             if (lockEntity != null)
             {
                 var user = await credentialRepository.GetCredentialUser(lockEntity);
@@ -238,7 +237,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetCombineViewAsync(e => e.Id == id, true, true).ConfigureAwait(false);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Text_View));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
             }
 
             // The view is wrapped as a data sheet so the sheet reference check can find anything
@@ -259,7 +258,7 @@ namespace WebApplication.Controllers
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Req_Delete, CoreString.Text_View),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.View),
                 ObjectId = entity.Id,
                 ObjectName = entity.NativeName
             };
@@ -267,7 +266,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.Text_View));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.View));
             }
 
             // The table is dropped by entity.Name, not NativeName, and only after the row and log
@@ -316,7 +315,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetCombineViewAsync(e => e.Id == id, false, false).ConfigureAwait(false);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Text_View));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
             }
 
             // Any page size the client sends is replaced, so a preview page is always at most 20
@@ -338,7 +337,7 @@ namespace WebApplication.Controllers
         {
             if (!await _repository.CheckConflictAsync<ViewCombineEntity>(e => e.Id == id))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Text_View));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
             }
 
             // Only the column id is checked; the view id serves just for the 404 above, so the
@@ -360,7 +359,7 @@ namespace WebApplication.Controllers
             // any signed-in user can read a view's structure.
             if (!await _repository.CheckConflictAsync<ViewCombineEntity>(e => e.Id == id))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Text_View));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
             }
 
             var table = await _repository.GetViewStructureAsync(id);

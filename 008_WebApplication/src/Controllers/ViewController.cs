@@ -72,7 +72,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetViewAsync(e => e.Id == id && e.Type == 0);
 
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.VIEW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
 
             // The stored definition is decompressed, then reverse-translated into designer form,
             // before it is mapped to the resource.
@@ -106,12 +106,12 @@ namespace WebApplication.Controllers
             System.Linq.Expressions.Expression<System.Func<ViewEntity, bool>> exist = e => e.Id != entity.Id && e.NativeName == entity.NativeName && e.Type == 0;
 
             if (await _repository.CheckConflictAsync(exist))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.VIEW));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.View));
 
             // A view may not take the name of an existing data sheet either, because both share
             // one namespace of names.
             if (await _repository.CheckConflictAsync<DataSheetEntity>(e => e.Name == entity.NativeName))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.DATASHEET));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Sheet));
 
             // Parsing must succeed before the AST command check, since that check reads the parsed
             // definition. Either step returns a non-blank message on failure, and it is sent back
@@ -131,7 +131,7 @@ namespace WebApplication.Controllers
 
             LogEntity log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.ADD, CoreString.VIEW),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.View),
                 ObjectId = entity.Id,
                 ObjectName = entity.NativeName
             };
@@ -141,7 +141,7 @@ namespace WebApplication.Controllers
             var result = await _repository.SaveAsync();
 
             if (result <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.VIEW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.View));
 
             // The physical view table is built only after SaveAsync reports written rows. If the
             // save fails, no table is created for a definition that was never stored.
@@ -166,7 +166,7 @@ namespace WebApplication.Controllers
 
             // A non-null message means another user holds the edit lock on this view, and the
             // update is refused.
-            var message = await _credential.Validate(profile.Id, resource.Id, CredentialType.View);
+            var message = await _credential.Validate(profile.Id, resource.Id, CredentialType.DataView);
             if (message != null)
                 return Conflict(message);
 
@@ -176,13 +176,13 @@ namespace WebApplication.Controllers
             // CheckConflictAsync is used here as an existence test. A false result means no view
             // has this Id, so the answer is 404.
             if (!await _repository.CheckConflictAsync<ViewEntity>(e => e.Id == entity.Id))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.VIEW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
 
             if (await _repository.CheckConflictAsync<ViewEntity>(e => e.Id != entity.Id && e.NativeName == entity.NativeName && e.Type == 0))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.VIEW));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.View));
 
             if (await _repository.CheckConflictAsync<DataSheetEntity>(e => e.Id != entity.Id && e.Name == entity.NativeName))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.DATASHEET));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Sheet));
 
             message = await _repository.ParseEntityAsync(entity);
             if (!string.IsNullOrWhiteSpace(message))
@@ -203,7 +203,7 @@ namespace WebApplication.Controllers
 
             LogEntity log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.UPDATE, CoreString.VIEW),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.View),
                 ObjectId = entity.Id,
                 ObjectName = entity.NativeName
             };
@@ -213,7 +213,7 @@ namespace WebApplication.Controllers
             var result = await _repository.SaveAsync();
 
             if (result <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.VIEW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.View));
 
             // As in CreateView, the view table is rebuilt only after a successful save.
             await _repository.CreateViewTableAsync(entity, profile);
@@ -229,7 +229,7 @@ namespace WebApplication.Controllers
         {
             // Only a lock whose expiry is still in the future (UTC) blocks deletion. Expired
             // credentials are ignored.
-            var credential = await _credential.Get(e => e.Target == id && e.Type == CredentialType.View && e.ExpiredDate > System.DateTime.UtcNow);
+            var credential = await _credential.Get(e => e.Target == id && e.Type == CredentialType.DataView && e.ExpiredDate > System.DateTime.UtcNow);
 
             if (credential != null)
             {
@@ -240,7 +240,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetViewAsync(e => e.Id == id && e.Type == 0, true, true);
 
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.VIEW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
 
             // The view is wrapped as a data sheet with the same Id and name, so the sheet
             // reference check can find other objects that still use it. A non-blank message blocks
@@ -260,7 +260,7 @@ namespace WebApplication.Controllers
 
             LogEntity log = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.DELETE, CoreString.VIEW),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.View),
                 ObjectId = entity.Id,
                 ObjectName = entity.NativeName
             };
@@ -270,7 +270,7 @@ namespace WebApplication.Controllers
             var result = await _repository.SaveAsync();
 
             if (result <= 0)
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.VIEW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.View));
 
             // The table is dropped by entity.Name, not NativeName, and only after the delete is
             // committed.
@@ -325,7 +325,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetViewAsync(e => e.Id == id && e.Type == 0, false, false);
 
             if (entity == null)
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.VIEW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
 
             // Previews are always capped at 20 rows, whatever page size the query asked for.
             request.PageSize = 20;
@@ -350,7 +350,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> CheckViewColumnReference(int id, int column)
         {
             if (!await _repository.CheckConflictAsync<ViewEntity>(e => e.Id == id))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.VIEW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
 
             // An empty message means no other object references the column, and the answer is 204.
             // Any message is returned as 409.
@@ -365,7 +365,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> GetViewStructure(int id)
         {
             if (!await _repository.CheckConflictAsync<ViewEntity>(e => e.Id == id))
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.VIEW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
 
             // The view's structure is returned in the same short resource shape as a data sheet.
             var dataSheet = await _repository.GetViewStructureAsync(id);

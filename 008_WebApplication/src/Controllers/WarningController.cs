@@ -6,8 +6,6 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using AutoMapper;
 using Zennemex.Renvevio.Sql.Ast;
-using Zennemex.Renvevio.Sql.Core;
-using Zennemex.Renvevio.Extension;
 using FluentValidation.Results;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -167,7 +165,7 @@ namespace WebApplication.Controllers
             await _repository.CompressEntityAsync(entity);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Create, CoreString.Warning),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.Warning),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -228,14 +226,14 @@ namespace WebApplication.Controllers
 
             // Loaded without tracking, presumably so DeleteWarning can attach it without clashing
             // with the entity CheckConflictAsync may have loaded.
-            var entity = await _repository.GetWarning(id, withinTracking: false);
+            var entity = await _repository.GetWarning(id, tracking: false);
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
             await _repository.DeleteWarning(entity);
 
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.Warning),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Warning),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -308,7 +306,7 @@ namespace WebApplication.Controllers
             await _repository.CompressEntityAsync(entity);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Warning),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Warning),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -481,7 +479,7 @@ namespace WebApplication.Controllers
 
             // Loaded untracked, patched through WarningUpdateResource so only its fields can
             // change, then mapped back onto the entity before PatchWarning stores it.
-            if (await _repository.GetWarning(id, withinTracking: false) is WarningEntity ConstraintEntity)
+            if (await _repository.GetWarning(id, tracking: false) is WarningEntity ConstraintEntity)
             {
                 var resource = _mapper.Map<WarningUpdateResource>(ConstraintEntity);
                 patchdoc.ApplyTo(resource);
@@ -497,7 +495,7 @@ namespace WebApplication.Controllers
                 var profile = ((UserPrincipal)HttpContext.User).Profile;
                 var log = new LogEntity
                 {
-                    Operation = _stringLocalizer.GetString(CoreString.Update, CoreString.Warning),
+                    Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Warning),
                     Description = string.Format("state change to {0}", ConstraintEntity.State),
                     ObjectId = ConstraintEntity.Id,
                     ObjectName = ConstraintEntity.Name

@@ -7,16 +7,13 @@ using System;
 using System.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Exceptions;
-using Renvevio.Helpers;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.Messaging;
 using Renvevio.Options;
 using Renvevio.Resources;
 using Renvevio.Services;
 using WebApplication.Extensions;
 using WebApplication.Filters;
-using Renvevio.Exceptions.RequestFormatExceptions;
 using System.Collections.Generic;
 using System.Net;
 using System.Text.Encodings.Web;
@@ -32,7 +29,7 @@ namespace WebApplication.Controllers
     [ApiController]
     [Route("api/v1/weixin")]
     [Produces("application/json")]
-    [Authorize(AuthenticationSchemes = "Bearer")]
+    [Microsoft.AspNetCore.Authorization.Authorize(AuthenticationSchemes = "Bearer")]
     [TypeFilter(typeof(KnownExceptionFilterAttribute), IsReusable = true)]
     public class WeiXinController : Controller
     {
@@ -57,7 +54,7 @@ namespace WebApplication.Controllers
 
             var project = projectMananger.FirstOrDefault(e => e.Key == sid);
 
-            if (project != null && project.State == (int)ProjectState.Actived)
+            if (project != null && project.State == (int)ProjectState.Active)
             {
                 connection.Key = project.Key;
 

@@ -75,7 +75,7 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             var entity = await _repository.GetWorkFlowById(id);
             foreach (WorkFlowActivityEntity e in entity.NodeDataArray.Where(e => e.AutoCommand != null))
@@ -101,7 +101,7 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             var entity = await _repository.GetWorkFlowStructureAsync(predicate);
             var resource = _mapper.Map<SimpleWorkFlowResource>(entity);
@@ -131,15 +131,15 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id != entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(predicate))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WORKFLOW));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WorkFlow));
             }
             await _repository.AddWorkFlow(entity);
-            await _credential.Add(profile.Id, entity.Id, CredentialType.WORKFLOW);
-            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.CREATE_OBJECT, CoreString.WORKFLOW), ObjectId = entity.Id, ObjectName = entity.Name };
+            await _credential.Add(profile.Id, entity.Id, CredentialType.Workflow);
+            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.WorkFlow), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log, null);
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.WORKFLOW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.WorkFlow));
             }
             _logger.LogInformation("workflow {id} {name} create by {uid} {username} in {solution}",
                 entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
@@ -196,11 +196,11 @@ namespace WebApplication.Controllers
                 await command.CompressEntityAsync(command1);
             }
             await _repository.UpdateWorkFlow(entity);
-            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.UPDATE_OBJECT, CoreString.WORKFLOW), ObjectId = entity.Id, ObjectName = entity.Name };
+            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.WorkFlow), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log, null);
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WORKFLOW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlow));
             }
             _logger.LogInformation("workflow {id} {name} update by {uid} {username} in {solution}",
                 entity.Id, entity.Name, profile.Id, profile.Name, profile.Solution);
@@ -216,7 +216,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetWorkFlowAttribute(id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             var resource = _mapper.Map<WorkFlowAttributeResource>(entity);
             resource.CategoryPath = await _repository.GetWorkFlowCategoryPath(resource.Owner);
@@ -245,14 +245,14 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id != entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(predicate))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WORKFLOW));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WorkFlow));
             }
             await _repository.UpdateWorkFlowAttribute(entity);
-            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.UPDATE_OBJECT, CoreString.WORKFLOW), ObjectId = entity.Id, ObjectName = entity.Name };
+            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.WorkFlow), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log, null);
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WORKFLOW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlow));
             }
             return CreatedAtRoute("GetWorkFlowAttribute", new { id = entity.Id }, resource);
         }
@@ -270,7 +270,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetWorkFlowById(id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             var patchWorkFlow = _mapper.Map<WorkFlowUpdateResource>(entity);
             patchdoc.ApplyTo(patchWorkFlow);
@@ -278,13 +278,13 @@ namespace WebApplication.Controllers
             {
                 if (string.IsNullOrEmpty(patchWorkFlow.Name))
                 {
-                    return Conflict(_stringLocalizer.GetString(LoggingEvents.EmptyConflict, CoreString.WORKFLOW));
+                    return Conflict(_stringLocalizer.GetString(LoggingEvents.EmptyConflict, CoreString.WorkFlow));
                 }
                 _mapper.Map(patchWorkFlow, entity);
                 Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id != entity.Id && e.Name == entity.Name;
                 if (await _repository.CheckConflictAsync(predicate))
                 {
-                    return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WORKFLOW));
+                    return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WorkFlow));
                 }
                 await _repository.UpdateWorkFlowName(entity);
             }
@@ -298,7 +298,7 @@ namespace WebApplication.Controllers
                 var node = await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == patchWorkFlow.ParentId && e.Type == 2);
                 if (!node)
                 {
-                    return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.CATEGORY));
+                    return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
                 }
                 _mapper.Map(patchWorkFlow, entity);
                 await _repository.UpdateWorkFlowPosition(entity);
@@ -310,7 +310,7 @@ namespace WebApplication.Controllers
             if (await _repository.SaveAsync() <= 0)
             {
                 entity = await _repository.GetWorkFlowById(id);
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WORKFLOW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlow));
             }
             var resource = _mapper.Map<MixTreeNodeResource>(entity);
             return Ok(resource);
@@ -349,7 +349,7 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             // 工作流没有大版本，无相关检查
             // 删除自己拥有的锁
-            Expression<Func<CredentialEntity, bool>> predicate2 = e => e.UserId == profile.Id && e.Type == (int)CredentialType.WORKFLOW && e.ExpiredDate > now && list2.Contains(e.Target);
+            Expression<Func<CredentialEntity, bool>> predicate2 = e => e.UserId == profile.Id && e.Type == (int)CredentialType.Workflow && e.ExpiredDate > now && list2.Contains(e.Target);
             try
             {
                 var result1 = await _credential.DeleteCredential(predicate2);
@@ -375,14 +375,14 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetWorkFlowById(id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             await _repository.DeleteWorkFlow(entity);
-            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.DELETE_OBJECT, CoreString.WORKFLOW), ObjectId = entity.Id, ObjectName = entity.Name };
+            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.WorkFlow), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log, null);
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.WORKFLOW));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.WorkFlow));
             }
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             _logger.LogInformation("workflow {id} {name} delete by {uid} {username} in {solution}",
@@ -399,7 +399,7 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             var list = await _repository.GetWorkflowActivities(id, null);
             var resource = _mapper.Map<IList<ShortWorkFlowActivityResource>>(list);
@@ -415,7 +415,7 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             var list = await _repository.GetWorkFlowPermission(id);
             return Ok(list);
@@ -432,7 +432,7 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
             await _repository.UpdateWorkFlowPermission(id, request.Permission);
-            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.UPDATE_OBJECT, CoreString.PERMISSION), ObjectId = id };
+            LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Permission), ObjectId = id };
             await _repository.AddSystemLog(log, null);
             if (await _repository.SaveAsync() <= 0)
             {
@@ -452,7 +452,7 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WORKFLOW));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.WorkFlow));
             }
             // 清除数据前的是否能被编辑检查, 确保流程实例没有被编辑
             IActionResult action = await ValidateWorkFlowEditState(id);
@@ -466,7 +466,7 @@ namespace WebApplication.Controllers
             var workFlowInstances = await _repository.GetEntityListAsync(predicate2);
             if (workFlowInstances == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW_INSTANCE));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowInstance));
             }
             // 1. 检查特定工作流的所有实例的任务，处理中的任务不能被清除
             var instanceId = workFlowInstances.Select(e => e.Id);
@@ -535,11 +535,11 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowEntity, bool>> predicate = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(predicate))
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WORKFLOW));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlow));
             }
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             // Validate 工作流没有大版本 只有编辑者是固定的
-            string message = await _credential.Validate(profile.Id, id, CredentialType.WORKFLOW, TimeSpan.Zero);
+            string message = await _credential.Validate(profile.Id, id, CredentialType.Workflow, TimeSpan.Zero);
             if (message != null)
             {
                 return Conflict(message);

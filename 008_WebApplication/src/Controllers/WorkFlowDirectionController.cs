@@ -6,7 +6,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
-using Renvevio.DomainModels.Options;
 using Renvevio.Interfaces;
 using WebApplication.Models;
 using WebApplication.Filters;

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
-using Renvevio.DomainModels.Options;
 using Renvevio.Interfaces;
 using WebApplication.Models;
 using WebApplication.Filters;
@@ -72,7 +71,7 @@ namespace WebApplication.Controllers
             if (!Guid.TryParse(id, out _)) return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
     
             var instance = await _repository.GetWorkFlowInstance(id);
-            if (instance == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkflowInstance));
+            if (instance == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowInstance));
 
             System.Linq.Expressions.Expression<Func<WorkFlowTaskEntity, WorkFlowTaskEntity>> getTemplateIdFoo = e => new WorkFlowTaskEntity
             {
@@ -86,7 +85,7 @@ namespace WebApplication.Controllers
             //has permission view this template?
             var context = ((UserPrincipal)HttpContext.User).Profile;   
             var r = await _templateRepository.ValidatePermission(context.Id, 4, templateId);
-            if(r != 0) return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.Workflow));                                      
+            if(r != 0) return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.WorkFlow));                                      
 
             System.Linq.Expressions.Expression<Func<DataSheetEntity, DataSheetEntity>> sheetSelector = e => new DataSheetEntity
             {
@@ -105,7 +104,7 @@ namespace WebApplication.Controllers
             if(sheets.Count(e => e.Type == 0) <= 0) return Conflict(_stringLocalizer.GetString(LoggingEvents.SheetMissError));
 
             object formdata = await _tableStorage.GetFormDataAsync(sheets, reportId);
-            if(formdata == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.FormData));
+            if(formdata == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Sheet));
 
             //serialization datetime, prevent to Zulu format  
             var setting = new Newtonsoft.Json.JsonSerializerSettings
@@ -128,10 +127,10 @@ namespace WebApplication.Controllers
             string suid = $",{context.Id},";
             var r = await _repository.CheckAdministratorPermissionAsync(context.Id);
             if(!r) r = await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == id && e.ExecUser.Contains(suid));
-            if(!r) return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.Workflow)); 
+            if(!r) return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.WorkFlow)); 
 
             var instance = await _repository.GetWorkFlowInstance(id);
-            if (instance == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkflowInstance));
+            if (instance == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowInstance));
 
             var unfinisehd = await _repository.GetWorkflowStep(e => e.InstanceId == instance.Id && e.State != (int)WorkflowState.Finished);
             var entities = await _repository.GetWorkflowSchedule(e => e.InstanceId == instance.Id);
@@ -157,7 +156,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> DeleteWorkflowInstance(string id, [FromServices] IWorkScope workScope)
         {
             var entity = await _repository.GetWorkFlowInstance(id);
-            if (entity == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkflowInstance));
+            if (entity == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowInstance));
             System.Linq.Expressions.Expression<Func<WorkFlowTaskEntity, WorkFlowTaskEntity>> selectFoo = e=> new WorkFlowTaskEntity
             {
                 Id = e.Id,
@@ -184,7 +183,7 @@ namespace WebApplication.Controllers
                 var first = workflowActivities.Where(e => e.Delete).Select(e => e.Id).ToList();
                 if(!workflowTasks.Any(t => (t.CreateUser == profile.Id && t.ActivityType == (int)ActivityType.Starter && (t.State == (int)WorkflowState.ToDo || t.State == (int)WorkflowState.Suspended)) ||
                 (t.State == (int)WorkflowState.Finished && t.DealUser == profile.Id && first.Contains(t.ActivityId))))
-                return Conflict(_stringLocalizer.GetString(LoggingEvents.DeleteByPermissionConflict, CoreString.WorkflowInstance));
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.DeleteByPermissionConflict, CoreString.WorkFlowInstance));
             }      
 
             System.Linq.Expressions.Expression<Func<DataSheetEntity, DataSheetEntity>> sheetSelector = e => new DataSheetEntity
@@ -262,13 +261,13 @@ namespace WebApplication.Controllers
             //log deletion                 
             LogEntity logContext = new LogEntity()
             {
-                Operation = _stringLocalizer.GetString(CoreString.DeleteSuccess, CoreString.WorkflowInstance),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.WorkFlowInstance),
                 ObjectName = entity.Name
             };
             await _repository.AddSystemLog(logContext);                     
 
             if(await _repository.SaveAsync() <= 0) 
-            return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.WorkflowInstance));
+            return this.ServerError(_stringLocalizer.GetString(LoggingEvents.DeleteServerError, CoreString.WorkFlowInstance));
             return Ok();            
         }      
     }

@@ -46,7 +46,7 @@ namespace WebApplication.Controllers {
 				var entity = context.WorkFlowTask;
 				var activity = context.WorkFlowActivity;
 				if (activity == null) {
-					return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.ActivityEntity));
+					return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowActivity));
 				}
 				var workFlow = context.WorkFlow ?? await _repository.QueryWorkFlow(e => e.Id == activity.Owner);
 				workFlow.NodeDataArray = await _repository.QueryWorkFlowActivities(e => e.Owner == activity.Owner);
@@ -79,7 +79,7 @@ namespace WebApplication.Controllers {
 				// template but no report (ReportId <= 0). Everything else validates as Update. The
 				// && binds before ||, so a null entity at a non-start activity reaches
 				// entity.ReportId.
-				var validMod = entity == null && activity.Type == (short)WorkflowActivityType.Start || entity.ReportId <= 0 && entity.TemplateId > 0 ? ValidateMode.Insert : ValidateMode.Update;
+				var validMod = entity == null && activity.Type == (short)WorkflowActivityType.Head || entity.ReportId <= 0 && entity.TemplateId > 0 ? ValidateMode.Creation : ValidateMode.Modification;
 				if (skipFormAction) {
 					_logger.LogInformation($"Form action skipped for transfer activity with back operation, activity.Id={activity.Id}, operation={operation}");
 				}
@@ -107,7 +107,7 @@ namespace WebApplication.Controllers {
 					var updateAction = _databaseService.BuildUpdateTask(workScope);
 					// A nonce only leads to an insert, and a ticket only leads to an update of an
 					// existing task. A mismatched pair saves nothing, and saveAction stays false.
-					if (validMod == ValidateMode.Insert && nonceToken != null) {
+					if (validMod == ValidateMode.Creation && nonceToken != null) {
 						dataSet = await _formDataService.ProcessAddFormAsync(datasheets, dataSet, profile, true);
 						var saveResult = await _tableStorage.SaveChangesAsync(datasheets, dataSet, DataRowState.Added);
 						// A negative EventId means the insert failed. Otherwise, EventId is the
@@ -121,7 +121,7 @@ namespace WebApplication.Controllers {
 							saveAction = true;
 						}
 					}
-					else if (validMod == ValidateMode.Update && ticketToken != null && entity != null) {
+					else if (validMod == ValidateMode.Modification && ticketToken != null && entity != null) {
 						// The update task runs once here, before the update form is processed. If
 						// saveAction is set, it is queued again on tail.
 						await Task.Run(updateAction);
@@ -167,7 +167,7 @@ namespace WebApplication.Controllers {
 				context.DataSheets = datasheets;
 				// HasFlag on the combined mask is true when operation is one of the masked flags.
 				// It is also true for a zero value, if the enum defines one.
-				if (entity == null && activity.Type == (short)WorkflowActivityType.Start && (WorkflowTaskOperation.SUBMIT | WorkflowTaskOperation.SUBMITFINISH).HasFlag(operation)) {
+				if (entity == null && activity.Type == (short)WorkflowActivityType.Head && (WorkflowTaskOperation.SUBMIT | WorkflowTaskOperation.SUBMITFINISH).HasFlag(operation)) {
 					await BuildWorkFlowInstance();
 					await BuildWorkFlowHeadTask();
 					var workFlowInstance = context.WorkFlowInstance;
@@ -231,7 +231,7 @@ namespace WebApplication.Controllers {
 				// ends the request before any back or withdraw work.
 				var saveChanges = await _repository.SaveAsync();
 				if (saveChanges < 0) {
-					return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.TaskEntity));
+					return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlowTask));
 				}
 				if (entity != null) {
 					var templateCache = new Dictionary<int, IList<DataSheetEntity>> { [entity.TemplateId] = datasheets };
@@ -262,7 +262,7 @@ namespace WebApplication.Controllers {
 								while (isBack.Item1 && isBack.Item2 != null) {
 									var prevEntity = isBack.Item2;
 									var prevActivity = workFlow.NodeDataArray.FirstOrDefault(e => e.Id == prevEntity.ActivityId);
-									if (prevActivity == null || prevActivity.Type == (short)WorkflowActivityType.Start) break;
+									if (prevActivity == null || prevActivity.Type == (short)WorkflowActivityType.Head) break;
 									else isBack = await FallBackWorkflowTask(prevEntity, prevActivity, workScope, tail, templateCache);
 								}
 								if (isBack.Item1) {
@@ -318,7 +318,7 @@ namespace WebApplication.Controllers {
 					}
 					var saveResult = await _repository.SaveAsync();
 					if (saveResult < 0) {
-						return this.ServerError(_stringLocalizer.GetString(LoggingEvents.BackServerError, CoreString.TaskEntity));
+						return this.ServerError(_stringLocalizer.GetString(LoggingEvents.BackServerError, CoreString.WorkFlowTask));
 					}
 				}
 				var resultObject = JObject.FromObject(result);
@@ -343,7 +343,7 @@ namespace WebApplication.Controllers {
 		[HttpGet("{id}/passdata")]
 		public async Task<IActionResult> GetWorkflowTaskOutput(string id) {
 			if (!await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.Id == id)) {
-				return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TaskEntity));
+				return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowTask));
 			}
 			var transfer = await _repository.GetWorkFlowTransferData(id) as object;
 			if (transfer == null) {

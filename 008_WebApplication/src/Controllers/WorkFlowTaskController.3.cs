@@ -8,20 +8,12 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Renvevio.DomainModels;
-using Renvevio.Enums;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.ViewModels;
 using WebApplication.Filters;
 
 namespace WebApplication.Controllers
 {
-    [Route("api/v1/workflowtasks")]
-    [ApiController]
-    [Produces("application/json")]
-    [Authorize(AuthenticationSchemes = "Bearer")]
-    [TypeFilter(typeof(TokenFilterAttribute), IsReusable = true)]
-    [TypeFilter(typeof(KnownExceptionFilterAttribute), IsReusable = true)]
     public partial class WorkFlowTaskController : Controller
     {
         /// <summary>

@@ -5,9 +5,8 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Zennemex.Renvevio;
-using Zennemex.Renvevio.Logging;
-using Zennemex.Renvevio.Request;
-using Zennemex.Renvevio.Response;
+using Renvevio.Logging;
+using Renvevio.Request;
 using FluentValidation.Results;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -16,13 +15,10 @@ using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using WebApplication.Filters;
-using WebApplication.Infrastructure;
 using WebApplication.Models;
 using WorkApplication.Application.WorkFlow;
-using WorkApplication.Validator;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
-using InvalidDataException = Zennemex.Renvevio.InvalidDataException;
 using Task = System.Threading.Tasks.Task;
 
 namespace WebApplication.Controllers

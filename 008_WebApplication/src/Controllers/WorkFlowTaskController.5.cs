@@ -1,4 +1,4 @@
-using Zennemex.Renvevio.Interfaces;
+using Renvevio.Interfaces;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -13,7 +13,6 @@ using Renvevio.Interfaces;
 using Renvevio.Logging;
 using WebApplication.Filters;
 using Quartz;
-using Zennemex.Renvevio.Core;
 using WebApplication.Models;
 
 namespace WebApplication.Controllers
@@ -21,12 +20,6 @@ namespace WebApplication.Controllers
     /// <summary>
     /// 工作流任务
     /// </summary>
-    [Produces("application/json")]
-    [Route("api/v1/workflowtasks")]
-    [ApiController]
-    [Authorize(AuthenticationSchemes = "Bearer")]
-    [TypeFilter(typeof(TokenFilterAttribute), IsReusable = true)]
-    [TypeFilter(typeof(KnownExceptionFilterAttribute), IsReusable = true)]
     public partial class WorkFlowTaskController : Controller
     {
         /// <summary>
@@ -38,14 +31,14 @@ namespace WebApplication.Controllers
             // enum value or unparsable text is rejected before the task is loaded.
             if (Enum.TryParse(action, true, out WorkflowTaskAction processAction) == false || (processAction != WorkflowTaskAction.WorkflowRead && processAction != WorkflowTaskAction.WorkflowReply && processAction != WorkflowTaskAction.WorkflowCarbonCopyRead))
             {
-                return BadRequest(_stringLocalizer[LoggingEvents.ParameterError]);
+                return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
             var profile = (UserPrincipal)HttpContext.User;
             var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer[LoggingEvents.NotExist, (CoreString)TableName.TASK]);
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowTask));
             }
 
             switch (processAction)
@@ -53,12 +46,12 @@ namespace WebApplication.Controllers
                 case WorkflowTaskAction.WorkflowRead:
                     if (entity.State != TaskState.Todo && entity.State != TaskState.Work && entity.State != TaskState.Blocked)
                     {
-                        return Conflict(_stringLocalizer[LoggingEvents.TaskHaveCompleted]);
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskHaveCompleted));
                     }
 
                     if (entity.State == TaskState.Todo && (entity.ExecUser == null || entity.ExecUser.Split(',').Contains(profile.Profile.Id.ToString()) == false))
                     {
-                        return Conflict(_stringLocalizer[LoggingEvents.TaskNotInPending]);
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotInPending));
                     }
 
                     if (entity.State == TaskState.Work || entity.State == TaskState.Blocked)
@@ -67,7 +60,7 @@ namespace WebApplication.Controllers
                         // with no holder can still be read by anyone who passes the state check.
                         if (entity.DealUser != 0 && entity.DealUser != profile.Profile.Id)
                         {
-                            return Conflict(_stringLocalizer[LoggingEvents.TaskIsHandleByOthers]);
+                            return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskIsHandleByOthers));
                         }
                     }
 
@@ -85,7 +78,7 @@ namespace WebApplication.Controllers
                     // counts even if the profile id is 0.
                     if ((entity.State != TaskState.Work && entity.State != TaskState.Blocked) || (entity.DealUser != profile.Profile.Id || entity.DealUser == 0))
                     {
-                        return Conflict(_stringLocalizer[LoggingEvents.TaskNotInHandle]);
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotInHandle));
                     }
 
                     // Revokes the caller's access to the report before the task goes back to the
@@ -102,12 +95,12 @@ namespace WebApplication.Controllers
                 case WorkflowTaskAction.WorkflowCarbonCopyRead:
                     if (entity.State != TaskState.Todo && entity.State != TaskState.Work)
                     {
-                        return Conflict(_stringLocalizer[LoggingEvents.TaskHaveCompleted]);
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskHaveCompleted));
                     }
 
                     if (entity.ActivityType != WorkFlowActivityType.CarbonCopy)
                     {
-                        return Conflict(_stringLocalizer[LoggingEvents.TaskNotIsCarbonCopy]);
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotIsCarbonCopy));
                     }
 
                     // This check is a substring search on the formatted executor token, not a
@@ -115,7 +108,7 @@ namespace WebApplication.Controllers
                     // token that cannot occur inside another id.
                     if (entity.ExecUser == null || entity.ExecUser.IndexOf(FormatTaskExecutor(profile.Profile.Id), StringComparison.Ordinal) < 0)
                     {
-                        return Conflict(_stringLocalizer[LoggingEvents.TaskNotInHandle]);
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotInHandle));
                     }
 
                     entity.State = TaskState.Read;
@@ -165,7 +158,7 @@ namespace WebApplication.Controllers
 
                     break;
                 default:
-                    return BadRequest(_stringLocalizer[LoggingEvents.ParameterError]);
+                    return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
             // All changes from every branch are saved in one call, so the credential deletion and
@@ -173,7 +166,7 @@ namespace WebApplication.Controllers
             // reported as a conflict.
             if (await _repository.SaveAsync() <= 0)
             {
-                return Conflict(_stringLocalizer[LoggingEvents.TaskSaveError]);
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskSaveError));
             }
 
             return Ok();

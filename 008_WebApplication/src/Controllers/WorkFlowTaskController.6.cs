@@ -6,8 +6,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 
 using Zennemex.Renvevio;
-using Zennemex.Renvevio.Data;
-using Zennemex.Renvevio.Logging;
+using Renvevio.Logging;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -19,7 +18,6 @@ using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
 using Renvevio.Request;
-using Renvevio.Service;
 using WebApplication.Filters;
 
 namespace WebApplication.Controllers
@@ -492,7 +490,7 @@ namespace WebApplication.Controllers
             if (await _repository.SaveAsync() <= 0)
             {
                 context.Error = true;
-                context.Result = Conflict(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Database));
+                context.Result = Conflict(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlowTask));
             }
             else
             {
@@ -574,7 +572,7 @@ namespace WebApplication.Controllers
                 if (await _repository.SaveAsync() <= 0)
                 {
                     context.Error = true;
-                    context.Result = Conflict(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Database));
+                    context.Result = Conflict(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlowTask));
                 }
             }
         }

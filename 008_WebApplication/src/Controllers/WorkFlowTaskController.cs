@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using AutoMapper;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Renvevio.Common;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
@@ -95,7 +94,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id);
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Record));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowTask));
             }
             var resource = _mapper.Map<WorkFlowTaskResource>(entity);
             return Ok(resource);
@@ -117,15 +116,15 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
-            var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id, track: true);
+            var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id, tracking: true);
 
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Record));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowTask));
             }
 
             var mode = entity.ReportId <= 0 && entity.TemplateId > 0
-                ? ValidateMode.InsertOrDefault : ValidateMode.UpdateOnly;
+                ? ValidateMode.Creation : ValidateMode.Modification;
             JToken editToken = new JValue(string.Empty);
             int fakeId = 0;
 
@@ -143,7 +142,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.QueryWorkFlowActivity(e => e.Id == entity.ActivityId) == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Activity));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowActivity));
             }
 
             if (entity.TemplateId <= 0)
@@ -154,8 +153,8 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             string ip = editToken?.Value<string>() ?? string.Empty;
 
-            if (mode == ValidateMode.UpdateOnly &&
-                !await _credentialRepository.ValidateAndRemove(profile.Id, entity.ReportId, CredentialType.AddEditSave, ip))
+            if (mode == ValidateMode.Modification &&
+                !await _credentialRepository.ValidateAndRemove(profile.Id, entity.ReportId, CredentialType.Report, ip))
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.CredentialOverdue));
             }
@@ -185,7 +184,7 @@ namespace WebApplication.Controllers
             _dataSchemaService.FixFloatZeroInFirstTableRow(dataSheets, data);
             DataSet dataSet = data.ToObject<DataSet>();
 
-            if (mode == ValidateMode.InsertOrDefault)
+            if (mode == ValidateMode.Creation)
             {
                 dataSet = await _formDataService.ProcessAddFormAsync(dataSheets, dataSet, profile, true);
 
@@ -217,7 +216,7 @@ namespace WebApplication.Controllers
 
             if (await _repository.SaveAsync() <= 0)
             {
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.Record));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlowTask));
             }
 
             workScope.WorkContextProvider.Timing = (int)Timing.AfterUpdate;
@@ -261,7 +260,7 @@ namespace WebApplication.Controllers
 
             if (entity == null)
             {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Record));
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowTask));
             }
 
             var unfinisehd = await _repository.GetWorkflowStep(e => e.InstanceId == entity.InstanceId && e.State != (int)ActivityState.Ended);
@@ -349,13 +348,13 @@ namespace WebApplication.Controllers
                     if ((context.WorkFlowActivity?.Type == (int)ActivityType.First && context.WorkFlowTask.ReportId <= 0) ||
                         (context.WorkFlowActivity?.DealType == (int)ActivityDealType.RequestSingle && !(context.WorkFlowTask.ReportId > 0)))
                     {
-                        context.Push(() => ValidateFormData(data, ValidateMode.InsertOrDefault));
+                        context.Push(() => ValidateFormData(data, ValidateMode.Creation));
                         context.Push(() => AddFormData(data, profile));
                     }
                     else
                     {
                         context.Push(() => ValidateFormCredential(data));
-                        context.Push(() => ValidateFormData(data, ValidateMode.UpdateOnly));
+                        context.Push(() => ValidateFormData(data, ValidateMode.Modification));
                         context.Push(() => StartAsyncFormulaAction((int)Timing.AfterInsert, 0, _accessor.UserContext));
                         context.Push(() => UpdateFormData(data, profile));
                     }
@@ -369,7 +368,7 @@ namespace WebApplication.Controllers
                     {
                         if (context.TemplateId > 0 && context.RecordId == 0)
                         {
-                            context.Push(() => ValidateFormData(data, ValidateMode.InsertOrDefault));
+                            context.Push(() => ValidateFormData(data, ValidateMode.Creation));
                             context.Push(() => AddFormData(data, profile));
                             context.Push(() => StartAsyncFormulaAction((int)Timing.AfterUpdate, 0, _accessor.UserContext));
                         }

@@ -8,7 +8,6 @@ using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
 using Renvevio.Options;
-using Zennemex.Renvevio.Core.App;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -25,7 +24,7 @@ namespace WebApplication.Controllers
     [ApiController]
     [Route("api/v1/workweixin")]
     [Produces("application/json")]
-    [Authorize(AuthenticationSchemes = "Bearer")]
+    [Microsoft.AspNetCore.Authorization.Authorize(AuthenticationSchemes = "Bearer")]
     [TypeFilter(typeof(KnownExceptionFilterAttribute), IsReusable = true)]
     public class WorkWeiXinController : Controller
     {

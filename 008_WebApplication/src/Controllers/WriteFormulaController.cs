@@ -104,7 +104,7 @@ namespace WebApplication.Controllers
             }
             entity.CreateUser = profile.Id;
             entity.CreateDate = System.DateTime.Now;
-            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.设计器配置);
+            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (conflict != null && entity.Type != TemplateType.状态机)
             {
                 return Conflict(conflict);
@@ -131,7 +131,7 @@ namespace WebApplication.Controllers
             }
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Create, CoreString.WriteFormula),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectCreate, CoreString.WriteFormula),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -151,12 +151,12 @@ namespace WebApplication.Controllers
             if (!await _repository.CheckConflictAsync(condition)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WriteFormula));
             var entity = await _repository.GetWriteFormulaEntityAsync(id).ConfigureAwait(continueOnCapturedContext: false);
             var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
-            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.设计器配置);
+            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (conflict != null && entity.Type != TemplateType.状态机) return Conflict(conflict);
             await _repository.DeleteWriteFormula(entity);
             var log = new LogEntity
             {
-                Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.WriteFormula),
+                Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.WriteFormula),
                 ObjectId = entity.Id,
                 ObjectName = entity.Name
             };
@@ -176,7 +176,7 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<WriteFormulaEntity>(formulaResource);
             Expression<Func<WriteFormulaEntity, bool>> condition = e => e.Id == entity.Id;
             if (!await _repository.CheckConflictAsync(condition)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WriteFormula));
-            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.设计器配置);
+            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (conflict != null && entity.Type != TemplateType.状态机) return Conflict(conflict);
             Expression<Func<WriteFormulaEntity, bool>> conflictCondition = e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(conflictCondition))
@@ -189,7 +189,7 @@ namespace WebApplication.Controllers
             if (conflict != null) return Conflict(conflict);
             await _repository.UpdateWriteFormula(entity);
             await _repository.CompressUpdateFormulaEntityAsync(entity);
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.Delete, CoreString.WriteFormula), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.WriteFormula), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
             if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WriteFormula));
             _logger.LogInformation("WriteFormula {id} {name} update by {uid} {username} in {solution}", entity.Id, entity.Name,
@@ -227,7 +227,7 @@ namespace WebApplication.Controllers
             var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
             request.Id = id;
             var entity = _mapper.Map<WriteFormulaEntity>(request);
-            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.设计器配置);
+            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (conflict != null && entity.Type != TemplateType.状态机) return Conflict(conflict);
             await _repository.UpdateWriteFormulaSeq(entity);
             if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WriteFormula));

@@ -74,7 +74,7 @@ namespace WebApplication.Filters
             {
                 context.Result = new ContentResult
                 {
-                    Content = _stringLocalizer.GetRawString(MessageId.IpRejected)
+                    Content = _stringLocalizer.GetRawString(MessageId.ForbiddenRequestIp)
                 };
                 context.HttpContext.Response.StatusCode = 403;
             }
@@ -84,7 +84,7 @@ namespace WebApplication.Filters
         {
             var maskInt = bits >= 32 ? -1 : ~(int) (uint.MaxValue >> bits);
             var addr = ip.GetAddressBytes();
-            var mask = BitConverter.GetBytes((uint) maskInt).Reverse().ToArray();
+            var mask = Enumerable.Reverse(BitConverter.GetBytes((uint) maskInt)).ToArray();
             var rangeStart = new byte[addr.Length];
             var rangeEnd = new byte[addr.Length];
             for (var i = 0; i < addr.Length; i++)

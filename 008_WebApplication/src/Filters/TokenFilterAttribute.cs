@@ -2,7 +2,6 @@ using System;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Caching.Distributed;
-using Renvevio.Constants;
 using Renvevio.DomainModels;
 using Renvevio.Localization;
 using WebApplication.Exceptions;

@@ -30,7 +30,7 @@ namespace WebApplication.IdentityServer
         private void ConfigDiscovery(string authority, bool https)
         {
             var policy = new DiscoveryPolicy {RequireHttps = https};
-            var discoveryCache = new DiscoveryCache(authority, _httpClient.Value, policy);
+            var discoveryCache = new DiscoveryCache(authority, () => _httpClient.Value, policy);
             _discoveryCache = new Lazy<IDiscoveryCache>(discoveryCache);
         }
 

@@ -2,7 +2,6 @@ using FluentValidation;
 using Microsoft.AspNetCore.Mvc;
 using Renvevio.Resources;
 using WebApplication.Services;
-using WebApplication.Validation;
 
 namespace WebApplication.ResourcesValidation
 {

@@ -6,9 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Renvevio.DomainModels;
-using Renvevio.HealthChecks.Data;
 using Renvevio.Interfaces;
-using Renvevio.SQLServer.Interface;
 
 namespace WebApplication.Services
 {
@@ -43,7 +41,7 @@ namespace WebApplication.Services
 
             foreach(var solution in projectManager)
             {
-                if(solution.Control.State != ProjectState.Disable)
+                if(solution.Control.State != (int)ProjectState.Disable)
                 {
                     // Each solution gets its own scope, so scoped services such as the current
                     // connection are not shared between solutions.
@@ -55,7 +53,7 @@ namespace WebApplication.Services
                         // authorized if inspection sets the flag again.
                         solution.Control.ConnectionState = false;
                         solution.Control.AuthorizationState = false;
-                        solution.Control.AddStateInformation(default, ProjectState.Initialize, DatabaseState.None);
+                        solution.Control.AddStateInformation(default, ProjectState.Stop, DatabaseState.Unknown);
 
                         var logger = scope.ServiceProvider.GetService<ILogger<AutoMigrationService>>();
                         var connection = scope.ServiceProvider.GetService<ICurrentDbConnection>();
@@ -64,7 +62,7 @@ namespace WebApplication.Services
 
                         await projectManager.InspectAsync(scope, solution);
 
-                        if (solution.State == ProjectState.Disable)
+                        if (solution.State == (int)ProjectState.Disable)
                         {
                             logger.LogWarning("Solution {key} inspect result in disable, last info {info}", solution.Key, solution.Info.Last());
                             continue;
@@ -86,7 +84,7 @@ namespace WebApplication.Services
                         // Update nor Install still runs the later steps.
                         Task task = Task.CompletedTask;
 
-                        if (solution.Control.EnterTransitionalState(ProjectState.Update))
+                        if (solution.Control.EnterTransitionalState(ProjectState.Upgrading))
                         {
                             var updateFactory = projectManager.CreateUpdateTaskFactory(scope, solution);
 
@@ -95,7 +93,7 @@ namespace WebApplication.Services
                                 return updateFactory();
                             }).Unwrap();
                         }
-                        else if (solution.Control.EnterTransitionalState(ProjectState.Install))
+                        else if (solution.Control.EnterTransitionalState(ProjectState.Initializing))
                         {
                             var initFactory = projectManager.CreateInitializeTaskFactory(scope, solution);
 
@@ -111,7 +109,7 @@ namespace WebApplication.Services
                         // as its argument.
                         task = task.ContinueWith(_ =>
                         {
-                            return solution.Control.EnterTransitionalState(ProjectState.Initialize, _);
+                            return solution.Control.EnterTransitionalState(ProjectState.Stop, _);
                         });
 
                         var postInitFactory = projectManager.CreatePostInitializeTaskFactory(scope, solution);

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Zennemex.Renvevio.Services;
+using Renvevio.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -42,7 +42,7 @@ namespace WebApplication.Services
             {
                 // Only deployed tenants are visited; each gets its own scope so the connection key
                 // set below applies to that tenant's services alone.
-                foreach (var item in _solutionProvider.Where(e => e.State == (int)SoluitonState.Deployed))
+                foreach (var item in _solutionProvider.Where(e => e.State == (int)DomainModels.ProjectState.Active))
                 {
                     using var scope = _scopeFactory.CreateScope();
                     var renvevio = scope.ServiceProvider.GetService<ICurrentDbConnection>();
@@ -83,7 +83,7 @@ namespace WebApplication.Services
 
         private async Task StartSchedulers(CancellationToken cancellationToken)
         {
-            foreach (var item in _solutionProvider.Where(e => e.State == (int)SoluitonState.Deployed))
+            foreach (var item in _solutionProvider.Where(e => e.State == (int)DomainModels.ProjectState.Active))
             {
                 using var scope = _scopeFactory.CreateScope();
                 var renvevio = scope.ServiceProvider.GetService<ICurrentDbConnection>();

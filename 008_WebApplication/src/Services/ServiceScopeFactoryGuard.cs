@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Zennemex.Renvevio.Services;
+using Renvevio.Services;
 
 namespace WebApplication.Services
 {

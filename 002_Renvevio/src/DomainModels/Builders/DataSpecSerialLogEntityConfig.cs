@@ -1,10 +1,8 @@
 using System;
 using System.Data;
 using System.Linq.Expressions;
-using Renvevio.Configuration;
 using Renvevio.DomainModels;
 using Renvevio.Infrastructure;
-using Renvevio.Infrastructure.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Internal;

@@ -2,7 +2,6 @@ using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Renvevio.Infrastructure;
-using Renvevio.Models;
 
 namespace Renvevio.DomainModels.Builders
 {

@@ -18,7 +18,7 @@ namespace Renvevio.DomainModels.Builders
 
         public virtual void Configure(EntityTypeBuilder<TemplateActionEntity> entityType)
         {
-            var po = entityType.Property(e => e.Id).HasColumn(_mapping, "id", DbType.Int32);
+            PropertyBuilder po = entityType.Property(e => e.Id).HasColumn(_mapping, "id", DbType.Int32);
             po.IsRequired();
 
             po = entityType.Property(e => e.Owner).HasColumn(_mapping, "owner_id", DbType.Int32);

@@ -1,5 +1,4 @@
 using System;
-using Renvevio.DomainModels.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Renvevio.Infrastructure;

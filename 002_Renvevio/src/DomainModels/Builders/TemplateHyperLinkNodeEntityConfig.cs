@@ -1,7 +1,6 @@
 using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Renvevio.DomainModels.Models;
 using Renvevio.Infrastructure;
 
 namespace Renvevio.DomainModels.Builders

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Renvevio.DomainModels.Models;
 
 using Renvevio.Infrastructure;
 

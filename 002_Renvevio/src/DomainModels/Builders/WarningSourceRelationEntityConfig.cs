@@ -1,5 +1,4 @@
 using System.Data;
-using Zennemex.Renvevio.Application.Sys.Warning.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Renvevio.Infrastructure;

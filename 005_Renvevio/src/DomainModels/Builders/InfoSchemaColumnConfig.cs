@@ -23,20 +23,20 @@ namespace Renvevio.DomainModels.Builders
         {
             entityType
                 .Property(e => e.Catalog)
-                .HasColumn(_mapping, "table_catalog", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_catalog", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Schema)
-                .HasColumn(_mapping, "table_schema", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_schema", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.TableName)
-                .HasColumn(_mapping, "table_name", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_name", DbType.String, size: 128);
 
 
             entityType
                 .Property(e => e.ColumnName)
-                .HasColumn(_mapping, "column_name", DbType.String, precision: 128);
+                .HasColumn(_mapping, "column_name", DbType.String, size: 128);
 
             // Read as a 64-bit value while the property is int, so the type mapping must bridge
             // the two.

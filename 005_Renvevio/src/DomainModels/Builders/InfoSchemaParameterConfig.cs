@@ -23,19 +23,19 @@ namespace Renvevio.DomainModels.Builders
         {
             entityType
                 .Property(e => e.Catalog)
-                .HasColumn(_mapping, "specific_catalog", DbType.String, precision: 128);
+                .HasColumn(_mapping, "specific_catalog", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Schema)
-                .HasColumn(_mapping, "specific_schema", DbType.String, precision: 128);
+                .HasColumn(_mapping, "specific_schema", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Name)
-                .HasColumn(_mapping, "specific_name", DbType.String, precision: 128);
+                .HasColumn(_mapping, "specific_name", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.ParameterName)
-                .HasColumn(_mapping, "parameter_name", DbType.String, precision: 128);
+                .HasColumn(_mapping, "parameter_name", DbType.String, size: 128);
 
             // This column is null for parameters that are not character types, while the property
             // is a non-nullable long.
@@ -50,7 +50,7 @@ namespace Renvevio.DomainModels.Builders
             // A precision of -1 is passed here for an unbounded length.
             entityType
                 .Property(e => e.Type)
-                .HasColumn(_mapping, "data_type", DbType.String, precision: -1);
+                .HasColumn(_mapping, "data_type", DbType.String, size: -1);
 
             // Keyless because the view has no primary key.
             entityType.HasNoKey();

@@ -23,19 +23,19 @@ namespace Renvevio.DomainModels.Builders
         {
             entityType
                 .Property(e => e.Catalog)
-                .HasColumn(_mapping, "routine_catalog", DbType.String, precision: 128);
+                .HasColumn(_mapping, "routine_catalog", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Schema)
-                .HasColumn(_mapping, "routine_schema", DbType.String, precision: 128);
+                .HasColumn(_mapping, "routine_schema", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Name)
-                .HasColumn(_mapping, "routine_name", DbType.String, precision: 128);
+                .HasColumn(_mapping, "routine_name", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Type)
-                .HasColumn(_mapping, "routine_type", DbType.String, precision: 4000);
+                .HasColumn(_mapping, "routine_type", DbType.String, size: 4000);
 
 
             // Keyless because the view has no primary key.

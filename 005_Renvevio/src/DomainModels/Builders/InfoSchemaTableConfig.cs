@@ -23,19 +23,19 @@ namespace Renvevio.DomainModels.Builders
         {
             entityType
                 .Property(e => e.Catalog)
-                .HasColumn(_mapping, "table_catalog", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_catalog", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Schema)
-                .HasColumn(_mapping, "table_schema", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_schema", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Name)
-                .HasColumn(_mapping, "table_name", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_name", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Type)
-                .HasColumn(_mapping, "table_type", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_type", DbType.String, size: 128);
 
 
             // Keyless because the view has no primary key.

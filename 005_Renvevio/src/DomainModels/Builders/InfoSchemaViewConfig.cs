@@ -22,20 +22,20 @@ namespace Renvevio.DomainModels.Builders
         {
             entityType
                 .Property(e => e.Catalog)
-                .HasColumn(_mapping, "table_catalog", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_catalog", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Schema)
-                .HasColumn(_mapping, "table_schema", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_schema", DbType.String, size: 128);
 
             entityType
                 .Property(e => e.Name)
-                .HasColumn(_mapping, "table_name", DbType.String, precision: 128);
+                .HasColumn(_mapping, "table_name", DbType.String, size: 128);
 
             // A precision of -1 is passed for an unbounded text length.
             entityType
                 .Property(e => e.Definition)
-                .HasColumn(_mapping, "view_definition", DbType.String, precision: -1);
+                .HasColumn(_mapping, "view_definition", DbType.String, size: -1);
 
 
             // Keyless because the view has no primary key.

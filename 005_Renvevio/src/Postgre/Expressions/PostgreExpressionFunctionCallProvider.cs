@@ -28,7 +28,7 @@ namespace Renvevio.Postgre.Expressions
 
             switch (function)
             {
-                case SqlExpFunction.Year:
+                case SqlExpFunction.DateTimeYear:
                     
                     result = CreateDatePartFunction(
                         "'year'",
@@ -36,7 +36,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.Month:
+                case SqlExpFunction.DateTimeMonth:
 
                     result = CreateDatePartFunction(
                         "'month'",
@@ -45,7 +45,7 @@ namespace Renvevio.Postgre.Expressions
                     break;
 
                 // The part passed here is 'month', the same as for Month.
-                case SqlExpFunction.DayOfMonth:
+                case SqlExpFunction.DateTimeDay:
 
                     result = CreateDatePartFunction(
                         "'month'",
@@ -53,7 +53,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.DayOfYear:
+                case SqlExpFunction.DateTimeDayOfYear:
 
                     result = CreateDatePartFunction(
                         "'doy'",
@@ -61,7 +61,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.Hour:
+                case SqlExpFunction.DateTimeHour:
 
                     result = CreateDatePartFunction(
                         "'hour'",
@@ -69,7 +69,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.Minute:
+                case SqlExpFunction.DateTimeMinute:
 
                     result = CreateDatePartFunction(
                         "'minute'",
@@ -77,7 +77,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.Second:
+                case SqlExpFunction.DateTimeSecond:
 
                     result = CreateDatePartFunction(
                         "'second'",
@@ -85,7 +85,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.YearsBetween:
+                case SqlExpFunction.DateDiffYear:
 
                     result = CreateDateDiffFunction(
                         "'year'",
@@ -93,7 +93,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.MonthsBetween:
+                case SqlExpFunction.DateDiffMonth:
 
                     result = CreateDateDiffFunction(
                         "'month'",
@@ -101,7 +101,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.DaysBetween:
+                case SqlExpFunction.DateDiffDay:
 
                     result = CreateDateDiffFunction(
                         "'day'",
@@ -109,7 +109,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.HoursBetween:
+                case SqlExpFunction.DateDiffHour:
 
                     result = CreateDateDiffFunction(
                         "'hour'",
@@ -117,7 +117,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.MinutesBetween:
+                case SqlExpFunction.DateDiffMinute:
 
                     result = CreateDateDiffFunction(
                         "'minute'",
@@ -125,7 +125,7 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                case SqlExpFunction.SecondsBetween:
+                case SqlExpFunction.DateDiffSecond:
 
                     result = CreateDateDiffFunction(
                         "'second'",

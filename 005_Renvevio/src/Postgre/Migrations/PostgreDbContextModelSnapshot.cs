@@ -16,5 +16,12 @@ namespace Renvevio.Postgre.Migrations
         {
 
         }
+
+        protected override void BuildModel(ModelBuilder modelBuilder)
+        {
+            modelBuilder
+                .HasAnnotation("ProductVersion", "3.1.32")
+                .HasAnnotation("Relational:MaxIdentifierLength", 63);
+        }
     }
 }

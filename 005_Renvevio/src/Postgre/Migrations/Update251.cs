@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Renvevio;
-using static Renvevio.Core.UniversalConstant;
 
 namespace Renvevio.Postgre.Migrations
 {

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Renvevio.Core.Extensions;
 
 namespace Renvevio.Postgre.Migrations
 {

@@ -5,7 +5,7 @@ namespace Renvevio.Postgre.Migrations
 {
     [DbContext(typeof(PostgreDbContext))]
     [Migration("20201209000000_Update310")]
-    public class Update310 : Migration
+    public partial class Update310 : Migration
     {
         /// <summary>
         /// Column drops run first. The data updates below depend on the columns added before them.

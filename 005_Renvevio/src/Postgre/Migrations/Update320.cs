@@ -7,6 +7,8 @@ namespace Renvevio.Postgre.Migrations
   [Migration("20201230000000_Update320")]
   public partial class Update320 : Migration
   {
-
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+    }
   }
 }

@@ -37,7 +37,7 @@ namespace Renvevio.Postgre.Services
             // The licence helper is resolved from the current context's service provider on each
             // call.
             var licenseHelper = _currentDbContext.Context.GetService<ILicenseHelper>();
-            return licenseHelper.ValidateLicense(DatabaseProviderType.Npgsql);
+            return licenseHelper.ValidateLicense(DatabaseProviderType.PostgreSql);
         }
         
         /// <summary>
@@ -50,7 +50,7 @@ namespace Renvevio.Postgre.Services
                 .CreateMasterConnection();
             
             var licenseHelper = _currentDbContext.Context.GetService<ILicenseHelper>();
-            _validResult = licenseHelper.ValidateConnection(connection.DbConnection, DatabaseProviderType.Npgsql);
+            _validResult = licenseHelper.ValidateConnection(connection.DbConnection, DatabaseProviderType.PostgreSql);
             return _validResult.Result;
         }
 

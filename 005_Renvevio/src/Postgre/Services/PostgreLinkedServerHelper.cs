@@ -299,7 +299,7 @@ namespace Renvevio.Postgre.Services
         {
             switch ((DatabaseServer)entity.Type)
             {
-                case DatabaseServer.SqlServer:
+                case DatabaseServer.SQLServer:
 
                     list = list.Except(new[] { "master", "model", "msdb", "tempdb" });
                     goto case DatabaseServer.Oracle;
@@ -332,7 +332,7 @@ namespace Renvevio.Postgre.Services
             {
                 switch ((DatabaseServer)entity.Type)
                 {
-                    case DatabaseServer.SqlServer:
+                    case DatabaseServer.SQLServer:
                         break;
                     case DatabaseServer.Oracle:
                         break;
@@ -425,7 +425,7 @@ namespace Renvevio.Postgre.Services
                         });
                         break;
                     }
-                case DatabaseServer.SqlServer:
+                case DatabaseServer.SQLServer:
                 case DatabaseServer.Oracle:
                 case DatabaseServer.MySQL:
                     break;
@@ -440,7 +440,7 @@ namespace Renvevio.Postgre.Services
         {
             Regex typeRecord = (DatabaseServer)entity.Type switch
             {
-                DatabaseServer.SqlServer => new Regex(@"decimal|numeric|float|double"),
+                DatabaseServer.SQLServer => new Regex(@"decimal|numeric|float|double"),
                 DatabaseServer.Oracle => new Regex(@"decimal|numeric|float"),
                 DatabaseServer.MySQL => new Regex(@"decimal|numeric|float"),
                 DatabaseServer.PostgreSQL => new Regex(@"decimal|numeric|float"),
@@ -480,7 +480,7 @@ namespace Renvevio.Postgre.Services
         public async Task<bool> IsSupportLinkServerAsync(LinkedServerEntity entity)
         {
             await Task.CompletedTask;
-            return entity.Type == (int)DatabaseServer.PostgreSQL;
+            return (int)entity.Type == (int)DatabaseServer.PostgreSQL;
         }
         public async Task<Dictionary<int, string>> GetLinkServerSupportType()
         {

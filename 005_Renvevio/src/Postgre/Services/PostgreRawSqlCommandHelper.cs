@@ -7,7 +7,6 @@ using System.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Services;
-using Renvevio.Utilitys;
 
 namespace Renvevio.Postgre.Services
 {

@@ -9,5 +9,14 @@ namespace Renvevio.SqlServer.Initialize
     [DbContext(typeof(SqlServerInitializeContext))]
     partial class SqlServerInitializeContextModelSnapshot : ModelSnapshot
     {
+        protected override void BuildModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            modelBuilder
+                .HasAnnotation("ProductVersion", "3.1.32")
+                .HasAnnotation("Relational:MaxIdentifierLength", 128)
+                .HasAnnotation("SqlServer:ValueGenerationStrategy", SqlServerValueGenerationStrategy.IdentityColumn);
+#pragma warning restore 612, 618
+        }
     }
 }

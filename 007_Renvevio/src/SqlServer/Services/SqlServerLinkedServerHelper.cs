@@ -494,7 +494,7 @@ namespace Renvevio.SqlServer.Services
             if (!string.IsNullOrEmpty(order))
             {
                 var orders = order.Split(',', StringSplitOptions.RemoveEmptyEntries);
-                foreach (var part in orders.Reverse())
+                foreach (var part in orders.AsEnumerable().Reverse())
                 {
                     var rank = part.Trim();
                     var isDesc = rank.EndsWith("desc");

@@ -43,7 +43,7 @@ namespace WebApplication.Controllers.Admin
             //針對專案的資料庫執行
             var project = _projectManager.FirstOrDefault(e => e.Id == id);
             if (project == null)
-                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.SystemProject));
+                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.Project));
 
             // Injecting the project into the scoped connection must happen before any repository
             // or scheduler is resolved, so that they act on this project's database rather than a
@@ -77,7 +77,7 @@ namespace WebApplication.Controllers.Admin
             //針對專案的資料庫執行
             var project = _projectManager.FirstOrDefault(e => e.Id == id);
             if (project == null)
-                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.SystemProject));
+                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.Project));
 
             serviceProvider.GetService<ICurrentDbConnection>().Inject(project);
             var scheduler = serviceProvider.GetService<ICurrentScheduler>();
@@ -131,7 +131,7 @@ namespace WebApplication.Controllers.Admin
             //針對專案的資料庫執行
             var project = _projectManager.FirstOrDefault(e => e.Id == id);
             if (project == null)
-                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.SystemProject));
+                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.Project));
             
             serviceProvider.GetService<ICurrentDbConnection>().Inject(project);
             var scheduler = serviceProvider.GetService<ICurrentScheduler>();
@@ -174,7 +174,7 @@ namespace WebApplication.Controllers.Admin
             //針對專案的資料庫執行
             var project = _projectManager.FirstOrDefault(e => e.Id == id);
             if (project == null)
-                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.SystemProject));
+                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.Project));
 
             serviceProvider.GetService<ICurrentDbConnection>().Inject(project);
 
@@ -198,7 +198,7 @@ namespace WebApplication.Controllers.Admin
         {
             var project = _projectManager.FirstOrDefault(e => e.Id == id);
             if (project == null)
-                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.SystemProject));
+                return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.Project));
 
             serviceProvider.GetService<ICurrentDbConnection>().Inject(project);
 

@@ -144,12 +144,12 @@ namespace WebApplication.Controllers.Admin
                 Task task = Task.CompletedTask;
                 // UPGRADE is tried first, and INITIALIZE only if that transition is refused. At
                 // most one of the two factories is chained.
-                if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.UPGRADE))
+                if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Upgrading))
                 { 
                     var updateFactory = _projectManager.CreateUpdateTaskFactory(scope, pro);
                     task = task.ContinueWith(task => updateFactory()).Unwrap();
                 } 
-                else if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.INITIALIZE))
+                else if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Initializing))
                 {
                     var initializeFactory = _projectManager.CreateInitializeTaskFactory(scope, pro);
                     task = task.ContinueWith(task => initializeFactory()).Unwrap();
@@ -157,7 +157,7 @@ namespace WebApplication.Controllers.Admin
                 // PENDING is entered whether the upgrade or initialize step succeeded or faulted,
                 // because the preceding task is passed in and no continuation option filters it.
                 // Post-initialize and the conflict check still run afterwards.
-                task = task.ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.PENDING, task));
+                task = task.ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Stop, task));
                 var postInitializeFactory = _projectManager.CreatePostInitializeTaskFactory(scope, pro); 
                 task = task.ContinueWith(task => postInitializeFactory()).Unwrap()
                     .ContinueWith(task => _projectManager.CheckStartupConflict(pro));
@@ -166,7 +166,7 @@ namespace WebApplication.Controllers.Admin
                 // without fault. Otherwise this step is cancelled and READY is entered with that
                 // cancelled task.
                 task = task.ContinueWith(task => startScheduler(), TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap()
-                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.READY, task))
+                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Active, task))
                     .ContinueWith(task => _projectManager.Update(pro))
                     .ContinueWith(task => scope.Dispose());
             }
@@ -312,7 +312,7 @@ namespace WebApplication.Controllers.Admin
             }
             // EnterTransitionalState returning false means the project cannot enter UPGRADE from
             // its current state, and the request gets 409.
-            if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.UPGRADE))
+            if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Upgrading))
             {
                 var scope = scopeFactory.CreateScope();
                 scope.ServiceProvider.GetService<Renvevio.Interfaces.ICurrentDbConnection>().Inject(pro);
@@ -321,7 +321,7 @@ namespace WebApplication.Controllers.Admin
                 // PENDING is entered whatever the upgrade's outcome, because the task passed in
                 // carries any fault.
                 task = task.ContinueWith(task => updateFactory()).Unwrap()
-                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.PENDING, task));
+                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Stop, task));
                 var postInitializeFactory = _projectManager.CreatePostInitializeTaskFactory(scope, pro);
                 task = task.ContinueWith(task => postInitializeFactory()).Unwrap()
                     .ContinueWith(task => _projectManager.CheckStartupConflict(pro));
@@ -329,7 +329,7 @@ namespace WebApplication.Controllers.Admin
                 // This final chain is not assigned or awaited. The scope is disposed by its last
                 // step, and unlike start it does not call Update.
                 task.ContinueWith(task => startSheduler(), TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap()
-                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.READY, task))
+                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Active, task))
                     .ContinueWith(task => scope.Dispose());
             }
             else
@@ -354,7 +354,7 @@ namespace WebApplication.Controllers.Admin
             }
             // Start skips upgrade and initialize and runs only post-initialize, the conflict check
             // and the scheduler.
-            if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.START))
+            if (pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Starting))
             {
                 var scope = scopeFactory.CreateScope();
                 scope.ServiceProvider.GetService<Renvevio.Interfaces.ICurrentDbConnection>().Inject(pro);
@@ -366,7 +366,7 @@ namespace WebApplication.Controllers.Admin
                 // If the conflict check faults, the scheduler step is cancelled, and READY, Update
                 // and Dispose still run with that task.
                 task.ContinueWith(task => startSheduler(), TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap()
-                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.READY, task))
+                    .ContinueWith(task => pro.Control.EnterTransitionalState(Renvevio.DomainModels.ProjectState.Active, task))
                         .ContinueWith(task => _projectManager.Update(pro))
                         .ContinueWith(task => scope.Dispose()).ConfigureAwait(false);
             } 

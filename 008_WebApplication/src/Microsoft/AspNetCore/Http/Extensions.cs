@@ -6,13 +6,11 @@ using AutoMapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using SkiaSharp;
 using WebApplication.Extensions;
-using WebApplication.Models.Sys;
-using WebApplication.ViewModels;
 using Renvevio;
 using Renvevio.DomainModels;
-using Renvevio.Entities;
 
 namespace Microsoft.AspNetCore.Http
 {

@@ -1,0 +1,23 @@
+namespace Renvevio.DomainModels
+{
+    /// <summary>
+    /// A remote database server reached through a linked server; Type tells its kind.
+    /// </summary>
+    public class LinkedServerEntity : NotificationEntityBase
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string NativeName { get; set; }
+        public DatabaseServer Type { get; set; }
+        public string Server { get; set; }
+        public int Port { get; set; }
+        public string Database { get; set; }
+        public bool Anonymous { get; set; }
+        public string LoginName { get; set; }
+        public string LoginPassword { get; set; }
+        public bool State { get; set; }
+        public bool LocalDb { get; set; }
+        public int ParentId { get; set; }
+        public string Note { get; set; }
+    }
+}

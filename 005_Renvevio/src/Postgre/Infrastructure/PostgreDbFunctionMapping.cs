@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Zennemex.Renvevio.Sql;
+using Renvevio.DomainModels;
+using Renvevio.Interfaces;
+
+namespace Renvevio.Postgre.Infrastructure
+{
+    /// <summary>
+    /// The functions a formula may call, keyed by their SqlFunctionType id
+    /// (the blocks below 5000; formulas are written in T-SQL, whatever the database). The product's own functions
+    /// (5000 upward) live in the database and are not listed here.
+    /// </summary>
+    public class PostgreDbFunctionMapping : IDbFunctionMapping
+    {
+        private static readonly IReadOnlyDictionary<SqlFunctionType, string> s_names = new Dictionary<SqlFunctionType, string>
+        {
+            [SqlFunctionType.Atan2] = "ATN2",
+            [SqlFunctionType.ConcatWs] = "CONCAT_WS",
+            [SqlFunctionType.Boolif] = "IIF",
+        };
+
+        private readonly IReadOnlyDictionary<int, DbFunctionObject> _functions;
+
+        public PostgreDbFunctionMapping()
+        {
+            _functions = Enum.GetValues(typeof(SqlFunctionType)).Cast<SqlFunctionType>()
+                .Where(e => (int)e < 5000)
+                .Select(e =>
+                {
+                    var name = s_names.TryGetValue(e, out var n) ? n : e.ToString().ToUpperInvariant();
+                    return new DbFunctionObject { Id = (int)e, Name = name, DbName = name, AliasName = name };
+                })
+                .ToDictionary(e => e.Id);
+        }
+
+        /// <summary>
+        /// The id of the function of that name, or 0 when there is none.
+        /// </summary>
+        public int Match(string name, StringComparison comparison)
+        {
+            return _functions.Values.FirstOrDefault(e => string.Equals(e.Name, name, comparison))?.Id ?? 0;
+        }
+
+        public DbFunctionObject GetFunction(int id)
+        {
+            return _functions.TryGetValue(id, out var function) ? function : null;
+        }
+    }
+}

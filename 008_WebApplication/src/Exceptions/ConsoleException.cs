@@ -1,0 +1,14 @@
+using System;
+
+namespace WebApplication.Exceptions
+{
+    /// <summary>
+    /// The token lacks the console scope.
+    /// </summary>
+    public class ConsoleException : Exception
+    {
+        public ConsoleException(string message) : base(message)
+        {
+        }
+    }
+}
