@@ -19,5 +19,11 @@ namespace Renvevio.DomainModels
         Resetpwd = 8,
         LoginState,
         RegisterActivation,
+        // Appended from the callers, inferred
+        Admin,
+        ChangeEmail,
+        ExportData,
+        ExportFull,
+        ImportData
     }
 }

@@ -19,5 +19,8 @@ namespace Renvevio.DomainModels
         ProgressBar,//进度状态
         Score,//等级
         Location,
+        // Appended from the callers, inferred
+        QrCode,
+        PrepayHandling
     }
 }

@@ -36,5 +36,14 @@ namespace Renvevio.DomainModels
         /// </summary>
         [NotMapped]
         public string ParentApi { get; set; }
+        // Not in tb_sys_dept: filled by the directory sync, kept in memory only
+        [NotMapped]
+        public int ChiefUserId { get; set; }
+        [NotMapped]
+        public string Telephone { get; set; }
+        [NotMapped]
+        public string Resion { get; set; }
+        [NotMapped]
+        public DateTime? UpdateTime { get; set; }
     }
 }

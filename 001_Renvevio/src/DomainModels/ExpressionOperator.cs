@@ -9,6 +9,8 @@ namespace Renvevio.DomainModels
         Match,
         Formula,
         Append,
-        Merge
+        Merge,
+        // Appended from the callers, inferred
+        None
     }
 }

@@ -22,5 +22,7 @@ namespace Renvevio.DomainModels
         Invalidate,
         AuditPermission,
         Close,
+        // Appended from the callers, inferred
+        AnyWorkFlow
     }
 }

@@ -6,6 +6,8 @@ namespace Renvevio.DomainModels
     public enum HyperLinkType
     {
         HyperLink,
-        DataList
+        DataList,
+        // Appended from the callers, inferred
+        BookMarkLink
     }
 }

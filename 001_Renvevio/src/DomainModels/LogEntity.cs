@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Renvevio.DomainModels
 {
@@ -32,5 +33,12 @@ namespace Renvevio.DomainModels
 
 
         #endregion
+        // Not in tb_sys_log: set by the organization import, kept in memory only
+        [NotMapped]
+        public bool State { get; set; }
+        [NotMapped]
+        public int WhenOccurred { get; set; }
+        [NotMapped]
+        public int Application { get; set; }
     }
 }

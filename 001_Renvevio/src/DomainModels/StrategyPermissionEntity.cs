@@ -64,5 +64,6 @@ namespace Renvevio.DomainModels
         public IList<int> DeptId { get; set; }
         public string DeptNames { get; set; }
         public bool FrontDisplay { get; set; }
+        public IList<StrategyPermissionEntity> Items { get; set; }
     }
 }

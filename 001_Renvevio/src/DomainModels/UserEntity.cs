@@ -55,5 +55,8 @@ namespace Renvevio.DomainModels
         /// </summary>
         [NotMapped]
         public IList<RoleEntity> Roles { get; set; }
+        // Not in tb_sys_user: stamped by the directory sync, kept in memory only
+        [NotMapped]
+        public DateTime? ModifyTime { get; set; }
     }
 }

@@ -26,5 +26,6 @@ namespace Renvevio.DomainModels
         public int StrategyId { get; set; }
         
         public string MutableAdd { get; set; }
+        public int UnreadCount { get; set; }
     }
 }

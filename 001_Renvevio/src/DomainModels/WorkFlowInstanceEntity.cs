@@ -121,5 +121,20 @@ namespace Renvevio.DomainModels
 
         [NotMapped]
         public int RecordId { get; set; }
+        // Not in tb_sys_workflow_instance: list fields the instance queries fill
+        [NotMapped]
+        public int CreateUser { get; set; }
+        [NotMapped]
+        public string Workflow { get; set; }
+        [NotMapped]
+        public string Folder { get; set; }
+        [NotMapped]
+        public string DocName { get; set; }
+        [NotMapped]
+        public string LastTask { get; set; }
+        [NotMapped]
+        public string NextTask { get; set; }
+        [NotMapped]
+        public string EndUser { get; set; }
     }
 }

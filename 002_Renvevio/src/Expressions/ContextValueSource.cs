@@ -58,7 +58,7 @@ namespace Renvevio.Expressions
       // 12 CurrentUserUnitCode
       return parameter is DynamicExpressionParameter ep &&
              ep.Type == DomainModels.ParameterType.System &&
-             ep.AstNode is SystemVariable e && e.Id != SystemVariableType.CurrentDateTime && e.Id != SystemVariableType.CurrentDateTimeUtc;
+             ep.AstNode is SystemVariable e && e.Id != SystemVariableType.CurrentDateTime && e.Id != SystemVariableType.CurrentDate;
     }
 
     /// <summary>
@@ -77,44 +77,44 @@ namespace Renvevio.Expressions
       commandParameter.Direction = ParameterDirection.Input;
       switch (valueNode.Id)
       {
-        case SystemVariableType.CurrentUserId:
+        case SystemVariableType.UserId:
           // Only the user id is bound as Int32; every other variable is bound as a string.
           commandParameter.DbType = DbType.Int32;
           commandParameter.Value = Profile.Id;
           break;
-        case SystemVariableType.CurrentUserName:
+        case SystemVariableType.UserName:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.Name;
           break;
-        case SystemVariableType.CurrentUserLoginName:
+        case SystemVariableType.UserAccountName:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.LoginName;
           break;
-        case SystemVariableType.CurrentUserRoles:
+        case SystemVariableType.UserRoleName:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.Roles;
           break;
-        case SystemVariableType.CurrentUserDepartmentName:
+        case SystemVariableType.UserDepartment:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.DeptName;
           break;
-        case SystemVariableType.CurrentUserDepartmentCode:
+        case SystemVariableType.UserDepartmentCode:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.DeptCode;
           break;
-        case SystemVariableType.CurrentUserPartTimeDepartmentName:
+        case SystemVariableType.UserParttimeDepartment:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.PartTimeDeptName;
           break;
-        case SystemVariableType.IpAddress:
+        case SystemVariableType.UserLoginIp:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.Ip;
           break;
-        case SystemVariableType.CurrentUserUnitName:
+        case SystemVariableType.UserUnit:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.UnitName;
           break;
-        case SystemVariableType.CurrentUserUnitCode:
+        case SystemVariableType.UserUnitCode:
           commandParameter.DbType = DbType.String;
           commandParameter.Value = Profile.UnitCode;
           break;
@@ -147,35 +147,35 @@ namespace Renvevio.Expressions
       object parameterValue = null;
       switch (valueNode.Id)
       {
-        case SystemVariableType.CurrentUserId:
+        case SystemVariableType.UserId:
           parameterType = typeof(int);
           parameterValue = Profile.Id;
           break;
-        case SystemVariableType.CurrentUserName:
+        case SystemVariableType.UserName:
           parameterValue = Profile.Name;
           break;
-        case SystemVariableType.CurrentUserLoginName:
+        case SystemVariableType.UserAccountName:
           parameterValue = Profile.LoginName;
           break;
-        case SystemVariableType.CurrentUserRoles:
+        case SystemVariableType.UserRoleName:
           parameterValue = Profile.Roles;
           break;
-        case SystemVariableType.CurrentUserDepartmentName:
+        case SystemVariableType.UserDepartment:
           parameterValue = Profile.DeptName;
           break;
-        case SystemVariableType.CurrentUserDepartmentCode:
+        case SystemVariableType.UserDepartmentCode:
           parameterValue = Profile.DeptCode;
           break;
-        case SystemVariableType.CurrentUserPartTimeDepartmentName:
+        case SystemVariableType.UserParttimeDepartment:
           parameterValue = Profile.PartTimeDeptName;
           break;
-        case SystemVariableType.IpAddress:
+        case SystemVariableType.UserLoginIp:
           parameterValue = Profile.Ip;
           break;
-        case SystemVariableType.CurrentUserUnitName:
+        case SystemVariableType.UserUnit:
           parameterValue = Profile.UnitName;
           break;
-        case SystemVariableType.CurrentUserUnitCode:
+        case SystemVariableType.UserUnitCode:
           parameterValue = Profile.UnitCode;
           break;
         default:

@@ -12,7 +12,7 @@ namespace Renvevio.Expressions
         public bool Accept(SqlFragment fragment, ExpressionContext context)
         {
 
-            return fragment is SystemVariable systemVariable && systemVariable.Id != SystemVariableType.Default;
+            return fragment is SystemVariable systemVariable && systemVariable.Id != SystemVariableType.None;
 
         }
 
@@ -27,7 +27,7 @@ namespace Renvevio.Expressions
             string result = null;
             switch (systemVariable.Id)
             {
-                case SystemVariableType.AccountId:
+                case SystemVariableType.UserId:
                     result = uctx.Id.ToString();
                     break;
                 case SystemVariableType.UserName:
@@ -35,19 +35,19 @@ namespace Renvevio.Expressions
                     // becomes 'O''Neil'.
                     result = $"'{Escape(uctx.Name)}'";
                     break;
-                case SystemVariableType.LoginName:
+                case SystemVariableType.UserAccountName:
                     result = $"'{Escape(uctx.LoginName)}'";
                     break;
-                case SystemVariableType.UserRoles:
+                case SystemVariableType.UserRoleName:
                     result = $"'{Escape(uctx.Roles)}'";
                     break;
-                case SystemVariableType.DeptName:
+                case SystemVariableType.UserDepartment:
                     result = $"'{Escape(uctx.DeptName)}'";
                     break;
-                case SystemVariableType.DeptCode:
+                case SystemVariableType.UserDepartmentCode:
                     result = $"'{Escape(uctx.DeptCode)}'";
                     break;
-                case SystemVariableType.PartTimeDeptName:
+                case SystemVariableType.UserParttimeDepartment:
                     result = $"'{Escape(uctx.PartTimeDeptName)}'";
                     break;
                 case SystemVariableType.CurrentDate:
@@ -57,13 +57,13 @@ namespace Renvevio.Expressions
                 case SystemVariableType.CurrentDateTime:
                     result = $"'{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}'";
                     break;
-                case SystemVariableType.ClientIP:
+                case SystemVariableType.UserLoginIp:
                     result = $"'{Escape(uctx.Ip)}'";
                     break;
-                case SystemVariableType.UnitName:
+                case SystemVariableType.UserUnit:
                     result = $"'{Escape(uctx.UnitName)}'";
                     break;
-                case SystemVariableType.UnitCode:
+                case SystemVariableType.UserUnitCode:
                     result = $"'{Escape(uctx.UnitCode)}'";
                     break;
             }

@@ -374,11 +374,11 @@ namespace Renvevio.Expressions
             SqlFunctionType.Sum,
             SqlFunctionType.Binary_Checksum,
             SqlFunctionType.Checksum_Agg,
-            SqlFunctionType.Count_Big,
-            SqlFunctionType.StDev,
-            SqlFunctionType.StDevP,
+            SqlFunctionType.Count,
+            SqlFunctionType.Stdev,
+            SqlFunctionType.Stdevp,
             SqlFunctionType.Var,
-            SqlFunctionType.VarP,
+            SqlFunctionType.Varp,
             SqlFunctionType.First_Value,
             SqlFunctionType.Last_Value
         };

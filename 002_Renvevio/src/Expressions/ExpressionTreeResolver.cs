@@ -26,7 +26,7 @@ namespace Renvevio.Expressions
         public override void ExplicitVisit(SystemVariable node)
         {
             // Only Default variables need resolving; typed ones are already known.
-            if (node.Id != SystemVariableType.Default)
+            if (node.Id != SystemVariableType.None)
             {
                 return;
             }

@@ -128,40 +128,40 @@ namespace Renvevio.Expressions
             string name = null;
             switch (node.Id)
             {
-                case SystemVariableType.CurrentUserId:
+                case SystemVariableType.UserId:
                     name = ".当前用户ID";
                     break;
-                case SystemVariableType.CurrentUserName:
+                case SystemVariableType.UserName:
                     name = ".当前用户姓名";
                     break;
-                case SystemVariableType.CurrentUserLoginName:
+                case SystemVariableType.UserAccountName:
                     name = ".当前用户登录名";
                     break;
-                case SystemVariableType.CurrentRole:
+                case SystemVariableType.UserRoleName:
                     name = ".当前用户角色";
                     break;
-                case SystemVariableType.CurrentDepartmentName:
+                case SystemVariableType.UserDepartment:
                     name = ".当前用户所在部门";
                     break;
-                case SystemVariableType.CurrentDepartmentId:
+                case SystemVariableType.UserDepartmentCode:
                     name = ".当前用户部门编号";
                     break;
-                case SystemVariableType.PartTimeDepartment:
+                case SystemVariableType.UserParttimeDepartment:
                     name = ".当前用户兼职部门";
                     break;
                 case SystemVariableType.CurrentDate:
                     name = ".当前日期";
                     break;
-                case SystemVariableType.Now:
+                case SystemVariableType.CurrentDateTime:
                     name = ".当前日期时间";
                     break;
-                case SystemVariableType.CurrentIp:
+                case SystemVariableType.UserLoginIp:
                     name = ".当前用户登陆IP";
                     break;
-                case SystemVariableType.CurrentCompany:
+                case SystemVariableType.UserUnit:
                     name = ".当前用户所在单位";
                     break;
-                case SystemVariableType.CurrentCompanyId:
+                case SystemVariableType.UserUnitCode:
                     name = ".当前用户单位编号";
                     break;
                 // None writes nothing at all. It deliberately does not fall through to the base

@@ -25,25 +25,25 @@ namespace Renvevio.Expressions
             switch (sysVar.Value)
             {
                 case "当前用户ID":
-                    sysVar.Id = SystemVariableType.CurrentUserID;
+                    sysVar.Id = SystemVariableType.UserId;
                     break;
                 case "当前用户姓名":
-                    sysVar.Id = SystemVariableType.CurrentUserName;
+                    sysVar.Id = SystemVariableType.UserName;
                     break;
                 case "当前用户登录名":
-                    sysVar.Id = SystemVariableType.CurrentUserCode;
+                    sysVar.Id = SystemVariableType.UserAccountName;
                     break;
                 case "当前用户角色":
-                    sysVar.Id = SystemVariableType.CurrentUserRole;
+                    sysVar.Id = SystemVariableType.UserRoleName;
                     break;
                 case "当前用户所在部门":
-                    sysVar.Id = SystemVariableType.CurrentUserDepartment;
+                    sysVar.Id = SystemVariableType.UserDepartment;
                     break;
                 case "当前用户部门编号":
-                    sysVar.Id = SystemVariableType.CurrentUserDepartmentCode;
+                    sysVar.Id = SystemVariableType.UserDepartmentCode;
                     break;
                 case "当前用户兼职部门":
-                    sysVar.Id = SystemVariableType.JobPosition;
+                    sysVar.Id = SystemVariableType.UserParttimeDepartment;
                     break;
                 case "当前日期":
                     sysVar.Id = SystemVariableType.CurrentDate;
@@ -52,21 +52,21 @@ namespace Renvevio.Expressions
                     sysVar.Id = SystemVariableType.CurrentDateTime;
                     break;
                 case "当前用户登陆IP":
-                    sysVar.Id = SystemVariableType.CurrentUserLoginIP;
+                    sysVar.Id = SystemVariableType.UserLoginIp;
                     break;
                 case "当前用户所在单位":
-                    sysVar.Id = SystemVariableType.CurrentUserUnit;
+                    sysVar.Id = SystemVariableType.UserUnit;
                     break;
                 case "当前用户单位编号":
-                    sysVar.Id = SystemVariableType.CurrentUserUnitCode;
+                    sysVar.Id = SystemVariableType.UserUnitCode;
                     break;
                 default:
-                    sysVar.Id = SystemVariableType.Unknown;
+                    sysVar.Id = SystemVariableType.None;
                     break;
             }
             // Returns false only for Unknown, so callers can reject unrecognised variables while
             // the fragment still carries Unknown.
-            return sysVar.Id != SystemVariableType.Unknown;
+            return sysVar.Id != SystemVariableType.None;
         }
 
         /// <summary>

@@ -263,7 +263,7 @@ namespace Renvevio.Expressions
                     return '[' + string.Join("].[", table.MultiPartIdentifier.Identifiers.Select(e => e.Value)) + ']';
                 }
 
-                if (unkowns.FirstOrDefault(e => e is SystemVariable variable && variable.Id == SystemVariableType.User) is SystemVariable system)
+                if (unkowns.FirstOrDefault(e => e is SystemVariable variable && variable.Id == SystemVariableType.UserId) is SystemVariable system)
                 {
                     return "[系统变量." + system.Value + ']';
                 }

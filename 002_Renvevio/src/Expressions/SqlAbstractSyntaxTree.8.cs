@@ -69,7 +69,7 @@ namespace Renvevio.Expressions
         /// Only fields whose IsSorted is true are returned, ordered by Order; an empty list comes
         /// back when none are sorted.
         /// </summary>
-        protected static List<DataFieldEntity> GetObservableSortedFiledList(DataSheetEntity e) => e.Fields.Where(e => e.IsSorted == true)
+        protected static List<DataFieldEntity> GetObservableSortedFiledList(DataSheetEntity e) => e.Children.Where(e => e.IsSorted == true)
                                     .OrderBy(e => e.Order)
                                     .ToList();
     }

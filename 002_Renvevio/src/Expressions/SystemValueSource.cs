@@ -26,7 +26,7 @@ namespace Renvevio.Expressions
             var added = false;
 
             // Other system variables add nothing and return false.
-            if (astNode.Id == SystemVariableType.CurrentDate || astNode.Id == SystemVariableType.CurrentTime)
+            if (astNode.Id == SystemVariableType.CurrentDate || astNode.Id == SystemVariableType.CurrentDateTime)
             {
                 var param = command.CreateParameter();
                 param.ParameterName = parameter.InvariantName;
@@ -45,7 +45,7 @@ namespace Renvevio.Expressions
         public (string Name, Type Type, object Value) GetDbParameter(IRelationalParameter parameter)
         {
             var astNode = (parameter as DynamicExpressionParameter).AstNode as SystemVariable;
-            if (astNode.Id == SystemVariableType.CurrentDate || astNode.Id == SystemVariableType.CurrentTime)
+            if (astNode.Id == SystemVariableType.CurrentDate || astNode.Id == SystemVariableType.CurrentDateTime)
             {
                 // Read again on each call, so it can differ from the value AddDbParameter used.
                 var val = astNode.Id == SystemVariableType.CurrentDate ? DateTime.Today : DateTime.Now;

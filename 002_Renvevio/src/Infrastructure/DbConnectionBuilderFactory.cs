@@ -52,14 +52,14 @@ namespace Renvevio.Infrastructure
         {
             // An unlisted server maps to default(DatabaseProviderType), which may match no
             // provider and give null.
-            var type = server == DatabaseServer.SqlServer
+            var type = server == DatabaseServer.SQLServer
                 ? DatabaseProviderType.SqlServer
-                : server == DatabaseServer.MySql
+                : server == DatabaseServer.MySQL
                     ? DatabaseProviderType.MySql
                     : server == DatabaseServer.Oracle
                         ? DatabaseProviderType.Oracle
-                            : server == DatabaseServer.Postgre
-                                ? DatabaseProviderType.Postgre : default;
+                            : server == DatabaseServer.PostgreSQL
+                                ? DatabaseProviderType.PostgreSql : default;
 
             return Create(type);
         }

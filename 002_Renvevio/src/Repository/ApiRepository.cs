@@ -193,7 +193,7 @@ namespace Renvevio.Repository
             var templateId = await CreateGenerator<TemplateEntity>().NextAsync();
             // Each call gets a hidden template that holds its result table. The negative Seq puts
             // it in reverse order of creation.
-            var fakeTemplate = new TemplateEntity() { Id = templateId, Owner = -1004, Type = 6, Name = Localizer.GetString(CoreString.API) + "-" + entity.Name, Seq = -templateId, State = true, MobileState = false };
+            var fakeTemplate = new TemplateEntity() { Id = templateId, Owner = -1004, Type = 6, Name = Localizer.GetString(CoreString.ApiCall) + "-" + entity.Name, Seq = -templateId, State = true, MobileState = false };
             entity.TemplateId = templateId;
 
             var id = await CreateGenerator<DataSheetEntity>().NextAsync();
@@ -322,7 +322,7 @@ namespace Renvevio.Repository
                 CurrentContext.Entry(dataSheet).Property(e => e.Name).IsModified = true;
 
                 var template = await CurrentContext.Set<TemplateEntity>().Where(e => e.Id == dataSheet.Owner).FirstOrDefaultAsync();
-                template.Name = Localizer.GetString(CoreString.API) + "-" + entity.Name;
+                template.Name = Localizer.GetString(CoreString.ApiCall) + "-" + entity.Name;
 
                 CurrentContext.Entry(template).Property(e => e.Name).IsModified = true;
             }

@@ -239,7 +239,7 @@ namespace Renvevio.Repository
             try
             {
                 IRelationalCommand command = expContext.RelationalCommandBuilder.Build();
-                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
 
                 using var dataReader = await command.ExecuteReaderAsync(param);
                 // Reading one row is enough to make the server plan and run the statement. A
@@ -471,7 +471,7 @@ namespace Renvevio.Repository
                 }
 
                 var command = expContext.RelationalCommandBuilder.Build();
-                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
 
                 result = await command.ExecuteNonQueryAsync(param);
             }
@@ -542,7 +542,7 @@ namespace Renvevio.Repository
                 }
 
                 var command = expContext.RelationalCommandBuilder.Build();
-                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
 
                 var result = await command.ExecuteScalarAsync(param);
                 // The scalar is parsed as text. A null result or a value outside int range throws
@@ -670,7 +670,7 @@ namespace Renvevio.Repository
             try
             {
                 var command = expContext.RelationalCommandBuilder.Build();
-                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
 
                 await command.ExecuteNonQueryAsync(param);
             }
@@ -818,7 +818,7 @@ namespace Renvevio.Repository
             try
             {
                 var command = expContext.RelationalCommandBuilder.Build();
-                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var param = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
 
                 var result = await command.ExecuteScalarAsync(param);
                 // The scalar is parsed as text. A null result throws on ToString, and a value over

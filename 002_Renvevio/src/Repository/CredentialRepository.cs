@@ -133,7 +133,7 @@ namespace Renvevio.Repository
             var dt = DateTime.UtcNow;
             // A Login credential with target 0 skips the lock check, so any number of users may
             // hold it at once.
-            if (target != 0 || type != CredentialType.Login)
+            if (target != 0 || type != CredentialType.LoginState)
             {
                 // Another user's unexpired credential on the same target and type counts as a
                 // lock. The caller then gets null and no token is issued.
@@ -268,27 +268,27 @@ namespace Renvevio.Repository
 
                     case CredentialType.ChangeEmail:
                         error = _stringLocalizer.GetString(LoggingEvents.NoCredentialWithTarget,
-                            CoreString.CoreString_Badge_Email);
+                            CoreString.Email);
                         break;
-                    case CredentialType.ChangePassword:
+                    case CredentialType.Resetpwd:
                         error = _stringLocalizer.GetString(LoggingEvents.NoCredentialWithTarget,
-                            CoreString.CoreString_Badge_Password);
+                            CoreString.Credential);
                         break;
-                    case CredentialType.ConfirmEmail:
+                    case CredentialType.RegisterActivation:
                         error = _stringLocalizer.GetString(LoggingEvents.NoCredentialWithTarget,
-                            CoreString.CoreString_Badge_ValidateEmail);
+                            CoreString.Email);
                         break;
                     case CredentialType.ExportData:
                         error = _stringLocalizer.GetString(LoggingEvents.NoCredentialWithTarget,
-                            CoreString.CoreString_Badge_Export);
+                            CoreString.OpObjectExport);
                         break;
                     case CredentialType.ExportFull:
                         error = _stringLocalizer.GetString(LoggingEvents.NoCredentialWithTarget,
-                            CoreString.CoreString_Badge_FullExport);
+                            CoreString.OpObjectExport);
                         break;
                     case CredentialType.ImportData:
                         error = _stringLocalizer.GetString(LoggingEvents.NoCredentialWithTarget,
-                            CoreString.CoreString_Badge_Import);
+                            CoreString.OpObjectImport);
                         break;
                     default:
                         error = _stringLocalizer.GetString(LoggingEvents.NoCredential);

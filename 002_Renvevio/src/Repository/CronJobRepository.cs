@@ -485,7 +485,7 @@ namespace Renvevio.Repository
         /// <returns></returns>
         private async Task DeleteCronJobWriteFormulaAsync(HashSet<int> limit)
         {
-            var formulaType = (int)WriteFormulaType.Salary;
+            var formulaType = (int)WriteFormulaType.CronJob;
 
             // Only ids that point to salary-type formulas are deleted. The list is narrowed to the
             // ids that actually exist before the child rows are removed.

@@ -117,7 +117,7 @@ namespace Renvevio.Repository
             IQueryable<int> query = null;
             switch (entity.SpecType)
             {
-                case (int)DataSpecification.Combo:
+                case (int)DataSpecification.DropDown:
                     query = EntityQuery<DataSpecComboEntity>(false)
                         .Where(e => e.Id == entity.SpecId && e.SourceType == 1)
                         .Select(e => e.TableId ?? 0);
@@ -125,7 +125,7 @@ namespace Renvevio.Repository
                 case (int)DataSpecification.Tree:
                     query = EntityQuery<DataSpecTreeSourceEntity>(false).Where(e => e.Owner == entity.SpecId).Select(e => e.TableId);
                     break;
-                case (int)DataSpecification.List:
+                case (int)DataSpecification.TableList:
                     query = EntityQuery<DataSpecListSourceEntity>(false).Where(e => e.Owner == entity.SpecId).Select(e => e.TableId);
                     break;
                 case (int)DataSpecification.Check:
@@ -274,7 +274,7 @@ namespace Renvevio.Repository
                 IQueryable<int> query = null;
                 switch (entity.SpecType)
                 {
-                    case (int)DataSpecification.Combo:
+                    case (int)DataSpecification.DropDown:
                         query = EntityQuery<DataSpecComboEntity>(false)
                             .Where(e => e.Id == entity.SpecId && e.SourceType == 1)
                             .Select(e => e.TableId ?? 0);
@@ -282,7 +282,7 @@ namespace Renvevio.Repository
                     case (int)DataSpecification.Tree:
                         query = EntityQuery<DataSpecTreeSourceEntity>(false).Where(e => e.Owner == entity.SpecId).Select(e => e.TableId);
                         break;
-                    case (int)DataSpecification.List:
+                    case (int)DataSpecification.TableList:
                         query = EntityQuery<DataSpecListSourceEntity>(false).Where(e => e.Owner == entity.SpecId).Select(e => e.TableId);
                         break;
                     case (int)DataSpecification.Check:
@@ -377,7 +377,7 @@ namespace Renvevio.Repository
                 // still restores the original filter.
                 switch ((DataSpecification)entity.SpecType)
                 {
-                    case DataSpecification.Combo:
+                    case DataSpecification.DropDown:
                         var spec1 = await dataSpecRepository.GetComboEntityAsync(entity.SpecId, false, false);
                         await dataSpecRepository.DecompressEntityAsync(spec1, 1);
                         await dataSpecRepository.GetComboEntityAstOutputAsync(spec1, request);
@@ -387,7 +387,7 @@ namespace Renvevio.Repository
                         await dataSpecRepository.DecompressEntityAsync(spec2, 1);
                         await dataSpecRepository.GetTreeEntityAstOutputAsync(spec2, request);
                         break;
-                    case DataSpecification.List:
+                    case DataSpecification.TableList:
                         var spec3 = await dataSpecRepository.GetListEntityAsync(entity.SpecId, false);
                         await dataSpecRepository.DecompressEntityAsync(spec3, 1);
                         await dataSpecRepository.GetListEntityAstOutputAsync(spec3, request);

@@ -32,7 +32,7 @@ namespace Renvevio.Repository
 
             if (entity != null)
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.TreeSpecification, entity.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Tree, entity.Name, field.Name);
             }
 
             return string.Empty;
@@ -43,7 +43,7 @@ namespace Renvevio.Repository
             // List specifications link to the field by physical table and column name, not by id.
             // A rename of either one changes which rows match.
             var fieldSpec = await CurrentContext.Set<DataFieldSpecEntity>().AsNoTracking()
-                .Where(e => e.TableName == sheet.DbTableName && e.FieldName == field.DbFieldName &&
+                .Where(e => e.TableName == sheet.TableName && e.FieldName == field.Column &&
                             e.SpecType == SpecificationType.ListSpecification)
                 .Select(e => new DataFieldSpecEntity {Id = e.Id, Name = e.Name, SpecId = e.SpecId})
                 .FirstOrDefaultAsync();
@@ -57,7 +57,7 @@ namespace Renvevio.Repository
                     .Select(e => e.Name)
                     .FirstOrDefaultAsync();
 
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.ListSpecification, listFields, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.List, listFields, field.Name);
             }
 
             return string.Empty;
@@ -66,7 +66,7 @@ namespace Renvevio.Repository
         private async Task<string> CheckReferenceInCheckSpecification(DataSheetEntity sheet, DataFieldEntity field)
         {
             var fieldSpec = await CurrentContext.Set<DataFieldSpecEntity>().AsNoTracking()
-                .Where(e => e.TableName == sheet.DbTableName && e.FieldName == field.DbFieldName &&
+                .Where(e => e.TableName == sheet.TableName && e.FieldName == field.Column &&
                             e.SpecType == SpecificationType.CheckSpecification)
                 .FirstOrDefaultAsync();
 
@@ -77,7 +77,7 @@ namespace Renvevio.Repository
                     .Select(e => e.Name)
                     .FirstOrDefaultAsync();
 
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.CheckSpecification, checkFields, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Check, checkFields, field.Name);
             }
 
             return string.Empty;
@@ -95,7 +95,7 @@ namespace Renvevio.Repository
 
             if (entity != null)
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Alert, entity.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Warning, entity.Name, field.Name);
             }
 
             return string.Empty;
@@ -110,7 +110,7 @@ namespace Renvevio.Repository
 
             if (entity != null)
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Workflow, entity.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.WorkFlow, entity.Name, field.Name);
             }
 
             return string.Empty;
@@ -119,8 +119,8 @@ namespace Renvevio.Repository
         private async Task<string> CheckReferenceInTemplate(DataSheetEntity sheet, DataFieldEntity field)
         {
             var template = await CurrentContext.Set<TemplateFieldSpecEntity>().AsNoTracking()
-                .Where(e => e.FieldId == field.Id)
-                .Select(e => new TemplateFieldSpecEntity {SheetId = e.SheetId, ReportId = e.ReportId})
+                .Where(e => e.Id == field.Id)
+                .Select(e => new TemplateFieldSpecEntity {TableId = e.TableId, TemplateId = e.TemplateId})
                 .FirstOrDefaultAsync();
 
             // Only when some template spec points at this field id does the check go on to match
@@ -130,7 +130,7 @@ namespace Renvevio.Repository
             // This second lookup matches by physical names, and the report it finds supplies the
             // name used in the message.
             var entity = await CurrentContext.Set<TemplateFieldSpecEntity>().AsNoTracking()
-                .Where(e => e.DataSheetName == sheet.DbTableName && e.FieldName == field.DbFieldName)
+                .Where(e => e.DataSheetName == sheet.TableName && e.FieldName == field.Column)
                 .FirstOrDefaultAsync();
 
             if (entity != null)
@@ -140,7 +140,7 @@ namespace Renvevio.Repository
                     .Select(e => e.Name)
                     .FirstOrDefaultAsync();
 
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.TemplateSpecification, name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.TemplateFieldDataSpec, name, field.Name);
             }
 
             return string.Empty;
@@ -151,7 +151,7 @@ namespace Renvevio.Repository
             // Query formulas live on other fields of the same computed sheet. The null test keeps
             // fields without formulas out of the Contains match.
             var fieldList = await CurrentContext.Set<DataFieldEntity>().AsNoTracking()
-                .Where(e => e.CalDataSheetName == sheet.DbTableName && e.ReferenceFormulaFields != null
+                .Where(e => e.CalDataSheetName == sheet.TableName && e.ReferenceFormulaFields != null
                                                                     && e.ReferenceFormulaFields.Contains($",{field.Id},"))
                 .Select(e => new DataFieldEntity {Id = e.Id, Name = e.Name})
                 .ToListAsync();
@@ -190,14 +190,14 @@ namespace Renvevio.Repository
             // constraint counts as a user when it lists the field id or the physical column name,
             // so both lists have to be searched.
             var entity = await CurrentContext.Set<TableControlConstraintEntity>().AsNoTracking()
-                .Where(e => e.Owner == sheet.DbTableName && (e.ReferenceFields.Contains($",{field.Id},") ||
-                                                             e.ReferenceColumns.Contains($",{field.DbFieldName},")))
+                .Where(e => e.Owner == sheet.TableName && (e.ReferenceFields.Contains($",{field.Id},") ||
+                                                             e.ReferenceColumns.Contains($",{field.Column},")))
                 .Select(e => new TableControlConstraintEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
             if (entity != null)
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.ControlConstraint, entity.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Control, entity.Name, field.Name);
             }
 
             return string.Empty;
@@ -212,7 +212,7 @@ namespace Renvevio.Repository
 
             if (entity != null)
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.DataView, entity.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.View, entity.Name, field.Name);
             }
 
             return string.Empty;
@@ -227,7 +227,7 @@ namespace Renvevio.Repository
 
             if (entity != null)
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.DataViewUnion, entity.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.CombineView, entity.Name, field.Name);
             }
 
             return string.Empty;
@@ -263,7 +263,7 @@ namespace Renvevio.Repository
 
             // This check uses a separate message format that takes the strategy name, the chart
             // label and the chart name together.
-            return _localizer.GetString(LoggingEvents.TemplateCheckFieldReference, CoreString.TemplateSpecification,
+            return _localizer.GetString(LoggingEvents.TemplateCheckFieldReference, CoreString.TemplateFieldDataSpec,
                 name, CoreString.Chart, chart.Name, field.Name);
         }
     }

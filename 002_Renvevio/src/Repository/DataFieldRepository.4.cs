@@ -53,7 +53,7 @@ namespace Renvevio.Repository
 
                 switch ((DataSpecification)entity.SpecType)
                 {
-                    case DataSpecification.Combo:
+                    case DataSpecification.DropDown:
                         var comboEntity = await CurrentContext.Set<DataSpecComboEntity>()
                             .Where(e => e.Id == entity.SpecId)
                             .Select(e => new DataSpecComboEntity()
@@ -72,7 +72,7 @@ namespace Renvevio.Repository
                         }
 
                         break;
-                    case DataSpecification.TableTree:
+                    case DataSpecification.Tree:
                         var treeEntity = entity;
                         // Sources for a tree source is every table owned by the spec, in no set
                         // order.
@@ -92,7 +92,7 @@ namespace Renvevio.Repository
                             .ToListAsync();
 
                         break;
-                    case DataSpecification.ListTable:
+                    case DataSpecification.TableList:
                         var listEntity = entity;
                         listEntity.Sources = await CurrentContext.Set<DataSpecListSourceEntity>()
                             .Where(e => e.Owner == entity.SpecId)
@@ -157,7 +157,7 @@ namespace Renvevio.Repository
                 // gives spec 3 to field 12 and spec 5 to field 14. A null string yields no pairs.
                 var specIdMapping = entity.SpecIdMapping?.Split(';', StringSplitOptions.RemoveEmptyEntries) ??
                                     Enumerable.Empty<string>();
-                if (entity.SpecType == (int)DataSpecification.ListTable)
+                if (entity.SpecType == (int)DataSpecification.TableList)
                 {
                     foreach (var spec in specIdMapping)
                     {
@@ -186,7 +186,7 @@ namespace Renvevio.Repository
                         }
                     }
                 }
-                else if (entity.SpecType == (int)DataSpecification.TableTree)
+                else if (entity.SpecType == (int)DataSpecification.Tree)
                 {
                     foreach (var spec in specIdMapping)
                     {

@@ -23,7 +23,7 @@ namespace Renvevio.Repository {
                     e => new DataSpecComboEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
             if (c != null) 
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.ComboField, c.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Combo, c.Name, field.Name);
             }
             // Expressions refer to fields by "[sheet].[field]" text, so renaming a sheet or field
             // changes what this substring search can find.
@@ -32,7 +32,7 @@ namespace Renvevio.Repository {
                 || e.Filter.Contains(String.Format("[{0}].[{1}]", sheet.Name, field.Name)) 
                 ).Select(
                 e => new DataSpecComboEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
-            return (x != null) ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.ComboField, x.Name, field.Name) : string.Empty;
+            return (x != null) ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Combo, x.Name, field.Name) : string.Empty;
         }
 
         private async Task<string> CheckListReference(DataFieldEntity field, DataSheetEntity sheet)
@@ -42,7 +42,7 @@ namespace Renvevio.Repository {
                     e => new DataSpecListEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
             if (c != null) 
             {
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.ListField, c.Name, field.Name);
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.List, c.Name, field.Name);
             }
             // Only the first matching list column is used; its Owner names the list that contains
             // it.
@@ -57,7 +57,7 @@ namespace Renvevio.Repository {
                 : query.Where(e => e.Id == owner);
             var x = await query.Select(
                 e => new DataSpecListEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
-            return (x != null) ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.ListField, x.Name, field.Name) : string.Empty;
+            return (x != null) ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.List, x.Name, field.Name) : string.Empty;
         }
 
         private async Task<string> CheckRuleReference(DataFieldEntity field, DataSheetEntity sheet)
@@ -69,12 +69,12 @@ namespace Renvevio.Repository {
                 ).Select(e => new DataSpecCheckEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
                 if (x != null) 
                 {
-                    return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.CheckField, x.Name, field.Name);
+                    return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Check, x.Name, field.Name);
                 }
                 var d = await CurrentContext.Set<DataSpecUdfEntity>().AsNoTracking().Where(
                     e => e.Expression.Contains(String.Format("[{0}].[{1}]", sheet.Name, field.Name))
                     ).Select(e => new DataSpecUdfEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
-                    return (d != null) ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.CheckField, d.Name, field.Name) : string.Empty;
+                    return (d != null) ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Check, d.Name, field.Name) : string.Empty;
         }
 
         /// <summary>
@@ -84,9 +84,9 @@ namespace Renvevio.Repository {
         private async Task<TemplateFieldSpecEntity> CheckTemplate(DataFieldEntity field, DataSheetEntity sheet) 
         {
             var x = await CurrentContext.Set<TemplateFieldSpecEntity>().AsNoTracking().Where(
-                e => (e.Expression.Contains(String.Format("[{0}].[{1}]", sheet.Name, field.Name)) 
+                e => (e.ExeExpression.Contains(String.Format("[{0}].[{1}]", sheet.Name, field.Name)) 
                 || e.FrameField == field.Id)
-                && e.SheetId != sheet.Id
+                && e.TableId != sheet.Id
                 ).Select(e => new TemplateFieldSpecEntity { Id = e.Id }).FirstOrDefaultAsync();
                return (x != null) ? x : null;
         }

@@ -23,11 +23,11 @@ namespace Renvevio.Repository
             // 34 through ",123,"; the list must keep leading and trailing commas.
             var dataspeccheck = await CurrentContext.Set<DataSpecCheckEntity>().AsNoTracking().Where(e => e.ReferenceFields.Contains(string.Format(",{0},", field.Id))).Select(e => new DataSpecCheckEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
             if (dataspeccheck != null)
-                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.LocalizerString000063, dataspeccheck.Name, field.Name).ToString();
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Check, dataspeccheck.Name, field.Name).ToString();
             // Second pass covers rules whose value field or sort field is this field or whose
             // filter text names it as "[sheet].[field]"; renaming either name breaks this match.
             dataspeccheck = await CurrentContext.Set<DataSpecCheckEntity>().AsNoTracking().Where(e => e.ValueFieldId == field.Id || (e.SortFieldId == field.Id || e.Filter.Contains(string.Format("[{0}].[{1}]", sheet.Name, field.Name)))).Select(e => new DataSpecCheckEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
-            return dataspeccheck != null ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.LocalizerString000063, dataspeccheck.Name, field.Name).ToString() : string.Empty;
+            return dataspeccheck != null ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Check, dataspeccheck.Name, field.Name).ToString() : string.Empty;
         }
 
         public async Task<string> MakeWarumap(DataFieldEntity field, DataSheetEntity sheet)
@@ -49,7 +49,7 @@ namespace Renvevio.Repository
             warning = !owner.Any() ? warning.Where(e => e.Filter.Contains(string.Format(@"[{0}].[{1}]", sheet.Name, field.Name))) : warning.Where(e => owner.Contains(e.Id));
             warning = warning.Select(e => new WarningEntity() { Id = e.Id, Name = e.Name });
             var warningentity = await warning.AsNoTracking().FirstOrDefaultAsync();
-            return warningentity != null ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.LocalizerString000060, warningentity.Name, field.Name).ToString() : string.Empty;
+            return warningentity != null ? _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Warning, warningentity.Name, field.Name).ToString() : string.Empty;
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Renvevio.Repository
                     QueryFormulaEntity entity = await CurrentContext.Set<QueryFormulaEntity>().Where(e => e.ConditonSheet == sheet.Id && e.ConditonField == field.Id).Select(e => new QueryFormulaEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
                     // A query formula is reported by its own name straight away, instead of by an
                     // owner count.
-                    if (entity == null) { owner = new List<int>(); } else { return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.QueryView, entity.Name, field.Name); }
+                    if (entity == null) { owner = new List<int>(); } else { return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.QueryFormula, entity.Name, field.Name); }
                     break;        
                 // This matches the sheet's owner against workflow ids, so the field's id plays no
                 // part here.

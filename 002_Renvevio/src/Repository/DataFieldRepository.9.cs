@@ -37,7 +37,7 @@ namespace Renvevio.Repository
                     Id = e.Id,
                     NativeName = e.NativeName
                 }).AsNoTracking().FirstOrDefaultAsync();
-            return vce == null ? string.Empty : _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Form, vce.NativeName, field.Name);
+            return vce == null ? string.Empty : _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.CombineView, vce.NativeName, field.Name);
         }
     }
 }

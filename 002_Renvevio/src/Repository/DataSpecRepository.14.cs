@@ -51,7 +51,7 @@ namespace Renvevio.Repository
                                                           Id = request.Id,
                                                           Name = t.Name,
                                                           TableName = s.Name,
-                                                          FieldId = e.FieldId
+                                                          FieldId = e.Id
                                                       });
             entities = entities.OrderBy(e => e.Id);
             // The total is taken before paging, so it reflects every matching reference, not just
@@ -90,7 +90,7 @@ namespace Renvevio.Repository
             // listed fields uses a rule of this type. The inner joins drop rows whose table or
             // owning template is missing.
             var query = await (from e in CurrentContext.Set<TemplateFieldSpecEntity>().AsNoTracking()
-                               where e.SpecType == type && list.Contains(e.FieldId)
+                               where e.SpecType == type && list.Contains(e.Id)
                                join s in CurrentContext.Set<DataSheetEntity>() on e.TableId equals s.Id
                                join t in CurrentContext.Set<TemplateEntity>() on s.Owner equals t.Id
                                select new DataSpecReference
@@ -160,7 +160,7 @@ namespace Renvevio.Repository
         public async Task SwapReferenceAsync(IList<int> list)
         {
             var item = await (from e in CurrentContext.Set<TemplateFieldSpecEntity>()
-                             where e.SpecId < 0 && list.Contains(e.FieldId)
+                             where e.SpecId < 0 && list.Contains(e.Id)
                              select e).FirstOrDefaultAsync();
             if (item == null)
             {
@@ -169,7 +169,7 @@ namespace Renvevio.Repository
             // Rows are loaded with tracking, so setting SpecId here is persisted by the save
             // below. Every row for the listed fields is rewritten, whatever its SpecType.
             await (from e in CurrentContext.Set<TemplateFieldSpecEntity>()
-                   where list.Contains(e.FieldId)
+                   where list.Contains(e.Id)
                    select e)
                   .ForEachAsync(e => e.SpecId = item.SpecId);
             // Nothing is written until this save, so all of the reassignments are stored together.

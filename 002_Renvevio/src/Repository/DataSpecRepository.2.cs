@@ -158,7 +158,7 @@ namespace Renvevio.Repository
                         .Where(e => e.Owner == specId && e.Expression != null).OrderBy(e => e.Seq)
                         .Select(e => new TableColumnEntity { Id = e.Id, Owner = e.Owner, Name = e.Name, Seq = e.Seq });
                     break;
-                case DataSpecification.List:
+                case DataSpecification.TableList:
                     query = this.CurrentContext.Set<DataSpecListFieldEntity>().AsNoTracking()
                         .Where(e => e.Owner == specId && e.Expression != null).OrderBy(e => e.Seq)
                         .Select(e => new TableColumnEntity { Id = e.Id, Owner = e.Owner, Name = e.Name, Seq = e.Seq });
@@ -213,7 +213,7 @@ namespace Renvevio.Repository
                     query = this.CurrentContext.Set<DataSpecTreeSourceEntity>().AsNoTracking()
                         .Where(e => e.Owner == specId);
                     break;
-                case DataSpecification.List:
+                case DataSpecification.TableList:
                     query = this.CurrentContext.Set<DataSpecListSourceEntity>().AsNoTracking()
                         .Where(e => e.Owner == specId);
                     break;
@@ -384,8 +384,8 @@ namespace Renvevio.Repository
             }
 
             // Names are used unquoted as stored on the table and field.
-            var tableName = new Identifier { Value = sheet.TableName, QuoteType = QuoteType.None };
-            var columnName = new Identifier { Value = valueField.Column, QuoteType = QuoteType.None };
+            var tableName = new Identifier { Value = sheet.TableName, QuoteType = QuoteType.NotQuoted };
+            var columnName = new Identifier { Value = valueField.Column, QuoteType = QuoteType.NotQuoted };
 
             // SELECT (DISTINCT) tableName.value FROM tableName
             // WHERE xx { "=","!=","<",">","<=",">=","like" } "ed" ORDER BY tableName.sheet ASC;
@@ -440,7 +440,7 @@ namespace Renvevio.Repository
 
             if (null != sortField)
             {
-                var sortColumnName = new Identifier { Value = sortField.Column, QuoteType = QuoteType.None };
+                var sortColumnName = new Identifier { Value = sortField.Column, QuoteType = QuoteType.NotQuoted };
                 var sortColumnReferenceExpression = new ColumnReferenceExpression
                 {
                     This = false,

@@ -131,7 +131,7 @@ namespace Renvevio.Repository
             // from positive record ids.
             if (!request.RecordId.HasValue || recordId == int.MinValue)
             {
-                var lastValue = await CreateGenerator(GeneratorIdentity.关联流水号, 1).NextAsync();
+                var lastValue = await CreateGenerator(GeneratorIdentity.FakeReport, 1).NextAsync();
                 recordId = lastValue > 0 ? -lastValue : lastValue;
                 // The chosen id is written back into the request, so a repeat call with the same
                 // request reuses this record id.
@@ -361,7 +361,7 @@ namespace Renvevio.Repository
 
                                             }
 
-                                            var generator = CreateGenerator(GeneratorIdentity.关联流水号, node.Number + 1);
+                                            var generator = CreateGenerator(GeneratorIdentity.FakeReport, node.Number + 1);
 
                                             var intArray = await generator.NextArrayAsync(node.Number + 1);
 
@@ -434,7 +434,7 @@ namespace Renvevio.Repository
                         // Reuse asks the generator for two header ids, otherwise one.
                         var setHeaderNum = entity.Reuse ? 2 : 1;
 
-                        var generatorHeader = CreateGenerator(GeneratorIdentity.关联流水号, setHeaderNum);
+                        var generatorHeader = CreateGenerator(GeneratorIdentity.FakeReport, setHeaderNum);
                         if (notReuse)
                         {
                             var logs = await query.ToListAsync();
@@ -851,7 +851,7 @@ namespace Renvevio.Repository
         {
             var all = CurrentContext.Set<DataSpecSummaryEntity>()
                 .Where(p => list.Contains(p.SpecId)
-                && p.Type == (int)DataSpecification.核查单).Select(s => new DataSpecSummaryEntity { Id = s.Id });
+                && p.Type == (int)DataSpecification.Check).Select(s => new DataSpecSummaryEntity { Id = s.Id });
 
             var nodeList = CurrentContext.Set<DataSpecCheckNodeEntity>().Where(u => list.Contains(u.Owner))
                 .Select(s => new DataSpecCheckNodeEntity() { Id = s.Id });

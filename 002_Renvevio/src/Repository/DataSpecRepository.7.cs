@@ -50,7 +50,7 @@ namespace Renvevio.Repository
                 // recyclable ones are claimed below.
                 var command = GetService<IRawSqlCommandHelper>(CurrentContext).CreateCommand(
                     CurrentContext.Model,
-                    RawCommand.DataSpecSerialReuseCooldown,
+                    RawCommand.UpdateSerialSetRecycle,
                     entity.Id,
                     utc,
                     reuseCondition);
@@ -106,7 +106,7 @@ namespace Renvevio.Repository
                 var helper = GetService<IRawSqlCommandHelper>(CurrentContext);
                 var command = helper.CreateCommand(
                      CurrentContext.Model,
-                     RawCommand.DataSpecSerialIncrement,
+                     RawCommand.UpdateSerialLogStep,
                      utc,
                      remaining,
                      numberingCycle.Id);
@@ -160,7 +160,7 @@ namespace Renvevio.Repository
             // int.MinValue is also treated as no record id.
             if (!request.RecordId.HasValue || recordId == int.MinValue)
             {
-                var foolGen = CreateGenerator(GeneratorIdentity.FakeKeyIdentity, 1);
+                var foolGen = CreateGenerator(GeneratorIdentity.FakeReport, 1);
                 var temp = await foolGen.NextAsync();
                 // A non-positive generator value is kept as it is.
                 recordId = temp > 0 ? -temp : temp;
@@ -178,7 +178,7 @@ namespace Renvevio.Repository
             var helper = GetService<IRawSqlCommandHelper>(CurrentContext);
             var command = helper.CreateCommand(
                  CurrentContext.Model,
-                 RawCommand.DataSpecSerialAchieveUpgradeable,
+                 RawCommand.UpdateSerialSetReuse,
                  entity.Id,
                  signature,
                  minSeq,

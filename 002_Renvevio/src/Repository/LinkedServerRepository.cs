@@ -204,7 +204,7 @@ namespace Renvevio.Repository
                     Id = templateId,
                     Owner = -1002,
                     Type = 4,
-                    Name = Localizer.GetString(CoreString.TemplateProviderDynamic) + "-" + entity.NativeName,
+                    Name = Localizer.GetString(CoreString.LinkServer) + "-" + entity.NativeName,
                     Seq = -templateId,
                     State = true,
                     MobileState = false
@@ -345,7 +345,7 @@ namespace Renvevio.Repository
                 // The template is found through the sheet's Owner and must exist, because its Name
                 // is set without a null check.
                 var template = await CurrentContext.Set<TemplateEntity>().Where(e => e.Id == dataSheet.Owner).FirstOrDefaultAsync();
-                template.Name = Localizer.GetString(CoreString.TemplateProviderDynamic) + "-" + entity.NativeName;
+                template.Name = Localizer.GetString(CoreString.LinkServer) + "-" + entity.NativeName;
                 CurrentContext.Entry(template).Property(e => e.Name).IsModified = true;
             }
         }
@@ -369,17 +369,17 @@ namespace Renvevio.Repository
             // An unsupported Type throws before any query runs.
             switch ((DatabaseServer)entity.Type)
             {
-                case DatabaseServer.MSSQLSERVER:
+                case DatabaseServer.SQLServer:
                     // System databases are also filtered by name afterwards.
                     sql.Append("SELECT name FROM master..sysdatabases where dbid>4 ORDER BY Name");
                     break;
-                case DatabaseServer.ORACLE:
+                case DatabaseServer.Oracle:
                     sql.Append("SELECT name FROM v$database");
                     break;
-                case DatabaseServer.MYSQL:
+                case DatabaseServer.MySQL:
                     sql.Append("SELECT schema_name FROM information_schema.SCHEMATA");
                     break;
-                case DatabaseServer.POSTGRESQL:
+                case DatabaseServer.PostgreSQL:
                     sql.Append("SELECT datname FROM pg_database");
                     break;
                 default:
@@ -471,15 +471,15 @@ namespace Renvevio.Repository
             // Oracle names are returned unfiltered.
             switch ((DatabaseServer)entity.Type)
             {
-                case DatabaseServer.MSSQLSERVER:
+                case DatabaseServer.SQLServer:
                     IEs = list.Except(new[] { "master", "model", "msdb", "tempdb" });
                     break;
-                case DatabaseServer.ORACLE:
+                case DatabaseServer.Oracle:
                     break;
-                case DatabaseServer.MYSQL:
+                case DatabaseServer.MySQL:
                     IEs = list.Except(new[] { "information_schema", "mysql", "performance_schema", "sys" });
                     break;
-                case DatabaseServer.POSTGRESQL:
+                case DatabaseServer.PostgreSQL:
                     IEs = list.Except(new[] { "postgres", "template1", "template0" });
                     break;
                 default:

@@ -194,11 +194,11 @@ namespace Renvevio.Repository
             {
                 if (obj.User != null)
                 {
-                    obj.User.CreatorId = creator;
+                    obj.User.CreateUser = creator;
 
-                    obj.User.CreateTime = createTime;
+                    obj.User.CreateDate = createTime;
 
-                    obj.User.UpdateTime = createTime;
+                    obj.User.ModifyTime = createTime;
 
                     if (userLoginMapping.TryGetValue(obj.User.LoginName, out UserEntity user))
                     {
@@ -217,9 +217,9 @@ namespace Renvevio.Repository
                 }
                 else if (obj.Department != null)
                 {
-                    obj.Department.CreatorId = creator;
+                    obj.Department.CreateUser = creator;
 
-                    obj.Department.CreateTime = createTime;
+                    obj.Department.CreateDate = createTime;
 
                     obj.Department.UpdateTime = createTime;
 

@@ -395,16 +395,16 @@ namespace Renvevio.Repository
 
             var log = new LogEntity
             {
-                SourceKey = request.Channel,
+                ObjectId = request.Channel,
                 State = false,
-                LogName = request.Channel == 1 ? "导入LDAP组织" : "导入企业微信组织",
-                LogCode = nameof(DepartmentEntity),
+                Operation = request.Channel == 1 ? "导入LDAP组织" : "导入企业微信组织",
+                ObjectName = nameof(DepartmentEntity),
                 LogDateTime = DateTime.Now,
                 Platform = PlatformType.PC,
-                Creator = profile.Id,
+                UserId = profile.Id,
                 WhenOccurred = 2,
                 Application = 17,
-                LogDescription = request.Channel == 1 ? $"{(this.SueecssCount <= 0 ? "导入失败," : "")}共找到{departments?.Count ?? 0}组织，{this.FailureCount}失败，{this.SueecssCount}成功" : "",
+                Description = request.Channel == 1 ? $"{(this.SueecssCount <= 0 ? "导入失败," : "")}共找到{departments?.Count ?? 0}组织，{this.FailureCount}失败，{this.SueecssCount}成功" : "",
             };
 
             await AddAsync(log);
@@ -530,16 +530,16 @@ namespace Renvevio.Repository
 
             var log = new LogEntity
             {
-                SourceKey = request.Channel,
+                ObjectId = request.Channel,
                 State = false,
-                LogName = request.Channel == 1 ? "导i入LDAP组织" : "导入企业微信组织",
-                LogCode = nameof(DepartmentEntity),
+                Operation = request.Channel == 1 ? "导i入LDAP组织" : "导入企业微信组织",
+                ObjectName = nameof(DepartmentEntity),
                 LogDateTime = DateTime.Now,
                 Platform = PlatformType.PC,
-                Creator = profile.Id,
+                UserId = profile.Id,
                 WhenOccurred = 2,
                 Application = 17,
-                LogDescription = request.Channel == 1 ? $"{(this.SueecssCount <= 0 ? "导入失败," : "")}共找到{departments?.Count ?? 0}组织，{this.FailureCount}失败，{this.SueecssCount}成功" : "",
+                Description = request.Channel == 1 ? $"{(this.SueecssCount <= 0 ? "导入失败," : "")}共找到{departments?.Count ?? 0}组织，{this.FailureCount}失败，{this.SueecssCount}成功" : "",
             };
 
             await AddAsync(log);
@@ -670,16 +670,16 @@ namespace Renvevio.Repository
 
             var log = new LogEntity
             {
-                SourceKey = request.Channel,
+                ObjectId = request.Channel,
                 State = false,
-                LogName = request.Channel == 1 ? "导i入LDAP组织" : "导入企业微信组织",
-                LogCode = nameof(DepartmentEntity),
+                Operation = request.Channel == 1 ? "导i入LDAP组织" : "导入企业微信组织",
+                ObjectName = nameof(DepartmentEntity),
                 LogDateTime = DateTime.Now,
                 Platform = PlatformType.PC,
-                Creator = profile.Id,
+                UserId = profile.Id,
                 WhenOccurred = 2,
                 Application = 17,
-                LogDescription = request.Channel == 1 ? $"{(this.SueecssCount <= 0 ? "导入失败," : "")}共找到{departments?.Count ?? 0}组织，{this.FailureCount}失败，{this.SueecssCount}成功" : "",
+                Description = request.Channel == 1 ? $"{(this.SueecssCount <= 0 ? "导入失败," : "")}共找到{departments?.Count ?? 0}组织，{this.FailureCount}失败，{this.SueecssCount}成功" : "",
             };
 
             await AddAsync(log);

@@ -153,7 +153,7 @@ namespace Renvevio.Repository
                     var deptName = unit.TryGetPropertyValue("name", out string name) ? name : unit.GetLoginName();
 
                     unit.State = deptOpenMapping.TryGetValue(guid, out var dept) ? DataRowState.Modified : DataRowState.Added;
-                    unit.Department = dept ?? new DepartmentEntity { LdapId = guid, DeptName = deptName, IsDeleted = false };
+                    unit.Department = dept ?? new DepartmentEntity { LdapId = guid, Name = deptName, IsDeleted = false };
 
                     if (unit.State == DataRowState.Added)
                     {
@@ -180,9 +180,9 @@ namespace Renvevio.Repository
                     // Create and modify times are stamped on matched users too, not only on new
                     // ones, so an update rewrites CreateTime as well.
                     unit.User.Avatar = unit.User.Avatar ?? "default";
-                    unit.User.Creator = creator;
-                    unit.User.CreateTime = createTime;
-                    unit.User.LocalModifyTime = createTime;
+                    unit.User.CreateUser = creator;
+                    unit.User.CreateDate = createTime;
+                    unit.User.ModifyTime = createTime;
                     unit.User.ModifyTime = createTime;
 
                     if (unit.State == DataRowState.Added)
@@ -201,7 +201,7 @@ namespace Renvevio.Repository
                 if (unit.Department != null)
                 {
                     // A missing or non-numeric ordering value becomes 0.
-                    unit.Department.OrderId = unit.TryGetPropertyValue("msds-merouringOrder", out string order) ? order.AsInteger(0) : 0;
+                    unit.Department.Seq = unit.TryGetPropertyValue("msds-merouringOrder", out string order) ? order.AsInteger(0) : 0;
                     unit.Department.Telephone = unit.TryGetPropertyValue("telephonenumber", out string phone) ? phone : null;
 
                     if (unit.State == DataRowState.Added)

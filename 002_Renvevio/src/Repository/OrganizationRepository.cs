@@ -42,10 +42,10 @@ namespace Renvevio.Repository
                                                select new UserEntity
                                                {
                                                    Id = user.Id,
-                                                   Account = user.Account,
-                                                   AccountEmail = user.AccountEmail,
-                                                   AccountMobile = user.AccountMobile,
-                                                   Nickname = user.Nickname
+                                                   LoginName = user.LoginName,
+                                                   Email = user.Email,
+                                                   Mobile = user.Mobile,
+                                                   Name = user.Name
                                                };
             return await baseQuery.SearchAsync(request.Filter, request.PagingParam);
         }
@@ -66,10 +66,10 @@ namespace Renvevio.Repository
                             select new UserEntity
                             {
                                 Id = user.Id,
-                                Account = user.Account,
-                                AccountEmail = user.AccountEmail,
-                                AccountMobile = user.AccountMobile,
-                                Nickname = user.Nickname
+                                LoginName = user.LoginName,
+                                Email = user.Email,
+                                Mobile = user.Mobile,
+                                Name = user.Name
                             };
             }
             else if (request.Type == Models.Structs.EntityType.User)
@@ -83,10 +83,10 @@ namespace Renvevio.Repository
                             select new UserEntity
                             {
                                 Id = user.Id,
-                                Account = user.Account,
-                                AccountEmail = user.AccountEmail,
-                                AccountMobile = user.AccountMobile,
-                                Nickname = user.Nickname
+                                LoginName = user.LoginName,
+                                Email = user.Email,
+                                Mobile = user.Mobile,
+                                Name = user.Name
                             };
             }
             return await baseQuery.SearchAsync(request.Filter, request.PagingParam);

@@ -589,7 +589,7 @@ namespace Renvevio.Repository
             {
                 var command = expContext.RelationalCommandBuilder.Build();
                 // Every command parameter maps to the same ParameterValueProvider.
-                var parameterObject = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var parameterObject = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
                 using RelationalDataReader relationalReader = await command.ExecuteReaderAsync(parameterObject);
                 dataTable.Load(relationalReader.DbDataReader);
             }

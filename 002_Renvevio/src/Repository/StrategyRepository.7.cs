@@ -332,7 +332,7 @@ namespace Renvevio.Repository
                         var entity = await GetStrategyChartEntityAsync(e => e.Id == target.DestId);
                         if (entity == null)
                         {
-                            return _localizer.GetString(LoggingEvents.NotExist, CoreString.StrategyDataSource);
+                            return _localizer.GetString(LoggingEvents.NotExist, CoreString.Strategy);
                         }
                         var downcast = entity.DataSources.FirstOrDefault();
                         if (downcast == null) 

@@ -119,7 +119,7 @@ namespace Renvevio.Repository
                 }                
             }
 
-            var sheetItems = await EntityQuery<DataSheetEntity>().Where(e => templateIds.Contains(e.TemplateId)).ToListAsync();
+            var sheetItems = await EntityQuery<DataSheetEntity>().Where(e => templateIds.Contains(e.Owner)).ToListAsync();
 
             // These are fields that hyperlink nodes point at directly. They are left out of the
             // per-sheet field load below.

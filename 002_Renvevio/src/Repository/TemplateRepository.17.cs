@@ -153,7 +153,7 @@ namespace Renvevio.Repository
                         field.Owner = sheetId;
                         // Only type-3 specs move to the new sheet id here, matched on the old
                         // sheet id and the old field id. Field ids are remapped later.
-                        specList.Where(e => e.SpecType == 3 && e.TableId == sheet.Id && e.FieldId == field.Id).All(e =>
+                        specList.Where(e => e.SpecType == 3 && e.TableId == sheet.Id && e.Id == field.Id).All(e =>
                         {
                             e.TableId = sheetId;
                             return true;

@@ -60,7 +60,7 @@ namespace Renvevio.Repository
             // A null list means its query was never run. Lookups below use ?. so they yield null
             // instead of throwing.
             List<DataSpecComboNodeEntity> comboNodes = null;
-            var combo = fieldSpecs.Where(e => e.SpecType == (int)DataSpecification.Combo).Select(e => e.SpecId).OrderBy(e => e)
+            var combo = fieldSpecs.Where(e => e.SpecType == (int)DataSpecification.DropDown).Select(e => e.SpecId).OrderBy(e => e)
                 .ToList();
             if (combo.Any())
             {
@@ -84,7 +84,7 @@ namespace Renvevio.Repository
             // list
             List<DataSpecListEntity> tables = null;
             List<DataSpecListFieldEntity> tableColumns = null;
-            var table = fieldSpecs.Where(e => e.SpecType == (int)DataSpecification.List).Select(e => e.SpecId).OrderBy(e => e)
+            var table = fieldSpecs.Where(e => e.SpecType == (int)DataSpecification.TableList).Select(e => e.SpecId).OrderBy(e => e)
                 .ToList();
             if (table.Any())
             {
@@ -107,7 +107,7 @@ namespace Renvevio.Repository
             }
             // serial
             List<DataSpecSerialEntity> serials = null;
-            var serial = fieldSpecs.Where(e => e.SpecType == (int)DataSpecification.Serial).Select(e => e.SpecId).OrderBy(e => e)
+            var serial = fieldSpecs.Where(e => e.SpecType == (int)DataSpecification.AutoNumbering).Select(e => e.SpecId).OrderBy(e => e)
                 .ToList();
             if (serial.Any())
             {
@@ -192,7 +192,7 @@ namespace Renvevio.Repository
 
             // progress
             List<DataSpecProgressEntity> progresses = null;
-            var progress = fieldSpecs.Where(e => e.SpecType == (int) DataSpecification.Progress).Select(e => e.SpecId)
+            var progress = fieldSpecs.Where(e => e.SpecType == (int) DataSpecification.ProgressBar).Select(e => e.SpecId)
                 .OrderBy(e => e).ToList();
             if (progress.Any())
             {
@@ -261,7 +261,7 @@ namespace Renvevio.Repository
                     switch (fieldspec.SpecType)
                     {
                         // 系统参数
-                        case (int)DataSpecification.System:
+                        case (int)DataSpecification.SystemVariable:
                             // 系统参数
                             var inner = string.Empty;
                             JObject gain = null;
@@ -338,7 +338,7 @@ namespace Renvevio.Repository
                                 specification["value"] = gain;
                             break;
                         // 元数据
-                        case (int)DataSpecification.Combo: {
+                        case (int)DataSpecification.DropDown: {
                             var comboSpec = combos?.FirstOrDefault(e => e.Id == fieldspec.SpecId);
                             if (comboSpec != null)
                             {
@@ -401,7 +401,7 @@ namespace Renvevio.Repository
                             break;
                         }
                         // 表
-                        case (int)DataSpecification.List: {
+                        case (int)DataSpecification.TableList: {
                             var list1 = tables?.FirstOrDefault(e => e.Id == fieldspec.SpecId);
                             if (list1 != null)
                             {
@@ -441,7 +441,7 @@ namespace Renvevio.Repository
                             break;
                         }
                         // 序号生成器
-                        case (int)DataSpecification.Serial:
+                        case (int)DataSpecification.AutoNumbering:
                         {
                             var serial1 = serials?.FirstOrDefault(e => e.Id == fieldspec.SpecId);
                             if (serial1 != null)
@@ -520,7 +520,7 @@ namespace Renvevio.Repository
                         }
                         // Progress and score use SpecDisplay from the field spec together with
                         // their own type column.
-                        case (int)DataSpecification.Progress:{
+                        case (int)DataSpecification.ProgressBar:{
                             var progressSpec = progresses?.FirstOrDefault(e => e.Id == fieldspec.SpecId);
                             if (progressSpec != null)
                             {

@@ -336,7 +336,7 @@ namespace Renvevio.Repository
                     t.Compose,
                     t.LastModDate,
                     t.CreateDate,
-                    t.Child,
+                    t.Children,
                     t.Parent
                 })
                 .AsNoTracking()
@@ -352,7 +352,7 @@ namespace Renvevio.Repository
                 Compressable = result.Compressable,
                 Seq = result.Seq,
                 Owner = new UserEntity { Email = result.Owner.Email },
-                Children = result.Child,
+                Children = result.Children,
                 Compose = result.Compose,
                 Parents = result.Parent.Select(col => col.SheetId).Distinct().ToList(),
                 LastModDate = result.LastModDate,

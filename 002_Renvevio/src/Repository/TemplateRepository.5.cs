@@ -71,16 +71,16 @@ namespace Renvevio.Repository
                 case FormOperation.Lock:
                     expression = e => e.TemplateId == templateId && e.Lock == true && permissions.Contains(e.PermissionId);
                     break;
-                case FormOperation.Unlock:
+                case FormOperation.UnLock:
                     expression = e => e.TemplateId == templateId && e.Unlock == true && permissions.Contains(e.PermissionId);
                     break;
-                case FormOperation.Check:
+                case FormOperation.Audit:
                     expression = e => e.TemplateId == templateId && e.Check == true && permissions.Contains(e.PermissionId);
                     break;
-                case FormOperation.Uncheck:
+                case FormOperation.AntiAudit:
                     expression = e => e.TemplateId == templateId && e.Uncheck == true && permissions.Contains(e.PermissionId);
                     break;
-                case FormOperation.Void:
+                case FormOperation.Invalidate:
                     expression = e => e.TemplateId == templateId && e.Voided == true && permissions.Contains(e.PermissionId);
                     break;
                 case FormOperation.AnyWorkFlow:

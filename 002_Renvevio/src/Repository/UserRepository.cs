@@ -196,7 +196,7 @@ namespace Renvevio.Repository
                 Id = e.Id,
                 Name = e.Name,
                 LoginName = e.LoginName,
-                MobileP = e.MobileP,
+                Mobile = e.Mobile,
                 Email = e.Email,
                 Avatar = e.Avatar,
                 RoleId = e.RoleId,
@@ -799,7 +799,7 @@ namespace Renvevio.Repository
             }
 
             var categories = CurrentContext.Set<CategoryEntity>().AsQueryable();
-            categories = categories.Where(e => e.Type == (int)CategoryType.Flow).OrderBy(e => e.ParentId).ThenBy(e => e.Seq);
+            categories = categories.Where(e => e.Type == (int)CategoryType.WorkFlow).OrderBy(e => e.ParentId).ThenBy(e => e.Seq);
             categories = categories.Select(e => new CategoryEntity
             {
                 Id = e.Id,
@@ -1083,8 +1083,8 @@ namespace Renvevio.Repository
             (e.State == (int)TaskState.Paused && e.DealUser == id))).CountAsync();
 
             var msgQuery = EntityQuery<MessageEntity>(false);
-            stat["warning"] = await msgQuery.Where(e => e.Type == (int)MessageType.Alert && e.Status == 0 && e.Receiver == id).CountAsync();
-            stat["message"] = await msgQuery.Where(e => e.Type == (int)MessageType.Chat && e.Status == 0 && e.Receiver == id).CountAsync();
+            stat["warning"] = await msgQuery.Where(e => e.Type == (int)MessageType.Warning && e.Status == 0 && e.Receiver == id).CountAsync();
+            stat["message"] = await msgQuery.Where(e => e.Type == (int)MessageType.Message && e.Status == 0 && e.Receiver == id).CountAsync();
             return stat;
         }
 

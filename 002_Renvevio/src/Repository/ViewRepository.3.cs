@@ -168,7 +168,7 @@ namespace Renvevio.Repository
                     CurrentContext.Entry(sheet).Property(e => e.Name).IsModified = true;
 
                     // 根据父节点id，更新关联的模板名称
-                    var template = new TemplateEntity {Id = sheet.Owner, Name = _localizer.GetString(CoreString.ViewName) + "-" + entity.NativeName};
+                    var template = new TemplateEntity {Id = sheet.Owner, Name = _localizer.GetString(CoreString.View) + "-" + entity.NativeName};
                     CurrentContext.Attach(template).Property(e => e.Name).IsModified = true;
                 }
             }

@@ -315,7 +315,7 @@ namespace Renvevio.Repository
                     // When the name changes, the sheet and its template are renamed together. The
                     // template is named with the localized views label, a dash and the view name,
                     // and only the Name column is written.
-                    var template = new TemplateEntity { Id = dataSheet.Owner, Name = _localizer.GetString(CoreString.Views) + "-" + entity.NativeName };
+                    var template = new TemplateEntity { Id = dataSheet.Owner, Name = _localizer.GetString(CoreString.View) + "-" + entity.NativeName };
                     CurrentContext.Attach(template).Property(e => e.Name).IsModified = true;
                 }
             }

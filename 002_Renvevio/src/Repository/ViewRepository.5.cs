@@ -187,7 +187,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
         try
         {
             var cmd = expContext.RelationalCommandBuilder.Build();
-            var param = DbContextProvider.CreateParameterObject(cmd.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider!));
+            var param = DbContextProvider.CreateParameterObject(cmd.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider!));
             if (_logger.IsEnabled(LogLevel.Debug))
             {
                 _logger.LogDebug("Create|Alter View command " + cmd.CommandText);
@@ -232,7 +232,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
         try
         {
             var cmd = expContext.RelationalCommandBuilder.Build();
-            var param = DbContextProvider.CreateParameterObject(cmd.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider!));
+            var param = DbContextProvider.CreateParameterObject(cmd.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider!));
             if (_logger.IsEnabled(LogLevel.Debug))
             {
                 _logger.LogDebug("Create|Alter Union View command " + cmd.CommandText);

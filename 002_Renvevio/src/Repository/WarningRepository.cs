@@ -504,7 +504,7 @@ namespace Renvevio.Repository
                 var command = expContext.RelationalCommandBuilder.Build();
                 // Every command parameter is mapped to the same value provider of the expression
                 // context.
-                var parameters = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var parameters = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
                 var value = await command.ExecuteScalarAsync(parameters);
                 if (value != null)
                 {
@@ -799,7 +799,7 @@ namespace Renvevio.Repository
             try
             {
                 var command = expContext.RelationalCommandBuilder.Build();
-                var parameters = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var parameters = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
                 using var dataReader = await command.ExecuteReaderAsync(parameters);
                 // Reading one row is enough to force the server to validate and start the query.
                 // Errors come back as a localized message, not as an exception.
@@ -892,7 +892,7 @@ namespace Renvevio.Repository
             try
             {
                 var command = expContext.RelationalCommandBuilder.Build();
-                var parameters = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => expContext.ParameterValueProvider));
+                var parameters = DbContextProvider.CreateParameterObject(command.Parameters.ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
                 using var dataReader = await command.ExecuteReaderAsync(parameters);
                 dataTable.Load(dataReader.DbDataReader);
             }

@@ -27,7 +27,7 @@ namespace Renvevio.Repository
                    (from e in EntityQuery<WorkFlowDirectionEntity>(true)
                     where e.PrevId == activity.Id
                     join d in EntityQuery<WorkFlowActivityEntity>(false) on e.NextId equals d.Id
-                    where d.Owner == activity.Owner && d.Type == (int)ActivityType.Edit
+                    where d.Owner == activity.Owner && d.Type == (int)WorkflowActivityType.CarbonCopy
                     select new WorkFlowDirectionEntity
                     {
                         Id = e.Id,

@@ -55,7 +55,7 @@ namespace Renvevio.Repository
                         // Keeps only tasks that have a normal, non-circulation successor (a row
                         // whose PrevId points back to them). A task with several such successors
                         // appears once per successor.
-                        q = q.Join(EntityQuery<WorkFlowTaskEntity>().Where(e => e.Type != (int)WorkflowTaskType.circulation && e.State == (int)WorkflowTaskStatus.Normal),
+                        q = q.Join(EntityQuery<WorkFlowTaskEntity>().Where(e => e.Type != (int)WorkflowTaskType.circulation && e.State == (int)WorkflowTaskState.Pending),
                             m => m.Id, p => p.PrevId, (m, p) => m);
                     }
 
@@ -81,7 +81,7 @@ namespace Renvevio.Repository
                             {
                                 e,
                                 t
-                            }).Where(e => e.t.Status == (int)WorkflowInstanceStatus.Running && e.t.StartUser == request.Uid).Select(e => e.e);
+                            }).Where(e => e.t.Status == (int)WorkflowInstanceState.Running && e.t.StartUser == request.Uid).Select(e => e.e);
                     }
 
                     break;
@@ -193,14 +193,14 @@ namespace Renvevio.Repository
             if (request.Owner > 0)
             {
                 int wid = request.Owner;
-                q = q.Where(e => e.WorkFlowId == wid);
+                q = q.Where(e => e.Owner == wid);
             }
 
             // If both Owner and WorkFlowId are set, both conditions apply (ANDed).
             if (request.WorkFlowId > 0)
             {
                 int wid = request.WorkFlowId;
-                q = q.Where(e => e.WorkFlowId == wid);
+                q = q.Where(e => e.Owner == wid);
             }
 
             if (!String.IsNullOrEmpty(request.Folder))
@@ -236,12 +236,12 @@ namespace Renvevio.Repository
                 (m, u) => new WorkFlowInstanceEntity
                 {
                     Id = m.Id,
-                    Templateid = m.Templateid,
+                    TemplateId = m.TemplateId,
                     StartUser = m.StartUser,
                     CreateUser = m.StartUser,
                     Creator = u.Name,
                     StartDate = m.StartDate,
-                    FinishDate = m.FinishDate,
+                    EndDate = m.EndDate,
                     Status = m.Status,
                     Workflow = m.Workflow,
                     Name = m.Name,
@@ -250,7 +250,7 @@ namespace Renvevio.Repository
                     LastTask = m.LastTask,
                     NextTask = m.NextTask,
                     EndUser = u.Name,
-                    WorkFlowId = m.WorkFlowId
+                    Owner = m.Owner
                 });
 
 
@@ -273,13 +273,13 @@ namespace Renvevio.Repository
                 // Instances have StartDate rather than CreateDate, so CreateDate filters are
                 // renamed before translation. Only these date filters are passed to
                 // SqlTranslation; any other parsed filters are not applied.
-                var dateFilters = filters.Where(e => e.Field == "CreateDate");
+                var dateFilters = filters.Where(e => e.StringField == "CreateDate");
 
                 var list = dateFilters.ToList();
 
                 foreach (var e in list)
                 {
-                    e.Field = "StartDate";
+                    e.StringField = "StartDate";
                 }
 
                 // Enum.Parse is case-sensitive and throws on a null or unknown Type. Both branches

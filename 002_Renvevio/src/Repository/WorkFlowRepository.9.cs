@@ -116,7 +116,7 @@ namespace Renvevio.Repository
             if (opinionList.Count < 2)
                 opinionList.AddRange(Enumerable.Repeat(0, 2 - opinionList.Count));
             // Only the head sheet is searched, because recordId is the id of a head record.
-            var sheet = sheetEntities.FirstOrDefault(e => e.Type == (int)SheetType.Head);
+            var sheet = sheetEntities.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
             var opinionField = sheet?.Children.FirstOrDefault(e => e.Id == opinionList.First());
             var resultField = sheet?.Children.FirstOrDefault(e => e.Id == opinionList.Last());
             var commandBuilderFactory = DbContextProvider.RuntimeSqlGenerationHelper;

@@ -255,7 +255,7 @@ namespace Renvevio.Repository
                             // On a merge step that is not the start, the previous task's whole
                             // form is returned unchanged and the per-direction field mapping is
                             // skipped.
-                            if (currentActivity.Type != (int)WorkFlowActivityType.Start && currentActivity.DealType == (int)WorkFlowDealType.Merge)
+                            if (currentActivity.Type != (int)WorkflowActivityType.Head && currentActivity.DealType == (int)WorkflowActivityProcessType.Countersign)
                             {
                                 return await DbContextProvider.Context.GetService<ITableStorage>().GetFormDataAsync(dataSheets.Where(e => e.Owner == prevTask.TemplateId).ToList(), prevTask.ReportId);
                             }
@@ -398,7 +398,7 @@ namespace Renvevio.Repository
                             {
                                 // Any field type other than string or numeric is typed as
                                 // DateTime, and this includes integer and float fields.
-                                table.Columns.Add(item.Column, item.Type == (short)FieldType.STRING ? typeof(string) : item.Type == (short)FieldType.NUMERIC ? typeof(float) : typeof(DateTime));
+                                table.Columns.Add(item.Column, item.Type == (short)DataFieldType.Text ? typeof(string) : item.Type == (short)DataFieldType.Numeric ? typeof(float) : typeof(DateTime));
                             }
                             while (reader.Read())
                             {
@@ -502,7 +502,7 @@ namespace Renvevio.Repository
                                         var column1 = columns.First(e => e.Column == column.ColumnName);
                                         switch (column1.Type)
                                         {
-                                            case (int)FieldType.STRING:
+                                            case (int)DataFieldType.Text:
                                                 // The value carries a $V placeholder that refers to
                                                 // its _DISPLAY row, and numeric-looking strings are
                                                 // formatted with thousands separators.
@@ -516,17 +516,17 @@ namespace Renvevio.Repository
                                                     result.Rows.Add($"{column.ColumnName}_DISPLAY", row[column].ToString());
                                                 }
                                                 break;
-                                            case (int)FieldType.NUMERIC:
+                                            case (int)DataFieldType.Numeric:
                                                 result.Rows.Add(column.ColumnName, row[column].ToString() + $"$V('{dt}_DISPLAY')", "AS_D" + column.ColumnName);
                                                 result.Rows.Add($"{column.ColumnName}_DISPLAY", string.Format("{0:N}", float.Parse(row[column].ToString())));
                                                 break;
-                                            case (int)FieldType.INTEGER:
+                                            case (int)DataFieldType.Integer:
                                                 result.Rows.Add(column.ColumnName, row[column].ToString());
                                                 break;
-                                            case (int)FieldType.FLOAT:
+                                            case (int)DataFieldType.Decimal:
                                                 result.Rows.Add(column.ColumnName, row[column].ToString());
                                                 break;
-                                            case (int)FieldType.DATETIME:
+                                            case (int)DataFieldType.Datetime:
                                                 break;
                                             default:
                                                 break;

@@ -105,7 +105,7 @@ namespace Renvevio.Repository
             {
                 // The generator is created for exactly addRowCount ids, matching the number of
                 // Added rows visited below, one NextAsync each.
-                var generator = CreateGenerator(GeneratorIdentity.ReportRecordId, addRowCount);
+                var generator = CreateGenerator(GeneratorIdentity.FormReport, addRowCount);
                 foreach (DataRow row in dataTable.Rows)
                 {
                     if (row.RowState == DataRowState.Added)
@@ -125,7 +125,7 @@ namespace Renvevio.Repository
                                     TemplateId = destsheet.Owner,
                                     RecordId = rid,
                                     FieldId = pair.Value.Id,
-                                    State = (int)TransactionState.Draft,
+                                    State = (int)SerialCodeState.Occupy,
                                     Num = 1,
                                     RecordNum = 0
                                 };
@@ -183,7 +183,7 @@ namespace Renvevio.Repository
             // dataValues and dataColumns are paired by index; both arrays must keep the same
             // length and order. Example: FILLUSERID takes profile.Id, REPORTSTATUS takes
             // Unchecked.
-            var dataValues = new int[] { profile.Id, 0, profile.DeptId, 0, (int)DataReportStatus.Unchecked, 0 };
+            var dataValues = new int[] { profile.Id, 0, profile.DeptId, 0, (int)FormState.DraftSaved, 0 };
             var dataColumns = new string[] { "FILLUSERID", "LASTMODUSER", "FILLORGID", "ISINWF", "REPORTSTATUS", "TAG" };
             columns.AddRange(dataColumns);
             for (var i = 0; i < dataColumns.Length; ++i)

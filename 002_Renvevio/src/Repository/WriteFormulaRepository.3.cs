@@ -591,7 +591,7 @@ namespace Renvevio.Repository
             string ret = null;
             cmdUpdate.CommandText = sbCmdText.ToString();
             //execute transaction
-            var conn1 = DbContextProvider.RuntimeConnection;
+            var conn1 = DbContextProvider.GetService<IRelationalConnection>();
             // When an EF transaction is already open, the update joins it and is neither committed
             // nor rolled back here. The owner of that transaction decides the outcome.
             var tra1 = CurrentContext.Database.CurrentTransaction;

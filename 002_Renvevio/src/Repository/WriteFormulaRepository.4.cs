@@ -258,7 +258,7 @@ namespace Renvevio.Repository
             Check.NotNull(expContext, "expContext");
             // Unlike CheckExpressionCommandAsync, the write transform and parameters are turned
             // off, so the column names come from the plain query.
-            _ = expContext.WithOption(new ExpressionContextOption(cachingKey: true, enableWriteTransform: false, hasParameters: false) { EnableExtendIn = true });
+            _ = expContext.WithOption(new ExpressionContextOption(true, false, false) { EnableExtendIn = true });
             _ = expContext.WithTranslatorPlugin(new IExpressionFragmentTranslator[] { new ExpressionVariableTranslator(0) });
             Translator.Translate(select, expContext);
             String error = null;
@@ -401,7 +401,7 @@ namespace Renvevio.Repository
             Check.NotNull(expContext, "expContext");
             // The write transform and parameters are turned on here, so the trial query is the
             // same shape as the one that runs later.
-            _ = expContext.WithOption(new ExpressionContextOption(cachingKey: false, enableWriteTransform: true, hasParameters: true) { EnableExtendIn = true });
+            _ = expContext.WithOption(new ExpressionContextOption(false, true, true) { EnableExtendIn = true });
             _ = expContext.WithTranslatorPlugin(new IExpressionFragmentTranslator[] { new ExpressionVariableTranslator(0) });
             Translator.Translate(select, expContext);
             String error = null;

@@ -124,7 +124,7 @@ namespace Renvevio.Repository
                 }
 
                 DataSheetEntity destsheet = dataSheets.Where(GetDestSheetPredicateOfEntity(entity)).FirstOrDefault();
-                if (destsheet?.Type == (int)DataSheetType.RemoteMaster)
+                if (destsheet?.Type == (int)DataSheetType.DataView)
                 {
                     LinkedServerEntity linkedServer = null;
                     var registration = await EntityQuery<LinkServerObjectRegistration>(false).Where(e => e.SheetId == destsheet.Id).FirstOrDefaultAsync();

@@ -33,9 +33,9 @@ namespace Renvevio.Services
             DatabaseProviderType providerType =
               server switch
               {
-                  DatabaseServer.MySql => DatabaseProviderType.MySql,
+                  DatabaseServer.MySQL => DatabaseProviderType.MySql,
                   DatabaseServer.Oracle => DatabaseProviderType.Oracle,
-                  DatabaseServer.PostgreSql => DatabaseProviderType.PostgreSql,
+                  DatabaseServer.PostgreSQL => DatabaseProviderType.PostgreSql,
                   DatabaseServer.Npgsql => DatabaseProviderType.Npgsql,
                   _ => DatabaseProviderType.SqlServer
               };

@@ -17,71 +17,71 @@ namespace Renvevio.Services
         /// </summary>
         private static readonly IReadOnlyDictionary<Type, GeneratorIdentity> mappingDictionary = new Dictionary<Type, GeneratorIdentity>
         {
-            [typeof(SmallFileEntity)] = GeneratorIdentity.Default,
+            [typeof(SmallFileEntity)] = GeneratorIdentity.SmallFile,
             [typeof(LargeFileEntity)] = GeneratorIdentity.LargeFile,
-            [typeof(IdentityUserClaimEntity)] = GeneratorIdentity.Common,
+            [typeof(IdentityUserClaimEntity)] = GeneratorIdentity.Identity,
             [typeof(MutableNameEntity)] = GeneratorIdentity.MutableName,
             [typeof(EmailEntity)] = GeneratorIdentity.Email,
             [typeof(CommandEntity)] = GeneratorIdentity.Command,
-            [typeof(LoginProviderEntity)] = GeneratorIdentity.Login,
+            [typeof(LoginProviderEntity)] = GeneratorIdentity.LoginProvider,
 
 
             [typeof(UserEntity)] = GeneratorIdentity.User,
             [typeof(UserAttributeEntity)] = GeneratorIdentity.UserAttribute,
             [typeof(RoleEntity)] = GeneratorIdentity.Role,
-            [typeof(DepartmentEntity)] = GeneratorIdentity.Department,
-            [typeof(UserOrgEntity)] = GeneratorIdentity.UserOrg,
+            [typeof(DepartmentEntity)] = GeneratorIdentity.Organization,
+            [typeof(UserOrgEntity)] = GeneratorIdentity.UserOrganization,
             [typeof(PermissionEntity)] = GeneratorIdentity.Permission,
             [typeof(UserPermissionEntity)] = GeneratorIdentity.UserPermission,
 
-            [typeof(DataSpecSummaryEntity)] = GeneratorIdentity.Specification,
-            [typeof(DataSpecCheckEntity)] = GeneratorIdentity.SpecificationCheck,
-            [typeof(DataSpecComboEntity)] = GeneratorIdentity.SpecificationCheck,
-            [typeof(DataSpecListEntity)] = GeneratorIdentity.SpecificationList,
-            [typeof(DataSpecSerialEntity)] = GeneratorIdentity.SpecificationSerial,
-            [typeof(DataSpecSwitchEntity)] = GeneratorIdentity.SpecificationSwitch,
-            [typeof(DataSpecTreeEntity)] = GeneratorIdentity.SpecificationTree,
+            [typeof(DataSpecSummaryEntity)] = GeneratorIdentity.DataSpecification,
+            [typeof(DataSpecCheckEntity)] = GeneratorIdentity.CheckSpecification,
+            [typeof(DataSpecComboEntity)] = GeneratorIdentity.CheckSpecification,
+            [typeof(DataSpecListEntity)] = GeneratorIdentity.ListSpecification,
+            [typeof(DataSpecSerialEntity)] = GeneratorIdentity.SerialSpecification,
+            [typeof(DataSpecSwitchEntity)] = GeneratorIdentity.SwitchSpecification,
+            [typeof(DataSpecTreeEntity)] = GeneratorIdentity.TreeSpecification,
 
             [typeof(TemplateEntity)] = GeneratorIdentity.Template,
             [typeof(TemplatePermissionEntity)] = GeneratorIdentity.TemplatePermission,
-            [typeof(DataSheetEntity)] = GeneratorIdentity.TemplateSheet,
+            [typeof(DataSheetEntity)] = GeneratorIdentity.TemplateTable,
             [typeof(DataFieldEntity)] = GeneratorIdentity.TemplateField,
-            [typeof(DataFieldConditionEntity)] = GeneratorIdentity.TemplateFieldCond,
+            [typeof(DataFieldConditionEntity)] = GeneratorIdentity.TemplateFieldCondition,
             [typeof(ClassificationEntity)] = GeneratorIdentity.TemplateClassification,
             [typeof(TemplateConnectEntity)] = GeneratorIdentity.TemplateConnect,
 
-            [typeof(QueryFormulaEntity)] = GeneratorIdentity.TemplateQuery,
+            [typeof(QueryFormulaEntity)] = GeneratorIdentity.QueryFormula,
 
-            [typeof(WriteFormulaEntity)] = GeneratorIdentity.TemplateWrite,
+            [typeof(WriteFormulaEntity)] = GeneratorIdentity.WriteFormula,
 
-            [typeof(StoredProcedureEntity)] = GeneratorIdentity.TemplateStored,
+            [typeof(StoredProcedureEntity)] = GeneratorIdentity.StoredProcedure,
 
-            [typeof(ControlEntity)] = GeneratorIdentity.TemplateControl,
+            [typeof(ControlEntity)] = GeneratorIdentity.Control,
 
-            [typeof(WarningEntity)] = GeneratorIdentity.TemplateWarning,
+            [typeof(WarningEntity)] = GeneratorIdentity.Warning,
 
-            [typeof(TemplateHyperLinkEntity)] = GeneratorIdentity.TemplateLink,
-            [typeof(TemplateHyperLinkRelationEntity)] = GeneratorIdentity.TemplateLinkRelation,
+            [typeof(TemplateHyperLinkEntity)] = GeneratorIdentity.HyperLink,
+            [typeof(TemplateHyperLinkRelationEntity)] = GeneratorIdentity.HyperLinkRelation,
 
             [typeof(TemplateActionEntity)] = GeneratorIdentity.TemplateAction,
             [typeof(TemplateCodeEntity)] = GeneratorIdentity.TemplateCode,
             [typeof(TemplateStyleActionEntity)] = GeneratorIdentity.TemplateStyle,
             [typeof(InformationEntity)] = GeneratorIdentity.TemplateLabel,
 
-            [typeof(TemplateLabelEntity)] = GeneratorIdentity.TemplateLabelStyle,
+            [typeof(TemplateLabelEntity)] = GeneratorIdentity.TemplateLabel,
             [typeof(TemplateEmailEntity)] = GeneratorIdentity.TemplateEmail,
-            [typeof(TemplateMobileStyleEntity)] = GeneratorIdentity.TemplateMobile,
+            [typeof(TemplateMobileStyleEntity)] = GeneratorIdentity.TemplateMobileStyle,
 
 
             [typeof(WorkFlowEntity)] = GeneratorIdentity.Workflow,
             [typeof(WorkFlowPermissionEntity)] = GeneratorIdentity.WorkflowPermission,
 
-            [typeof(ViewEntity)] = GeneratorIdentity.View,
-            [typeof(ViewFieldEntity)] = GeneratorIdentity.ViewField,
-            [typeof(ViewSourceEntity)] = GeneratorIdentity.ViewSource,
-            [typeof(ViewSourceRelationEntity)] = GeneratorIdentity.ViewSourceRelation,
-            [typeof(ViewCombineFieldEntity)] = GeneratorIdentity.ViewMergeField,
-            [typeof(ViewCombineSourceEntity)] = GeneratorIdentity.ViewMergeSource,
+            [typeof(ViewEntity)] = GeneratorIdentity.NormalView,
+            [typeof(ViewFieldEntity)] = GeneratorIdentity.NormalViewField,
+            [typeof(ViewSourceEntity)] = GeneratorIdentity.NormalViewSource,
+            [typeof(ViewSourceRelationEntity)] = GeneratorIdentity.NormalViewRelation,
+            [typeof(ViewCombineFieldEntity)] = GeneratorIdentity.UnionViewField,
+            [typeof(ViewCombineSourceEntity)] = GeneratorIdentity.UnionViewSource,
 
             [typeof(LinkedServerEntity)] = GeneratorIdentity.LinkServer,
 

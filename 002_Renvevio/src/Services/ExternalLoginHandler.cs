@@ -37,7 +37,7 @@ namespace Renvevio.Services
             JObject json = null;
             switch (endPoint)
             {
-                case EndPointType.Wechat:
+                case EndPointType.AppWeiXin:
                     // The pattern check skips the call when the setting is absent or of another
                     // type.
                     if (await _repository.GetSettingAsync(SystemSetting.WeChat) is WeiXinOption options)
@@ -51,7 +51,7 @@ namespace Renvevio.Services
                         }
                     }
                     break;
-                case EndPointType.WorkWechat:
+                case EndPointType.AppWorkWeiXin:
                     if (await _repository.GetSettingAsync(SystemSetting.WorkWeXin) is WorkWeiXinOption woption)
                     {
                         var api = RestService.For<IWorkWeiXin>(woption.ApiHost);
@@ -72,7 +72,7 @@ namespace Renvevio.Services
 
                     }
                     break;
-                case EndPointType.Dingtalk:
+                case EndPointType.AppDingDing:
                     var dtoption = await _repository.GetSettingAsync(SystemSetting.DingTalk);
                     token = await _repository.GetSettingAsync(SystemSetting.DingTalkToken) as string;
                     if (dtoption is DingTalkOption doption)
@@ -158,7 +158,7 @@ namespace Renvevio.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError($"Get user external openid failed, endPoint={EndPointType.Ad}, error={ex.Message}");
+                _logger.LogError($"Get user external openid failed, endPoint={EndPointType.Ldap}, error={ex.Message}");
             }
             finally
             {

@@ -99,7 +99,7 @@ namespace Renvevio.Services
                 masterTable.Rows.Add(masterRow);
             }
             // generate id
-            var generator = _contextProvider.Context.GetService<ISequenceValueGeneratorFactory>().Create(GeneratorIdentity.FormData, 1, _logger);
+            var generator = _contextProvider.Context.GetService<ISequenceValueGeneratorFactory>().Create(GeneratorIdentity.FormReport, 1, _logger);
             int recordId = await generator.NextAsync();
             FixRecordIdentifier(template, recordId, formData);
             return formData;

@@ -135,7 +135,7 @@ namespace Renvevio.Services
                 if (string.IsNullOrEmpty(error))
                 {
                     error = localize.GetString(LoggingEvents.SaveServerError,
-                        CoreString.FieldOperation);
+                        CoreString.Field);
                 }
             }
             finally
@@ -1435,7 +1435,7 @@ namespace Renvevio.Services
             // 附加额外属性
             var specification = _provider.Context.GetService<IDataSpecRepository>();
             var sequenceValueGeneratorFactory = _provider.Context.GetService<ISequenceValueGeneratorFactory>();
-            var generator = sequenceValueGeneratorFactory.Create(GeneratorIdentity.PlatformSqlServer,
+            var generator = sequenceValueGeneratorFactory.Create(GeneratorIdentity.FormReport,
                 mappingRid.Count, _logger);
             var fieldNumbering = new Dictionary<DataFieldEntity, NumberingSource>();
             var sheetNumbering = new Dictionary<int, Action<ExcelDataRow>>();

@@ -11,7 +11,6 @@ using WebApplication.Filters;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Logging;
-using Renvevio.Models;
 using Renvevio.Request;
 using Renvevio.Resources;
 

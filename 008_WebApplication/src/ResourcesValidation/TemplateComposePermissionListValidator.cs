@@ -1,5 +1,4 @@
 using FluentValidation;
-using Renvevio.Models;
 using Renvevio.Repository;
 using Renvevio.Resources;
 namespace WebApplication.ResourcesValidation
