@@ -14,5 +14,7 @@ namespace Renvevio.DomainModels
         /// 发起工作流
         /// </summary>
         WorkflowLaunch = 2,
+        // Appended from the callers, inferred
+        Template = 3
     }
 }

@@ -95,5 +95,10 @@ namespace Renvevio.DomainModels
         public int RowState { get; set; } = 2;
 
         #endregion
+        // Not in the sheet table: set while renaming references, kept in memory only
+        [NotMapped]
+        public string Var { get; set; }
+        [NotMapped]
+        public DateTime? ModifiedOn { get; set; }
     }
 }

@@ -13,5 +13,6 @@ namespace Renvevio.DomainModels
         public int TableId { get; set; }
         public string FiledName { get; set; }
         public int FieldId { get; set; }
+        public string Message { get; set; }
     }
 }

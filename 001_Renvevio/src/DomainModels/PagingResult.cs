@@ -24,11 +24,34 @@ namespace Renvevio.DomainModels
 
         public bool HasNext { get => Paging.PageIndex < PageCount - 1; }
 
+        public PagingResult()
+        {
+            Paging = new PagingRequestBase();
+        }
+
+        /// <summary>
+        /// The page's items: this list itself; setting it replaces the contents.
+        /// </summary>
+        public List<T> Result
+        {
+            get => this;
+            set
+            {
+                Clear();
+                if (value != null) AddRange(value);
+            }
+        }
+
         public PagingResult(int pageIndex, int pageSize, int total, IEnumerable<T> data)
         {
             Paging = new PagingRequestBase { PageIndex = pageIndex, PageSize = pageSize };
             Total = total;
             AddRange(data);
+        }
+
+        public PagingResult(PagingRequestBase request, int total, IEnumerable<T> data)
+            : this(request.PageIndex, request.PageSize, total, data)
+        {
         }
 
         public static PagingResult<T> Create(IQueryable<T> source, int pageIndex, int pageSize)

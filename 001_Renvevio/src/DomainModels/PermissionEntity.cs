@@ -22,5 +22,12 @@ namespace Renvevio.DomainModels
         public string DeptFullName { get; set; }
         [NotMapped]
         public string Code { get; set; }
+        // Not in tb_sys_role_org: filled by the permission list queries
+        [NotMapped]
+        public string Name { get; set; }
+        [NotMapped]
+        public string Law { get; set; }
+        [NotMapped]
+        public string Decription { get; set; }
     }
 }

@@ -14,5 +14,11 @@ namespace Renvevio.Request
 
         public string Fields { get; set; }
 
+        /// <summary>
+        /// For the users under a permission: Department lists every holder, User only holders in
+        /// the DeptId department and below.
+        /// </summary>
+        public Renvevio.Models.Structs.EntityType Type { get; set; }
+
     }
 }

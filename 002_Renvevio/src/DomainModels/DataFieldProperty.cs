@@ -120,40 +120,40 @@ namespace Renvevio.DomainModels
             // type, so their column type ignores FieldLength and Scale.
             switch (field.NormalizedId)
             {
-                case (int)InternalFieldType.Calculation:
-                case (int)InternalFieldType.RelationSelect:
-                case (int)InternalFieldType.SourceDetail:
-                case (int)InternalFieldType.RelationSelectMov:
-                case (int)InternalFieldType.BizProcessingNo:
-                case (int)InternalFieldType.ApprovalSerialNo:
+                case (int)DefinedColumn.Id:
+                case (int)DefinedColumn.Index:
+                case (int)DefinedColumn.RIndex:
+                case (int)DefinedColumn.CIndex:
+                case (int)DefinedColumn.FillUid:
+                case (int)DefinedColumn.FillOid:
                     IsNullable = false;
                     type = typeof(int);
                     mapping = mappingSource.FindMapping(type);
                     break;
 
-                case (int)InternalFieldType.SerialNo:
-                case (int)InternalFieldType.RelationDetail:
-                case (int)InternalFieldType.Relation:
-                case (int)InternalFieldType.EntityCode:
+                case (int)DefinedColumn.ModUid:
+                case (int)DefinedColumn.ModOid:
+                case (int)DefinedColumn.State:
+                case (int)DefinedColumn.Tag:
                     type = typeof(int);
                     mapping = mappingSource.FindMapping(type);
                     break;
 
-                case (int)InternalFieldType.InputDate:
-                case (int)InternalFieldType.CreateDate:
+                case (int)DefinedColumn.FiilDate:
+                case (int)DefinedColumn.ModDate:
                     type = typeof(DateTime);
                     mapping = mappingSource.FindMapping(type);
                     break;
 
-                case (int)InternalFieldType.IsOpen:
-                case (int)InternalFieldType.OneClickSearch:
+                case (int)DefinedColumn.Workflow:
+                case (int)DefinedColumn.Lock:
                     type = typeof(bool);
                     mapping = mappingSource.FindMapping(type);
                     break;
 
                 // Mobile numbers get a fixed unicode string column of size 256, whatever length
                 // the field declares.
-                case (int)InternalFieldType.MobileNo:
+                case (int)DefinedColumn.StringTag:
                     type = typeof(string);
                     mapping = mappingSource.FindMapping(type, storeTypeName: null, unicode: true, size: 256);
                     break;

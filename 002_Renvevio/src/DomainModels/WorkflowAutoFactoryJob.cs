@@ -58,7 +58,7 @@ namespace Renvevio.DomainModels
                         pivotdate = defaultPivotDate;
 
                     int pending = (int)WorkflowTaskState.Pending;
-                    int carbon = (int)ActivityDealType.CarbonCopy;
+                    int carbon = (int)WorkflowActivityType.CarbonCopy;
 
                     var sp = _serviceProvider.GetService<IDbContextProvider>();
                     DbContext dbContext = sp.Context;

@@ -131,7 +131,7 @@ namespace Renvevio.DomainModels
 
                 // A solve step has no outgoing direction; it only closes the task, and closes the
                 // instance too when no other unfinished task of that instance is left.
-                if (task.ActivityType == (short)ActivityType.Solve)
+                if (task.ActivityType == (short)WorkflowActivityType.End)
                 {
                     string sid = task.InstanceId;
                     // The check excludes the current task itself, whose state is set to 3 above
@@ -139,7 +139,7 @@ namespace Renvevio.DomainModels
                     if (!await repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == sid && e.Id != taskId && e.State != 3))
                     {
                         var up = await repository.GetEntityAsync<WorkFlowInstanceEntity>(e => e.Id == task.InstanceId, null, tracking: true);
-                        up.Status = (int)WorkflowInsState.Finsh;
+                        up.Status = (int)WorkflowInstanceState.Finish;
                         up.EndDate = DateTime.Now;
                         tasklog.Description += ",流程实例结束";
                     }

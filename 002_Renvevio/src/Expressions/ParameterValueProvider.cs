@@ -65,6 +65,27 @@ namespace Renvevio.Expressions
             return (null, null, null);
         }
 
+        public bool TryAddRowSource(string row, out IParameterValueSource source)
+        {
+            source = null;
+            Newtonsoft.Json.Linq.JToken token;
+            try
+            {
+                token = Newtonsoft.Json.Linq.JToken.Parse(row ?? string.Empty);
+            }
+            catch (Newtonsoft.Json.JsonReaderException)
+            {
+                return false;
+            }
+            if (!(token is Newtonsoft.Json.Linq.JObject))
+            {
+                return false;
+            }
+            source = new DataRowValueSource(token);
+            AddSource(source);
+            return true;
+        }
+
         /// <summary>
         /// The priority of a source decides the order the sources are added
         /// </summary>

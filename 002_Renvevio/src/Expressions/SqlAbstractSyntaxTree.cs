@@ -419,7 +419,7 @@ namespace Renvevio.Expressions
 
                     // Each column appears in the group by only once, even if the select list uses
                     // it several times.
-                    foreach (SqlFragment fragment in this.DistinctColumnReferenceExpression(extraction))
+                    foreach (SqlFragment fragment in DistinctColumnReferenceExpression(extraction))
                     {
                         groupFragments.GroupingSpecifications.Add(new ExpressionGroupingSpecification { Expression = (ScalarExpression)(ColumnReferenceExpression)fragment });
                     }

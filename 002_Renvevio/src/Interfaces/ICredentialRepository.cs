@@ -43,7 +43,7 @@ namespace Renvevio.Interfaces
         /// <summary>
         /// The time span limits how old a credential may be to still count.
         /// </summary>
-        Task<string> Validate(int uid, int target, CredentialType type, TimeSpan timeSpan);
+        Task<string> Validate(int uid, int target, CredentialType type, TimeSpan timeSpan = default);
 
         Task DeleteCredential(int uid, string credential);
 

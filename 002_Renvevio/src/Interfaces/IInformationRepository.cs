@@ -37,7 +37,7 @@ namespace Renvevio.Interfaces
         /// </summary>
         Task PatchInformationAsync(int id, int state);
 
-        Task DecompressEntityAsync(InformationEntity entity, int part);
+        Task DecompressEntityAsync(InformationEntity entity, int part = (int)ExpressionPart.All);
         /// <summary>
         /// Rebuilds the entity's text from its tree through the given translator.
         /// </summary>

@@ -25,6 +25,11 @@ namespace Renvevio.Interfaces
         void AddSource(IParameterValueSource source);
         void AddDbParameter(System.Data.Common.DbCommand command,IRelationalParameter parameter);
         (string,System.Type,object) GetDbParameter(IRelationalParameter parameter);
+        /// <summary>
+        /// Adds a source over one JSON row (field ids, or "r" plus NormalizedId, as keys); false
+        /// when the text is not a JSON object.
+        /// </summary>
+        bool TryAddRowSource(string row, out IParameterValueSource source);
     }
 
     public interface IParameterValueSource

@@ -33,11 +33,11 @@ namespace Renvevio.Interfaces
         /// <summary>
         /// Without tracking, changes made to the result are not saved unless it is attached.
         /// </summary>
-        Task<TEntity> GetEntityAsync<TEntity>(Expression<Func<TEntity, bool>> predicate,Expression<Func<TEntity, TEntity>> selector,
-            bool tracking) where TEntity : class;
+        Task<TEntity> GetEntityAsync<TEntity>(Expression<Func<TEntity, bool>> predicate,Expression<Func<TEntity, TEntity>> selector = null,
+            bool tracking = false) where TEntity : class;
 
-        Task<IList<TEntity>> GetEntityListAsync<TEntity>(Expression<Func<TEntity, bool>> predicate,Expression<Func<TEntity,TEntity>> selector,
-            bool tracking) where TEntity : class;
+        Task<IList<TEntity>> GetEntityListAsync<TEntity>(Expression<Func<TEntity, bool>> predicate,Expression<Func<TEntity,TEntity>> selector = null,
+            bool tracking = false) where TEntity : class;
 
         Task AddEntityAsync<TEntity>(TEntity entity) where TEntity : class;
 

@@ -29,13 +29,13 @@ namespace Renvevio.Interfaces
         /// 获取视图
         /// </summary>
         /// <param name="tracking">是否追踪状态</param>     
-        Task<ViewEntity> GetViewAsync(Expression<Func<ViewEntity, bool>> predicate, bool related, bool tracking = false);
+        Task<ViewEntity> GetViewAsync(Expression<Func<ViewEntity, bool>> predicate, bool related = true, bool tracking = false);
 
         /// <summary>
         /// 获取联集视图
         /// </summary>
         /// <param name="tracking">是否追踪状态</param> 
-        Task<ViewCombineEntity> GetCombineViewAsync(Expression<Func<ViewCombineEntity, bool>> predicate, bool related, bool tracking = false);
+        Task<ViewCombineEntity> GetCombineViewAsync(Expression<Func<ViewCombineEntity, bool>> predicate, bool related = true, bool tracking = false);
 
         /// <summary>
         /// 新增视图
@@ -133,7 +133,7 @@ namespace Renvevio.Interfaces
         /// <summary>
         /// 解压数据信息
         /// </summary> 
-        Task DecompressEntityAsync(ViewEntity entity, int part);
+        Task DecompressEntityAsync(ViewEntity entity, int part = (int)ExpressionPart.All);
 
         /// <summary>
         /// 逆向更新视图
@@ -158,7 +158,7 @@ namespace Renvevio.Interfaces
         /// <summary>
         /// 解压数据信息
         /// </summary> 
-        Task DecompressEntityAsync(ViewCombineEntity entity, int part);
+        Task DecompressEntityAsync(ViewCombineEntity entity, int part = (int)ExpressionPart.All);
 
         /// <summary>
         /// 逆向更新视图联集

@@ -42,7 +42,7 @@ namespace Renvevio.DomainModels
             var log = new LogEntity
             {
                 LogDateTime = DateTime.Now,
-                ObjectType = (int)RenvevioObject.System,
+                ObjectType = (int)SystemSetting.BackUp,
             };
             try
             {

@@ -218,7 +218,7 @@ namespace Renvevio.Migrations
                 Owner = ordinalTable.Id,
                 Name = "序号",
                 Seq = 0,
-                BaseType = (short)DataFieldBaseType.Int,
+                BaseType = (short)DataFieldType.Integer,
                 Column = "id",
                 NormalizedId = 0,
                 NormalizedName = "id",
@@ -234,7 +234,7 @@ namespace Renvevio.Migrations
                 Owner = dateTable.Id,
                 Name = "日期",
                 Seq = 0,
-                BaseType = (short)DataFieldBaseType.DateTime,
+                BaseType = (short)DataFieldType.Datetime,
                 Column = "id",
                 NormalizedId = 0,
                 NormalizedName = "id",
@@ -252,7 +252,7 @@ namespace Renvevio.Migrations
                     Owner = regionTable.Id,
                     Name = "地区编号",
                     Seq = 0,
-                    BaseType = (short)DataFieldBaseType.Int,
+                    BaseType = (short)DataFieldType.Integer,
                     Column = "id",
                     NormalizedId = 0,
                     NormalizedName = "id",
@@ -268,7 +268,7 @@ namespace Renvevio.Migrations
                     Owner = regionTable.Id,
                     Name = "上级地区编号",
                     Seq = 0,
-                    BaseType = (short)DataFieldBaseType.Int,
+                    BaseType = (short)DataFieldType.Integer,
                     Column = "parent_id",
                     NormalizedId = 0,
                     NormalizedName = "parent_id",
@@ -284,7 +284,7 @@ namespace Renvevio.Migrations
                     Owner = regionTable.Id,
                     Name = "地区名称",
                     Seq = 0,
-                    BaseType = (short)DataFieldBaseType.Int,
+                    BaseType = (short)DataFieldType.Integer,
                     Column = "name",
                     NormalizedId = 0,
                     NormalizedName = "name",
@@ -353,13 +353,13 @@ namespace Renvevio.Migrations
 
             var viewDataFields = new[]
             {
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "用户ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户昵称"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户账号"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户电话"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "用户邮箱"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "部门ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "部门名称"}
+                new DataFieldEntity{BaseType = (short)DataFieldType.Integer,DataType = (int)DataFieldType.Integer,Name = "用户ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "用户昵称"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "用户账号"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "用户电话"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "用户邮箱"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Integer,DataType = (int)DataFieldType.Integer,Name = "部门ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "部门名称"}
             };
             // Fields receive consecutive generated Ids and a Seq equal to their array position,
             // which is the order the view SQL relies on.
@@ -371,7 +371,7 @@ namespace Renvevio.Migrations
                 col.Seq = i;
                 // The column name is derived from the field Id, so the Id must be assigned first.
                 // Every column is named with the Int base type, whatever the field's own type is.
-                col.Column = tableName.GenerateNormalizedColumnName((int)DataFieldBaseType.Int, col.Id);
+                col.Column = tableName.GenerateNormalizedColumnName((int)DataFieldType.Integer, col.Id);
                 col.NormalizedId = 0;
                 // The normalized name is kept identical to the physical column so the view alias
                 // and the metadata agree.
@@ -389,7 +389,7 @@ namespace Renvevio.Migrations
                 CreateUser = userid,
                 CreateDate = today,
                 Reserve = true,
-                Type = (int)QueryObjectType.View,
+                Type = (int)ViewType.Normal,
                 Owner = 0
             };
             // The view field reuses the data field's Id and Owner, which is the sheet Id and
@@ -478,11 +478,11 @@ namespace Renvevio.Migrations
 
             var viewDataFields = new[]
             {
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "部门ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "部门编号"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "部门名称"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.Int,DataType = (int)DataFieldType.Integer,Name = "上级部门ID"},
-                new DataFieldEntity{BaseType = (short)DataFieldBaseType.String,DataType = (int)DataFieldType.Text,Name = "上级部门名称"}
+                new DataFieldEntity{BaseType = (short)DataFieldType.Integer,DataType = (int)DataFieldType.Integer,Name = "部门ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "部门编号"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "部门名称"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Integer,DataType = (int)DataFieldType.Integer,Name = "上级部门ID"},
+                new DataFieldEntity{BaseType = (short)DataFieldType.Text,DataType = (int)DataFieldType.Text,Name = "上级部门名称"}
             };
             // Seq follows array order, which must match the SELECT list in BuildDeptViewCommand.
             for (var i = 0; i < viewDataFields.Length; i++)
@@ -493,7 +493,7 @@ namespace Renvevio.Migrations
                 col.Seq = i;
                 // The column name is derived from the Id assigned just above. The Int base type is
                 // passed for every column.
-                col.Column = tableName.GenerateNormalizedColumnName((int)DataFieldBaseType.Int, col.Id);
+                col.Column = tableName.GenerateNormalizedColumnName((int)DataFieldType.Integer, col.Id);
                 col.NormalizedId = 0;
                 col.NormalizedName = col.Column;
             }
@@ -509,7 +509,7 @@ namespace Renvevio.Migrations
                 CreateUser = userid,
                 CreateDate = today,
                 Reserve = true,
-                Type = (int)QueryObjectType.View,
+                Type = (int)ViewType.Normal,
                 Owner = 0
             };
             // View fields reuse the data field Ids and Owners so they pair one-to-one with the

@@ -207,7 +207,7 @@ namespace Renvevio.Repository
             foreach (var mapping in entity.Mappings)
             {
                 var fieldId = await fieldIdGenerator.NextAsync();
-                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName(DataSheetType.Api, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
+                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
 
                 // FieldId ties the mapping to its column. CollectionApiCallDataAsync uses it as
                 // the DataTable column name.
@@ -293,7 +293,7 @@ namespace Renvevio.Repository
                 foreach (var mapping in addMappings)
                 {
                     var fieldId = await fieldIdGenerator.NextAsync();
-                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName(DataSheetType.Api, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
+                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
 
                     mapping.FieldId = dataField.Id;
 
@@ -369,7 +369,7 @@ namespace Renvevio.Repository
             builder.BuildSafeDeleteTableCommand(DbContextProvider, new[] { sheet.TableName }, commandBuilder);
 
             var command = commandBuilder.Build();
-            var parameterObject = DbContextProvider.CreateParameterObject();
+            var parameterObject = DbContextProvider.CreateParameterObject(new Dictionary<string, object>());
             await command.ExecuteNonQueryAsync(parameterObject);
         }
 

@@ -65,6 +65,25 @@ namespace Renvevio.DomainModels
         }
     }
 
+    public static class CoreDataSetExtensions
+    {
+        /// <summary>
+        /// True when the data set has no table or none of its tables has a row.
+        /// </summary>
+        public static bool IsNullOrEmpty(this System.Data.DataSet dataSet)
+        {
+            return dataSet == null || dataSet.Tables.Cast<System.Data.DataTable>().All(e => e.Rows.Count == 0);
+        }
+
+        /// <summary>
+        /// True when the table has no row.
+        /// </summary>
+        public static bool IsNullOrEmpty(this System.Data.DataTable dataTable)
+        {
+            return dataTable == null || dataTable.Rows.Count == 0;
+        }
+    }
+
     public static class CoreQueryableExtensions
     {
         /// <summary>

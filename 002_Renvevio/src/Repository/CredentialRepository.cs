@@ -243,7 +243,7 @@ namespace Renvevio.Repository
             return result;
         }
 
-        public async Task<string> Validate(int uid, int target, CredentialType type, TimeSpan timeSpan)
+        public async Task<string> Validate(int uid, int target, CredentialType type, TimeSpan timeSpan = default)
         {
             string error = null;
             // Looks ahead by timeSpan: only credentials still valid at now plus timeSpan count, so

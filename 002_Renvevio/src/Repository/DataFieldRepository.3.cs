@@ -88,9 +88,9 @@ namespace Renvevio.Repository
             // Alerts are scoped to this sheet through Owner, which holds the sheet id. The
             // projection loads only Id and Name, and AsNoTracking keeps the read out of the change
             // tracker.
-            var entity = await CurrentContext.Set<DataSheetAlertEntity>().AsNoTracking()
+            var entity = await CurrentContext.Set<WarningEntity>().AsNoTracking()
                 .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
-                .Select(e => new DataSheetAlertEntity {Id = e.Id, Name = e.Name})
+                .Select(e => new WarningEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
             if (entity != null)
@@ -103,9 +103,9 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInWorkflow(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var entity = await CurrentContext.Set<DataSheetWorkflowEntity>().AsNoTracking()
+            var entity = await CurrentContext.Set<WorkFlowEntity>().AsNoTracking()
                 .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
-                .Select(e => new DataSheetWorkflowEntity {Id = e.Id, Name = e.Name})
+                .Select(e => new WorkFlowEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
             if (entity != null)
@@ -171,9 +171,9 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInWriteFormula(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var formulaEntity = await CurrentContext.Set<DataWriteFormulaEntity>().AsNoTracking()
+            var formulaEntity = await CurrentContext.Set<WriteFormulaEntity>().AsNoTracking()
                 .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
-                .Select(e => new DataWriteFormulaEntity {Id = e.Id, Name = e.Name})
+                .Select(e => new WriteFormulaEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
             if (formulaEntity != null)
@@ -189,10 +189,10 @@ namespace Renvevio.Repository
             // For control constraints, Owner holds the table name rather than the sheet id. A
             // constraint counts as a user when it lists the field id or the physical column name,
             // so both lists have to be searched.
-            var entity = await CurrentContext.Set<TableControlConstraintEntity>().AsNoTracking()
+            var entity = await CurrentContext.Set<ControlEntity>().AsNoTracking()
                 .Where(e => e.Owner == sheet.TableName && (e.ReferenceFields.Contains($",{field.Id},") ||
                                                              e.ReferenceColumns.Contains($",{field.Column},")))
-                .Select(e => new TableControlConstraintEntity {Id = e.Id, Name = e.Name})
+                .Select(e => new ControlEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
             if (entity != null)
@@ -205,9 +205,9 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInDataView(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var entity = await CurrentContext.Set<DataViewEntity>().AsNoTracking()
+            var entity = await CurrentContext.Set<ViewEntity>().AsNoTracking()
                 .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
-                .Select(e => new DataViewEntity {Id = e.Id, Name = e.Name})
+                .Select(e => new ViewEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
             if (entity != null)
@@ -220,9 +220,9 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInDataViewUnion(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var entity = await CurrentContext.Set<DataViewUnionEntity>().AsNoTracking()
+            var entity = await CurrentContext.Set<ViewCombineEntity>().AsNoTracking()
                 .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
-                .Select(e => new DataViewUnionEntity {Id = e.Id, Name = e.Name})
+                .Select(e => new ViewCombineEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
             if (entity != null)

@@ -65,7 +65,7 @@ namespace Renvevio.Repository {
             // Validation rules are searched before user-defined expressions; both report under the
             // same check-field message.
             var x = await CurrentContext.Set<DataSpecCheckEntity>().AsNoTracking().Where(
-                e => e.Expression.Contains(String.Format("[{0}].[{1}]", sheet.Name, field.Name))
+                e => e.Filter.Contains(String.Format("[{0}].[{1}]", sheet.Name, field.Name))
                 ).Select(e => new DataSpecCheckEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
                 if (x != null) 
                 {

@@ -72,7 +72,7 @@ namespace Renvevio.Repository
                 }
                 else if (!string.IsNullOrEmpty(fieldSpec.SpecFilter))
                 {
-                    var statement = _sqlAbstractSyntaxTree.Parser.Parse(fieldSpec.SpecFilter) as BooleanExpression;
+                    var statement = _sqlAbstractSyntaxTree.Parser.Parse(fieldSpec.SpecFilter, 2, _logger) as BooleanExpression;
                     if (statement is null)
                     {
                         _logger.LogWarning("Can not parse filter expression as BooleanExpression, filter=[" +

@@ -17,7 +17,7 @@ namespace Renvevio.Repository
             public bool UpdateOnce;
         }
 
-        private async Task<int> BulkDataSpecSerialSetEntityAsync(DataSpecSerialEntity entity, string currentCode, int uid, DataSpecSerialRequest request, int immutableNum, int recordId, bool notReuse, DateTime now, DateTime utc, List<string> result, SerialBatchState state)
+        private async Task<int> BulkDataSpecSerialSetEntityAsync(DataSpecSerialEntity entity, string currentCode, int uid, Renvevio.Request.DataSpecSerialRequest request, int immutableNum, int recordId, bool notReuse, DateTime now, DateTime utc, List<string> result, SerialBatchState state)
         {
             var serialSets = new List<DataSpecSerialSetEntity>(immutableNum);
             int seqEnd = 0;

@@ -173,7 +173,7 @@ namespace Renvevio.Repository
                    select e)
                   .ForEachAsync(e => e.SpecId = item.SpecId);
             // Nothing is written until this save, so all of the reassignments are stored together.
-            await SaveChangesAsync();
+            await SaveAsync();
         }
     }
 }

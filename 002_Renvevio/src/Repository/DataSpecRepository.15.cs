@@ -118,7 +118,7 @@ namespace Renvevio.Repository
             {
                 root.Top = new Zennemex.Renvevio.Sql.Ast.TopClause(total);
             }
-            foreach (var item in entity.Fields)
+            foreach (var item in entity.Columns)
             {
               
                 var fieldSpec = await this.CurrentContext.Set<TemplateFieldSpecEntity>().FindAsync(item.Id);
@@ -212,7 +212,7 @@ namespace Renvevio.Repository
                 ExpandoObject expando = new ExpandoObject();
                 var asV = expando as IDictionary<string, object>;
 
-                foreach (var f in entity.Fields)
+                foreach (var f in entity.Columns)
                 {
                     List<string> list = new List<string>();
                     foreach (var cid in f.ColumnIds)
@@ -324,7 +324,7 @@ namespace Renvevio.Repository
                 root.Top = new Zennemex.Renvevio.Sql.Ast.TopClause(total);
             }
 
-            foreach (var item in entity.Fields)
+            foreach (var item in entity.Columns)
             {
                
                 

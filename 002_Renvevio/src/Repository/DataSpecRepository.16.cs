@@ -227,7 +227,7 @@ namespace Renvevio.Repository
                     var parameterObj = DbContextProvider.CreateParameterObject(
                         command.Parameters.ToDictionary(
                             e => e.InvariantName,
-                            e => expContext.ParameterValueProvider.GetValue(e.InvariantName)
+                            e => (object)expContext.ParameterValueProvider
                         )
                     );
                     using (var reader = await command.ExecuteReaderAsync(parameterObj))

@@ -62,7 +62,7 @@ namespace Renvevio.Repository
             var count = Queryable.Count<DataSpecSummaryEntity>(query);
 
             return await Task.FromResult(
-                new PagingResult<DataSpecSummaryEntity>(result, request.PageIndex, request.PageSize, count));
+                new PagingResult<DataSpecSummaryEntity>(request.PageIndex, request.PageSize, count, result));
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace Renvevio.Repository
             var count = Queryable.Count<DataSpecSerialEntity>(query);
 
             return await Task.FromResult(
-                new PagingResult<DataSpecSerialEntity>(result, request.PageIndex, request.PageSize, count));
+                new PagingResult<DataSpecSerialEntity>(request.PageIndex, request.PageSize, count, result));
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace Renvevio.Repository
             var count = Queryable.Count<DataSpecComboEntity>(query);
 
             return await Task.FromResult(
-                new PagingResult<DataSpecComboEntity>(result, request.PageIndex, request.PageSize, count));
+                new PagingResult<DataSpecComboEntity>(request.PageIndex, request.PageSize, count, result));
         }
 
         /// <summary>

@@ -180,7 +180,7 @@ namespace Renvevio.Repository
 
                     if (notReuse)
                     {
-                        firstValue = log?.Value ?? default;
+                        firstValue = log?.CurrentNo ?? default;
 
                         var setQuery = CurrentContext.Set<DataSpecSerialSetEntity>().AsQueryable()
                                                     .Where(e => e.Owner == entity.Id &&
@@ -268,7 +268,7 @@ namespace Renvevio.Repository
                             }
                         }
 
-                        firstValue = log?.Value ?? default;
+                        firstValue = log?.CurrentNo ?? default;
                     }
                     var wirteBackNums = 0;
 
@@ -295,12 +295,12 @@ namespace Renvevio.Repository
                                         // collected so far.
                                         if (node.Value == 0)
                                         {
-                                            preFix += node.Prefix;
+                                            preFix += node.Value;
 
                                         }
                                         else
                                         {
-                                            suffix = node.Prefix + suffix;
+                                            suffix = node.Value + suffix;
 
                                         }
                                         break;
@@ -308,20 +308,20 @@ namespace Renvevio.Repository
                                         // The "10" string is parsed and divided by 10, which gives
                                         // the step added to the counter. For example, Number 3
                                         // gives "102", then 102 / 10 = 10.
-                                        var specifiyNumber = $"10{node.Number - 1}".ToInt32(default) / 10;
+                                        var specifiyNumber = $"10{node.SeqLength - 1}".ToInt32(default) / 10;
 
                                         // When NumDigits is greater than the node's Number, the
                                         // padded counter replaces the suffix. Otherwise it is
                                         // added to the prefix. In both cases the counter moves
                                         // forward by the step.
-                                        if (entity.NumDigits > node.Number)
+                                        if (entity.SeqLength > node.SeqLength)
                                         {
-                                            suffix = GetNumberFormatByLength(numValue + specifiyNumber, entity.NumDigits);
+                                            suffix = GetNumberFormatByLength(numValue + specifiyNumber, entity.SeqLength);
                                             numValue += specifiyNumber;
                                         }
                                         else
                                         {
-                                            preFix += GetNumberFormatByLength(numValue + specifiyNumber, entity.NumDigits);
+                                            preFix += GetNumberFormatByLength(numValue + specifiyNumber, entity.SeqLength);
                                             numValue += specifiyNumber;
                                         }
 
@@ -333,11 +333,11 @@ namespace Renvevio.Repository
                                         // A 不重复 node with Number above 1 builds period digits from
                                         // freshly generated widths, writes that set row at once
                                         // and skips the rest of the switch.
-                                        if (node.Number > 1)
+                                        if (node.SeqLength > 1)
                                         {
 
                                             var nowDate = DateTime.Now;
-                                            var nextPeriodic = DataSpecRepositoryExtension.GetNextPeriodic(entity.PeriodicDiv, nowDate);
+                                            var nextPeriodic = DataSpecRepositoryExtension.GetNextPeriodic(entity.DateType, nowDate);
                                             var periodicGap = 0;
 
                                             // With a prefix or suffix already built, one serial is
@@ -349,9 +349,9 @@ namespace Renvevio.Repository
 
                                                 var addLog = AddAsync(DataSpecRepositoryExtension.NewSerialLog(entity, now, numValue, 1, currentCode, recordId));
 
-                                                var addSet = AddAsync(DataSpecRepositoryExtension.NewSerialSet(entity, now, valueInPeriodic, 1, currentCode, (node.Number - 1), recordId));
+                                                var addSet = AddAsync(DataSpecRepositoryExtension.NewSerialSet(entity, now, valueInPeriodic, 1, currentCode, (node.SeqLength - 1), recordId));
 
-                                                wirteBackNums = (node.Number - 1) - 1;
+                                                wirteBackNums = (node.SeqLength - 1) - 1;
 
                                                 numValue += 1;
 
@@ -361,24 +361,24 @@ namespace Renvevio.Repository
 
                                             }
 
-                                            var generator = CreateGenerator(GeneratorIdentity.FakeReport, node.Number + 1);
+                                            var generator = CreateGenerator(GeneratorIdentity.FakeReport, node.SeqLength + 1);
 
-                                            var intArray = await generator.NextArrayAsync(node.Number + 1);
+                                            var intArray = await generator.NextArrayAsync(node.SeqLength + 1);
 
 
-                                            for (var i = 0; i < node.Number; ++i)
+                                            for (var i = 0; i < node.SeqLength; ++i)
                                             {
                                                 // Each generated integer gives a period date. One
                                                 // that lies before both now and the next period
                                                 // boundary is moved on to the next period.
-                                                var periodic = DataSpecRepositoryExtension.GetPeriodicDateByInt(entity.PeriodicDiv, intArray[i]);
+                                                var periodic = DataSpecRepositoryExtension.GetPeriodicDateByInt(entity.DateType, intArray[i]);
 
                                                 if (periodic < now && periodic < nextPeriodic)
                                                 {
-                                                    periodic = DataSpecRepositoryExtension.GetNextPeriodic(entity.PeriodicDiv, now, true);
+                                                    periodic = DataSpecRepositoryExtension.GetNextPeriodic(entity.DateType, now, true);
                                                 }
 
-                                                var gap = now.GetPeriodicGap(periodic, entity.PeriodicDiv);
+                                                var gap = now.GetPeriodicGap(periodic, entity.DateType);
 
                                                 // The gap only ever grows over the loop. Each step
                                                 // adds it zero-padded to the width of that generated
@@ -408,14 +408,14 @@ namespace Renvevio.Repository
                                         // With Number 1 or less, the node's Value gives both the
                                         // period date and the zero-padded width of the gap text.
                                         var pGap = now.GetPeriodicGap(
-                                            DataSpecRepositoryExtension.GetPeriodicDateByInt(entity.PeriodicDiv, node.Value), entity.PeriodicDiv);
+                                            DataSpecRepositoryExtension.GetPeriodicDateByInt(entity.DateType, node.Value), entity.DateType);
 
                                         preFix += pGap.ToString(new string('0', node.Value));
 
                                         break;
 
                                     default:
-                                        preFix += node.Prefix;
+                                        preFix += node.Value;
 
                                         break;
                                 }
@@ -426,9 +426,9 @@ namespace Renvevio.Repository
                         {
                             // In simple mode the prefix is Initial plus the year when the 启用年份
                             // flag bit is set, and the suffix is the periodic signature.
-                            preFix = $"{entity.Initial}{((entity.Format & (int)DataSpecFormats.启用年份) == (int)DataSpecFormats.启用年份 ? now.Year.ToString() : "")}";
+                            preFix = $"{entity.Prefix}{((entity.Format & (int)DataSpecFormats.启用年份) == (int)DataSpecFormats.启用年份 ? now.Year.ToString() : "")}";
 
-                            suffix = GetSerialSignature(entity.Periodic, now);
+                            suffix = GetSerialSignature(entity, now);
                         }
 
                         // Reuse asks the generator for two header ids, otherwise one.
@@ -448,7 +448,7 @@ namespace Renvevio.Repository
                                 // Log rows with a value of zero or less are deleted. The others
                                 // are moved onto the shared record id, and each one counts against
                                 // the requested amount.
-                                if (logItem.Value <= 0)
+                                if (logItem.CurrentNo <= 0)
                                 {
                                     editNotReuse.Add(CurrentContext.Set<DataSpecSerialLogEntity>()
                                                                .Where(e => e.Id == logItem.Id).DeleteAsync());
@@ -575,7 +575,7 @@ namespace Renvevio.Repository
                             // 停用 before the matching rows are deleted.
                             var wirteBackUpdate = await CurrentContext.Set<DataSpecSerialSetEntity>().Where(condition)
                                                 .Where(p => p.PeriodicCode == currentCode && p.CreateDate < now)
-                                                .UpdateAsync(p => new DataSpecSerialSetEntity { State = (int)SpecStates.停用, UpdateDate = utc });
+                                                .UpdateAsync(p => new DataSpecSerialSetEntity { State = (int)SpecStates.停用, UpateDate = utc });
 
                             _logger.LogTrace($"write back {wirteBackUpdate} lines ...");
 
@@ -600,7 +600,7 @@ namespace Renvevio.Repository
                                                     PeriodicCode = currentCode,
                                                     Owner = entity.Id,
                                                     State = result.Count,
-                                                    UpdateDate = utc
+                                                    UpateDate = utc
 
                                                 })));
                         }

@@ -48,7 +48,7 @@ namespace Renvevio.Repository
                 var reuseCondition = 0;
                 // Expired occupied numbers of this owner are moved to the recyclable state before
                 // recyclable ones are claimed below.
-                var command = GetService<IRawSqlCommandHelper>(CurrentContext).CreateCommand(
+                var command = CurrentContext.GetService<IRawSqlCommandHelper>().CreateCommand(
                     CurrentContext.Model,
                     RawCommand.UpdateSerialSetRecycle,
                     entity.Id,
@@ -103,7 +103,7 @@ namespace Renvevio.Repository
             if (result.Count < immutableNum)
             {
                 var remaining = immutableNum - result.Count;
-                var helper = GetService<IRawSqlCommandHelper>(CurrentContext);
+                var helper = CurrentContext.GetService<IRawSqlCommandHelper>();
                 var command = helper.CreateCommand(
                      CurrentContext.Model,
                      RawCommand.UpdateSerialLogStep,
@@ -175,7 +175,7 @@ namespace Renvevio.Repository
         {
             var utc = DateTime.UtcNow;
             var expiredDate = DateTime.UtcNow.AddHours(12);
-            var helper = GetService<IRawSqlCommandHelper>(CurrentContext);
+            var helper = CurrentContext.GetService<IRawSqlCommandHelper>();
             var command = helper.CreateCommand(
                  CurrentContext.Model,
                  RawCommand.UpdateSerialSetReuse,

@@ -142,7 +142,7 @@ namespace Renvevio.Repository
             await Task.CompletedTask;
         }
 
-        public async Task DecompressEntityAsync(InformationEntity entity, int part)
+        public async Task DecompressEntityAsync(InformationEntity entity, int part = (int)ExpressionPart.All)
         {
             _sqlAbstractSyntaxTree.DecompressExpression(entity.ExpressionInfo(), (ExpressionPart)part);
             await Task.CompletedTask;

@@ -14,7 +14,7 @@ namespace Renvevio.Repository
 {
     public partial class OrganizationRepository : RepositoryBase, IOrganizationRepository
     {
-        public async Task<Tuple<object, string, string>> SyncUserDataAsync(DingTalkRequest request, UserContext profile)
+        public async Task<Tuple<object, string, string>> SyncUserDataAsync(Renvevio.Request.DepartmentSyncRequest request, UserContext profile)
         {
             string message = default;
 

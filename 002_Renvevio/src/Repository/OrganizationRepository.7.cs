@@ -24,7 +24,7 @@ namespace Renvevio.Repository
         /// links, and returns the change counts, a message and the CSV path; a message is set only
         /// when the directory could not be read, and the CSV path is then null.
         /// </summary>
-        public async Task<Tuple<object, string, string>> Upsync(UpsyncRequest request, UserContext profile)
+        public async Task<Tuple<object, string, string>> Upsync(Renvevio.Request.DepartmentSyncRequest request, UserContext profile)
         {
             JObject stat = new JObject
             {

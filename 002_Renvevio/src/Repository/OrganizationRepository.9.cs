@@ -24,7 +24,7 @@ namespace Renvevio.Repository
         /// add/update/delete counts, an error message (null unless the fetch failed), and the CSV
         /// link.
         /// </summary>
-        public async Task<Tuple<dynamic, string, string>> SyncWorkWeixin(UserContext profile, OrganizationSyncRequest request)
+        public async Task<Tuple<dynamic, string, string>> SyncWorkWeixin(UserContext profile, Renvevio.Request.DepartmentSyncRequest request)
         {
             // Counts start at zero so a failed fetch or a skipped SyncDept/SyncUser still returns
             // every key.

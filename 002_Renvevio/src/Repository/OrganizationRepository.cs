@@ -38,7 +38,12 @@ namespace Renvevio.Repository
 
         public async Task<PagingResult<UserEntity>> GetUserList(UserPagingRequest request)
         {
-            IQueryable<UserEntity> baseQuery = from user in _contextProvider.CurrentContext.Set<UserEntity>()
+            // The department's users, paged and filtered as the request says, are read by
+            // QueryOrgUsers (OrganizationRepository.4.cs); this copy's SearchAsync/PagingParam
+            // exist nowhere.
+            return await QueryOrgUsers(request);
+#if REPEATED_PIECE
+            IQueryable<UserEntity> baseQuery = from user in CurrentContext.Set<UserEntity>()
                                                select new UserEntity
                                                {
                                                    Id = user.Id,
@@ -48,19 +53,20 @@ namespace Renvevio.Repository
                                                    Name = user.Name
                                                };
             return await baseQuery.SearchAsync(request.Filter, request.PagingParam);
+#endif
         }
         public async Task<PagingResult<UserEntity>> GetUserListUnderDeptAndPermission(UserPagingRequest request)
         {
             IQueryable<UserEntity> baseQuery = null;
-            IQueryable<UserPermissionEntity> innerQuery = from user in _contextProvider.CurrentContext.Set<UserEntity>()
-                                                          join up in _contextProvider.CurrentContext.Set<UserPermissionEntity>()
+            IQueryable<UserPermissionEntity> innerQuery = from user in CurrentContext.Set<UserEntity>()
+                                                          join up in CurrentContext.Set<UserPermissionEntity>()
                                                               on user.Id equals up.UserId
                                                           where up.PermissionId == request.PermissionId
                                                           select up;
             // Other Type values leave baseQuery null, and the SearchAsync call on it then fails.
             if (request.Type == Models.Structs.EntityType.Department)
             {
-                baseQuery = from user in _contextProvider.CurrentContext.Set<UserEntity>()
+                baseQuery = from user in CurrentContext.Set<UserEntity>()
                             join p in innerQuery
                                 on user.Id equals p.UserId
                             select new UserEntity
@@ -74,12 +80,15 @@ namespace Renvevio.Repository
             }
             else if (request.Type == Models.Structs.EntityType.User)
             {
+                var deptPath = await CurrentContext.Set<DepartmentEntity>().Where(e => e.Id == request.DeptId).Select(e => e.DeptPath).FirstOrDefaultAsync();
                 baseQuery = from up in innerQuery
-                            join user in _contextProvider.CurrentContext.Set<UserEntity>()
+                            join user in CurrentContext.Set<UserEntity>()
                                 on up.UserId equals user.Id
-                            join dept in _contextProvider.CurrentContext.Set<DepartmentEntity>().AsQueryable()
-                                on user.DepartmentId equals dept.Id
-                            where dept.DeptPath.StartsWith(request.Dept.DeptPath)
+                            join uo in CurrentContext.Set<UserOrgEntity>()
+                                on user.Id equals uo.UserId
+                            join dept in CurrentContext.Set<DepartmentEntity>().AsQueryable()
+                                on uo.DeptId equals dept.Id
+                            where dept.DeptPath.StartsWith(deptPath)
                             select new UserEntity
                             {
                                 Id = user.Id,
@@ -89,12 +98,12 @@ namespace Renvevio.Repository
                                 Name = user.Name
                             };
             }
-            return await baseQuery.SearchAsync(request.Filter, request.PagingParam);
+            return await SearchAsync(baseQuery.Where(e => request.Filter == string.Empty || e.Name.Contains(request.Filter)), request);
         }
 
         public async Task<PagingResult<PermissionEntity>> GetPermissionList(PermissionPagingRequest request)
         {
-            IQueryable<PermissionEntity> baseQuery = from permission in _contextProvider.CurrentContext.Set<PermissionEntity>()
+            IQueryable<PermissionEntity> baseQuery = from permission in CurrentContext.Set<PermissionEntity>()
                                                      select new PermissionEntity
                                                      {
                                                          Id = permission.Id,
@@ -102,16 +111,16 @@ namespace Renvevio.Repository
                                                          Law = permission.Law,
                                                          Decription = permission.Decription
                                                      };
-            return await baseQuery.SearchAsync(request.Filter, request.PagingParam);
+            return await SearchAsync(baseQuery, request);
         }
         public async Task<IList<PermissionEntity>> GetPermissions(PermissionPagingRequest request)
         {
-            IQueryable<UserPermissionEntity> innerQuery = from user in _contextProvider.CurrentContext.Set<UserEntity>()
-                                                          join up in _contextProvider.CurrentContext.Set<UserPermissionEntity>()
+            IQueryable<UserPermissionEntity> innerQuery = from user in CurrentContext.Set<UserEntity>()
+                                                          join up in CurrentContext.Set<UserPermissionEntity>()
                                                               on user.Id equals up.UserId
-                                                          where user.Id == request.Status
+                                                          where user.Id == request.Uid
                                                           select up;
-            IQueryable<PermissionEntity> baseQuery = from permission in _contextProvider.CurrentContext.Set<PermissionEntity>()
+            IQueryable<PermissionEntity> baseQuery = from permission in CurrentContext.Set<PermissionEntity>()
                                                      join up in innerQuery
                                                          on permission.Id equals up.PermissionId
                                                      select new PermissionEntity
@@ -237,7 +246,7 @@ namespace Renvevio.Repository
             // entity=1, B=2, C=3.
             int start = 0;
             // Negative positions are treated as the first slot.
-            entity.Seq = Math.Max(0, entity.Seq);
+            entity.Seq = Math.Max(0, entity.Seq ?? 0);
             foreach (var dept in siblings)
             {
                 if (start == entity.Seq) { start++; }
@@ -248,7 +257,7 @@ namespace Renvevio.Repository
             }
             // A requested position past the end is clamped to the last slot, so a Seq of 9 among 3
             // siblings becomes 3.
-            entity.Seq = Math.Min(start, entity.Seq);
+            entity.Seq = Math.Min(start, entity.Seq.Value);
             var entry = CurrentContext.Entry(entity);
             entry.Property(e => e.Seq).IsModified = true;
             // ParentId is also marked so that moving a department to a new parent is saved
@@ -259,7 +268,7 @@ namespace Renvevio.Repository
         {
             // A negative Id makes the department its own starting point for the walk. Otherwise
             // the walk starts from its parent.
-            int root = department.Id < 0 ? department.Id : department.ParentId;
+            int root = department.Id < 0 ? department.Id : department.ParentId ?? department.Id;
             // The projection loads only the tree columns for every department, so the recursive
             // walk needs no further queries.
             var departments = await CurrentContext.Set<DepartmentEntity>().AsQueryable().Select(e => new DepartmentEntity
@@ -323,6 +332,15 @@ namespace Renvevio.Repository
         public async Task<IList<UserEntity>> GetUser()
         {
             return await CurrentContext.Set<UserEntity>().ToListAsync();
+        }
+
+        // One page of the query (PageIndex counts from 1, as in QueryOrgUsers), with the total.
+        private static async Task<PagingResult<T>> SearchAsync<T>(IQueryable<T> query, PagingRequestBase paging) where T : class
+        {
+            var total = await query.CountAsync();
+            var skip = Math.Max(0, (paging.PageIndex - 1) * paging.PageSize);
+            var items = await query.Skip(skip).Take(paging.PageSize).ToListAsync();
+            return new PagingResult<T>(paging.PageIndex, paging.PageSize, total, items);
         }
     }
 }

@@ -111,7 +111,7 @@ namespace Renvevio.Repository
             return await query.AnyAsync();
         }
 
-        public async Task<TEntity> GetEntityAsync<TEntity>(Expression<Func<TEntity, bool>> predicate, Expression<Func<TEntity, TEntity>> selector, bool tracking) where TEntity : class
+        public async Task<TEntity> GetEntityAsync<TEntity>(Expression<Func<TEntity, bool>> predicate, Expression<Func<TEntity, TEntity>> selector = null, bool tracking = false) where TEntity : class
         {
             var predicate1 = predicate ?? throw new ArgumentNullException(nameof(predicate));
 
@@ -124,7 +124,7 @@ namespace Renvevio.Repository
             return await query.FirstOrDefaultAsync();
         }
 
-        public async Task<IList<TEntity>> GetEntityListAsync<TEntity>(Expression<Func<TEntity, bool>> predicate, Expression<Func<TEntity, TEntity>> selector, bool tracking) where TEntity : class
+        public async Task<IList<TEntity>> GetEntityListAsync<TEntity>(Expression<Func<TEntity, bool>> predicate, Expression<Func<TEntity, TEntity>> selector = null, bool tracking = false) where TEntity : class
         {
             var query = this.EntityQuery<TEntity>(tracking);
             if (predicate != null)

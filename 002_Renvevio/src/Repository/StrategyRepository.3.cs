@@ -493,8 +493,8 @@ namespace Renvevio.Repository
                     var originNodes = originNodeList.Where(e => e.Owner == targetId).Select(e => e.Id).ToList();
                     // A stored node is deleted unless an incoming node with a non-zero id still
                     // refers to it under this target.
-                    var removeNodes = originNodes.Except(addTarget.Nodes.Where(e => e.Id != 0 && e.Owner == targetId).Select(e => e.Id)).ToList();
-                    removeNodeList.AddRange(removeNodes);
+                    var removeTargetNodes = originNodes.Except(addTarget.Nodes.Where(e => e.Id != 0 && e.Owner == targetId).Select(e => e.Id)).ToList();
+                    removeNodeList.AddRange(removeTargetNodes);
                     updateNodeList.AddRange(addTarget.Nodes.Where(e => originNodes.Contains(e.Id)));
                     updateTargetList.Add(addTarget);
                 }

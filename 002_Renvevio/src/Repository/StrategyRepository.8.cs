@@ -260,33 +260,33 @@ namespace Renvevio.Repository
             {
                 switch (expression.NormalizedId)
                 {
-                    case (int)SheetBuiltinFieldId.ID:
+                    case (int)DefinedColumn.Id:
                         return "rid";
-                    case (int)SheetBuiltinFieldId.Index:
+                    case (int)DefinedColumn.Index:
                         return "index";
-                    case (int)SheetBuiltinFieldId.Row:
+                    case (int)DefinedColumn.RIndex:
                         return "row";
-                    case (int)SheetBuiltinFieldId.Col:
+                    case (int)DefinedColumn.CIndex:
                         return "col";
-                    case (int)SheetBuiltinFieldId.FillUser:
+                    case (int)DefinedColumn.FillUid:
                         return "userName";
-                    case (int)SheetBuiltinFieldId.FillDate:
+                    case (int)DefinedColumn.FiilDate:
                         return "fillDate";
-                    case (int)SheetBuiltinFieldId.FillDept:
+                    case (int)DefinedColumn.FillOid:
                         return "dept_name";
-                    case (int)SheetBuiltinFieldId.LastModUser:
+                    case (int)DefinedColumn.ModUid:
                         return "lastModUser";
-                    case (int)SheetBuiltinFieldId.LastModDate:
+                    case (int)DefinedColumn.ModDate:
                         return "lastModDate";
-                    case (int)SheetBuiltinFieldId.Tag:
+                    case (int)DefinedColumn.Tag:
                         return "tag";
-                    case (int)SheetBuiltinFieldId.Lock:
+                    case (int)DefinedColumn.Lock:
                         return "lockState";
-                    case (int)SheetBuiltinFieldId.Status:
+                    case (int)DefinedColumn.State:
                         return "reportStatus";
-                    case (int)SheetBuiltinFieldId.Process:
+                    case (int)DefinedColumn.Workflow:
                         return "inWorkflow";
-                    case (int)SheetBuiltinFieldId.ProcessStauts:
+                    case (int)DefinedColumn.StringTag:
                         return "workflowStatus";
                     default:
                         // Fields that are not built in are named after their column id. For

@@ -202,7 +202,7 @@ namespace Renvevio.Repository
             // diffing.
             var addList = roles.Where(s => !currentPermission.Select(e => e.RoleId).Contains(s)).ToList();
 
-            await EntityQuery<StrategyPermissionEntity>().Where(e => e.StrategyId == id && removeList.Contains(e.RoleId)).ForEachAsync(e => Delete(e));
+            await EntityQuery<StrategyPermissionEntity>().Where(e => e.StrategyId == id && removeList.Contains(e.RoleId)).ForEachAsync(e => Remove(e));
 
             foreach (var group in list)
             {
@@ -222,7 +222,7 @@ namespace Renvevio.Repository
                         // Rows whose PermissionId no longer appears in the group are deleted. New
                         // PermissionIds are added.
                         var removeItems = currentPermission.Where(e => !group.Items.Select(f => f.PermissionId).Contains(e.PermissionId)).ToList();
-                        Delete(removeItems.ToArray());
+                        RemoveRange(removeItems.ToArray());
 
                         var addItems = group.Items.Where(e => !currentPermission.Select(f => f.PermissionId).Contains(e.PermissionId)).ToList();
                         Add(addItems.ToArray());

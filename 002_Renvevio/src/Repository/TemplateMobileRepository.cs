@@ -38,7 +38,7 @@ namespace Renvevio.Repository
             // Loads every sheet owned by this template with a trimmed projection. Only Id and Type
             // are used later: the Ids scope the style and layout queries, and the Master sheet
             // owns the history view.
-            var dataSheets = await GetTemplateSheetAndFields<DataSheetEntity, DataSheetEntity, DataFieldEntity>(
+            var dataSheets = await GetTemplateSheetAndFields(
                 e => e.Owner == entity.Id,
                 e => new DataSheetEntity()
                 {

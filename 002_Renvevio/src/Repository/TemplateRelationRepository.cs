@@ -819,7 +819,7 @@ namespace Renvevio.Repository
                 }
 
                 // 用于连接明细数据的连接键
-                var joinFields = fromMaster.Children.Where(e => e.NormalizedId == VirtualField.RecordId || e.NormalizedId == VirtualField.PersonName || e.NormalizedId == VirtualField.FillDate).ToList();
+                var joinFields = fromMaster.Children.Where(e => e.NormalizedId == (int)DefinedColumn.Id || e.NormalizedId == (int)DefinedColumn.FillUid || e.NormalizedId == (int)DefinedColumn.FiilDate).ToList();
                 var majorQuery = sqlBuilder.SelectMasterRows(fromMaster, joinFields);
 
                 var dataRow2 = table.Rows[0];
@@ -1098,11 +1098,11 @@ namespace Renvevio.Repository
                 }
                 else
                 {
-                    var dest = fromMaster?.Children?.FirstOrDefault(e => e.Id == mapping.DestField);
-                    if (dest != null)
+                    var destField = fromMaster?.Children?.FirstOrDefault(e => e.Id == mapping.DestField);
+                    if (destField != null)
                     {
                         columns.Add(from.Column);
-                        tableMapping.ColumnMappings.Add(from.Column, dest.Id.ToString());
+                        tableMapping.ColumnMappings.Add(from.Column, destField.Id.ToString());
                     }
                 }
             }
@@ -1302,7 +1302,7 @@ namespace Renvevio.Repository
             }
 
             // 第二步：参照条件得到目标数据的结果表
-            var fillable = fromMaster.Children.Where(e=>e.NormalizedId == VirtualField.RecordId || e.NormalizedId == VirtualField.PersonName || e.NormalizedId == VirtualField.FillDate).ToList();
+            var fillable = fromMaster.Children.Where(e=>e.NormalizedId == (int)DefinedColumn.Id || e.NormalizedId == (int)DefinedColumn.FillUid || e.NormalizedId == (int)DefinedColumn.FiilDate).ToList();
             var cmdWithCondition = sqlBuilder.SelectMasterRows(fromMaster, fillable);
             var row = table.Rows[0];
             var predicates = new List<PredicateParam>();
@@ -1677,20 +1677,20 @@ namespace Renvevio.Repository
                 // 若数据元ID属于虚拟字段以标签为主
                 return expression.NormalizedId switch
                 {
-                    VirtualField.RecordId => "rid",
-                    VirtualField.Index => "index",
-                    VirtualField.RowStart => "row",
-                    VirtualField.ColStart => "col",
-                    VirtualField.PersonName => "userName",
-                    VirtualField.PersonDept => "dept_name",
-                    VirtualField.FillDate => "fillDate",
-                    VirtualField.LastModifierId => "lastModUser",
-                    VirtualField.LastModifyDate => "lastModDate",
-                    VirtualField.Tag => "tag",
-                    VirtualField.LockState => "lockState",
-                    VirtualField.ReportStatus => "reportStatus",
-                    VirtualField.InWorkflow => "inWorkflow",
-                    VirtualField.WorkflowReportStatus => "workflowStatus",
+                    (int)DefinedColumn.Id => "rid",
+                    (int)DefinedColumn.Index => "index",
+                    (int)DefinedColumn.RIndex => "row",
+                    (int)DefinedColumn.CIndex => "col",
+                    (int)DefinedColumn.FillUid => "userName",
+                    (int)DefinedColumn.FillOid => "dept_name",
+                    (int)DefinedColumn.FiilDate => "fillDate",
+                    (int)DefinedColumn.ModUid => "lastModUser",
+                    (int)DefinedColumn.ModDate => "lastModDate",
+                    (int)DefinedColumn.Tag => "tag",
+                    (int)DefinedColumn.Lock => "lockState",
+                    (int)DefinedColumn.State => "reportStatus",
+                    (int)DefinedColumn.Workflow => "inWorkflow",
+                    (int)DefinedColumn.StringTag => "workflowStatus",
                     _ => $"f_{expression.ColumnId}"     // 其他类型以f_<dataelementId>为名称返回
                 };
             }

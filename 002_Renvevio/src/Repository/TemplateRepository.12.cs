@@ -26,7 +26,7 @@ namespace Renvevio.Repository
         {
             PagingResult<DataSheetEntity> result = new PagingResult<DataSheetEntity>
             {
-                Results = new List<DataSheetEntity>()
+                Result = new List<DataSheetEntity>()
             };
 
             IQueryable<DataSheetEntity> query = DbContext.DataSheetEntity.Where(c => c.IsDeleted == false);
@@ -37,7 +37,7 @@ namespace Renvevio.Repository
             }
 
             // Counted before Skip/Take so the total covers every page.
-            result.Counts = await query.CountAsync();
+            result.Total = await query.CountAsync();
 
             // Ordering before Skip keeps pages stable; e.g. Skip 20, PageSize 10 returns sheets 21
             // to 30.
@@ -52,7 +52,7 @@ namespace Renvevio.Repository
                     .OrderBy(c => c.OrderNo)
                     .ToListAsync();
                 item.DataFields.AddRange(fields);
-                result.Results.Add(item);
+                result.Result.Add(item);
             }
 
             return result;

@@ -197,7 +197,7 @@ namespace Renvevio.Repository
                     // Children.
                     AddReservedFields(sheets);
 
-                    var masterTables = sheets.Where(e => e.Type == SheetType.MASTER).Select(e => e.Id);
+                    var masterTables = sheets.Where(e => e.Type == (int)DataSheetType.Master).Select(e => e.Id);
                     // Master fields are read with query filters ignored, so their Hide and Query
                     // settings come from every stored row.
                     var fieldsInMastertTable = await EntityQuery<DataFieldEntity>(false)
@@ -216,7 +216,7 @@ namespace Renvevio.Repository
 
                     // Only fields with these NormalizedId values are refined.
                     int[] index = { 1, 5, 6, 7, 8, 10 };
-                    foreach (var entity in sheets.Where(e => e.Type == SheetType.MASTER))
+                    foreach (var entity in sheets.Where(e => e.Type == (int)DataSheetType.Master))
                     {
                         // ToDictionary throws if one sheet has two fields with the same
                         // NormalizedId.

@@ -127,7 +127,7 @@ namespace Renvevio.Repository
                     int sheetId = sheetIdMapping[sheet.Id];
                     var normalizedName = nameGenerator.GenerateNormalizedTableName(sheet.Type, sheetId);
                     var name = sheet.Name + templatePrefix;
-                    var oldValue = helper.DelimitIdentifier(sheet.Name), newValue = helper.DelimitIdentifier(name);
+                    string oldValue = helper.DelimitIdentifier(sheet.Name), newValue = helper.DelimitIdentifier(name);
                     // Only scope-1 query formulas get the delimited table name replaced. Scope-1
                     // formulas are rewritten once for every sheet, so a name produced by one
                     // replacement could be matched again by a later sheet's old name.

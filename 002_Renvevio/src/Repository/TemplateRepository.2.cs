@@ -331,13 +331,11 @@ namespace Renvevio.Repository
                     t.State,
                     t.MobileState,
                     t.Compressable,
-                    Owner = new { Email = (t.Owner != null ? t.Owner.Email : string.Empty) },
+                    t.Owner,
                     t.Seq,
-                    t.Compose,
                     t.LastModDate,
                     t.CreateDate,
-                    t.Children,
-                    t.Parent
+                    t.Children
                 })
                 .AsNoTracking()
                 .FirstOrDefaultAsync().ConfigureAwait(false);
@@ -351,10 +349,8 @@ namespace Renvevio.Repository
                 MobileState = result.MobileState,
                 Compressable = result.Compressable,
                 Seq = result.Seq,
-                Owner = new UserEntity { Email = result.Owner.Email },
+                Owner = result.Owner,
                 Children = result.Children,
-                Compose = result.Compose,
-                Parents = result.Parent.Select(col => col.SheetId).Distinct().ToList(),
                 LastModDate = result.LastModDate,
                 CreateDate = result.CreateDate
             });

@@ -256,5 +256,15 @@ namespace Renvevio.Repository
             RemoveRange(queryable.Select(e => new TemplatePermissionEntity { Id = e.Id }));
             await Task.CompletedTask;
         }
+
+        /// <summary>
+        /// The first column of the first row of a query the repository wrote (no input values), as
+        /// a whole number.
+        /// </summary>
+        private async Task<int> ExecuteScalarAsync(string sql)
+        {
+            var value = await CurrentContext.Database.GetDbConnection().ExecuteScalarAsync<object>(sql, transaction: CurrentContext.Database.CurrentTransaction?.GetDbTransaction());
+            return value == null || value is DBNull ? 0 : Convert.ToInt32(value);
+        }
     }
 }

@@ -375,7 +375,7 @@ namespace Renvevio.Repository
                     Name = d.Name,
                     Class = ((DataSheetType)d.Type).ToString(),
                 }).ToListAsync(),
-                Count = await ds.CountAsync()
+                Total = await ds.CountAsync()
             };
 
             // Owner ids from all filtered sheets, not only the current page, are joined to resolve
@@ -411,7 +411,7 @@ namespace Renvevio.Repository
                 var result = new PagingResult<StoredProcedureEntity>();
                 result.Result = await dao.GetProcedureList(request.Name, request.Database, request.Skip, request.Take);
                 // If the count query returns no rows, the count is 0.
-                result.Count = (await dao.GetProcedureCounts(request.Name, request.Database)).FirstOrDefault();
+                result.Total = (await dao.GetProcedureCounts(request.Name, request.Database)).FirstOrDefault();
                 return result;
             }
             catch (Exception e)

@@ -314,7 +314,7 @@ namespace Renvevio.Repository
             // with it. Only target types ranked above Master count.
             var entity = await CurrentContext.Set<QueryFormulaEntity>().AsQueryable()
                 .Where(e => e.Owner != template.Id)
-                .Where(e => e.TemplateId == template.Id && e.TemplateType > priority)
+                .Where(e => e.Owner == template.Id && e.TemplateType > priority)
                 .Select(e => new QueryFormulaEntity { Id = e.Id, Name = e.Name })
                 .AsNoTracking().FirstOrDefaultAsync();
 
@@ -337,7 +337,7 @@ namespace Renvevio.Repository
             var priority = WriteFormulaType.Master.ToEntityPriority();
             var entity = await CurrentContext.Set<WriteFormulaEntity>().AsQueryable()
                 .Where(e => e.Owner != template.Id)
-                .Where(e => e.TemplateId == template.Id && e.TemplateType > priority)
+                .Where(e => e.Owner == template.Id && e.TemplateType > priority)
                 .Select(e => new WriteFormulaEntity { Id = e.Id, Name = e.Name })
                 .AsNoTracking().FirstOrDefaultAsync();
 

@@ -15,7 +15,7 @@ namespace Renvevio.Repository
         public async Task UpdateTemplateDataSheets(IList<DataSheetEntity> dataSheets)
         {
             // Registerchecker sheets are never removed here, even when marked Deleted.
-            var deleteSheets = dataSheets.Where(e => e.RowState == RowState.Deleted && e.Id != 0 && e.Type != DataSheetType.Registerchecker);
+            var deleteSheets = dataSheets.Where(e => e.RowState == RowState.Deleted && e.Id != 0 && e.Type != (int)DataSheetType.Registerchecker);
             RemoveRange(deleteSheets);
 
             var updateSheets = dataSheets.Where(e => e.RowState == RowState.Modified && e.Id != 0);
@@ -28,7 +28,7 @@ namespace Renvevio.Repository
                 var dataFields = sheet.Children;
                 // Field order restarts per sheet: Registerchecker sheets start at 20, others at 5,
                 // so three live fields get 20,21,22 or 5,6,7. Deleted fields take no number.
-                int seq = sheet.Type == DataSheetType.Registerchecker ? 20 : 5;
+                int seq = sheet.Type == (int)DataSheetType.Registerchecker ? 20 : 5;
                 // Numbering runs before the update passes so renumbered fields carry the new Seq
                 // when marked modified.
                 foreach (var field in dataFields.Where(e => e.RowState != RowState.Deleted))

@@ -228,26 +228,26 @@ namespace Renvevio.Repository
                 updateView.Type = DataSheetType.DataView;
                 // New columns may hold negative temporary ids, while new sources and relations are
                 // recognised only by id 0.
-                var addColumns = updateView.Columns.Where(e => e.Id <= 0).ToList();
-                if (addColumns.Any())
+                var addViewColumns = updateView.Columns.Where(e => e.Id <= 0).ToList();
+                if (addViewColumns.Any())
                 {
-                    foreach (var vnc in addColumns)
+                    foreach (var vnc in addViewColumns)
                     {
                         int id = fieldGenerator.Next();
                         vnc.Id = id;
                         vnc.Owner = viewId;
                     }
-                    await AddRangeAsync(addColumns);
+                    await AddRangeAsync(addViewColumns);
                 }
-                var addSources = updateView.Sources.Where(e => e.Id == 0).ToList();
-                if (addSources.Any())
+                var addViewSources = updateView.Sources.Where(e => e.Id == 0).ToList();
+                if (addViewSources.Any())
                 {
-                    addSources.All(e => {
+                    addViewSources.All(e => {
                         e.Id = viewGenerator.Next();
                         e.Owner = viewId;
                         return true;
                     });
-                    await AddRangeAsync(addSources);
+                    await AddRangeAsync(addViewSources);
                 }
                 var addRelations = updateView.Relations.Where(e => e.Id == 0).ToList();
                 if (addRelations.Any())
@@ -269,8 +269,8 @@ namespace Renvevio.Repository
                 // Only rows that already exist for this view are updated; new ones were added
                 // above and need no update.
                 updateViewColumnList.AddRange(updateView.Columns.Where(e => originViewColumns.Contains(e.Id) && e.RowState != DataRowState.Deleted));
-                var removeSourceIds = originViewSources.Except(updateView.Sources.Where(e => e.Id != 0 && e.Owner == viewId).Select(e => e.Id));
-                removeViewSourceList.AddRange(removeSourceIds);
+                var removeViewSourceIds = originViewSources.Except(updateView.Sources.Where(e => e.Id != 0 && e.Owner == viewId).Select(e => e.Id));
+                removeViewSourceList.AddRange(removeViewSourceIds);
                 updateViewSourceList.AddRange(updateView.Sources.Where(e => originViewSources.Contains(e.Id)));
                 var removeRelationIds = originViewRelations.Except(updateView.Relations.Where(e => e.Id != 0 && e.Owner == viewId).Select(e => e.Id));
                 removeViewRelationList.AddRange(removeRelationIds);

@@ -168,7 +168,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
         if (await _metaDatabase.Service.HasViewAsync(DbContextProvider, entity.Name))//Alter view
         {
             var builder = DbContextProvider.Context.GetService<IRelationalCommandBuilderFactory>().Create();
-            DbContextProvider.Context.GetService<IConcreteSqlBuilder>().BuildSafeDeleteViewCommand(DbContextProvider, new() { entity.Name }, builder);
+            DbContextProvider.Context.GetService<IConcreteSqlBuilder>().BuildSafeDeleteViewCommand(DbContextProvider, new[] { entity.Name }, builder);
             var c = builder.Build();
             _ = await CurrentContext.Database.ExecuteSqlRawAsync(c.CommandText);
         }
@@ -219,7 +219,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
         if (await _metaDatabase.Service.HasViewAsync(DbContextProvider, entity.Name))//Alter view
         {
             var builder = DbContextProvider.Context.GetService<IRelationalCommandBuilderFactory>().Create();
-            DbContextProvider.Context.GetService<IConcreteSqlBuilder>().BuildSafeDeleteViewCommand(DbContextProvider, new() { entity.Name }, builder);
+            DbContextProvider.Context.GetService<IConcreteSqlBuilder>().BuildSafeDeleteViewCommand(DbContextProvider, new[] { entity.Name }, builder);
             var c = builder.Build();
             _ = await CurrentContext.Database.ExecuteSqlRawAsync(c.CommandText);
         }

@@ -307,7 +307,7 @@ namespace Renvevio.Repository
             await Task.CompletedTask;
         }
 
-        public async Task DecompressEntityAsync(ViewEntity entity,int part)
+        public async Task DecompressEntityAsync(ViewEntity entity,int part = (int)ExpressionPart.All)
         {
             var expInfo = entity.ExpressionInfo();
             _sqlAbstractSyntaxTree.DecompressExpression(expInfo, (ExpressionPart)part);

@@ -398,7 +398,7 @@ namespace Renvevio.Repository
         /// expressions. For example, 6 restores both and 2 restores only the filters. The same mask
         /// is passed to child views.
         /// </summary>
-        public async Task DecompressEntityAsync(ViewCombineEntity entity, int part)
+        public async Task DecompressEntityAsync(ViewCombineEntity entity, int part = (int)ExpressionPart.All)
         {
             _stopwatch.Start();
             var timestart = _stopwatch.ElapsedMilliseconds;

@@ -82,20 +82,20 @@ namespace Renvevio.Repository
             {
                 return expression.NormalizedId switch
                 {
-                    ViewFieldType.DbRowId => "rid",
-                    ViewFieldType.Index => "index",
-                    ViewFieldType.Rows => "row",
-                    ViewFieldType.Cols => "col",
-                    ViewFieldType.UserName => "userName",
-                    ViewFieldType.FillDate => "fillDate",
-                    ViewFieldType.FillDeptNo => "dept_name",
-                    ViewFieldType.LastModUser => "lastModUser",
-                    ViewFieldType.LastModDate => "lastModDate",
-                    ViewFieldType.CompleteStatus => "tag",
-                    ViewFieldType.Locked => "lockState",
-                    ViewFieldType.ReportResult => "reportStatus",
-                    ViewFieldType.InProgress => "inWorkflow",
-                    ViewFieldType.FlowStatus => "workflowStatus",
+                    (int)DefinedColumn.Id => "rid",
+                    (int)DefinedColumn.Index => "index",
+                    (int)DefinedColumn.RIndex => "row",
+                    (int)DefinedColumn.CIndex => "col",
+                    (int)DefinedColumn.FillUid => "userName",
+                    (int)DefinedColumn.FiilDate => "fillDate",
+                    (int)DefinedColumn.FillOid => "dept_name",
+                    (int)DefinedColumn.ModUid => "lastModUser",
+                    (int)DefinedColumn.ModDate => "lastModDate",
+                    (int)DefinedColumn.Tag => "tag",
+                    (int)DefinedColumn.Lock => "lockState",
+                    (int)DefinedColumn.State => "reportStatus",
+                    (int)DefinedColumn.Workflow => "inWorkflow",
+                    (int)DefinedColumn.StringTag => "workflowStatus",
                     _ => "f_" + expression.ColumnId
                 };
             }
@@ -166,9 +166,9 @@ namespace Renvevio.Repository
 
                         // A column id is recorded once per column name even when several changes
                         // repeat it.
-                        if (!identifiers.Contains(temp.ColumnId))
+                        if (!identifiers.Contains(temp.FieldId))
                         {
-                            identifiers.Add(temp.ColumnId);
+                            identifiers.Add(temp.FieldId);
                         }
                     }
                 }
@@ -242,10 +242,10 @@ namespace Renvevio.Repository
 
                     // Only the single field named by the first matching change is rewritten; a
                     // change without UserFieldId maps to 0, which matches no field.
-                    if (changes.Any(e => e.UserSheetId == sheet.Id))
+                    if (changes.Any(e => e.SheetId == sheet.Id))
                     {
-                        int fieldId = changes.Where(e => e.UserSheetId == sheet.Id)
-                            .Select(e => e.UserFieldId ?? 0)
+                        int fieldId = changes.Where(e => e.SheetId == sheet.Id)
+                            .Select(e => e.FieldId)
                             .FirstOrDefault();
 
                         foreach (var field in children.Where(e => e.Id == fieldId))

@@ -97,7 +97,7 @@ namespace Renvevio.Repository
             ["blob"] = () => 1 // 沒有 Blob，但是用 image 對應
         });
 
-        public async Task<ViewEntity> GetViewAsync(Expression<Func<ViewEntity, bool>> predicate, bool related, bool tracking)
+        public async Task<ViewEntity> GetViewAsync(Expression<Func<ViewEntity, bool>> predicate, bool related = true, bool tracking = false)
         {
             // Only the first match is used when the predicate hits several rows; with tracking
             // off, the entities are detached and edits to them are not saved by the context.
@@ -121,7 +121,7 @@ namespace Renvevio.Repository
         /// <summary>
         /// Tracking defaults to off here, while GetViewAsync requires the caller to choose.
         /// </summary>
-        public async Task<ViewCombineEntity> GetCombineViewAsync(Expression<Func<ViewCombineEntity, bool>> predicate, bool related, bool tracking = false)
+        public async Task<ViewCombineEntity> GetCombineViewAsync(Expression<Func<ViewCombineEntity, bool>> predicate, bool related = true, bool tracking = false)
         {
             var entity = await (tracking ? CurrentContext.Set<ViewCombineEntity>().AsQueryable() : CurrentContext.Set<ViewCombineEntity>().AsNoTracking()).Where(predicate).FirstOrDefaultAsync();
 

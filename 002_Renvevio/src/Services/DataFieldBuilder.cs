@@ -48,7 +48,7 @@ namespace Renvevio.Services
 
             switch (type)
             {
-                case SheetType.Header:
+                case (int)DataSheetType.Master:
                     columnMapper.Add(DefinedColumn.Id, BuildField_Id);
                     columnMapper.Add(DefinedColumn.FillUid, BuildField_FillUid);
                     columnMapper.Add(DefinedColumn.FillOid, BuildField_FillOid);
@@ -62,12 +62,12 @@ namespace Renvevio.Services
                     columnMapper.Add(DefinedColumn.StringTag, BuildField_StringTag);
                     break;
 
-                case SheetType.Detail:
+                case (int)DataSheetType.Detail:
                     columnMapper.Add(DefinedColumn.Id, BuildField_Id);
                     columnMapper.Add(DefinedColumn.Index, BuildField_Index);
                     break;
 
-                case SheetType.Cross:
+                case (int)DataSheetType.Cross:
                     columnMapper.Add(DefinedColumn.Id, BuildField_Id);
                     columnMapper.Add(DefinedColumn.Index, BuildField_Index);
                     columnMapper.Add(DefinedColumn.RIndex, BuildField_RIndex);
@@ -122,27 +122,27 @@ namespace Renvevio.Services
         private void BuildField_Id(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
 
         private void BuildField_Index(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
 
         private void BuildField_RIndex(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
         private void BuildField_CIndex(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
 
@@ -152,21 +152,21 @@ namespace Renvevio.Services
         private void BuildField_FillUid(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = false;
         }
 
         private void BuildField_FillOid(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
 
         private void BuildField_FillDate(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.TimeStamp;
-            entity.BaseType = ColType.Datetime;
+            entity.BaseType = (int)DataFieldType.Datetime;
             entity.Hide = false;
         }
 
@@ -177,7 +177,7 @@ namespace Renvevio.Services
         private void BuildField_ModUid(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.DbAccess = AccessType.WD;
             entity.Hide = true;
         }
@@ -185,7 +185,7 @@ namespace Renvevio.Services
         private void BuildField_ModDate(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.TimeStamp;
-            entity.BaseType = ColType.Datetime;
+            entity.BaseType = (int)DataFieldType.Datetime;
             entity.DbAccess = AccessType.WD;
             entity.Hide = true;
         }
@@ -193,7 +193,7 @@ namespace Renvevio.Services
         private void BuildField_Workflow(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Boolean;
-            entity.BaseType = ColType.Bool;
+            entity.BaseType = (int)DataFieldType.Boolean;
             entity.DbAccess = AccessType.WD;
             entity.Hide = true;
         }
@@ -201,7 +201,7 @@ namespace Renvevio.Services
         private void BuildField_Lock(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Boolean;
-            entity.BaseType = ColType.Bool;
+            entity.BaseType = (int)DataFieldType.Boolean;
             entity.DbAccess = AccessType.WD;
             entity.Hide = true;
         }
@@ -209,7 +209,7 @@ namespace Renvevio.Services
         private void BuildField_State(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.DbAccess = AccessType.WD;
             entity.Hide = true;
         }
@@ -217,7 +217,7 @@ namespace Renvevio.Services
         private void BuildField_Tag(DataFieldEntity entity)
         {
             entity.DbType = DataBaseType.Integer4;
-            entity.BaseType = ColType.Numeric;
+            entity.BaseType = (int)DataFieldType.Numeric;
             entity.DbAccess = AccessType.WD;
             entity.Hide = true;
         }
@@ -228,7 +228,7 @@ namespace Renvevio.Services
             // characters.
             entity.FieldLength = 256;
             entity.DbType = DataBaseType.VarChar;
-            entity.BaseType = ColType.String;
+            entity.BaseType = (int)DataFieldType.Text;
             entity.DbAccess = AccessType.WD;
             entity.Hide = true;
         }

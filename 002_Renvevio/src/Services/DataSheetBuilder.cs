@@ -67,15 +67,15 @@ namespace Renvevio.Services
 
             switch (type)
             {
-                case SheetType.Header:
+                case (int)DataSheetType.Master:
                     suffixName = $"{name}_主表";
                     break;
 
-                case SheetType.Detail:
+                case (int)DataSheetType.Detail:
                     suffixName = $"{name}_明细表";
                     break;
 
-                case SheetType.Cross:
+                case (int)DataSheetType.Cross:
                     suffixName = $"{name}_交叉表";
                     break;
 

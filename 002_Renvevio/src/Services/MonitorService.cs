@@ -53,7 +53,7 @@ namespace Renvevio.Services
                 .Take(request.PageSize)
                 .ToListAsync();
 
-            return new PagingResult<IdentityUserTokenEntity>(total, items);
+            return new PagingResult<IdentityUserTokenEntity>(request, total, items);
 
 
         }

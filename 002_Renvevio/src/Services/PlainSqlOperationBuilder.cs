@@ -119,7 +119,7 @@ namespace Renvevio.Services
                             Name = field.Column,
                             Table = sheet.TableName,
                             ClrType = typeof(Int32),
-                            IsNullable = !field.PrimaryKey && field.NormalizedId != (int)DataFieldId.RID
+                            IsNullable = !field.PrimaryKey && field.NormalizedId != (int)DefinedColumn.Id
                         });
                         break;
                     case (int)DataFieldType.Boolean:
@@ -173,7 +173,7 @@ namespace Renvevio.Services
             
             // The Rid index is unique only on Information sheets, so those sheets hold at most one
             // row per Rid. On other sheets the same Rid may repeat.
-            var ridIndex = fields.FirstOrDefault(e => e.NormalizedId == (int)DataFieldId.RID);
+            var ridIndex = fields.FirstOrDefault(e => e.NormalizedId == (int)DefinedColumn.Id);
             if (ridIndex != null)
             {
                 operations.Add(new CreateIndexOperation

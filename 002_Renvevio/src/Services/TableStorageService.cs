@@ -13,6 +13,7 @@ namespace Renvevio.Services
     using Microsoft.EntityFrameworkCore.Query;
     using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
     using Microsoft.EntityFrameworkCore.Storage;
+    using Microsoft.EntityFrameworkCore.Internal;
     using Microsoft.EntityFrameworkCore.Update;
     using Microsoft.Extensions.Logging;
     using Newtonsoft.Json.Linq;
@@ -106,7 +107,7 @@ namespace Renvevio.Services
                 var commands = BatchCommands(factory, parameterNameGenerator, template,
                     (sheet, rowState) => SelectRowFromTable(dataSet, sheet, rowState), state);
 
-                await conn.OpenAsync();
+                await conn.OpenAsync(default);
                 transaction = await conn.BeginTransactionAsync();
                 affectRows = await batchExecutor.ExecuteAsync(commands, conn);
 
@@ -230,7 +231,7 @@ namespace Renvevio.Services
 
             var count = 0;
             var connection = _provider.Context.GetService<IRelationalConnection>();
-            await connection.OpenAsync();
+            await connection.OpenAsync(default);
             var transaction = await connection.BeginTransactionAsync();
 
             try
@@ -1276,6 +1277,52 @@ namespace Renvevio.Services
             };
         }
 
+        /// <summary>
+        /// The modification commands of the rows selectSource gives for each sheet and state, in
+        /// batches. Saving a modified record also deletes and adds rows; deletes run first and
+        /// take the detail sheets before the master, the other states the master first.
+        /// </summary>
+        private IEnumerable<ModificationCommandBatch> BatchCommands(IModificationCommandBatchFactory factory,
+            IParameterNameGenerator parameterNameGenerator, IEnumerable<DataSheetEntity> sheets,
+            Func<DataSheetEntity, DataRowState, IEnumerable<DataRow>> selectSource, DataRowState state)
+        {
+            var commands = new List<ModificationCommand>();
+            var states = state == DataRowState.Modified
+                ? new[] { DataRowState.Deleted, DataRowState.Modified, DataRowState.Added }
+                : new[] { state };
+            foreach (var rowState in states)
+            {
+                var ordered = rowState == DataRowState.Deleted
+                    ? sheets.Where(e => e.Type != (int)DataSheetType.Master).Concat(sheets.Where(e => e.Type == (int)DataSheetType.Master))
+                    : sheets.Where(e => e.Type == (int)DataSheetType.Master).Concat(sheets.Where(e => e.Type != (int)DataSheetType.Master));
+                foreach (var sheet in ordered)
+                {
+                    var rows = selectSource(sheet, rowState)?.ToList();
+                    if (rows != null && rows.Any())
+                    {
+                        CreateModificationCommand(sheet, rows, rowState, parameterNameGenerator.GenerateNext, commands);
+                    }
+                }
+            }
+
+            var batches = new List<ModificationCommandBatch>();
+            var batch = factory.Create();
+            foreach (var command in commands)
+            {
+                if (!batch.AddCommand(command))
+                {
+                    batches.Add(batch);
+                    batch = factory.Create();
+                    batch.AddCommand(command);
+                }
+            }
+            if (batch.ModificationCommands.Count > 0)
+            {
+                batches.Add(batch);
+            }
+            return batches;
+        }
+
         private void CreateModificationCommand(DataSheetEntity sheet, IEnumerable<DataRow> data,
             DataRowState state, Func<string> generateParameterName, IList<ModificationCommand> commands)
         {
@@ -1682,7 +1729,7 @@ namespace Renvevio.Services
                 var commands = BatchCommands(factory, parameterNameGenerator, dataSheets,
                     (sheet, state) => report[sheet].Select(e => e.DataRow), DataRowState.Added);
 
-                await conn.OpenAsync();
+                await conn.OpenAsync(default);
                 transaction = await conn.BeginTransactionAsync();
                 await batchExecutor.ExecuteAsync(commands, conn);
                 transaction.Commit();
@@ -1711,7 +1758,7 @@ namespace Renvevio.Services
             {
                 var schema = _provider.Context.GetService<IInformationSchema>();
                 var bulkCopy = _provider.Context.GetService<ISqlBulkCopy>();
-                await conn.OpenAsync();
+                await conn.OpenAsync(default);
                 transaction = await conn.BeginTransactionAsync();
                 bulkScope = bulkCopy.BeginBulkScope();
                 foreach (var source in sources)

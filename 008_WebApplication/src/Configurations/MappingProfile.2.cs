@@ -4,6 +4,7 @@ using AutoMapper;
 using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Resources;
+using WebApplication.Extensions;
 
 namespace WebApplication.Configurations
 {
@@ -161,7 +162,7 @@ namespace WebApplication.Configurations
             // 0, and any non-ascending order is saved back as -1.
             CreateMap<DataSpecComboEntity, DataSpecComboResource>()
                 .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSpecComboType.View))
-                .ForMember(d => d.SortOrder, opt => opt.MapFrom(s => s.SortOrder == (int)SortOrderType.Ascending));
+                .ForMember(d => d.SortOrder, opt => opt.MapFrom(s => s.SortOrder == (int)SortOrder.Ascending));
             CreateMap<DataSpecComboNodeEntity, DataSpecComboNodeResource>();
 
             #endregion
@@ -216,7 +217,7 @@ namespace WebApplication.Configurations
             // other than View or Ascending reads as false and is written back as 0 or -1.
             CreateMap<DataSpecCheckEntity, DataSpecCheckResource>()
                 .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSpecComboType.View))
-                .ForMember(d => d.SortOrder, opt => opt.MapFrom(s => s.SortOrder == (int)SortOrderType.Ascending));
+                .ForMember(d => d.SortOrder, opt => opt.MapFrom(s => s.SortOrder == (int)SortOrder.Ascending));
             CreateMap<DataSpecCheckNodeEntity, DataSpecCheckNodeResource>();
             CreateMap<DataSpecCheckEntity, ShortDataSpecCheckResource>()
                 .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSpecComboType.View));
@@ -1202,6 +1203,7 @@ namespace WebApplication.Configurations
 
             CreateMap<TemplateLabelResource, TemplateLabelEntity>();
             CreateMap<EmailResource, EmailEntity>();
+            CreateMap<EmailEntity, EmailResource>().ForMember(d => d.Password, opt => opt.Ignore());
             // Filter, Subject and Body are each rebuilt from their Raw counterpart. Address and
             // Copy keep only the ids taken from the incoming lists.
             CreateMap<TemplateEmailResource, TemplateEmailEntity>()

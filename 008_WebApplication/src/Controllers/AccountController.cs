@@ -9,6 +9,7 @@ using IdentityModel.Client;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Identity;
 using Renvevio.Exceptions;
 using Renvevio.Interfaces;
 using Microsoft.AspNetCore.Mvc;
@@ -92,7 +93,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync(expr, n => new UserEntity { Id = n.Id, Name = n.Name, LoginName = n.LoginName, Password = n.Password, State = n.State, AccessFailedCount = n.AccessFailedCount, PasswordLastChanged = n.PasswordLastChanged }, false);
             if (entity == null)
             {
-                throw new KnownException(_localizer.GetString(LoggingEvents.LoginOrPasswordIncorrect, 2011), method);
+                throw new KnownException(_localizer.GetString(LoggingEvents.AccountPasswordError, 2011), method);
             }
 
             // Check If Account is Enabled
@@ -102,10 +103,10 @@ namespace WebApplication.Controllers
             }
 
             // Verifies Consumer's Password 
-             var passwordResult = passwordValidator.IsMatched(login.Password, entity.Password);
+             var passwordResult = passwordHasher.Verify(login.Password, entity.Password, entity.LoginName);
              if (PasswordVerificationResult.Failed == passwordResult)
              {
-                 throw new KnownException(_localizer.GetString(LoggingEvents.LoginOrPasswordIncorrect, entity.AccessFailedCount), method);
+                 throw new KnownException(_localizer.GetString(LoggingEvents.AccountPasswordError, entity.AccessFailedCount), method);
              }
 
             if (!await EnsurePermissionPassed(entity, login))
@@ -486,7 +487,7 @@ namespace WebApplication.Controllers
                 else
                 {
                     //比较创建项目时带的账号密码
-                    return Ok(new DataResult(_localizer.GetString(LoggingEvents.LoginOrPasswordIncorrect)));
+                    return Ok(new DataResult(_localizer.GetString(LoggingEvents.AccountPasswordError)));
                 }
             }
             else
@@ -524,7 +525,7 @@ namespace WebApplication.Controllers
             }
 
             // Verifies Consumer's Password 
-            var result = passwordHasher.Verify(login.Password, entity.Password);
+            var result = passwordHasher.Verify(login.Password, entity.Password, entity.LoginName);
             if (PasswordVerificationResult.Failed == result)
             {
                 return Ok(new DataResult(_localizer.GetString(LoggingEvents.UserDoesNotExist)));

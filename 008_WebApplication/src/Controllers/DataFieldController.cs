@@ -418,7 +418,7 @@ namespace WebApplication.Controllers
             // type returns false, which sends the caller down the clearing path.
             switch ((DataSpecification)entity.SpecType)
             {
-                case DataSpecification.Combobox:
+                case DataSpecification.DropDown:
                     // For combobox and check, only a SQL source counts; with masterSupportAst the
                     // source must also have a stored AST query.
                     if (masterSupportAst)
@@ -434,7 +434,7 @@ namespace WebApplication.Controllers
                     else
                         result = true;
                     break;
-                case DataSpecification.List:
+                case DataSpecification.TableList:
                     if (masterSupportAst)
                         result = await _repository.CheckConflictAsync<DataSpecListEntity>(e => e.Id == entity.SpecId && e.AstQuery != null);
                     else

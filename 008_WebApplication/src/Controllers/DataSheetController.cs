@@ -242,7 +242,7 @@ namespace WebApplication.Controllers
                 return Ok(Array.Empty<ApiCallParameterResource>());
             }
             // Parameters in the request body are excluded, so only the other locations are listed.
-            const int body = (int)ParameterLocation.Body;
+            const ParamLocationType body = ParamLocationType.Content;
             var busiMetas = await _repository.GetEntityListAsync<ApiCallParameterEntity>(e => e.Owner == api.Id && e.Location != body);
 
             return Ok(_mapper.Map<IList<ApiCallParameterResource>>(busiMetas));

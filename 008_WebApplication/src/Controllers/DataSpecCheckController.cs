@@ -56,7 +56,7 @@ namespace WebApplication.Controllers
 
             // The type is forced here so the listing only ever returns check specs, whatever the
             // caller sent.
-            request.Type = (int)DataSpecification.CheckSpec;
+            request.Type = (int)DataSpecification.Check;
             var dataSpecCheckes = await _repository.GetDataSpecCheckList(request);
 
             var displayDataSpecChecks = _mapper.Map<IList<ShortDataSpecCheckResource>>(dataSpecCheckes);
@@ -82,7 +82,7 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<DataSpecCheckEntity>(resource);
             // Type, creator and creation date are set on the server and override anything mapped
             // from the request body.
-            entity.Type = (int)DataSpecification.CheckSpec;
+            entity.Type = (int)DataSpecification.Check;
             entity.CreateUser = ((UserPrincipal)HttpContext.User).Profile.Id;
             entity.CreateDate = DateTime.Now;
 
@@ -148,7 +148,7 @@ namespace WebApplication.Controllers
 
             // Deletion is refused with 409 if any id is still referenced; the message names the
             // first reference found.
-            var reference = await _repository.CheckDataSpecReferenceAsync(list, DataSpecification.CheckSpec);
+            var reference = await _repository.CheckDataSpecReferenceAsync(list, DataSpecification.Check);
             if (reference != null)
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DataSpecReferenced, reference.SpecName, reference.Name, reference.TableName, reference.FiledName));
 
@@ -218,7 +218,7 @@ namespace WebApplication.Controllers
 
             var user = ((UserPrincipal)HttpContext.User).Profile;
 
-            var reference = await _repository.CheckDataSpecReferenceAsync(new List<int>() { id }, DataSpecification.CheckSpec);
+            var reference = await _repository.CheckDataSpecReferenceAsync(new List<int>() { id }, DataSpecification.Check);
             if (reference != null)
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DataSpecReferenced, reference.SpecName, reference.Name, reference.TableName, reference.FiledName));
 
@@ -254,7 +254,7 @@ namespace WebApplication.Controllers
             // The id from the route wins over any id in the body, so the conflict check and update
             // target the addressed rule.
             entity.Id = id;
-            entity.Type = (int)DataSpecification.CheckSpec;
+            entity.Type = (int)DataSpecification.Check;
 
             // check conflict
             Expression<Func<DataSpecCheckEntity, bool>> expresssion = e => e.Id != entity.Id && e.Name == entity.Name;

@@ -55,7 +55,7 @@ namespace WebApplication.Controllers {
             }
             // The type is forced to combo whatever the client sent, so this list can never return
             // other kinds of spec.
-            request.Type = (int) DataSpecification.Combo;
+            request.Type = (int) DataSpecification.DropDown;
 
             var pageList = await _repository.GetDataSpecComboList(request);
 
@@ -79,7 +79,7 @@ namespace WebApplication.Controllers {
             var principal = ((UserPrincipal) HttpContext.User).Profile;
             var entity = _mapper.Map<DataSpecComboEntity> (resource);
             // Type and creator are set on the server, so values posted for them are overwritten.
-            entity.Type = (int) DataSpecification.Combo;
+            entity.Type = (int) DataSpecification.DropDown;
             entity.CreateUser = principal.Id;
             entity.CreateDate = DateTime.Now;
 
@@ -140,7 +140,7 @@ namespace WebApplication.Controllers {
 
             // Deletion is refused while any listed spec is still referenced, and the message names
             // the first reference found.
-            var specRef = await _repository.CheckDataSpecReferenceAsync (list, DataSpecification.Combo);
+            var specRef = await _repository.CheckDataSpecReferenceAsync (list, DataSpecification.DropDown);
             if (specRef != null)
                 return Conflict (_stringLocalizer.GetString (LoggingEvents.DataSpecReferenced, specRef.SpecName, specRef.Name, specRef.TableName, specRef.FiledName));
 
@@ -208,7 +208,7 @@ namespace WebApplication.Controllers {
             }
             var principal = ((UserPrincipal) HttpContext.User).Profile;
 
-            var specRef = await _repository.CheckDataSpecReferenceAsync (new List<int> { id }, DataSpecification.Combo);
+            var specRef = await _repository.CheckDataSpecReferenceAsync (new List<int> { id }, DataSpecification.DropDown);
             if (specRef != null)
                 return Conflict (_stringLocalizer.GetString (LoggingEvents.DataSpecReferenced, specRef.SpecName, specRef.Name, specRef.TableName, specRef.FiledName));
 
@@ -244,7 +244,7 @@ namespace WebApplication.Controllers {
             var entity = _mapper.Map<DataSpecComboEntity> (resource);
             // The id always comes from the route, and any id in the body is ignored.
             entity.Id = id;
-            entity.Type = (int) DataSpecification.Combo;
+            entity.Type = (int) DataSpecification.DropDown;
 
             // conflict
             if (await _repository.CheckConflictAsync<DataSpecComboEntity> (e => e.Id != entity.Id && e.Name == entity.Name)) {

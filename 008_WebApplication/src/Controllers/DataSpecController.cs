@@ -71,7 +71,7 @@ namespace WebApplication.Controllers {
             }
             // CheckConflictAsync is used here as an exists test, and only List-type specs with
             // this id pass.
-            if (!await _repository.CheckConflictAsync<DataSpecSummaryEntity> (e => e.Id == id && e.Type == (int) DataSpecification.List)) {
+            if (!await _repository.CheckConflictAsync<DataSpecSummaryEntity> (e => e.Id == id && e.Type == (int) DataSpecification.TableList)) {
                 return NotFound (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.DataSpec));
             }
             var entities = await _repository.GetFieldSpecOutput (id);

@@ -62,7 +62,7 @@ namespace WebApplication.Controllers
             }
             // Type is forced to the list kind regardless of client input, so this endpoint only
             // pages list specifications.
-            request.Type = (int)DataSpecification.MatrixList;
+            request.Type = (int)DataSpecification.TableList;
             var entities = await _repository.GetListEntityPageListAsync(request);
             var resources = _mapper.Map<IList<ShortDataSpecListResource>>(entities);
             Response.Headers.AddXPagination(entities);
@@ -82,7 +82,7 @@ namespace WebApplication.Controllers
             }
             var userProfile = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<DataSpecListEntity>(resource);
-            entity.Type = (int)DataSpecification.MatrixList;
+            entity.Type = (int)DataSpecification.TableList;
             entity.CreateUser = userProfile.Id;
             entity.CreateDate = DateTime.Now;
             // The lambda captures entity, so Id and Name are read when the repository evaluates
@@ -139,7 +139,7 @@ namespace WebApplication.Controllers
             }
             // Deletion is refused as a whole if any id is still referenced. The first reference
             // found is reported, and no spec in the batch is removed.
-            var refer = await _repository.CheckDataSpecReferenceAsync(list, DataSpecification.MatrixList);
+            var refer = await _repository.CheckDataSpecReferenceAsync(list, DataSpecification.TableList);
             if (refer != null) { 
                 return Conflict(_localizer.GetString(LoggingEvents.DataSpecReferenced, refer.SpecName, refer.Name, refer.TableName, refer.FiledName));
             }
@@ -167,7 +167,7 @@ namespace WebApplication.Controllers
             if (entity == null) {
                 return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.DataSpec));
             }
-            var refer = await _repository.CheckDataSpecReferenceAsync(new List<int> { id }, DataSpecification.MatrixList);
+            var refer = await _repository.CheckDataSpecReferenceAsync(new List<int> { id }, DataSpecification.TableList);
             if (refer != null) {
                 return Conflict(_localizer.GetString(LoggingEvents.DataSpecReferenced, refer.SpecName, refer.Name, refer.TableName, refer.FiledName));
             }
@@ -218,7 +218,7 @@ namespace WebApplication.Controllers
             }
             var entity = _mapper.Map<DataSpecListEntity>(resource);
             entity.Id = id;
-            entity.Type = (int)DataSpecification.MatrixList;
+            entity.Type = (int)DataSpecification.TableList;
             // Id is assigned from the route above, before this check. That lets the spec keep its
             // own name without clashing with itself.
             Expression<Func<DataSpecListEntity, bool>> sql = e => e.Id != entity.Id && e.Name == entity.Name;

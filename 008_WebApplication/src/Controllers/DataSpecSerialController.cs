@@ -60,7 +60,7 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError ));
 
             // The list is always limited to serial rules, whatever type the query asked for.
-            request.Type = (int)DataSpecification.Serial;
+            request.Type = (int)DataSpecification.AutoNumbering;
             var specs = await _repository.GetDataSpecSerialList(request);
             IList<ShortDataSpecSerialResource> resources = _mapper.Map<IList<ShortDataSpecSerialResource>>(specs);
             // The paging header is read from the repository result before mapping, because the
@@ -85,7 +85,7 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError ));
 
             var entity = _mapper.Map<DataSpecSerialEntity>(resource);
-            entity.Type = (int)DataSpecification.Serial;
+            entity.Type = (int)DataSpecification.AutoNumbering;
             // The cast assumes the token filter has put a UserPrincipal into HttpContext.User; any
             // other principal type throws here.
             entity.CreateUser = ((UserPrincipal)HttpContext.User).Profile.Id;
@@ -141,7 +141,7 @@ namespace WebApplication.Controllers
 
             // If any id in the list is still referenced, the whole batch is refused with 409 and
             // nothing is deleted. Only the first reference found is reported.
-            var dataRef = await _repository.CheckDataSpecReferenceAsync(list,Renvevio.DomainModels.DataSpecification.Serial);
+            var dataRef = await _repository.CheckDataSpecReferenceAsync(list,Renvevio.DomainModels.DataSpecification.AutoNumbering);
             if (dataRef!=null )
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DataSpecReferenced, dataRef.SpecName, dataRef.Name, dataRef.TableName, dataRef.FiledName));
 
@@ -177,7 +177,7 @@ namespace WebApplication.Controllers
 
             // The reference check runs before the delete so that a rule still used by a table
             // field cannot be removed.
-            var dataRef = await _repository.CheckDataSpecReferenceAsync(new List<int>{id},Renvevio.DomainModels.DataSpecification.Serial);
+            var dataRef = await _repository.CheckDataSpecReferenceAsync(new List<int>{id},Renvevio.DomainModels.DataSpecification.AutoNumbering);
             if (dataRef!=null )
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DataSpecReferenced, dataRef.SpecName, dataRef.Name, dataRef.TableName, dataRef.FiledName));
 
@@ -271,7 +271,7 @@ namespace WebApplication.Controllers
             entity.Id = id;
             // Type is forced to Serial on every write so that a body cannot turn the rule into
             // another kind of data spec.
-            entity.Type = (int)DataSpecification.Serial;
+            entity.Type = (int)DataSpecification.AutoNumbering;
             System.Linq.Expressions.Expression<System.Func<DataSpecSerialEntity, bool>> expression = e => e.Id!=entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(expression))
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.Serial));
@@ -344,7 +344,7 @@ namespace WebApplication.Controllers
             // The state and record count are set here whatever the query string held, so a caller
             // cannot choose them. The recordId read from the query is echoed back with the
             // numbers.
-            request.State = (int)SerialSpecificState.Used;
+            request.State = (int)SerialCodeState.Used;
             request.RecordNum = 0;
             var user = ((UserPrincipal)HttpContext.User).Profile;
             var list = await _repository.GetSerialNumber(entity,request,user);

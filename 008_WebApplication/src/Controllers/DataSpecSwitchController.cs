@@ -70,7 +70,7 @@ namespace WebApplication.Controllers
 
             // The type is forced here whatever the query says, so this endpoint only ever lists
             // switch specifications.
-            request.Type = (int)DataSpecification.DataSpecSwitch;
+            request.Type = (int)DataSpecification.Switch;
             var result = await _repository.GetDataSpecSwitchListAsync(request);
             var resources = _mapper.Map<System.Collections.Generic.IList<ShortDataSpecSwitchResource>>(result);
 
@@ -98,7 +98,7 @@ namespace WebApplication.Controllers
             // Any client-supplied id is discarded. With Id set to 0, the conflict check below
             // matches any existing switch that has the same name.
             entity.Id = 0;
-            entity.Type = (int)DataSpecification.DataSpecSwitch;
+            entity.Type = (int)DataSpecification.Switch;
             entity.CreateUser = userProfile.Id;
             entity.CreateDate = System.DateTime.Now;
             // The duplicate-name check runs before anything is added, so a conflict returns 409
@@ -146,7 +146,7 @@ namespace WebApplication.Controllers
             }
             // The whole batch is checked first. The first referenced id found blocks the entire
             // request, so nothing is deleted and the conflict names that reference.
-            var result = await _repository.CheckDataSpecReferenceAsync(list, DataSpecification.DataSpecSwitch);
+            var result = await _repository.CheckDataSpecReferenceAsync(list, DataSpecification.Switch);
             if (result != null)
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DataSpecReferenced, result.SpecName, result.Name, result.TableName, result.FiledName));
@@ -203,7 +203,7 @@ namespace WebApplication.Controllers
             var userProfile = ((Models.UserPrincipal)HttpContext.User).Profile;
             // The single id is wrapped in a list to reuse the batch reference check, so single and
             // batch deletes share the same rule.
-            var result = await _repository.CheckDataSpecReferenceAsync(new System.Collections.Generic.List<int> { id }, DataSpecification.DataSpecSwitch);
+            var result = await _repository.CheckDataSpecReferenceAsync(new System.Collections.Generic.List<int> { id }, DataSpecification.Switch);
             if(result != null)
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DataSpecReferenced, result.SpecName, result.Name, result.TableName, result.FiledName));
@@ -235,7 +235,7 @@ namespace WebApplication.Controllers
             var entity = _mapper.Map<DataSpecSwitchEntity>(resource);
             // The route id overrides any id in the body, and the type is forced to switch.
             entity.Id = id;
-            entity.Type = (int)DataSpecification.DataSpecSwitch;
+            entity.Type = (int)DataSpecification.Switch;
            
          
             // Rows with this id are excluded from the check, so saving an entity under its current

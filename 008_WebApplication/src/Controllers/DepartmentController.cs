@@ -626,7 +626,7 @@ namespace WebApplication.Controllers
             if (!string.IsNullOrEmpty(import.Item2))
                 return Conflict(import.Item2);
 
-            await configuration.UpsertSettingAsync(SystemSetting.LdapAddress, request.Address);
+            await configuration.UpsertSettingAsync(SystemSetting.Ldap, request.Address);
 
             connection.SetAnnotation("loginLdap", null);
 
@@ -682,8 +682,8 @@ namespace WebApplication.Controllers
             if (!string.IsNullOrEmpty(import.Item2))
                 return Conflict(import.Item2);
 
-            await configuration.UpsertSettingAsync(SystemSetting.WorkWeChatAddress, setting);
-            await configuration.UpsertSettingAsync(SystemSetting.WorkWeChatAccessToken, tokenString);
+            await configuration.UpsertSettingAsync(SystemSetting.WorkWeXin, setting);
+            await configuration.UpsertSettingAsync(SystemSetting.WorkWeXinToken, tokenString);
 
             connection.SetAnnotation("loginWorkWeixin", null);
             connection.RemoveAnnotation("loginLdap");

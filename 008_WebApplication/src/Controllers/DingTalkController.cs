@@ -66,7 +66,7 @@ namespace WebApplication.Controllers
                 // The connection key must be set before the settings read so the repository reads
                 // this project's settings.
                 connection.Key = project.Key;
-                if (await this._repository.GetSettingAsync(SystemSetting.DingTalkAccount) is DingTalkOption setting)
+                if (await this._repository.GetSettingAsync(SystemSetting.DingTalk) is DingTalkOption setting)
                 {
                     corpId = setting.CorpId;
                 }
@@ -91,7 +91,7 @@ namespace WebApplication.Controllers
         [HttpGet("account")]
         public async Task<IActionResult> GetDingTalkAccount()
         {
-            var result = await _repository.GetSettingAsync(SystemSetting.DingTalkAccount);
+            var result = await _repository.GetSettingAsync(SystemSetting.DingTalk);
             return this.Ok(result);
         }
 
@@ -117,7 +117,7 @@ namespace WebApplication.Controllers
                     // Token and account are upserted together and committed by one save, so a
                     // failed token request stores neither.
                     await this._repository.UpsertSettingAsync(SystemSetting.DingTalkToken, token);
-                    await this._repository.UpsertSettingAsync(SystemSetting.DingTalkAccount, setting);
+                    await this._repository.UpsertSettingAsync(SystemSetting.DingTalk, setting);
                     await this._repository.SaveAsync();
                     ((IMutableAnnotatable)connection).SetAnnotation("loginDing", null);
 
@@ -144,11 +144,11 @@ namespace WebApplication.Controllers
         {
             // Runs only if at least one of the two settings exists; otherwise the request returns
             // an empty Ok and nothing is deleted.
-            if (await this._repository.CheckConflictAsync<SettingEntity>(e => e.Id == (int)SystemSetting.DingTalkAccount || e.Id == (int)SystemSetting.DingTalkToken))
+            if (await this._repository.CheckConflictAsync<SettingEntity>(e => e.Id == (int)SystemSetting.DingTalk || e.Id == (int)SystemSetting.DingTalkToken))
             {
                 // Both deletes are staged with stub entities carrying only the Id and are
                 // committed together by the save below.
-                await this._repository.DeleteEntityAsync(new SettingEntity { Id = (int)SystemSetting.DingTalkAccount });
+                await this._repository.DeleteEntityAsync(new SettingEntity { Id = (int)SystemSetting.DingTalk });
                 await this._repository.DeleteEntityAsync(new SettingEntity { Id = (int)SystemSetting.DingTalkToken });
                 var count = await this._repository.SaveAsync();
                 // The count is how many rows the save affected, so it can be one if only one of

@@ -80,7 +80,7 @@ namespace WebApplication.Controllers
 
             // Edit permission is required even to read the document; any non-zero result counts as
             // a denial.
-            var ret = await templateRepository.ValidatePermission(userId, (int)TemplatePermission.Edit, templateId, recordId);
+            var ret = await templateRepository.ValidatePermission(userId, (int)FormOperation.Modify, templateId, recordId);
             if (ret != 0)
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.File));
@@ -88,7 +88,7 @@ namespace WebApplication.Controllers
 
             // Metadata and the stored blob are checked separately, so a row whose blob file is
             // gone still yields NotFound, with the path logged.
-            var entity = await _repository.GetEntityAsync(e => e.Id == fileId);
+            var entity = await _repository.GetEntityAsync<LargeFileEntity>(e => e.Id == fileId);
             if (entity == null)
             {
                 this._logger.LogWarning($"Document metadata of id = {id} not found");
@@ -155,7 +155,7 @@ namespace WebApplication.Controllers
                     int.TryParse(id, out var fileId);
                     // The entity is read without tracking because it is used only to locate the
                     // blob to overwrite.
-                    var entity = await _repository.GetEntityAsync(e => e.Id == fileId, selector: null, tracking: false);
+                    var entity = await _repository.GetEntityAsync<LargeFileEntity>(e => e.Id == fileId, selector: null, tracking: false);
                     var entityMiss = entity == null;
                     if (entityMiss)
                     {

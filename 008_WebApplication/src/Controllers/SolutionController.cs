@@ -165,7 +165,7 @@ namespace WebApplication.Controllers
             switch (type)
             {
                 case 2:
-                    var window = await repository.GetSettingAsync(SystemSetting.WorkWeiXinSetting) as WorkWeiXinOption;
+                    var window = await repository.GetSettingAsync(SystemSetting.WorkWeXin) as WorkWeiXinOption;
                     // If the messenger is not configured for this project, the result stays empty
                     // and no state is recorded.
                     if (window == null)
@@ -180,7 +180,7 @@ namespace WebApplication.Controllers
                     result["state"] = state = Guid.NewGuid().ToString("N");
                     break;
                 case 3:
-                    var ding = await repository.GetSettingAsync(SystemSetting.DingTalkSetting) as DingTalkOption;
+                    var ding = await repository.GetSettingAsync(SystemSetting.DingTalk) as DingTalkOption;
                     if (ding == null)
                     {
                         break;

@@ -305,16 +305,16 @@ namespace WebApplication.Controllers
     [HttpGet("accountsecurity")]
     public async Task<IActionResult> GetAccountSetting([FromServices] IConfigurationRepository repository)
     {
-      var account = await repository.GetSettingAsync(SystemSetting.账户注册策略);
+      var account = await repository.GetSettingAsync(SystemSetting.AccountSecurity);
       return Ok(account ?? new AccountStrategy());
     }
 
     [HttpPut("accountsecurity")]
     public async Task<IActionResult> UpdateAccountSetting([FromBody] AccountStrategy strategy, [FromServices] ICurrentDbConnection connection,[FromServices] IConfigurationRepository repository)
     {
-      await repository.UpsertSettingAsync(SystemSetting.账户注册策略, strategy);
+      await repository.UpsertSettingAsync(SystemSetting.AccountSecurity, strategy);
 
-      var passwords = await repository.GetEntityListAsync<UserAttributeEntity>(e => e.PropertyName == "lastpassword", e => new UserAttributeEntity { Id = e.Id }, true);
+      var passwords = await repository.GetEntityListAsync<UserAttributeEntity>(e => e.Name == "lastpassword", e => new UserAttributeEntity { Id = e.Id }, true);
       repository.RemoveRange(passwords);
 
       await repository.SaveAsync();

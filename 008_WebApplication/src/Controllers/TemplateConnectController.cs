@@ -61,7 +61,7 @@ namespace WebApplication.Controllers
             var template = await _repository.GetTemplateConnectAsync(id);
             if (template.ExecAstExpression != null)
             {
-                await _repository.DecompressEntityAsync(template, EntityType.ExecAstExpression);
+                await _repository.DecompressEntityAsync(template, (int)ExpressionPart.ExecFilter);
                 await _repository.ReverseEntityAsync(template, translator);
             }
             // Step 3. return

@@ -75,7 +75,7 @@ namespace WebApplication.Controllers
                 Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == resource.From;
                 if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.FromNotExist, CoreString.TemplateEmail)); }
 
-                entity = await _repository.GetEntityAsync(e => e.Id == resource.From);
+                entity = await _repository.GetEntityAsync<TemplateEmailEntity>(e => e.Id == resource.From);
                 copy = true;
             }
             else
@@ -122,7 +122,7 @@ namespace WebApplication.Controllers
             Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
-            TemplateEmailEntity entity = await _repository.GetEntityAsync(e => e.Id == id, e => new TemplateEmailEntity { Id = e.Id, Owner = e.Owner, Name = e.Name }, true);
+            TemplateEmailEntity entity = await _repository.GetEntityAsync<TemplateEmailEntity>(e => e.Id == id, e => new TemplateEmailEntity { Id = e.Id, Owner = e.Owner, Name = e.Name }, true);
 
             //檢查企業防火牆
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
@@ -204,7 +204,7 @@ namespace WebApplication.Controllers
             Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
-            TemplateEmailEntity entity = await _repository.GetEntityAsync(e => e.Id == id, e => new TemplateEmailEntity { Id = e.Id, Owner = e.Owner, Name = e.Name }, true);
+            TemplateEmailEntity entity = await _repository.GetEntityAsync<TemplateEmailEntity>(e => e.Id == id, e => new TemplateEmailEntity { Id = e.Id, Owner = e.Owner, Name = e.Name }, true);
 
             //檢查企業防火牆
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
@@ -238,7 +238,7 @@ namespace WebApplication.Controllers
         [HttpPost("{id}/output")]
         public async Task<IActionResult> GetEmailOutput(int id, [FromQuery] EmailPagingRequest request, [FromBody] JObject data)
         {
-            TemplateEmailEntity entity = await _repository.GetEntityAsync(e => e.Id == id);
+            TemplateEmailEntity entity = await _repository.GetEntityAsync<TemplateEmailEntity>(e => e.Id == id);
             if (entity == null) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;

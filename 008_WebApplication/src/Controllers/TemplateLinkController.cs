@@ -65,7 +65,7 @@ namespace WebApplication.Controllers
 
             if (entity.ExecAstExpression != null)
             {
-                await _repository.DecompressEntityAsync(entity, TemplateHyperLinkProperties.ExecAstExpression);
+                await _repository.DecompressEntityAsync(entity, (int)ExpressionPart.ExecFilter);
                 await _repository.ReverseEntityAsync(entity, translator);
             }
 

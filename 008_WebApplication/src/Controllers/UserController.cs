@@ -358,10 +358,10 @@ namespace WebApplication.Controllers
                 var strategy = connection["account.security"] as Renvevio.Options.AccountStrategy;
                 if (strategy?.Active == true && strategy.Password.MinimumNonRepeations > 0)
                 {
-                    var historys = await _repository.GetEntityListAsync<UserAttributeEntity>(e => e.Owner == id && e.PropertyName == "lastpassword", null, false);
+                    var historys = await _repository.GetEntityListAsync<UserAttributeEntity>(e => e.UserId == id && e.Name == "lastpassword", null, false);
                     foreach (var history in historys.OrderByDescending(e => e.Id).Take(strategy.Password.MinimumNonRepeations))
                     {
-                        if (passwordHasher.VerifyHashedPassword(history.PropertyValue, newPassword))
+                        if (passwordHasher.VerifyHashedPassword(history.Value, newPassword))
                         {
                             return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidPasswordRepeation));
                         }
@@ -369,7 +369,7 @@ namespace WebApplication.Controllers
                     //clear older records
                     _repository.RemoveRange(historys.OrderByDescending(e => e.Id).Skip(strategy.Password.MinimumNonRepeations - 1).Cast<object>());
                     //add new record
-                    var historyEntity = new UserAttributeEntity { Owner = id, PropertyName = "lastpassword", PropertyValue = newHashPassword };
+                    var historyEntity = new UserAttributeEntity { UserId = id, Name = "lastpassword", Value = newHashPassword };
                     await _repository.AddUserAttribute(historyEntity);
                 }
                 entity.Password = newHashPassword;
@@ -730,7 +730,7 @@ namespace WebApplication.Controllers
             }
 
             entity.Address = input.Address.Trim().ToLower();
-            entity.Password = algorithmFactory.HashEncryptString(entity.Address, input.Password);
+            entity.Credential = algorithmFactory.HashEncryptString(entity.Address, resource.Password);
             entity.SmtpHost = string.Empty;
             entity.SmtpPort = 0;
             await _repository.UpdateUserEmail(entity);
@@ -1599,8 +1599,7 @@ namespace WebApplication.Controllers
             [FromServices]IPasswordValidator passwordValidator,
             [FromServices]IServiceProvider serviceProvider)
         {
-            if(!connection.Annotations.TryGetValue("account.register", out var value)
-                 || !(value is Renvevio.Options.AccountRegisterOptions accountRegister) || !accountRegister.Enable)
+            if(!(connection["account.register"] is Renvevio.Options.AccountRegisterOptions accountRegister) || !accountRegister.Enable)
             {
                 return NotFound();
             }
@@ -1653,7 +1652,7 @@ namespace WebApplication.Controllers
                     return this.ServerError(_stringLocalizer.GetString(LoggingEvents.SendFaildMsg, CoreString.Email, result));
                 }
             }catch(Exception e){
-                _logger.LogError(e, "Error create user and send email", connection.TenantName);
+                _logger.LogError(e, "Error create user and send email", connection.Key);
                 return this.ServerError(_stringLocalizer.GetString(LoggingEvents.OperateError, CoreString.Email));
             }
 
@@ -1717,7 +1716,7 @@ namespace WebApplication.Controllers
                 {
                     await client.ConnectAsync(from.SmtpHost, from.SmtpPort, MailKit.Security.SecureSocketOptions.Auto);
                     await client.AuthenticateAsync(from.Address, 
-                        algorithmFactory.HashDecryptString(from.Address, from.Password));
+                        algorithmFactory.HashDecryptString(from.Address, from.Credential));
                     await client.SendAsync(message);
                     await client.DisconnectAsync(true);
                 }

@@ -226,7 +226,7 @@ namespace WebApplication.Controllers
         {
             // Delete is refused while another designer holds an unexpired edit lock. ExpiredDate
             // is compared with UTC time, so lock dates must be stored in UTC.
-            var lockEntity = await credentialRepository.Get(e => e.Target == id && e.Type == CredentialType.DataView && e.ExpiredDate > DateTime.UtcNow);
+            var lockEntity = await credentialRepository.Get(e => e.Target == id && e.Type == (int)CredentialType.DataView && e.ExpiredDate > DateTime.UtcNow);
             if (lockEntity != null)
             {
                 var user = await credentialRepository.GetCredentialUser(lockEntity);

@@ -229,7 +229,7 @@ namespace WebApplication.Controllers
         {
             // Only a lock whose expiry is still in the future (UTC) blocks deletion. Expired
             // credentials are ignored.
-            var credential = await _credential.Get(e => e.Target == id && e.Type == CredentialType.DataView && e.ExpiredDate > System.DateTime.UtcNow);
+            var credential = await _credential.Get(e => e.Target == id && e.Type == (int)CredentialType.DataView && e.ExpiredDate > System.DateTime.UtcNow);
 
             if (credential != null)
             {

@@ -611,7 +611,7 @@ namespace WebApplication.Controllers
                         // row stays 1 when the result has no rows, so the date format is only
                         // applied to a column that received at least one value. The format uses
                         // hh, a 12-hour clock, unlike the HH used by the JSON output.
-                        if (row >= 2 && field.FieldType == ColumnType.Date)
+                        if (row >= 2 && field.FieldType == (int)DataFieldType.Datetime)
                         {
                             worksheet.Column(column).Style.Numberformat.Format = "yyyy/MM/dd hh:mm";
                         }

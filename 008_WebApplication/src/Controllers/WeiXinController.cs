@@ -58,7 +58,7 @@ namespace WebApplication.Controllers
             {
                 connection.Key = project.Key;
 
-                var setting = await _repository.GetSettingAsync(SystemSetting.WeiXinAccount)
+                var setting = await _repository.GetSettingAsync(SystemSetting.WeChat)
                     as WeiXinOption;
 
                 if (setting != null)
@@ -84,7 +84,7 @@ namespace WebApplication.Controllers
         [HttpGet("ticket")]
         public async Task<IActionResult> GetTicket([FromQuery] string url, [FromServices] ICryptographyAlgorithmFactory factory)
         {
-            var ticket = await _repository.GetSettingAsync(SystemSetting.WeiXinTicketId);
+            var ticket = await _repository.GetSettingAsync(SystemSetting.WeChatTicket);
             var nonce = Guid.NewGuid().ToString("N");
             var dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             var num = Convert.ToInt64((DateTime.UtcNow - dateTime).TotalSeconds);
@@ -121,7 +121,7 @@ namespace WebApplication.Controllers
         [HttpGet("account")]
         public async Task<IActionResult> GetWeiXinAccount()
         {
-            var result = await _repository.GetSettingAsync(SystemSetting.WeiXinAccount);
+            var result = await _repository.GetSettingAsync(SystemSetting.WeChat);
 
             return Ok(result);
         }
@@ -148,7 +148,7 @@ namespace WebApplication.Controllers
                     var accessToken = value as JToken;
                     var accessString = accessToken.Value<string>();
 
-                    await _repository.UpsertSettingAsync(SystemSetting.WeiXinToken, accessString);
+                    await _repository.UpsertSettingAsync(SystemSetting.WeChatToken, accessString);
 
                     var ticketJson = await api.GetTicketAsync(accessString, "jsapi");
 
@@ -157,7 +157,7 @@ namespace WebApplication.Controllers
                         var ticketToken = value as JToken;
                         var ticketString = ticketToken.Value<string>();
 
-                        await _repository.UpsertSettingAsync(SystemSetting.WeiXinTicketId, ticketString);
+                        await _repository.UpsertSettingAsync(SystemSetting.WeChatTicket, ticketString);
                     }
 
                     var templateJToken = await api.GetMessageTemplateListAsync(accessString);
@@ -182,7 +182,7 @@ namespace WebApplication.Controllers
                 }
 
                 setting.Type = 1;
-                await _repository.UpsertSettingAsync(SystemSetting.WeiXinAccount, setting);
+                await _repository.UpsertSettingAsync(SystemSetting.WeChat, setting);
 
                 await _repository.SaveAsync();
 

@@ -35,7 +35,7 @@ namespace WebApplication.Controllers {
 				// further down.
 				if (!Guid.TryParse(id, out var guid) || guid == Guid.Empty) {
 					request.Id = string.Empty;
-					if (request.TaskOption != (int)WorkflowTaskOperation.SUBMIT && request.TaskOption != (int)WorkflowTaskOperation.SUBMITFINISH) {
+					if (request.TaskOption != (int)WorkflowTaskOperation.FromSubmitToPaused && request.TaskOption != (int)WorkflowTaskOperation.FromSubmitToEndedflow) {
 						return BadRequest(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
 					}
 				}
@@ -74,7 +74,7 @@ namespace WebApplication.Controllers {
 					DefinedColumn.FUNCTIONADD, DefinedColumn.FUNCTIONUPDATE
 				};
 				//退回指定节点不会执行子表单的修改操作
-				var skipFormAction = (WorkflowTaskOperation.BACKTOLAST | WorkflowTaskOperation.BT | WorkflowTaskOperation.BACKTOFIRST | WorkflowTaskOperation.BWRC).HasFlag(operation) && activity.Type == (short)WorkflowActivityType.Transfer;
+				var skipFormAction = (WorkflowTaskOperation.FromSubmitToBackward | WorkflowTaskOperation.Backhead | WorkflowTaskOperation.FromSubmitToBackhead | WorkflowTaskOperation.Backward).HasFlag(operation) && activity.Type == (short)WorkflowActivityType.Transfer;
 				// Insert applies when a start activity has no task yet, or when the task has a
 				// template but no report (ReportId <= 0). Everything else validates as Update. The
 				// && binds before ||, so a null entity at a non-start activity reaches
@@ -92,7 +92,7 @@ namespace WebApplication.Controllers {
 					workScope.UserContextAccessor.Config(profile);
 					workScope.WorkContextProvider.Config(provider => {
 						provider.DataSheets = datasheets;
-						provider.Timing = (int)WorkFlowMethodType.OnFormAdd;
+						provider.Timing = (int)ApplyTiming.AfterCreated;
 						provider.TemplateId = entity?.TemplateId ?? activity.TemplateId;
 						provider.RecordId = entity?.ReportId ?? default;
 						provider.ActivityId = default;
@@ -112,11 +112,11 @@ namespace WebApplication.Controllers {
 						var saveResult = await _tableStorage.SaveChangesAsync(datasheets, dataSet, DataRowState.Added);
 						// A negative EventId means the insert failed. Otherwise, EventId is the
 						// new record id used by later steps.
-						if (saveResult.EventId < 0) {
-							return Conflict(saveResult.Message);
+						if (saveResult.Item1 < 0) {
+							return Conflict(saveResult.Item3);
 						}
 						else {
-							context.RecordId = saveResult.EventId;
+							context.RecordId = saveResult.Item1;
 							workScope.WorkContextProvider.FakeId = nonceToken.Value<int>();
 							saveAction = true;
 						}
@@ -127,8 +127,8 @@ namespace WebApplication.Controllers {
 						await Task.Run(updateAction);
 						dataSet = await _formDataService.ProcessUpdateFormAsync(datasheets, dataSet, profile);
 						var saveResult = await _tableStorage.SaveChangesAsync(datasheets, dataSet, DataRowState.Added | DataRowState.Deleted | DataRowState.Modified);
-						if (saveResult.Notify < 0) {
-							return Conflict(saveResult.Message);
+						if (saveResult.Item1 < 0) {
+							return Conflict(saveResult.Item3);
 						}
 						else {
 							// After a successful update save, the ticket is deleted for this user,
@@ -142,8 +142,8 @@ namespace WebApplication.Controllers {
 						// The returned metadata row is read by column position. Its order must
 						// match the columns array, because the response loop pairs columns[index]
 						// with Rows[0][index].
-						context.MetaData = await _tableStorage.GetDataAsync(datasheets.First(e => e.Type == (int)DataDirectType.Single), columns, context.RecordId);
-						workScope.WorkContextProvider.Timing = (int)WorkFlowMethodType.ProgramFormAdd;
+						context.MetaData = await _tableStorage.GetDataAsync(datasheets.First(e => e.Type == (int)DataSheetType.Master), columns, context.RecordId);
+						workScope.WorkContextProvider.Timing = (int)ApplyTiming.AfterSaving;
 						workScope.WorkContextProvider.RecordId = context.RecordId;
 						var serialAction = _databaseService.BuildSerialNumberUpdateTask(workScope, 2);
 						var storedAction = _databaseService.BuildStoreProcedureTask(workScope, dataSet);
@@ -167,33 +167,33 @@ namespace WebApplication.Controllers {
 				context.DataSheets = datasheets;
 				// HasFlag on the combined mask is true when operation is one of the masked flags.
 				// It is also true for a zero value, if the enum defines one.
-				if (entity == null && activity.Type == (short)WorkflowActivityType.Head && (WorkflowTaskOperation.SUBMIT | WorkflowTaskOperation.SUBMITFINISH).HasFlag(operation)) {
+				if (entity == null && activity.Type == (short)WorkflowActivityType.Head && (WorkflowTaskOperation.FromSubmitToPaused | WorkflowTaskOperation.FromSubmitToEndedflow).HasFlag(operation)) {
 					await BuildWorkFlowInstance();
 					await BuildWorkFlowHeadTask();
 					var workFlowInstance = context.WorkFlowInstance;
 					entity = context.WorkFlowTask;
-					if (operation.HasFlag(WorkflowTaskOperation.SUBMITFINISH)) {
-						entity.State = (int)WorkFlowHandleState.Finished;
+					if (operation.HasFlag(WorkflowTaskOperation.FromSubmitToEndedflow)) {
+						entity.State = (int)WorkflowTaskState.Finished;
 						entity.FlowEnd = 1;
 						workFlowInstance.Status = (int)WorkflowInstanceState.Finish;
 						workFlowInstance.EndDate = DateTime.Now;
 						result.Message = _stringLocalizer.GetRawString(LoggingEvents.WorkflowFinished);
 					}
-					else if (operation.HasFlag(WorkflowTaskOperation.SUBMIT)) {
+					else if (operation.HasFlag(WorkflowTaskOperation.FromSubmitToPaused)) {
 						entity.DealUser = profile.Id;
-						entity.State = (int)WorkFlowHandleState.Hanging;
+						entity.State = (int)WorkflowTaskState.ProcessingPaused;
 						result.Message = _stringLocalizer.GetRawString(LoggingEvents.WorkflowTaskPaused);
 					}
 				}
 				else if (entity != null) {
-					if (operation == WorkflowTaskOperation.SUBMITFINISH) {
+					if (operation == WorkflowTaskOperation.FromSubmitToEndedflow) {
 						entity.DealUser = profile.Id;
 						entity.DealDate = DateTime.Now;
-						entity.State = (int)WorkFlowHandleState.Finished;
+						entity.State = (int)WorkflowTaskState.Finished;
 						// When other unfinished tasks remain in the same instance, only this task
 						// is finished. The instance is closed only when no other task is still
 						// open.
-						var unfinish = await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == entity.InstanceId && e.Id != entity.Id && e.State != (int)WorkFlowHandleState.Finished);
+						var unfinish = await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == entity.InstanceId && e.Id != entity.Id && e.State != (int)WorkflowTaskState.Finished);
 						if (!unfinish) {
 							entity.FlowEnd = 1;
 							var target = await _repository.GetWorkFlowInstance(entity.InstanceId);
@@ -205,13 +205,13 @@ namespace WebApplication.Controllers {
 							result.Message = _stringLocalizer.GetRawString(LoggingEvents.WorkflowTaskFinished);
 						}
 					}
-					else if (operation == WorkflowTaskOperation.SUBMIT) {
+					else if (operation == WorkflowTaskOperation.FromSubmitToPaused) {
 						entity.DealUser = profile.Id;
-						entity.State = (int)WorkFlowHandleState.Hanging;
+						entity.State = (int)WorkflowTaskState.ProcessingPaused;
 						result.Message = _stringLocalizer.GetRawString(LoggingEvents.WorkflowTaskPaused);
 					}
 				}
-				if (entity != null && operation == WorkflowTaskOperation.SUBMITFINISH) {
+				if (entity != null && operation == WorkflowTaskOperation.FromSubmitToEndedflow) {
 					var taskLog = await _repository.GetEntityAsync<WorkFlowTaskLogEntity>(e => e.TaskId == entity.Id && e.DealType == (short)WorkFlowTaskLogType.Submission, null, true) ?? new WorkFlowTaskLogEntity();
 					taskLog.Name = activity.Name;
 					taskLog.ActivityId = activity.Id;
@@ -244,8 +244,8 @@ namespace WebApplication.Controllers {
 						workScope.WorkContextProvider.RecordId = entity.ReportId;
 					});
 					switch (operation) {
-						case WorkflowTaskOperation.BWRC:
-						case WorkflowTaskOperation.BACKTOLAST: {
+						case WorkflowTaskOperation.Backward:
+						case WorkflowTaskOperation.FromSubmitToBackward: {
 								var isBack = await FallBackWorkflowTask(entity, activity, workScope, tail, templateCache);
 								if (isBack.Item1) {
 									target = isBack.Item2;
@@ -254,8 +254,8 @@ namespace WebApplication.Controllers {
 								_logger.LogInformation($"Task operation={operation}, from task.id={entity.Id} to task.id={target?.Id}, result={isBack.Item1}");
 							}
 							break;
-						case WorkflowTaskOperation.BT:
-						case WorkflowTaskOperation.BACKTOFIRST: {
+						case WorkflowTaskOperation.Backhead:
+						case WorkflowTaskOperation.FromSubmitToBackhead: {
 								var isBack = await FallBackWorkflowTask(entity, activity, workScope, tail, templateCache);
 								//注：驳回到上一步操作与回退到上一步操作会有所不同，
 								//当退回到上一步的环节是开始节点类型时，不再回退。
@@ -272,7 +272,7 @@ namespace WebApplication.Controllers {
 								_logger.LogInformation($"Task operation={operation}, from task.id={entity.Id} to task.id={target?.Id}, result={isBack.Item1}");
 							}
 							break;
-						case WorkflowTaskOperation.WITHDRAW: {
+						case WorkflowTaskOperation.Withdraw: {
 								await _repository.RollbackWorkflowTask(entity, (int)operation);
 								var taskLog = CreateLogofWorkflowTask(entity, null);
 								await _repository.AddWorkflowTaskLog(taskLog);
@@ -283,7 +283,7 @@ namespace WebApplication.Controllers {
 							break;
 					}
 					if (target != null) {
-						target.State = (int)WorkFlowHandleState.Setout;
+						target.State = (int)WorkflowTaskState.Pending;
 						target.CreateDate = DateTime.Now;
 						target.CreateUser = profile.Id;
 						target.DealDate = null;

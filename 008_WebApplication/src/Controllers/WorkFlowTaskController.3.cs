@@ -33,30 +33,31 @@ namespace WebApplication.Controllers
             // A null task means nothing has been created yet, so the checks run against the
             // workflow's start activity.
             var activity = entity != null ? workFlow.NodeDataArray.First(e => e.Id == entity.ActivityId) :
-                workFlow.NodeDataArray.First(e => e.Type == (int)ActivityType.Start);
+                workFlow.NodeDataArray.First(e => e.Type == (int)WorkflowActivityType.Head);
 
             switch ((WorkflowTaskOperation)operation)
             {
-                case WorkflowTaskOperation.Approve://审批
+                case WorkflowTaskOperation.FromSubmitToPaused:
+                case WorkflowTaskOperation.FromSubmitToEndedflow://审批
                     // ForwardOption is a bit set, and the operation value is tested as its flag.
                     // The start activity may always approve.
-                    if ((activity.ForwardOption & operation) == 0 && activity.Type != (int)ActivityType.Start)
+                    if ((activity.ForwardOption & operation) == 0 && activity.Type != (int)WorkflowActivityType.Head)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
                     }
                     // && binds tighter than ||, so the task is refused if its state is neither
                     // Opened nor Transfered, or if it is not assigned to this user.
-                    if (entity != null && (entity.State != (int)WorkflowTaskState.Opened && entity.State != (int)WorkflowTaskState.Transfered || entity.DealUser != userId))
+                    if (entity != null && (entity.State != (int)WorkflowTaskState.Processing && entity.State != (int)WorkflowTaskState.ProcessingPaused || entity.DealUser != userId))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNoPermission));
                     }
                     break;
                 case WorkflowTaskOperation.Handle:// 处理
-                    if (entity == null || activity.Type == (int)ActivityType.Start || (activity.ForwardOption & operation) == 0)
+                    if (entity == null || activity.Type == (int)WorkflowActivityType.Head || (activity.ForwardOption & operation) == 0)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
                     }
-                    if ((entity.State != (int)WorkflowTaskState.Opened && entity.State != (int)WorkflowTaskState.Transfered || entity.DealUser != userId))
+                    if ((entity.State != (int)WorkflowTaskState.Processing && entity.State != (int)WorkflowTaskState.ProcessingPaused || entity.DealUser != userId))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNoPermission));
                     }
@@ -66,17 +67,17 @@ namespace WebApplication.Controllers
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
                     }
-                    if (activity.Type == (int)ActivityType.Start || (activity.ForwardOption & operation) == 0)
+                    if (activity.Type == (int)WorkflowActivityType.Head || (activity.ForwardOption & operation) == 0)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
                     }
-                    if (entity.State != (int)WorkflowTaskState.Opened && entity.State != (int)WorkflowTaskState.Transfered || entity.DealUser != userId)
+                    if (entity.State != (int)WorkflowTaskState.Processing && entity.State != (int)WorkflowTaskState.ProcessingPaused || entity.DealUser != userId)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNoPermission));
                     }
                     // Transfer is refused once the instance has any task at an activity with the
                     // Or deal type.
-                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityDealType.Or).Select(e => e.Id).ToList();
+                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityProcessType.Or).Select(e => e.Id).ToList();
                     if (range.Any() && await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == entity.InstanceId && range.Contains(e.ActivityId)))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
@@ -87,38 +88,38 @@ namespace WebApplication.Controllers
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
                     }
-                    if (entity != null && (entity.State != (int)WorkflowTaskState.Opened && entity.State != (int)WorkflowTaskState.Transfered || entity.DealUser != userId))
+                    if (entity != null && (entity.State != (int)WorkflowTaskState.Processing && entity.State != (int)WorkflowTaskState.ProcessingPaused || entity.DealUser != userId))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNoPermission));
                     }
                     break;
-                case WorkflowTaskOperation.Rollback:// 退回
+                case WorkflowTaskOperation.Withdraw:// 退回
                     if (entity.DealUser != profile.Id)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNoPermission));
                     }
                     // Rollback needs at least one successor task that is still in state 0 and is
                     // not itself a Back step.
-                    predicate = e => e.PrevId == entity.Id && e.State == 0 && e.ActivityType != (int)ActivityType.Back;
+                    predicate = e => e.PrevId == entity.Id && e.State == 0 && e.ActivityType != (int)WorkflowActivityType.Back;
                     if (!await _repository.CheckConflictAsync(predicate))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
                     }
                     // For an Or activity, rollback is blocked as soon as any successor already
                     // holds a record.
-                    if (activity.DealType == (int)WorkflowActivityDealType.Or)
+                    if (activity.DealType == (int)WorkflowActivityProcessType.Or)
                     {
-                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != (int)ActivityType.Back;
+                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != (int)WorkflowActivityType.Back;
                         if (await _repository.CheckConflictAsync(predicate))
                         {
                             return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
                         }
                     }
-                    else if (activity.DealType == (int)WorkflowActivityDealType.And)
+                    else if (activity.DealType == (int)WorkflowActivityProcessType.And)
                     {
                         // For an And activity, rollback is blocked when a successor in the same
                         // fork branch, matched by ForkReportId, has left state 0.
-                        predicate = e => e.PrevId == entity.Id && e.ForkReportId == entity.ReportId && e.State != 0 && e.ActivityType != (int)ActivityType.Back;
+                        predicate = e => e.PrevId == entity.Id && e.ForkReportId == entity.ReportId && e.State != 0 && e.ActivityType != (int)WorkflowActivityType.Back;
                         if (await _repository.CheckConflictAsync(predicate))
                         {
                             return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
@@ -127,17 +128,18 @@ namespace WebApplication.Controllers
 
                     // A Merge activity also blocks rollback when any successor already holds a
                     // record.
-                    if (activity.Type == (int)ActivityType.Merge)
+                    if (activity.Type == (int)WorkflowActivityType.Merge)
                     {
-                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != (int)ActivityType.Back;
+                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != (int)WorkflowActivityType.Back;
                         if (await _repository.CheckConflictAsync(predicate))
                         {
                             return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
                         }
                     }
                     break;
-                case WorkflowTaskOperation.ResendAndClose: //取回
-                    if (entity == null || activity.Type == (int)ActivityType.Start)
+                case WorkflowTaskOperation.FromSubmitToBackward:
+                case WorkflowTaskOperation.Backward: //取回
+                    if (entity == null || activity.Type == (int)WorkflowActivityType.Head)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBackForHead));
                     }
@@ -149,7 +151,7 @@ namespace WebApplication.Controllers
                     }
                     // An opened task cannot be taken back while another user is assigned to it. A
                     // DealUser of 0 or less counts as unassigned.
-                    if (entity.State == (int)WorkflowTaskState.Opened && entity.DealUser != profile.Id && entity.DealUser > 0)
+                    if (entity.State == (int)WorkflowTaskState.Processing && entity.DealUser != profile.Id && entity.DealUser > 0)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBackForProcessing));
                     }
@@ -158,13 +160,14 @@ namespace WebApplication.Controllers
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBackForConcurrent));
                     }
                     break;
-                case WorkflowTaskOperation.RestartAndClose: //重新发起
-                    if (entity == null || activity.Type == (int)ActivityType.Start)
+                case WorkflowTaskOperation.FromSubmitToBackhead:
+                case WorkflowTaskOperation.Backhead: //重新发起
+                    if (entity == null || activity.Type == (int)WorkflowActivityType.Head)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBackForHead));
                     }
                     // Restart uses the same Or-activity restriction as transfer.
-                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityDealType.Or).Select(e => e.Id).ToList();
+                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityProcessType.Or).Select(e => e.Id).ToList();
                     if (range.Any() && await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == entity.InstanceId && range.Contains(e.ActivityId)))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
@@ -174,7 +177,7 @@ namespace WebApplication.Controllers
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNoPermissionForBack));
                     }
-                    if (entity.State == (int)WorkflowTaskState.Opened && entity.DealUser != profile.Id && entity.DealUser > 0)
+                    if (entity.State == (int)WorkflowTaskState.Processing && entity.DealUser != profile.Id && entity.DealUser > 0)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBackForProcessing));
                     }
@@ -192,7 +195,7 @@ namespace WebApplication.Controllers
         /// </summary>
         private async Task<(bool, WorkFlowTaskEntity)> FallBackWorkflowTask(WorkFlowTaskEntity entity, WorkFlowActivityEntity activity, IWorkScope workScope, Task tail, Dictionary<int, IList<DataSheetEntity>> templateCache)
         {
-            if (activity.DealType == (int)WorkflowActivityDealType.Or)
+            if (activity.DealType == (int)WorkflowActivityProcessType.Or)
             {
                 return (false, null);
             }
@@ -227,7 +230,7 @@ namespace WebApplication.Controllers
                     p.ActivityId = activity.Id;
                     p.TemplateId = entity.TemplateId;
                     p.RecordId = entity.ReportId;
-                    p.Timing = (int)EventTiming.OnWorkflowTaskRollback;
+                    p.Timing = (int)ApplyTiming.BeforeRollback;
                     p.FakeId = 0;
                     p.Formulas = null;
                 });

@@ -45,7 +45,7 @@ namespace WebApplication.Controllers
             {
                 // Only the ids not returned here go on to processing. The returned ids stay in
                 // taskIds, so they are counted as failed and reset in the finally block.
-                taskIds = await _repository.ChangeTaskStateAsync(profile.Id, WorkflowTaskState.Submitted, list);
+                taskIds = await _repository.ChangeTaskStateAsync(profile.Id, WorkflowTaskState.Processing, list);
                 var exists = list.Except(taskIds).ToList();
                 // If every id was returned, nothing is left to process. The finally block still
                 // resets the returned ids before the Conflict reply goes out.
@@ -71,13 +71,13 @@ namespace WebApplication.Controllers
                     var curTask = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == taskId);
                     // The task is read again so that one whose owner or state changed is skipped
                     // rather than forwarded.
-                    if (curTask.DealUser != profile.Id || curTask.State != WorkflowTaskState.Submitted)
+                    if (curTask.DealUser != profile.Id || curTask.State != (int)WorkflowTaskState.Processing)
                     {
                         // Every skipped or failed task is added to taskIds. This puts it back to
                         // Undefined and counts it as failed.
                         taskIds.Add(taskId);
                         _logger.LogInformation(
-                            $"Workflow task batch action, task.id={taskId} not in {WorkflowTaskState.Submitted} status");
+                            $"Workflow task batch action, task.id={taskId} not in {WorkflowTaskState.Processing} status");
                         continue;
                     }
 
@@ -182,7 +182,7 @@ namespace WebApplication.Controllers
             {
                 if (taskIds != null && taskIds.Count > 0)
                 {
-                    await _repository.ChangeTaskStateAsync(profile.Id, WorkflowTaskState.Undefined, taskIds);
+                    await _repository.ChangeTaskStateAsync(profile.Id, WorkflowTaskState.Pending, taskIds);
                 }
             }
 

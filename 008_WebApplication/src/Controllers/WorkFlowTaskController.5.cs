@@ -14,6 +14,7 @@ using Renvevio.Logging;
 using WebApplication.Filters;
 using Quartz;
 using WebApplication.Models;
+using WorkApplication.Application.WorkFlow;
 
 namespace WebApplication.Controllers
 {
@@ -25,6 +26,7 @@ namespace WebApplication.Controllers
         /// <summary>
         /// 工作流任务处理 Read/Reply/CarbonCopyRead
         /// </summary>
+        [HttpPut("{id}/action")]
         public async Task<IActionResult> Action(string id, string action)
         {
             // Only the three workflow actions are accepted; parsing ignores case, and any other
@@ -44,17 +46,17 @@ namespace WebApplication.Controllers
             switch (processAction)
             {
                 case WorkflowTaskAction.WorkflowRead:
-                    if (entity.State != TaskState.Todo && entity.State != TaskState.Work && entity.State != TaskState.Blocked)
+                    if (entity.State != (int)WorkflowTaskState.Pending && entity.State != (int)WorkflowTaskState.Processing && entity.State != (int)WorkflowTaskState.ProcessingPaused)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskHaveCompleted));
                     }
 
-                    if (entity.State == TaskState.Todo && (entity.ExecUser == null || entity.ExecUser.Split(',').Contains(profile.Profile.Id.ToString()) == false))
+                    if (entity.State == (int)WorkflowTaskState.Pending && (entity.ExecUser == null || entity.ExecUser.Split(',').Contains(profile.Profile.Id.ToString()) == false))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotInPending));
                     }
 
-                    if (entity.State == TaskState.Work || entity.State == TaskState.Blocked)
+                    if (entity.State == (int)WorkflowTaskState.Processing || entity.State == (int)WorkflowTaskState.ProcessingPaused)
                     {
                         // DealUser of 0 means nobody holds the task, so a Work or Blocked task
                         // with no holder can still be read by anyone who passes the state check.
@@ -65,9 +67,9 @@ namespace WebApplication.Controllers
                     }
 
                     // A Blocked task keeps its state and holder; only the read time is updated.
-                    if (entity.State != TaskState.Blocked)
+                    if (entity.State != (int)WorkflowTaskState.ProcessingPaused)
                     {
-                        entity.State = TaskState.Work;
+                        entity.State = (int)WorkflowTaskState.Processing;
                         entity.DealUser = profile.Profile.Id;
                     }
 
@@ -76,29 +78,29 @@ namespace WebApplication.Controllers
                 case WorkflowTaskAction.WorkflowReply:
                     // Reply requires the caller to be the current holder, and a holder of 0 never
                     // counts even if the profile id is 0.
-                    if ((entity.State != TaskState.Work && entity.State != TaskState.Blocked) || (entity.DealUser != profile.Profile.Id || entity.DealUser == 0))
+                    if ((entity.State != (int)WorkflowTaskState.Processing && entity.State != (int)WorkflowTaskState.ProcessingPaused) || (entity.DealUser != profile.Profile.Id || entity.DealUser == 0))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotInHandle));
                     }
 
                     // Revokes the caller's access to the report before the task goes back to the
                     // queue.
-                    await _credentialRepository.DeleteAsync(e => e.Type == (int)ObjectType.Report && e.Target == entity.ReportId && e.UserId == profile.Profile.Id);
+                    await _credentialRepository.DeleteAsync(e => e.Type == (int)CredentialType.Report && e.Target == entity.ReportId && e.UserId == profile.Profile.Id);
 
                     // reset tasks
-                    if (entity.State != TaskState.Blocked)
+                    if (entity.State != (int)WorkflowTaskState.ProcessingPaused)
                     {
-                        entity.State = TaskState.Todo;
+                        entity.State = (int)WorkflowTaskState.Pending;
                         entity.DealUser = 0;
                     }
                     break;
                 case WorkflowTaskAction.WorkflowCarbonCopyRead:
-                    if (entity.State != TaskState.Todo && entity.State != TaskState.Work)
+                    if (entity.State != (int)WorkflowTaskState.Pending && entity.State != (int)WorkflowTaskState.Processing)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskHaveCompleted));
                     }
 
-                    if (entity.ActivityType != WorkFlowActivityType.CarbonCopy)
+                    if (entity.ActivityType != (int)WorkflowActivityType.CarbonCopy)
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotIsCarbonCopy));
                     }
@@ -111,7 +113,7 @@ namespace WebApplication.Controllers
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotInHandle));
                     }
 
-                    entity.State = TaskState.Read;
+                    entity.State = (int)WorkflowTaskState.Finished;
                     entity.DealUser = profile.Profile.Id;
                     entity.DealDate = DateTime.Now;
 
@@ -149,7 +151,7 @@ namespace WebApplication.Controllers
                     log.OpinionNote = api_app.Item2;
                     log.ReportId = entity.ReportId;
                     log.SubmitDate = entity.CreateDate;
-                    if (activity.Type == WorkFlowActivityType.CarbonCopy)
+                    if (activity.Type == (int)WorkflowActivityType.CarbonCopy)
                     {
                         log.Description = $"提交流程抄送任务[{activity.Name}]";
                     }

@@ -19,6 +19,7 @@ using Renvevio.Interfaces;
 using Renvevio.Logging;
 using Renvevio.Request;
 using WebApplication.Filters;
+using WorkApplication.Application.WorkFlow;
 
 namespace WebApplication.Controllers
 {
@@ -31,6 +32,7 @@ namespace WebApplication.Controllers
         /// trace records. Every outcome is reported through context.Result, and context.Error is
         /// set on failures.
         /// </summary>
+        [NonAction]
         public async Task HandleWorkflowDeal()
         {
             var context = _lazyContext.Value;
@@ -74,7 +76,7 @@ namespace WebApplication.Controllers
 
             // Message tasks skip routing entirely. They are only logged, and they close the
             // instance when no other task is open.
-            if (currentTask.ActivityType != ActivityCategory.Message)
+            if (currentTask.ActivityType != (int)WorkflowActivityType.CarbonCopy)
             {
                 currentTask.DealUser = profile.Id;
                 // A NextId of zero or less means no next step was chosen. The task is paused and
@@ -90,7 +92,7 @@ namespace WebApplication.Controllers
                     });
                     OnAfterExecuteWorkFlowOperationEvent(result, context.MetaData);
                     context.Result = Ok(result);
-                    currentTask.State = TaskLifecycle.Paused;
+                    currentTask.State = (int)WorkflowTaskState.ProcessingPaused;
                     // State is set to Paused before this call, so the restore keeps DealUser as
                     // the current user. It only resets DealDate and clears SubmitDate.
                     await RestoreUnsubmittedTaskAsync();
@@ -126,7 +128,7 @@ namespace WebApplication.Controllers
                         });
                         OnAfterExecuteWorkFlowOperationEvent(result, context.MetaData);
                         context.Result = Ok(result);
-                        currentTask.State = TaskLifecycle.Paused;
+                        currentTask.State = (int)WorkflowTaskState.ProcessingPaused;
                         await RestoreUnsubmittedTaskAsync();
                         return;
                     }
@@ -144,15 +146,15 @@ namespace WebApplication.Controllers
                             });
                             OnAfterExecuteWorkFlowOperationEvent(result, context.MetaData);
                             context.Result = Ok(result);
-                            currentTask.State = TaskLifecycle.Paused;
+                            currentTask.State = (int)WorkflowTaskState.ProcessingPaused;
                             await RestoreUnsubmittedTaskAsync();
                             return;
                         }
                         else
                         {
                             // 判断目标处理节点类型
-                            if (activity.DealType == ActivityOption.MultiUserJointly && await _repository.CheckConflictAsync<WorkFlowTaskEntity>(
-                                    e => e.Id != currentTask.Id && e.PrevId == currentTask.PrevId && e.State != TaskLifecycle.Done
+                            if (activity.DealType == (int)WorkflowActivityProcessType.Countersign && await _repository.CheckConflictAsync<WorkFlowTaskEntity>(
+                                    e => e.Id != currentTask.Id && e.PrevId == currentTask.PrevId && e.State != (int)WorkflowTaskState.Finished
                                 ))
                             {
                                 // Under MultiUserJointly, another task from the same PrevId is
@@ -175,9 +177,9 @@ namespace WebApplication.Controllers
                             {
                                 // Without a form record, such as for an added signer, the note is
                                 // an empty string.
-                                var record = context.DataSheets?.FirstOrDefault(e => e.Type == RecordZone.Form);
+                                var record = context.DataSheets?.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
                                 // 加签不存在审批项，给予空字符串
-                                var remarks = record != null ? await BuildTaskNote(record, context.RecordId, activity.NoteAreaType, activity.NoteAreaId) : string.Empty;
+                                var remarks = record != null ? await _repository.BuildTaskNote(record, context.RecordId, activity.NoteAreaType, activity.NoteAreaId) : string.Empty;
 
                                 // 生成新任务
                                 var newTasks = new List<WorkFlowTaskEntity>();
@@ -188,10 +190,10 @@ namespace WebApplication.Controllers
                                     // Compete mode creates one task shared by all handlers:
                                     // ExecUser lists every handler, and the first to pick it up
                                     // deals with it.
-                                    case ActivityOption.CompetePickUp:
+                                    case (int)WorkflowActivityProcessType.Preemptive:
                                     {
-                                        var newTask = CreateNewWorkflowTask(currentTask, nextActivity);
-                                        newTask.State = TaskLifecycle.WaitingToRunning;
+                                        var newTask = _repository.CreateNewWorkflowTask(currentTask, nextActivity);
+                                        newTask.State = (int)WorkflowTaskState.Pending;
                                         newTask.CreateUser = userId;
                                         newTask.CreateDate = currentTime;
                                         newTask.ExecUser = FormatTaskExecutor(taskHandler);
@@ -207,12 +209,12 @@ namespace WebApplication.Controllers
                                         var newLog = CreateLogofWorkflowTask(newTask, entry => {
                                             entry.DealUser = userId;
                                             entry.DealDate = currentTime;
-                                            entry.DealType = (short)TaskLifecycle.WaitingToRunning;
+                                            entry.DealType = (short)WorkflowTaskState.Pending;
                                             entry.Description = "创建流程任务[" + nextActivity.Name + "]";
                                         });
                                         await _repository.AddWorkflowTaskLog(newLog);
                                         // 子表
-                                        if (nextActivity.Type == WorkFlowDirectionType.MasterList)
+                                        if (nextActivity.Type == (int)WorkflowActivityType.Transfer)
                                         {
                                             // For a MasterList next activity, the task points at
                                             // the current record through the fork fields instead
@@ -222,7 +224,7 @@ namespace WebApplication.Controllers
                                             newTask.ForkTemplateId = activity.TemplateId;
                                             newTask.ForkReportId = context.RecordId;
                                         }
-                                        else if (nextActivity.Type == WorkFlowDirectionType.System)
+                                        else if (nextActivity.Type == (int)WorkflowActivityType.End)
                                         {
                                             // 系统类型下一节点可直接关闭流程（仅竞领类型）
                                             dealTask = newTask;
@@ -234,14 +236,14 @@ namespace WebApplication.Controllers
                                         }
                                         break;
                                     }
-                                    case ActivityOption.AssignTaskBeforeHand:
+                                    case (int)WorkflowActivityProcessType.Concurrent:
                                         // Creates one task per handler, each with a single
                                         // executor. ReportId is 0 and the fork fields point at the
                                         // current template and record.
                                         foreach (var handlerId in taskHandler)
                                         {
-                                            var newTask = CreateNewWorkflowTask(currentTask, nextActivity);
-                                            newTask.State = TaskLifecycle.WaitingToRunning;
+                                            var newTask = _repository.CreateNewWorkflowTask(currentTask, nextActivity);
+                                            newTask.State = (int)WorkflowTaskState.Pending;
                                             newTask.CreateUser = userId;
                                             newTask.CreateDate = currentTime;
                                             newTask.ExecUser = FormatTaskExecutor(new[] { handlerId });
@@ -255,7 +257,7 @@ namespace WebApplication.Controllers
                                             // For MasterList, this swaps the fork template for the
                                             // current activity's template. The record stays the
                                             // same.
-                                            if (nextActivity.Type == WorkFlowDirectionType.MasterList)
+                                            if (nextActivity.Type == (int)WorkflowActivityType.Transfer)
                                             {
                                                 newTask.ReportId = 0;
                                                 newTask.ForkTemplateId = activity.TemplateId;
@@ -266,19 +268,19 @@ namespace WebApplication.Controllers
                                             var newLog = CreateLogofWorkflowTask(newTask, entry => {
                                                 entry.DealUser = handlerId;
                                                 entry.DealDate = currentTime;
-                                                entry.DealType = (short)TaskLifecycle.WaitingToRunning;
+                                                entry.DealType = (short)WorkflowTaskState.Pending;
                                                 entry.Description = "创建流程任务[" + nextActivity.Name + "]";
                                             });
                                             await _repository.AddWorkflowTaskLog(newLog);
                                         }
                                         break;
-                                    case ActivityOption.CommonTaskCirculation:
+                                    case (int)WorkflowActivityProcessType.Countersign:
                                         // Circulation creates one task per handler, all bound
                                         // directly to the current record with no fork.
                                         foreach (var handlerId in taskHandler)
                                         {
-                                            var newTask = CreateNewWorkflowTask(currentTask, nextActivity);
-                                            newTask.State = TaskLifecycle.WaitingToRunning;
+                                            var newTask = _repository.CreateNewWorkflowTask(currentTask, nextActivity);
+                                            newTask.State = (int)WorkflowTaskState.Pending;
                                             newTask.CreateUser = userId;
                                             newTask.CreateDate = currentTime;
                                             newTask.ExecUser = FormatTaskExecutor(new[] { handlerId });
@@ -294,7 +296,7 @@ namespace WebApplication.Controllers
                                             var newLog = CreateLogofWorkflowTask(newTask, entry => {
                                                 entry.DealUser = handlerId;
                                                 entry.DealDate = currentTime;
-                                                entry.DealType = (short)TaskLifecycle.WaitingToRunning;
+                                                entry.DealType = (short)WorkflowTaskState.Pending;
                                                 entry.Description = "创建流程任务[" + nextActivity.Name + "]";
                                             });
                                             await _repository.AddWorkflowTaskLog(newLog);
@@ -313,7 +315,7 @@ namespace WebApplication.Controllers
                                     });
                                     OnAfterExecuteWorkFlowOperationEvent(result, context.MetaData);
                                     context.Result = Ok(result);
-                                    currentTask.State = TaskLifecycle.Paused;
+                                    currentTask.State = (int)WorkflowTaskState.ProcessingPaused;
                                     await RestoreUnsubmittedTaskAsync();
                                     return;
                                 }
@@ -322,7 +324,7 @@ namespace WebApplication.Controllers
                                     // 流程自动办理
                                     if (nextActivity.Auto && dealTask != null && taskLog != null)
                                     {
-                                        dealTask.State = TaskLifecycle.Done;
+                                        dealTask.State = (int)WorkflowTaskState.Finished;
                                         dealTask.DealUser = taskHandler.First();
                                         // Uses the first handler as the dealing user. The list is
                                         // cleared just after.
@@ -347,7 +349,7 @@ namespace WebApplication.Controllers
                                         // current one that is not Done. If none is found, the
                                         // instance is ended together with the auto-handled task.
                                         if (!await _repository.CheckConflictAsync<WorkFlowTaskEntity>(
-                                            e => e.InstanceId == sid && e.Id != currentTask.Id && e.State != TaskLifecycle.Done
+                                            e => e.InstanceId == sid && e.Id != currentTask.Id && e.State != (int)WorkflowTaskState.Finished
                                         ))
                                         {
                                             taskLog.Description += ",流程实例结束";
@@ -357,12 +359,12 @@ namespace WebApplication.Controllers
                                             if (context.WorkFlowInstance == null)
                                             {
                                                 var instance = await _repository.GetWorkFlowInstance(currentTask.InstanceId);
-                                                instance.Status = LifecycleStatus.End;
+                                                instance.Status = (int)WorkflowInstanceState.Finish;
                                                 instance.EndDate = DateTime.Now;
                                             }
                                             else
                                             {
-                                                context.WorkFlowInstance.Status = LifecycleStatus.End;
+                                                context.WorkFlowInstance.Status = (int)WorkflowInstanceState.Finish;
                                                 context.WorkFlowInstance.EndDate = DateTime.Now;
                                             }
                                         }
@@ -431,11 +433,11 @@ namespace WebApplication.Controllers
                 // This is the last open task of the instance, so the instance is ended. The result
                 // reports the whole workflow as finished instead of just the task.
                 if (!await _repository.CheckConflictAsync<WorkFlowTaskEntity>(
-                    e => e.InstanceId == sid && e.Id != currentTask.Id && e.State != TaskLifecycle.Done
+                    e => e.InstanceId == sid && e.Id != currentTask.Id && e.State != (int)WorkflowTaskState.Finished
                 ))
                 {
                     context.WorkFlowInstance = await _repository.GetWorkFlowInstance(context.WorkFlowTask.InstanceId);
-                    context.WorkFlowInstance!.Status = LifecycleStatus.End;
+                    context.WorkFlowInstance!.Status = (int)WorkflowInstanceState.Finish;
                     context.WorkFlowInstance.EndDate = DateTime.Now;
 
                     var result = JObject.FromObject(new WorkFlowResult()
@@ -481,7 +483,7 @@ namespace WebApplication.Controllers
             }
 
             // 本次任务处理完成
-            currentTask.State = TaskLifecycle.Done;
+            currentTask.State = (int)WorkflowTaskState.Finished;
             currentTask.DealUser = userId;
             currentTask.DealDate = currentTime;
             currentTask.SubmitDate = currentTime;
@@ -540,7 +542,7 @@ namespace WebApplication.Controllers
                             // Runs inside a synchronous callback, so the activity lookup blocks on
                             // the task's result.
                             var finalActivity = activity.Id == finshedActivityId ? activity :
-                                 _repository.GetWorkFlowActivity(finshedActivityId).ContinueWith(t => t.Result).GetAwaiter().GetResult();
+                                 _repository.QueryWorkFlowActivity(e => e.Id == finshedActivityId).ContinueWith(t => t.Result).GetAwaiter().GetResult();
                             flowData.WorkFlowActivity = finalActivity;
                             if (finalActivity.MessageTarget > 0)
                             {
@@ -560,9 +562,9 @@ namespace WebApplication.Controllers
             {
                 // Failure branches that already set Paused keep the current user as DealUser.
                 // Otherwise the task goes back to waiting with no dealing user.
-                if (currentTask.State != TaskLifecycle.Paused)
+                if (currentTask.State != (int)WorkflowTaskState.ProcessingPaused)
                 {
-                    currentTask.State = TaskLifecycle.WaitingToRunning;
+                    currentTask.State = (int)WorkflowTaskState.Pending;
                     currentTask.DealUser = 0;
                 }
                 currentTask.DealDate = currentTime;

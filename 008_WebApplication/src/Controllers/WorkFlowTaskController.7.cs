@@ -35,7 +35,7 @@ namespace WebApplication.Controllers
             {
                 case WorkFlowExecutorType.None:
                     break;
-                case WorkFlowExecutorType.Selection:
+                case WorkFlowExecutorType.Nominee:
                 {
                     // Candidates sent with the request are taken only when the activity type is
                     // not 4. A null or empty candidate list adds no one.
@@ -45,7 +45,7 @@ namespace WebApplication.Controllers
                         users.AddRange(context.Request.Candidate.Distinct());
                     break;
                 }
-                case WorkFlowExecutorType.StartUser:
+                case WorkFlowExecutorType.Initiator:
                 {
                     // A task with no PrevId is the first task of the instance, so its DealUser is
                     // the starting user. Otherwise the first task of the same instance is looked
@@ -68,7 +68,7 @@ namespace WebApplication.Controllers
                     users.Add(currentTask.DealUser);
                     break;
                 }
-                case WorkFlowExecutorType.Fields:
+                case WorkFlowExecutorType.CurrentTemplate:
                 {
                     var formData = context.FormInput;
                     // RoleId holds a comma-separated list of form field names here, not a role id.

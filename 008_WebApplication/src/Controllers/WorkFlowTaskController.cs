@@ -172,7 +172,7 @@ namespace WebApplication.Controllers
             workScope.WorkContextProvider.Config((IWorkContextProvider provider) =>
             {
                 provider.DataSheets = dataSheets;
-                provider.Timing = (int)Timing.AfterInsert;
+                provider.Timing = (int)ApplyTiming.AfterCreated;
                 provider.TemplateId = templateId;
                 provider.RecordId = entity.ReportId;
                 provider.ActivityId = 0;
@@ -212,17 +212,17 @@ namespace WebApplication.Controllers
 
             entity.DealUser = profile.Id;
             entity.DealDate = DateTime.Now;
-            entity.State = (int)ActivityState.Processed;
+            entity.State = (int)WorkflowTaskState.ProcessingPaused;
 
             if (await _repository.SaveAsync() <= 0)
             {
                 return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WorkFlowTask));
             }
 
-            workScope.WorkContextProvider.Timing = (int)Timing.AfterUpdate;
+            workScope.WorkContextProvider.Timing = (int)ApplyTiming.AfterSaving;
             workScope.WorkContextProvider.RecordId = entity.ReportId;
 
-            Func<Task> serialNumberUpdateTask = _databaseService.BuildSerialNumberUpdateTask(workScope, (int)ActivityState.Processed);
+            Func<Task> serialNumberUpdateTask = _databaseService.BuildSerialNumberUpdateTask(workScope, (int)WorkflowTaskState.ProcessingPaused);
             Func<Task> reportAction = _databaseService.BuildUpdateReportNormalTask(workScope);
 
             Task.Run(serialNumberUpdateTask)
@@ -236,7 +236,7 @@ namespace WebApplication.Controllers
             DefinedColumn[] columns = new DefinedColumn[] { DefinedColumn.Id, DefinedColumn.PMS, DefinedColumn.PT, DefinedColumn.PB, DefinedColumn.PI,
                 DefinedColumn.DMS, DefinedColumn.D1, DefinedColumn.D2, DefinedColumn.D3, DefinedColumn.D4, DefinedColumn.D,};
 
-            DataTable dataTable = await _tableStorage.GetDataAsync(dataSheets.First(e => e.Type == (int)DataSheetType.Normal), columns, entity.ReportId);
+            DataTable dataTable = await _tableStorage.GetDataAsync(dataSheets.First(e => e.Type == (int)DataSheetType.Master), columns, entity.ReportId);
 
             JObject response = new JObject();
 
@@ -263,7 +263,7 @@ namespace WebApplication.Controllers
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowTask));
             }
 
-            var unfinisehd = await _repository.GetWorkflowStep(e => e.InstanceId == entity.InstanceId && e.State != (int)ActivityState.Ended);
+            var unfinisehd = await _repository.GetWorkflowStep(e => e.InstanceId == entity.InstanceId && e.State != (int)WorkflowTaskState.Finished);
             var log = await _repository.GetWorkflowSchedule(e => e.InstanceId == entity.InstanceId);
             var collection = _mapper.Map<IList<WorkFlowTaskLogResource>>(log);
 
@@ -342,11 +342,11 @@ namespace WebApplication.Controllers
 
                 if (context.WorkFlowTask != null)
                 {
-                    if (context.WorkFlowTask.State == (int)ActivityState.Ended)
+                    if (context.WorkFlowTask.State == (int)WorkflowTaskState.Finished)
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.WorkflowFinished));
 
-                    if ((context.WorkFlowActivity?.Type == (int)ActivityType.First && context.WorkFlowTask.ReportId <= 0) ||
-                        (context.WorkFlowActivity?.DealType == (int)ActivityDealType.RequestSingle && !(context.WorkFlowTask.ReportId > 0)))
+                    if ((context.WorkFlowActivity?.Type == (int)WorkflowActivityType.Head && context.WorkFlowTask.ReportId <= 0) ||
+                        (context.WorkFlowActivity?.DealType == (int)WorkflowActivityProcessType.Concurrent && !(context.WorkFlowTask.ReportId > 0)))
                     {
                         context.Push(() => ValidateFormData(data, ValidateMode.Creation));
                         context.Push(() => AddFormData(data, profile));
@@ -355,11 +355,11 @@ namespace WebApplication.Controllers
                     {
                         context.Push(() => ValidateFormCredential(data));
                         context.Push(() => ValidateFormData(data, ValidateMode.Modification));
-                        context.Push(() => StartAsyncFormulaAction((int)Timing.AfterInsert, 0, _accessor.UserContext));
+                        context.Push(() => StartAsyncFormulaAction((int)ApplyTiming.AfterCreated, 0, _accessor.UserContext));
                         context.Push(() => UpdateFormData(data, profile));
                     }
 
-                    context.Push(() => StartAsyncFormulaAction((int)Timing.AfterUpdate, 0, _accessor.UserContext));
+                    context.Push(() => StartAsyncFormulaAction((int)ApplyTiming.AfterSaving, 0, _accessor.UserContext));
                     context.Push(ForwardCurrentTask);
                 }
                 else
@@ -370,7 +370,7 @@ namespace WebApplication.Controllers
                         {
                             context.Push(() => ValidateFormData(data, ValidateMode.Creation));
                             context.Push(() => AddFormData(data, profile));
-                            context.Push(() => StartAsyncFormulaAction((int)Timing.AfterUpdate, 0, _accessor.UserContext));
+                            context.Push(() => StartAsyncFormulaAction((int)ApplyTiming.AfterSaving, 0, _accessor.UserContext));
                         }
 
                         context.Push(BuildWorkFlowInstance);

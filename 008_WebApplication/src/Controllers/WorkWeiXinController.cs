@@ -62,7 +62,7 @@ namespace WebApplication.Controllers
                 // belongs to that tenant.
                 connection.Key = project.Key;
                 // A missing setting, or one of another type, also leaves CorpId null.
-                if (await _repository.GetSettingAsync(SystemSetting.WorkWeiXinSettingSid) is WorkWeiXinOption option)
+                if (await _repository.GetSettingAsync(SystemSetting.WorkWeXin) is WorkWeiXinOption option)
                 {
                     corpId = option.CorpId;
                 }
@@ -79,7 +79,7 @@ namespace WebApplication.Controllers
         [HttpGet("ticket")]
         public async Task<IActionResult> GetTicket([FromQuery]string url, [FromServices]ICryptographyAlgorithmFactory factory)
         {
-            var jsTicket = await _repository.GetSettingAsync(SystemSetting.WorkWeiXinJsTicketSid);
+            var jsTicket = await _repository.GetSettingAsync(SystemSetting.WorkWeXinTicket);
 
             string nonceStr = Guid.NewGuid().ToString("N");
 
@@ -123,7 +123,7 @@ namespace WebApplication.Controllers
         [HttpGet("account")]
         public async Task<IActionResult> GetWorkWeiXinAccount()
         {
-            var setting = await _repository.GetSettingAsync(SystemSetting.WorkWeiXinSettingSid);
+            var setting = await _repository.GetSettingAsync(SystemSetting.WorkWeXin);
             return Ok(setting);
         }
 
@@ -143,11 +143,11 @@ namespace WebApplication.Controllers
                 if (response.TryGetValue("access_token", out var toeknObj))
                 {
                     string token = toeknObj.Value<string>();
-                    await _repository.UpsertSettingAsync(SystemSetting.WorkWeiXinTokenSid, token);
+                    await _repository.UpsertSettingAsync(SystemSetting.WorkWeXinToken, token);
                     // Type is overwritten so a stored setting always has Type 1 whatever the
                     // client sent.
                     setting.Type = 1;
-                    await _repository.UpsertSettingAsync(SystemSetting.WorkWeiXinSettingSid, setting);
+                    await _repository.UpsertSettingAsync(SystemSetting.WorkWeXin, setting);
                     await _repository.SaveAsync();
                     // Clearing the annotation drops any cached login state so the new credentials
                     // take effect.
@@ -176,10 +176,10 @@ namespace WebApplication.Controllers
         {
             // Deletes run only if at least one of the two settings exists; otherwise a plain Ok is
             // returned and nothing is saved.
-            if (await _repository.CheckConflictAsync<SettingEntity>(e => e.Id == (int)SystemSetting.WorkWeiXinSettingSid || e.Id == (int)SystemSetting.WorkWeiXinTokenSid))
+            if (await _repository.CheckConflictAsync<SettingEntity>(e => e.Id == (int)SystemSetting.WorkWeXin || e.Id == (int)SystemSetting.WorkWeXinToken))
             {
-                await _repository.DeleteEntityAsync(new SettingEntity { Id = (int)SystemSetting.WorkWeiXinSettingSid });
-                await _repository.DeleteEntityAsync(new SettingEntity { Id = (int)SystemSetting.WorkWeiXinTokenSid });
+                await _repository.DeleteEntityAsync(new SettingEntity { Id = (int)SystemSetting.WorkWeXin });
+                await _repository.DeleteEntityAsync(new SettingEntity { Id = (int)SystemSetting.WorkWeXinToken });
                 int rows = await _repository.SaveAsync();
                 _logger.LogInformation($"Remove work weixin {rows} settings");
 

@@ -54,7 +54,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> Index([FromQuery] FormulaPagingRequest request)
         {
             Expression<Func<WriteFormulaEntity, bool>> condition = e => e.Owner == request.Owner
-                && (e.ApplyTime & request.Timing) != FormulaTiming.None;
+                && (e.ApplyTime & request.Timing) != (int)ApplyTiming.None;
             var results = await _repository.GetWriteFormulaListAsync(condition, request);
             Response.Headers.AddXPagination(results);
             var resources = _mapper.Map<IList<ShortWriteFormulaResource>>(results);

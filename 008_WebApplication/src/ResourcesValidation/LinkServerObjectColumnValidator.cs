@@ -36,7 +36,7 @@ namespace WebApplication.ResourcesValidation
         {
             // The names come from nameof, so renaming an enum member changes what is rejected
             // here.
-            var regex = new Regex($"{nameof(Renvevio.Core.RenvevioDataType.XML)}|{nameof(Renvevio.Core.RenvevioDataType.ORDAUDIO)}|{nameof(Renvevio.Core.RenvevioDataType.BLOB)}|{nameof(Renvevio.Core.RenvevioDataType.CLOB)}|{nameof(Renvevio.Core.RenvevioDataType.NCLOB)}|{nameof(Renvevio.Core.RenvevioDataType.TEXTDOC_TAB)}|{nameof(Renvevio.Core.RenvevioDataType.ORDDOC)}|{nameof(Renvevio.Core.RenvevioDataType.ORDIMAGE)}|{nameof(Renvevio.Core.RenvevioDataType.ORDIMAGESIGNATURE)}|{nameof(Renvevio.Core.RenvevioDataType.ORDVIDEO)}|{nameof(Renvevio.Core.RenvevioDataType.BFILE)}|{nameof(Renvevio.Core.RenvevioDataType.ADHEADER_TYP)}", RegexOptions.IgnoreCase);
+            var regex = new Regex(ValidationInternal.LinkObjectColumnType, RegexOptions.IgnoreCase);
             return !regex.IsMatch(typeString);
         }
     }

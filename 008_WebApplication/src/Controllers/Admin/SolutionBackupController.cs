@@ -51,7 +51,7 @@ namespace WebApplication.Controllers.Admin
             serviceProvider.GetService<ICurrentDbConnection>().Inject(project);
             var configurationRepository = serviceProvider.GetService<IConfigurationRepository>();
 
-            var objectString = await configurationRepository.GetSettingAsync(SystemSetting.Backup)
+            var objectString = await configurationRepository.GetSettingAsync(SystemSetting.BackUp)
                                                             .ConfigureAwait(false);
             // A project that has never saved a schedule has no setting row; this returns 200 with
             // an empty body rather than 404.
@@ -87,13 +87,13 @@ namespace WebApplication.Controllers.Admin
             var backUpObjectString = JsonConvert.SerializeObject(backUpObject);
 
             //儲存至Setting
-            await configurationRepository.UpsertSettingAsync(SystemSetting.Backup, backUpObjectString)
+            await configurationRepository.UpsertSettingAsync(SystemSetting.BackUp, backUpObjectString)
                                          .ConfigureAwait(false);
             await configurationRepository.SaveAsync()
                                          .ConfigureAwait(false);
 
             //如果有找到的話，要先刪除原有的JOB
-            var jobkey = new JobKey(SystemSetting.Backup.ToString(), "BackUpJob");
+            var jobkey = new JobKey(SystemSetting.BackUp.ToString(), "BackUpJob");
             // Rescheduling replaces any existing recurring job under the same key; without the
             // delete, ScheduleJob would throw because the job key is already registered.
             if (await scheduler.SolutionInstance.CheckExists(jobkey).ConfigureAwait(false))
@@ -137,7 +137,7 @@ namespace WebApplication.Controllers.Admin
             var scheduler = serviceProvider.GetService<ICurrentScheduler>();
 
             //如果有找到的話，要先刪除原有的JOB
-            var jobkey = new JobKey(SystemSetting.Backup.ToString(), "manualBackupJob");
+            var jobkey = new JobKey(SystemSetting.BackUp.ToString(), "manualBackupJob");
             if (await scheduler.SolutionInstance.CheckExists(jobkey).ConfigureAwait(false))
             {
                 await scheduler.SolutionInstance
@@ -154,7 +154,7 @@ namespace WebApplication.Controllers.Admin
             // earlier manual job under this key, so only one manual run stays registered at a
             // time.
             var trigger = TriggerBuilder.Create()
-                                        .WithIdentity(SystemSetting.Backup.ToString(), "manualBackupJob")
+                                        .WithIdentity(SystemSetting.BackUp.ToString(), "manualBackupJob")
                                         .StartNow()
                                         .Build();
 
@@ -205,7 +205,7 @@ namespace WebApplication.Controllers.Admin
             // Only log entries whose ObjectType is the backup setting are included, so other
             // activity in the same log table stays out of the file.
             var logs = await serviceProvider.GetService<IRepositoryBase>()
-                                             .GetEntityListAsync<LogEntity>(e => e.ObjectType == (int)SystemSetting.Backup)
+                                             .GetEntityListAsync<LogEntity>(e => e.ObjectType == (int)SystemSetting.BackUp)
                                              .ConfigureAwait(false);
             var logBuilder = new StringBuilder(100);
             foreach (var entity in logs)

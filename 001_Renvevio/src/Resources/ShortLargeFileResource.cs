@@ -1,0 +1,18 @@
+using System;
+
+namespace Renvevio.Resources
+{
+    /// <summary>
+    /// A large file without its content.
+    /// </summary>
+    public class ShortLargeFileResource
+    {
+        public int Id { get; set; }
+        public int Owner { get; set; }
+        public int Type { get; set; }
+        public string Name { get; set; }
+        public string FileType { get; set; }
+        public int Size { get; set; }
+        public DateTime? CreateDate { get; set; }
+    }
+}
