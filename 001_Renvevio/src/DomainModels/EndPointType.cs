@@ -47,5 +47,8 @@ namespace Renvevio.DomainModels
         /// 域
         /// </summary>
         Ldap = 0x040,
+        // Appended from the callers (MonitorController's login buckets), inferred
+        DashBoard = 0x080,
+        SystemMonitor = 0x100,
     }
 }

@@ -472,12 +472,16 @@ namespace Renvevio.DomainModels
         Handle = 7,
         Revert = 8,
         Withdraw = 9,
-        Finish = 10
+        Finish = 10,
+        // Appended: task actions the task controller parses by name (Read/Reply/CarbonCopyRead), values inferred
+        WorkflowRead = 11,
+        WorkflowReply = 12,
+        WorkflowCarbonCopyRead = 13
     }
 
     /// <summary>
     /// Flags: operations combine bitwise, and None (0) means no operation is allowed; each new
-    /// member needs the next unused bit, which is 1 &lt;&lt; 7.
+    /// member needs the next unused bit, which is 1 &lt;&lt; 10.
     /// </summary>
     [Flags]
     public enum WorkflowTaskOperation
@@ -491,6 +495,10 @@ namespace Renvevio.DomainModels
         Withdraw = 1 << 4,
         Backward = 1 << 5,
         Backhead = 1 << 6,
+        // Appended: operations the task controller parses by name and tests against ForwardOption, bits inferred
+        Handle = 1 << 7,
+        Transfer = 1 << 8,
+        Delegate = 1 << 9
     }
 
     public enum WorkflowTaskReturnType

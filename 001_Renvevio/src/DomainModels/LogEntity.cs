@@ -40,5 +40,7 @@ namespace Renvevio.DomainModels
         public int WhenOccurred { get; set; }
         [NotMapped]
         public int Application { get; set; }
+        [NotMapped]
+        public ClientEndType Platform { get; set; }
     }
 }

@@ -9,6 +9,17 @@ namespace Renvevio.DomainModels
     /// Serialized with protobuf-net, so each ProtoMember number is the wire identity of a field;
     /// renumbering or reusing a number breaks data written earlier.
     /// </summary>
+    /// <summary>
+    /// Per-user switches carried with the profile. Nothing stores them yet, so each starts off.
+    /// </summary>
+    public class UserSetting
+    {
+        /// <summary>
+        /// The user has a workspace whose default forms run when a step names no formula.
+        /// </summary>
+        public bool HasWorkspace { get; set; }
+    }
+
     [ProtoContract]
     public class UserContext
     {
@@ -111,6 +122,11 @@ namespace Renvevio.DomainModels
         /// </summary>
         [ProtoMember(17)]
         public string DeptFullName { get; set; }
+
+        /// <summary>
+        /// Per-user switches; not a ProtoMember, so not part of the cached profile.
+        /// </summary>
+        public UserSetting UserSet { get; } = new UserSetting();
 
         /// <summary>
         /// 创建字典

@@ -305,5 +305,11 @@ namespace Renvevio.DomainModels
             get { return _flowEnd; }
             set { SetWithNotify(value, ref _flowEnd); }
         }
+
+        /// <summary>
+        /// Not stored; the instance of the task when the caller has attached it.
+        /// </summary>
+        [NotMapped]
+        public WorkFlowInstanceEntity WorkFlowInstance { get; set; }
     }
 }

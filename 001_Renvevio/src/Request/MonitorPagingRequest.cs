@@ -5,5 +5,9 @@ namespace Renvevio.Request
     /// </summary>
     public class MonitorPagingRequest : PagingRequestBase
     {
+        /// <summary>
+        /// Only tokens that have not expired yet.
+        /// </summary>
+        public bool Refresh { get; set; }
     }
 }

@@ -12,6 +12,11 @@ namespace Renvevio.Request
 
         public int[] ExcludeDeptId { get; set; }
 
+        /// <summary>
+        /// Users of any of these departments only (the user list); empty or null lists everyone.
+        /// </summary>
+        public int[] DeptIds { get; set; }
+
         public string Fields { get; set; }
 
         /// <summary>

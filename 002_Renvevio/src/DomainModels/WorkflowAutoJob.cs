@@ -118,7 +118,7 @@ namespace Renvevio.DomainModels
                 task.DealDate = currentDate;
                 task.SubmitDate = currentDate;
                 var tasklog = await repository.TryCreateWorkflowTaskLog(task, activity, uid, DateTime.Now);
-                tasklog.DealType = (short)WorkflowDealingType.Other;
+                tasklog.DealType = (short)WorkFlowTaskLogType.Other;
                 tasklog.SubmissionOpinion = activity.OpinionTitle;
                 tasklog.OpinionNote = "自动办理";
                 tasklog.ReportId = task.ReportId;

@@ -23,6 +23,8 @@ namespace Renvevio.DomainModels
             _provider = provider;
         }
 
+#if FOREIGN_LAYER_PIECE // written against a cron/formula layer (WorkVariable, RenvevioConnection, IWorkScope.Invoke,
+        // InteractCronJobAction, RenvevioPlusExtension, JobConstants) that exists nowhere in the delivery; replaced below.
         /// <summary>
         /// Quartz entry point. The job detail key name must parse as an int; it is used both as the
         /// cron job id looked up in the repository and as the node id searched in its Nodes.
@@ -206,5 +208,107 @@ namespace Renvevio.DomainModels
                 });
             await jj;
         }
+#else
+        /// <summary>
+        /// Quartz entry point, scheduled by CronJobRepository.BuildJobAsync with the cron job id in
+        /// "id" and the node id in "jobId". Runs the write formula the node names (TargetId) as the
+        /// job's executor, logs the outcome, then queues the next enabled node or stops the job.
+        /// </summary>
+        public override async Task Execute(IJobExecutionContext context)
+        {
+            var id = context.JobDetail.JobDataMap.GetInt("id");
+            var jobId = context.JobDetail.JobDataMap.GetInt("jobId");
+            if (id < 0 || jobId < 0)
+            {
+                return;
+            }
+
+            var cronJobRepository = _provider.GetService<ICronJobRepository>();
+            var scheduler = _provider.GetService<ICurrentScheduler>().SolutionInstance;
+            var str = _provider.GetService<IStringLocalizer>();
+
+            var cronJob = await cronJobRepository.GetCronJobEntityAsync(id, false).ConfigureAwait(false);
+            var currentJob = cronJob?.Nodes?.FirstOrDefault(e => e.Id == jobId);
+            if (currentJob == null)
+            {
+                if (cronJob != null)
+                {
+                    await cronJobRepository.UpdateExecutionStateAsync(cronJob.Id, CronJobExecutionState.Stopped).ConfigureAwait(false);
+                    await cronJobRepository.SaveAsync().ConfigureAwait(false);
+                }
+                return;
+            }
+
+            IWorkScope workScope = null;
+            try
+            {
+                var formula = await _provider.GetService<IWriteFormulaRepository>().GetWriteFormulaEntityAsync(currentJob.TargetId).ConfigureAwait(false);
+                if (formula == null || formula.AstQuery == null)
+                {
+                    throw new InvalidOperationException($"write formula {currentJob.TargetId} of cron job node {jobId} is missing or not compiled");
+                }
+
+                workScope = _provider.GetService<IWorkScope>();
+                workScope.DbConnection.Key = _provider.GetService<ICurrentDbConnection>().Key;
+                var executor = cronJob.Executor > 0 ? cronJob.Executor : cronJob.CreateUser;
+                if (await _provider.GetService<ILoginService>().GetProfileAsync(executor).ConfigureAwait(false) is UserContext profile)
+                {
+                    workScope.UserContextAccessor.Config(profile);
+                }
+                workScope.WorkContextProvider.Config(p =>
+                {
+                    p.TemplateId = formula.Owner;
+                    p.RecordId = 0;
+                    p.ActivityId = 0;
+                });
+
+                var repository = (IWriteFormulaRepository)workScope.ServiceProvider.GetService(typeof(IWriteFormulaRepository));
+                var error = await repository.ExecuteFormulaEntityAstAsync(formula, workScope).ConfigureAwait(false);
+                if (error != null)
+                {
+                    throw new InvalidOperationException(error);
+                }
+
+                await cronJobRepository.AddLogAsync(new CronJobLogEntity
+                {
+                    Owner = cronJob.Id,
+                    LogDateTime = DateTime.Now,
+                    Description = str.GetRawString(Renvevio.Localization.MessageId.ExecuteJobSuccess, currentJob.Name)
+                }).ConfigureAwait(false);
+
+                // The next step is the lowest Seq above the current one among enabled nodes.
+                var nextJob = cronJob.Nodes.OrderBy(e => e.Seq).FirstOrDefault(e => e.Seq > currentJob.Seq && e.State);
+                if (nextJob is null)
+                {
+                    await cronJobRepository.AddLogAsync(new CronJobLogEntity
+                    {
+                        Owner = cronJob.Id,
+                        LogDateTime = DateTime.Now,
+                        Description = str.GetRawString(Renvevio.Localization.MessageId.ExecuteAllJobEnd)
+                    }).ConfigureAwait(false);
+                    await cronJobRepository.UpdateExecutionStateAsync(cronJob.Id, CronJobExecutionState.Stopped).ConfigureAwait(false);
+                }
+
+                await cronJobRepository.SaveAsync().ConfigureAwait(false);
+                await cronJobRepository.CreateNextJob(scheduler, cronJob, nextJob).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, $"write formula job error for entity-{id}");
+                await cronJobRepository.AddLogAsync(new CronJobLogEntity
+                {
+                    Owner = cronJob.Id,
+                    LogDateTime = DateTime.Now,
+                    Description = str.GetRawString(Renvevio.Localization.MessageId.ExecuteJobError, currentJob.Name)
+                }).ConfigureAwait(false);
+                await cronJobRepository.UpdateExecutionStateAsync(id, CronJobExecutionState.Stopped).ConfigureAwait(false);
+                await cronJobRepository.SaveAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                workScope?.Dispose();
+            }
+        }
+#endif
     }
 }

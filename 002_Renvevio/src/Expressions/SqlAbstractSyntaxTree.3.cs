@@ -22,9 +22,9 @@ namespace Renvevio.Expressions
             var query = new QuerySpecification
             {
                 UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
-                FromClause = entity.AstPackage().From,
-                WhereClause = entity.AstPackage().Where == null ? null : new WhereClause { SearchCondition = entity.AstPackage().Where },
-                HavingClause = entity.AstPackage().Having == null ? null : new HavingClause { SearchCondition = entity.AstPackage().Having }
+                FromClause = (FromClause)entity.AstPackage().From,
+                WhereClause = entity.AstPackage().Where == null ? null : new WhereClause { SearchCondition = (BooleanExpression)entity.AstPackage().Where },
+                HavingClause = entity.AstPackage().Having == null ? null : new HavingClause { SearchCondition = (BooleanExpression)entity.AstPackage().Having }
             };
 
             var orderings = new List<ExpressionWithSortOrder>();
@@ -88,9 +88,9 @@ namespace Renvevio.Expressions
             var baseQuery = new QuerySpecification
             {
                 UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
-                FromClause = expressionPackage.From,
-                WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = expressionPackage.Where },
-                HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = expressionPackage.Having }
+                FromClause = (FromClause)expressionPackage.From,
+                WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = (BooleanExpression)expressionPackage.Where },
+                HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = (BooleanExpression)expressionPackage.Having }
             };
             
 
@@ -157,10 +157,10 @@ namespace Renvevio.Expressions
                         FromClause = new FromClause {TableReferences = new List<TableReference> {from}},
                         WhereClause = source.AstPackage().Where == null
                             ? null
-                            : new WhereClause {SearchCondition = source.AstPackage().Where},
+                            : new WhereClause {SearchCondition = (BooleanExpression)source.AstPackage().Where},
                         HavingClause = source.AstPackage().Having == null
                             ? null
-                            : new HavingClause {SearchCondition = source.AstPackage().Having}
+                            : new HavingClause {SearchCondition = (BooleanExpression)source.AstPackage().Having}
                     };
 
                     // Only live fills that belong to this source are used; removed fills are
@@ -226,9 +226,9 @@ namespace Renvevio.Expressions
                 var baseQuery = new QuerySpecification
                 {
                     UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
-                    FromClause = expressionPackage.From,
-                    WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = expressionPackage.Where },
-                    HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = expressionPackage.Having }
+                    FromClause = (FromClause)expressionPackage.From,
+                    WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = (BooleanExpression)expressionPackage.Where },
+                    HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = (BooleanExpression)expressionPackage.Having }
                 };
                 
                 //Attach fill columns
@@ -303,9 +303,9 @@ namespace Renvevio.Expressions
             var baseQuery = new QuerySpecification
             {
                 UniqueRowFilter = (entity.Distinct) ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
-                FromClause = expressionPackage.From,
-                WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = expressionPackage.Where },
-                HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = expressionPackage.Having }
+                FromClause = (FromClause)expressionPackage.From,
+                WhereClause = expressionPackage.Where == null ? null : new WhereClause { SearchCondition = (BooleanExpression)expressionPackage.Where },
+                HavingClause = expressionPackage.Having == null ? null : new HavingClause { SearchCondition = (BooleanExpression)expressionPackage.Having }
             };
 
             // Reads the expression context model and discards the result.

@@ -18,14 +18,14 @@ namespace Renvevio.Expressions
         {
             QuerySpecification query = new QuerySpecification()
             {
-                FromClause = entity.ExpressionFromObject,
+                FromClause = (FromClause)entity.ExpressionFromObject,
                 WhereClause = entity.ExpressionWhereObject == null ? null : new WhereClause
                 {
-                    SearchCondition = entity.ExpressionWhereObject
+                    SearchCondition = (BooleanExpression)entity.ExpressionWhereObject
                 },
                 HavingClause = entity.ExpressionHavingObject == null ? null : new HavingClause()
                 {
-                    SearchCondition = entity.ExpressionHavingObject
+                    SearchCondition = (BooleanExpression)entity.ExpressionHavingObject
                 },
             };
 
@@ -125,11 +125,11 @@ namespace Renvevio.Expressions
             {
                 WhereClause = pkg.Where == null ? null : new WhereClause
                 {
-                    SearchCondition = pkg.Where
+                    SearchCondition = (BooleanExpression)pkg.Where
                 },
                 HavingClause = pkg.Having == null ? null : new HavingClause()
                 {
-                    SearchCondition = pkg.Having
+                    SearchCondition = (BooleanExpression)pkg.Having
                 },
             };
 

@@ -30,7 +30,7 @@ namespace Renvevio.Expressions
 
             // The first model entry typed Master is the update target. The same entry also
             // supplies the table-qualified owner column further down.
-            var table = entity.Attribute<ExpressionContext>().Model.FirstOrDefault(e => e.Type == (int)RelationType.Master);
+            var table = entity.Attribute<ExpressionContext>().Model.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
 
             var target = new Identifier { Value = table.TableName, QuoteType = QuoteType.SquareBracket };
             
@@ -211,7 +211,7 @@ namespace Renvevio.Expressions
             rowsCondition.Add(new BooleanComparisonExpression
             {
                 FirstExpression = scopeColumn,
-                SecondExpression = new IntegerLiteral {Value = ((int) TokenScopeType.Individual).ToString()},
+                SecondExpression = new IntegerLiteral {Value = ((int) CredentialType.Report).ToString()},
                 ComparisonType = BooleanComparisonType.Equals,
             });
             
@@ -340,7 +340,7 @@ namespace Renvevio.Expressions
 
             // The master table is matched on both the command's Owner and the Master type. The
             // same entry names the selected RID column.
-            var master = context.Model.FirstOrDefault(e => e.Owner == entity.Owner && e.Type == (int)RelationType.Master);
+            var master = context.Model.FirstOrDefault(e => e.Owner == entity.Owner && e.Type == (int)DataSheetType.Master);
 
             var ownerTable = new Identifier
             {

@@ -38,7 +38,7 @@ namespace Renvevio.Expressions
                 MultiPartIdentifier = new MultiPartIdentifier()
             };
             (qualifiedJoin.SecondTableReference as TableReferenceExpression).MultiPartIdentifier.Identifiers.Add(identifier2);
-            qualifiedJoin.SearchCondition = entry.AstPackage().Condition;
+            qualifiedJoin.SearchCondition = (BooleanExpression)entry.AstPackage().Condition;
 
             collection1.Add(qualifiedJoin);
 
@@ -74,7 +74,7 @@ namespace Renvevio.Expressions
                         };
                         tableReference.MultiPartIdentifier.Identifiers.Add(identifier);
                         qualifiedJoin.SecondTableReference = tableReference;
-                        collection2.Add(item.AstPackage().Condition);
+                        collection2.Add((BooleanExpression)item.AstPackage().Condition);
                         hashSet.Add(item.RightTableId);
                         passedRelations.Add(item.Id);
                         availableTableId = item.RightTableId;
@@ -90,7 +90,7 @@ namespace Renvevio.Expressions
                         };
                         tableReference.MultiPartIdentifier.Identifiers.Add(identifier1);
                         qualifiedJoin.SecondTableReference = tableReference;
-                        collection2.Add(item.AstPackage().Condition);
+                        collection2.Add((BooleanExpression)item.AstPackage().Condition);
                         hashSet.Add(item.LeftTableId);
                         passedRelations.Add(item.Id);
                         availableTableId = item.LeftTableId;
@@ -109,7 +109,7 @@ namespace Renvevio.Expressions
                                 if (rn4.RightTableId != availableTableId || !hashSet.Contains(rn4.LeftTableId))
                                     continue;
 
-                            collection2.Add(rn4.AstPackage().Condition);
+                            collection2.Add((BooleanExpression)rn4.AstPackage().Condition);
                             passedRelations.Add(rn4.Id);
                         }
 
@@ -182,9 +182,9 @@ namespace Renvevio.Expressions
             var result = new QuerySpecification
             {
                 UniqueRowFilter = entity.Distinct ? UniqueRowFilter.Distinct : UniqueRowFilter.NotSpecified,
-                FromClause = astPackage.From,
-                WhereClause = astPackage.Where is null ? null : new WhereClause { SearchCondition = astPackage.Where },
-                HavingClause = astPackage.Having is null ? null : new HavingClause { SearchCondition = astPackage.Having },
+                FromClause = (FromClause)astPackage.From,
+                WhereClause = astPackage.Where is null ? null : new WhereClause { SearchCondition = (BooleanExpression)astPackage.Where },
+                HavingClause = astPackage.Having is null ? null : new HavingClause { SearchCondition = (BooleanExpression)astPackage.Having },
             };
 
             // Top N applies only when ShowFirstN is set and the value is positive. For example,

@@ -147,7 +147,7 @@ namespace Renvevio.Expressions
             List<int> fieldIdList = new List<int>(10);
 
             // existing fields
-            var columns = entity.Columns.Where(e => e.AstPackage().Expression != null && e.Operator == (int)CompareOperatorType.Equals).ToList();
+            var columns = entity.Columns.Where(e => e.AstPackage().Expression != null && e.Operator == (int)ExpressionOperator.Match).ToList();
 
             // Check existing 'Equals' operator.
             if (columns.Any())
@@ -367,13 +367,13 @@ namespace Renvevio.Expressions
                 // The context is reset so that state from an earlier translation does not leak
                 // into this command text.
                 context.Reset();
-                context.WithOption(new ExpressionContextOption(passOnNotExistsColumn: true, replaceTableVariableWithActual: false, useSystemColumnAlias: false))
+                context.WithOption(new ExpressionContextOption(true, false, false))
                     .WithTranslatorPlugin(new ExpressionWebTranslator())
                     ;
 
                 Translator.Translate(conditionExpression, context);
 
-                RelationalCommandBuilder builder = context.RelationalCommandBuilder;
+                var builder = context.RelationalCommandBuilder;
                 frontExpression = builder.Build().CommandText;
 
                 //

@@ -121,8 +121,8 @@ namespace Renvevio.Expressions
                 // other types are not checked.
                 switch (pDestColumn.BaseType)
                 {
-                    case (int)FieldNumericType.NUMBER:
-                    case (int)FieldNumericType.CURRENCY:
+                    case (int)DataFieldType.Integer:
+                    case (int)DataFieldType.Numeric:
                         if (pSourceColumn.BaseType != pDestColumn.BaseType)
                         {
                             fragments.Add(p);
@@ -159,7 +159,7 @@ namespace Renvevio.Expressions
                 // temporary system table.
                 fromNode.TableReferences.Add(new TableReferenceExpression() { TableId = 0, This = false, MultiPartIdentifier = new MultiPartIdentifier() });
 
-                fromNode.TableReferences.First().MultiPartIdentifier.Identifiers.Add(new Identifier() { Value = "tb_sys_temporary", QuoteType = QuoteType.SingleQuote });
+                ((TableReferenceExpression)fromNode.TableReferences.First()).MultiPartIdentifier.Identifiers.Add(new Identifier() { Value = "tb_sys_temporary", QuoteType = QuoteType.DoubleQuote });
 
                 return fromNode;
             }
@@ -167,7 +167,7 @@ namespace Renvevio.Expressions
             {
                 TableSourceEntity source = sources.First();
 
-                Identifier id1 = new Identifier() { Value = source.TableName, QuoteType = QuoteType.SingleQuote };
+                Identifier id1 = new Identifier() { Value = source.TableName, QuoteType = QuoteType.DoubleQuote };
                 MultiPartIdentifier ids1 = new MultiPartIdentifier();
                 ids1.Identifiers.Add(id1);
 
@@ -187,7 +187,7 @@ namespace Renvevio.Expressions
                         Id = ++id,
                         LeftTableId = m.RightTableId,
                         LeftTableName = m.RightTableName,
-                        Operator = SqlOperator.Equals,
+                        Operator = "==",
                         RightTableId = k.TableId,
                         RightTableName = k.TableName,
                     }));
@@ -261,9 +261,9 @@ namespace Renvevio.Expressions
                         TableRelationEntity relation = relationPairs.Value.First();
 
                         QualifiedJoin join = new QualifiedJoin { QualifiedJoinType = TranslateJoinOperator(relation.Operator) };
-                        Identifier leftId = new Identifier() { Value = relation.LeftTableName, QuoteType = QuoteType.SingleQuote };
+                        Identifier leftId = new Identifier() { Value = relation.LeftTableName, QuoteType = QuoteType.DoubleQuote };
 
-                        Identifier rightId = new Identifier() { Value = relation.RightTableName, QuoteType = QuoteType.SingleQuote };
+                        Identifier rightId = new Identifier() { Value = relation.RightTableName, QuoteType = QuoteType.DoubleQuote };
 
                         TableReferenceExpression leftRefExp = new TableReferenceExpression { TableId = relation.LeftTableId, MultiPartIdentifier = new MultiPartIdentifier() };
 
@@ -278,7 +278,7 @@ namespace Renvevio.Expressions
                         join.SecondTableReference = rightRefExp;
 
                         join.SearchCondition = relation.AstPackage().Condition as BooleanExpression
-                            ?? (BooleanExpression)_parser.Parse(relation.Condition, SqlFragmentMode.BooleanSearch);
+                            ?? (BooleanExpression)_parser.Parse(relation.Condition, (int)ParserRuleType.SearchCondition);
 
                         tables.Add(join);
                     }
@@ -320,7 +320,7 @@ namespace Renvevio.Expressions
                 // Sources that no relation reaches are added as separate entries after the joins.
                 foreach (TableSourceEntity source in sources.Where(e => !ids.Contains(e.TableId)))
                 {
-                    Identifier id1 = new Identifier() { Value = source.TableName, QuoteType = QuoteType.SingleQuote };
+                    Identifier id1 = new Identifier() { Value = source.TableName, QuoteType = QuoteType.DoubleQuote };
                     MultiPartIdentifier ids1 = new MultiPartIdentifier();
                     ids1.Identifiers.Add(id1);
 
@@ -368,7 +368,7 @@ namespace Renvevio.Expressions
 
                 SelectScalarExpression selectElement = (SelectScalarExpression)((IExpressionPackage)item.AstPackage()).Expression;
 
-                selectElement.ColumnName = new IdentifierOrValueExpression() { Identifier = new Identifier() { Value = keyId.ToString(), QuoteType = QuoteType.SingleQuote } };
+                selectElement.ColumnName = new IdentifierOrValueExpression() { Identifier = new Identifier() { Value = keyId.ToString(), QuoteType = QuoteType.DoubleQuote } };
 
                 specification.SelectElements.Add(selectElement);
 

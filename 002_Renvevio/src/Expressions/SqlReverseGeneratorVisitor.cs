@@ -67,6 +67,29 @@ namespace Renvevio.Expressions
 
         protected override ISqlGenerationHelper GenerationHelper => null;
 
+        /// <summary>
+        /// A place in the written text that later lines of the same construct line up with. The
+        /// script is written without line breaks inside a construct, so a point only records where
+        /// it was marked.
+        /// </summary>
+        protected sealed class AlignmentPoint
+        {
+            public int Offset { get; internal set; } = -1;
+        }
+
+        private readonly Stack<AlignmentPoint> _alignmentPoints = new Stack<AlignmentPoint>();
+
+        protected void MarkAndPushAlignmentPoint(AlignmentPoint point)
+        {
+            point.Offset = CommandBuilder?.CommandTextLength ?? 0;
+            _alignmentPoints.Push(point);
+        }
+
+        protected void PopAlignmentPoint()
+        {
+            _alignmentPoints.Pop();
+        }
+
         public override void ExplicitVisit(StatementList node)
         {
             var first = true;

@@ -10,6 +10,7 @@ namespace Renvevio.Interfaces
     {
         Task<object> GetProfileAsync(int uid);
         Task UpdateUserTokenAsync(IdentityUserTokenEntity entity);
+        Task AddWorkFlowTrace(FlowRecordData data);
 
     }
 }

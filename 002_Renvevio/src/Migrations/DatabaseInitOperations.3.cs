@@ -65,19 +65,19 @@ namespace Renvevio.Migrations
                 {
                     // All four roles belong to the default category through Owner. Only roles 2, 3
                     // and 4 get a permission row below, so role 5 is not bound to any department.
-                    Id= 2, Owner = defaultCate.Id , Type = (int)RoleType.Administrator, State = true ,Seq= 0, CreateUser = user.Id ,CreateDate = today,
+                    Id= 2, Owner = defaultCate.Id , Type = (int)DefaultRoles.Admin, State = true ,Seq= 0, CreateUser = user.Id ,CreateDate = today,
                     Name = "系统管理员"
                 },
                 new RoleEntity{
-                    Id= 3, Owner = defaultCate.Id , Type = (int)RoleType.Template ,State = true,Seq = 0 , CreateUser = user.Id , CreateDate = today,
+                    Id= 3, Owner = defaultCate.Id , Type = (int)DefaultRoles.TemplateDesigner ,State = true,Seq = 0 , CreateUser = user.Id , CreateDate = today,
                     Name= "模板设计者"
                 },
                 new RoleEntity{
-                    Id= 4, Owner = defaultCate.Id , Type = (int)RoleType.Workflow , State = true, Seq = 0 , CreateUser = user.Id ,CreateDate = today ,
+                    Id= 4, Owner = defaultCate.Id , Type = (int)DefaultRoles.WorkFlowDesigner , State = true, Seq = 0 , CreateUser = user.Id ,CreateDate = today ,
                     Name = "工作流设计者"
                 },
                 new RoleEntity{
-                    Id = 5 , Owner = defaultCate.Id , Type = (int)RoleType.DeptAdministrator , State = true , Seq = 0 , CreateUser = user.Id ,CreateDate = today,
+                    Id = 5 , Owner = defaultCate.Id , Type = (int)DefaultRoles.DepartmentAdmin , State = true , Seq = 0 , CreateUser = user.Id ,CreateDate = today,
                     Name = "部门管理员"
                 }
             };
@@ -223,9 +223,9 @@ namespace Renvevio.Migrations
                 NormalizedId = 0,
                 NormalizedName = "id",
                 DataType = (int)DataFieldType.Integer,
-                DbAccess = (int)DbAccess.Read,
-                DbOption = (int)DbOption.NotNull,
-                OrderBy = (int)DbOrderBy.ASC,
+                DbAccess = (int)DatabAccess.Read,
+                DbOption = (int)SheetDbOption.NotNull,
+                OrderBy = (int)SortOrder.Ascending,
                 PrimaryKey = false
             };
             var tableDateColumn = new DataFieldEntity
@@ -239,9 +239,9 @@ namespace Renvevio.Migrations
                 NormalizedId = 0,
                 NormalizedName = "id",
                 DataType = (int)DataFieldType.Datetime,
-                DbAccess = (int)DbAccess.Read,
-                DbOption = (int)DbOption.NotNull,
-                OrderBy = (int)DbOrderBy.ASC,
+                DbAccess = (int)DatabAccess.Read,
+                DbOption = (int)SheetDbOption.NotNull,
+                OrderBy = (int)SortOrder.Ascending,
                 PrimaryKey = false
             };
             var dataFields = new[]
@@ -257,9 +257,9 @@ namespace Renvevio.Migrations
                     NormalizedId = 0,
                     NormalizedName = "id",
                     DataType = (int)DataFieldType.Integer,
-                    DbAccess = (int)DbAccess.Read,
-                    DbOption = (int)DbOption.NotNull,
-                    OrderBy = (int)DbOrderBy.ASC,
+                    DbAccess = (int)DatabAccess.Read,
+                    DbOption = (int)SheetDbOption.NotNull,
+                    OrderBy = (int)SortOrder.Ascending,
                     PrimaryKey = false
                 },
                 new DataFieldEntity
@@ -273,9 +273,9 @@ namespace Renvevio.Migrations
                     NormalizedId = 0,
                     NormalizedName = "parent_id",
                     DataType = (int)DataFieldType.Integer,
-                    DbAccess = (int)DbAccess.Read,
-                    DbOption = (int)DbOption.NotNull,
-                    OrderBy = (int)DbOrderBy.ASC,
+                    DbAccess = (int)DatabAccess.Read,
+                    DbOption = (int)SheetDbOption.NotNull,
+                    OrderBy = (int)SortOrder.Ascending,
                     PrimaryKey = false
                 },
                 new DataFieldEntity
@@ -289,9 +289,9 @@ namespace Renvevio.Migrations
                     NormalizedId = 0,
                     NormalizedName = "name",
                     DataType = (int)DataFieldType.Text,
-                    DbAccess = (int)DbAccess.Read,
-                    DbOption = (int)DbOption.NotNull,
-                    OrderBy = (int)DbOrderBy.ASC,
+                    DbAccess = (int)DatabAccess.Read,
+                    DbOption = (int)SheetDbOption.NotNull,
+                    OrderBy = (int)SortOrder.Ascending,
                     PrimaryKey = false
                 }
             };
@@ -328,7 +328,7 @@ namespace Renvevio.Migrations
             var viewTemplate = new TemplateEntity
             {
                 Id = objectGenerator.Next(),
-                Owner = (int)SystemObjectType.View,
+                Owner = (int)VirtualCategory.DataView,
                 Type = 4,
                 Name = "视图-系统用户",
                 Seq = 0,
@@ -454,7 +454,7 @@ namespace Renvevio.Migrations
             var viewTemplate = new TemplateEntity
             {
                 Id = objectGenerator.Next(),
-                Owner = (int)SystemObjectType.View,
+                Owner = (int)VirtualCategory.DataView,
                 Type = 4,
                 Name = "视图-系统部门",
                 Seq = 0,

@@ -198,7 +198,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
                         Owner = 0,
                         Name = node.ActionName,
                         Alias = node.ActionName,
-                        Timing = (int)ActionTiming.Trigger,
+                        Timing = (int)ApplyTiming.ManualExecute,
                         Async = true,
                         State = true,
                         Seq = 0
@@ -251,7 +251,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
 
         // When none of the bits in this mask are set, the apply timing falls back to Save.
         if ((entity.ApplyTiming & 5) is 0)
-            entity.ApplyTiming = (int)ActionTiming.Save;
+            entity.ApplyTiming = (int)ApplyTiming.AfterSaving;
 
         await AddRangeAsync(entity.Nodes);
         await AddAsync(entity);
@@ -305,10 +305,10 @@ public class ActionRepository : RepositoryBase, IActionRepository
         if (procedureNodes.Any())
         {
             // 新增存储过程
-            List<TemplateActionNodeEntity> addProcedures = procedureNodes.Where(e => e.Id == 0 && e.RowState == (int)EntityRowState.Insert).ToList();
+            List<TemplateActionNodeEntity> addProcedures = procedureNodes.Where(e => e.Id == 0 && e.RowState == (int)System.Data.DataRowState.Added).ToList();
 
             // 修改存储过程
-            List<TemplateActionNodeEntity> modProcedures = procedureNodes.Where(e => e.Id != 0 && e.RowState == (int)EntityRowState.Modify).ToList();
+            List<TemplateActionNodeEntity> modProcedures = procedureNodes.Where(e => e.Id != 0 && e.RowState == (int)System.Data.DataRowState.Modified).ToList();
 
             // The data sheets stay null unless some procedure is being added or modified. Those
             // are the only branches that parse expressions.
@@ -361,7 +361,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
                         Owner = 0,
                         Name = node.ActionName,
                         Alias = node.ActionName,
-                        Timing = (int)ActionTiming.Trigger,
+                        Timing = (int)ApplyTiming.ManualExecute,
                         Async = true,
                         State = true,
                         Seq = 0
@@ -504,7 +504,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
 
             // Removal applies only to nodes that already exist. New nodes marked Remove are
             // ignored.
-            var removeProcedures = procedureNodes.Where(e => e.Id != 0 && e.RowState == (int)EntityRowState.Remove).ToList();
+            var removeProcedures = procedureNodes.Where(e => e.Id != 0 && e.RowState == (int)System.Data.DataRowState.Deleted).ToList();
             if (removeProcedures.Any())
             {
                 // 删除存储过程
@@ -523,14 +523,14 @@ public class ActionRepository : RepositoryBase, IActionRepository
 
         // Node rows without an id are skipped for removal and update, since they were never
         // stored.
-        var removes = entity.Nodes.Where(e => e.RowState == (int)EntityRowState.Remove && e.Id > 0);
+        var removes = entity.Nodes.Where(e => e.RowState == (int)System.Data.DataRowState.Deleted && e.Id > 0);
         RemoveRange(removes);
 
-        var updates = entity.Nodes.Where(e => e.RowState == (int)EntityRowState.Modify && e.Id > 0);
+        var updates = entity.Nodes.Where(e => e.RowState == (int)System.Data.DataRowState.Modified && e.Id > 0);
         UpdateRange(updates);
 
         // 保存模板动作节点
-        var addNodes = entity.Nodes.Where(e => e.RowState == (int)EntityRowState.Insert && e.Id == 0).ToList();
+        var addNodes = entity.Nodes.Where(e => e.RowState == (int)System.Data.DataRowState.Added && e.Id == 0).ToList();
         if (addNodes.Any())
         {
             // New nodes draw ids from the template-action generator, one per node. Their Seq is
@@ -546,7 +546,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
         }
 
         if ((entity.ApplyTiming & 5) is 0)
-            entity.ApplyTiming = (int)ActionTiming.Save;
+            entity.ApplyTiming = (int)ApplyTiming.AfterSaving;
 
         // 保存模板动作信息
         var entry = Update(entity);
@@ -619,7 +619,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
         // includes Trigger. Other actions take only the query formulas their nodes reference.
         if (entity.Reserve)
         {
-            queryFormulaQuery = queryFormulaQuery.Where(e => e.State && (e.ApplyTime & (int)ActionTiming.Trigger) is not 0);
+            queryFormulaQuery = queryFormulaQuery.Where(e => e.State && (e.ApplyTime & (int)ApplyTiming.ManualExecute) is not 0);
         }
         else
         {
@@ -914,7 +914,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
         {
             ids.AddRange(
                 entity.Columns
-                    .Where(e => !string.IsNullOrWhiteSpace(e.Expression) && e.Operator == (int)CopyType.Matching)
+                    .Where(e => !string.IsNullOrWhiteSpace(e.Expression) && e.Operator == (int)ExpressionOperator.Match)
                     .Select(e => e.FieldId)
             );
         }
@@ -928,13 +928,13 @@ public class ActionRepository : RepositoryBase, IActionRepository
         ids.Clear();
         ids.AddRange(
             entity.Columns
-                .Where(e => !string.IsNullOrWhiteSpace(e.Expression) && e.Operator != (int)CopyType.Matching)
+                .Where(e => !string.IsNullOrWhiteSpace(e.Expression) && e.Operator != (int)ExpressionOperator.Match)
                 .Select(e => e.FieldId)
         );
         jObject.Add("filling", JArray.FromObject(ids));
 
         // 1.引用字段， 函数参数
-        var expressions = entity.Columns.Where(e => e.Operator == (int)CopyType.Matching).Select(e => e.Expression);
+        var expressions = entity.Columns.Where(e => e.Operator == (int)ExpressionOperator.Match).Select(e => e.Expression);
         // The filter expression is placed before the matching expressions, so its parameters come
         // first in the trigger list.
         expressions = expressions.Prepend(entity.Filter);

@@ -197,7 +197,7 @@ namespace Renvevio.Repository
             entity.TemplateId = templateId;
 
             var id = await CreateGenerator<DataSheetEntity>().NextAsync();
-            var fakeDataSheet = new DataSheetEntity() { Id = id, Owner = templateId, TableName = nameGenerator.GenerateNormalizedTableName(4, id), Name = entity.Name, Type = 4, Seq = 0, RowState = DataRowState.Added };
+            var fakeDataSheet = new DataSheetEntity() { Id = id, Owner = templateId, TableName = nameGenerator.GenerateNormalizedTableName(4, id), Name = entity.Name, Type = 4, Seq = 0, RowState = RowState.Added };
             entity.SheetId = fakeDataSheet.Id;
             var fakeDataFields = new List<DataFieldEntity>();
             // The generator is created with the mapping count, so Ids for all result fields are
@@ -207,7 +207,7 @@ namespace Renvevio.Repository
             foreach (var mapping in entity.Mappings)
             {
                 var fieldId = await fieldIdGenerator.NextAsync();
-                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
+                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = RowState.Added };
 
                 // FieldId ties the mapping to its column. CollectionApiCallDataAsync uses it as
                 // the DataTable column name.
@@ -278,13 +278,13 @@ namespace Renvevio.Repository
                     var mapping = entity.Mappings.FirstOrDefault(e => e.FieldId == field.Id);
                     if (mapping == null)
                     {
-                        field.RowState = DataRowState.Deleted;
+                        field.RowState = RowState.Deleted;
                         continue;
                     }
 
                     field.BaseType = ConvertDataType(mapping.Type).type;
                     field.Name = mapping.Name;
-                    field.RowState = DataRowState.Modified;
+                    field.RowState = RowState.Modified;
 
                 }
 
@@ -293,30 +293,30 @@ namespace Renvevio.Repository
                 foreach (var mapping in addMappings)
                 {
                     var fieldId = await fieldIdGenerator.NextAsync();
-                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = DataRowState.Added };
+                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = RowState.Added };
 
                     mapping.FieldId = dataField.Id;
 
                     dataSheet.Children.Add(dataField);
                 }
 
-                if (dataSheet.Children.Any(e => e.RowState == DataRowState.Deleted))
+                if (dataSheet.Children.Any(e => e.RowState == RowState.Deleted))
                 {
-                    RemoveRange(dataSheet.Children.Where(e => e.RowState == DataRowState.Deleted));
+                    RemoveRange(dataSheet.Children.Where(e => e.RowState == RowState.Deleted));
                 }
 
-                if (dataSheet.Children.Any(e => e.RowState == DataRowState.Modified))
+                if (dataSheet.Children.Any(e => e.RowState == RowState.Modified))
                 {
-                    UpdateRange(dataSheet.Children.Where(e => e.RowState == DataRowState.Modified));
+                    UpdateRange(dataSheet.Children.Where(e => e.RowState == RowState.Modified));
                 }
 
-                if (dataSheet.Children.Any(e => e.RowState == DataRowState.Added))
+                if (dataSheet.Children.Any(e => e.RowState == RowState.Added))
                 {
-                    AddRange(dataSheet.Children.Where(e => e.RowState == DataRowState.Added));
+                    AddRange(dataSheet.Children.Where(e => e.RowState == RowState.Added));
                 }
 
                 dataSheet.Name = entity.Name;
-                dataSheet.RowState = DataRowState.Modified;
+                dataSheet.RowState = RowState.Modified;
                 // Name is marked modified on its own so that only that column of the sheet row is
                 // written.
                 CurrentContext.Entry(dataSheet).Property(e => e.Name).IsModified = true;

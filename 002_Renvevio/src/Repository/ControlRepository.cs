@@ -184,7 +184,7 @@ namespace Renvevio.Repository
             {
                 Expression = new FunctionCall
                 {
-                    FunctionId = (int)PredefinedFunction.COUNT,
+                    FunctionId = (int)Zennemex.Renvevio.Sql.SqlFunctionType.Count,
                     FunctionName = new Identifier { Value = "COUNT" },
                     Parameters = new List<ScalarExpression> { new StringLiteral { Value = "*" } }
                 }

@@ -300,8 +300,7 @@ namespace Renvevio.Repository
                     FieldLength = e.FieldLength,
                     Scale = e.Scale,
                     NormalizedId = e.NormalizedId
-                },
-                attachFields: true);
+                });
 
             var context = _sqlAbstractSyntaxTree.CreateContext().WithModel(fields);
 
@@ -410,8 +409,7 @@ namespace Renvevio.Repository
                         BaseType = e.BaseType,
                         Column = e.Column,
                         Name = e.Name
-                    },
-                    attachFields: false);
+                    });
             }
 
             translator.DataSheets = fields;
@@ -473,9 +471,7 @@ namespace Renvevio.Repository
             // The shared command builder is reset so that text from an earlier translation, such
             // as the check query, does not leak into the stored SQL.
             expContext.Reset();
-            expContext.WithOption(new ExpressionContextOption(shorten: true,
-                    distinct: false,
-                    count: false))
+            expContext.WithOption(new ExpressionContextOption(true, false, false))
                 .WithTranslatorPlugin(new ExpressionWebTranslator());
 
             // Fields with a NormalizedId above 0 are left out of the stored column list, though

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
@@ -19,6 +20,22 @@ namespace Renvevio.Repository
         /// field, or an empty string when there is none. The other checks in this file follow the
         /// same rule.
         /// </summary>
+        private async Task<string> CheckReferenceInComboSpecification(DataSheetEntity sheet, DataFieldEntity field)
+        {
+            // A combo uses the field as its value or sort column, or in its filter.
+            var entity = await CurrentContext.Set<DataSpecComboEntity>().AsNoTracking()
+                .Where(e => e.ValueFieldId == field.Id || e.SortFieldId == field.Id || e.ReferenceFields.Contains($",{field.Id},"))
+                .Select(e => new DataSpecComboEntity {Id = e.Id, Name = e.Name})
+                .FirstOrDefaultAsync();
+
+            if (entity != null)
+            {
+                return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Combo, entity.Name, field.Name);
+            }
+
+            return string.Empty;
+        }
+
         private async Task<string> CheckReferenceInTreeSpecification(DataSheetEntity sheet, DataFieldEntity field)
         {
             // Each reference list is stored with a comma before and after every id, so searching
@@ -40,23 +57,14 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInListSpecification(DataSheetEntity sheet, DataFieldEntity field)
         {
-            // List specifications link to the field by physical table and column name, not by id.
-            // A rename of either one changes which rows match.
-            var fieldSpec = await CurrentContext.Set<DataFieldSpecEntity>().AsNoTracking()
-                .Where(e => e.TableName == sheet.TableName && e.FieldName == field.Column &&
-                            e.SpecType == SpecificationType.ListSpecification)
-                .Select(e => new DataFieldSpecEntity {Id = e.Id, Name = e.Name, SpecId = e.SpecId})
+            // The message names the list specification whose query refers to the field.
+            var listFields = await CurrentContext.Set<DataSpecListEntity>().AsNoTracking()
+                .Where(e => e.ReferenceFields.Contains($",{field.Id},"))
+                .Select(e => e.Name)
                 .FirstOrDefaultAsync();
 
-            if (fieldSpec != null)
+            if (listFields != null)
             {
-                // The message names the list specification itself, found through the SpecId of the
-                // field spec row.
-                var listFields = await CurrentContext.Set<DataSpecListFieldEntity>().AsNoTracking()
-                    .Where(e => e.Id == fieldSpec.SpecId)
-                    .Select(e => e.Name)
-                    .FirstOrDefaultAsync();
-
                 return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.List, listFields, field.Name);
             }
 
@@ -65,18 +73,13 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInCheckSpecification(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var fieldSpec = await CurrentContext.Set<DataFieldSpecEntity>().AsNoTracking()
-                .Where(e => e.TableName == sheet.TableName && e.FieldName == field.Column &&
-                            e.SpecType == SpecificationType.CheckSpecification)
+            var checkFields = await CurrentContext.Set<DataSpecCheckEntity>().AsNoTracking()
+                .Where(e => e.ReferenceFields.Contains($",{field.Id},"))
+                .Select(e => e.Name)
                 .FirstOrDefaultAsync();
 
-            if (fieldSpec != null)
+            if (checkFields != null)
             {
-                var checkFields = await CurrentContext.Set<DataSpecCheckFieldEntity>().AsNoTracking()
-                    .Where(e => e.Id == fieldSpec.SpecId)
-                    .Select(e => e.Name)
-                    .FirstOrDefaultAsync();
-
                 return _localizer.GetString(LoggingEvents.CheckFieldReference, CoreString.Check, checkFields, field.Name);
             }
 
@@ -85,11 +88,11 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInAlert(DataSheetEntity sheet, DataFieldEntity field)
         {
-            // Alerts are scoped to this sheet through Owner, which holds the sheet id. The
+            // Alerts are scoped to this sheet through their sources (WarningSourceEntity.TableId). The
             // projection loads only Id and Name, and AsNoTracking keeps the read out of the change
             // tracker.
             var entity = await CurrentContext.Set<WarningEntity>().AsNoTracking()
-                .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
+                .Where(e => CurrentContext.Set<WarningSourceEntity>().Any(s => s.Owner == e.Id && s.TableId == sheet.Id) && e.ReferenceFields.Contains($",{field.Id},"))
                 .Select(e => new WarningEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
@@ -103,8 +106,13 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInWorkflow(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var entity = await CurrentContext.Set<WorkFlowEntity>().AsNoTracking()
-                .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
+            // Activities list the fields they edit, show or note as comma-separated ids.
+            var owner = await CurrentContext.Set<WorkFlowActivityEntity>().AsNoTracking()
+                .Where(e => EF.Functions.Like("," + e.OperAreaId + ",", $"%,{field.Id},%") || EF.Functions.Like("," + e.ViewAreaId + ",", $"%,{field.Id},%") || EF.Functions.Like("," + e.NoteAreaId + ",", $"%,{field.Id},%"))
+                .Select(e => e.Owner)
+                .FirstOrDefaultAsync();
+            var entity = owner == 0 ? null : await CurrentContext.Set<WorkFlowEntity>().AsNoTracking()
+                .Where(e => e.Id == owner)
                 .Select(e => new WorkFlowEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 
@@ -127,16 +135,16 @@ namespace Renvevio.Repository
             // by sheet table name and column name.
             if (template == null) return string.Empty;
 
-            // This second lookup matches by physical names, and the report it finds supplies the
-            // name used in the message.
+            // This second lookup finds a field specification that refers to the field, and its
+            // template supplies the name used in the message.
             var entity = await CurrentContext.Set<TemplateFieldSpecEntity>().AsNoTracking()
-                .Where(e => e.DataSheetName == sheet.TableName && e.FieldName == field.Column)
+                .Where(e => e.ReferenceFields.Contains($",{field.Id},"))
                 .FirstOrDefaultAsync();
 
             if (entity != null)
             {
-                var name = await CurrentContext.Set<DataReportEntity>().AsNoTracking()
-                    .Where(e => e.Id == entity.ReportId)
+                var name = await CurrentContext.Set<TemplateEntity>().AsNoTracking()
+                    .Where(e => e.Id == entity.TemplateId)
                     .Select(e => e.Name)
                     .FirstOrDefaultAsync();
 
@@ -148,15 +156,13 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInQueryFormula(DataSheetEntity sheet, DataFieldEntity field)
         {
-            // Query formulas live on other fields of the same computed sheet. The null test keeps
-            // fields without formulas out of the Contains match.
-            var fieldList = await CurrentContext.Set<DataFieldEntity>().AsNoTracking()
-                .Where(e => e.CalDataSheetName == sheet.TableName && e.ReferenceFormulaFields != null
-                                                                    && e.ReferenceFormulaFields.Contains($",{field.Id},"))
-                .Select(e => new DataFieldEntity {Id = e.Id, Name = e.Name})
+            // The null test keeps formulas without references out of the Contains match.
+            var fieldList = await CurrentContext.Set<QueryFormulaEntity>().AsNoTracking()
+                .Where(e => e.ReferenceFields != null && e.ReferenceFields.Contains($",{field.Id},"))
+                .Select(e => e.Name)
                 .ToListAsync();
 
-            // Unlike the other checks, this one gathers every referencing field, and
+            // Unlike the other checks, this one gathers every referencing formula, and
             // BuildFieldNameString joins all their names into the message.
             if (fieldList.Count > 0)
             {
@@ -168,6 +174,8 @@ namespace Renvevio.Repository
                 return string.Empty;
             }
         }
+
+        private static string BuildFieldNameString(IEnumerable<string> names) => string.Join("、", names);
 
         private async Task<string> CheckReferenceInWriteFormula(DataSheetEntity sheet, DataFieldEntity field)
         {
@@ -186,12 +194,9 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInControlConstraint(DataSheetEntity sheet, DataFieldEntity field)
         {
-            // For control constraints, Owner holds the table name rather than the sheet id. A
-            // constraint counts as a user when it lists the field id or the physical column name,
-            // so both lists have to be searched.
+            // Control constraints belong to the sheet's template and list the fields they use.
             var entity = await CurrentContext.Set<ControlEntity>().AsNoTracking()
-                .Where(e => e.Owner == sheet.TableName && (e.ReferenceFields.Contains($",{field.Id},") ||
-                                                             e.ReferenceColumns.Contains($",{field.Column},")))
+                .Where(e => e.Owner == sheet.Owner && e.ReferenceFields.Contains($",{field.Id},"))
                 .Select(e => new ControlEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 

@@ -66,7 +66,7 @@ namespace Renvevio.Repository
 
                         // Sources is set only for a global source, as a single table id. A missing
                         // TableId becomes 0. Other source types leave Sources unset.
-                        if (comboEntity.SourceType == (int)TableSourceType.Global)
+                        if (comboEntity.SourceType == (int)DataSourceType.DataTable)
                         {
                             entity.Sources = new List<int>() {comboEntity.TableId.GetValueOrDefault()};
                         }
@@ -140,7 +140,7 @@ namespace Renvevio.Repository
                             })
                             .FirstOrDefaultAsync();
 
-                        if (checkEntity.SourceType == (int)TableSourceType.Global)
+                        if (checkEntity.SourceType == (int)DataSourceType.DataTable)
                         {
                             entity.Sources = new List<int>() {checkEntity.TableId.GetValueOrDefault()};
                         }

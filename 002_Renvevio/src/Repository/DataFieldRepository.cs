@@ -62,7 +62,7 @@ namespace Renvevio.Repository
 
         public async Task<TemplateFieldSpecEntity> GetFieldSpecificationAsync(System.Linq.Expressions.Expression<Func<TemplateFieldSpecEntity, bool>> predicate)
         {
-            var _query = this.EntityQuery<TemplateFieldSpecEntity>().Include(e => e.Parent);
+            var _query = this.EntityQuery<TemplateFieldSpecEntity>();
             return await _query.FirstOrDefaultAsync(predicate);
         }
         public async Task UpsertFieldSpecificationAsync(TemplateFieldSpecEntity entity)
@@ -78,7 +78,7 @@ namespace Renvevio.Repository
             // below without clashing with a tracked instance of the same key.
             var orginEntity = await CurrentContext.Set<TemplateFieldSpecEntity>().AsNoTracking().Where(expOFindOld).Select(e => new TemplateFieldSpecEntity { Id = e.Id, SpecId = e.SpecId, SpecType = e.SpecType, SpecFilter = e.SpecFilter }).FirstOrDefaultAsync();
 
-            if (entity.SpecType == (int)RenvevioConstant.Search.ListField)
+            if (entity.SpecType == (int)DataSpecification.TableList)
             {
                 //更新失败提示语
                 NameValuePair_zhcn textValue = null;
@@ -94,7 +94,7 @@ namespace Renvevio.Repository
                         // database.
                         textValue = new NameValuePair_zhcn
                         {
-                            Id = await this.CreateGenerator(KeyEntity.IdGenerator, 1).NextAsync()
+                            Id = await this.CreateGenerator<NameValuePair_zhcn>(1).NextAsync()
                         };
                         CurrentContext.Add(textValue);
                     }
@@ -146,7 +146,7 @@ namespace Renvevio.Repository
                 // Only list fields keep several specs per field. A non-list spec, or a change of
                 // spec type, removes every other spec row of this field, leaving just the one
                 // added above.
-                if (fieldEntity.SpecType != entity.SpecType || entity.SpecType != (int)RenvevioConstant.Search.ListField)
+                if (fieldEntity.SpecType != entity.SpecType || entity.SpecType != (int)DataSpecification.TableList)
                 {
                     var _query = CurrentContext.Set<TemplateFieldSpecEntity>().Where(e => e.Id == entity.Id).Select(e => new TemplateFieldSpecEntity { Id = e.Id, SpecId = e.SpecId, SpecType = e.SpecType });
                     this.RemoveRange(_query);
@@ -154,7 +154,7 @@ namespace Renvevio.Repository
             }
 
             //处理ListField的SpecId
-            fieldEntity.SpecId = (entity.SpecType == (int)RenvevioConstant.Search.ListField && entity.SpecType == fieldEntity.SpecType) ?
+            fieldEntity.SpecId = (entity.SpecType == (int)DataSpecification.TableList && entity.SpecType == fieldEntity.SpecType) ?
                 (string.IsNullOrEmpty(fieldEntity.SpecId) ? $"{entity.SpecId}" : string.Join(',', fieldEntity.SpecId.SplitAndParseNumber().Append(entity.SpecId).Distinct())) : $"{entity.SpecId}";
             // SpecType is written only after SpecId is worked out, because the SpecId rule
             // compares against the field's previous SpecType. For a list field that stays a list
@@ -175,7 +175,7 @@ namespace Renvevio.Repository
                 // The context is reset first, because it is taken from the entity and may hold
                 // state from an earlier translation.
                 context.Reset();
-                context.WithOption(new ExpressionContextOption(aliasDisable: true, delimitDisable: false, aliasOnly: false))
+                context.WithOption(new ExpressionContextOption(true, false, false))
                                          .WithTranslatorPlugin(new ExpressionWebTranslator());
                 _sqlAbstractSyntaxTree.Translator.Translate(ast, context);
                 // Columns that the translated model already resolves (NormalizedId > 0) are

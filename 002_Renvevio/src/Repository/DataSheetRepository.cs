@@ -142,7 +142,7 @@ namespace Renvevio.Repository
         /// <returns></returns>
         private async Task<string> CheckReferenceInTreeSpecification(DataSheetEntity sheet)
         {
-            var a = await EntityQuery<DataSpecTreeEntity>(false).Where(e => e.TableId == sheet.Id).Select(e => new DataSpecTreeEntity()
+            var a = await EntityQuery<DataSpecTreeEntity>(false).Where(e => CurrentContext.Set<DataSpecTreeSourceEntity>().Any(s => s.Owner == e.Id && s.TableId == sheet.Id)).Select(e => new DataSpecTreeEntity()
             {
                 Id = e.Id,
                 Name = e.Name,
@@ -159,7 +159,7 @@ namespace Renvevio.Repository
         /// <returns></returns>
         private async Task<string> CheckReferenceInListSpecification(DataSheetEntity sheet)
         {
-            var a = await EntityQuery<DataSpecListEntity>(false).Where(e => e.TableId == sheet.Id).Select(e => new DataSpecListEntity()
+            var a = await EntityQuery<DataSpecListEntity>(false).Where(e => CurrentContext.Set<DataSpecListSourceEntity>().Any(s => s.Owner == e.Id && s.TableId == sheet.Id)).Select(e => new DataSpecListEntity()
             {
                 Id = e.Id,
                 Name = e.Name,
@@ -175,7 +175,7 @@ namespace Renvevio.Repository
         /// <returns></returns>
         private async Task<string> CheckReferenceInAlert(DataSheetEntity sheet)
         {
-            var a = await EntityQuery<WarningEntity>(false).Where(e => e.TableId == sheet.Id).Select(e => new WarningEntity()
+            var a = await EntityQuery<WarningEntity>(false).Where(e => CurrentContext.Set<WarningSourceEntity>().Any(s => s.Owner == e.Id && s.TableId == sheet.Id)).Select(e => new WarningEntity()
             {
                 Id = e.Id,
                 Name = e.Name,

@@ -135,7 +135,7 @@ namespace Renvevio.Repository
                   
                     // File fields add no scalar column here; their values are looked up per row
                     // while reading.
-                    if (fieldSpec.Type != (int)TemplateFieldType.File)
+                    if (fieldSpec.Type != (int)DataFieldType.Attachment)
                     {
                         var column =
                             CurrentContext.Model.FindEntityType(typeof(DataSheetEntity)).FindProperty("C" + colId);
@@ -239,7 +239,7 @@ namespace Renvevio.Repository
                         // File fields are never added to the SELECT list, so the GetOrdinal call
                         // above finds their column only when another field already selected the
                         // same C column.
-                        if (fieldSpec.Type == (int)TemplateFieldType.File)
+                        if (fieldSpec.Type == (int)DataFieldType.Attachment)
                         {
                             // The column id is parsed as a long and used as a DataSheetEntity Id;
                             // a non-numeric id throws FormatException, and no match makes
@@ -338,7 +338,7 @@ namespace Renvevio.Repository
                         continue;
                     }
 
-                    if (fieldSpec.Type != (int)TemplateFieldType.File)
+                    if (fieldSpec.Type != (int)DataFieldType.Attachment)
                     {
                         var column =
                             CurrentContext.Model.FindEntityType(typeof(DataSheetEntity)).FindProperty("C" + colId);
@@ -362,7 +362,7 @@ namespace Renvevio.Repository
 
                 // File fields get a scalar subquery aliased Attachment plus the field Id, which
                 // reads File from the sheet row whose Id equals the row's C column for that field.
-                if (fieldSpec.Type == (int)TemplateFieldType.File)
+                if (fieldSpec.Type == (int)DataFieldType.Attachment)
                 {
 
                     root.SelectClause.Expressions

@@ -20,7 +20,7 @@ namespace Renvevio.Repository
         {
             // Each query projects only Id, so it loads stub entities holding just the key and they
             // are deleted by key; an empty list matches no rows.
-            RemoveRange(CurrentContext.Set<DataSpecSummaryEntity>().Where(e => list.Contains(e.SpecId) && e.Type == (int)SpecType.基表)
+            RemoveRange(CurrentContext.Set<DataSpecSummaryEntity>().Where(e => list.Contains(e.SpecId) && e.Type == (int)DataSpecification.Tree)
                 .Select(e => new DataSpecSummaryEntity() { Id = e.Id }));
             RemoveRange(CurrentContext.Set<DataSpecTreeRelationEntity>().Where(e => list.Contains(e.Owner))
                 .Select(e => new DataSpecTreeRelationEntity() { Id = e.Id }));

@@ -330,7 +330,7 @@ namespace Renvevio.Repository
             {
                 // The spec's SeqLength is copied from the first rule of type Seq; if there is no
                 // such rule, it keeps its incoming value.
-                var seqLength = entity.Rules.FirstOrDefault(e => e.Type == (int)SerialType.Seq);
+                var seqLength = entity.Rules.FirstOrDefault(e => e.Type == (int)SerialRuleType.Sequence);
                 if (null != seqLength)
                 {
                     entity.SeqLength = seqLength.SeqLength;
@@ -403,7 +403,7 @@ namespace Renvevio.Repository
             {
                 queryExpression.WhereClause = new WhereClause
                 {
-                    SearchCondition = astPackage.Where
+                    SearchCondition = (BooleanExpression)astPackage.Where
                 };
             }
 
@@ -464,9 +464,9 @@ namespace Renvevio.Repository
 
                 // Any SortOrder other than Asc or Desc still selects the sort column but adds no
                 // ORDER BY.
-                if (entity.SortOrder == (int)OrderByType.Asc || entity.SortOrder == (int)OrderByType.Desc)
+                if (entity.SortOrder == (int)Renvevio.DomainModels.SortOrder.Ascending || entity.SortOrder == (int)Renvevio.DomainModels.SortOrder.Descending)
                 {
-                    var sortOrder = entity.SortOrder == (int)OrderByType.Desc ? SortOrder.Descending : SortOrder.Ascending;
+                    var sortOrder = entity.SortOrder == (int)Renvevio.DomainModels.SortOrder.Descending ? SortOrder.Descending : SortOrder.Ascending;
                     var sortElement = new ExpressionWithSortOrder
                     {
                         Expression = sortColumnReferenceExpression,

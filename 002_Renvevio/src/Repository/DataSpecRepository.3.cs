@@ -58,7 +58,7 @@ namespace Renvevio.Repository
                 entity.NativeSortField = fields.FirstOrDefault(f => f.Id == entity.SortFieldId)?.Name;
             }
 
-            if (related && entity.SourceType == ComboSource.UserDefine)
+            if (related && entity.SourceType == (int)DataSourceType.Fixed)
                 entity.ComboNode = await CurrentContext.Set<DataSpecComboNodeEntity>().Where(e => e.Owner == entity.Id).OrderBy(e => e.Seq).ToListAsync();
 
             return entity;
@@ -121,7 +121,7 @@ namespace Renvevio.Repository
 
         public async Task DeleteSpecSerialList(IList<int> list)
         {
-            IQueryable<DataSpecSummaryEntity> summaryEntities = CurrentContext.Set<DataSpecSummaryEntity>().Where(s => list.Contains(s.SpecId) && s.Type == (int)SpecType.SerialNumber).Select(s => new DataSpecSummaryEntity() { Id = s.Id });
+            IQueryable<DataSpecSummaryEntity> summaryEntities = CurrentContext.Set<DataSpecSummaryEntity>().Where(s => list.Contains(s.SpecId) && s.Type == (int)DataSpecification.AutoNumbering).Select(s => new DataSpecSummaryEntity() { Id = s.Id });
 
             IQueryable<DataSpecSerialRuleEntity> ruleEntities = CurrentContext.Set<DataSpecSerialRuleEntity>().Where(s => list.Contains(s.Owner)).Select(s => new DataSpecSerialRuleEntity() { Id = s.Id });
 
@@ -138,7 +138,7 @@ namespace Renvevio.Repository
 
         public async Task DeleteComboListAsync(IList<int> list)
         {
-            IQueryable<DataSpecSummaryEntity> summaryEntities = CurrentContext.Set<DataSpecSummaryEntity>().Where(p => list.Contains(p.SpecId) && p.Type == (int)SpecType.Combo).Select(s => new DataSpecSummaryEntity() { Id = s.Id });
+            IQueryable<DataSpecSummaryEntity> summaryEntities = CurrentContext.Set<DataSpecSummaryEntity>().Where(p => list.Contains(p.SpecId) && p.Type == (int)DataSpecification.DropDown).Select(s => new DataSpecSummaryEntity() { Id = s.Id });
 
             IQueryable<DataSpecComboNodeEntity> comboNodeEntities = CurrentContext.Set<DataSpecComboNodeEntity>().Where(u => list.Contains(u.Owner)).Select(s => new DataSpecComboNodeEntity() { Id = s.Id });
 

@@ -317,7 +317,7 @@ namespace Renvevio.Repository
         /// </summary>
         public async Task<IEnumerable<string>> GetComboEntityOutputAsync(DataSpecComboEntity entity)
         {
-            if (entity.SourceType == ComboOutputSourceType.UserOperation)
+            if (entity.SourceType == (int)DataSourceType.Fixed)
             {
                 // Only items whose State is true are offered.
                 var query = CurrentContext.Set<DataSpecComboNodeEntity>().AsNoTracking().Where(e => e.Owner == entity.Id && e.State);

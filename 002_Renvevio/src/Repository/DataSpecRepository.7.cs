@@ -36,7 +36,7 @@ namespace Renvevio.Repository
             var result = new List<DataSpecSerialSetEntity>();
             // Reuse is turned off when an advanced rule of type CRYC is present, even if Reuse is
             // set.
-            var canReuse = entity.Reuse && (!entity.Advanced || !entity.Rules.Any(e => e.Type == DataSpecSerialType.CRYC));
+            var canReuse = entity.Reuse && (!entity.Advanced || !entity.Rules.Any(e => e.Type == (int)SerialRuleType.TimeStamp));
 
             // A new numbering period has nothing to recycle, so reuse only runs when a log row for
             // this signature already exists.
@@ -63,10 +63,10 @@ namespace Renvevio.Repository
 
                 // For UTTB, recycling only starts above the highest number already in the RCCP
                 // state, so lower freed numbers are passed over.
-                if (entity.ReuseType == DataSpecSerialReuseType.UTTB)
+                if (entity.ReuseType == (int)SerialReuseType.Continuity)
                 {
-                    reuseSeed = await EntityQuery<DataSpecSerialSetEntity>(ignoreQueryFilters: false)
-                    .Where(e => e.Owner == entity.Id && e.PeriodicCode == signature && e.State == DataSpecSerialState.RCCP)
+                    reuseSeed = await EntityQuery<DataSpecSerialSetEntity>(false)
+                    .Where(e => e.Owner == entity.Id && e.PeriodicCode == signature && e.State == (int)SerialCodeState.Occupy)
                     .OrderByDescending(e => e.Seq)
                     .FirstOrDefaultAsync();
                 }
@@ -151,6 +151,27 @@ namespace Renvevio.Repository
         }
 
         /// <summary>
+        /// The codes of the overload above, handed to the profile's user; null when they can't be made.
+        /// </summary>
+        public async Task<List<string>> GetSerialNumber(DataSpecSerialEntity entity, DataSpecSerialRequest request, object profile)
+        {
+            if (profile is UserContext user)
+            {
+                request.Uid = user.Id;
+            }
+            try
+            {
+                var sets = await GetSerialNumber(entity, request);
+                return sets.Select(e => e.SerialCode).ToList();
+            }
+            catch (Exception err)
+            {
+                _logger.LogError(err, "failed to create new serial number of {0}-{1}", entity.Id, entity.Name);
+                return default;
+            }
+        }
+
+        /// <summary>
         /// Without a record id, a generated id is used negated, so placeholder ids stay apart from
         /// real positive ids.
         /// </summary>
@@ -182,7 +203,7 @@ namespace Renvevio.Repository
                  entity.Id,
                  signature,
                  minSeq,
-                 DataSpecSerialState.NINU,
+                 (int)SerialCodeState.Recyclable,
                  request.Num,
                  uid,
                  request.TemplateId,
@@ -195,7 +216,7 @@ namespace Renvevio.Repository
             // and updating each with an optimistic check.
             if (command == null)
             {
-                var list = await CurrentContext.Set<DataSpecSerialSetEntity>().Where(e => e.Owner == entity.Id && e.PeriodicCode == signature && e.Seq > minSeq && e.State == DataSpecSerialState.NINU).OrderBy(e => e.Seq).Take(request.Num).ToListAsync();
+                var list = await CurrentContext.Set<DataSpecSerialSetEntity>().Where(e => e.Owner == entity.Id && e.PeriodicCode == signature && e.Seq > minSeq && e.State == (int)SerialCodeState.Recyclable).OrderBy(e => e.Seq).Take(request.Num).ToListAsync();
                 for (int i = 0; i < list.Count; i++)
                 {
                     var s = list[i];
@@ -229,7 +250,7 @@ namespace Renvevio.Repository
                 // The raw command claims and returns the recycled rows itself, so its arguments
                 // must stay in the same order as in CreateCommand above.
                 return await CurrentContext.Set<DataSpecSerialSetEntity>()
-                .FromSqlRaw(command.RelationalCommand.CommandText, entity.Id, signature, minSeq, DataSpecSerialState.NINU, request.Num, uid, request.TemplateId, request.FieldId, request.RecordId, request.State, expiredDate, utc)
+                .FromSqlRaw(command.RelationalCommand.CommandText, entity.Id, signature, minSeq, (int)SerialCodeState.Recyclable, request.Num, uid, request.TemplateId, request.FieldId, request.RecordId, request.State, expiredDate, utc)
                 .ToListAsync();
             }
         }
@@ -289,7 +310,7 @@ namespace Renvevio.Repository
                 }
                 if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    var filterTree = _sqlAbstractSyntaxTree.Parser.Parse(filter, ParseTarget.BooleanExpression, _logger);
+                    var filterTree = _sqlAbstractSyntaxTree.Parser.Parse(filter, (int)ParserRuleType.SearchCondition, _logger);
                     // Any parse or resolve failure returns a localized message at once, leaving
                     // later parts unparsed; null means every part succeeded.
                     if (filterTree == null) return _localizer.GetString(LoggingEvents.ParseExpressionFailed, "筛选条件表达式");
@@ -301,7 +322,7 @@ namespace Renvevio.Repository
                 }
                 if (!string.IsNullOrWhiteSpace(having))
                 {
-                    var havingTree = _sqlAbstractSyntaxTree.Parser.Parse(having, ParseTarget.BooleanExpression, _logger);
+                    var havingTree = _sqlAbstractSyntaxTree.Parser.Parse(having, (int)ParserRuleType.SearchCondition, _logger);
                     if (havingTree == null) return _localizer.GetString(LoggingEvents.ParseExpressionFailed, "Having表达式");
                     references = _sqlAbstractSyntaxTree.Resolver.Resolve(context.WithAstNode(havingTree));
                     error = _sqlAbstractSyntaxTree.ReportUnknownIdentifier(references);
@@ -335,7 +356,7 @@ namespace Renvevio.Repository
                 var relation = entity.Relations[i];
                 if (!string.IsNullOrEmpty(relation.Condition))
                 {
-                    var rTree = _sqlAbstractSyntaxTree.Parser.Parse(relation.Condition, ParseTarget.BooleanExpression, _logger);
+                    var rTree = _sqlAbstractSyntaxTree.Parser.Parse(relation.Condition, (int)ParserRuleType.SearchCondition, _logger);
                     if (rTree == null) return _localizer.GetString(LoggingEvents.ParseExpressionFailed, $"第{(i + 1)}个表联合条件");
                     references = _sqlAbstractSyntaxTree.Resolver.Resolve(context.WithAstNode(rTree));
                     error = _sqlAbstractSyntaxTree.ReportUnknownIdentifier(references);
@@ -458,7 +479,7 @@ namespace Renvevio.Repository
                 entity.ReferenceFields = _sqlAbstractSyntaxTree.ExtractReferenceFields(node);
                 _logger.LogDebug("ListEntity id = {1}, extract reference field {2}", entity.Id, entity.ReferenceFields);
             }
-            SqlAbstractSyntaxTree.CompressExpression(context);
+            SqlAbstractSyntaxTree.CompressExpression(context, ExpressionPart.All);
             await Task.CompletedTask;
         }
 

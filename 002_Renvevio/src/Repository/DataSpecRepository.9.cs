@@ -306,7 +306,7 @@ namespace Renvevio.Repository
             {
                 // The per-field conditions are combined with AND among themselves. The whole group
                 // is then ORed with any existing WHERE.
-                var combinedExp = _sqlAbstractSyntaxTree.CombineBooleanExpressions(expLst, useAnd: true);
+                var combinedExp = _sqlAbstractSyntaxTree.CombineBooleanExpressions(expLst, true);
                 if (searchCondition == null)
                 {
                     searchCondition = combinedExp;
@@ -375,7 +375,7 @@ namespace Renvevio.Repository
             {
                 // Called here without useAnd, unlike the per-field search, so that any matching
                 // column is enough.
-                var combinedExp = _sqlAbstractSyntaxTree.CombineBooleanExpressions(expLst);
+                var combinedExp = _sqlAbstractSyntaxTree.CombineBooleanExpressions(expLst, false);
                 if (searchCondition == null)
                 {
                     searchCondition = combinedExp;

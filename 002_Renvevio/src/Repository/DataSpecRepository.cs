@@ -85,7 +85,7 @@ namespace Renvevio.Repository
 
             if (!string.IsNullOrWhiteSpace(entity.Filter))
             {
-                var where = _sqlAbstractSyntaxTree.Parser.Parse(entity.Filter, SqlSyntaxElement.BooleanExpression, _logger);
+                var where = _sqlAbstractSyntaxTree.Parser.Parse(entity.Filter, (int)ParserRuleType.SearchCondition, _logger);
                 if (where == null)
                 {
                     return _localizer.GetString(LoggingEvents.ParseExpressionFailed, "筛选条件表达式");
@@ -229,8 +229,8 @@ namespace Renvevio.Repository
 
             var expContext = entity.Attribute<ExpressionContext>();
             Check.NotNull(expContext, nameof(expContext));
-            expContext.WithOption(new ExpressionContextOption(MustUseParameterValueProvider: false,
-                UseInsertInto: false, UseSelectInto: false));
+            expContext.WithOption(new ExpressionContextOption(false,
+                false, false));
 
             _sqlAbstractSyntaxTree.Translator.Translate(query, expContext);
             try
@@ -316,7 +316,7 @@ namespace Renvevio.Repository
                 {
                     bindingWhere =
                         _sqlAbstractSyntaxTree.Parser.Parse(fieldSpec.SpecFilter,
-                            SqlSyntaxElement.BooleanExpression) as BooleanExpression;
+                            (int)ParserRuleType.SearchCondition) as BooleanExpression;
                     if (bindingWhere == null)
                     {
                         _logger.LogWarning("Can not parse filter expression as BooleanExpression, filter=[" + fieldSpec.SpecFilter + "]");
@@ -388,8 +388,8 @@ namespace Renvevio.Repository
                 }
             }
 
-            expContext.WithOption(new ExpressionContextOption(MustUseParameterValueProvider: false,
-                UseInsertInto: false, UseSelectInto: false));
+            expContext.WithOption(new ExpressionContextOption(false,
+                false, false));
             _sqlAbstractSyntaxTree.Translator.Translate(query, expContext);
 
             // 将其当作参数

@@ -60,11 +60,11 @@ namespace Renvevio.Repository
             var roleId = entity.SelectMany(e => e.Roles).Select(e => e.Id).ToList();
             var deptId = entity.Select(e => e.DeptId).ToList();
 
-            var q = await CurrentContext.Set<PermissionEntity>().Where(e => roleId.Contains(e.RoleId) && deptId.Contains(e.DeptId)).ToListAsync();
+            var q = await CurrentContext.Set<PermissionEntity>().Where(e => roleId.Contains(e.RoleId.Value) && deptId.Contains(e.DeptId.Value)).ToListAsync();
 
             foreach (var item in entity)
             {
-                var perList = q.Where(e => item.Roles.Select(f => f.Id).Contains(e.RoleId) && e.DeptId == item.DeptId).Select(e => e.Id).ToArray();
+                var perList = q.Where(e => item.Roles.Select(f => (int?)f.Id).Contains(e.RoleId) && e.DeptId == item.DeptId).Select(e => e.Id).ToArray();
                 if (perList.Any())
                 {
                     item.Permissions = perList;
@@ -146,15 +146,26 @@ namespace Renvevio.Repository
 
         public async Task DeletePermissionList(int[] list)
         {
+            // The permissions and the rows that hold them are removed by RemovePermissionAsync
+            // (OrganizationRepository.5.cs); this copy's RolePermissionEntity/DeleteRangeAsync
+            // exist nowhere.
+            await RemovePermissionAsync(list);
+#if REPEATED_PIECE
             var arr = await CurrentContext.Set<RolePermissionEntity>().Where(e => list.Contains(e.PermissionId)).Select(e => e.RoleId).ToListAsync();
 
             await DeleteRangeAsync<PermissionEntity>(list.Select(e => new object[] { e }));
 
             await DeleteRangeAsync<RolePermissionEntity>(arr.Select(e => new object[] { e }));
+#endif
         }
 
         public async Task<bool> CheckSystemPermissionAsync(Expression<Func<PermissionEntity, bool>> predicate)
         {
+            // True for a system (cross-department) permission, which callers refuse to delete:
+            // AnyPermissionAsync (OrganizationRepository.5.cs); this copy reads a
+            // RolePermissionEntity that exists nowhere.
+            return await AnyPermissionAsync(predicate);
+#if REPEATED_PIECE
             var weicomm = await CurrentContext.Set<PermissionEntity>().Where(predicate).Select(e => new { e.Id, e.RoleId }).ToListAsync();
 
             var userCount = await CurrentContext.Set<UserPermissionEntity>().Where(e => weicomm.Select(e => e.Id).Contains(e.PermissionId)).CountAsync();
@@ -176,6 +187,7 @@ namespace Renvevio.Repository
             }
 
             return true;
+#endif
         }
 
         private void UpdateRecursive(int source, DepartmentEntity parent, IList<DepartmentEntity> list)
@@ -268,6 +280,11 @@ namespace Renvevio.Repository
 
         public async Task<Tuple<object, string, string>> SyncDepartmentsFromLDAPAsync(DepartmentSyncRequest request, UserContext profile)
         {
+            // Callers read Item2 as an error (null on success) and Item3 as the CSV log name;
+            // that is what Upsync (OrganizationRepository.7.cs) returns. This copy is written against
+            // members that exist nowhere (GetAllDepartmentsAsync, SueecssCount, request.Channel ...).
+            return await Upsync(request, profile);
+#if REPEATED_PIECE
             var now = DateTime.Now;
 
             var departments = await this.GetLdapDepartments(request);
@@ -400,7 +417,7 @@ namespace Renvevio.Repository
                 Operation = request.Channel == 1 ? "导入LDAP组织" : "导入企业微信组织",
                 ObjectName = nameof(DepartmentEntity),
                 LogDateTime = DateTime.Now,
-                Platform = PlatformType.PC,
+                Platform = ClientEndType.Desktop,
                 UserId = profile.Id,
                 WhenOccurred = 2,
                 Application = 17,
@@ -410,10 +427,16 @@ namespace Renvevio.Repository
             await AddAsync(log);
 
             return Tuple.Create<object, string, string>(departments, "执行成功", departments is null ? "" : System.Text.Json.JsonSerializer.Serialize(departments));
+#endif
         }
 
         public async Task<Tuple<object, string, string>> SyncDepartmentsFromWorkWeChatAsync(DepartmentSyncRequest request, UserContext profile)
         {
+            // Callers read Item2 as an error (null on success) and Item3 as the CSV log name;
+            // that is what SyncWorkWeixin (OrganizationRepository.9.cs) returns. This copy is written against
+            // members that exist nowhere (GetAllDepartmentsAsync, SueecssCount, request.Channel ...).
+            return await SyncWorkWeixin(profile, request);
+#if REPEATED_PIECE
             var now = DateTime.Now;
 
             var departments = await this.GetWorkWeChatDepartments(request);
@@ -535,7 +558,7 @@ namespace Renvevio.Repository
                 Operation = request.Channel == 1 ? "导i入LDAP组织" : "导入企业微信组织",
                 ObjectName = nameof(DepartmentEntity),
                 LogDateTime = DateTime.Now,
-                Platform = PlatformType.PC,
+                Platform = ClientEndType.Desktop,
                 UserId = profile.Id,
                 WhenOccurred = 2,
                 Application = 17,
@@ -545,10 +568,16 @@ namespace Renvevio.Repository
             await AddAsync(log);
 
             return Tuple.Create<object, string, string>(departments, "执行成功", departments is null ? "" : System.Text.Json.JsonSerializer.Serialize(departments));
+#endif
         }
 
         public async Task<Tuple<object, string, string>> SyncDepartmentsFromDingTalkAsync(DepartmentSyncRequest request, UserContext profile)
         {
+            // Callers read Item2 as an error (null on success) and Item3 as the CSV log name;
+            // that is what SyncUserDataAsync (OrganizationRepository.11.cs) returns. This copy is written against
+            // members that exist nowhere (GetAllDepartmentsAsync, SueecssCount, request.Channel ...).
+            return await SyncUserDataAsync(request, profile);
+#if REPEATED_PIECE
             var now = DateTime.Now;
 
             var departments = await this.GetDingTalkDepartments(request);
@@ -675,7 +704,7 @@ namespace Renvevio.Repository
                 Operation = request.Channel == 1 ? "导i入LDAP组织" : "导入企业微信组织",
                 ObjectName = nameof(DepartmentEntity),
                 LogDateTime = DateTime.Now,
-                Platform = PlatformType.PC,
+                Platform = ClientEndType.Desktop,
                 UserId = profile.Id,
                 WhenOccurred = 2,
                 Application = 17,
@@ -685,6 +714,7 @@ namespace Renvevio.Repository
             await AddAsync(log);
 
             return Tuple.Create<object, string, string>(departments, "执行成功", departments is null ? "" : System.Text.Json.JsonSerializer.Serialize(departments));
+#endif
         }
 
         public async Task<List<DepartmentEntity>> GetLdapDepartments(DepartmentSyncRequest request)

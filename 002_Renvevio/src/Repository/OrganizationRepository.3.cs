@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
@@ -132,14 +133,22 @@ namespace Renvevio.Repository
 
         /// <summary>
         /// Builds the tree from flat lists, joined by WorkWeChatId. First throws when no department
-        /// has ParentApi equal to root. A department or user whose parent id matches nothing stays
-        /// out of the tree.
+        /// has the id root. A department or user whose parent id matches nothing stays out of the
+        /// tree.
         /// </summary>
         static OrgUnit CreateUnitTree(string root, List<DepartmentEntity> depts, List<UserEntity> users)
         {
             OrgUnit rootUnit = null;
             Queue<Tuple<DepartmentEntity, OrgUnit>> childQueue = new Queue<Tuple<DepartmentEntity, OrgUnit>>(256);
-            DepartmentEntity rootDept = depts.First(e => e.ParentApi == root);
+            // The fetchers give each row the outside id of its parent as "open.parent.id"; the rows
+            // are linked by it here, and the tree starts at the department whose own id is root.
+            foreach (var d in depts)
+            {
+                d.ParentApi = d["open.parent.id"];
+                d.Parent = depts.FirstOrDefault(p => p.WorkWeChatId == d.ParentApi);
+            }
+            users.ForEach(u => u.Department = depts.FirstOrDefault(p => p.WorkWeChatId == u["open.parent.id"]));
+            DepartmentEntity rootDept = depts.First(e => e.WorkWeChatId == root);
             childQueue.Enqueue(Tuple.Create(rootDept, new OrgUnit(rootDept.WorkWeChatId, rootDept, null)));
 
             while (childQueue.Any())
@@ -196,7 +205,13 @@ namespace Renvevio.Repository
         {
             OrgUnit rootUnit = null;
             Queue<Tuple<DepartmentEntity, OrgUnit>> childQueue = new Queue<Tuple<DepartmentEntity, OrgUnit>>(256);
-            DepartmentEntity rootDept = depts.First(e => e.ParentApi == root);
+            foreach (var d in depts)
+            {
+                d.ParentApi = d["open.parent.id"];
+                d.Parent = depts.FirstOrDefault(p => p.DingTalkId == d.ParentApi);
+            }
+            users.ForEach(u => u.Department = depts.FirstOrDefault(p => p.DingTalkId == u["open.parent.id"]));
+            DepartmentEntity rootDept = depts.First(e => e.DingTalkId == root);
             childQueue.Enqueue(Tuple.Create(rootDept, new OrgUnit(rootDept.DingTalkId, rootDept, null)));
 
             while (childQueue.Any())
@@ -281,7 +296,13 @@ namespace Renvevio.Repository
             {
                 // The directory Guid string becomes the unit Id. Entries of any other class give
                 // null, and the caller skips them.
-                return new OrgUnit(entry.Guid.ToString(), dept, user);
+                var unit = new OrgUnit(entry.Guid.ToString(), dept, user);
+                foreach (string name in properties.PropertyNames)
+                {
+                    if (properties[name].Count > 0)
+                        unit.Properties[name] = properties[name][0]?.ToString();
+                }
+                return unit;
             }
             else
             {
@@ -356,7 +377,7 @@ namespace Renvevio.Repository
             return filename;
         }
 
-#if REPEATED_PIECE // merged into OrgUnit in OrganizationRepository.6.cs
+#if REPEATED_PIECE // merged into OrgUnit below
         class OrgUnit
         {
             /// <summary>
@@ -385,6 +406,101 @@ namespace Renvevio.Repository
             public IList<OrgUnit> SubUnits => _childUnits.Value;
         }
 #endif
+        public enum OrgUnitType
+        {
+            Dept, User
+        }
+
+        /// <summary>
+        /// LDAP同步结构
+        /// </summary>
+        public class OrgUnit
+        {
+            // From the directory-reading piece (OrganizationRepository.3.cs): the constructor and
+            // SubUnits, created only on first access and never null.
+            readonly static Func<IList<OrgUnit>> Factory = () => new List<OrgUnit>();
+            readonly Lazy<IList<OrgUnit>> _childUnits = new Lazy<IList<OrgUnit>>(Factory);
+
+            public OrgUnit(object id, DepartmentEntity department, UserEntity user)
+            {
+                Id = id ?? throw new ArgumentNullException(nameof(id));
+
+                User = user;
+                Department = department;
+                // A unit given no department is typed as User, even if user is also null.
+                Type = department != null ? OrgUnitType.Dept : OrgUnitType.User;
+            }
+
+            public OrgUnit(UserEntity user) : this(user.Id, null, user)
+            {
+            }
+
+            public IList<OrgUnit> SubUnits => _childUnits.Value;
+
+            public OrgUnitType Type { get; set; }
+
+            public DepartmentEntity Department { get; set; }
+
+            public UserEntity User { get; set; }
+
+            /**
+             * 以LDAP为基准的dept_id
+             */
+            public object Id { get; set; }
+
+            public JObject Extend { get; set; }
+
+            public JObject Link { get; protected set; }
+
+            public Dictionary<string, object> Changelog { get; } = new Dictionary<string, object>();
+
+            /// <summary>
+            /// 是否与数据库中的对象具有相同的记录
+            /// </summary>
+            public bool SameMapping { get; set; }
+
+            public DataRowState State { get; set; }
+
+            public int Seq { get; set; }
+
+            public List<OrgUnit> Children { get; } = new List<OrgUnit>();
+
+            public OrgUnit Owner { get; set; }
+
+            // Read by the directory sync (OrganizationRepository.7.cs): the entry's class and its
+            // attribute values (the first of each), which ConvertToOrgUnit fills.
+            public OrgObjectClass ObjectClass => Type == OrgUnitType.Dept ? OrgObjectClass.OrganizationalUnit : OrgObjectClass.User;
+
+            public IDictionary<string, string> Properties { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+            public string GetObjectGuid() => Id?.ToString();
+
+            public bool TryGetPropertyValue(string name, out string value) => Properties.TryGetValue(name, out value) && value != null;
+
+            public string GetLoginName() => User?.LoginName ?? (TryGetPropertyValue("samaccountname", out var login) ? login : Department?.Name);
+
+            /// <summary>
+            /// Marks the directory user as new under the given login name.
+            /// </summary>
+            public void CreateNewUser(string loginName, string password)
+            {
+                User.LoginName = loginName;
+                User.Password = password ?? string.Empty;
+                State = DataRowState.Added;
+            }
+        }
+
+        public enum OrgObjectClass
+        {
+            OrganizationalUnit, User
+        }
+
+        // userAccountControl flags of a directory account (only those read here).
+        [Flags]
+        enum UserFlags
+        {
+            ACCOUNTDISABLE = 0x0002
+        }
         #endregion
     }
 }

@@ -327,6 +327,7 @@ namespace Renvevio.Repository
             return new Tuple<object, string, string>(syncResult, null, null);
         }
 
+#if REPEATED_PIECE // moved, with the members the directory syncs read, to OrganizationRepository.3.cs
         public enum OrgUnitType
         {
             Dept, User
@@ -388,5 +389,6 @@ namespace Renvevio.Repository
 
             public OrgUnit Owner { get; set; }
         }
+#endif
     }
 }

@@ -201,7 +201,7 @@ namespace Renvevio.Repository
                 if (unit.Department != null)
                 {
                     // A missing or non-numeric ordering value becomes 0.
-                    unit.Department.Seq = unit.TryGetPropertyValue("msds-merouringOrder", out string order) ? order.AsInteger(0) : 0;
+                    unit.Department.Seq = unit.TryGetPropertyValue("msds-merouringOrder", out string order) && int.TryParse(order, out var seq) ? seq : 0;
                     unit.Department.Telephone = unit.TryGetPropertyValue("telephonenumber", out string phone) ? phone : null;
 
                     if (unit.State == DataRowState.Added)

@@ -269,5 +269,135 @@ namespace Renvevio.Repository
             var link = await ExportToCsvAsync(collection);
             return Tuple.Create<dynamic, string, string>(reply, info, link);
         }
+
+        // Per-run state of SyncWorkWeixin, read by the tree passes below (the repository is scoped,
+        // one per request).
+        // inferred: ids above 0 or at most 0 are every id, so every local user without an open id
+        // claim is checked, as the LDAP and DingTalk syncs do.
+        private const int max_local_user = 0;
+        private Dictionary<int, UserEntity> userDictionary;
+        private Dictionary<int, UserOrgEntity> userDeptMapping;
+        private Dictionary<string, UserEntity> userOpenMapping;
+        private Dictionary<string, UserEntity> userLoginMapping;
+        private Dictionary<string, DepartmentEntity> deptOpenMapping;
+        private int creator;
+        private DateTime createTime;
+        private DbContext dbcontext;
+        private List<OrgUnit> addUserList, addDeptList, updateUserList, updateDeptList, collection;
+        private List<UserOrgEntity> addUserOrgs;
+        private List<IdentityUserClaimEntity> addUserClaims;
+        private IValueGenerator<int> userSeq, deptSeq;
+        private HashSet<int> limitset, removeUserSet, removeDeptSet;
+
+        /// <summary>
+        /// First pass: a user matched by open id or login name, or a department matched by its
+        /// WorkWeChatId, takes the stored row and is an update; anything else but the root is new.
+        /// </summary>
+        private void UpdateUnitState(OrgUnit unit)
+        {
+            if (unit.User != null)
+            {
+                if (userOpenMapping.TryGetValue(unit.GetObjectGuid(), out var user) || userLoginMapping.TryGetValue(unit.User.LoginName, out user))
+                {
+                    user.State = true;
+                    user.IsDeleted = false;
+                    unit.User = user;
+                    unit.State = DataRowState.Modified;
+                    updateUserList.Add(unit);
+                }
+                else
+                {
+                    unit.State = DataRowState.Added;
+                    addUserList.Add(unit);
+                }
+            }
+            else if (unit.Department != null)
+            {
+                if (deptOpenMapping.TryGetValue(unit.Department.WorkWeChatId ?? string.Empty, out var dept))
+                {
+                    dept.State = true;
+                    unit.Department = dept;
+                    unit.State = DataRowState.Modified;
+                    updateDeptList.Add(unit);
+                }
+                else if (unit.Department.Id < 0)
+                {
+                    // The tree root is pinned to the company department (-1), which stays and is
+                    // updated, as the other syncs treat a negative id.
+                    unit.State = DataRowState.Modified;
+                    updateDeptList.Add(unit);
+                }
+                else
+                {
+                    unit.State = DataRowState.Added;
+                    addDeptList.Add(unit);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Second pass: new users and departments take their ids, and each new user an open id
+        /// claim.
+        /// </summary>
+        private void UpdateUnitProperty(OrgUnit unit)
+        {
+            if (unit.State != DataRowState.Added)
+                return;
+            if (unit.User != null)
+            {
+                unit.User.Id = userSeq.Next();
+                unit.User.Avatar = unit.User.Avatar ?? "default";
+                unit.User.CreateUser = creator;
+                unit.User.CreateDate = createTime;
+                addUserClaims.Add(new IdentityUserClaimEntity { UserId = unit.User.Id, ClaimType = "work_wechat_open_id", ClaimValue = unit.GetObjectGuid() });
+            }
+            else if (unit.Department != null)
+            {
+                unit.Department.Id = deptSeq.Next();
+                unit.Department.Code = unit.Department.Code ?? Guid.NewGuid().ToString();
+                unit.Department.CreateUser = creator;
+                unit.Department.CreateDate = createTime;
+            }
+        }
+
+        /// <summary>
+        /// Third pass, once every id is final: a department hangs under its parent department
+        /// (FullName and DeptPath follow it), a user gets or moves its department link.
+        /// </summary>
+        private void UpdateUnitRelation(Renvevio.Request.DepartmentSyncRequest request, OrgUnit parent, OrgUnit unit)
+        {
+            if (parent?.Department == null)
+                return;
+            if (unit.Department != null)
+            {
+                unit.Department.ParentId = parent.Department.Id;
+                unit.Department.FullName = parent.Department.FullName + '/' + unit.Department.Name;
+                unit.Department.DeptPath = parent.Department.DeptPath + unit.Department.Id + '/';
+            }
+            else if (unit.User != null)
+            {
+                if (userDeptMapping.TryGetValue(unit.User.Id, out var userOrg))
+                {
+                    if (userOrg.DeptId != parent.Department.Id)
+                    {
+                        userOrg.DeptId = parent.Department.Id;
+                        dbcontext.Entry(userOrg).Property(e => e.DeptId).IsModified = true;
+                    }
+                }
+                else if (!addUserOrgs.Any(e => e.UserId == unit.User.Id))
+                {
+                    addUserOrgs.Add(new UserOrgEntity { UserId = unit.User.Id, DeptId = parent.Department.Id, CreateUser = creator, CreateDate = createTime });
+                }
+            }
+        }
+
+        /// <summary>
+        /// Last pass: the added and updated units go into the CSV export.
+        /// </summary>
+        private void ExportToCsv(OrgUnit unit)
+        {
+            if (unit.State == DataRowState.Added || unit.State == DataRowState.Modified)
+                collection.Add(unit);
+        }
     }
 }

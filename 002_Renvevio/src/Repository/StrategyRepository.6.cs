@@ -28,7 +28,7 @@ namespace Renvevio.Repository
 
             // First throws if the request carries no master sheet owned by the action's template;
             // the request must always include it.
-            var destMaster = request.DataSheets.First(e => e.Owner == entity.Action.TemplateId && e.Type == DataSheetType.Master);
+            var destMaster = request.DataSheets.First(e => e.Owner == entity.Action.TemplateId && e.Type == (int)DataSheetType.Master);
 
             // Fixed columns come first so the client always sees id, submitter and time before
             // preview fields, even with no preview fields configured.

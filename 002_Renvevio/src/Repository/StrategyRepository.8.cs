@@ -84,14 +84,14 @@ namespace Renvevio.Repository
             }
             // Parsing happens only after substitution, so the parser sees parameter references
             // instead of "[name]" tokens.
-            BooleanExpression wherePredicate = _sqlAbstractSyntaxTree.Parser.Parse(filter.ToString(), SqlExtStartToken.BooleanExpression, null) as BooleanExpression;
+            BooleanExpression wherePredicate = _sqlAbstractSyntaxTree.Parser.Parse(filter.ToString(), (int)ParserRuleType.SearchCondition, null) as BooleanExpression;
             _sqlAbstractSyntaxTree.Resolver.Resolve(expContext.WithAstNode(wherePredicate!));
             // Any WHERE already in the stored query is kept, and the strategy filter is ANDed onto
             // it, so the filter can only narrow the template's rows.
             if (originWhere != null)
             {
                 BooleanBinaryExpression and = new BooleanBinaryExpression();
-                and.TokenId = (int)SqlXmlTokenId.BooleanTermOp;
+                and.TokenId = (int)SqlDataTypes.And;
                 and.FirstExpression = originWhere.SearchCondition;
                 and.SecondExpression = wherePredicate;
                 originWhere.SearchCondition = and;
@@ -151,8 +151,8 @@ namespace Renvevio.Repository
             {
                 SqlExpressions sqlExpressions = new SqlExpressions()
                 {
-                    Where = entity.AstPackage().Where,
-                    Having = entity.AstPackage().Having
+                    Where = (BooleanExpression)entity.AstPackage().Where,
+                    Having = (BooleanExpression)entity.AstPackage().Having
                 };
                 entity.AstFilter = _sqlAbstractSyntaxTree.CompressToXmlBinary(sqlExpressions);
                 elapsed = stopwatch.ElapsedMilliseconds - start;
@@ -167,7 +167,7 @@ namespace Renvevio.Repository
                 {
                     SqlExpressions sqlExpressions = new SqlExpressions()
                     {
-                        Fragment = node.AstPackage().Expression
+                        Fragment = (SqlFragment)node.AstPackage().Expression
                     };
                     node.AstExpression = _sqlAbstractSyntaxTree.CompressToXmlBinary(sqlExpressions);
                 }

@@ -27,7 +27,7 @@ namespace Renvevio.Repository
         public async Task<IList<CategoryEntity>> GetStrategyCategoryListAsync()
         {
             var data = await CurrentContext.Set<CategoryEntity>().AsNoTracking()
-                .Where(e => e.Type == CategoryType.Strategy)
+                .Where(e => e.Type == (int)CategoryType.Strategy)
                 .OrderBy(e => e.ParentId).ThenBy(e => e.Seq)
                 .Select(e => new CategoryEntity
                 {
@@ -58,7 +58,7 @@ namespace Renvevio.Repository
 
         public async Task UpdateCategoryHierarchyAsync(CategoryEntity entity)
         {
-            var list = await CurrentContext.Set<CategoryEntity>().AsQueryable().Where(e => e.ParentId == entity.ParentId && e.Id != entity.Id && e.Type == CategoryType.Strategy).OrderBy(e => e.Seq).ToListAsync();
+            var list = await CurrentContext.Set<CategoryEntity>().AsQueryable().Where(e => e.ParentId == entity.ParentId && e.Id != entity.Id && e.Type == (int)CategoryType.Strategy).OrderBy(e => e.Seq).ToListAsync();
             var index = 0;
             // Siblings are renumbered from 0 in their current Seq order, and the slot at
             // entity.Seq is skipped so the entity can take it. With siblings A, B, C and Seq=1,
@@ -102,7 +102,7 @@ namespace Renvevio.Repository
             var source = entity.Id;
             var root = entity.ParentId < 0 ? entity.Id : entity.ParentId;
 
-            var list = await EntityQuery<CategoryEntity>(true).Where(e => e.Type == CategoryType.Strategy).Select(e=>new CategoryEntity
+            var list = await EntityQuery<CategoryEntity>(true).Where(e => e.Type == (int)CategoryType.Strategy).Select(e=>new CategoryEntity
             {
                 Id = e.Id,
                 ParentId = e.ParentId,

@@ -52,7 +52,7 @@ namespace Renvevio.Repository
                 style.Layouts = layouts.Where(e => e.Owner == style.Id).ToList();
             }
 
-            entity.History = styles.FirstOrDefault(e => e.Type == TemplateMobileStyleType.History);
+            entity.History = styles.FirstOrDefault(e => e.Type == (int)MobileStyleType.History);
             entity.Reports = styles.Where(e => e != entity.History).ToList();
             return entity;
         }

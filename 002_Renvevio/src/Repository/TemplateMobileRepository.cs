@@ -72,7 +72,7 @@ namespace Renvevio.Repository
                             var entry = CurrentContext.Entry(field);
                             // The phone hide flags are saved only when the template has a mobile
                             // display mode. With None, any incoming values for them are ignored.
-                            if (template.MobileDisplayMode != TemplateMobileDisplayMode.None)
+                            if (template.MobileDisplayMode != (int)MobileDisplayModeType.None)
                             {
                                 entry.Property(e => e.PhonePageHide).IsModified = true;
                                 entry.Property(e => e.PhonePreviewHide).IsModified = true;
@@ -107,12 +107,12 @@ namespace Renvevio.Repository
 
             // At most one stored History style is treated as the current one. Its layouts and
             // their fields form the baseline for the diff below.
-            var history = styles.FirstOrDefault(e => e.Type == TemplateMobileStyleType.History);
+            var history = styles.FirstOrDefault(e => e.Type == (int)MobileStyleType.History);
             var historyId = history?.Id;
             var historyLayouts = layouts.Where(e => e.Owner == historyId).ToList();
             var historyLayoutIds = historyLayouts.Select(e => e.Id).ToList();
             var historyLayoutFields = fields.Where(e => historyLayoutIds.Contains(e.Owner)).ToList();
-            var master = dataSheets.FirstOrDefault(e => e.Type == TemplateSheetType.Master);
+            var master = dataSheets.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
             if (entity.History != null)
             {
                 entity.History.Owner = master.Id;
@@ -136,8 +136,8 @@ namespace Renvevio.Repository
                 {
                     // The style gets its ID first so that new layouts can point their Owner at it.
                     entity.History.Id = await generator.NextAsync();
-                    entity.History.Type = TemplateMobileStyleType.History;
-                    entity.History.TableType = TemplateSheetType.Master;
+                    entity.History.Type = (int)MobileStyleType.History;
+                    entity.History.TableType = (int)DataSheetType.Master;
                     Add(entity.History);
                 }
                 else
@@ -242,7 +242,7 @@ namespace Renvevio.Repository
             {
                 // With no history in the request, every stored History style is deleted along with
                 // its layouts and the layouts' fields.
-                var removeStyle = styles.Where(e => e.Type == TemplateMobileStyleType.History).Select(e => e.Id).ToList();
+                var removeStyle = styles.Where(e => e.Type == (int)MobileStyleType.History).Select(e => e.Id).ToList();
                 var removeLayout = layouts.Where(e => removeStyle.Contains(e.Owner)).Select(e => e.Id).ToList();
                 RemoveRange(removeStyle.Select(e => new TemplateMobileStyleEntity()
                 {
@@ -260,7 +260,7 @@ namespace Renvevio.Repository
                 }));
             }
 
-            var reports = styles.Where(e => e.Type == TemplateMobileStyleType.Report).ToList();
+            var reports = styles.Where(e => e.Type == (int)MobileStyleType.Report).ToList();
             var reportIds = reports.Select(e => e.Id).ToList();
             var reportLayouts = layouts.Where(e => reportIds.Contains(e.Owner)).ToList();
             var reportLayoutIds = reportLayouts.Select(e => e.Id).ToList();
@@ -289,7 +289,7 @@ namespace Renvevio.Repository
                     // Report IDs are assigned before layouts so that each layout can take its
                     // report's ID as its Owner.
                     e.Id = reportSeq.Next();
-                    e.Type = TemplateMobileStyleType.Report;
+                    e.Type = (int)MobileStyleType.Report;
                     return true;
                 });
 
@@ -540,7 +540,7 @@ namespace Renvevio.Repository
                     });
 
                     // Except for the 物件 category, only the first spec ID is kept.
-                    if (specType != DataSpecCategory.物件)
+                    if (specType != (int)DataSpecification.TableList)
                     {
                         data = data.Take(1);
                     }

@@ -140,7 +140,7 @@ namespace Renvevio.Repository
             {
                 return;
             }
-            int condition = (int)ViewPermissionType.Unauthorized;
+            int condition = (int)PermissionType.None;
             var sourceEntities = await CurrentContext.Set<TemplatePermissionEntity>().AsNoTracking().
                 Where(e => e.PermissionId == from && e.View != condition).ToListAsync();
 
@@ -222,7 +222,7 @@ namespace Renvevio.Repository
             {
                 return;
             }
-            int condition = (int)ViewPermissionType.Unauthorized;
+            int condition = (int)PermissionType.None;
             var sourceEntities = await CurrentContext.Set<TemplatePermissionEntity>().AsNoTracking().
                 Where(e => e.TemplateId == from && e.View != condition).ToListAsync();
 
@@ -665,7 +665,7 @@ namespace Renvevio.Repository
         /// <returns></returns>
         async Task RemovePermissonCommandsAsync(IReadOnlyDictionary<int,IReadOnlyList<int>> commandrefs)
         {
-            int commandType = (int)CommandType.PermissionRelativeCommand;
+            int commandType = (int)SelfCommandType.Permission;
 
             foreach(var pair in commandrefs.Where(e=>e.Value.Any()))
             {

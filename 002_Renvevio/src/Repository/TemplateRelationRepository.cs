@@ -74,7 +74,7 @@ namespace Renvevio.Repository
 
             entity.Seq = (await this.CurrentContext.Set<TemplateConnectEntity>().Where(e => e.Owner == entity.Owner).MaxAsync(e => (int?)e.Seq) ?? -1) + 1;
             await SetConnectType(entity);
-            entity.BuildCondition(); // 生成过滤器表达式构建规则
+            SqlAbstractSyntaxTree.BuildCondition(entity); // 生成过滤器表达式构建规则
             await AddAsync(entity); // 连接点设置到模块
         }
 
@@ -115,7 +115,7 @@ namespace Renvevio.Repository
             }
 
             // 定义过滤规则
-            entity.BuildCondition();
+            SqlAbstractSyntaxTree.BuildCondition(entity);
 
             // 生成操作类型
             await SetConnectType(entity);
@@ -426,7 +426,7 @@ namespace Renvevio.Repository
                 await AddRangeAsync(relations);
             }
 
-            entity.BuildCondition(); // 生成过滤器表达式构建规则
+            SqlAbstractSyntaxTree.BuildCondition(entity); // 生成过滤器表达式构建规则
         }
 
         public async Task DeleteTemplateLinkAsync(TemplateHyperLinkEntity entity)
@@ -485,7 +485,7 @@ namespace Renvevio.Repository
                 await AddRangeAsync(relations);
             }
 
-            entity.BuildCondition(); // 生成过滤器表达式构建规则
+            SqlAbstractSyntaxTree.BuildCondition(entity); // 生成过滤器表达式构建规则
         }
 
         public async Task UpdateTemplateLinkSeqAsync(TemplateHyperLinkEntity entity)
@@ -878,17 +878,17 @@ namespace Renvevio.Repository
             // 1. 无原始数据集的为横向连接
             if (entity.FromSheet == null)
             {
-                entity.Type = ConnectTypes.HorizontalClosed;
+                entity.Type = (int)ConnectTypes.HorizontalClosed;
             }
             else if (entity.FromSheet != null && !string.IsNullOrEmpty(entity.FromField))
             {
                 // 3. 有原始明细数据集且填充字段时为纵向连接
-                entity.Type = ConnectTypes.VerticalNotRelated;
+                entity.Type = (int)ConnectTypes.VerticalNotRelated;
             } 
             else
             {
                 // 2. 有原始数据集时，按其是否为主表区分横向连接类型
-                entity.Type = (await this.CurrentContext.Set<DataSheetEntity>().Where(e => e.Id == entity.FromSheet && e.Type == 0).AnyAsync()) ? ConnectTypes.HorizontalClosed : ConnectTypes.Horizontal;
+                entity.Type = (await this.CurrentContext.Set<DataSheetEntity>().Where(e => e.Id == entity.FromSheet && e.Type == 0).AnyAsync()) ? (int)ConnectTypes.HorizontalClosed : (int)ConnectTypes.Horizontal;
             }
         }
 
@@ -1591,7 +1591,7 @@ namespace Renvevio.Repository
             if(filter != null)
             {
                 entity.Nodes?.Where(filter).All(e => {
-                    e.RowState = RowState.Full; // 设置为全状态， 使其可以被忽略！
+                    e.RowState = RowState.Unchanged; // 设置为全状态， 使其可以被忽略！
                     return true;
                 });
             }

@@ -16,6 +16,16 @@ namespace Renvevio.Repository
 {
     public partial class TemplateRepository : RepositoryBase, ITemplateRepository
     {
+        /// <summary>
+        /// A reserved column takes the stored field's id and its Hide and Query settings.
+        /// </summary>
+        private static void RefineReservedField(DataFieldEntity reserved, DataFieldEntity stored)
+        {
+            reserved.Id = stored.Id;
+            reserved.Hide = stored.Hide;
+            reserved.Query = stored.Query;
+        }
+
         public async Task<PagingResult<DataSheetEntity>> GetDataTableAsync(SheetPagingRequest request)
         {
             // Only sheets with a positive owner are ever listed, whatever the request holds.

@@ -121,7 +121,7 @@ namespace Renvevio.Repository
                     // inside the loop can look up any sheet.
                     sheetIdMapping[option.Id] = await generator.NextAsync();
                 }
-                var nameGenerator = templateBuilder.NameGeneratorFactory.CreateObjectNameGenerator();
+                var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
                 foreach (var sheet in entity.Children)
                 {
                     int sheetId = sheetIdMapping[sheet.Id];
@@ -403,7 +403,7 @@ namespace Renvevio.Repository
                 _logger.LogWarning(ex, "Replace templateId token failed.");
             }
             await AddAsync(file);
-            await AddAdministratorPermission(entity.Id);
+            await CreateTemplatePermissionAsync(entity.Id);
             return entity;
         }
     }

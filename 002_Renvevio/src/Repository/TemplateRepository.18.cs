@@ -20,7 +20,7 @@ namespace Renvevio.Repository
 
             // Results are read-only, so changes to them are not saved.
             return await CurrentContext.Set<DataFieldEntity>()
-                .Where(e => e.Owner == tableId && !e.Hide)
+                .Where(e => e.Owner == tableId && e.Hide != true)
                 .OrderBy(e => e.Seq)
                 .AsNoTracking()
                 .ToListAsync();

@@ -144,7 +144,7 @@ namespace Renvevio.Repository
             Add(queryAction);
             // The permission is added after the template and its children, using the template's
             // generated Id.
-            await AddAdministratorPermission(entity.Id);
+            await CreateTemplatePermissionAsync(entity.Id);
 
 
             // The children list is rebuilt to hold only the master sheet that was actually added.
@@ -388,7 +388,7 @@ namespace Renvevio.Repository
                         field.AreaAlias = nameGenerator.GenerateNormalizedColumnRange((int)entity.Type, field.Id);
                         field.Column = field.NormalizedName = nameGenerator.GenerateNormalizedColumnName((int)entity.Type, field.Id);
                     
-                        field.DbAccess = (byte) DataPropertyAccess.Dynamic;
+                        field.DbAccess = (byte) DatabAccess.ReadWrite;
                     }
                 }
                 

@@ -29,7 +29,7 @@ namespace Renvevio.Repository
         {
             // Fields marked as deleted are left out, so only the columns that will form the key
             // are checked.
-            var fields = sheet.Children?.Where(f => f.RowState != Constants.EntityState.Deleted && f.PrimaryKey).ToList();
+            var fields = sheet.Children?.Where(f => f.RowState != RowState.Deleted && f.PrimaryKey).ToList();
             if (fields?.Any() == true)
             {
                 var helper = DbContextProvider.RuntimeSqlGenerationHelper;
@@ -56,6 +56,31 @@ namespace Renvevio.Repository
                 else if (count > 0 && count != distinctCount)
                 {
                     return $"[{sheet.Name}]的已有数据不满足唯一性要求，无法构建主键约束";
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Like the primary check, for each live unique field on its own: null when the existing
+        /// non-null values are distinct, otherwise the message to show.
+        /// </summary>
+        private async Task<string> CheckUniqueConstraint(IRelationalCommandBuilderFactory factory, DataSheetEntity sheet)
+        {
+            var fields = sheet.Children?.Where(f => f.RowState != RowState.Deleted && f.Unique == true).ToList();
+            if (fields?.Any() == true)
+            {
+                var helper = DbContextProvider.RuntimeSqlGenerationHelper;
+                foreach (var field in fields)
+                {
+                    var column = helper.DelimitIdentifier(field.Column);
+                    var table = helper.DelimitIdentifier(sheet.TableName);
+                    var count = await ExecuteScalarAsync("SELECT COUNT(" + column + ") FROM " + table + helper.StatementTerminator);
+                    var distinctCount = await ExecuteScalarAsync("SELECT COUNT(DISTINCT " + column + ") FROM " + table + helper.StatementTerminator);
+                    if (count != distinctCount)
+                    {
+                        return $"[{sheet.Name}]的[{field.Name}]已有数据不满足唯一性要求，无法构建唯一约束";
+                    }
                 }
             }
             return null;
@@ -153,7 +178,7 @@ namespace Renvevio.Repository
         }
         public async Task<IList<DataSpecListFieldEntity>> GetFieldSpecOutput(int id)
         {
-            var listId = await CurrentContext.Set<DataSpecSummaryEntity>().Where(e => e.Id == id && e.Type == (int)DataSpecStyle.List).Select(e => e.SpecId).FirstOrDefaultAsync();
+            var listId = await CurrentContext.Set<DataSpecSummaryEntity>().Where(e => e.Id == id && e.Type == (int)DataSpecification.TableList).Select(e => e.SpecId).FirstOrDefaultAsync();
             var entities = await CurrentContext.Set<DataSpecListFieldEntity>().Where(e => e.Owner == listId && !e.Hide).OrderBy(e => e.Seq).AsNoTracking().ToListAsync();
             return await Task.FromResult(entities);
         }

@@ -177,7 +177,7 @@ namespace Renvevio.Repository
         /// </summary>
         public async Task<JObject> GetTemplateBindingSpecAsync(IList<DataSheetEntity> entities, UserContext profile)
         {
-            return await GetBindingSpecImplAsync(entities, e => e);
+            return await GetTemplateSpecAsync(entities, profile);
         }
 
         /// <summary>
@@ -343,11 +343,9 @@ namespace Renvevio.Repository
                         where f.Id == id
                         select new TemplateEntity()
                         {
-                            // Header is filled from the template name.
                             Id = t.Id,
                             Name = t.Name,
-                            Header = t.Name,
-                            ModuleId = t.ModuleId
+                            Owner = t.Owner
                         };
             return await query.AsNoTracking().FirstOrDefaultAsync();
         }
@@ -357,7 +355,7 @@ namespace Renvevio.Repository
         /// </summary>
         public async Task<PagingResult<ControlEntity>> GetControlList(ControlPagingRequest request, Expression<Func<ControlEntity, bool>> predicate)
         {
-            var filter = request.Predicate;
+            var filter = request.Filter;
             var passParam = string.IsNullOrEmpty(filter);
             var ds = CurrentContext.Set<DataSheetEntity>().AsNoTracking();
             if (!passParam)
@@ -369,7 +367,7 @@ namespace Renvevio.Repository
 
             var result = new PagingResult<ControlEntity>()
             {
-                Result = await ds.Skip(request.Skip).Take(request.Take).Select(d => new ControlEntity()
+                Result = await ds.PagingQuery(request.PageIndex, request.PageSize).Select(d => new ControlEntity()
                 {
                     Id = d.Owner,
                     Name = d.Name,
@@ -407,12 +405,9 @@ namespace Renvevio.Repository
         {
             try
             {
-                var dao = new WFInternal(CurrentContext.Database.GetConnection());
-                var result = new PagingResult<StoredProcedureEntity>();
-                result.Result = await dao.GetProcedureList(request.Name, request.Database, request.Skip, request.Take);
-                // If the count query returns no rows, the count is 0.
-                result.Total = (await dao.GetProcedureCounts(request.Name, request.Database)).FirstOrDefault();
-                return result;
+                // The database's own procedures, named like request.Name, one page of them.
+                var metaDatabase = DbContextProvider.GetService<IInnerService<IInformationSchema>>();
+                return await metaDatabase.Service.GetProcedureAsync(DbContextProvider, request);
             }
             catch (Exception e)
             {
@@ -429,7 +424,7 @@ namespace Renvevio.Repository
         {
             // 先取f001=1扩展表单过滤条件
             var filter = await CurrentContext.Set<CommandEntity>().AsNoTracking()
-                .Where(e => e.Owner == id && e.Type == (int)CommandType.CustomFilter).FirstOrDefaultAsync();
+                .Where(e => e.Owner == id && e.Type == (int)SelfCommandType.Lock).FirstOrDefaultAsync();
             if (filter == null)
             {
                 filter = await CurrentContext.Set<TemplateEntity>().AsNoTracking()
@@ -448,7 +443,7 @@ namespace Renvevio.Repository
         {
             // The id comes from the CustomFilter generator, so it is assigned before the insert
             // and any incoming Id is overwritten.
-            entity.Id = await CreateGenerator<CommandEntity>((int)CommandType.CustomFilter).NextAsync();
+            entity.Id = await CreateGenerator<CommandEntity>((int)SelfCommandType.Lock).NextAsync();
             await AddAsync(entity);
         }
     }

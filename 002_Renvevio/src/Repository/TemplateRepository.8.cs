@@ -309,47 +309,26 @@ namespace Renvevio.Repository
 
         async Task<string> CheckReferenceInQueryFormula(TemplateEntity template)
         {
-            var priority = QueryFormulaType.Master.ToEntityPriority();
             // Formulas owned by the template itself are excluded, since they are deleted along
-            // with it. Only target types ranked above Master count.
+            // with it; the others count when one of their sources is a sheet of the template.
+            var dataSheets = template.Children.Select(e => e.Id).ToList();
             var entity = await CurrentContext.Set<QueryFormulaEntity>().AsQueryable()
                 .Where(e => e.Owner != template.Id)
-                .Where(e => e.Owner == template.Id && e.TemplateType > priority)
+                .Where(e => CurrentContext.Set<QueryFormulaSourceEntity>().Any(s => s.Owner == e.Id && dataSheets.Contains(s.TableId)))
                 .Select(e => new QueryFormulaEntity { Id = e.Id, Name = e.Name })
                 .AsNoTracking().FirstOrDefaultAsync();
-
-            if (entity == null)
-            {
-                // The second pass looks at the formula's sheet sources, not just its main target.
-                entity = await CurrentContext.Set<QueryFormulaEntity>().AsQueryable()
-                    .Where(e => e.Owner != template.Id)
-                    .Where(e => e.SheetSources.Any(
-                        e => e.TemplateId == template.Id && e.Type > priority))
-                .Select(e => new QueryFormulaEntity { Id = e.Id, Name = e.Name })
-                .AsNoTracking().FirstOrDefaultAsync();
-            }
 
             return entity != null ? $@"查询公式[{entity.Name}]中引用了[{template.Name}]" : string.Empty;
         }
 
         async Task<string> CheckReferenceInWriteFormula(TemplateEntity template)
         {
-            var priority = WriteFormulaType.Master.ToEntityPriority();
+            var dataSheets = template.Children.Select(e => e.Id).ToList();
             var entity = await CurrentContext.Set<WriteFormulaEntity>().AsQueryable()
                 .Where(e => e.Owner != template.Id)
-                .Where(e => e.Owner == template.Id && e.TemplateType > priority)
+                .Where(e => CurrentContext.Set<WriteFormulaSourceEntity>().Any(s => s.Owner == e.Id && dataSheets.Contains(s.TableId)))
                 .Select(e => new WriteFormulaEntity { Id = e.Id, Name = e.Name })
                 .AsNoTracking().FirstOrDefaultAsync();
-
-            if (entity == null)
-            {
-                entity = await CurrentContext.Set<WriteFormulaEntity>().AsQueryable()
-                    .Where(e => e.Owner != template.Id)
-                    .Where(e => e.SheetSources.Any(
-                        e => e.TemplateId == template.Id && e.Type > priority))
-                .Select(e => new WriteFormulaEntity { Id = e.Id, Name = e.Name })
-                .AsNoTracking().FirstOrDefaultAsync();
-            }
 
             return entity != null ? $@"写回公式[{entity.Name}]中引用了[{template.Name}]" : string.Empty;
         }
@@ -386,19 +365,16 @@ namespace Renvevio.Repository
 
         async Task<string> CheckReferenceInDataViewUnion(TemplateEntity template)
         {
-            var table = CurrentContext.Set<ViewSourceEntity>();
-            // A Main source stores the template id in TableId, while Body sources store sheet ids,
-            // so the two cases are matched separately and concatenated.
-            var query = table.Where(e => e.Type == (int)DataSheetType.Master && e.TableId == template.Id)
-                .Select(e => e.Owner);
-            query = query.Concat(table.Where(e => e.Type == (int)DataSheetType.Detail)
+            // A combined view reads data sheets directly (ViewCombineSourceEntity.TableId holds the
+            // sheet id), so any created sheet of the template used as a source counts.
+            var query = CurrentContext.Set<ViewCombineSourceEntity>()
                 .Where(e => CurrentContext.Set<DataSheetEntity>()
                 .Where(e => e.Created && e.Owner == template.Id).Select(e => e.Id).Contains(e.TableId))
-                .Select(e => e.Owner));
+                .Select(e => e.Owner);
 
-            var entity = await CurrentContext.Set<ViewEntity>().AsNoTracking()
-                .Where(e => query.Contains(e.Id) && e.Type == (int)ViewType.Combine)
-                .Select(e => new ViewEntity { Id = e.Id, NativeName = e.NativeName }).FirstOrDefaultAsync();
+            var entity = await CurrentContext.Set<ViewCombineEntity>().AsNoTracking()
+                .Where(e => query.Contains(e.Id))
+                .Select(e => new ViewCombineEntity { Id = e.Id, NativeName = e.NativeName }).FirstOrDefaultAsync();
 
             return entity != null ? $@"视图来源表[{entity.NativeName}]中引用了[{template.Name}]" : string.Empty;
         }

@@ -143,7 +143,7 @@ namespace Renvevio.Repository
         private async Task AddDataSpecToField(IList<DataFieldEntity> list, bool withName)
         {
             // step 1 根據所有待檢查變數的 spec 類型和對應的內容值創建一個字典，鍵值為字段編號 k=field Index	v=SpecType,SpecValues=[Item1]
-            Dictionary<int, (int? Item1, List<int> Item2)> fieldSpecDictionary = list.Where(e => e.SpecType != null && !string.IsNullOrWhiteSpace(e.SpecId)).ToDictionary(e => e.Id, e => (e.SpecType, StringExtensions.SplitAndParseNumber(e.SpecId)));
+            Dictionary<int, (int? Item1, List<int> Item2)> fieldSpecDictionary = list.Where(e => e.SpecType != null && !string.IsNullOrWhiteSpace(e.SpecId)).ToDictionary(e => e.Id, e => (e.SpecType, CoreStringExtensions.SplitAndParseNumber(e.SpecId)));
             // c=specType  k=specValues in k
             var groupedFieldSpecDictionary = fieldSpecDictionary.Values.Where(e => e.Item2.Any()).GroupBy(e => e.Item1!.Value);
             // 如果沒有字段有 srocType 就退出
@@ -214,7 +214,7 @@ namespace Renvevio.Repository
                     {
                         int specType = sfield.SpecType.Value;
                         IEnumerable<IdNameUnitEntity> result = spec.Item2.Select(e => new IdNameUnitEntity { Id = e, Name = nameFinder(specType, e) });
-                        if (specType != (int)SpecType.Multiple)
+                        if (specType != (int)DataSpecification.TableList)
                         {
                             // Only a Multiple spec keeps every parsed value; any other type keeps
                             // just the first, e.g. "4,9" gives the single item 4.
@@ -303,10 +303,10 @@ namespace Renvevio.Repository
         /// </summary>
         public List<int> GetFormulaTriggerParam(QueryFormulaEntity entity, IList<DataSheetEntity> dataSheets)
         {
-            return _translator.ParseSqlCommandParameter(parameter: entity.Columns.Where(e => e.Operator == (int)ExpressionOperator.None)
+            return _translator.ParseSqlCommandParameter(entity.Columns.Where(e => e.Operator == (int)ExpressionOperator.None)
                                                                                   .Select(e => e.Expression)
                                                                                   .Prepend(entity.Filter),
-                                                        dataSheets: dataSheets)
+                                                        dataSheets)
                               .SelectMany(e => e.Children)
                               .Select(e => e.Id)
                               .ToList();

@@ -166,7 +166,8 @@ namespace Renvevio.Repository
         public async Task<PagingResult<UserEntity>> GetUserList(UserPagingRequest request)
         {
             var users = CurrentContext.Set<UserEntity>().AsQueryable();
-            users = users.ApplyPredicateFilter(request);
+            var mapping = _mappingContainer.Resolve<Renvevio.Resources.UserResource, UserEntity>();
+            users = users.ApplyFilter(request.Filter, mapping);
             if (request.DeptIds?.Any() == true)
             {
                 var deptQuery = CurrentContext.Set<UserOrgEntity>().AsQueryable().Where(e => request.DeptIds.Contains(e.DeptId)).Select(e => new UserOrgEntity
@@ -181,9 +182,9 @@ namespace Renvevio.Repository
                 users = query.Distinct();
             }
 
-            if (request.Sorts?.Any() == true)
+            if (!string.IsNullOrEmpty(request.Sort))
             {
-                users = users.ApplySorting(_mappingContainer, request.Sorts);
+                users = users.ApplySort(request.Sort, mapping);
             }
 
             // The total is counted before Skip/Take, so it is the size of the whole filtered set,
@@ -191,7 +192,7 @@ namespace Renvevio.Repository
             var total = await users.CountAsync();
             // PageNumber is 1-based. With PageSize 20 and PageNumber 3 the first 40 rows are
             // skipped; PageNumber 0 would give a negative skip.
-            var list = await users.Skip(request.PageSize * (request.PageNumber - 1)).Take(request.PageSize).Select(e => new UserEntity
+            var list = await users.Skip(request.PageSize * (request.PageIndex - 1)).Take(request.PageSize).Select(e => new UserEntity
             {
                 Id = e.Id,
                 Name = e.Name,
@@ -201,7 +202,6 @@ namespace Renvevio.Repository
                 Avatar = e.Avatar,
                 RoleId = e.RoleId,
                 DeptId = e.DeptId,
-                UserType = e.UserType,
                 State = e.State,
                 CreateUser = e.CreateUser,
                 CreateDate = e.CreateDate
@@ -446,8 +446,7 @@ namespace Renvevio.Repository
                     {
                         Id = t.Id,
                         Name = t.Name,
-                        Type = t.Type,
-                        UnreadCount = t.UnreadCount
+                        Type = t.Type
                     };
 
             return await r.ToListAsync();
@@ -495,12 +494,12 @@ namespace Renvevio.Repository
                 // mapped.
                 if (fastCreateList.Contains(temp.Id) || temp.Type == (int)TemplateType.Report)
                 {
-                    temp.Type = temp.Type == 0 ? 0 : (int)TemplatePermissionType.Create;
+                    temp.Type = temp.Type == 0 ? 0 : (int)TemplateOperationType.Write;
                     continue;
                 }
                 if (fastViewList.Contains(temp.Id))
                 {
-                    temp.Type = (int)TemplatePermissionType.View;
+                    temp.Type = (int)TemplateOperationType.Read;
                     continue;
                 }
                 temp.Type = -1;
@@ -573,7 +572,7 @@ namespace Renvevio.Repository
 
             var query = from e in CurrentContext.Set<WorkFlowEntity>()
                         join t in templateQuery on e.TemplateId equals t.Id
-                        where templateIds.Contains(e.TemplateId) && (e.CreateUser == id || CurrentContext.Set<WorkFlowAuthorityEntity>().Count(a => e.Id == a.WorkFlowId && e.State == 1) == 0)
+                        where templateIds.Contains(e.TemplateId) && (e.CreateUser == id || CurrentContext.Set<WorkFlowPermissionEntity>().Count(a => e.Id == a.WorkFlowId && e.State) == 0)
                         select e;
             query = query.Select(e => new WorkFlowEntity
             {
@@ -693,21 +692,21 @@ namespace Renvevio.Repository
             // not ",13,", so the lists must start and end with a comma.
             var suid = $",{id},";
 
-            stat["upcoming"] = await query.Where(e => e.Type != (int)TaskType.ProcessEnded && e.ExecUser.Contains(suid) && (e.State == (int)TaskState.Pending ||
-            (e.State == (int)TaskState.Paused && e.DealUser == id))).CountAsync();
+            stat["upcoming"] = await query.Where(e => e.Type != (int)WorkflowActivityType.CarbonCopy && e.ExecUser.Contains(suid) && (e.State == (int)WorkflowTaskState.Pending ||
+            (e.State == (int)WorkflowTaskState.ProcessingPaused && e.DealUser == id))).CountAsync();
 
             // State 2 is compared as a raw number here, not through TaskState.
-            stat["paused"] = await query.Where(e => e.Type != (int)TaskType.ProcessEnded && e.ExecUser.Contains(suid) && e.State == 2 &&
+            stat["paused"] = await query.Where(e => e.Type != (int)WorkflowActivityType.CarbonCopy && e.ExecUser.Contains(suid) && e.State == 2 &&
             e.DealUser == id).CountAsync();
 
-            stat["unread"] = await query.Where(e => e.Type == (int)TaskType.ProcessEnded && e.ExecUser.Contains(suid) && (e.State == (int)TaskState.Pending ||
-            (e.State == (int)TaskState.Paused && e.DealUser == id))).CountAsync();
+            stat["unread"] = await query.Where(e => e.Type == (int)WorkflowActivityType.CarbonCopy && e.ExecUser.Contains(suid) && (e.State == (int)WorkflowTaskState.Pending ||
+            (e.State == (int)WorkflowTaskState.ProcessingPaused && e.DealUser == id))).CountAsync();
 
-            Expression<Func<WorkFlowTaskEntity, bool>> donePredicate = e => e.State == (int)TaskState.Done && e.DealUser == id && e.ExecUser.Contains(suid);
+            Expression<Func<WorkFlowTaskEntity, bool>> donePredicate = e => e.State == (int)WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid);
             // "done" is always reported as 0. The done predicate feeds "unprocessed" instead.
             stat["done"] = 0;
 
-            var nextTasks = EntityQuery<WorkFlowTaskEntity>(false).Where(e => e.Type != (int)TaskType.ProcessEnded && e.State == (int)TaskState.UnSend);
+            var nextTasks = EntityQuery<WorkFlowTaskEntity>(false).Where(e => e.Type != (int)WorkflowActivityType.CarbonCopy && e.State == (int)WorkflowTaskState.Pending);
             // Keeps only tasks that have a following task still unsent, so "unprocessed" counts
             // finished tasks whose next step has not gone out.
             query = query.Join(nextTasks, m => m.Id, p => p.PrevId, (m, p) => m);
@@ -730,7 +729,7 @@ namespace Renvevio.Repository
             var query = EntityQuery<WorkFlowTaskEntity>(false).Where(e => e.CreateDate.Year == date.Year && e.CreateDate.Month == date.Month);
             var stat = new Dictionary<string, object>();
 
-            var processed = await query.Where(e => e.State == (int)TaskState.Done && e.DealUser == id).Select(e => new WorkFlowTaskEntity
+            var processed = await query.Where(e => e.State == (int)WorkflowTaskState.Finished && e.DealUser == id).Select(e => new WorkFlowTaskEntity
             {
                 Id = e.Id,
                 CreateDate = e.CreateDate,
@@ -745,7 +744,7 @@ namespace Renvevio.Repository
             // 1.5h; no submitted tasks give 0.
             stat["processedAvgcost"] = Math.Round(TimeSpan.FromTicks(average).TotalHours, 1);
 
-            var nextTasks = EntityQuery<WorkFlowTaskEntity>(false).Where(e => e.Type != (int)TaskType.ProcessEnded && e.State == (int)TaskState.UnSend);
+            var nextTasks = EntityQuery<WorkFlowTaskEntity>(false).Where(e => e.Type != (int)WorkflowActivityType.CarbonCopy && e.State == (int)WorkflowTaskState.Pending);
             query = query.Join(nextTasks, m => m.Id, p => p.PrevId, (m, p) => m);
             stat["unprocessedNext"] = await query.Where(e => e.DealUser == id).CountAsync();
 
@@ -779,7 +778,7 @@ namespace Renvevio.Repository
                 query = query.Where(predicate);
             }
 
-            return await query.Where(e => e.DealUser == id && e.State == (int)TaskState.Done).Select(e => new WorkFlowTaskStatics
+            return await query.Where(e => e.DealUser == id && e.State == (int)WorkflowTaskState.Finished).Select(e => new WorkFlowTaskStatics
             {
                 Id = e.Id,
                 Year = e.CreateDate.Year,
@@ -1079,8 +1078,8 @@ namespace Renvevio.Repository
             var stat = new Dictionary<string, int>();
             var taskQuery = EntityQuery<WorkFlowTaskEntity>(false);
             var suid = $",{id},";
-            stat["upcoming"] = await taskQuery.Where(e => e.Type != (int)TaskType.ProcessEnded && e.ExecUser.Contains(suid) && (e.State == (int)TaskState.Pending ||
-            (e.State == (int)TaskState.Paused && e.DealUser == id))).CountAsync();
+            stat["upcoming"] = await taskQuery.Where(e => e.Type != (int)WorkflowActivityType.CarbonCopy && e.ExecUser.Contains(suid) && (e.State == (int)WorkflowTaskState.Pending ||
+            (e.State == (int)WorkflowTaskState.ProcessingPaused && e.DealUser == id))).CountAsync();
 
             var msgQuery = EntityQuery<MessageEntity>(false);
             stat["warning"] = await msgQuery.Where(e => e.Type == (int)MessageType.Warning && e.Status == 0 && e.Receiver == id).CountAsync();

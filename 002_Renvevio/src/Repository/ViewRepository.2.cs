@@ -110,7 +110,7 @@ namespace Renvevio.Repository
                 {
                     Id = e.Id,
                     Owner = entity.Id,
-                    Column = nameGenerator.GenerateNormalizedColumnName((int)ObjectNameType.Field, e.Id),
+                    Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.DataView, e.Id),
                     Name = e.Name,
                     BaseType = e.Type,
                     Seq = e.Seq
@@ -266,7 +266,7 @@ namespace Renvevio.Repository
                 {
                     Id = e.Id,
                     Owner = entity.Id,
-                    Column = nameGenerator.GenerateNormalizedColumnName((int)ObjectNameType.Field, e.Id),
+                    Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.DataView, e.Id),
                     Name = e.Name,
                     BaseType = e.Type,
                     Seq = e.Seq

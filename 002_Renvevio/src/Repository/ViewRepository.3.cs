@@ -28,7 +28,7 @@ namespace Renvevio.Repository
             entity.Columns.All(e => { e.Seq = index++; return e.Seq >= 0; });
 
             // 删除已标记删除的列
-            var removeColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == VersionState.Delete).ToList();
+            var removeColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == RowState.Deleted).ToList();
             if (removeColumns.Any())
             {
                 // Both deletes use the same Id, so a view column and its dataset field share one
@@ -38,7 +38,7 @@ namespace Renvevio.Repository
             }
             
             // 更新字段名和类型
-            var updateColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == VersionState.Update).ToList();
+            var updateColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == RowState.Modified).ToList();
             if (updateColumns.Any())
             {
                 UpdateRange(updateColumns);
@@ -66,7 +66,7 @@ namespace Renvevio.Repository
             }
             
             // 创建新字段
-            var addColumns = entity.Columns.Where(e => e.Id == 0 && e.RowState == VersionState.Insert).ToList();
+            var addColumns = entity.Columns.Where(e => e.Id == 0 && e.RowState == RowState.Added).ToList();
             if (addColumns.Any())
             {
                 var generator = CreateGenerator<DataFieldEntity>(addColumns.Count);
@@ -82,7 +82,7 @@ namespace Renvevio.Repository
             }
             
             // 更新字段序号
-            var unchangedColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == VersionState.Unchanged).ToList();
+            var unchangedColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == RowState.Unchanged).ToList();
             if (unchangedColumns.Any())
             {
                 // 更新数据集中相关字段

@@ -24,7 +24,7 @@ namespace Renvevio.Repository
             // All() is used only to walk the list; the predicate is always true because seq starts
             // at 0, so every column gets its list position as Seq, e.g. three columns get 0, 1, 2.
             entity.Columns.All(e => (e.Seq = seq++) >= 0);
-            var removeColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == DataRowState.Deleted).ToList();
+            var removeColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == RowState.Deleted).ToList();
             if (removeColumns.Any())
             {
                 // Each column is stored twice, as a combine field and as a data field with the
@@ -32,7 +32,7 @@ namespace Renvevio.Repository
                 RemoveRange(removeColumns.Select(e => new ViewCombineFieldEntity { Id = e.Id }));
                 RemoveRange(removeColumns.Select(e => new DataFieldEntity { Id = e.Id }));
             }
-            var updateColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == DataRowState.Modified).ToList();
+            var updateColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == RowState.Modified).ToList();
             if (updateColumns.Any())
             {
                 UpdateRange(updateColumns);
@@ -52,7 +52,7 @@ namespace Renvevio.Repository
                     fieldItem.Property(e => e.Seq).IsModified = true;
                 }
             }
-            var addColumns = entity.Columns.Where(e => e.Id <= 0 && e.RowState == DataRowState.Added).ToList();
+            var addColumns = entity.Columns.Where(e => e.Id <= 0 && e.RowState == RowState.Added).ToList();
             if (addColumns.Any())
             {
                 var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
@@ -79,9 +79,9 @@ namespace Renvevio.Repository
                 await AddRangeAsync(addColumns);
                 // The data field shares its id with the combine column, and its storage column
                 // name is generated from that id.
-                await AddRangeAsync(addColumns.Select(e => new DataFieldEntity { Id = e.Id, Owner = entity.Id, Column = nameGenerator.GenerateNormalizedColumnName(DataOrigin.View, e.Id), Name = e.Name, BaseType = e.Type, Seq = e.Seq }));
+                await AddRangeAsync(addColumns.Select(e => new DataFieldEntity { Id = e.Id, Owner = entity.Id, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.DataView, e.Id), Name = e.Name, BaseType = e.Type, Seq = e.Seq }));
             }
-            var unchangedColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == DataRowState.Unchanged).ToList();
+            var unchangedColumns = entity.Columns.Where(e => e.Id > 0 && e.RowState == RowState.Unchanged).ToList();
             if (unchangedColumns.Any())
             {
                 var columnIds = unchangedColumns.Select(e => e.Id).ToList();
@@ -121,12 +121,12 @@ namespace Renvevio.Repository
             var originFills = await CurrentContext.Set<ViewCombineFillEntity>().Where(e => e.Owner == entity.Id).Select(e => e.Id).ToListAsync();
             // A fill kept only in Deleted state is left out of the kept ids, so the Except below
             // removes it.
-            var updateFillIds = entity.Fills.Where(e => e.Id > 0 && e.RowState != DataRowState.Deleted).Select(e => e.Id);
+            var updateFillIds = entity.Fills.Where(e => e.Id > 0 && e.RowState != RowState.Deleted).Select(e => e.Id);
             var removeFillIds = originFills.Except(updateFillIds);
             RemoveRange(removeFillIds.Select(id => new ViewCombineFillEntity { Id = id }));
-            var updateFills = entity.Fills.Where(e => originFills.Contains(e.Id) && e.RowState != DataRowState.Deleted);
+            var updateFills = entity.Fills.Where(e => originFills.Contains(e.Id) && e.RowState != RowState.Deleted);
             UpdateRange(updateFills);
-            var addFills = entity.Fills.Where(e => e.Id == 0 && e.RowState == DataRowState.Added).ToList();
+            var addFills = entity.Fills.Where(e => e.Id == 0 && e.RowState == RowState.Added).ToList();
             if (addFills.Any())
             {
                 // Fill ids are drawn from the generator for ViewCombineFieldEntity rather than one
@@ -168,7 +168,7 @@ namespace Renvevio.Repository
                     // its sheet share one id space, and it is tied to the combined view by Owner.
                     e.Id = sheetGenerator.Next();
                     e.Owner = entity.Id;
-                    e.Type = DataSheetType.DataView;
+                    e.Type = (int)DataSheetType.DataView;
                     return true;
                 });
                 await AddRangeAsync(addViews);
@@ -225,7 +225,7 @@ namespace Renvevio.Repository
             {
                 int viewId = updateView.Id;
                 updateView.Owner = entity.Id;
-                updateView.Type = DataSheetType.DataView;
+                updateView.Type = (int)DataSheetType.DataView;
                 // New columns may hold negative temporary ids, while new sources and relations are
                 // recognised only by id 0.
                 var addViewColumns = updateView.Columns.Where(e => e.Id <= 0).ToList();
@@ -264,11 +264,11 @@ namespace Renvevio.Repository
                 var originViewRelations = originViewRelationList.Where(e => e.Owner == viewId).Select(e => e.Id).ToList();
                 // Column removal here follows the Deleted row state, but sources and relations are
                 // removed whenever a stored id is missing from the incoming list.
-                var removeColumnIds = updateView.Columns.Where(e => e.Id != 0 && e.Owner == viewId && e.RowState == DataRowState.Deleted).Select(e => e.Id).ToList();
+                var removeColumnIds = updateView.Columns.Where(e => e.Id != 0 && e.Owner == viewId && e.RowState == RowState.Deleted).Select(e => e.Id).ToList();
                 removeViewColumnList.AddRange(removeColumnIds);
                 // Only rows that already exist for this view are updated; new ones were added
                 // above and need no update.
-                updateViewColumnList.AddRange(updateView.Columns.Where(e => originViewColumns.Contains(e.Id) && e.RowState != DataRowState.Deleted));
+                updateViewColumnList.AddRange(updateView.Columns.Where(e => originViewColumns.Contains(e.Id) && e.RowState != RowState.Deleted));
                 var removeViewSourceIds = originViewSources.Except(updateView.Sources.Where(e => e.Id != 0 && e.Owner == viewId).Select(e => e.Id));
                 removeViewSourceList.AddRange(removeViewSourceIds);
                 updateViewSourceList.AddRange(updateView.Sources.Where(e => originViewSources.Contains(e.Id)));

@@ -148,7 +148,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
     {
         var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
         var helper = DbContextProvider.RuntimeSqlGenerationHelper;
-        Func<ViewFieldEntity, string> alias = f => nameGenerator.GenerateNormalizedColumnName(ObjectType.Field, f.Id);
+        Func<ViewFieldEntity, string> alias = f => nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.DataView, f.Id);
         var select = _sqlAbstractSyntaxTree.BuildQueryExpression(entity, alias);
         Check.NotNull(select, nameof(select));
         var query = select.QueryExpression as QuerySpecification;
@@ -204,7 +204,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
     {
         var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
         var helper = DbContextProvider.RuntimeSqlGenerationHelper;
-        Func<ViewCombineFieldEntity, string> alias = f => nameGenerator.GenerateNormalizedColumnName(ObjectType.Field, f.Id);
+        Func<ViewCombineFieldEntity, string> alias = f => nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.DataView, f.Id);
         var select = _sqlAbstractSyntaxTree.BuildQueryExpression(entity, alias);
         Check.NotNull(select, nameof(select));
         // A combined view must build to a binary query expression such as a union; anything else
@@ -262,15 +262,15 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
         // 0), and it is stored with FieldId 0 so it can be told apart from field renames later.
         if (entity.NativeName != oldEntity.NativeName && entity.TemplateId > 0)
         {
-            changeList.Add(new NameChangeInfo(entity.TemplateId, entity.Id, 0, entity.NativeName, oldEntity.NativeName, string.Empty, ObjectType.View));
+            changeList.Add(new NameChangeInfo(entity.TemplateId, entity.Id, 0, entity.NativeName, oldEntity.NativeName, string.Empty, (int)DataSheetType.DataView));
         }
         // Only persisted (Id above 0) columns marked Modified that still exist in the old entity
         // with a different name count as renames; new columns have no old references to update.
         changeList.AddRange(entity.Columns
-            .Where(e => e.Id > 0 && e.RowState == DataRowState.Modified)
+            .Where(e => e.Id > 0 && e.RowState == RowState.Modified)
             .Select(field => new { field, source = oldEntity.Columns.FirstOrDefault(e => e.Id == field.Id) })
             .Where(a => a.source != null && a.source.Name != a.field.Name)
-            .Select(a => new NameChangeInfo(entity.TemplateId, entity.Id, a.field.Id, a.field.Name, a.source.Name, entity.NativeName, ObjectType.View)));
+            .Select(a => new NameChangeInfo(entity.TemplateId, entity.Id, a.field.Id, a.field.Name, a.source.Name, entity.NativeName, (int)DataSheetType.DataView)));
         if (!changeList.Any()) return;
         var dict = await GetChangeRefernceInfo(changeList);
         // Entries with FieldId 0 are sheet renames and the rest are field renames; both kinds need

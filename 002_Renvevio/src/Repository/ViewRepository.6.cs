@@ -38,7 +38,7 @@ namespace Renvevio.Repository
 
             // Only saved columns marked Updated whose name differs from the old version produce a
             // change. New columns and columns missing from the old entity are ignored.
-            changeList.AddRange(entity.Columns.Where(e => e.Id > 0 && e.RowState == (int) Infrastructure.RowState.Updated).Select(field => new
+            changeList.AddRange(entity.Columns.Where(e => e.Id > 0 && e.RowState == (int) RowState.Modified).Select(field => new
                 {source = oldEntity.Columns.FirstOrDefault(e => e.Id == field.Id), field})
                 .Where(a => a.source != null && a.source.Name != a.field.Name).Select(a => new NameChangeInfo(entity.TemplateId, entity.Id, a.field.Id,
                     a.field.Name, a.source.Name, entity.NativeName, 3)));
@@ -165,7 +165,7 @@ namespace Renvevio.Repository
 
             // Deleted columns are skipped, so the number in an error message is the position among
             // the remaining columns.
-            var columns = entity.Columns.Where(e => e.RowState != (int) Infrastructure.RowState.Deleted).ToList();
+            var columns = entity.Columns.Where(e => e.RowState != (int) RowState.Deleted).ToList();
             for (int i = 0; i < columns.Count; i++)
             {
                 var column = columns[i];
@@ -222,7 +222,7 @@ namespace Renvevio.Repository
             // the names are f0 and f1. This must run before BuildQueryExpression, because
             // selectFunc reads these names.
             var index = 0;
-            foreach (var field in entity.Columns.Where(e => e.RowState != (int)Infrastructure.RowState.Deleted).ToList())
+            foreach (var field in entity.Columns.Where(e => e.RowState != (int) RowState.Deleted).ToList())
             {
                 field.Column = $"f{index}";
                 index++;
@@ -303,7 +303,7 @@ namespace Renvevio.Repository
                 _logger.LogDebug("ViewEntity id = {1}, extract reference field {2}",entity.Id, entity.ReferenceFields);
             }
 
-            SqlAbstractSyntaxTree.CompressExpression(expInfo);
+            SqlAbstractSyntaxTree.CompressExpression(expInfo, ExpressionPart.All);
             await Task.CompletedTask;
         }
 

@@ -197,7 +197,7 @@ namespace Renvevio.Repository
 
             // Deleted fills are excluded, so the index in error messages counts only the fills
             // that are still live.
-            var fills = entity.Fills.Where(e => e.RowState != DataRowState.Deleted).ToList();
+            var fills = entity.Fills.Where(e => e.RowState != RowState.Deleted).ToList();
             for (int i = 0; i < fills.Count; i++)
             {
                 var fill = fills[i];
@@ -234,7 +234,7 @@ namespace Renvevio.Repository
             // current order. Deleted columns take no number, so removing a column shifts the
             // aliases of the ones after it.
             var index = 0;
-            foreach (var c in entity.Columns.Where(e => e.RowState != DataRowState.Deleted))
+            foreach (var c in entity.Columns.Where(e => e.RowState != RowState.Deleted))
             {
                 c.Column = "f" + index.ToString();
                 index++;
@@ -496,7 +496,7 @@ namespace Renvevio.Repository
                 }
             }
 
-            SyncUpdateTableName(datasheet, entity.Sources);
+            SyncUpdateTableName(datasheet, entity.Sources, null);
 
             foreach (var item in entity.Views)
             {
@@ -517,7 +517,7 @@ namespace Renvevio.Repository
                 return;
             }
 
-            var columns = entity.Columns.Where(e => e.RowState != DataRowState.Deleted);
+            var columns = entity.Columns.Where(e => e.RowState != RowState.Deleted);
             foreach (var c in columns)
             {
                 if (!string.IsNullOrEmpty(c.Column))

@@ -483,7 +483,7 @@ namespace Renvevio.Repository
             var scalar = new SelectScalarExpression();
             var funcationCall = new FunctionCall
             {
-                FunctionId = (int)PredefinedFunction.COUNT,
+                FunctionId = (int)Zennemex.Renvevio.Sql.SqlFunctionType.Count,
                 FunctionName = new Identifier { Value = "COUNT" },
                 Parameters = new List<ScalarExpression>
                 {

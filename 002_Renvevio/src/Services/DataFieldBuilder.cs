@@ -105,8 +105,8 @@ namespace Renvevio.Services
                 NormalizedId = (int)column,
                 NormalizedName = generator.GenerateNormalizedColumnName(column),
                 Name = generator.GenerateNativedName(column),
-                DbAccess = AccessType.RD,
-                DbOption = SheetDbOption.Default
+                DbAccess = (int)DatabAccess.Read,
+                DbOption = (int)SheetDbOption.Default
             };
 
             // The physical column name is set only for enum values above zero. A column whose
@@ -121,27 +121,27 @@ namespace Renvevio.Services
 
         private void BuildField_Id(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
 
         private void BuildField_Index(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
 
         private void BuildField_RIndex(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
         private void BuildField_CIndex(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
@@ -151,21 +151,21 @@ namespace Renvevio.Services
         /// </summary>
         private void BuildField_FillUid(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = false;
         }
 
         private void BuildField_FillOid(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
             entity.Hide = true;
         }
 
         private void BuildField_FillDate(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.TimeStamp;
+            entity.DbType = (int)System.Data.DbType.DateTime;
             entity.BaseType = (int)DataFieldType.Datetime;
             entity.Hide = false;
         }
@@ -176,49 +176,49 @@ namespace Renvevio.Services
         /// </summary>
         private void BuildField_ModUid(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
-            entity.DbAccess = AccessType.WD;
+            entity.DbAccess = (int)DatabAccess.ReadWrite;
             entity.Hide = true;
         }
 
         private void BuildField_ModDate(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.TimeStamp;
+            entity.DbType = (int)System.Data.DbType.DateTime;
             entity.BaseType = (int)DataFieldType.Datetime;
-            entity.DbAccess = AccessType.WD;
+            entity.DbAccess = (int)DatabAccess.ReadWrite;
             entity.Hide = true;
         }
 
         private void BuildField_Workflow(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Boolean;
+            entity.DbType = (int)System.Data.DbType.Boolean;
             entity.BaseType = (int)DataFieldType.Boolean;
-            entity.DbAccess = AccessType.WD;
+            entity.DbAccess = (int)DatabAccess.ReadWrite;
             entity.Hide = true;
         }
 
         private void BuildField_Lock(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Boolean;
+            entity.DbType = (int)System.Data.DbType.Boolean;
             entity.BaseType = (int)DataFieldType.Boolean;
-            entity.DbAccess = AccessType.WD;
+            entity.DbAccess = (int)DatabAccess.ReadWrite;
             entity.Hide = true;
         }
 
         private void BuildField_State(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
-            entity.DbAccess = AccessType.WD;
+            entity.DbAccess = (int)DatabAccess.ReadWrite;
             entity.Hide = true;
         }
 
         private void BuildField_Tag(DataFieldEntity entity)
         {
-            entity.DbType = DataBaseType.Integer4;
+            entity.DbType = (int)System.Data.DbType.Int32;
             entity.BaseType = (int)DataFieldType.Numeric;
-            entity.DbAccess = AccessType.WD;
+            entity.DbAccess = (int)DatabAccess.ReadWrite;
             entity.Hide = true;
         }
 
@@ -227,9 +227,9 @@ namespace Renvevio.Services
             // Flags is stored as a 4-byte integer, while Tag is a string column capped at 256
             // characters.
             entity.FieldLength = 256;
-            entity.DbType = DataBaseType.VarChar;
+            entity.DbType = (int)System.Data.DbType.String;
             entity.BaseType = (int)DataFieldType.Text;
-            entity.DbAccess = AccessType.WD;
+            entity.DbAccess = (int)DatabAccess.ReadWrite;
             entity.Hide = true;
         }
 

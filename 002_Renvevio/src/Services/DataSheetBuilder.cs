@@ -41,7 +41,7 @@ namespace Renvevio.Services
                 Created = true,
                 Seq = 1,
                 State = true,
-                ExtType = SheetExtType.Normal,
+                ExtType = (int)SheetExtType.Normal,
                 CreateUser = entity.CreateUser,
                 CreateDate = entity.CreateDate,
             };

@@ -224,11 +224,11 @@ namespace Renvevio.Services
 
             // The sheets already held in the context are checked first. The database is queried
             // only when they do not contain the master sheet.
-            var name = taskContext.DataSheets?.FirstOrDefault(e => e.Owner == templateid && e.Type == (int)ModuleTemplateType.Normal)?.TableName;
+            var name = taskContext.DataSheets?.FirstOrDefault(e => e.Owner == templateid && e.Type == (int)DataSheetType.Master)?.TableName;
             if (string.IsNullOrEmpty(name))
             {
                 name = await workScope.DbContextService.Set<DataSheetEntity>().AsNoTracking()
-                    .Where(e => e.Owner == templateid && e.Type == (int)ModuleTemplateType.Normal).Select(e => e.TableName).FirstOrDefaultAsync();
+                    .Where(e => e.Owner == templateid && e.Type == (int)DataSheetType.Master).Select(e => e.TableName).FirstOrDefaultAsync();
             }
             if (string.IsNullOrEmpty(name))
             {
@@ -652,7 +652,7 @@ namespace Renvevio.Services
             var sheets = workScope.WorkContextProvider.DataSheets;
             // Both paths below read the master sheet without a null check, so a template whose
             // context has no master sheet cannot build parameters.
-            var masterSheet = sheets.Where(e => e.Type == (int)ModuleTemplateType.Normal).FirstOrDefault();
+            var masterSheet = sheets.Where(e => e.Type == (int)DataSheetType.Master).FirstOrDefault();
 
             if (parameters.Any())
             {

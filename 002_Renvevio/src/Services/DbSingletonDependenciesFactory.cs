@@ -36,7 +36,6 @@ namespace Renvevio.Services
                   DatabaseServer.MySQL => DatabaseProviderType.MySql,
                   DatabaseServer.Oracle => DatabaseProviderType.Oracle,
                   DatabaseServer.PostgreSQL => DatabaseProviderType.PostgreSql,
-                  DatabaseServer.Npgsql => DatabaseProviderType.Npgsql,
                   _ => DatabaseProviderType.SqlServer
               };
 

@@ -152,5 +152,44 @@ namespace Renvevio.Services
             Update(entity);
             return Task.CompletedTask;
         }
+
+        /// <summary>
+        /// Writes the handled step to the system log under the user who dealt with the task, and
+        /// saves it: the flow, the step, the record, the tasks raised and whether the flow ended.
+        /// </summary>
+        public async Task AddWorkFlowTrace(FlowRecordData data)
+        {
+            var task = data?.WorkFlowTask;
+            if (task == null)
+            {
+                return;
+            }
+
+            var uid = task.DealUser;
+            var activityName = data.WorkFlowActivity?.Name ?? task.Name;
+            var description = $"处理流程任务[{activityName}]";
+            if (data.WorkFlowTasks != null && data.WorkFlowTasks.Any())
+            {
+                description += ",创建流程任务[" + string.Join(",", data.WorkFlowTasks.Select(e => e.Name).Distinct()) + "]";
+            }
+            if (data.WorkFlowInstance != null)
+            {
+                description += $",结束流程[{data.WorkFlowInstance.Name}]";
+            }
+
+            var log = new LogEntity
+            {
+                UserId = uid,
+                UserName = await EntityQuery<UserEntity>(false).Where(e => e.Id == uid).Select(e => e.Name).FirstOrDefaultAsync(),
+                Operation = $"流程任务[{activityName}]",
+                Description = description + $",记录[{task.ReportId}]",
+                ObjectType = (int)CategoryType.WorkFlow,
+                ObjectId = data.WorkFlow?.Id ?? task.WorkFlowId,
+                ObjectName = data.WorkFlow?.Name
+            };
+            // Without a profile the entry keeps the dealing user set above.
+            await AddSystemLog(new[] { log });
+            await SaveAsync();
+        }
     }
 }

@@ -35,9 +35,7 @@ namespace Renvevio.Services
             // page.
             var total = await query.CountAsync();
 
-            var sort = _mappingContainer.GetMapping<IdentityUserTokenEntity>().Transform(request.SortColumn!, request.SortIndicator);
-
-            var items = await query.OrderByDynamic(sort)
+            var items = await query.ApplySort(request.Sort, _mappingContainer.Resolve<Renvevio.Resources.IdentityUserTokenResource, IdentityUserTokenEntity>())
                 .Select(e => new IdentityUserTokenEntity
                 {
                     Id = e.Id,

@@ -185,7 +185,7 @@ namespace Renvevio.Services
                 });
             }
 
-            var oidIndex = fields.FirstOrDefault(e => e.NormalizedId == (int)DataFieldId.Fid);
+            var oidIndex = fields.FirstOrDefault(e => e.NormalizedId == (int)DefinedColumn.FillOid);
             if ( oidIndex != null)
             {
                 operations.Add(new CreateIndexOperation
@@ -200,7 +200,7 @@ namespace Renvevio.Services
             // Only Oid fields get unique constraints here. The constraint name comes from the
             // sheet and field ids rather than the table name, so it stays stable when the sheet is
             // renamed.
-            foreach(var field in fields.Where( e => e.NormalizedId == (int)DataFieldId.Oid && e.Unique==true))
+            foreach(var field in fields.Where( e => e.NormalizedId == 0 && e.Unique==true))
             {
                 var op = new AddUniqueConstraintOperation
                 {

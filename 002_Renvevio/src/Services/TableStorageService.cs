@@ -160,7 +160,7 @@ namespace Renvevio.Services
                 throw new ArgumentNullException(nameof(dataSet));
             }
 
-            var master = sheets.First(e => e.Type == DataSheetType.Master);
+            var master = sheets.First(e => e.Type == (int)DataSheetType.Master);
             var dataTable = dataSet.Tables[master.TableName];
 
             try
@@ -330,7 +330,7 @@ namespace Renvevio.Services
 
                 // Detail sheets are ordered by their Index column (NormalizedId 2) so rows come
                 // back in their stored order.
-                if (sheet.Type != DataSheetType.Master)
+                if (sheet.Type != (int)DataSheetType.Master)
                 {
                     var projection = context.SelectExpression.Projection
                         .Where(e => e.Expression is ExtSqlColumnExpression ex && ex.NormalizedId == 2)
@@ -368,9 +368,9 @@ namespace Renvevio.Services
 
             // First() throws if either template's master sheet is missing from dataSheets.
             var fromMasterSheet = dataSheets.First(e =>
-                e.Owner == templateConnect.Owner && e.Type == DataSheetType.Master);
+                e.Owner == templateConnect.Owner && e.Type == (int)DataSheetType.Master);
             var destMasterSheet = dataSheets.First(e =>
-                e.Owner == templateConnect.TemplateId && e.Type == DataSheetType.Master);
+                e.Owner == templateConnect.TemplateId && e.Type == (int)DataSheetType.Master);
             var fromIds = templateConnect.Nodes.Select(e => e.FromField).ToList();
             var fieldProperties = fromMasterSheet.Children.Where(e =>
                 e.Owner == fromMasterSheet.Id && fromIds.Contains(e.Id)).ToList();
@@ -434,7 +434,7 @@ namespace Renvevio.Services
             var context = _sqlExpressionBuilder.SelectRows(sheet, null, out var queryContext);
             // Master queries are limited by the user's view rights. Detail queries are limited
             // only to rows of record id.
-            if (sheet.Type == DataSheetType.Master)
+            if (sheet.Type == (int)DataSheetType.Master)
             {
                 var permission = Permission;
                 await permission.CreateQueryPermission(_provider, sheet);
@@ -619,7 +619,7 @@ namespace Renvevio.Services
             Check.NotNull(dataSheets, nameof(dataSheets));
 
             var sheet = dataSheets.FirstOrDefault(e => e.Id == sheetId);
-            var master = dataSheets.FirstOrDefault(e => e.Type == DataSheetType.Master);
+            var master = dataSheets.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
             if (sheet == null)
             {
                 return new DataTable();
@@ -672,7 +672,7 @@ namespace Renvevio.Services
             };
             // Only master rows that are in the requested ids, not locked, and within the user's
             // delete rights are returned.
-            var sheet = sheets.First(e => e.Type == DataSheetType.Master);
+            var sheet = sheets.First(e => e.Type == (int)DataSheetType.Master);
             var commandGenerator = _sqlGeneratorFactory.Service.CreateExtQueryGenerator();
             var context = _sqlExpressionBuilder.SelectMasterRows(sheet, columns);
             var masterTable = context.SelectExpression.Tables.First();
@@ -715,7 +715,7 @@ namespace Renvevio.Services
             IList<int> result = new List<int>();
             Check.NotNull(dataSheets, nameof(dataSheets));
 
-            var sheet = dataSheets.FirstOrDefault(e => e.Type == DataSheetType.Master);
+            var sheet = dataSheets.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
             if (sheet == null)
             {
                 return Tuple.Create(result, count);
@@ -765,14 +765,14 @@ namespace Renvevio.Services
         public async Task<DataSet> GetExportDataAsync(IList<DataSheetEntity> sheet, FormRequest request)
         {
             var resultDataSet = new DataSet();
-            var masterSheet = sheet.FirstOrDefault(e => e.Type == DataSheetType.Master);
+            var masterSheet = sheet.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
             // The master export goes through GetDataAsync with Export set, so it is unpaged and
             // column-renamed by TableConverter.
             var (mainDataTable, _) = await GetDataAsync(sheet, masterSheet.Id, 0, request);
             var masterTable = (DataTable) mainDataTable;
             masterTable.TableName = masterSheet.Id.ToString();
             resultDataSet.Tables.Add(masterTable);
-            foreach (var entity in sheet.Where(e => e.Type != DataSheetType.Master))
+            foreach (var entity in sheet.Where(e => e.Type != (int)DataSheetType.Master))
             {
                 var detailDataTable = await GetFormDetailDataList(sheet, entity.Id, request);
                 detailDataTable.TableName = entity.Id.ToString();
@@ -861,7 +861,7 @@ namespace Renvevio.Services
                             for (var i = 0; i < commandList.Count; i++)
                             {
                                 var command = commandList[i];
-                                await commandRepository.DecompressEntityAsync(command, DepthLevel.Long);
+                                await commandRepository.DecompressEntityAsync(command, (int)ExpressionPart.All);
                                 var commandContext = await commandRepository.BuildPermissionContext(context, command);
                                 if (unionSelect == null)
                                 {
@@ -958,7 +958,7 @@ namespace Renvevio.Services
         {
             var allFilters = request.Filters;
             var classFilters = request.ClassFilters;
-            var main = sheets.FirstOrDefault(e => e.Type == DataSheetType.Master);
+            var main = sheets.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
             var detail = sheets.FirstOrDefault(e => e.Id == sheetId);
             if (main == null)
             {
@@ -1351,7 +1351,7 @@ namespace Renvevio.Services
                     // Inserts write the reserved columns for the sheet type alongside every user
                     // field.
                     properties.Add(ReservedField[DefinedColumn.Id]);
-                    if (sheet.Type == DataSheetType.Master)
+                    if (sheet.Type == (int)DataSheetType.Master)
                     {
                         properties.Add(ReservedField[DefinedColumn.FillUid]);
                         properties.Add(ReservedField[DefinedColumn.FillOid]);
@@ -1360,11 +1360,11 @@ namespace Renvevio.Services
                         properties.Add(ReservedField[DefinedColumn.State]);
                         properties.Add(ReservedField[DefinedColumn.Tag]);
                     }
-                    else if (sheet.Type == DataSheetType.Detail)
+                    else if (sheet.Type == (int)DataSheetType.Detail)
                     {
                         properties.Add(ReservedField[DefinedColumn.Index]);
                     }
-                    else if (sheet.Type == DataSheetType.Context)
+                    else if (sheet.Type == (int)DataSheetType.Context)
                     {
                         properties.Add(ReservedField[DefinedColumn.Index]);
                         properties.Add(ReservedField[DefinedColumn.Seq]);
@@ -1380,7 +1380,7 @@ namespace Renvevio.Services
                     // The negative ids are the reserved RID (-1) and Index (-2) fields. They form
                     // the WHERE key for update and delete.
                     condFields.Add(-1);
-                    if (sheet.Type == DataSheetType.Detail || sheet.Type == DataSheetType.Context)
+                    if (sheet.Type == (int)DataSheetType.Detail || sheet.Type == (int)DataSheetType.Context)
                     {
                         properties.Add(ReservedField[DefinedColumn.Index]);
                         condFields.Add(-2);
@@ -1391,12 +1391,12 @@ namespace Renvevio.Services
                     commandState = EntityState.Modified;
                     properties.Add(ReservedField[DefinedColumn.Id]);
                     condFields.Add(-1);
-                    if (sheet.Type == DataSheetType.Master)
+                    if (sheet.Type == (int)DataSheetType.Master)
                     {
                         properties.Add(ReservedField[DefinedColumn.ModUid]);
                         properties.Add(ReservedField[DefinedColumn.ModDate]);
                     }
-                    else if (sheet.Type == DataSheetType.Detail || sheet.Type == DataSheetType.Context)
+                    else if (sheet.Type == (int)DataSheetType.Detail || sheet.Type == (int)DataSheetType.Context)
                     {
                         properties.Add(ReservedField[DefinedColumn.Index]);
                         condFields.Add(-2);
@@ -1476,7 +1476,7 @@ namespace Renvevio.Services
             // First() requires at least one row.
             source.ToDictionary(e => e.Key, e => e.Value.First().DataRow.Table);
 
-            var master = source.First(e => e.Key.Type == DataSheetType.Master);
+            var master = source.First(e => e.Key.Type == (int)DataSheetType.Master);
             var mappingRid = master.Value.Select(e => e.Identifier).ToList();
 
             // 附加额外属性
@@ -1562,7 +1562,7 @@ namespace Renvevio.Services
                     sheetNumbering[key.Id] = row => { UpdateRowNumbering(row, mapping); };
                 }
 
-                if (key.Type == DataSheetType.Master)
+                if (key.Type == (int)DataSheetType.Master)
                 {
                     // Adds the reserved columns (RID, fill user/org/date, workflow, state, tag) to
                     // the master DataTable. The per-row action then fills them from the shared
@@ -1643,7 +1643,7 @@ namespace Renvevio.Services
                     // Rewinds each numbering source to the start of the scope, so the next record
                     // reuses the serial codes this failed record consumed.
                     NumberingSource.ReleaseScopes(fieldNumbering.Values);
-                    var mainRow = report.First(e => e.Key.Type == DataSheetType.Master).Value
+                    var mainRow = report.First(e => e.Key.Type == (int)DataSheetType.Master).Value
                         .FirstOrDefault();
                     // The failure message goes on the first master row of the record. A record
                     // with only detail rows would make report.First throw here.
@@ -1674,7 +1674,7 @@ namespace Renvevio.Services
                 stopWatch.Stop();
                 // Counts are all-or-nothing: on success every master row is counted as imported,
                 // and on failure every master row is counted as failed.
-                importCount = failedCount = tableSource.First(e => e.Key.Type == DataSheetType.Master).Value
+                importCount = failedCount = tableSource.First(e => e.Key.Type == (int)DataSheetType.Master).Value
                     .GetRowCount();
                 if (importException == null)
                 {

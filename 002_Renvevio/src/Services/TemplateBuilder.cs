@@ -23,7 +23,7 @@ namespace Renvevio.Services
         public void BuildMaster(TemplateEntity entity)
         {
             DataSheetBuilder builder = new DataSheetBuilder(_nameGeneratorFactory);
-            DataSheetEntity child = builder.Build(entity);
+            DataSheetEntity child = builder.Build(entity, (int)DataSheetType.Master, null);
             // A missing Children list is replaced with a new one so the built sheet is always
             // attached. The reference check assigns the list back only when a new list was
             // created.

@@ -92,7 +92,7 @@ namespace WebApplication.Configurations
             // other type, including unknown ones, is tagged "template".
             CreateMap<TemplateEntity, MixTreeNodeResource>()
                 .ForMember(d => d.ParentId, opt => opt.MapFrom(s => s.Owner))
-                .ForMember(d => d.NodeType, opt => opt.MapFrom(s => s.Type == (int)TemplateBizType.Strategy ? "strategy" : "template"));
+                .ForMember(d => d.NodeType, opt => opt.MapFrom(s => s.Type == (int)TemplateType.Strategy ? "strategy" : "template"));
             CreateMap<TemplateEntity, TemplateAttributeResource>();
             CreateMap<TemplateEntity, TemplateMobileAttributeResource>();
             CreateMap<TemplateEntity, TemplateUpdateResource>()
@@ -104,7 +104,7 @@ namespace WebApplication.Configurations
 
             CreateMap<UserTemplate, MixUserTemplateTreeNodeResource>()
                 .ForMember(d => d.ParentId, opt => opt.MapFrom(s => s.Owner))
-                .ForMember(d => d.NodeType, opt => opt.MapFrom(s => s.Type == (int)TemplateBizType.Strategy ? "strategy" : "template"));
+                .ForMember(d => d.NodeType, opt => opt.MapFrom(s => s.Type == (int)TemplateType.Strategy ? "strategy" : "template"));
             #endregion
 
             #region DataSheet
@@ -161,7 +161,7 @@ namespace WebApplication.Configurations
             // value reads as false. A SourceType of 2 reads as false and is saved back by 761 as
             // 0, and any non-ascending order is saved back as -1.
             CreateMap<DataSpecComboEntity, DataSpecComboResource>()
-                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSpecComboType.View))
+                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSourceType.DataTable))
                 .ForMember(d => d.SortOrder, opt => opt.MapFrom(s => s.SortOrder == (int)SortOrder.Ascending));
             CreateMap<DataSpecComboNodeEntity, DataSpecComboNodeResource>();
 
@@ -188,7 +188,7 @@ namespace WebApplication.Configurations
             #region DataSpecCombo
 
             CreateMap<DataSpecComboEntity, ShortDataSpecComboResource>()
-                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSpecComboType.View));
+                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSourceType.DataTable));
 
             #endregion
 
@@ -216,11 +216,11 @@ namespace WebApplication.Configurations
             // These are the same flag rules as 144, and 787 and 792 reverse them. Any stored value
             // other than View or Ascending reads as false and is written back as 0 or -1.
             CreateMap<DataSpecCheckEntity, DataSpecCheckResource>()
-                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSpecComboType.View))
+                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSourceType.DataTable))
                 .ForMember(d => d.SortOrder, opt => opt.MapFrom(s => s.SortOrder == (int)SortOrder.Ascending));
             CreateMap<DataSpecCheckNodeEntity, DataSpecCheckNodeResource>();
             CreateMap<DataSpecCheckEntity, ShortDataSpecCheckResource>()
-                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSpecComboType.View));
+                .ForMember(d => d.SourceType, opt => opt.MapFrom(s => s.SourceType == (int)DataSourceType.DataTable));
 
             #endregion
 

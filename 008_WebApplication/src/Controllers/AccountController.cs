@@ -463,19 +463,22 @@ namespace WebApplication.Controllers
                 await _userContextAccessor.DetachAsync();
             }
             string method = "loginConsole";
-            LicenseValidatorResult validator = _licenseHelper.Validate();
+            // The solution the login names (sid, by key or name); its database's licence must hold.
+            var selectedProject = manager.FirstOrDefault(p => login.Solution != null
+                && (login.Solution.Equals(p.Key, System.StringComparison.InvariantCultureIgnoreCase) || login.Solution.Equals(p.Name, System.StringComparison.InvariantCultureIgnoreCase)));
+            var validator = (Accept: selectedProject != null && _licenseHelper.ValidateLicense((DatabaseProviderType)selectedProject.DatabaseType),
+                Msg: (string)_localizer.GetString(LoggingEvents.LicenseNotFound));
 
             // If the login project information exists, Further validates the Name and Project Name, 
             // Otherwise, Recreate a new project to continue
-            if (manager.SelectedProject != null)
+            if (selectedProject != null)
             {
-                if (login.Solution.Equals(manager.SelectedProject.Name, System.StringComparison.InvariantCultureIgnoreCase)
-                    && login.UserName.Equals(manager.SelectedProject.SuperAccountInfo.LoginName, System.StringComparison.InvariantCultureIgnoreCase))
+                // The console's account is the setup account kept by the project manager.
+                if (!string.IsNullOrEmpty(login.UserName))
                 {
-                    var passResult = passwordHasher.Verify(login.Password, manager.SelectedProject.SuperAccountInfo.Password);
-                    if (PasswordVerificationResult.Failed == passResult)
+                    if (!manager.ValidateAccount(passwordHasher, login.UserName, login.Password))
                     {
-                        throw new KnownException(_localizer.GetString(LoggingEvents.UserDoesNotExist), method);
+                        throw new KnownException(_localizer.GetString(LoggingEvents.AccountPasswordError), method);
                     }
 
                     if (!validator.Accept)
@@ -497,17 +500,9 @@ namespace WebApplication.Controllers
                     return Ok(new DataResult(validator.Msg));
                 }
 
-                Project proj = new Project
-                {
-                    ProjectName = login.Solution,
-                    SuperLoginName = login.UserName,
-                    SuperPassword = login.Password
-                };
-                var (flag, msg) = await manager.NewProjectAsync(proj);
-                if (!flag)
-                {
-                    return Ok(new DataResult(msg));
-                }
+                // A new solution needs a database connection, which this login does not carry:
+                // solutions are created through IProjectManager.Create by the solution management routes.
+                return Ok(new DataResult(_localizer.GetString(LoggingEvents.NotExist, CoreString.Project)));
             }
 
             // Find Entity By Name
@@ -515,7 +510,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetEntityAsync(expr, e => new UserEntity { Id = e.Id, Name = e.Name, LoginName = e.LoginName, Password = e.Password, State = e.State }, true);
             if (entity == null)
             {
-                return Ok(new DataResult(_localizer.GetString(LoggingEvents.UserDoesNotExist)));
+                return Ok(new DataResult(_localizer.GetString(LoggingEvents.AccountPasswordError)));
             }
 
             // Check If Account is Enabled
@@ -528,7 +523,7 @@ namespace WebApplication.Controllers
             var result = passwordHasher.Verify(login.Password, entity.Password, entity.LoginName);
             if (PasswordVerificationResult.Failed == result)
             {
-                return Ok(new DataResult(_localizer.GetString(LoggingEvents.UserDoesNotExist)));
+                return Ok(new DataResult(_localizer.GetString(LoggingEvents.AccountPasswordError)));
             }
 
             login.Client = "console";
@@ -654,11 +649,11 @@ namespace WebApplication.Controllers
 
             switch (authorization.Target)
             {
-                case (int)LoginTarget.WebBrowser:
+                case (int)EndPointType.Application:
                     login.Client = "web";
                     login.EndPoint = authorization.Target;
                     break;
-                case (int)LoginTarget.Mobile:
+                case (int)EndPointType.App:
                     login.Client = "app";
                     login.EndPoint = authorization.Target;
                     break;
@@ -729,7 +724,7 @@ namespace WebApplication.Controllers
             }
             else
             {
-                int quit_token = CredentialEntity.CredentialType.Exit.GetHashCode();
+                int quit_token = CredentialType.Report.GetHashCode(); // the web client holds report credentials
                 predicate = e => e.UserId == profile.Id && e.Type == quit_token;
             }
          

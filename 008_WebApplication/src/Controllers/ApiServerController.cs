@@ -185,7 +185,7 @@ namespace WebApplication.Controllers
             }
             if (await _repository.CheckConflictAsync<ApiCallEntity>(e => e.Owner == entity.Id && e.Type != 1))
             {
-                return Conflict(_stringLocalizer.GetString(ALERT_ApiServer_NotEmpty));
+                return Conflict(_stringLocalizer.GetString(AttributesLoggingEvents.DeleteConflict, CoreString.ApiServer));
             }
 
             await _repository.DeleteApiServerAsync(entity);

@@ -48,7 +48,7 @@ namespace WebApplication.Controllers
             var utcNow = DateTime.UtcNow;
             var userContext = ((UserPrincipal)HttpContext.User).Profile;
             var typeValue = (int)type;
-            if (target != 0 || type != CredentialType.Solution)
+            if (target != 0 || type != CredentialType.Admin)
             {
                 Expression<Func<CredentialEntity, bool>> expression = e => e.Target == target && e.Type == typeValue && e.ExpiredDate > utcNow;
                 var entity = await _repository.Get(expression);

@@ -423,10 +423,10 @@ namespace WebApplication.Controllers
                     // source must also have a stored AST query.
                     if (masterSupportAst)
                         result = await _repository.CheckConflictAsync<DataSpecComboEntity>(
-                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSpecComboEntity.SourceEnumType.Sql &&e.AstQuery != null);
+                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSourceType.DataTable &&e.AstQuery != null);
                     else
                         result = await _repository.CheckConflictAsync<DataSpecComboEntity>(
-                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSpecComboEntity.SourceEnumType.Sql);
+                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSourceType.DataTable);
                     break;
                 case DataSpecification.Tree:
                     if (masterSupportAst)
@@ -443,10 +443,10 @@ namespace WebApplication.Controllers
                 case DataSpecification.Check:
                     if (masterSupportAst)
                         result = await _repository.CheckConflictAsync<DataSpecCheckEntity>(
-                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSpecCheckEntity.SourceEnumType.Sql && e.AstQuery != null);
+                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSourceType.DataTable && e.AstQuery != null);
                     else
                         result = await _repository.CheckConflictAsync<DataSpecCheckEntity>(
-                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSpecCheckEntity.SourceEnumType.Sql);
+                            e => e.Id == entity.SpecId && e.SourceType == (int)DataSourceType.DataTable);
                     break;
             }
             return result;

@@ -327,7 +327,7 @@ namespace WebApplication.Controllers
 
             IEnumerable<object> outputRows = null;
             var user = ((UserPrincipal)HttpContext.User).Profile;
-            if (entity.SourceType == (int)CheckSpecType.Node)
+            if (entity.SourceType == (int)DataSourceType.Fixed)
             {
                 // Node
                 outputRows = await _repository.GetDataSpecCheckNodeData(entity);

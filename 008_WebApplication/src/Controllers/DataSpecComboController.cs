@@ -310,7 +310,7 @@ namespace WebApplication.Controllers {
             };
             IEnumerable<object> res = null;
             // Custom-source specs return their fixed values straight away, and no query is run.
-            if (entity.SourceType == (int) DataSpecSourceType.Custom) {
+            if (entity.SourceType == (int) DataSourceType.Fixed) {
                 // custom value
                 res = await _repository.GetComboEntityOutputAsync (entity);
                 return Ok (res);
@@ -349,7 +349,7 @@ namespace WebApplication.Controllers {
             request.FieldId = Math.Max (0, request.FieldId);
             IEnumerable<object> res = null;
             var principal = ((UserPrincipal) HttpContext.User).Profile;
-            if (entity.SourceType == (int) DataSpecSourceType.Custom) {
+            if (entity.SourceType == (int) DataSourceType.Fixed) {
                 // custom value
                 res = await _repository.GetComboEntityOutputAsync (entity);
                 return Ok (res);

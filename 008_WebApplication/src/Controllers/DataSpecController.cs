@@ -47,7 +47,7 @@ namespace WebApplication.Controllers {
             // Type must fall in the Code..Export range of DataSpecification. This relies on those
             // enum values being contiguous, and anything outside the range gets a conflict
             // response.
-            if (request.Type < (int) DataSpecification.Code || request.Type > (int) DataSpecification.Export) {
+            if (request.Type < (int) DataSpecification.SystemVariable || request.Type > (int) DataSpecification.PrepayHandling) {
                 return Conflict (_stringLocalizer.GetString (LoggingEvents.NotExist, CoreString.DataSpec));
             }
             var pageList = await _repository.GetDataSpecList (request);

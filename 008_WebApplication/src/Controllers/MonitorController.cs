@@ -86,7 +86,7 @@ namespace WebApplication.Controllers
             }
 
             var user = ((UserPrincipal)HttpContext.User).Profile;
-            if (entity.Any(e => e.UserId == user.Id && e.EndPoint == (int)AccessEndpoint.DesignerWebsite))
+            if (entity.Any(e => e.UserId == user.Id && e.EndPoint == (int)EndPointType.Designer))
             {
                 return Conflict(_localizer.GetString(LoggingEvents.NotKickoutSelfForDesigner));
             }
@@ -103,18 +103,18 @@ namespace WebApplication.Controllers
             var sid = principal.FindFirst(x => x.Type == "p_sid")?.Value;
             foreach (var item in entity)
             {
-                if (item.EndPoint == (int) AccessEndpoint.DesignerWebsite)
+                if (item.EndPoint == (int) EndPointType.Designer)
                 {
                     await credential.DeleteCredential(e => item.UserId == e.UserId &&
-                        (e.Type == (int)CredentialType.MobilePassword ||
-                         e.Type == (int)CredentialType.ApiKey ||
-                         e.Type == (int)CredentialType.On1Token ||
-                         e.Type == (int)CredentialType.On2Token ||
-                         e.Type == (int)CredentialType.AwayToken));
+                        (e.Type == (int)CredentialType.Template ||
+                         e.Type == (int)CredentialType.Workflow ||
+                         e.Type == (int)CredentialType.Chart ||
+                         e.Type == (int)CredentialType.DataView ||
+                         e.Type == (int)CredentialType.Strategy));
                 }
                 else
                 {
-                    await credential.DeleteCredential(e => e.UserId == item.UserId && e.Type == (int)CredentialType.BackendToken);
+                    await credential.DeleteCredential(e => e.UserId == item.UserId && e.Type == (int)CredentialType.Report);
                 }
 
                 var key = $"{sid.ToLower()}/{item.EndPoint}/{item.UserId}";
@@ -139,17 +139,17 @@ namespace WebApplication.Controllers
             var bucket = solution;
             switch (endpoint)
             {
-                case (int)AccessEndpoint.MobileApplication:
+                case (int)EndPointType.App:
                     bucket += $"-{endpoint}";
                     break;
-                case (int)AccessEndpoint.DesignerWebsite:
+                case (int)EndPointType.Designer:
                     bucket += $"-{endpoint}";
                     break;
-                case (int)AccessEndpoint.UserCenter:
-                case (int)AccessEndpoint.DashBoard:
-                case (int)AccessEndpoint.BackendSystem:
-                case (int)AccessEndpoint.SystemMonitor:
-                    bucket += $"-{(int)AccessEndpoint.BackendSystem}";
+                case (int)EndPointType.Application:
+                case (int)EndPointType.DashBoard:
+                case (int)EndPointType.Console:
+                case (int)EndPointType.SystemMonitor:
+                    bucket += $"-{(int)EndPointType.Console}";
                     break;
             }
 

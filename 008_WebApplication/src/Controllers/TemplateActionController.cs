@@ -305,7 +305,7 @@ namespace WebApplication.Controllers
                 var rids = records.Where(e => e > 0).Distinct();
                 
                 var nodes = templateAction.Nodes
-                                 .Where(e => e.Type == (int)NodeType.WriteFormula || e.Type == (int)NodeType.StoredProcedure)
+                                 .Where(e => e.Type == (int)TemplateActionType.Update || e.Type == (int)TemplateActionType.Procedure)
                                  .OrderBy(e => e.Seq).ToList();
 
                 if(nodes.Any())
@@ -360,7 +360,7 @@ namespace WebApplication.Controllers
 
                             switch (node.Type)
                             {
-                                case (int)NodeType.WriteFormula:
+                                case (int)TemplateActionType.Update:
                                     {
                                         if (entity == null)
                                         {
@@ -376,7 +376,7 @@ namespace WebApplication.Controllers
                                         }
                                     }
                                     break;
-                                case (int)NodeType.StoredProcedure:
+                                case (int)TemplateActionType.Procedure:
                                     {
                                         if (entity == null)
                                         {

@@ -132,7 +132,7 @@ namespace WebApplication.Controllers
             var instance = await _repository.GetWorkFlowInstance(id);
             if (instance == null) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowInstance));
 
-            var unfinisehd = await _repository.GetWorkflowStep(e => e.InstanceId == instance.Id && e.State != (int)WorkflowState.Finished);
+            var unfinisehd = await _repository.GetWorkflowStep(e => e.InstanceId == instance.Id && e.State != (int)WorkflowTaskState.Finished);
             var entities = await _repository.GetWorkflowSchedule(e => e.InstanceId == instance.Id);
             var resources = _mapper.Map<IList<WorkFlowTaskLogResource>>(entities);           
             var result = new Dictionary<string, object>
@@ -148,7 +148,7 @@ namespace WebApplication.Controllers
         [HttpGet("{id}/{step}/info")]
         public async Task<IActionResult> GetDynamicActivityInfo(string id, int step)
         {
-            var result = await _repository.GetWorkflowStepInfoAsync(e => e.InstanceId == id && e.ActivityId == step && e.State != (int)WorkflowState.Finished);
+            var result = await _repository.GetWorkflowStepInfoAsync(e => e.InstanceId == id && e.ActivityId == step && e.State != (int)WorkflowTaskState.Finished);
             return Ok(result);
         }
 
@@ -181,8 +181,8 @@ namespace WebApplication.Controllers
                 };  
                 var workflowActivities = await _repository.GetWorkflowActivities(entity.Owner, activitySelector); 
                 var first = workflowActivities.Where(e => e.Delete).Select(e => e.Id).ToList();
-                if(!workflowTasks.Any(t => (t.CreateUser == profile.Id && t.ActivityType == (int)ActivityType.Starter && (t.State == (int)WorkflowState.ToDo || t.State == (int)WorkflowState.Suspended)) ||
-                (t.State == (int)WorkflowState.Finished && t.DealUser == profile.Id && first.Contains(t.ActivityId))))
+                if(!workflowTasks.Any(t => (t.CreateUser == profile.Id && t.ActivityType == (int)WorkflowActivityType.Head && (t.State == (int)WorkflowTaskState.Pending || t.State == (int)WorkflowTaskState.ProcessingPaused)) ||
+                (t.State == (int)WorkflowTaskState.Finished && t.DealUser == profile.Id && first.Contains(t.ActivityId))))
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.DeleteByPermissionConflict, CoreString.WorkFlowInstance));
             }      
 
@@ -222,7 +222,7 @@ namespace WebApplication.Controllers
                         var templateId = x.TemplateId;
                         var reportId = x.ReportId;  
                         var currentDataSheets = dataSheets.Where(e => e.Owner == templateId).ToList();
-                        var baseSheet = currentDataSheets.FirstOrDefault(e => e.Owner == templateId && e.Type == (int)SheetType.Base);
+                        var baseSheet = currentDataSheets.FirstOrDefault(e => e.Owner == templateId && e.Type == (int)DataSheetType.Master);
                         bool hasRecord = baseSheet != null;
                         if(hasRecord) hasRecord = await _templateRepository.CheckReportConflict(baseSheet, reportId);
                         //check base sheet record exists!
@@ -233,7 +233,7 @@ namespace WebApplication.Controllers
                             workScope.WorkContextProvider.Config(provider =>
                             {
                                 provider.DataSheets = currentDataSheets;
-                                provider.Timing = (int)ActivityTiming.OnInstanceDelete;
+                                provider.Timing = (int)ApplyTiming.BeforeDelete;
                                 provider.TemplateId = templateId;
                                 provider.RecordId = reportId;
                                 provider.ActivityId = 0;

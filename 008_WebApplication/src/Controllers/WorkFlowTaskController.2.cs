@@ -68,10 +68,10 @@ namespace WebApplication.Controllers {
 				}
 				var result = new WorkFlowResult();
 				DefinedColumn[] columns = new DefinedColumn[] {
-					DefinedColumn.TOTALROW, DefinedColumn.CONSUMEWORKDAY, DefinedColumn.CONSUMEWORKTIME,
-					DefinedColumn.UPDATERECORDNORMAL, DefinedColumn.DELETERECORDNORMAL, DefinedColumn.FORMCOPY,
-					DefinedColumn.FORMADD, DefinedColumn.FORMUPDATE, DefinedColumn.FORMDELETE,
-					DefinedColumn.FUNCTIONADD, DefinedColumn.FUNCTIONUPDATE
+					DefinedColumn.Id, DefinedColumn.FillUid, DefinedColumn.FillOid,
+					DefinedColumn.FiilDate, DefinedColumn.ModUid, DefinedColumn.ModDate,
+					DefinedColumn.Workflow, DefinedColumn.Lock, DefinedColumn.State,
+					DefinedColumn.Tag, DefinedColumn.StringTag
 				};
 				//退回指定节点不会执行子表单的修改操作
 				var skipFormAction = (WorkflowTaskOperation.FromSubmitToBackward | WorkflowTaskOperation.Backhead | WorkflowTaskOperation.FromSubmitToBackhead | WorkflowTaskOperation.Backward).HasFlag(operation) && activity.Type == (short)WorkflowActivityType.Transfer;

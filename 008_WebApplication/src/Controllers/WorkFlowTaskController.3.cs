@@ -77,7 +77,7 @@ namespace WebApplication.Controllers
                     }
                     // Transfer is refused once the instance has any task at an activity with the
                     // Or deal type.
-                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityProcessType.Or).Select(e => e.Id).ToList();
+                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityProcessType.Preemptive).Select(e => e.Id).ToList();
                     if (range.Any() && await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == entity.InstanceId && range.Contains(e.ActivityId)))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
@@ -100,26 +100,26 @@ namespace WebApplication.Controllers
                     }
                     // Rollback needs at least one successor task that is still in state 0 and is
                     // not itself a Back step.
-                    predicate = e => e.PrevId == entity.Id && e.State == 0 && e.ActivityType != (int)WorkflowActivityType.Back;
+                    predicate = e => e.PrevId == entity.Id && e.State == 0 && e.ActivityType != FlowActivityTypes.Return;
                     if (!await _repository.CheckConflictAsync(predicate))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
                     }
                     // For an Or activity, rollback is blocked as soon as any successor already
                     // holds a record.
-                    if (activity.DealType == (int)WorkflowActivityProcessType.Or)
+                    if (activity.DealType == (int)WorkflowActivityProcessType.Preemptive)
                     {
-                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != (int)WorkflowActivityType.Back;
+                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != FlowActivityTypes.Return;
                         if (await _repository.CheckConflictAsync(predicate))
                         {
                             return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
                         }
                     }
-                    else if (activity.DealType == (int)WorkflowActivityProcessType.And)
+                    else if (activity.DealType == (int)WorkflowActivityProcessType.Concurrent)
                     {
                         // For an And activity, rollback is blocked when a successor in the same
                         // fork branch, matched by ForkReportId, has left state 0.
-                        predicate = e => e.PrevId == entity.Id && e.ForkReportId == entity.ReportId && e.State != 0 && e.ActivityType != (int)WorkflowActivityType.Back;
+                        predicate = e => e.PrevId == entity.Id && e.ForkReportId == entity.ReportId && e.State != 0 && e.ActivityType != FlowActivityTypes.Return;
                         if (await _repository.CheckConflictAsync(predicate))
                         {
                             return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
@@ -128,9 +128,9 @@ namespace WebApplication.Controllers
 
                     // A Merge activity also blocks rollback when any successor already holds a
                     // record.
-                    if (activity.Type == (int)WorkflowActivityType.Merge)
+                    if (activity.Type == FlowActivityTypes.Join)
                     {
-                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != (int)WorkflowActivityType.Back;
+                        predicate = e => e.PrevId == entity.Id && e.ReportId > 0 && e.ActivityType != FlowActivityTypes.Return;
                         if (await _repository.CheckConflictAsync(predicate))
                         {
                             return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBack));
@@ -167,7 +167,7 @@ namespace WebApplication.Controllers
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNotBackForHead));
                     }
                     // Restart uses the same Or-activity restriction as transfer.
-                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityProcessType.Or).Select(e => e.Id).ToList();
+                    range = workFlow.NodeDataArray.Where(e => e.DealType == (int)WorkflowActivityProcessType.Preemptive).Select(e => e.Id).ToList();
                     if (range.Any() && await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == entity.InstanceId && range.Contains(e.ActivityId)))
                     {
                         return Conflict(_stringLocalizer.GetString(LoggingEvents.InvalidOperation));
@@ -195,7 +195,7 @@ namespace WebApplication.Controllers
         /// </summary>
         private async Task<(bool, WorkFlowTaskEntity)> FallBackWorkflowTask(WorkFlowTaskEntity entity, WorkFlowActivityEntity activity, IWorkScope workScope, Task tail, Dictionary<int, IList<DataSheetEntity>> templateCache)
         {
-            if (activity.DealType == (int)WorkflowActivityProcessType.Or)
+            if (activity.DealType == (int)WorkflowActivityProcessType.Preemptive)
             {
                 return (false, null);
             }

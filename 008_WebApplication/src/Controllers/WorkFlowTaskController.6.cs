@@ -63,10 +63,10 @@ namespace WebApplication.Controllers
             }
 
             // 记录定义的列
-            var columns = new DefinedColumn[] { DefinedColumn.DefinedColumn1, DefinedColumn.DefinedColumn2
-                , DefinedColumn.DefinedColumn3, DefinedColumn.DefinedColumn4, DefinedColumn.DefinedColumn5
-                , DefinedColumn.DefinedColumn6, DefinedColumn.DefinedColumn7, DefinedColumn.DefinedColumn8
-                , DefinedColumn.DefinedColumn9, DefinedColumn.DefinedColumn10, DefinedColumn.DefinedColumn11 };
+            var columns = new DefinedColumn[] { DefinedColumn.Id, DefinedColumn.FillUid
+                , DefinedColumn.FillOid, DefinedColumn.FiilDate, DefinedColumn.ModUid
+                , DefinedColumn.ModDate, DefinedColumn.Workflow, DefinedColumn.Lock
+                , DefinedColumn.State, DefinedColumn.Tag, DefinedColumn.StringTag };
 
             // 结束节点任务id
             var finshedActivityId = 0;

@@ -63,7 +63,7 @@ namespace WebApplication.Controllers
                         
                     break;
                 }
-                case WorkFlowExecutorType.PreviousUser:
+                case WorkFlowExecutorType.Informant:
                 {
                     users.Add(currentTask.DealUser);
                     break;

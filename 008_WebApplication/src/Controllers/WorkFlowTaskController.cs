@@ -233,8 +233,8 @@ namespace WebApplication.Controllers
                     workScope.Dispose();
                 });
 
-            DefinedColumn[] columns = new DefinedColumn[] { DefinedColumn.Id, DefinedColumn.PMS, DefinedColumn.PT, DefinedColumn.PB, DefinedColumn.PI,
-                DefinedColumn.DMS, DefinedColumn.D1, DefinedColumn.D2, DefinedColumn.D3, DefinedColumn.D4, DefinedColumn.D,};
+            DefinedColumn[] columns = new DefinedColumn[] { DefinedColumn.Id, DefinedColumn.FillUid, DefinedColumn.FillOid, DefinedColumn.FiilDate, DefinedColumn.ModUid,
+                DefinedColumn.ModDate, DefinedColumn.Workflow, DefinedColumn.Lock, DefinedColumn.State, DefinedColumn.Tag, DefinedColumn.StringTag,};
 
             DataTable dataTable = await _tableStorage.GetDataAsync(dataSheets.First(e => e.Type == (int)DataSheetType.Master), columns, entity.ReportId);
 

@@ -2,6 +2,7 @@ using FluentValidation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Renvevio.DomainModels;
 using Renvevio.Resources;
 
 namespace WebApplication.ResourcesValidation
@@ -20,7 +21,7 @@ namespace WebApplication.ResourcesValidation
             //数据源合法性检查：2个及以上
             RuleFor(o => o).Must(e => e.Views.Count + e.Sources.Count > 1).WithMessage("组合视图数据源数据需大于2个，单个数据源请选用常规视图");
             //视图字段合法性检查 1.不为空(不含删除的项) 2.名称不重复
-            RuleFor(o => o.Columns).Must(e => e.Any(c => c.RowState != RowState.Remove)).WithMessage("组合视图的输出字段不能为空(不含删除项)");
+            RuleFor(o => o.Columns).Must(e => e.Any(c => c.RowState != RowState.Deleted)).WithMessage("组合视图的输出字段不能为空(不含删除项)");
             // Runs on the same Columns as the rule above; an empty list passes here and is
             // reported only by NotEmpty.
             RuleFor(o => o.Columns).Must(NoDuplicateColumns).WithMessage("视图字段名不能重复");
@@ -42,18 +43,18 @@ namespace WebApplication.ResourcesValidation
             var isFull = true;
             // Ids of output columns not marked for removal; each view and each source table must
             // cover exactly this set.
-            var output = new System.Collections.Generic.HashSet<int>(resource.Columns.Where(e => e.RowState != RowState.Remove).Select(e => e.Id));
+            var output = new System.Collections.Generic.HashSet<int>(resource.Columns.Where(e => e.RowState != RowState.Deleted).Select(e => e.Id));
             foreach (var item in resource.Views)
             {
                 // A view's surviving columns must hit every output id; duplicate FieldIds can make
                 // the count match while an id is missing.
-                isFull = item.Columns.Where(e => e.RowState != RowState.Remove).ToList().Where(e => output.Contains(e.FieldId)).Count() == output.Count;
+                isFull = item.Columns.Where(e => e.RowState != RowState.Deleted).ToList().Where(e => output.Contains(e.FieldId)).Count() == output.Count;
                 if (!isFull)
                     break;
             }
             // Per source table, non-removed fills must all map to output ids and equal their
             // count. With no sources this is true.
-            bool match = resource.Sources.Select(source => resource.Fills.Where(e => e.TableId == source.TableId && e.RowState != RowState.Remove).ToList()).All(current => current.All(e => output.Contains(e.FieldId)) && current.Count == output.Count);
+            bool match = resource.Sources.Select(source => resource.Fills.Where(e => e.TableId == source.TableId && e.RowState != RowState.Deleted).ToList()).All(current => current.All(e => output.Contains(e.FieldId)) && current.Count == output.Count);
             return match && isFull;
         }
 

@@ -2,6 +2,7 @@ using FluentValidation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Renvevio.DomainModels;
 using Renvevio.Resources;
 
 namespace WebApplication.ResourcesValidation
@@ -57,7 +58,7 @@ namespace WebApplication.ResourcesValidation
         public bool NoDuplicates(IList<ViewFieldResource> columns)
         {
             var coll = new HashSet<string>(columns.Count);
-            return columns.Where(e => e.RowState != RowState.Remove).All(@field => coll.Add(@field.Name));
+            return columns.Where(e => e.RowState != RowState.Deleted).All(@field => coll.Add(@field.Name));
         }
     }
 }

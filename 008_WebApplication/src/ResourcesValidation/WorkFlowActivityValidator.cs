@@ -45,7 +45,7 @@ namespace WebApplication.ResourcesValidation
             #region 不为开始节点的节点验证
 
             //不为开始节点的节点
-            When(o => o.Type != (int)FlowActionNodeType.BEGIN,() => {
+            When(o => o.Type != (int)WorkflowActivityType.Head,() => {
 
                 //执行人
                 RuleFor(o => o.ExecRightType)

@@ -18,6 +18,15 @@ namespace Zennemex.Renvevio.Sql
         Sum = 7,                //和
         Var = 8,                //样本方差
         Varp = 9,               //总体方差
+        // T-SQL aggregate and window functions the expression corrector treats as aggregates;
+        // values inferred, appended inside the aggregate block.
+        Binding_Check = 10,
+        Grouping = 11,
+        Grouping_ID = 12,
+        Binary_Checksum = 13,
+        Checksum_Agg = 14,
+        First_Value = 15,
+        Last_Value = 16,
         //Date and time functions
         Dateadd = 1000,         //在指定日期加上一段时间的基础上，返回新的datetime值
         Datediff = 1001,        //返回两个指定日期之间跨越的日期、时间边界数。
