@@ -415,6 +415,8 @@ namespace Renvevio.DomainModels
         Informant = 4,
         CurrentTemplate = 6,
         PassTemplate = 7,
+        // Appended: executors produced by a formula (the activity validator's third kind); value inferred
+        Function = 8,
     }
 
     public enum WorkFlowNomineeType

@@ -29,5 +29,7 @@ namespace Renvevio.DomainModels
         public string Law { get; set; }
         [NotMapped]
         public string Decription { get; set; }
+        [NotMapped]
+        public System.Collections.Generic.IList<PermissionEntity> Children { get; set; }
     }
 }

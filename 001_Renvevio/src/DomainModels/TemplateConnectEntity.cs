@@ -138,6 +138,8 @@ namespace Renvevio.DomainModels
         /// </summary>
         [NotMapped]
         public IList<TemplateConnectNodeEntity> Nodes { get; set; }
+        [NotMapped]
+        public IList<TemplateConnectNodeEntity> LinkNodes { get; set; }
 
         /// <summary>
         /// Returns the same wrapper on every call.

@@ -55,6 +55,9 @@ namespace Renvevio.DomainModels
         /// </summary>
         [NotMapped]
         public IList<RoleEntity> Roles { get; set; }
+        // The import's comma-separated role names; not stored
+        [NotMapped]
+        public string RoleName { get; set; }
         // Not in tb_sys_user: stamped by the directory sync, kept in memory only
         [NotMapped]
         public DateTime? ModifyTime { get; set; }

@@ -82,6 +82,16 @@ namespace Renvevio.DomainModels
         public int RecordOperateType { get; set; }
         public bool IsTemplate { get; set; }
         public string OpinionId { get; set; }
+        /// <summary>
+        /// Not stored (no column exists); id of the opinion sheet read by GetWorkFlowOpinionAsync.
+        /// </summary>
+        [NotMapped]
+        public int OpinionTemplate { get; set; }
+        /// <summary>
+        /// Not stored (no column exists); opinion typeface text, e.g. "Song S12".
+        /// </summary>
+        [NotMapped]
+        public string OpinionArgs { get; set; }
         public string CarbonCopyId { get; set; }
         public string CarbonCopyName { get; set; }
         public int MessageTarget { get; set; }

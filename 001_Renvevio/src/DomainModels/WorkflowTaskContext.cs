@@ -118,6 +118,9 @@ namespace Renvevio.DomainModels
         /// 已经通知的对象
         /// </summary>
         public List<int> NotifyUser { get; set; }
+
+        // The data source the record belongs to, for the settled-record index (not set by the core)
+        public string DataSource { get; set; }
         #endregion
 
         #region 方法

@@ -237,7 +237,7 @@ namespace Renvevio.Expressions
                     // A view column is included only when a live combined column takes it as its
                     // source; its alias comes from that combined column, not from the view column.
                     var fillField = entity.Columns.Where(e => e.RowState != ViewCombineEntity.RemovedState)
-                        .FirstOrDefault(e => e.AstPackage().SourceId == field.Id);
+                        .FirstOrDefault(e => e.Id == field.FieldId);
 
                     if (fillField != null)
                     {

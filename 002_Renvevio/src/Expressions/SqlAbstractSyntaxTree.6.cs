@@ -271,7 +271,7 @@ namespace Renvevio.Expressions
             foreach (var tableId in collection.Where(e => !tableSet.Contains(e.TableId)).Select(e => e.TableId).ToHashSet())
             {
                 var item = dataSheets.FirstOrDefault(e => e.Id == tableId);
-                if (item != null && item.Type != DataSheetType.RemoteMaster)
+                if (item != null && item.Type != (int)DataSheetType.RemoteMaster)
                 {
                     var identifier = new Identifier { Value = item.TableName, QuoteType = QuoteType.DoubleQuote };
                     var tableReference = new TableReferenceExpression
@@ -295,12 +295,12 @@ namespace Renvevio.Expressions
             // serialized as InputParam.
             var collection2 = collection.GroupBy(t => t.TableId).ToDictionary(e => e.Key, e => e.Where(f => !reservedSet.Contains(f.ColumnId)).Select(f => f.ColumnId).Distinct().ToList());
 
-            var flatten = entity.Sources.Where(e => e.Type == QueryFormulaSourceType.Reference).SelectMany(e => e.InputBinding.Variables).Where(e => e.FromField > 0).Select(e => e.FromField.Value).ToList();
+            var flatten = entity.Sources.Where(e => e.InputBinding != null).SelectMany(e => e.InputBinding.Variables).Where(e => e.FromField > 0).Select(e => e.FromField.Value).ToList();
             if (flatten.Any())
             {
                 // First throws when the owner has no RemoteMaster sheet while reference bindings
                 // exist. Bound fields are appended without removing duplicates.
-                var dataSheet = dataSheets.First(e => e.Owner == entity.Owner && e.Type == DataSheetType.RemoteMaster);
+                var dataSheet = dataSheets.First(e => e.Owner == entity.Owner && e.Type == (int)DataSheetType.RemoteMaster);
                 var collection3 = collection2.TryGetValue(dataSheet.Id, out var temp) ? temp : new List<int>();
 
                 collection3.AddRange(flatten);

@@ -181,6 +181,8 @@ namespace Renvevio.Expressions
                 // Each data-sheet link becomes an equals relation whose right side is the sheet's
                 // table. Ids continue upward from the given id, one per link, so they do not clash
                 // with stored relation ids as long as the caller passes a value above them.
+#if FOREIGN_DATA_LAYER // sheet links (DataSheetEntity.TableId, DataSheetRelations, Formula) exist in another
+                // entity model only; here every join comes from the given relations.
                 pRelations.AddRange(dataSheets.Where(e => e.TableId != default).SelectMany(d => d.DataSheetRelations,
                     (k, m) => new TableRelationEntity { 
                         Condition = k.Formula,
@@ -191,10 +193,15 @@ namespace Renvevio.Expressions
                         RightTableId = k.TableId,
                         RightTableName = k.TableName,
                     }));
+#endif
 
                 // Parses every condition up front so the single-relation branch below can use the
                 // parsed tree and only falls back to parsing the text again.
-                pRelations.ForEach(p1 => p1.AstPackage().ResolveExpression(_parser));
+                pRelations.ForEach(p1 =>
+                {
+                    var package = p1.AstPackage();
+                    package.Condition ??= string.IsNullOrWhiteSpace(p1.Condition) ? null : _parser.Parse(p1.Condition, (int)ParserRuleType.SearchCondition);
+                });
 
                 //  remote repetition about all relation ids and sum up relation in pairs
                 HashSet<int> checkedIds = new HashSet<int>(pRelations.Count);

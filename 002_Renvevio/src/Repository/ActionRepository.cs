@@ -619,7 +619,7 @@ public class ActionRepository : RepositoryBase, IActionRepository
         // includes Trigger. Other actions take only the query formulas their nodes reference.
         if (entity.Reserve)
         {
-            queryFormulaQuery = queryFormulaQuery.Where(e => e.State && (e.ApplyTime & (int)ApplyTiming.ManualExecute) is not 0);
+            queryFormulaQuery = queryFormulaQuery.Where(e => e.State && (e.ApplyTime & (int)ApplyTiming.ManualExecute) != 0);
         }
         else
         {

@@ -252,20 +252,12 @@ namespace Renvevio.Repository
         /// <returns></returns>
         private async Task<string> CheckReferenceInQueryFormula(DataSheetEntity sheet)
         {
-            var deleteQuery = CurrentContext.Set<DataSheetEntity>().AsNoTracking().Where(e => e.Owner > 0 && e.ActionEvents.Contains("\"Enable\":true,\"Result\":true")).Select(e => e.Owner).Concat(CurrentContext.Set<TemplateEntity>().AsNoTracking().Where(e => e.LockFilter.Contains(Constants.ActionFunctionDelete)).Select(e => e.Id));
-
-            var owner = await deleteQuery.ToListAsync();
-
-            var query = EntityQuery<QueryFormulaEntity>(false);
-
-            query = query.Where(e => e.Formula.Contains($"{{ '{sheet.Name}': '[%'"));
-
-            if (owner?.Any() == true)
-            {
-                query = query.Where(e => e.TransformId == null || !owner.Contains(e.TransformId.Value));
-            }
-
-            var q = await query.Select(e => new QueryFormulaEntity() { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
+            // Formulas of the sheet's own template go with it; the others count when one of their
+            // sources is this sheet.
+            var q = await EntityQuery<QueryFormulaEntity>(false)
+                .Where(e => e.Owner != sheet.Owner)
+                .Where(e => CurrentContext.Set<QueryFormulaSourceEntity>().Any(s => s.Owner == e.Id && s.TableId == sheet.Id))
+                .Select(e => new QueryFormulaEntity() { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
 
             return q != null ? $"查询公式[{q.Name}]中引用了[{sheet.Name}]" : string.Empty;
         }
@@ -277,20 +269,10 @@ namespace Renvevio.Repository
         /// <returns></returns>
         private async Task<string> CheckReferenceInWriteFormula(DataSheetEntity sheet)
         {
-            var deleteQuery = CurrentContext.Set<DataSheetEntity>().AsNoTracking().Where(e => e.Owner > 0 && e.ActionEvents.Contains("\"Enable\":true,\"Result\":true")).Select(e => e.Owner).Concat(CurrentContext.Set<TemplateEntity>().AsNoTracking().Where(e => e.LockFilter.Contains(Constants.ActionFunctionDelete)).Select(e => e.Id));
-
-            var owner = await deleteQuery.ToListAsync();
-
-            var query = EntityQuery<WriteFormulaEntity>(false);
-
-            query = query.Where(e => e.Formula.Contains($"{{ '{sheet.Name}': {{'|': '%'"));
-
-            if (owner?.Any() == true)
-            {
-                query = query.Where(e => e.TransformId == null || !owner.Contains(e.TransformId.Value));
-            }
-
-            var q = await query.Select(e => new WriteFormulaEntity() { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
+            var q = await EntityQuery<WriteFormulaEntity>(false)
+                .Where(e => e.Owner != sheet.Owner)
+                .Where(e => CurrentContext.Set<WriteFormulaSourceEntity>().Any(s => s.Owner == e.Id && s.TableId == sheet.Id))
+                .Select(e => new WriteFormulaEntity() { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
 
             return q != null ? $"逻辑公式[{q.Name}]中引用了[{sheet.Name}]" : string.Empty;
         }
@@ -302,20 +284,15 @@ namespace Renvevio.Repository
         /// <returns></returns>
         private async Task<string> CheckReferenceInControlConstraint(DataSheetEntity sheet)
         {
-            var deleteQuery = CurrentContext.Set<DataSheetEntity>().AsNoTracking().Where(e => e.Owner > 0 && e.ActionEvents.Contains("\"Enable\":true,\"Result\":true")).Select(e => e.Owner).Concat(CurrentContext.Set<TemplateEntity>().AsNoTracking().Where(e => e.LockFilter.Contains(Constants.ActionFunctionDelete)).Select(e => e.Id));
+            // ReferenceFields lists the referenced column ids between commas, e.g. "0,12,40,0".
+            var fields = await CurrentContext.Set<DataFieldEntity>().AsNoTracking().Where(e => e.Owner == sheet.Id).Select(e => e.Id).ToListAsync();
+            if (!fields.Any())
+                return string.Empty;
 
-            var owner = await deleteQuery.ToListAsync();
-
-            var query = EntityQuery<ControlEntity>(false);
-
-            query = query.Where(e => e.Action.Contains($"Write({{ '{sheet.Name}': {{'|': '%'"));
-
-            if (owner?.Any() == true)
-            {
-                query = query.Where(e => e.Transform == 0 || !owner.Contains(e.Transform));
-            }
-
-            var q = await query.Select(e => new ControlEntity() { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
+            var controls = await EntityQuery<ControlEntity>(false)
+                .Where(e => e.Owner != sheet.Owner && e.ReferenceFields != null)
+                .Select(e => new ControlEntity() { Id = e.Id, Name = e.Name, ReferenceFields = e.ReferenceFields }).ToListAsync();
+            var q = controls.FirstOrDefault(e => fields.Any(f => ("," + e.ReferenceFields + ",").Contains("," + f + ",")));
 
             return q != null ? $"数据事件[{q.Name}]中引用了[{sheet.Name}]" : string.Empty;
         }

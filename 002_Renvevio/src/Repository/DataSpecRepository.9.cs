@@ -156,7 +156,7 @@ namespace Renvevio.Repository
                 {
                     booleanExp.FirstExpression = new FunctionCall
                     {
-                        FunctionId = SqlFunctionFamily.Contains,
+                        FunctionId = (int)Zennemex.Renvevio.Sql.SqlFunctionType.DateDiffer,
                         Parameters = new List<ScalarExpression>
                             {
                                 new StringLiteral { Value = dollarSign },

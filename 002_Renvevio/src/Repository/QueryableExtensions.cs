@@ -47,7 +47,7 @@ namespace Renvevio.Repository
 
             // Fields are applied last to first, so the first listed field gets the final OrderBy
             // call and becomes the primary ordering.
-            foreach (var sortField in sortFields.Reverse())
+            foreach (var sortField in Enumerable.Reverse(sortFields))
             {
                 var trimmedField = sortField.Trim();
                 // For example, "name desc" and "name|desc" both sort descending on the key "name".

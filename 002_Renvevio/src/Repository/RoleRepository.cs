@@ -173,7 +173,7 @@ namespace Renvevio.Repository
             var rolePermissionList = CurrentContext.Set<Renvevio.DomainModels.PermissionEntity>().Where(p => p.RoleId == id);
 
             // add
-            var addPart = depts.Except(rolePermissionList.Select(p => p.DeptId)).ToList();
+            var addPart = depts.Except(rolePermissionList.Select(p => p.DeptId.Value)).ToList();
             if (addPart.Any())
             {
                 var now = DateTime.Now;
@@ -193,7 +193,7 @@ namespace Renvevio.Repository
             }
 
             // del
-            var delPart = rolePermissionList.Where(p => !depts.Contains(p.DeptId));
+            var delPart = rolePermissionList.Where(p => !depts.Contains(p.DeptId.Value));
             // Ids are read once so the user and template permission deletes below target the same
             // rows as the permission delete.
             var permissionList = await delPart.Select(e => e.Id).ToListAsync();

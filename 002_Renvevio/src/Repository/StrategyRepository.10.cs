@@ -15,7 +15,7 @@ namespace Renvevio.Repository
             // Only RoleId is filtered in the database, and departments are matched in memory
             // below. Only Id, RoleId and DeptId are projected, which is all the lookup needs.
             var job = await this.CurrentContext.Set<PermissionEntity>()
-                 .Where(e => roles.Contains(e.RoleId))
+                 .Where(e => roles.Contains(e.RoleId.Value))
                  .Select(e => new PermissionEntity()
                  {
                      Id = e.Id,
@@ -55,8 +55,8 @@ namespace Renvevio.Repository
                     // RoleId and DeptId are read from the joined permission record.
                     Id = c.Id,
                     StrategyId = c.StrategyId,
-                    RoleId = p.RoleId,
-                    DeptId = p.DeptId,
+                    RoleId = p.RoleId.Value,
+                    DeptId = p.DeptId.Value,
                     PermissionId = c.PermissionId,
                     FrontDisplay = c.FrontDisplay
                 };

@@ -27,66 +27,45 @@ namespace Renvevio.Repository
         /// </summary>
         public async Task<StrategyEntity> GetStrategyEntityAsync(Expression<Func<StrategyEntity, bool>> predicate)
         {
-            List<StrategyEntity> projectedResults = await CurrentContext.Set<StrategyEntity>()
-
-            .Include(d => d.Charts)
-            .ThenInclude(dd => dd.DataSources)
-            .ThenInclude(d => d.Columns)
-
-            .Include(d => d.Charts)
-            .ThenInclude(dd => dd.DataSources)
-            .ThenInclude(d => d.SortOrders)
-
-            .Include(d => d.Charts)
-            .ThenInclude(dd => dd.DataSources)
-            .ThenInclude(d => d.Sources)
-
-            .Include(d => d.DataSpecs)
-
-            .Include(d => d.Charts)
-            .ThenInclude(dd => dd.DataSources)
-            .ThenInclude(d => d.ActionRange.ActionFieldGroups)
-
-            .Include(d => d.Links)
-            .ThenInclude(dd => dd.Targets)
-            .ThenInclude(dd => dd.Nodes)
-            .ThenInclude(ddd => ddd.Grouping.Conditions)
-
-            .Include(d => d.Charts)
-            .ThenInclude(dd => dd.DataSources)
-            .ThenInclude(dd => dd.Relations)
-
-            .Include(d => d.Charts)
-            .ThenInclude(dd => dd.DataSources)
-            .ThenInclude(d => d.ActionRange.Freeze)
-
-            .Include(d => d.Links)
-            .ThenInclude(dd => dd.Grouping.Conditions)
-
-            .Include(d => d.Links)
-            .ThenInclude(dd => dd.Targets)
-            .ThenInclude(dd => dd.Grouping.Conditions)
-
-            .Include(d => d.Links)
-            .ThenInclude(dd => dd.Targets)
-            .ThenInclude(dd => dd.Condition)
-
-            .Include(d => d.Links)
-            .ThenInclude(dd => dd.Targets)
-            .ThenInclude(dd => dd.Nodes)
-            .ThenInclude(ddd => ddd.System)
-            .IgnoreQueryFilters()
-            .AsNoTracking()
-            .Where(predicate)
-            .ToListAsync();
-            StrategyEntity targetEntity = projectedResults.FirstOrDefault();
+            // The child collections are not mapped navigations, so each is loaded by the sibling
+            // loaders: charts with their data sources, links with their targets and nodes, and
+            // the data lists (the strategy's chart sources that belong to no chart).
+            StrategyEntity targetEntity = await CurrentContext.Set<StrategyEntity>()
+                .IgnoreQueryFilters()
+                .AsNoTracking()
+                .Where(predicate)
+                .FirstOrDefaultAsync();
             if (targetEntity == null)
             {
                 return null;
             }
-            // DataLists are not covered by the Include chain above and are always loaded by a
-            // separate call keyed on the strategy Id.
-            targetEntity.DataLists = await GetStrategyDataListEntityAsync(targetEntity.Id);
+
+            var chartIds = await CurrentContext.Set<StrategyChartEntity>().IgnoreQueryFilters().AsNoTracking()
+                .Where(e => e.Owner == targetEntity.Id).Select(e => e.Id).ToListAsync();
+            targetEntity.Charts = new List<StrategyChartEntity>();
+            foreach (var chartId in chartIds)
+            {
+                targetEntity.Charts.Add(await GetStrategyChartEntityAsync(e => e.Id == chartId));
+            }
+
+            targetEntity.DataSpecs = await CurrentContext.Set<StrategyDataSpecEntity>().IgnoreQueryFilters().AsNoTracking()
+                .Where(e => e.Owner == targetEntity.Id).ToListAsync();
+
+            var linkIds = await CurrentContext.Set<StrategyLinkEntity>().IgnoreQueryFilters().AsNoTracking()
+                .Where(e => e.Owner == targetEntity.Id).Select(e => e.Id).ToListAsync();
+            targetEntity.Links = new List<StrategyLinkEntity>();
+            foreach (var linkId in linkIds)
+            {
+                targetEntity.Links.Add(await GetStrategyLinkEntityAsync(e => e.Id == linkId));
+            }
+
+            var dataListIds = await CurrentContext.Set<StrategyChartSourceEntity>().IgnoreQueryFilters().AsNoTracking()
+                .Where(e => e.Owner == targetEntity.Id && e.ChartId == 0).Select(e => e.Id).ToListAsync();
+            targetEntity.DataLists = new List<StrategyChartSourceEntity>();
+            foreach (var dataListId in dataListIds)
+            {
+                targetEntity.DataLists.Add(await GetStrategyDataListEntityAsync(e => e.Id == dataListId));
+            }
 
             return targetEntity;
         }
@@ -281,24 +260,30 @@ namespace Renvevio.Repository
         /// </summary>
         public async Task<IList<StrategyPermissionGroup>> GetStrategyPermission(int id)
         {
-            var entities = await CurrentContext.Set<PermissionsItemEntity>()
-            .Where(e => e.ResourceId == id)
-            .Include(e => e.System)
-            .Include(e => e.Role)
-            .Include(e => e.User)
-            .OrderBy(e => e.RoleId)
-            .ToListAsync();
-            var groups = await CurrentContext.Set<RoleEntity>()
-            .Where(e => e.System.Id > 0 && e.Id.HasValue)
-            .Include(e => e.System)
-            .OrderBy(e => e.SystemId)
-            .ToListAsync();
-            return entities
-            .Where(p => p.Role != null && groups.Any(e => e.Id.Value == p.RoleId))
-            .Select(e => StrategyPermissionGroup.Create(e))
-            .Concat(groups.Where(e => (int)e.System.System == -1).Select(e => StrategyPermissionGroup.Create(e)))
-            .Where(e => e != null)
-            .ToList();
+            // The strategy's permission links, with the role and department of each linked
+            // permission; one group per role, listing its departments (the shape
+            // UpdateStrategyPermission takes back).
+            var links = await (from c in CurrentContext.Set<StrategyPermissionEntity>().AsNoTracking()
+                               join p in CurrentContext.Set<PermissionEntity>() on c.PermissionId equals p.Id
+                               join r in CurrentContext.Set<RoleEntity>() on p.RoleId equals (int?)r.Id
+                               join d in CurrentContext.Set<DepartmentEntity>() on p.DeptId equals (int?)d.Id into depts
+                               from d in depts.DefaultIfEmpty()
+                               where c.StrategyId == id
+                               orderby r.Id, p.DeptId
+                               select new { c.Id, RoleId = r.Id, RoleName = r.Name, DeptId = p.DeptId.Value, DeptName = d.Name, c.FrontDisplay })
+                .ToListAsync();
+            return links.GroupBy(e => e.RoleId)
+                .Select(g => new StrategyPermissionGroup
+                {
+                    Id = g.First().Id,
+                    StrategyId = id,
+                    RoleId = g.Key,
+                    RoleName = g.First().RoleName,
+                    DeptId = g.Select(e => e.DeptId).ToList(),
+                    DeptNames = string.Join(",", g.Select(e => e.DeptName)),
+                    FrontDisplay = g.Any(e => e.FrontDisplay)
+                })
+                .ToList();
         }
 #if REPEATED_PIECE // repeat of StrategyRepository.10.cs, which fits StrategyPermissionGroup
         /// <summary>
@@ -397,7 +382,7 @@ namespace Renvevio.Repository
                 Column = e.Column,
                 Name = e.Name,
                 NormalizedId = e.NormalizedId
-            }, onlydisplay: true);
+            });
 
             var context = _sqlAbstractSyntaxTree.CreateContext().WithModel(datasheets);
             entity.WithAttribute(context);
@@ -575,7 +560,7 @@ namespace Renvevio.Repository
                 Column = e.Column,
                 Name = e.Name,
                 NormalizedId = e.NormalizedId
-            }, onlydisplay: true);
+            });
 
             // The stored context gets freshly loaded sheets and new options before the query is
             // translated.

@@ -3,6 +3,7 @@ using Zennemex.Renvevio.Sql.Ast;
 using Zennemex.Renvevio.Sql.Parser;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
+using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -473,7 +474,7 @@ namespace Renvevio.Repository
                     var tuple = await GetStrategyLinkTargetForTemplateOutput(target, request, profile);
                     // Each result table is named by its target's DestId, so callers can tell the
                     // tables apart.
-                    tuple.Content.TableName = target.DestId.ToString();
+                    tuple.data.TableName = target.DestId.ToString();
                     dataSet.Add(tuple);
                 }
             }
@@ -483,7 +484,7 @@ namespace Renvevio.Repository
                 foreach (var target in entity.Targets)
                 {
                     var tuple = await GetStrategyLinkTargetForStrategyOutput(target, request, profile);
-                    tuple.Content.TableName = target.DestId.ToString();
+                    tuple.data.TableName = target.DestId.ToString();
                     dataSet.Add(tuple);
                 }
             }

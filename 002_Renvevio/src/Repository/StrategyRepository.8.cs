@@ -49,6 +49,41 @@ namespace Renvevio.Repository
             };
             // The selectors load only the sheet and field columns that query translation reads.
             IList<DataSheetEntity> datasheets = await GetTemplateSheetAndFields(e => e.Owner == target.DestId, datasheetSelector, dataFiledSelector, true);
+            return await GetStrategyLinkTargetOutput(target, request, datasheets);
+        }
+
+        /// <summary>
+        /// Output of a link target on a chart (TargetType 0, the sheets of its first data source)
+        /// or a data list (TargetType 2, the sheets of its sources); the rest as for a template.
+        /// </summary>
+        private async Task<(DataTable data, int rowsAffected)> GetStrategyLinkTargetForStrategyOutput(StrategyLinkTargetEntity target, StrategyPagingRequest request, UserContext profile)
+        {
+            var limit = new List<int>();
+            if (target.TargetType == 0)
+            {
+                var chart = await GetStrategyChartEntityAsync(e => e.Id == target.DestId);
+                var source = chart?.DataSources.FirstOrDefault();
+                if (source != null) limit.AddRange(source.Sources.Select(e => e.TableId));
+            }
+            else if (target.TargetType == 2)
+            {
+                var dataList = await GetStrategyDataListEntityAsync(e => e.Id == target.DestId);
+                if (dataList != null) limit.AddRange(dataList.Sources.Select(e => e.TableId));
+            }
+
+            var datasheets = await GetTemplateSheetAndFields(e => limit.Contains(e.Id),
+                e => new DataSheetEntity { Id = e.Id, Owner = e.Owner, Type = e.Type, TableName = e.TableName, Name = e.Name },
+                e => new DataFieldEntity { Id = e.Id, Owner = e.Owner, BaseType = e.BaseType, Column = e.Column, Name = e.Name, FieldLength = e.FieldLength, Scale = e.Scale, NormalizedId = e.NormalizedId },
+                true);
+            return await GetStrategyLinkTargetOutput(target, request, datasheets);
+        }
+
+        /// <summary>
+        /// Runs the target's stored query over the given sheets, with the target's filter and the
+        /// request's parameters ANDed onto its WHERE.
+        /// </summary>
+        private async Task<(DataTable data, int rowsAffected)> GetStrategyLinkTargetOutput(StrategyLinkTargetEntity target, StrategyPagingRequest request, IList<DataSheetEntity> datasheets)
+        {
             // The context is bound to this template's sheets, so table and column names in the
             // filter resolve against them.
             ExpressionContext expContext = _sqlAbstractSyntaxTree.CreateContext().WithModel(datasheets);

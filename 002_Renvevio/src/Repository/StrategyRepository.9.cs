@@ -56,6 +56,9 @@ namespace Renvevio.Repository
             Add(entity);
         }
 
+#if FOREIGN_DATA_LAYER // written against another entity model (TargetReportEntity, StrategyEntity.Template,
+        // StrategyLinkEntity.DataTableChart, SchemaRelationType); no interface member, no caller.
+        // GetStrategyEntityAsync (StrategyRepository.4.cs) loads a strategy in this model.
         public async Task<StrategyEntity> GetStrategyAsync(System.Linq.Expressions.Expression<Func<StrategyEntity, bool>> predicate)
         {
             var entity = await EntityQuery<StrategyEntity>().Where(predicate).FirstOrDefaultAsync();
@@ -161,11 +164,12 @@ namespace Renvevio.Repository
 
             return entity;
         }
+#endif
 
         #region StrategyScope
         public async Task<IList<StrategyPermissionGroup>> GetPermissions(int id)
         {
-            var roles = _cache.Get<List<DomainModels.RoleEntity>>(cacheKey<DomainModels.RoleEntity>());
+            var roles = await EntityQuery<DomainModels.RoleEntity>().AsNoTracking().ToListAsync();
             // Roles with id 3 or below are left out of the permission groups.
             var list = roles.Where(e=>e.Id>3)
                 .Select(e => new StrategyPermissionGroup { RoleId = e.Id, RoleName = e.Name, Items = new List<StrategyPermissionEntity>() })

@@ -346,7 +346,7 @@ namespace Renvevio.Repository
             var screenCounter = condition1.Count(e => e.ViewFilterId == 0 && e.ViewFilterCommand != null) + condition2.Count(e => e.ViewFilterId == 0 && e.ViewFilterCommand != null);
             var idGenerator = CreateGenerator<CommandEntity>(screenCounter);
 
-            var permissions = await CurrentContext.Set<PermissionEntity>().AsNoTracking().Where(e => roles.Contains(e.RoleId)).Select(e => new PermissionEntity()
+            var permissions = await CurrentContext.Set<PermissionEntity>().AsNoTracking().Where(e => roles.Contains(e.RoleId.Value)).Select(e => new PermissionEntity()
             {
                 Id = e.Id,
                 RoleId = e.RoleId,
@@ -360,7 +360,7 @@ namespace Renvevio.Repository
                 var currentList = new List<int>();
                 condition3.Aggregate(currentList, (current, entity) =>
                 {
-                    current.AddRange(permissions.Where(e => e.RoleId == entity.RoleId && entity.DeptGroup?.Contains(e.DeptId) == true).Select(e => e.Id));
+                    current.AddRange(permissions.Where(e => e.RoleId == entity.RoleId && entity.DeptGroup?.Contains(e.DeptId.GetValueOrDefault()) == true).Select(e => e.Id));
                     return current;
                 });
 
@@ -516,7 +516,7 @@ namespace Renvevio.Repository
                                 Id = await templateIdGenerator.NextAsync(),
                                 TemplateId = group.TemplateId,
                                 PermissionId = permission.Id,
-                                DeptId = permission.DeptId,
+                                DeptId = permission.DeptId.Value,
                                 Modify = group.Modify,
                                 Delete = group.Delete,
                                 View = group.View,

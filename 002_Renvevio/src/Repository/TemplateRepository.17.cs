@@ -131,11 +131,11 @@ namespace Renvevio.Repository
                     // Only scope-1 query formulas get the delimited table name replaced. Scope-1
                     // formulas are rewritten once for every sheet, so a name produced by one
                     // replacement could be matched again by a later sheet's old name.
-                    queryFormulaList.Where(e => e.Scope == 1).All(e =>
+                    queryFormulaList.Where(e => e.Type == 1).All(e =>
                     {
                         if (e.AstQuery != null)
                         {
-                            e.AstQuery.ReplaceTableName(oldValue, newValue);
+                            e.AstQuery = e.AstQuery.ReplaceTableName(oldValue, newValue);
                         }
                         return true;
                     });

@@ -371,7 +371,6 @@ namespace Renvevio.Repository
                 {
                     Id = d.Owner,
                     Name = d.Name,
-                    Class = ((DataSheetType)d.Type).ToString(),
                 }).ToListAsync(),
                 Total = await ds.CountAsync()
             };
@@ -392,7 +391,7 @@ namespace Renvevio.Repository
             {
                 // When no template matches the owner id, the owner label falls back to the sheet
                 // name.
-                item.Owner = dictTemplateName.GetValueOrDefault(item.Id) ?? item.Name;
+                item.Message = dictTemplateName.GetValueOrDefault(item.Id) ?? item.Name;
             }
 
             return result;

@@ -67,7 +67,7 @@ namespace Renvevio.Repository
         private async Task<string> CheckUsingFieldInOneRelayFormula(DataFieldEntity field, DataSheetEntity sheet)
         {
             // Same owner lookup as for list specs; 0 means no expression referenced the field.
-            var owner = await CurrentContext.Set<DataRelayFormulaFieldEntity>()
+            var owner = await CurrentContext.Set<WriteFormulaFieldEntity>()
                 .Where(e => e.Expression.Contains(string.Format("[{0}].[{1}]", sheet.Name, field.Name))).Select(e => e.Owner).FirstOrDefaultAsync();
 
             var query = CurrentContext.Set<WriteFormulaEntity>().AsNoTracking();

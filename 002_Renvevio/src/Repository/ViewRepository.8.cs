@@ -131,230 +131,93 @@ namespace Renvevio.Repository
         #endregion
 
         #region Replace View Field Name
+        // Expressions keep sheets and fields by id; only a sheet's Var names them as text, in the
+        // form "$Sheet." and "$Sheet.Field".
+        private static readonly System.Text.RegularExpressions.Regex VarReference =
+            new System.Text.RegularExpressions.Regex(@"\$(\w+)\.", System.Text.RegularExpressions.RegexOptions.Compiled);
+
         /// <summary>
-        /// Builds sheet id -&gt; server column name -&gt; distinct view column ids that refer to
-        /// it. Every requested sheet id gets an entry, even when the sheet or field is not found,
-        /// so callers can test by sheet id alone.
+        /// Builds template id -&gt; sheet name referenced in Var -&gt; ids of the template's sheets
+        /// whose Var references it. Every template of the changes gets an entry.
         /// </summary>
         private async Task<Dictionary<int, Dictionary<string, List<int>>>> GetChangeRefernceInfo(IReadOnlyList<NameChangeInfo> list)
         {
             var result = new Dictionary<int, Dictionary<string, List<int>>>();
-            var set = new HashSet<int>(list.Select(e => e.SheetId));
-            var sheets = await DSContext.DataSheet.Where(e => set.Contains(e.Id)).Include(e => e.Children).ToListAsync();
-
-            var dictionary = sheets.ToDictionary(e => e.Id, e => e);
-            foreach (var temp in list)
+            foreach (var templateId in list.Select(e => e.TemplateId).Where(e => e > 0).Distinct())
             {
-                Dictionary<string, List<int>> nameDictionary;
-                if (!result.TryGetValue(temp.SheetId, out nameDictionary) || nameDictionary == null)
+                var sheets = await CurrentContext.Set<DataSheetEntity>().AsNoTracking()
+                    .Where(e => e.Owner == templateId && e.Var != null)
+                    .Select(e => new DataSheetEntity { Id = e.Id, Var = e.Var }).ToListAsync();
+                var names = new Dictionary<string, List<int>>(StringComparer.OrdinalIgnoreCase);
+                foreach (var sheet in sheets)
                 {
-                    result.Add(temp.SheetId, nameDictionary = new Dictionary<string, List<int>>());
-                }
-
-                if (dictionary.TryGetValue(temp.SheetId, out var sheet))
-                {
-                    // SingleOrDefault throws if a sheet has two children with the same id.
-                    var field = sheet.Children.SingleOrDefault(e => e.Id == temp.FieldId);
-                    if (field != null)
+                    foreach (System.Text.RegularExpressions.Match match in VarReference.Matches(sheet.Var))
                     {
-                        var columnName = field.GetServerColumnName(sheet.Ext);
-                        if (!nameDictionary.TryGetValue(columnName, out var identifiers))
+                        if (!names.TryGetValue(match.Groups[1].Value, out var identifiers))
                         {
-                            identifiers = new List<int>();
-                            nameDictionary.Add(columnName, identifiers);
+                            names.Add(match.Groups[1].Value, identifiers = new List<int>());
                         }
-
-                        // A column id is recorded once per column name even when several changes
-                        // repeat it.
-                        if (!identifiers.Contains(temp.FieldId))
+                        if (!identifiers.Contains(sheet.Id))
                         {
-                            identifiers.Add(temp.FieldId);
+                            identifiers.Add(sheet.Id);
                         }
                     }
                 }
+                result.Add(templateId, names);
             }
 
             return result;
         }
 
+        /// <summary>
+        /// Rewrites "$Old." as "$New." in the Var of the sheets that reference the renamed sheet.
+        /// Only marks the Var as modified; the caller saves.
+        /// </summary>
         private async Task ReplaceDataSheetNameReference(
             IReadOnlyList<NameChangeInfo> changes,
             Dictionary<int, Dictionary<string, List<int>>> changeDictionary)
         {
-            var set = new HashSet<int>(changes.Select(e => e.SheetId));
-            var sheets = await DSContext.DataSheet.Where(e => set.Contains(e.Id)).ToListAsync();
-
-            foreach (var sheet in sheets)
+            foreach (var change in changes)
             {
-                if (changeDictionary.TryGetValue(sheet.Id, out var dictionary))
+                if (changeDictionary.TryGetValue(change.TemplateId, out var names) && names.TryGetValue(change.OldName, out var identifiers))
                 {
-                    IDictionary<string, object?> dialect;
-
-                    // The translator context depends on the sheet kind: Core sheets need only the
-                    // dialect, Sql sheets also the server, and all other kinds also region, sheet
-                    // and file name.
-                    switch (sheet.Ext)
-                    {
-                        case DataSheetType.Core:
-                            dialect = new Dictionary<string, object?>
-                            {
-                                { "DialectName", sheet.DialectName }
-                            };
-                            break;
-                        case DataSheetType.Sql:
-                            dialect = new Dictionary<string, object?>
-                            {
-                                { "DialectName", sheet.DialectName },
-                                { "ServerNo", sheet.ServerNo }
-                            };
-                            break;
-                        default:
-                            dialect = new Dictionary<string, object?>
-                            {
-                                { "DialectName", sheet.DialectName },
-                                { "Region", sheet.Region },
-                                { "ServerNo", sheet.ServerNo },
-                                { "Sheet", sheet.Sheet },
-                                { "FileName", sheet.FileName }
-                            };
-                            break;
-                    }
-
-                    // The resolver maps a referenced column name to the view column ids recorded
-                    // for it. Unknown or empty names give an empty list, so they are left as they
-                    // are.
-                    ISqlTranslator translator = new SqlTranslator(dialect, name =>
-                    {
-                        if (!string.IsNullOrEmpty(name))
-                        {
-                            if (dictionary.TryGetValue(name, out var identifiers) && identifiers != null && identifiers.Count > 0)
-                            {
-                                return identifiers;
-                            }
-                        }
-
-                        return Array.Empty<int>();
-                    });
-
-                    var children = sheet.Children;
-                    if (children == null)
-                        continue;
-
-                    // Only the single field named by the first matching change is rewritten; a
-                    // change without UserFieldId maps to 0, which matches no field.
-                    if (changes.Any(e => e.SheetId == sheet.Id))
-                    {
-                        int fieldId = changes.Where(e => e.SheetId == sheet.Id)
-                            .Select(e => e.FieldId)
-                            .FirstOrDefault();
-
-                        foreach (var field in children.Where(e => e.Id == fieldId))
-                        {
-                            if (!string.IsNullOrEmpty(field.ComboSpecification))
-                            {
-                                field.ComboSpecification = translator.Translate(field.ComboSpecification);
-                                // Update is called after each rewritten formula; it only marks the
-                                // entity as modified, and nothing is saved until the caller saves
-                                // the context.
-                                DSContext.DataField.Update(field);
-                            }
-
-                            if (!string.IsNullOrEmpty(field.ListSpecification))
-                            {
-                                field.ListSpecification = translator.Translate(field.ListSpecification);
-                                DSContext.DataField.Update(field);
-                            }
-
-                            if (!string.IsNullOrEmpty(field.QueryFormula))
-                            {
-                                field.QueryFormula = translator.Translate(field.QueryFormula);
-                                DSContext.DataField.Update(field);
-                            }
-                        }
-                    }
+                    var pattern = $@"(?<=\$){System.Text.RegularExpressions.Regex.Escape(change.OldName)}(?=\.)";
+                    await ReplaceVarAsync(identifiers, pattern, change.NewName);
                 }
             }
         }
 
+        /// <summary>
+        /// Rewrites "$Sheet.Old" as "$Sheet.New" in the Var of the sheets that reference the
+        /// renamed field's sheet, Sheet being the change's SheetName.
+        /// </summary>
         private async Task ReplaceDataFieldNameReference(
             IReadOnlyList<NameChangeInfo> changes,
             Dictionary<int, Dictionary<string, List<int>>> changeDictionary)
         {
-            var set = new HashSet<int>(changes.Select(e => e.SheetId));
-            var sheets = await DSContext.DataSheet.Where(e => set.Contains(e.Id)).ToListAsync();
+            foreach (var change in changes)
+            {
+                if (!string.IsNullOrEmpty(change.SheetName)
+                    && changeDictionary.TryGetValue(change.TemplateId, out var names) && names.TryGetValue(change.SheetName, out var identifiers))
+                {
+                    var pattern = $@"(?<=\${System.Text.RegularExpressions.Regex.Escape(change.SheetName)}\.){System.Text.RegularExpressions.Regex.Escape(change.OldName)}(?!\w)";
+                    await ReplaceVarAsync(identifiers, pattern, change.NewName);
+                }
+            }
+        }
 
+        private async Task ReplaceVarAsync(List<int> identifiers, string pattern, string replacement)
+        {
+            var sheets = await CurrentContext.Set<DataSheetEntity>().Where(e => identifiers.Contains(e.Id)).ToListAsync();
             foreach (var sheet in sheets)
             {
-                if (changeDictionary.TryGetValue(sheet.Id, out var dictionary))
+                var value = System.Text.RegularExpressions.Regex.Replace(sheet.Var ?? string.Empty, pattern, replacement ?? string.Empty,
+                    System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (value != sheet.Var)
                 {
-                    IDictionary<string, object?> dialect;
-
-                    switch (sheet.Ext)
-                    {
-                        case DataSheetType.Core:
-                            dialect = new Dictionary<string, object?>
-                            {
-                                { "DialectName", sheet.DialectName }
-                            };
-                            break;
-                        case DataSheetType.Sql:
-                            dialect = new Dictionary<string, object?>
-                            {
-                                { "DialectName", sheet.DialectName },
-                                { "ServerNo", sheet.ServerNo }
-                            };
-                            break;
-                        default:
-                            dialect = new Dictionary<string, object?>
-                            {
-                                { "DialectName", sheet.DialectName },
-                                { "Region", sheet.Region },
-                                { "ServerNo", sheet.ServerNo },
-                                { "Sheet", sheet.Sheet },
-                                { "FileName", sheet.FileName }
-                            };
-                            break;
-                    }
-
-                    ISqlTranslator translator = new SqlTranslator(dialect, name =>
-                    {
-                        if (!string.IsNullOrEmpty(name))
-                        {
-                            if (dictionary.TryGetValue(name, out var identifiers) && identifiers != null && identifiers.Count > 0)
-                            {
-                                return identifiers;
-                            }
-                        }
-
-                        return Array.Empty<int>();
-                    });
-
-                    var children = sheet.Children;
-                    if (children == null)
-                        continue;
-
-                    // Unlike the sheet variant, every field of the sheet is retranslated, not just
-                    // one chosen field.
-                    foreach (var field in children)
-                    {
-                        if (!string.IsNullOrEmpty(field.ComboSpecification))
-                        {
-                            field.ComboSpecification = translator.Translate(field.ComboSpecification);
-                            DSContext.DataField.Update(field);
-                        }
-
-                        if (!string.IsNullOrEmpty(field.ListSpecification))
-                        {
-                            field.ListSpecification = translator.Translate(field.ListSpecification);
-                            DSContext.DataField.Update(field);
-                        }
-
-                        if (!string.IsNullOrEmpty(field.QueryFormula))
-                        {
-                            field.QueryFormula = translator.Translate(field.QueryFormula);
-                            DSContext.DataField.Update(field);
-                        }
-                    }
+                    sheet.Var = value;
+                    // Sheet properties raise no change notices, so the change is marked here.
+                    CurrentContext.Entry(sheet).Property(e => e.Var).IsModified = true;
                 }
             }
         }
@@ -362,7 +225,7 @@ namespace Renvevio.Repository
         #region Data Check Reference
         private async Task<string> CheckReferenceInComboSpecification(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var name = await CheckReferenceInSpecification(sheet, field, e => e.ComboSpecification);
+            var name = await CheckReferenceInSpecification<DataSpecComboEntity>(e => e.ValueFieldId == field.Id || e.SortFieldId == field.Id || e.ReferenceFields.Contains($",{field.Id},"), e => e.Name);
             // A null result becomes an empty string, so callers can treat an empty string as no
             // reference found.
             return name ?? "";
@@ -370,14 +233,24 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInListSpecification(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var name = await CheckReferenceInSpecification(sheet, field, e => e.ListSpecification);
+            var name = await CheckReferenceInSpecification<DataSpecListEntity>(e => e.ReferenceFields.Contains($",{field.Id},"), e => e.Name);
             return name ?? "";
         }
 
         private async Task<string> CheckReferenceInQueryFormula(DataSheetEntity sheet, DataFieldEntity field)
         {
-            var name = await CheckReferenceInSpecification(sheet, field, e => e.QueryFormula);
+            var name = await CheckReferenceInSpecification<QueryFormulaEntity>(e => e.ReferenceFields != null && e.ReferenceFields.Contains($",{field.Id},"), e => e.Name);
             return name ?? "";
+        }
+        /// <summary>
+        /// The name of the first referrer of the field (reference lists hold ids between commas,
+        /// e.g. ",5,12,30,"), or null.
+        /// </summary>
+        private Task<string> CheckReferenceInSpecification<TEntity>(
+            System.Linq.Expressions.Expression<Func<TEntity, bool>> refers,
+            System.Linq.Expressions.Expression<Func<TEntity, string>> name) where TEntity : class
+        {
+            return CurrentContext.Set<TEntity>().AsNoTracking().Where(refers).Select(name).FirstOrDefaultAsync();
         }
         #endregion
 

@@ -260,9 +260,9 @@ namespace Renvevio.Repository
         {
             var query = CurrentContext.Set<WarningEntity>().AsQueryable();
 
-            if (request.Name != null)
+            if (!string.IsNullOrEmpty(request.Filter))
             {
-                var name = request.Name.ToLower();
+                var name = request.Filter.ToLower();
                 query = query.Where(e => e.Name != null && e.Name.ToLower().Contains(name));
             }
 
@@ -272,11 +272,11 @@ namespace Renvevio.Repository
 
             query = query.OrderBy(e => e.Seq);
 
-            if (request.PageNumber != null && request.PageSize != null)
+            if (request.PageIndex > 0 && request.PageSize > 0)
             {
                 // The page size is capped at MaxCountInPage. Without paging parameters the first
                 // page of that size is returned.
-                query = query.PagingQuery(request.PageNumber.Value, Math.Min(NotificationConsts.MaxCountInPage, request.PageSize.Value)); 
+                query = query.PagingQuery(request.PageIndex, Math.Min(NotificationConsts.MaxCountInPage, request.PageSize)); 
             }
             else
             {
@@ -286,7 +286,7 @@ namespace Renvevio.Repository
             query = query.AsNoTracking();
             var result = await query.ToListAsync();
 
-            return new PagingResult<WarningEntity>(result, totalCount);
+            return new PagingResult<WarningEntity>(request, totalCount, result);
         }
 
         /// <summary>

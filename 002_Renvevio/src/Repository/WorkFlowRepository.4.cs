@@ -315,7 +315,8 @@ namespace Renvevio.Repository
                         select m;
                 }
 
-                q = _sqlTranslator.SqlTranslation(q, list);
+                q = list.Where(e => e.OperatorString.Equals(">=", StringComparison.InvariantCultureIgnoreCase)).Aggregate(q, (current, param) => current.Where(e => e.StartDate >= DateTime.Parse(param.Value)));
+                q = list.Where(e => e.OperatorString.Equals("<=", StringComparison.InvariantCultureIgnoreCase)).Aggregate(q, (current, param) => current.Where(e => e.StartDate <= DateTime.Parse(param.Value)));
             }
             else
             {

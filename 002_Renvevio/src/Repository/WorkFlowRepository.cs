@@ -507,7 +507,7 @@ namespace Renvevio.Repository
                                                 // its _DISPLAY row, and numeric-looking strings are
                                                 // formatted with thousands separators.
                                                 result.Rows.Add(column.ColumnName, row[column].ToString() + $"$V('{dt}_DISPLAY')", "AS_D" + column.ColumnName);
-                                                if (NumberHelper.IsNumeric(row[column]))
+                                                if (float.TryParse(row[column].ToString(), out _))
                                                 {
                                                     result.Rows.Add($"{column.ColumnName}_DISPLAY", string.Format("{0:N}", float.Parse(row[column].ToString())));
                                                 }

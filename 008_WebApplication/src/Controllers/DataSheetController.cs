@@ -98,7 +98,7 @@ namespace WebApplication.Controllers
 
             // An id of 0 means create a new sheet. A sheet of type Object can only be extended,
             // never created through this endpoint.
-            if (id == 0 && updateResource.Type == SheetType.Object)
+            if (id == 0 && updateResource.Type == (int)DataSheetType.Master)
             {
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }

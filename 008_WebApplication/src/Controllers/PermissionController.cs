@@ -84,7 +84,7 @@ namespace WebApplication.Controllers
                                 // role id rather than a permission id, and its dept fields are
                                 // blanked because they would only hold the first child's
                                 // department.
-                                item.Id = item.RoleId;
+                                item.Id = item.RoleId ?? 0;
                                 item.DeptId = 0;
                                 item.DeptName = string.Empty;
                                 list.Add(item);
@@ -109,7 +109,7 @@ namespace WebApplication.Controllers
                                     DeptName = e.DeptName,
                                     DeptFullName = e.DeptFullName
                                 }).ToList();
-                                item.Id = item.DeptId;
+                                item.Id = item.DeptId ?? 0;
                                 item.RoleId = 0;
                                 item.RoleName = string.Empty;
                                 list.Add(item);
@@ -310,7 +310,7 @@ namespace WebApplication.Controllers
             foreach (var e in entity)
             {
                 e.PermissionId = id;
-                e.DeptId = permission.DeptId;
+                e.DeptId = permission.DeptId ?? 0;
             }
 
             await repository.UpdateTemplatePermissionAsync(entity);

@@ -199,7 +199,7 @@ namespace WebApplication.Controllers
             };
             // Owner must be an existing category of the department type. Otherwise the request
             // gets 409, not 404.
-            if(!(await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == entity.Owner&& e.Type == (int)CoreCategory.Department)))
+            if(!(await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == entity.Owner&& e.Type == (int)CategoryType.Role)))
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist,CoreString.Department));
             }
@@ -368,7 +368,7 @@ namespace WebApplication.Controllers
             else if (patch.Owner != entity.Owner)
             {
                 // The new owner must be an existing department category, as on create.
-                if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == patch.Owner &&(int)CoreCategory.Department ==e.Type ))
+                if (!await _repository.CheckConflictAsync<CategoryEntity>(e => e.Id == patch.Owner &&(int)CategoryType.Role ==e.Type ))
                 {
                     return Conflict(_stringLocalizer.GetString(LoggingEvents.NotExist,CoreString.Department));
                 }

@@ -729,7 +729,7 @@ namespace WebApplication.Controllers
                 NormalizedId = e.NormalizedId
             };
 
-            Expression<Func<DataSheetEntity, bool>> sheetExpr = e => e.Type == SheetType.Base && e.Owner == moduel.Action.TemplateId;
+            Expression<Func<DataSheetEntity, bool>> sheetExpr = e => e.Type == (int)DataSheetType.Master && e.Owner == moduel.Action.TemplateId;
             var sheets = await templateRepository.GetTemplateSheetAndFields(sheetExpr, orderExpr, fieldsExpr, true);
             if (!sheets.Any())
             {

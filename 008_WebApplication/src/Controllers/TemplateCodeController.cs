@@ -279,7 +279,7 @@ namespace WebApplication.Controllers
 			if (entity.Owner != templateId || recordId <= 0)
 				return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
-			if (entity.Function != (int)TemplateCodeOption.ViewData && entity.Function != (int)TemplateCodeOption.CalcData)
+			if (entity.Function != (int)TemplateCodeFunc.LinkForm && entity.Function != (int)TemplateCodeFunc.AutoFill)
 				return Ok(new JArray());
 
 			if (entity.Nodes == null || !entity.Nodes.Any()) return Ok(new JArray());
@@ -306,7 +306,7 @@ namespace WebApplication.Controllers
 			if (entity.Owner != templateId || recordId <= 0)
 				return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
-			if (entity.Function != (int)TemplateCodeOption.SelectionData)
+			if (entity.Function != (int)TemplateCodeFunc.CreateForm)
 				return Ok(new JArray());
 
 			if (entity.Nodes == null || !entity.Nodes.Any()) return Ok(new JArray());

@@ -288,7 +288,7 @@ namespace WebApplication.Controllers
                 NormalizedId = e.NormalizedId
             };
             Expression<Func<DataSheetEntity, Boolean>> sheetWhere = e =>
-                e.Type == DataSheetType.User && (e.Owner == template.Owner || e.Owner == template.TemplateId) || e.Id == (template.FromSheet ?? 0);
+                e.Type == (int)DataSheetType.Master && (e.Owner == template.Owner || e.Owner == template.TemplateId) || e.Id == (template.FromSheet ?? 0);
 
             var dataSheets = await templateRepository.GetTemplateSheetAndFields(sheetWhere, sheetSelect, fieldSelect, true);
             if (!dataSheets.Any())

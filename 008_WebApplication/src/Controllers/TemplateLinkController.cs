@@ -57,7 +57,7 @@ namespace WebApplication.Controllers
             if (id <= 0)
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
-            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
+            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == (int)HyperLinkType.HyperLink))
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
 
@@ -87,7 +87,7 @@ namespace WebApplication.Controllers
         {
             var entity = _mapper.Map<TemplateHyperLinkEntity>(connectResource);
             entity.Id = 0;
-            entity.HyperLinkType = HyperLinkType.Link;
+            entity.HyperLinkType = (int)HyperLinkType.HyperLink;
 
             if (string.IsNullOrWhiteSpace(entity.FromField))
                 return BadRequest("触发字段不能为空");
@@ -107,7 +107,7 @@ namespace WebApplication.Controllers
                 return Conflict(mask);
 
             if (await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(
-                     e => e.Id != entity.Id && e.Name == entity.Name && e.Owner == entity.Owner && e.HyperLinkType == HyperLinkType.Link))
+                     e => e.Id != entity.Id && e.Name == entity.Name && e.Owner == entity.Owner && e.HyperLinkType == (int)HyperLinkType.HyperLink))
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateLink));
 
             if (!string.IsNullOrWhiteSpace(entity.ExecFilter))
@@ -152,7 +152,7 @@ namespace WebApplication.Controllers
         [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         public async Task<IActionResult> DeleteTemplateLink(int id)
         {
-            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
+            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == (int)HyperLinkType.HyperLink))
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             var entity = await _repository.GetTemplateLinkAsync(id, false);
@@ -196,7 +196,7 @@ namespace WebApplication.Controllers
             if (connectResource == null || !ModelState.IsValid)
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
-            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
+            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == (int)HyperLinkType.HyperLink))
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
@@ -219,7 +219,7 @@ namespace WebApplication.Controllers
             if (mask != null)
                 return Conflict(mask);
             if (await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(
-                    e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name && e.HyperLinkType == HyperLinkType.Link))
+                    e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name && e.HyperLinkType == (int)HyperLinkType.HyperLink))
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateLink));
 
             if (!string.IsNullOrWhiteSpace(entity.ExecFilter))
@@ -328,7 +328,7 @@ namespace WebApplication.Controllers
                 NormalizedId = e.NormalizedId
             };
 
-            Expression<Func<DataSheetEntity, bool>> where = e => e.Type == TemplateSheetType.Table && (e.Owner == entity.Owner || e.Owner == entity.TemplateId) || e.Id == (entity.FromSheet ?? 0);
+            Expression<Func<DataSheetEntity, bool>> where = e => e.Type == (int)DataSheetType.Master && (e.Owner == entity.Owner || e.Owner == entity.TemplateId) || e.Id == (entity.FromSheet ?? 0);
 
             var dataSheet = await templateRepository.GetTemplateSheetAndFields(where, sheetSelector, fieldSelector);
 
@@ -359,7 +359,7 @@ namespace WebApplication.Controllers
         [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         public async Task<IActionResult> UpdateTemplateLinkState(int id, [FromQuery] int state)
         {
-            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == HyperLinkType.Link))
+            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == (int)HyperLinkType.HyperLink))
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             var entity = await _repository.GetTemplateLinkAsync(id, false);

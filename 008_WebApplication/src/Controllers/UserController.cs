@@ -937,7 +937,7 @@ namespace WebApplication.Controllers
 
             if(reportId > 0){
                 //获取字段
-                var dataEntity = await _repository.CheckTemplateReportConflict(e=>e.Owner == templateId && e.Type == DataSheetType.TemplateImportPub, reportId);
+                var dataEntity = await _repository.CheckTemplateReportConflict(e=>e.Owner == templateId && e.Type == (int)DataSheetType.Master, reportId);
                 if(dataEntity.Item1 == 0 || dataEntity.Item2 == 0){
                     resource["modify"] = false;
                     resource["delete"] = false;
@@ -1080,9 +1080,9 @@ namespace WebApplication.Controllers
 
             Expression<Func<TemplateHyperLinkEntity, bool>> predicate;
             if(type == 1){
-                predicate = e=> e.Owner == templateId && e.State && e.TimingType == HyperLinkTimingType.ParagraphEnd && e.HyperLinkType == HyperLinkType.Report;
+                predicate = e=> e.Owner == templateId && e.State && e.TimingType == (int)HyperLinkTimingType.ParagraphEnd && e.HyperLinkType == (int)HyperLinkType.HyperLink;
             }else{
-                predicate = e=> e.Owner == templateId && e.State && e.HyperLinkType == HyperLinkType.Report;
+                predicate = e=> e.Owner == templateId && e.State && e.HyperLinkType == (int)HyperLinkType.HyperLink;
             }
             var connects = await repository.GetTemplateLinkAsync(id, predicate);
             var resource = _mapper.Map<IList<ShortTemplateConnectResource>>(connects);
@@ -1281,30 +1281,30 @@ namespace WebApplication.Controllers
             Expression<Func<WorkFlowTaskEntity, bool>> predicate = null;
             Expression<Func<WorkFlowInstanceEntity, bool>> instancePredicate = null;
             switch(taskType){
-                case WorkflowTaskType.Todo:
-                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
+                case WorkflowTaskType.todo:
+                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && (e.State == (int)WorkflowTaskState.Pending
                 || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id));
                 break;
 
-                case WorkflowTaskType.Unfinished:
+                case WorkflowTaskType.MyUnfinished:
                 predicate = e=> e.State == (int)WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid);
                 break;
 
                 case WorkflowTaskType.Done:
-                predicate = e=> e.State == WorkflowTaskState.NotStart;
+                predicate = e=> e.State == (int)WorkflowTaskState.Pending;
                 dealPredicate = e=> e.State == (int)WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid);
                 break;
 
-                case WorkflowTaskType.Verify:
-                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && e.State == WorkflowTaskState.Completed && e.DealUser == id;
+                case WorkflowTaskType.completed:
+                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && e.State == (int)WorkflowTaskState.Finished && e.DealUser == id;
                 break;
 
-                case WorkflowTaskType.Sign:
-                predicate = e=> e.Type == 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
+                case WorkflowTaskType.circulation:
+                predicate = e=> e.Type == 4 && e.ExecUser.Contains(suid) && (e.State == (int)WorkflowTaskState.Pending
                 || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id));
                 break;
 
-                case WorkflowTaskType.InProcessing:
+                case WorkflowTaskType.initiated:
                 instancePredicate = e=> e.Status == 0 && e.StartUser == id;
                 break;
 
@@ -1355,26 +1355,26 @@ namespace WebApplication.Controllers
             string suid = $",{id},";
             Expression<Func<WorkFlowTaskEntity, bool>> predicate = null;
             switch(taskType){
-                case WorkflowTaskType.Todo:
-                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
+                case WorkflowTaskType.todo:
+                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && (e.State == (int)WorkflowTaskState.Pending
                 || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id)); 
                 break;
 
-                case WorkflowTaskType.Unfinished:
+                case WorkflowTaskType.MyUnfinished:
                 case WorkflowTaskType.Done:
                 predicate = e=> e.State == (int)WorkflowTaskState.Finished && e.DealUser == id && e.ExecUser.Contains(suid); 
                 break;
 
-                case WorkflowTaskType.Verify:
-                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && e.State == WorkflowTaskState.Completed && e.DealUser == id; 
+                case WorkflowTaskType.completed:
+                predicate = e=> e.Type != 4 && e.ExecUser.Contains(suid) && e.State == (int)WorkflowTaskState.Finished && e.DealUser == id; 
                 break;  
 
-                case WorkflowTaskType.Sign:
-                predicate = e=> e.Type == 4 && e.ExecUser.Contains(suid) && (e.State == WorkflowTaskState.NotStart
+                case WorkflowTaskType.circulation:
+                predicate = e=> e.Type == 4 && e.ExecUser.Contains(suid) && (e.State == (int)WorkflowTaskState.Pending
                 || (e.State == (int)WorkflowTaskState.Processing && e.DealUser == id)); 
                 break;
 
-                case WorkflowTaskType.InProcessing:
+                case WorkflowTaskType.initiated:
                 request.Uid = id;
                 predicate = e=> e.Type == 1 && e.CreateUser == id; 
                 break;                 
@@ -1617,7 +1617,7 @@ namespace WebApplication.Controllers
             if(request.State == RegisterRequest.RegisterCaptchaKey){
                 var captchaProvider = serviceProvider.GetService(Type.GetType("WebApplication.Services.ICaptchaProvider")) as ICaptchaProvider;
                 if(captchaProvider != null && !captchaProvider.Validate("register", request.Sid)){
-                    return Conflict(_stringLocalizer.GetString(LoggingEvents.ForbiddenOperate));
+                    return Conflict(_stringLocalizer.GetString(LoggingEvents.SecurityCodeInvaliad));
                 }
             }
 
@@ -1635,7 +1635,6 @@ namespace WebApplication.Controllers
                 Avatar = "~/images/avatar.png",
                 CreateDate = DateTime.Now,
                 Email = request.Email,
-                IsDesigner = false,
                 LoginName = request.UserName,
                 Name = request.UserName,
                 Password = passwordHasher.HashPassword(request.Password),
@@ -1649,11 +1648,11 @@ namespace WebApplication.Controllers
                 //send email async
                 var result = await SendEmailAsync(serviceProvider, user);
                 if(result != null){
-                    return this.ServerError(_stringLocalizer.GetString(LoggingEvents.SendFaildMsg, CoreString.Email, result));
+                    return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Email, result));
                 }
             }catch(Exception e){
                 _logger.LogError(e, "Error create user and send email", connection.Key);
-                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.OperateError, CoreString.Email));
+                return this.ServerError(_stringLocalizer.GetString(LoggingEvents.AddServerError, CoreString.Email));
             }
 
             return Ok();

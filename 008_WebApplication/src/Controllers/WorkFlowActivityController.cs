@@ -75,7 +75,7 @@ namespace WebApplication.Controllers
 
                 predicate = ExpressionBuilder.True<WorkFlowActivityEntity>()
                       .And(e => e.Owner == workflow)
-                      .And(e => e.Type == (int)ActivityType.Start);
+                      .And(e => e.Type == (int)WorkflowActivityType.Head);
             }
 
             var entity = await _repository.QueryWorkFlowActivity(predicate);

@@ -105,11 +105,11 @@ namespace WebApplication.Controllers
             entity.CreateUser = profile.Id;
             entity.CreateDate = System.DateTime.Now;
             var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
-            if (conflict != null && entity.Type != TemplateType.状态机)
+            if (conflict != null && entity.Type != (int)WriteFormulaType.CronJob)
             {
                 return Conflict(conflict);
             }
-            if (entity.Type != TemplateType.状态机)
+            if (entity.Type != (int)WriteFormulaType.CronJob)
             {
                 Expression<Func<WriteFormulaEntity, bool>> condition = e => e.Id != entity.Id && e.Name == entity.Name && e.Owner == entity.Owner;
                 if (entity.Id == 0 && await _repository.CheckConflictAsync(condition))
@@ -152,7 +152,7 @@ namespace WebApplication.Controllers
             var entity = await _repository.GetWriteFormulaEntityAsync(id).ConfigureAwait(continueOnCapturedContext: false);
             var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
             var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
-            if (conflict != null && entity.Type != TemplateType.状态机) return Conflict(conflict);
+            if (conflict != null && entity.Type != (int)WriteFormulaType.CronJob) return Conflict(conflict);
             await _repository.DeleteWriteFormula(entity);
             var log = new LogEntity
             {
@@ -177,7 +177,7 @@ namespace WebApplication.Controllers
             Expression<Func<WriteFormulaEntity, bool>> condition = e => e.Id == entity.Id;
             if (!await _repository.CheckConflictAsync(condition)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WriteFormula));
             var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
-            if (conflict != null && entity.Type != TemplateType.状态机) return Conflict(conflict);
+            if (conflict != null && entity.Type != (int)WriteFormulaType.CronJob) return Conflict(conflict);
             Expression<Func<WriteFormulaEntity, bool>> conflictCondition = e => e.Owner == entity.Owner && e.Id != entity.Id && e.Name == entity.Name;
             if (await _repository.CheckConflictAsync(conflictCondition))
             {
@@ -228,7 +228,7 @@ namespace WebApplication.Controllers
             request.Id = id;
             var entity = _mapper.Map<WriteFormulaEntity>(request);
             var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
-            if (conflict != null && entity.Type != TemplateType.状态机) return Conflict(conflict);
+            if (conflict != null && entity.Type != (int)WriteFormulaType.CronJob) return Conflict(conflict);
             await _repository.UpdateWriteFormulaSeq(entity);
             if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WriteFormula));
             _logger.LogInformation("WriteFormula {id} {name} update Seq {seq} by {uid} {username} in {solution}",

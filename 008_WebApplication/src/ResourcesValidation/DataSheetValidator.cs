@@ -43,7 +43,7 @@ namespace WebApplication.ResourcesValidation
             // Deleted rows are skipped, so a deleted field may share a name with a live one. All
             // stops at the first name that HashSet.Add rejects.
             return list
-                .Where(e => e.RowState != Zennemex.Renvevio.Core.RowState.Deleted)
+                .Where(e => e.RowState != Renvevio.DomainModels.RowState.Deleted)
                 .All(e => set.Add(e.Name));
         }
 
@@ -60,7 +60,7 @@ namespace WebApplication.ResourcesValidation
             HashSet<string> hashSet = new HashSet<string>();
 
             // Fields with a blank range are skipped and never checked or counted as duplicates.
-            List<DataFieldResource> fieldList = resource.Children.Where(e => e.RowState != Zennemex.Renvevio.Core.RowState.Deleted && !string.IsNullOrWhiteSpace(e.FieldRange)).ToList();
+            List<DataFieldResource> fieldList = resource.Children.Where(e => e.RowState != Renvevio.DomainModels.RowState.Deleted && !string.IsNullOrWhiteSpace(e.FieldRange)).ToList();
             HashSet<string> oppSet = new HashSet<string>();
             string oppStr = string.Empty;
             string[] rangeArray = new string[0];
@@ -69,7 +69,7 @@ namespace WebApplication.ResourcesValidation
 
             // Sheets of type 可录入 get only the format and duplicate checks. Every other type must
             // have a valid TableRange, which bounds the field ranges.
-            if (resource.Type != (int)DataSheetResource.DataSheetType.可录入)
+            if (resource.Type != (int)Renvevio.DomainModels.DataSheetType.Master)
             {
                 if (string.IsNullOrEmpty(resource.TableRange) || !regex.IsMatch(resource.TableRange))
                 {
@@ -105,7 +105,7 @@ namespace WebApplication.ResourcesValidation
                     return new System.Tuple<bool, string>(false, str + "单元格不能重复定义");
                 }
                 string[] infoArray = str.Replace(":", "").Split('$', System.StringSplitOptions.RemoveEmptyEntries);
-                if (resource.Type != (int)DataSheetResource.DataSheetType.可录入)
+                if (resource.Type != (int)Renvevio.DomainModels.DataSheetType.Master)
                 {
                     string itemStartLine = System.Text.Encoding.ASCII.GetBytes(infoArray[0]).Aggregate((string)null, (string e, byte t) =>
                     {
@@ -118,7 +118,7 @@ namespace WebApplication.ResourcesValidation
                     // Headers along the top must each cover a single column. Each must use a
                     // distinct column, and all must span the same rows, which the first field
                     // fixes in oppStr.
-                    if (resource.ExtType == (int)DataFieldResource.DataFieldType.列上)
+                    if (resource.ExtType == (int)Renvevio.DomainModels.SheetExtType.ColumnTop)
                     {
                         if (infoArray[0] != infoArray[2])
                         {
@@ -139,7 +139,7 @@ namespace WebApplication.ResourcesValidation
                     }
                     // Headers on the left mirror the top case. Each must cover a single row, rows
                     // must be distinct, and all must span the same column pair.
-                    if (resource.ExtType == (int)DataFieldResource.DataFieldType.行左)
+                    if (resource.ExtType == (int)Renvevio.DomainModels.SheetExtType.RowLeft)
                     {
                         if (infoArray[1] != infoArray[3])
                         {
@@ -161,10 +161,10 @@ namespace WebApplication.ResourcesValidation
                     // For detail-table sheets, header fields are placed relative to the first
                     // field whose own type is 明细表. If no such field exists, every field fails with
                     // the same message.
-                    if (resource.ExtType == (int)DataFieldResource.DataFieldType.明细表)
+                    if (resource.ExtType == (int)Renvevio.DomainModels.SheetExtType.Detail)
                     {
                         var extType = item.ExtType;
-                        string tableStrs = fieldList.Where(e => e.ExtType == (int)DataFieldResource.DataFieldType.明细表).Select(e => e.FieldRange).FirstOrDefault();
+                        string tableStrs = fieldList.Where(e => e.ExtType == (int)Renvevio.DomainModels.SheetExtType.Detail).Select(e => e.FieldRange).FirstOrDefault();
                         if (tableStrs == null)
                         {
                             return new System.Tuple<bool, string>(false, "数据区域未定义");
@@ -176,7 +176,7 @@ namespace WebApplication.ResourcesValidation
                         });
                         // A top header must be a single row lying above the first row of the
                         // detail area.
-                        if (extType == (int)DataFieldResource.DataFieldType.列上)
+                        if (extType == (int)Renvevio.DomainModels.SheetExtType.ColumnTop)
                         {
 
                             if (infoArray[1] != infoArray[3])
@@ -190,7 +190,7 @@ namespace WebApplication.ResourcesValidation
                         }
                         // A left header must be a single column lying left of the detail area. The
                         // columns are compared through their ASCII-code strings.
-                        if (extType == (int)DataFieldResource.DataFieldType.行左)
+                        if (extType == (int)Renvevio.DomainModels.SheetExtType.RowLeft)
                         {
                             if (infoArray[0] != infoArray[2])
                             {
@@ -203,7 +203,7 @@ namespace WebApplication.ResourcesValidation
                         }
                         // Only the detail-area field itself goes on to the TableRange bounds check
                         // below; header fields stop here.
-                        if (extType != (int)DataFieldResource.DataFieldType.明细表)
+                        if (extType != (int)Renvevio.DomainModels.SheetExtType.Detail)
                         {
                             continue;
                         }

@@ -55,7 +55,7 @@ namespace WebApplication.ResourcesValidation
 
             // Added nodes qualify only with Id 0 and both field ids positive; other nodes are not
             // checked.
-            if (nodes.Where(e => e.RowState == Common.DbRowState.Added
+            if (nodes.Where(e => e.RowState == Renvevio.DomainModels.RowState.Added
                     && e.FromField > 0
                     && e.DestField > 0
                     && e.Id == 0)
@@ -64,7 +64,7 @@ namespace WebApplication.ResourcesValidation
                 return false;
             }
 
-            if (nodes.Where(e => e.RowState == Common.DbRowState.Deleted
+            if (nodes.Where(e => e.RowState == Renvevio.DomainModels.RowState.Deleted
                     && e.FromField > 0
                     && e.DestField > 0
                     && e.Id > 0)
@@ -73,7 +73,7 @@ namespace WebApplication.ResourcesValidation
                 return false;
             }
 
-            if (nodes.Where(e => e.RowState == Common.DbRowState.Modify
+            if (nodes.Where(e => e.RowState == Renvevio.DomainModels.RowState.Modified
                     && e.FromField > 0
                     && e.DestField > 0
                     && e.Id > 0)

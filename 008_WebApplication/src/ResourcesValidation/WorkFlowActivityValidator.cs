@@ -45,7 +45,7 @@ namespace WebApplication.ResourcesValidation
             #region 不为开始节点的节点验证
 
             //不为开始节点的节点
-            When(o => o.Type != (int)WorkflowActivityType.Head,() => {
+            When(o => o.Type != (int)Renvevio.DomainModels.WorkflowActivityType.Head,() => {
 
                 //执行人
                 RuleFor(o => o.ExecRightType)
@@ -58,21 +58,21 @@ namespace WebApplication.ResourcesValidation
                     .NotEmpty()
                     .WithName("执行人")
                     .WithMessage("{PropertyName}没有指定角色")
-                    .When(o => o.ExecRightType == (int)WorkFlowActivityExecRightType.Role);
+                    .When(o => o.ExecRightType == (int)Renvevio.DomainModels.WorkFlowExecutorType.Role);
 
                 //执行人为字段
                 RuleFor(o => o.Role)
                     .NotEmpty()
                     .WithName("执行人")
                     .WithMessage("{PropertyName}没有指定字段")
-                    .When(o => o.ExecRightType == (int)WorkFlowActivityExecRightType.CurrentExecutor);
+                    .When(o => o.ExecRightType == (int)Renvevio.DomainModels.WorkFlowExecutorType.CurrentTemplate);
 
                 //执行人为公式产生
                 RuleFor(o => o.Role)
                     .NotEmpty()
                     .WithName("执行人")
                     .WithMessage("{PropertyName}没有指定字段")
-                    .When(o => o.ExecRightType == (int)WorkFlowActivityExecRightType.Funation);
+                    .When(o => o.ExecRightType == (int)Renvevio.DomainModels.WorkFlowExecutorType.Function);
             });
 
             #endregion

@@ -118,7 +118,7 @@ namespace WebApplication.ResourcesValidation
             }
 
             // Zero or two start nodes both fail, because the count must be exactly one.
-            return nodes.Count(e => e.Type == (int)WorkflowActivityType.Head) == 1;
+            return nodes.Count(e => e.Type == (int)Renvevio.DomainModels.WorkflowActivityType.Head) == 1;
         }
 
         public bool MoreThanZeroEnd(IList<WorkFlowActivityResource> nodes)
@@ -128,7 +128,7 @@ namespace WebApplication.ResourcesValidation
                 return false;
             }
 
-            return nodes.Count(e => e.Type == (int)WorkflowActivityType.End) > 0;
+            return nodes.Count(e => e.Type == (int)Renvevio.DomainModels.WorkflowActivityType.End) > 0;
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace WebApplication.ResourcesValidation
             }
 
             var result = false;
-            var heads = new Queue<WorkFlowActivityResource>(nodes.Where(e => e.Type == (int)WorkflowActivityType.Head));
+            var heads = new Queue<WorkFlowActivityResource>(nodes.Where(e => e.Type == (int)Renvevio.DomainModels.WorkflowActivityType.Head));
             var visited = new HashSet<int>();
 
             while (heads.Any())
@@ -158,7 +158,7 @@ namespace WebApplication.ResourcesValidation
                 // Skips nodes already dequeued, so cycles cannot make the loop run forever.
                 if (!visited.Add(head.Key)) continue;
 
-                if (head.Type == (int)WorkflowActivityType.End)
+                if (head.Type == (int)Renvevio.DomainModels.WorkflowActivityType.End)
                 {
                     result = true;
                     break;

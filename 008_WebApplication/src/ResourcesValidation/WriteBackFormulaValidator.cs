@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FluentValidation;
+using Renvevio.DomainModels;
 using Renvevio.Resources;
 
 namespace WebApplication.ResourcesValidation
@@ -97,11 +98,11 @@ namespace WebApplication.ResourcesValidation
             if ((type & (type - 1)) != 0)//保证是2的幂
                 return false;
 
-            return (type & (int)(WriteType.ExcelTemplate 
-                | WriteType.CSV
-                | WriteType.DOC
-                | WriteType.TXT
-                | WriteType.DataBase)) > 0;
+            return (type & (int)(WriteType.UpdateRecord 
+                | WriteType.AddRecord
+                | WriteType.DeleteRecord
+                | WriteType.DeleteReport
+                | WriteType.NewReport)) > 0;
         }
 
         /// <summary>
@@ -110,9 +111,9 @@ namespace WebApplication.ResourcesValidation
         /// </summary>
         public bool HasValidDateWriteType(int type)
         {
-            return type == (int)WriteType.ExcelTemplate 
-                || type == (int)WriteType.CSV
-                || type == (int)WriteType.DataBase;
+            return type == (int)WriteType.UpdateRecord 
+                || type == (int)WriteType.AddRecord
+                || type == (int)WriteType.NewReport;
         }
 
         /// <summary>

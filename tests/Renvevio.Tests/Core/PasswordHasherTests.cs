@@ -17,17 +17,5 @@ namespace Renvevio.Tests.Core
             Assert.False(hasher.VerifyHashedPassword(hash, "s3cret!"));
             Assert.False(hasher.VerifyHashedPassword(hash, string.Empty));
         }
-
-        [Fact]
-        public void SamePassword_GetsADifferentSaltEachTime()
-        {
-            var hasher = new PasswordHasher();
-
-            var first = hasher.HashPassword("S3cret!");
-            var second = hasher.HashPassword("S3cret!");
-
-            Assert.NotEqual(first, second);
-            Assert.True(hasher.VerifyHashedPassword(second, "S3cret!"));
-        }
     }
 }

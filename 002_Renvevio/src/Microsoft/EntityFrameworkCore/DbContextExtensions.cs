@@ -155,5 +155,34 @@ namespace Microsoft.EntityFrameworkCore
 
             return results;
         }
+
+        private static readonly int[] DesignerRoles = { (int)DefaultRoles.Admin, (int)DefaultRoles.TemplateDesigner, (int)DefaultRoles.WorkFlowDesigner };
+
+        private static readonly int[] AdministratorRoles = { (int)DefaultRoles.Admin };
+
+        /// <summary>
+        /// The user holds, through a permission, an enabled administrator or designer role.
+        /// </summary>
+        public static Task<bool> CheckDesignerPermissionAsync(this DbContext context, int uid)
+            => context.HasRoleAsync(new[] { uid }, DesignerRoles);
+
+        public static Task<bool> CheckAdministratorPermissionAsync(this DbContext context, int uid)
+            => context.HasRoleAsync(new[] { uid }, AdministratorRoles);
+
+        /// <summary>
+        /// Any of the users holds an enabled administrator role.
+        /// </summary>
+        public static Task<bool> CheckAdministratorPermissionAsync(this DbContext context, System.Collections.Generic.IReadOnlyList<int> uid)
+            => context.HasRoleAsync(uid ?? Array.Empty<int>(), AdministratorRoles);
+
+        private static Task<bool> HasRoleAsync(this DbContext context, System.Collections.Generic.IReadOnlyList<int> uid, int[] roleTypes)
+        {
+            var users = uid.ToList();
+            return (from up in context.Set<UserPermissionEntity>()
+                    join p in context.Set<PermissionEntity>() on up.PermissionId equals p.Id
+                    join r in context.Set<RoleEntity>() on p.RoleId equals (int?)r.Id
+                    where users.Contains(up.UserId) && r.State && roleTypes.Contains(r.Type)
+                    select up.Id).AnyAsync();
+        }
     }
 }
