@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using Renvevio.DomainModels;
 using Renvevio.Infrastructure;
 using Renvevio.Interfaces;
@@ -127,7 +128,7 @@ namespace Renvevio.Postgre.Infrastructure
             if (!any)
                 return;
 
-            builder.AddRawParameter(recordParameter, DbType.Int32, recordId);
+            builder.AddRawParameter(recordParameter, new NpgsqlParameter(recordParameter, NpgsqlTypes.NpgsqlDbType.Integer) { Value = recordId });
             await builder.Build().ExecuteNonQueryAsync(contextProvider.CreateParameterObject(null));
         }
 

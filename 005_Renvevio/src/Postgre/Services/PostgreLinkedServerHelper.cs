@@ -383,7 +383,7 @@ namespace Renvevio.Postgre.Services
             string sort = request.Sort.Trim('0');
             if (!string.IsNullOrEmpty(sort))
             {
-                var properties = sort.Split(',', StringSplitOptions.RemoveEmptyEntries).Reverse();
+                var properties = sort.Split(',', StringSplitOptions.RemoveEmptyEntries).AsEnumerable().Reverse();
                 foreach (var item in properties)
                 {
                     var p = item.Trim();

@@ -97,7 +97,7 @@ WHERE [{owner.GetColumnName()}] = {{0}} AND [{stateName.GetColumnName()}] = {{1}
 
             var paramStateCurrent = dbProviderFactory.CreateParameter();
             // Only rows currently in this state are eligible for release.
-            paramStateCurrent.Value = (byte)SetState.待使用;//byte
+            paramStateCurrent.Value = (byte)SerialCodeState.Occupy;//byte
 
             var paramStateAvailabe = dbProviderFactory.CreateParameter();
             paramStateAvailabe.Value = parameter[1];//DateTime
@@ -106,7 +106,7 @@ WHERE [{owner.GetColumnName()}] = {{0}} AND [{stateName.GetColumnName()}] = {{1}
             paramStateValue.Value = parameter[2];
 
             var paramExpiredDateValue = dbProviderFactory.CreateParameter();
-            paramExpiredDateValue.Value = (byte)PeriodicCode.无;//byte
+            paramExpiredDateValue.Value = (byte)SerialCodeState.Recyclable;//byte
 
             // This order gives {0}..{4}. Inserting or reordering an entry shifts every placeholder
             // after it.
