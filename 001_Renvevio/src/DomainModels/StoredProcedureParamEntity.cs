@@ -27,5 +27,15 @@ namespace Renvevio.DomainModels
         public string Expression { get; set; }
 
         public string RawExpression { get; set; }
+
+        // Read from the database's procedure catalogue for the designer; not stored.
+        [NotMapped]
+        public bool IsInput { get; set; }
+
+        [NotMapped]
+        public bool IsOutput { get; set; }
+
+        [NotMapped]
+        public string PageTypeKey { get; set; }
     }
 }

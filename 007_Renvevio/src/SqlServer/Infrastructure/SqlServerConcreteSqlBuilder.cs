@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
 using Renvevio.Infrastructure;
@@ -119,7 +120,7 @@ namespace Renvevio.SqlServer.Infrastructure
             if (!any)
                 return;
 
-            builder.AddRawParameter(recordParameter, DbType.Int32, recordId);
+            builder.AddRawParameter(recordParameter, new SqlParameter(recordParameter, SqlDbType.Int) { Value = recordId });
             await builder.Build().ExecuteNonQueryAsync(contextProvider.CreateParameterObject(null));
         }
 
@@ -155,7 +156,7 @@ namespace Renvevio.SqlServer.Infrastructure
             foreach (var name in names.Where(e => !string.IsNullOrWhiteSpace(e)))
             {
                 var parameter = "__object_" + index++;
-                builder.AddRawParameter(parameter, DbType.String, helper.DelimitIdentifier(name));
+                builder.AddRawParameter(parameter, new SqlParameter(parameter, SqlDbType.NVarChar) { Value = helper.DelimitIdentifier(name) });
                 builder.Append("IF OBJECT_ID(").Append(helper.GenerateParameterName(parameter))
                     .Append(", N'").Append(objectType).Append("') IS NOT NULL ")
                     .Append(statement).Append(" ").Append(helper.DelimitIdentifier(name))

@@ -74,8 +74,8 @@ namespace Renvevio.SqlServer.Infrastructure
                 Length = e.CharacterMaximumLength,
                 IsInput = e.ParameterMode == "IN" ? true : false,
                 IsOutput = e.ParameterMode == "OUT" ? true : false,
-                TypeName = e.DataType,
-                Position = e.OrdinalPosition,
+                Type = e.DataType,
+                Seq = e.OrdinalPosition,
                 PageTypeKey = e.Udt_Name
             }).AsNoTracking().ToListAsync();
 

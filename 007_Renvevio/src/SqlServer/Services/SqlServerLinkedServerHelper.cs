@@ -326,15 +326,15 @@ namespace Renvevio.SqlServer.Services
         {
             switch (entity.Type)
             {
-                case DatabaseServer.SqlServer:
+                case DatabaseServer.SQLServer:
                     list = list.Except(new[] { "master", "model", "msdb", "tempdb" });
                     break;
 
-                case DatabaseServer.Mysql:
+                case DatabaseServer.MySQL:
                     list = list.Except(new[] { "information_schema", "mysql", "performance_schema", "sys" });
                     break;
 
-                case DatabaseServer.Postgre:
+                case DatabaseServer.PostgreSQL:
                     list = list.Except(new[] { "postgres", "template1", "template0" });
                     break;
 
@@ -357,7 +357,7 @@ namespace Renvevio.SqlServer.Services
             }
             switch (entity.Type)
             {
-                case DatabaseServer.SqlServer:
+                case DatabaseServer.SQLServer:
                     command.Append("SELECT * FROM OPENQUERY(" + entity.NativeName + ", 'SELECT TABLE_CATALOG as catalog,TABLE_NAME as tablename,TABLE_TYPE as type,TABLE_SCHEMA as ''schema'' FROM information_schema.tables WHERE table_schema=''dbo''')");
                     break;
 
@@ -365,11 +365,11 @@ namespace Renvevio.SqlServer.Services
                     command.Append("SELECT * FROM OPENQUERY(" + entity.NativeName + ", 'SELECT OWNER as \"catalog\",TABLE_NAME as \"tablename\",TABLE_TYPE as \"type\",OWNER as \"schema\" FROM all_tab_comments where OWNER = ''" + entity.LoginName + "''')");
                     break;
 
-                case DatabaseServer.Mysql:
+                case DatabaseServer.MySQL:
                     command.Append("SELECT * FROM OPENQUERY(" + entity.NativeName + ", 'SELECT TABLE_CATALOG as ''catalog'',TABLE_NAME as ''tablename'',trim(TABLE_TYPE) as ''type'',TABLE_SCHEMA as ''schema'' FROM information_schema.tables where TABLE_SCHEMA = ''" + entity.Database + "''')");
                     break;
 
-                case DatabaseServer.Postgre:
+                case DatabaseServer.PostgreSQL:
                     command.Append("SELECT * FROM OPENQUERY(" + entity.NativeName + ", 'SELECT TABLE_CATALOG as catalog,TABLE_NAME as tablename,trim(TABLE_TYPE) as type,TABLE_SCHEMA as schema FROM information_schema.tables ')");
                     break;
 
@@ -387,7 +387,7 @@ namespace Renvevio.SqlServer.Services
             var columns = new List<string>();
             switch (entity.Type)
             {
-                case DatabaseServer.SqlServer:
+                case DatabaseServer.SQLServer:
                     table = "information_schema.columns";
                     columns.AddRange(new[]
                     {
@@ -416,7 +416,7 @@ namespace Renvevio.SqlServer.Services
                     where = "OWNER = ''" + EscapeRemoteLiteral(entity, schema) + "'' and TABLE_NAME = ''" + EscapeRemoteLiteral(entity, tableName) + "''";
                     break;
 
-                case DatabaseServer.Mysql:
+                case DatabaseServer.MySQL:
                     table = "information_schema.columns";
                     columns.AddRange(new[]
                     {
@@ -431,7 +431,7 @@ namespace Renvevio.SqlServer.Services
                     where = "TABLE_SCHEMA = ''" + EscapeRemoteLiteral(entity, schema) + "'' and TABLE_NAME = ''" + EscapeRemoteLiteral(entity, tableName) + "''";
                     break;
 
-                case DatabaseServer.Postgre:
+                case DatabaseServer.PostgreSQL:
                     table = "information_schema.columns";
                     columns.AddRange(new[]
                     {
@@ -457,7 +457,7 @@ namespace Renvevio.SqlServer.Services
             if (value == null)
                 return null;
             var escaped = value;
-            if (entity.Type == DatabaseServer.Mysql)
+            if (entity.Type == DatabaseServer.MySQL)
                 escaped = escaped.Replace("\\", "\\\\");
             escaped = escaped.Replace("'", "''");
             return escaped.Replace("'", "''");
@@ -520,7 +520,7 @@ namespace Renvevio.SqlServer.Services
                 ep["catalog"] = entity.Database;
             switch (entity.Type)
             {
-                case DatabaseServer.SqlServer:
+                case DatabaseServer.SQLServer:
                     ep["srvproduct"] = "";
                     ep["datasrc"] = entity.Server + "," + entity.Port;
                     ep["provider"] = "SQLOLEDB";
@@ -533,12 +533,12 @@ namespace Renvevio.SqlServer.Services
                     ep["datasrc"] = $"(DESCRIPTION = (ADDRESS = (PROTOCOL = TCP)(HOST = {ip})(PORT = {entity.Port}))(CONNECT_DATA = (SERVER = DEDICATED)(SERVICE_NAME = {entity.Database})))";
                     break;
 
-                case DatabaseServer.Mysql:
+                case DatabaseServer.MySQL:
                     ep["srvproduct"] = "MySQL";
                     ep["provider"] = "MSDASQL";
                     break;
 
-                case DatabaseServer.Postgre:
+                case DatabaseServer.PostgreSQL:
                     ep["srvproduct"] = "PostgreSQL";
                     ep["provider"] = "MSDASQL";
                     break;
@@ -611,7 +611,7 @@ namespace Renvevio.SqlServer.Services
             Regex regexNumeric;
             switch (entity.Type)
             {
-                case DatabaseServer.SqlServer:
+                case DatabaseServer.SQLServer:
                     regexNumeric = new Regex("decimal|numeric|float|double");
                     break;
 
@@ -619,11 +619,11 @@ namespace Renvevio.SqlServer.Services
                     regexNumeric = new Regex("decimal|numeric|float");
                     break;
 
-                case DatabaseServer.Mysql:
+                case DatabaseServer.MySQL:
                     regexNumeric = new Regex("decimal|numeric|float");
                     break;
 
-                case DatabaseServer.Postgre:
+                case DatabaseServer.PostgreSQL:
                     regexNumeric = new Regex("decimal|numeric|float");
                     break;
 
