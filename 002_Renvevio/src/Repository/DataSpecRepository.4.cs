@@ -108,6 +108,523 @@ namespace Renvevio.Repository
             return await CurrentContext.Set<DataSpecSerialRuleEntity>().AsQueryable()
                 .Where(s => s.Owner == entity.Id).ToListAsync();
         }
+#if FOREIGN_DATA_LAYER // written against serial columns and helpers that exist nowhere (RightVal, Format, SpecStates ...); GetSerialNumber stands in DataSpecRepository.7.cs
+        /// <summary>
+        /// 取得不重复的流水号
+        /// </summary>
+        /// <param name="entity"></param>
+        /// <param name="request"></param>
+        /// <param name="value"></param>
+        /// <returns></returns>
+        public async Task<List<string>> GetSerialNumber(DataSpecSerialEntity entity, DataSpecSerialRequest request, object value)
+        {
+            var immutableNum = request.Num;
+            var now = DateTime.Now;
+            var utc = DateTime.UtcNow;
+            // Zero stays the user id when value is not a UserContext, so later writes for this
+            // request carry no caller identity.
+            var uid = default(int);
+
+            var recordId = request.RecordId.GetValueOrDefault();
+
+            // A missing RecordId or int.MinValue both mean no record yet. A fresh id is drawn and
+            // stored as a negative number, for example 57 becomes -57, so drawn ids keep apart
+            // from positive record ids.
+            if (!request.RecordId.HasValue || recordId == int.MinValue)
+            {
+                var lastValue = await CreateGenerator(GeneratorIdentity.FakeReport, 1).NextAsync();
+                recordId = lastValue > 0 ? -lastValue : lastValue;
+                // The chosen id is written back into the request, so a repeat call with the same
+                // request reuses this record id.
+                request.RecordId = recordId;
+            }
+
+            if (value is UserContext user)
+            {
+                uid = user.Id;
+            }
+            var updateOnce = false;
+
+            var result = new List<string>();
+
+
+            try
+            {
+                var currentCode = GetSerialSignature(entity, now);
+
+                // The whole read, allocate and write-back block runs again up to three more times
+                // on any exception. Result and request flags are not cleared between tries, so
+                // values collected before a failure remain in the list.
+                var all = Policy.Handle<Exception>()
+                    .RetryAsync(3, (e, i) =>
+                    {
+                        _logger.LogTrace("retry {0} to create new serial number of {1}-{2}",
+                        i + 1, entity.Id, entity.Name);
+                    });
+
+                // Numbers are handed out as new only when reuse is off, or when an advanced rule
+                // contains a 不重复 node. Otherwise released numbers still in the 启用 state are taken
+                // first.
+                var notReuse = !entity.Reuse || (entity.Advanced && entity.Rules.Any(e => e.Type == (int)SerialTypes.不重复));
+
+                await all.ExecuteAsync(async () =>
+                {
+                    var query = CurrentContext.Set<DataSpecSerialLogEntity>().AsQueryable();
+
+                    // Counters and released numbers are kept per owner and per period code. A new
+                    // period signature starts counting again from zero.
+                    query = query.Where(e => e.Owner == entity.Id && e.PeriodicCode == currentCode);
+
+                    var log = await query.FirstOrDefaultAsync();
+
+                    var firstValue = default(int);
+
+                    if (notReuse)
+                    {
+                        firstValue = log?.CurrentNo ?? default;
+
+                        var setQuery = CurrentContext.Set<DataSpecSerialSetEntity>().AsQueryable()
+                                                    .Where(e => e.Owner == entity.Id &&
+                                                     e.PeriodicCode == currentCode &&
+                                                     e.State == (int)SpecStates.启用);
+
+                        var set = await setQuery.FirstOrDefaultAsync();
+
+                        // With nothing released, counting starts from zero. This overrides the
+                        // value taken from the log just above.
+                        if (set == null)
+                        {
+                            firstValue = default;
+                        }
+                        else
+                        {
+                            // The first released number fixes the record id. Every other released
+                            // number under that record is then added after it.
+                            recordId = set.RecordId;
+
+                            result.Add(set.Value);
+
+                            result.AddRange(await setQuery.Where(e => e.RecordId == recordId)
+                                                             .Select(e => e.Value).ToListAsync());
+                        }
+                    }
+                    else
+                    {
+                        var settings = await CurrentContext.Set<DataSpecSerialSetEntity>().AsQueryable()
+                                                 .Where(e => e.Owner == entity.Id &&
+                                                  e.PeriodicCode == currentCode &&
+                                                  e.State == (int)SpecStates.启用)
+                                                 .Select(e => new { e.Value, e.RecordId }).ToListAsync();
+
+                        var setting = settings.FirstOrDefault();
+
+                        if (setting != null)
+                        {
+
+                            recordId = setting.RecordId;
+
+                            // Released numbers cover the whole request, so the ones for this
+                            // record are returned and ComplateOther is set for the caller.
+                            if (immutableNum <= settings.Count)
+                            {
+                                result.AddRange(settings.Where(e => e.RecordId == recordId)
+                                                               .Select(e => e.Value).ToList());
+                                  request.ComplateOther = true;
+                            }
+                            else
+                            {
+                                //不完整取用
+                                if (request.ComplateOther)
+                                {
+                                    // Only part of the request can be covered. When the caller
+                                    // marked the earlier part complete, every released number
+                                    // except the first is used.
+                                    if (settings.Count > 1)
+                                    {
+                                        result.AddRange(settings.Skip(1).Select(e => e.Value).ToList());
+                                    }
+                                }
+
+                                //不完整或未成功取得的都要重置數量
+                                if (!request.ComplateOther || !request.ComplateLog)
+                                {
+                                    var remove = CurrentContext.Set<DataSpecSerialSetEntity>().AsQueryable()
+                                                 .Where(e => e.Owner == entity.Id &&
+                                                  e.PeriodicCode == currentCode && e.RecordId == recordId).DeleteAsync();
+
+                                    var update = UpdateAsync(new DataSpecSerialLogEntity
+                                    {
+                                        Owner = entity.Id,
+                                        PeriodicCode = currentCode,
+                                        RecordId = recordId,
+                                        Quantity = 0
+                                    });
+
+                                    await Task.WhenAll(remove, update);
+                                }
+
+                                //数量修正
+                                immutableNum -= settings.Count;
+
+                            }
+                        }
+
+                        firstValue = log?.CurrentNo ?? default;
+                    }
+                    var wirteBackNums = 0;
+
+                    var reponseValue = new List<string>();
+
+                    // Nothing new is made once the counter reaches RightVal, which serves as an
+                    // exclusive upper bound on numbers.
+                    if (immutableNum > 0 && firstValue < entity.RightVal)
+                    {
+                        var preFix = string.Empty;
+                        var suffix = string.Empty;
+
+                        var numValue = firstValue;
+
+                        if (entity.Advanced)
+                        {
+                            foreach (var node in entity.Rules.OrderBy(s => s.Seq))
+                            {
+                                switch (node.Type)
+                                {
+                                    case (int)SerialTypes.自定义符号:
+                                        // A custom symbol with Value 0 is added to the end of the
+                                        // prefix. Any other value puts it in front of the suffix
+                                        // collected so far.
+                                        if (node.Value == 0)
+                                        {
+                                            preFix += node.Value;
+
+                                        }
+                                        else
+                                        {
+                                            suffix = node.Value + suffix;
+
+                                        }
+                                        break;
+                                    case (int)SerialTypes.顺序:
+                                        // The "10" string is parsed and divided by 10, which gives
+                                        // the step added to the counter. For example, Number 3
+                                        // gives "102", then 102 / 10 = 10.
+                                        var specifiyNumber = $"10{node.SeqLength - 1}".ToInt32(default) / 10;
+
+                                        // When NumDigits is greater than the node's Number, the
+                                        // padded counter replaces the suffix. Otherwise it is
+                                        // added to the prefix. In both cases the counter moves
+                                        // forward by the step.
+                                        if (entity.SeqLength > node.SeqLength)
+                                        {
+                                            suffix = GetNumberFormatByLength(numValue + specifiyNumber, entity.SeqLength);
+                                            numValue += specifiyNumber;
+                                        }
+                                        else
+                                        {
+                                            preFix += GetNumberFormatByLength(numValue + specifiyNumber, entity.SeqLength);
+                                            numValue += specifiyNumber;
+                                        }
+
+                                        break;
+                                    case (int)SerialTypes.不重复:
+
+
+
+                                        // A 不重复 node with Number above 1 builds period digits from
+                                        // freshly generated widths, writes that set row at once
+                                        // and skips the rest of the switch.
+                                        if (node.SeqLength > 1)
+                                        {
+
+                                            var nowDate = DateTime.Now;
+                                            var nextPeriodic = DataSpecRepositoryExtension.GetNextPeriodic(entity.DateType, nowDate);
+                                            var periodicGap = 0;
+
+                                            // With a prefix or suffix already built, one serial is
+                                            // recorded in the log and the set and returned before
+                                            // the period digits are added.
+                                            if (preFix.Length > 0 || suffix.Length > 0)
+                                            {
+                                                var valueInPeriodic = $"{preFix}{numValue}{suffix}";
+
+                                                var addLog = AddAsync(DataSpecRepositoryExtension.NewSerialLog(entity, now, numValue, 1, currentCode, recordId));
+
+                                                var addSet = AddAsync(DataSpecRepositoryExtension.NewSerialSet(entity, now, valueInPeriodic, 1, currentCode, (node.SeqLength - 1), recordId));
+
+                                                wirteBackNums = (node.SeqLength - 1) - 1;
+
+                                                numValue += 1;
+
+                                                reponseValue.Add(valueInPeriodic);
+
+                                                await Task.WhenAll(addLog, addSet);
+
+                                            }
+
+                                            var generator = CreateGenerator(GeneratorIdentity.FakeReport, node.SeqLength + 1);
+
+                                            var intArray = await generator.NextArrayAsync(node.SeqLength + 1);
+
+
+                                            for (var i = 0; i < node.SeqLength; ++i)
+                                            {
+                                                // Each generated integer gives a period date. One
+                                                // that lies before both now and the next period
+                                                // boundary is moved on to the next period.
+                                                var periodic = DataSpecRepositoryExtension.GetPeriodicDateByInt(entity.DateType, intArray[i]);
+
+                                                if (periodic < now && periodic < nextPeriodic)
+                                                {
+                                                    periodic = DataSpecRepositoryExtension.GetNextPeriodic(entity.DateType, now, true);
+                                                }
+
+                                                var gap = now.GetPeriodicGap(periodic, entity.DateType);
+
+                                                // The gap only ever grows over the loop. Each step
+                                                // adds it zero-padded to the width of that generated
+                                                // integer.
+                                                if (gap > periodicGap)
+                                                {
+                                                    periodicGap = gap;
+
+                                                }
+
+                                                preFix += periodicGap.ToString(new string('0', intArray[i]));
+                                            }
+
+                                            var addSetNotReuse = AddAsync(DataSpecRepositoryExtension.NewSerialSet(entity, now, $"{preFix}{numValue}{suffix}", 1, currentCode, -1, recordId));
+
+                                            wirteBackNums -= 1;
+
+                                            numValue += 1;
+
+
+
+                                            await addSetNotReuse;
+
+                                            continue;
+                                        }
+
+                                        // With Number 1 or less, the node's Value gives both the
+                                        // period date and the zero-padded width of the gap text.
+                                        var pGap = now.GetPeriodicGap(
+                                            DataSpecRepositoryExtension.GetPeriodicDateByInt(entity.DateType, node.Value), entity.DateType);
+
+                                        preFix += pGap.ToString(new string('0', node.Value));
+
+                                        break;
+
+                                    default:
+                                        preFix += node.Value;
+
+                                        break;
+                                }
+
+                            }
+                        }
+                        else
+                        {
+                            // In simple mode the prefix is Initial plus the year when the 启用年份
+                            // flag bit is set, and the suffix is the periodic signature.
+                            preFix = $"{entity.Prefix}{((entity.Format & (int)DataSpecFormats.启用年份) == (int)DataSpecFormats.启用年份 ? now.Year.ToString() : "")}";
+
+                            suffix = GetSerialSignature(entity, now);
+                        }
+
+                        // Reuse asks the generator for two header ids, otherwise one.
+                        var setHeaderNum = entity.Reuse ? 2 : 1;
+
+                        var generatorHeader = CreateGenerator(GeneratorIdentity.FakeReport, setHeaderNum);
+                        if (notReuse)
+                        {
+                            var logs = await query.ToListAsync();
+
+                            var editNotReuse = new List<Task>();
+
+                            recordId = logs.FirstOrDefault()?.RecordId ?? await generatorHeader.NextAsync();
+
+                            foreach (var logItem in logs)
+                            {
+                                // Log rows with a value of zero or less are deleted. The others
+                                // are moved onto the shared record id, and each one counts against
+                                // the requested amount.
+                                if (logItem.CurrentNo <= 0)
+                                {
+                                    editNotReuse.Add(CurrentContext.Set<DataSpecSerialLogEntity>()
+                                                               .Where(e => e.Id == logItem.Id).DeleteAsync());
+                                    continue;
+                                }
+                                editNotReuse.Add(UpdateAsync(DataSpecRepositoryExtension.NewSerialLog(logItem, 0, recordId)));
+
+                                if ((immutableNum - 1) < 0)
+                                {
+                                    break;
+                                }
+
+                                immutableNum -= 1;
+                            }
+
+                            // Each new serial is the prefix, the plain counter and the suffix. No
+                            // padding is applied here.
+                            while (immutableNum > 0 && numValue < entity.RightVal)
+                            {
+                                var serial = $"{preFix}{numValue}{suffix}";
+
+                                reponseValue.Add(serial);
+
+                                editNotReuse.Add(AddAsync(DataSpecRepositoryExtension.NewSerialSet(entity, now, serial, 1, currentCode, -1, recordId)));
+
+                                wirteBackNums += 1;
+
+                                numValue += 1;
+
+                                immutableNum -= 1;
+                            }
+
+                            // The final counter is written back to the log so that the next call
+                            // continues after the last number given.
+                            editNotReuse.Add(UpdateAsync(DataSpecRepositoryExtension.NewSerialLog(entity, now, numValue, 1, currentCode, recordId)));
+
+                            await Task.WhenAll(editNotReuse);
+                        }
+                        else
+                        {
+                            var generatorFooter = default(IValueGenerator<int>);
+
+                            // Without a log for this period a new record id is drawn. Otherwise
+                            // other records' logs and sets are cleared and the existing record's
+                            // quantity grows by the amount requested.
+                            var recordChange = log == null;
+
+                            if (recordChange)
+                            {
+                                recordId = await generatorHeader.NextAsync();
+
+                                // With reuse the footer generator reserves one id more than the
+                                // count requested.
+                                generatorFooter = CreateGenerator<DataSpecSerialSetEntity>(entity.Reuse ? immutableNum + 1 : immutableNum);
+                            }
+                            else
+                            {
+                                var all1 = query.Where(p => p.RecordId != log.RecordId).DeleteAsync();
+
+                                var all2 = query.Where(p => p.RecordId == log.RecordId).UpdateAsync(p => new DataSpecSerialLogEntity { Quantity = p.Quantity + immutableNum });
+
+                                var all3 = CurrentContext.Set<DataSpecSerialSetEntity>()
+                                                        .AsQueryable().Where(e => e.Owner == entity.Id &&
+                                                         e.PeriodicCode == currentCode && e.RecordId != log.RecordId).DeleteAsync();
+
+                                await Task.WhenAll(all1, all2, all3);
+
+
+                                recordId = log.RecordId;
+
+                                generatorFooter = CreateGenerator<DataSpecSerialSetEntity>(entity.Reuse ? immutableNum + 1 : immutableNum);
+                            }
+
+                            while (immutableNum > 0 && numValue < entity.RightVal)
+                            {
+                                var serial = $"{preFix}{numValue}{suffix}";
+
+                                reponseValue.Add(serial);
+
+                                // AddAsync is not awaited here, and the set row takes its id from
+                                // the footer generator.
+                                AddAsync(DataSpecRepositoryExtension.NewSerialSet(entity, now, serial, 1, currentCode, await generatorFooter.NextAsync(), recordId));
+
+                                wirteBackNums += 1;
+
+                                numValue += 1;
+
+                                immutableNum -= 1;
+                            }
+
+                            if (recordChange)
+                            {
+                                AddAsync(DataSpecRepositoryExtension.NewSerialLog(entity, utc, numValue, 1, currentCode, recordId));
+                            }
+                            else
+                            {
+                                CurrentContext.Set<DataSpecSerialSetEntity>().AsQueryable()
+                                          .Where(e => e.Owner == entity.Id && e.PeriodicCode == currentCode && e.RecordId == log.RecordId)
+                                          .Update(p => new DataSpecSerialSetEntity { RecordId = recordId });
+                            }
+                        }
+
+                        // Write-back runs only when this call created numbers. An empty rule
+                        // condition ends the block early with the result count.
+                        if (wirteBackNums > 0)
+                        {
+                            //start wirte back
+                            var condition = CreateCodeRuleCondition(new DataSpecSerialEntity
+                            {
+                                Id = entity.Id,
+                                RecordId = recordId
+                            });
+
+                            if (condition.IsEmpty())
+                            {
+                                return result.Count;
+                            }
+
+                            // The partition index of the new values decides where the interval
+                            // read of enabled sets starts skipping.
+                            var index = QuickSortPartition(reponseValue, 0, reponseValue.Count - 1);
+
+                            // Older sets that match the rule condition in this period are set to
+                            // 停用 before the matching rows are deleted.
+                            var wirteBackUpdate = await CurrentContext.Set<DataSpecSerialSetEntity>().Where(condition)
+                                                .Where(p => p.PeriodicCode == currentCode && p.CreateDate < now)
+                                                .UpdateAsync(p => new DataSpecSerialSetEntity { State = (int)SpecStates.停用, UpateDate = utc });
+
+                            _logger.LogTrace($"write back {wirteBackUpdate} lines ...");
+
+                            var wirteBackDelete = await CurrentContext.Set<DataSpecSerialSetEntity>().Where(condition)
+                                                                       .DeleteIfExpressionAsync(condition);
+                            _logger.LogTrace($"write back {wirteBackDelete} lines in right");
+
+                            var writeBackList = await condition.CreateDynamicExpressionSql(CurrentContext.Set<DataSpecSerialSetEntity>()
+                                                                                 .Where(p => p.PeriodicCode == currentCode && p.State == (int)SpecStates.启用)
+                                                                                 .AsNoTracking())
+                                                                 .OrderBy(e => e.Value)
+                                                                 .SkipWhileIntervalAsync(0, wirteBackNums + result.Count - 1, index);
+
+                            _logger.LogTrace($"write back state count is {writeBackList.Count}");
+
+                            //執行批次更新
+
+                            await Task.WhenAll(writeBackList.Where(c => (recordId != 0 && c.RecordId != recordId) || c.State != result.Count).OrderBy(e => e.RecordId)
+                                                .Select(e => UpdateAsync(new DataSpecSerialSetEntity
+                                                {
+                                                    RecordId = recordId,
+                                                    PeriodicCode = currentCode,
+                                                    Owner = entity.Id,
+                                                    State = result.Count,
+                                                    UpateDate = utc
+
+                                                })));
+                        }
+                    }
+
+                    result.AddRange(reponseValue);
+
+                    return result.Count;
+                });
+
+            }
+            catch (Exception err)
+            {
+                _logger.LogError(err, "failed to create new serial number of {0}-{1}", entity.Id, entity.Name);
+
+                // Any failure after retries is logged and gives back the default value, not a
+                // partial list.
+                return default;
+            }
+
+            return result;
+        }
+#endif
         public async Task RemoveOtherSerialCycle(DataSpecSerialEntity entity)
         {
             var currentCode = GetSerialSignature(entity, DateTime.Now);
