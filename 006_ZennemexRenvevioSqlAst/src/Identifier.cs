@@ -49,7 +49,7 @@ namespace Zennemex.Renvevio.Sql.Ast
 
         /// <summary>
         /// Strips the brackets, double quotes or back quotes around a name and undoubles the
-        /// closing one inside it: "[a]]b]" gives "a]b" and SquareBracket. Any other text, null
+        /// closing one inside it: "[a]]b]" gives "a]b" (NotQuoted, see below). Any other text, null
         /// included, is returned as it is, with NotQuoted.
         /// </summary>
         public static string DecodeIdentifier(string identifier, out QuoteType quoteType)
@@ -64,7 +64,8 @@ namespace Zennemex.Renvevio.Sql.Ast
             string close;
             if (first == '[' && last == ']')
             {
-                quoteType = QuoteType.SquareBracket;
+                // In formula text [..] only delimits a name that the resolvers look up, so it
+                // stays NotQuoted; the core marks its own generated names SquareBracket.
                 close = "]";
             }
             else if (first == '"' && last == '"')

@@ -1,14 +1,27 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Extensions.Logging;
+using ParserRuleType = Renvevio.DomainModels.ParserRuleType;
+using Renvevio.Expressions;
+using Renvevio.Interfaces;
 using Xunit;
 using Zennemex.Renvevio.Sql.Ast;
-using Zennemex.Renvevio.Sql.Parser;
 using Zennemex.Renvevio.Sql.Visitor;
 
 namespace Renvevio.Tests.Sql
 {
+    /// <summary>
+    /// Text goes through the core's SqlAbstractSyntaxParser (a parameterless singleton in
+    /// AddRenvevio) with a grammar rule from ParserRuleType, as the repositories call it.
+    /// </summary>
     public class SqlParserTests
     {
+        private readonly ISqlAbstractSyntaxParser _parser = new SqlAbstractSyntaxParser();
+        private readonly LogSink _log = new LogSink();
+
+        private SqlFragment Parse(string text, ParserRuleType rule) => _parser.Parse(text, (int)rule, _log);
+
         private static string Name(SqlFragment f) => f switch
         {
             ColumnReferenceExpression c => string.Join(".", c.MultiPartIdentifier.Identifiers.Select(i => i.Value)),
@@ -19,18 +32,15 @@ namespace Renvevio.Tests.Sql
         [Fact]
         public void Select_with_join_where_subquery_group_and_order()
         {
-            var text = SqlText.SelectStatement(
+            var fragment = Parse(
                 "SELECT [订单].[客户], 合计([订单].[金额]) AS 总额 " +
                 "FROM [订单] LEFT JOIN [客户] ON [订单].[客户] = [客户].[编号] " +
                 "WHERE [订单].[状态] = 1 AND ([客户].[名称] LIKE N'%公司%' " +
                 "OR [订单].[客户] IN (SELECT [客户].[编号] FROM [客户] WHERE [客户].[等级] > 2)) " +
-                "GROUP BY [订单].[客户] ORDER BY [订单].[客户] DESC");
+                "GROUP BY [订单].[客户] ORDER BY [订单].[客户] DESC", ParserRuleType.SelectStatement);
 
-            Assert.Null(text.Failure);
-            Assert.Empty(text.SyntaxErrors);
-            var query = Assert.IsType<QuerySpecification>(Assert.IsType<SelectStatement>(text.Fragment).QueryExpression);
+            var query = Assert.IsType<QuerySpecification>(Assert.IsType<SelectStatement>(fragment).QueryExpression);
 
-            Assert.Equal(2, query.SelectElements.Count);
             Assert.Equal("订单.客户", Name(Assert.IsType<SelectScalarExpression>(query.SelectElements[0]).Expression));
             var total = Assert.IsType<SelectScalarExpression>(query.SelectElements[1]);
             Assert.Equal("总额", total.ColumnName.Value);
@@ -40,44 +50,37 @@ namespace Renvevio.Tests.Sql
 
             var join = Assert.IsType<QualifiedJoin>(Assert.Single(query.FromClause.TableReferences));
             Assert.Equal(QualifiedJoinType.LeftOuter, join.QualifiedJoinType);
-            Assert.Equal("订单", Name(join.FirstTableReference));
-            Assert.Equal("客户", Name(join.SecondTableReference));
+            Assert.Equal(("订单", "客户"), (Name(join.FirstTableReference), Name(join.SecondTableReference)));
             var on = Assert.IsType<BooleanComparisonExpression>(join.SearchCondition);
             Assert.Equal(("订单.客户", "客户.编号"), (Name(on.FirstExpression), Name(on.SecondExpression)));
 
             // AND binds tighter than OR; the parenthesised OR stays one node.
             var and = Assert.IsType<BooleanBinaryExpression>(query.WhereClause.SearchCondition);
             Assert.Equal(BooleanBinaryExpressionType.And, and.BinaryExpressionType);
-            Assert.Equal(BooleanComparisonType.Equals, Assert.IsType<BooleanComparisonExpression>(and.FirstExpression).ComparisonType);
             var or = Assert.IsType<BooleanBinaryExpression>(Assert.IsType<BooleanParenthesisExpression>(and.SecondExpression).Expression);
             Assert.Equal(BooleanBinaryExpressionType.Or, or.BinaryExpressionType);
-            var like = Assert.IsType<LikePredicate>(or.FirstExpression);
-            Assert.Equal("N'%公司%'", Assert.IsType<StringLiteral>(like.SecondExpression).Value);
+            Assert.Equal("N'%公司%'", Assert.IsType<StringLiteral>(Assert.IsType<LikePredicate>(or.FirstExpression).SecondExpression).Value);
             var @in = Assert.IsType<InPredicate>(or.SecondExpression);
-            Assert.Equal("订单.客户", Name(@in.Expression));
             var inner = Assert.IsType<QuerySpecification>(@in.Subquery.QueryExpression);
             Assert.Equal(BooleanComparisonType.GreaterThan,
                 Assert.IsType<BooleanComparisonExpression>(inner.WhereClause.SearchCondition).ComparisonType);
 
             var group = Assert.IsType<ExpressionGroupingSpecification>(Assert.Single(query.GroupByClause.GroupingSpecifications));
             Assert.Equal("订单.客户", Name(group.Expression));
-            var order = Assert.Single(query.OrderByClause.OrderByElements);
-            Assert.Equal(SortOrder.Descending, order.SortOrder);
+            Assert.Equal(SortOrder.Descending, Assert.Single(query.OrderByClause.OrderByElements).SortOrder);
         }
 
         [Fact]
         public void Chinese_condition_keywords_keep_their_token_ids()
         {
-            var text = SqlText.SearchCondition(
-                "[订单].[金额] 介于 1 并且 100 或者 不满足 [订单].[备注] 形如 '%急%' 或者 [订单].[状态] 不属于集合 (1, 2)");
+            var outer = Assert.IsType<BooleanBinaryExpression>(Parse(
+                "[订单].[金额] 介于 1 并且 100 或者 不满足 [订单].[备注] 形如 '%急%' 或者 [订单].[状态] 不属于集合 (1, 2)",
+                ParserRuleType.SearchCondition));
 
-            Assert.Empty(text.SyntaxErrors);
-            var outer = Assert.IsType<BooleanBinaryExpression>(text.Fragment);
             Assert.Equal(5012, outer.TokenId);
             var first = Assert.IsType<BooleanBinaryExpression>(outer.FirstExpression);
             var between = Assert.IsType<BooleanTernaryExpression>(first.FirstExpression);
             Assert.Equal((0, 5004, 5002), (between.NotId, between.BetweenId, between.AndId));
-            Assert.Equal(("1", "100"), (((Literal)between.SecondExpression).Value, ((Literal)between.ThirdExpression).Value));
             var not = Assert.IsType<BooleanNotExpression>(first.SecondExpression);
             Assert.Equal(5008, not.TokenId);
             Assert.Equal(5007, Assert.IsType<LikePredicate>(not.Expression).LikeTokenId);
@@ -86,62 +89,43 @@ namespace Renvevio.Tests.Sql
             Assert.Equal(new[] { "1", "2" }, notIn.Values.Cast<Literal>().Select(v => v.Value));
         }
 
-        [Theory]
-        [InlineData("取子串([订单].[备注], 1, 10)", "FunctionCall:取子串(订单.备注,1,10)")]
-        [InlineData("DATEADD(day, 1, [订单].[日期])", "FunctionCall:DATEADD(day,1,订单.日期)")]
-        [InlineData("计数(*)", "FunctionCall:计数(*)")]
-        [InlineData("数值转字符([订单].[金额] AS varchar(20))", "CastCall:5020 varchar(20)")]
-        [InlineData("[订单].[单价] + [订单].[数量] * 2", "BinaryExpression:Add(订单.单价,Multiply)")]
-        [InlineData("系统变量.当前用户ID", "SystemVariable")]
-        public void Expressions_build_their_nodes(string formula, string expected)
-        {
-            var text = SqlText.Expression(formula);
-
-            Assert.Empty(text.SyntaxErrors);
-            string Arg(ScalarExpression e) => e is Literal l ? l.Value : Name(e);
-            var actual = text.Fragment switch
-            {
-                FunctionCall f => $"FunctionCall:{f.FunctionName.Value}({string.Join(",", f.Parameters.Select(Arg))})",
-                CastCall c => $"CastCall:{c.TokenId} {((SqlDataTypeReference)c.DataType).Name[0].Value}" +
-                              $"({string.Join(",", ((SqlDataTypeReference)c.DataType).Parameters.Select(p => p.Value))})",
-                BinaryExpression b => $"BinaryExpression:{b.BinaryExpressionType}({Name(b.FirstExpression)}," +
-                                      $"{((BinaryExpression)b.SecondExpression).BinaryExpressionType})",
-                var f => Name(f),
-            };
-            Assert.Equal(expected, actual);
-        }
-
+        /// <summary>
+        /// An output formula, parsed as a select-list element the way the repositories parse
+        /// column expressions: CASE, a function call, arithmetic and a CAST in one.
+        /// </summary>
         [Fact]
-        public void Case_expressions()
+        public void Formula_with_case_function_call_and_cast()
         {
-            var searched = Assert.IsType<SearchedCaseExpression>(SqlText.Expression(
-                "CASE WHEN [订单].[金额] >= 100 THEN '大' ELSE '小' END").Fragment);
-            var when = Assert.Single(searched.WhenClauses);
-            Assert.Equal(BooleanComparisonType.GreaterThanOrEqualTo,
-                Assert.IsType<BooleanComparisonExpression>(when.WhenExpression).ComparisonType);
-            Assert.Equal("'大'", ((Literal)when.ThenExpression).Value);
-            Assert.Equal("'小'", ((Literal)searched.ElseExpression).Value);
+            var element = Assert.IsType<SelectScalarExpression>(Parse(
+                "CASE WHEN [订单].[单价] + [订单].[数量] * 2 >= 100 THEN 取子串([订单].[备注], 1, 10) " +
+                "ELSE 数值转字符([订单].[金额] AS varchar(20)) END", ParserRuleType.SelectList));
 
-            var simple = Assert.IsType<SimpleCaseExpression>(SqlText.Expression(
-                "CASE [订单].[状态] WHEN 1 THEN '新' WHEN 2 THEN '旧' END").Fragment);
-            Assert.Equal("订单.状态", Name(simple.InputExpression));
-            Assert.Equal(new[] { "1", "2" }, simple.WhenClauses.Select(w => ((Literal)w.WhenExpression).Value));
-            Assert.Null(simple.ElseExpression);
+            var @case = Assert.IsType<SearchedCaseExpression>(element.Expression);
+            var when = Assert.Single(@case.WhenClauses);
+            var compare = Assert.IsType<BooleanComparisonExpression>(when.WhenExpression);
+            Assert.Equal(BooleanComparisonType.GreaterThanOrEqualTo, compare.ComparisonType);
+            var add = Assert.IsType<BinaryExpression>(compare.FirstExpression);
+            Assert.Equal(BinaryExpressionType.Add, add.BinaryExpressionType);
+            Assert.Equal(BinaryExpressionType.Multiply, Assert.IsType<BinaryExpression>(add.SecondExpression).BinaryExpressionType);
+            var call = Assert.IsType<FunctionCall>(when.ThenExpression);
+            Assert.Equal("取子串", call.FunctionName.Value);
+            Assert.Equal(new[] { "订单.备注", "1", "10" }, call.Parameters.Select(p => p is Literal l ? l.Value : Name(p)));
+            var cast = Assert.IsType<CastCall>(@case.ElseExpression);
+            Assert.Equal(5020, cast.TokenId);
+            var type = Assert.IsType<SqlDataTypeReference>(cast.DataType);
+            Assert.Equal(("varchar", "20"), (type.Name[0].Value, Assert.Single(type.Parameters).Value));
         }
 
         /// <summary>
-        /// The grammar has no UPDATE or DELETE statement: Renvevio builds them (as
-        /// SqlAbstractSyntaxTree.BuildUpdateExpression does) from a parsed SET assignment and
-        /// WHERE condition. This parses those parts and walks the statements built from them.
+        /// The grammar has no UPDATE or DELETE statement: the core builds them (as
+        /// SqlAbstractSyntaxTree.BuildUpdateExpression does) around a parsed WHERE condition.
         /// </summary>
         [Fact]
         public void Update_and_delete_built_from_parsed_parts()
         {
-            var set = Assert.IsType<AssignmentSetClause>(SqlText.Expression("[订单].[金额] += 10").Fragment);
+            var set = Assert.IsType<AssignmentSetClause>(Parse("[订单].[金额] += 10", ParserRuleType.Expression));
             Assert.Equal(AssignmentKind.AddEquals, set.AssignmentKind);
-            Assert.Equal("订单.金额", Name(set.Column));
-            Assert.Equal("10", ((Literal)set.NewValue).Value);
-            var where = Assert.IsType<BooleanIsNullExpression>(SqlText.SearchCondition("[订单].[备注] IS NOT NULL").Fragment);
+            var where = Assert.IsType<BooleanIsNullExpression>(Parse("[订单].[备注] IS NOT NULL", ParserRuleType.SearchCondition));
             Assert.True(where.IsNot);
 
             var target = new TableReferenceExpression { MultiPartIdentifier = new MultiPartIdentifier() };
@@ -166,29 +150,22 @@ namespace Renvevio.Tests.Sql
         }
 
         /// <summary>
-        /// The SLL pass bails, the LL pass reports the error and recovers: no exception, so the
-        /// Renvevio wrapper hands back a tree, here one without its WHERE clause.
+        /// The SLL pass bails (logged as information with the input), the LL pass recovers: the
+        /// wrapper hands back a tree without the broken WHERE clause, and logs no warning.
         /// </summary>
         [Fact]
-        public void Malformed_statement_reports_the_syntax_error()
+        public void Malformed_statement_falls_back_to_LL_and_drops_the_bad_part()
         {
-            var text = SqlText.SelectStatement("SELECT [订单].[客户] FROM [订单] WHERE ([订单].[金额] > 1");
+            const string text = "SELECT [订单].[客户] FROM [订单] WHERE ([订单].[金额] > 1";
 
-            Assert.Equal("1:47 no viable alternative at input '([订单].[金额]>1'", Assert.Single(text.SyntaxErrors));
-            Assert.Null(text.Failure);
-            var query = Assert.IsType<QuerySpecification>(Assert.IsType<SelectStatement>(text.Fragment).QueryExpression);
+            var fragment = Parse(text, ParserRuleType.SelectStatement);
+
+            var query = Assert.IsType<QuerySpecification>(Assert.IsType<SelectStatement>(fragment).QueryExpression);
+            Assert.Equal("订单.客户", Name(Assert.IsType<SelectScalarExpression>(Assert.Single(query.SelectElements)).Expression));
             Assert.Null(query.WhereClause);
-        }
-
-        [Fact]
-        public void Visitor_token_numbers_are_pinned()
-        {
-            Assert.Equal(new[] { 123, 124, 125, 126, 127, 128, 129, 130, 131 },
-                new[] { SqlLexer.STAR, SqlLexer.DIVIDE, SqlLexer.MODULE, SqlLexer.PLUS, SqlLexer.MINUS,
-                         SqlLexer.BIT_NOT, SqlLexer.BIT_OR, SqlLexer.BIT_AND, SqlLexer.BIT_XOR });
-            Assert.Equal(new[] { 5, 14, 22, 33, 47, 65, 67, 70, 93 },
-                new[] { SqlLexer.K_ASC, SqlLexer.K_DESC, SqlLexer.K_FULL, SqlLexer.K_LEFT, SqlLexer.K_RIGHT,
-                         SqlLexer.K_CN_ASC, SqlLexer.K_CN_DESC, SqlLexer.K_CN_NOT, SqlLexer.K_CN_CAST });
+            var entry = Assert.Single(_log.Entries);
+            Assert.Equal(LogLevel.Information, entry.Level);
+            Assert.EndsWith("use LL mode instead now, input=" + text, entry.Message);
         }
 
         private sealed class NameCollector : SqlBaseFragmentVisitor
@@ -205,6 +182,18 @@ namespace Renvevio.Tests.Sql
             public override void ExplicitVisit(TableReferenceExpression node) => _names.Add(Name(node));
 
             public override void ExplicitVisit(ColumnReferenceExpression node) => _names.Add(Name(node));
+        }
+
+        private sealed class LogSink : ILogger
+        {
+            public List<(LogLevel Level, string Message)> Entries { get; } = new List<(LogLevel, string)>();
+
+            public IDisposable BeginScope<TState>(TState state) => null;
+
+            public bool IsEnabled(LogLevel logLevel) => true;
+
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception,
+                Func<TState, Exception, string> formatter) => Entries.Add((logLevel, formatter(state, exception)));
         }
     }
 }

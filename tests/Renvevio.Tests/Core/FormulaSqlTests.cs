@@ -1,0 +1,56 @@
+using System.Linq;
+using Microsoft.Extensions.DependencyInjection;
+using Renvevio.DomainModels;
+using Renvevio.Interfaces;
+using Xunit;
+
+namespace Renvevio.Tests.Core
+{
+    public class FormulaSqlTests
+    {
+        /// <summary>
+        /// A filter formula through the core's parser, resolver and the PostgreSQL translator, with
+        /// the services built as the web host builds them. Making the SQL needs the solution's
+        /// context but no connection, so the connection here points at no server.
+        /// </summary>
+        [Fact]
+        public void Filter_formula_becomes_PostgreSql_on_the_sheet_columns_with_parameters()
+        {
+            var services = new ServiceCollection();
+            services.AddLogging();
+            services.AddMemoryCache();
+            services.AddHttpContextAccessor();
+            services.AddRenvevio();
+            services.AddRenvevioPostgre(null);
+            using var provider = services.BuildServiceProvider();
+            using var scope = provider.CreateScope();
+            var project = new RenvevioProject { Key = "formula", Name = "formula", DatabaseType = (int)DatabaseProviderType.PostgreSql };
+            project.Control.Connection = "Host=127.0.0.1;Port=1;Database=none;Username=none;Password=none";
+            scope.ServiceProvider.GetRequiredService<ICurrentDbConnection>().Inject(project);
+
+            var tree = scope.ServiceProvider.GetRequiredService<ISqlAbstractSyntaxTree>();
+            var sheet = new DataSheetEntity
+            {
+                Id = 3, Name = "订单", TableName = "tb_order", Type = (int)DataSheetType.Master,
+                Children = new[]
+                {
+                    new DataFieldEntity { Id = 31, Name = "金额", Column = "amount" },
+                    new DataFieldEntity { Id = 32, Name = "客户", Column = "customer" },
+                }.ToList(),
+            };
+            var context = tree.CreateContext().WithModel(new[] { sheet });
+
+            var filter = tree.Parser.Parse("[订单].[金额] > 100 AND [订单].[客户] = 系统变量.当前用户ID OR [订单].[客户] = 系统变量.当前用户ID",
+                (int)ParserRuleType.SearchCondition);
+            Assert.Empty(tree.Resolver.Resolve(context.WithAstNode(filter)));
+            tree.Translator.Translate(filter, context);
+
+            // The sheet and field names resolve to the table and its columns; the system variable
+            // becomes one parameter, bound once.
+            var command = context.RelationalCommandBuilder.Build();
+            Assert.Equal("tb_order.amount > 100 AND tb_order.customer = @p0 OR tb_order.customer = @p0",
+                command.CommandText);
+            Assert.Equal(new[] { "p0" }, command.Parameters.Select(p => p.InvariantName));
+        }
+    }
+}
