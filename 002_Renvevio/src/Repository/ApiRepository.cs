@@ -207,7 +207,7 @@ namespace Renvevio.Repository
             foreach (var mapping in entity.Mappings)
             {
                 var fieldId = await fieldIdGenerator.NextAsync();
-                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = RowState.Added };
+                var dataField = new DataFieldEntity { Id = fieldId, Owner = fakeDataSheet.Id, Seq = fieldSeq++, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.DataTable, fieldId), Name = mapping.Name, BaseType = ConvertDataType(mapping.Type).type, RowState = RowState.Added };
 
                 // FieldId ties the mapping to its column. CollectionApiCallDataAsync uses it as
                 // the DataTable column name.
@@ -293,7 +293,7 @@ namespace Renvevio.Repository
                 foreach (var mapping in addMappings)
                 {
                     var fieldId = await fieldIdGenerator.NextAsync();
-                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.Api, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = RowState.Added };
+                    var dataField = new DataFieldEntity { Id = fieldId, Owner = dataSheet.Id, Name = mapping.Name, Column = nameGenerator.GenerateNormalizedColumnName((int)DataSheetType.DataTable, fieldId), BaseType = ConvertDataType(mapping.Type).type, RowState = RowState.Added };
 
                     mapping.FieldId = dataField.Id;
 

@@ -47,31 +47,31 @@ namespace Renvevio.Services {
 
 		public IReadOnlyDictionary<int, string> TableNameTemplates => LazyInitializer.EnsureInitialized(ref _tableNames,
 			() => new Dictionary<int, string> {
-				[(int)DataSheetType.System] = STableFormat,
-					[(int)DataSheetType.Memory] = MTableFormat,
-					[(int)DataSheetType.Compute] = CTableFormat,
+				[(int)DataSheetType.Master] = STableFormat,
+					[(int)DataSheetType.Detail] = MTableFormat,
+					[(int)DataSheetType.Cross] = CTableFormat,
 					[(int)DataSheetType.DataView] = VTableFormat,
-					[(int)DataSheetType.Api] = ATableFormat
+					[(int)DataSheetType.DataTable] = ATableFormat
 			});
 
 		public IReadOnlyDictionary<int, string> ColumnNameTemplates =>
 		LazyInitializer.EnsureInitialized(ref _columnNames,
 			() => new Dictionary<int, string> {
-				[(int)DataSheetType.System] = SColumnFormat,
-					[(int)DataSheetType.Memory] = MColumnFormat,
-					[(int)DataSheetType.Compute] = CColumnFormat,
+				[(int)DataSheetType.Master] = SColumnFormat,
+					[(int)DataSheetType.Detail] = MColumnFormat,
+					[(int)DataSheetType.Cross] = CColumnFormat,
 					[(int)DataSheetType.DataView] = VColumnFormat,
-					[(int)DataSheetType.Api] = AColumnFormat
+					[(int)DataSheetType.DataTable] = AColumnFormat
 			});
 
 		/// <summary>
-		/// Only Memory and Compute sheets have table ranges; any other type throws in Generate.
+		/// Only Detail and Cross sheets have table ranges; any other type throws in Generate.
 		/// </summary>
 		public IReadOnlyDictionary<int, string> TableRangeTemplates =>
 		LazyInitializer.EnsureInitialized(ref _tableRanges,
 			() => new Dictionary<int, string> {
-				[(int)DataSheetType.Memory] = MTableRangeFormat,
-					[(int)DataSheetType.Compute] = CTableRangeFormat
+				[(int)DataSheetType.Detail] = MTableRangeFormat,
+					[(int)DataSheetType.Cross] = CTableRangeFormat
 			});
 
 		/// <summary>
@@ -80,9 +80,9 @@ namespace Renvevio.Services {
 		public IReadOnlyDictionary<int, string> ColumnRangeTemplates =>
 		LazyInitializer.EnsureInitialized(ref _columnRanges,
 			() => new Dictionary<int, string> {
-				[(int)DataSheetType.System] = SColumnRangeFormat,
-					[(int)DataSheetType.Memory] = MColumnRangeFormat,
-					[(int)DataSheetType.Compute] = CColumnRangeFormat
+				[(int)DataSheetType.Master] = SColumnRangeFormat,
+					[(int)DataSheetType.Detail] = MColumnRangeFormat,
+					[(int)DataSheetType.Cross] = CColumnRangeFormat
 			});
 
 		/// <summary>
@@ -188,7 +188,7 @@ namespace Renvevio.Services {
 		}
 
 		/// <summary>
-		/// Looks up the format for the sheet type and fills in the id, e.g. Memory with id 42 gives
+		/// Looks up the format for the sheet type and fills in the id, e.g. Detail with id 42 gives
 		/// "UDT_M_42", and as a column "UDF_M_42".
 		/// </summary>
 		private string Generate(IReadOnlyDictionary<int, string> mapping, int type, int id) {

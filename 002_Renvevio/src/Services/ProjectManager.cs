@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -315,7 +316,7 @@ namespace Renvevio.Services
         /// Normal when every migration of both contexts is applied, LowVersion when some are still
         /// to run, HighVersion when the database has migrations this version does not know.
         /// </summary>
-        private static DatabaseState GetMigrationState(DbContext initContext, DbContext workContext, RenvevioProject project)
+        internal static DatabaseState GetMigrationState(DbContext initContext, DbContext workContext, RenvevioProject project)
         {
             var applied = workContext.Database.GetAppliedMigrations().ToList();
             var known = initContext.Database.GetMigrations().Concat(workContext.Database.GetMigrations()).ToHashSet();
@@ -361,9 +362,9 @@ namespace Renvevio.Services
             {
                 var factory = scope.ServiceProvider.GetRequiredService<IDbContextFactory>();
                 var initContext = factory.Create(true);
-                await initContext.Database.MigrateAsync();
-
                 var workContext = factory.Create(false);
+                await CreateSchemaAsync(initContext, workContext);
+                await initContext.Database.MigrateAsync();
                 await workContext.Database.MigrateAsync();
 
                 var initializer = workContext.GetService<IDatabaseInitializer>();
@@ -372,6 +373,32 @@ namespace Renvevio.Services
                 project.Control.AddStateInformation("The database has been created.", null, DatabaseState.Normal);
                 project.Control.DatabaseVersion = workContext.Database.GetAppliedMigrations().LastOrDefault();
             };
+        }
+
+        /// <summary>
+        /// A new or empty database gets the model's whole schema, with every migration of both
+        /// contexts recorded as applied: the install migration holds only a part of it, and the
+        /// later ones upgrade older databases.
+        /// </summary>
+        private static async Task CreateSchemaAsync(DbContext initContext, DbContext workContext)
+        {
+            var creator = initContext.GetService<IRelationalDatabaseCreator>();
+            if (!await creator.ExistsAsync())
+            {
+                await creator.CreateAsync();
+            }
+            if (await creator.HasTablesAsync())
+            {
+                return;
+            }
+            await creator.CreateTablesAsync();
+            var history = initContext.GetService<IHistoryRepository>();
+            await initContext.Database.ExecuteSqlRawAsync(history.GetCreateIfNotExistsScript());
+            var version = typeof(DbContext).Assembly.GetName().Version.ToString(3);
+            foreach (var id in initContext.Database.GetMigrations().Union(workContext.Database.GetMigrations()))
+            {
+                await initContext.Database.ExecuteSqlRawAsync(history.GetInsertScript(new HistoryRow(id, version)));
+            }
         }
 
         public Func<Task> CreateUpdateTaskFactory(IServiceScope scope, RenvevioProject project)
@@ -510,11 +537,11 @@ namespace Renvevio.Services
                 var factory = serviceProvider.GetRequiredService<IDbContextFactory>();
                 var initContext = factory.Create(true);
                 await initContext.Database.EnsureDeletedAsync();
-                await initContext.Database.MigrateAsync();
-
                 var workContext = factory.Clone();
                 try
                 {
+                    await CreateSchemaAsync(initContext, workContext);
+                    await initContext.Database.MigrateAsync();
                     await workContext.Database.MigrateAsync();
                     workContext.GetService<IDatabaseInitializer>()?.Init(serviceProvider, workContext);
                 }
