@@ -137,8 +137,9 @@ namespace Renvevio.Repository
             {
                 // Another user's unexpired credential on the same target and type counts as a
                 // lock. The caller then gets null and no token is issued.
+                var typeValue = (int) type;
                 var any = await CurrentContext.Set<CredentialEntity>().AsNoTracking().Where(e => e.UserId != uid
-                                                                          && e.Target == target && e.Type == (int) type
+                                                                          && e.Target == target && e.Type == typeValue
                                                                           && e.ExpiredDate > dt)
                                               .AnyAsync();
                 if (any)
@@ -199,9 +200,10 @@ namespace Renvevio.Repository
         {
             // Deletes in the database straight away through Z.EntityFramework.Plus, bypassing the
             // change tracker and any pending SaveChanges; expired rows are removed too.
+            var typeValue = (int) type;
             var result = await CurrentContext.Set<CredentialEntity>().AsQueryable().Where(e => e.UserId == uid
                                                                                       && e.Target == target
-                                                                                      && e.Type == (int) type)
+                                                                                      && e.Type == typeValue)
                                              .DeleteAsync();
             if (_logger.IsEnabled(LogLevel.Information))
                 _logger.LogInformation($"Delete credential uid={uid},type={type},target={target},time={DateTime.UtcNow},result={result}");
@@ -224,9 +226,10 @@ namespace Renvevio.Repository
 
                 // Every field must match and the row must still be unexpired; a token issued for
                 // another user, target or type fails.
+                var typeValue = (int) type;
                 entity = await CurrentContext.Set<CredentialEntity>().AsNoTracking()
                                              .Where(e => e.Hash == hash && e.UserId == uid && e.Target == target
-                                                                        && e.Type == (int) type
+                                                                        && e.Type == typeValue
                                                                         && e.ExpiredDate > dt).FirstOrDefaultAsync();
                 if (entity != null)
                 {
@@ -249,10 +252,11 @@ namespace Renvevio.Repository
             // Looks ahead by timeSpan: only credentials still valid at now plus timeSpan count, so
             // one about to expire is treated as absent.
             var dt = DateTime.UtcNow.Add(timeSpan);
+            var typeValue = (int) type;
             // There is no user filter; the newest lock on the target from any user is checked, so
             // a conflict with another user can be reported.
             var result = await CurrentContext.Set<CredentialEntity>().AsNoTracking().Where(e => e.Target == target
-                                                                                      && e.Type == (int) type
+                                                                                      && e.Type == typeValue
                                                                                       && e.ExpiredDate > dt)
                                              .OrderByDescending(e => e.CreateDate)
                                              .FirstOrDefaultAsync();

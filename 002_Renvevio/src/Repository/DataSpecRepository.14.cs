@@ -89,8 +89,9 @@ namespace Renvevio.Repository
             // Only the first matching row is returned, and the result is null when none of the
             // listed fields uses a rule of this type. The inner joins drop rows whose table or
             // owning template is missing.
+            var typeValue = (int)type;
             var query = await (from e in CurrentContext.Set<TemplateFieldSpecEntity>().AsNoTracking()
-                               where e.SpecType == (int)type && list.Contains(e.Id)
+                               where e.SpecType == typeValue && list.Contains(e.Id)
                                join s in CurrentContext.Set<DataSheetEntity>() on e.TableId equals s.Id
                                join t in CurrentContext.Set<TemplateEntity>() on s.Owner equals t.Id
                                select new DataSpecReference

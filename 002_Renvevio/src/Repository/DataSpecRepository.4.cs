@@ -759,7 +759,8 @@ namespace Renvevio.Repository
 
         public async Task<DataSpecReference> CheckDataSpecReferenceAsync(IList<int> list, DataSpecification type)
         {
-            var all = CurrentContext.Set<DataSpecComboEntity>().Where(e => e.Type == (int)type && list.Contains(e.Id));
+            var typeValue = (int)type;
+            var all = CurrentContext.Set<DataSpecComboEntity>().Where(e => e.Type == typeValue && list.Contains(e.Id));
 
             // A combo with no nodes fails first, and the message reports how many combos matched.
             var check = all.AsEnumerable().FirstOrDefault(e => e.ComboNode == null || !e.ComboNode.Any());
