@@ -661,7 +661,8 @@ namespace Renvevio.Repository
 
         public async Task<PagingResult<DataSpecSwitchEntity>> GetDataSpecSwitchListAsync(DataSpecPagingRequest request)
         {
-            return await GetSwitchListAsync(request);
+            var query = EntityQuery<DataSpecSwitchEntity>(false).OrderBy(e => e.Id);
+            return new PagingResult<DataSpecSwitchEntity>(request.PageIndex, request.PageSize, await query.CountAsync(), await query.PagingQuery(request.PageIndex, request.PageSize).ToListAsync());
         }
         /// <summary>
         /// 按条件查找单笔开关
@@ -798,7 +799,8 @@ namespace Renvevio.Repository
 
         public async Task<PagingResult<DataSpecCheckEntity>> GetDataSpecCheckList(DataSpecPagingRequest request)
         {
-            return await GetCheckListAsync(request);
+            var query = EntityQuery<DataSpecCheckEntity>(false).OrderBy(e => e.Id);
+            return new PagingResult<DataSpecCheckEntity>(request.PageIndex, request.PageSize, await query.CountAsync(), await query.PagingQuery(request.PageIndex, request.PageSize).ToListAsync());
         }
 
         public async Task AddCheckEntityAsync(DataSpecCheckEntity entity)

@@ -1,0 +1,153 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Renvevio.DomainModels;
+using Renvevio.Interfaces;
+using Renvevio.Tests.Web;
+using Xunit;
+
+namespace Renvevio.Tests.Jobs
+{
+    /// <summary>Groups 5 and 6: templates and forms, data specifications.</summary>
+    [Collection(nameof(SolutionHost))]
+    public class TemplatesTests
+    {
+        private readonly SolutionHost _host;
+        public TemplatesTests(SolutionHost host) { _host = host; }
+
+        private static string Unique(string name) => name + Guid.NewGuid().ToString("N").Substring(0, 8);
+        private long Count(string table, string where, params object[] values)
+            => Convert.ToInt64(_host.Scalar($"SELECT count(*) FROM {table} WHERE {where}", values));
+        private async Task<int> StatusAsync(HttpMethod method, string route, object body = null)
+            => (int)(await _host.SendAsync(method, route, body)).StatusCode;
+
+        [Fact]
+        public async Task Categorys()
+        {
+            var name = Unique("cat");
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/categorys", new { ParentId = 0, Type = (int)CategoryType.Template, Name = name }, expect: 201);
+            var id = created.Value<int>("id");
+            Assert.Equal(1, Count("tb_sys_category", "id = @p0 AND category_name = @p1 AND parent_id = -1", id, name));
+            var child = await _host.CallAsync(HttpMethod.Post, "api/v1/categorys", new { ParentId = id, Type = (int)CategoryType.Template, Name = Unique("sub") }, expect: 201);
+            Assert.Equal(name, (await _host.CallAsync(HttpMethod.Get, $"api/v1/categorys/{id}", designer: false)).Value<string>("name"));
+            var renamed = Unique("ren");
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/categorys/{id}", new JArray(new JObject { ["op"] = "replace", ["path"] = "/name", ["value"] = renamed }));
+            Assert.Equal(1, Count("tb_sys_category", "id = @p0 AND category_name = @p1", id, renamed));
+            // a category with children is not deleted; a missing one is not found
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/categorys/{id}", expect: 409);
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/categorys/{child.Value<int>("id")}");
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/categorys/{id}");
+            Assert.Equal(0, Count("tb_sys_category", "id = @p0", id));
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/categorys/{id}", designer: false, expect: 404);
+        }
+
+        [Fact]
+        public async Task TemplateCategorys()
+        {
+            var name = Unique("tc");
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/categorys", new { Type = (int)CategoryType.Template, Name = name }, expect: 201)).Value<int>("id");
+            var tree = await _host.CallAsync(HttpMethod.Get, "api/v1/templatecategorys?type=1&tree=0&template=1", designer: false);
+            Assert.Contains(tree, e => e.Value<int>("id") == id && e.Value<string>("name") == name);
+        }
+
+        [Fact]
+        public async Task DataTypes()
+        {
+            var types = await _host.CallAsync(HttpMethod.Get, "api/v1/datatypes", designer: false);
+            Assert.Equal(Count("tb_sys_datatype", "true"), types.Count());
+        }
+
+        [Fact]
+        public async Task SystemVariables()
+        {
+            var variables = await _host.CallAsync(HttpMethod.Get, "api/v1/systemvariables", designer: false);
+            Assert.Equal("admin", variables.Value<string>("2"));
+        }
+
+        [Fact]
+        public async Task SerialSpecs()
+        {
+            var name = Unique("serial");
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/serialspecs", new { Name = name, Prefix = "SN", SeqLength = 4, SeqStart = 1, State = true }, expect: 201);
+            var id = created.Value<int>("id");
+            Assert.Equal(1, Count("tb_sys_dataspec_serial", "id = @p0 AND serial_name = @p1", id, name));
+            var list = await _host.CallAsync(HttpMethod.Get, "api/v1/serialspecs?pageIndex=0&pageSize=100");
+            Assert.Contains(list, e => e.Value<int>("id") == id);
+            // a serial number drawn twice gives two numbers
+            var first = (await _host.CallAsync(HttpMethod.Get, $"api/v1/serialspecs/{id}/output", designer: false))["serialNumbers"].Single().ToString();
+            var second = (await _host.CallAsync(HttpMethod.Get, $"api/v1/serialspecs/{id}/output", designer: false))["serialNumbers"].Single().ToString();
+            Assert.NotEqual(first, second);
+            Assert.StartsWith("SN", first);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/serialspecs/{id}", new { Id = id, Name = name + "x", Prefix = "SN", SeqLength = 4, SeqStart = 1, State = true });
+            Assert.Equal(1, Count("tb_sys_dataspec_serial", "id = @p0 AND serial_name = @p1", id, name + "x"));
+            Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/serialspecs", new { Name = name + "x", SeqLength = 4 }));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/serialspecs/{id}");
+            Assert.Equal(0, Count("tb_sys_dataspec_serial", "id = @p0", id));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/serialspecs/{id}/output"));
+        }
+
+        [Fact]
+        public async Task SwitchSpecs()
+        {
+            var name = Unique("switch");
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/switchspecs", new { Name = name, OpenValue = "Y", CloseValue = "N", State = true }, expect: 201)).Value<int>("id");
+            Assert.Equal(1, Count("tb_sys_dataspec_switch", "id = @p0 AND native_name = @p1 AND open_value = 'Y'", id, name));
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/switchspecs?pageSize=100"), e => e.Value<int>("id") == id);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/switchspecs/{id}", new { Id = id, Name = name, OpenValue = "1", CloseValue = "0", State = true });
+            Assert.Equal(1, Count("tb_sys_dataspec_switch", "id = @p0 AND open_value = '1'", id));
+            Assert.Equal("1", (await _host.CallAsync(HttpMethod.Get, $"api/v1/switchspecs/{id}", designer: false)).Value<string>("openValue"));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/switchspecs/{id}");
+            Assert.Equal(0, Count("tb_sys_dataspec_switch", "id = @p0", id));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Delete, $"api/v1/switchspecs/{id}"));
+        }
+
+        [Fact]
+        public async Task CheckSpecs()
+        {
+            var name = Unique("check");
+            var nodes = new[] { new { Item = "passed", Seq = 0, State = true }, new { Item = "refused", Seq = 1, State = true } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/checkspecs", new { Name = name, Manual = true, State = true, CheckNode = nodes }, expect: 201)).Value<int>("id");
+            Assert.Equal(1, Count("tb_sys_dataspec_check", "id = @p0", id));
+            Assert.Equal(2, Count("tb_sys_dataspec_check_node", "owner_id = @p0", id));
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/checkspecs?pageSize=100"), e => e.Value<int>("id") == id);
+            var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/checkspecs/{id}", designer: false);
+            Assert.Equal(name, read.Value<string>("name"));
+            read["checkNode"][0]["item"] = "accepted";
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/checkspecs/{id}", read);
+            Assert.Equal(1, Count("tb_sys_dataspec_check_node", "owner_id = @p0 AND item = 'accepted'", id));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/checkspecs/{id}");
+            Assert.Equal(0, Count("tb_sys_dataspec_check", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task ComboSpecs()
+        {
+            var name = Unique("combo");
+            var nodes = new[] { new { Item = "red", Seq = 0, State = true }, new { Item = "blue", Seq = 1, State = true } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/combospecs", new { Name = name, Manual = true, State = true, ComboNode = nodes }, expect: 201)).Value<int>("id");
+            Assert.Equal(1, Count("tb_sys_dataspec_combo", "id = @p0 AND combo_name = @p1", id, name));
+            Assert.Equal(2, Count("tb_sys_dataspec_combo_node", "owner_id = @p0", id));
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/combospecs?pageIndex=0&pageSize=100"), e => e.Value<int>("id") == id);
+            var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/combospecs/{id}", designer: false);
+            read["comboNode"][1]["item"] = "green";
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/combospecs/{id}", read);
+            Assert.Equal(1, Count("tb_sys_dataspec_combo_node", "owner_id = @p0 AND item = 'green'", id));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/combospecs/{id}");
+            Assert.Equal(0, Count("tb_sys_dataspec_combo", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task DataSpecs()
+        {
+            var name = Unique("sum");
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/switchspecs", new { Name = name, OpenValue = "Y", CloseValue = "N", State = true }, expect: 201)).Value<int>("id");
+            var list = await _host.CallAsync(HttpMethod.Get, $"api/v1/dataspecs?keywords={name}&pageIndex=0", designer: false);
+            Assert.Equal(id, list.Single().Value<int>("specId"));
+            Assert.Equal(1, Count("tb_sys_dataspec_summary", "spec_id = @p0 AND spec_name = @p1", id, name));
+        }
+    }
+}
