@@ -25,6 +25,120 @@ namespace Renvevio.Tests.Jobs
         private async Task<int> StatusAsync(HttpMethod method, string route, object body = null)
             => (int)(await _host.SendAsync(method, route, body)).StatusCode;
 
+        /// <summary>
+        /// Makes a template with its master sheet's table as the repository does it (no route of the
+        /// program creates templates): AddTemplate, UpdateTemplateTable, SaveAsync. Gives the template's
+        /// and the master sheet's ids and the table's name.
+        /// </summary>
+        private async Task<(int Template, int Sheet, string Table)> NewTemplateAsync(string name)
+        {
+            using var scope = _host.Services.CreateScope();
+            var sp = scope.ServiceProvider;
+            sp.GetRequiredService<ICurrentDbConnection>().Key = SolutionHost.Solution;
+            var repository = sp.GetRequiredService<ITemplateRepository>();
+            var template = new TemplateEntity { Name = name, Owner = -1, CreateUser = _host.AdminId, CreateDate = DateTime.Now };
+            await repository.AddTemplate(template, sp.GetRequiredService<ITemplateBuilder>());
+            var sheet = template.Children.Single();
+            await repository.UpdateTemplateTable(sheet);
+            Assert.True(await repository.SaveAsync() > 0);
+            // the designer holds the template's credential while designing it
+            Assert.Equal(200, await StatusAsync(HttpMethod.Post, "api/v1/credentials", new { Type = nameof(CredentialType.Template), Target = template.Id }));
+            return (template.Id, sheet.Id, sheet.TableName);
+        }
+
+        private long Columns(string table) => Count("information_schema.columns", "table_name = @p0", table);
+
+        [Fact]
+        public async Task TemplateMakesItsTable()
+        {
+            var (template, sheet, table) = await NewTemplateAsync(Unique("tpl"));
+            Assert.StartsWith("UDT_S_", table, StringComparison.OrdinalIgnoreCase);
+            Assert.Equal(1, Count("tb_sys_template_table", "id = @p0 AND owner_id = @p1 AND table_name = @p2", sheet, template, table));
+            Assert.True(Columns(table) > 0);
+            Assert.Equal(Count("tb_sys_template_field", "owner_id = @p0", sheet), Columns(table));
+        }
+
+        /// <summary>A field of the seeded data types: 2 text, 4 numeric.</summary>
+        private static object Field(string name, string range, int dataType = 2)
+            => new { Name = name, FieldRange = range, DataType = dataType, BaseType = dataType == 2 ? (int)DataFieldType.Text : (int)DataFieldType.Numeric, FieldLength = 50, Scale = 2, RowState = (int)RowState.Added };
+
+        [Fact]
+        public async Task DataSheets()
+        {
+            var name = Unique("ds");
+            var (template, sheet, table) = await NewTemplateAsync(name);
+            // fields added to the master sheet become columns of its table
+            var added = await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
+                new { Id = sheet, Owner = template, Type = (int)DataSheetType.Master, Name = name + "_主表", Children = new[] { Field("title", "B2"), Field("amount", "C2", 4) } });
+            Assert.Equal(2, added.Count());
+            var columns = Columns(table);
+            Assert.Equal(Count("tb_sys_template_field", "owner_id = @p0", sheet), columns);
+            var fields = await _host.CallAsync(HttpMethod.Get, $"api/v1/datasheets/{sheet}/datafields", designer: false);
+            Assert.Contains(fields, e => e.Value<string>("name") == "amount");
+            // a detail sheet of its own gets a table of its own
+            var detail = await _host.CallAsync(HttpMethod.Post, "api/v1/datasheets/0/datafields",
+                new { Owner = template, Type = (int)DataSheetType.Detail, Name = Unique("detail"), Children = new[] { Field("line", "B5", 4) } });
+            var detailTable = detail.Value<string>("tableName");
+            Assert.StartsWith("UDT_M_", detailTable);
+            Assert.True(Columns(detailTable) > 1);
+            var list = await _host.CallAsync(HttpMethod.Get, $"api/v1/datasheets?pageIndex=1&pageSize=100&keywords={name}", designer: false);
+            Assert.Equal(204, await StatusAsync(HttpMethod.Get, $"api/v1/datasheets/{sheet}/reference"));
+            // a field whose name is taken, a sheet that does not exist
+            Assert.Equal(409, await StatusAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
+                new { Id = sheet, Owner = template, Type = (int)DataSheetType.Master, Children = new[] { Field("title", "D2") } }));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Get, "api/v1/datasheets/999999/datafields"));
+        }
+
+        /// <summary>
+        /// A form's record in the master sheet's own table. FormSheetController
+        /// (api/v1/templates/{templateId}/forms/{rid}) holds no action, so the route answers 404 and the
+        /// record goes through the services the program's form writers use: IFormDataService and ITableStorage.
+        /// </summary>
+        [Fact]
+        public async Task FormRecords()
+        {
+            var (template, sheet, table) = await NewTemplateAsync(Unique("form"));
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
+                new { Id = sheet, Owner = template, Type = (int)DataSheetType.Master, Children = new[] { Field("title", "B2"), Field("amount", "C2", 4) } });
+            Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/templates/{template}/forms/0"));
+
+            using var scope = _host.Services.CreateScope();
+            var sp = scope.ServiceProvider;
+            sp.GetRequiredService<ICurrentDbConnection>().Key = SolutionHost.Solution;
+            var sheets = await sp.GetRequiredService<ITemplateRepository>().GetTemplateSheetAndFieldsAsync(e => e.Owner == template,
+                e => new DataSheetEntity { Id = e.Id, Owner = e.Owner, TableName = e.TableName, Name = e.Name, Type = e.Type },
+                e => new DataFieldEntity { Id = e.Id, Owner = e.Owner, Column = e.Column, Name = e.Name, BaseType = e.BaseType, FieldLength = e.FieldLength, Scale = e.Scale, PrimaryKey = e.PrimaryKey });
+            var fields = sheets.Single().Children;
+            var title = fields.Single(e => e.Name == "title");
+            var amount = fields.Single(e => e.Name == "amount");
+            var profile = (UserContext)await sp.GetRequiredService<ILoginService>().GetProfileAsync(_host.AdminId);
+            var forms = sp.GetRequiredService<IFormDataService>();
+            var storage = sp.GetRequiredService<ITableStorage>();
+            System.Data.DataSet Input(params object[] values)
+            {
+                var input = new System.Data.DataSet();
+                var rows = input.Tables.Add(sheet.ToString());
+                foreach (var field in fields) rows.Columns.Add(field.Id.ToString());
+                if (values.Length > 2) rows.Columns.Add("id");
+                rows.Rows.Add(values);
+                return input;
+            }
+            string Where(string column) => $"\"RID\" = @p0 AND \"{column}\" = @p1";
+
+            var (recordId, _, error) = await storage.SaveChangesAsync(sheets, await forms.ProcessAddFormAsync(sheets, Input("first", "12.345"), profile), System.Data.DataRowState.Added);
+            Assert.True(recordId > 0, error + string.Join("\n", _host.Errors.TakeLast(2)));
+            Assert.Equal(1, Count($"\"{table}\"", Where(title.Column), recordId, "first"));
+            Assert.Equal(12.35m, Convert.ToDecimal(_host.Scalar($"SELECT \"{amount.Column}\" FROM \"{table}\" WHERE \"RID\" = @p0", recordId)));
+            Assert.Contains("first", JToken.FromObject(await storage.GetFormDataAsync(sheets, recordId)).ToString());
+
+            var saved = await storage.SaveChangesAsync(sheets, await forms.ProcessUpdateFormAsync(sheets, Input("second", "1", recordId), profile), System.Data.DataRowState.Modified);
+            Assert.True(saved.ModifyCount > 0, saved.Value);
+            Assert.Equal(1, Count($"\"{table}\"", Where(title.Column), recordId, "second"));
+
+            Assert.Equal(1, await storage.DeleteAsync(sheets, new[] { recordId }));
+            Assert.Equal(0, Count($"\"{table}\"", "\"RID\" = @p0", recordId));
+        }
+
         [Fact]
         public async Task Categorys()
         {
