@@ -46,6 +46,16 @@ namespace Renvevio.Tests.Jobs
             return (template.Id, sheet.Id, sheet.TableName);
         }
 
+        private int FieldId(int sheet, string column)
+            => Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_field WHERE owner_id = @p0 AND column_name = @p1", sheet, column));
+
+        /// <summary>Calls a route and asserts a success status (200 or 204).</summary>
+        private async Task Done(HttpMethod method, string route, object body = null)
+        {
+            var response = await _host.SendAsync(method, route, body);
+            Assert.True(response.IsSuccessStatusCode, $"{method} {route} -> {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+        }
+
         private long Columns(string table) => Count("information_schema.columns", "table_name = @p0", table);
 
         [Fact]
@@ -149,12 +159,12 @@ namespace Renvevio.Tests.Jobs
             var child = await _host.CallAsync(HttpMethod.Post, "api/v1/categorys", new { ParentId = id, Type = (int)CategoryType.Template, Name = Unique("sub") }, expect: 201);
             Assert.Equal(name, (await _host.CallAsync(HttpMethod.Get, $"api/v1/categorys/{id}", designer: false)).Value<string>("name"));
             var renamed = Unique("ren");
-            await _host.CallAsync(HttpMethod.Patch, $"api/v1/categorys/{id}", new JArray(new JObject { ["op"] = "replace", ["path"] = "/name", ["value"] = renamed }));
+            await Done(HttpMethod.Patch, $"api/v1/categorys/{id}", new JArray(new JObject { ["op"] = "replace", ["path"] = "/name", ["value"] = renamed }));
             Assert.Equal(1, Count("tb_sys_category", "id = @p0 AND category_name = @p1", id, renamed));
             // a category with children is not deleted; a missing one is not found
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/categorys/{id}", expect: 409);
-            await _host.CallAsync(HttpMethod.Delete, $"api/v1/categorys/{child.Value<int>("id")}");
-            await _host.CallAsync(HttpMethod.Delete, $"api/v1/categorys/{id}");
+            await Done(HttpMethod.Delete, $"api/v1/categorys/{child.Value<int>("id")}");
+            await Done(HttpMethod.Delete, $"api/v1/categorys/{id}");
             Assert.Equal(0, Count("tb_sys_category", "id = @p0", id));
             await _host.CallAsync(HttpMethod.Get, $"api/v1/categorys/{id}", designer: false, expect: 404);
         }
@@ -196,10 +206,10 @@ namespace Renvevio.Tests.Jobs
             var second = (await _host.CallAsync(HttpMethod.Get, $"api/v1/serialspecs/{id}/output", designer: false))["serialNumbers"].Single().ToString();
             Assert.NotEqual(first, second);
             Assert.StartsWith("SN", first);
-            await _host.CallAsync(HttpMethod.Put, $"api/v1/serialspecs/{id}", new { Id = id, Name = name + "x", Prefix = "SN", SeqLength = 4, SeqStart = 1, State = true });
+            await Done(HttpMethod.Put, $"api/v1/serialspecs/{id}", new { Id = id, Name = name + "x", Prefix = "SN", SeqLength = 4, SeqStart = 1, State = true });
             Assert.Equal(1, Count("tb_sys_dataspec_serial", "id = @p0 AND serial_name = @p1", id, name + "x"));
             Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/serialspecs", new { Name = name + "x", SeqLength = 4 }));
-            await _host.CallAsync(HttpMethod.Delete, $"api/v1/serialspecs/{id}");
+            await Done(HttpMethod.Delete, $"api/v1/serialspecs/{id}");
             Assert.Equal(0, Count("tb_sys_dataspec_serial", "id = @p0", id));
             Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/serialspecs/{id}/output"));
         }
@@ -211,10 +221,10 @@ namespace Renvevio.Tests.Jobs
             var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/switchspecs", new { Name = name, OpenValue = "Y", CloseValue = "N", State = true }, expect: 201)).Value<int>("id");
             Assert.Equal(1, Count("tb_sys_dataspec_switch", "id = @p0 AND native_name = @p1 AND open_value = 'Y'", id, name));
             Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/switchspecs?pageSize=100"), e => e.Value<int>("id") == id);
-            await _host.CallAsync(HttpMethod.Put, $"api/v1/switchspecs/{id}", new { Id = id, Name = name, OpenValue = "1", CloseValue = "0", State = true });
+            await Done(HttpMethod.Put, $"api/v1/switchspecs/{id}", new { Id = id, Name = name, OpenValue = "1", CloseValue = "0", State = true });
             Assert.Equal(1, Count("tb_sys_dataspec_switch", "id = @p0 AND open_value = '1'", id));
             Assert.Equal("1", (await _host.CallAsync(HttpMethod.Get, $"api/v1/switchspecs/{id}", designer: false)).Value<string>("openValue"));
-            await _host.CallAsync(HttpMethod.Delete, $"api/v1/switchspecs/{id}");
+            await Done(HttpMethod.Delete, $"api/v1/switchspecs/{id}");
             Assert.Equal(0, Count("tb_sys_dataspec_switch", "id = @p0", id));
             Assert.Equal(404, await StatusAsync(HttpMethod.Delete, $"api/v1/switchspecs/{id}"));
         }
@@ -231,9 +241,9 @@ namespace Renvevio.Tests.Jobs
             var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/checkspecs/{id}", designer: false);
             Assert.Equal(name, read.Value<string>("name"));
             read["checkNode"][0]["item"] = "accepted";
-            await _host.CallAsync(HttpMethod.Put, $"api/v1/checkspecs/{id}", read);
+            await Done(HttpMethod.Put, $"api/v1/checkspecs/{id}", read);
             Assert.Equal(1, Count("tb_sys_dataspec_check_node", "owner_id = @p0 AND item = 'accepted'", id));
-            await _host.CallAsync(HttpMethod.Delete, $"api/v1/checkspecs/{id}");
+            await Done(HttpMethod.Delete, $"api/v1/checkspecs/{id}");
             Assert.Equal(0, Count("tb_sys_dataspec_check", "id = @p0", id));
         }
 
@@ -248,9 +258,9 @@ namespace Renvevio.Tests.Jobs
             Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/combospecs?pageIndex=0&pageSize=100"), e => e.Value<int>("id") == id);
             var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/combospecs/{id}", designer: false);
             read["comboNode"][1]["item"] = "green";
-            await _host.CallAsync(HttpMethod.Put, $"api/v1/combospecs/{id}", read);
+            await Done(HttpMethod.Put, $"api/v1/combospecs/{id}", read);
             Assert.Equal(1, Count("tb_sys_dataspec_combo_node", "owner_id = @p0 AND item = 'green'", id));
-            await _host.CallAsync(HttpMethod.Delete, $"api/v1/combospecs/{id}");
+            await Done(HttpMethod.Delete, $"api/v1/combospecs/{id}");
             Assert.Equal(0, Count("tb_sys_dataspec_combo", "id = @p0", id));
         }
 
@@ -262,6 +272,96 @@ namespace Renvevio.Tests.Jobs
             var list = await _host.CallAsync(HttpMethod.Get, $"api/v1/dataspecs?keywords={name}&pageIndex=0", designer: false);
             Assert.Equal(id, list.Single().Value<int>("specId"));
             Assert.Equal(1, Count("tb_sys_dataspec_summary", "spec_id = @p0 AND spec_name = @p1", id, name));
+        }
+
+        [Fact]
+        public async Task TemplateClassifications()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("cls"));
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "by title" }, expect: 201);
+            var id = created.Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "by amount" }, expect: 201);
+            Assert.Equal(2, Count("tb_sys_classification_node", "owner_id = @p0", template));
+            Assert.Equal("by title", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateclassifications/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Put, $"api/v1/templateclassifications/{id}", new { Id = id, Owner = template, Name = "by date", Seq = 3 });
+            Assert.Equal("by date", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateclassifications/{id}", designer: false)).Value<string>("name"));
+            Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "by amount" }));
+            await Done(HttpMethod.Delete, $"api/v1/templateclassifications/{id}");
+            Assert.Equal(0, Count("tb_sys_classification_node", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task TemplateActions()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("act"));
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateactions", new { Owner = template, Name = "approve", Alias = "Approve", State = true, Position = 1 }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templateactions", new { Owner = template, Name = "reject", Alias = "Reject", State = true, Position = 1 }, expect: 201);
+            // the reserved query action that every template gets, and the two new ones
+            Assert.Equal(3, Count("tb_sys_template_action", "owner_id = @p0", template));
+            Assert.Equal("approve", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateactions/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Put, $"api/v1/templateactions/{id}", new { Id = id, Owner = template, Name = "approve all", Alias = "Approve", State = true, Position = 1 });
+            Assert.Equal(1, Count("tb_sys_template_action", "id = @p0 AND native_name = 'approve all'", id));
+            await Done(HttpMethod.Delete, $"api/v1/templateactions/{id}");
+            Assert.Equal(0, Count("tb_sys_template_action", "id = @p0", id));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/templateactions/{id}"));
+        }
+
+        [Fact]
+        public async Task TemplateLabels()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("lbl"));
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelabels", new { Owner = template, Name = "small", State = true, Origin = "{}", Option = "{}" }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templatelabels", new { Owner = template, Name = "large", State = true, Origin = "{}", Option = "{}" }, expect: 201);
+            Assert.Equal(2, Count("tb_sys_template_label", "owner_id = @p0", template));
+            await Done(HttpMethod.Put, $"api/v1/templatelabels/{id}", new { Id = id, Owner = template, Name = "tiny", State = true, Origin = "{}", Option = "{\"w\":1}" });
+            Assert.Equal("tiny", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templatelabels/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Delete, $"api/v1/templatelabels/{id}");
+            Assert.Equal(0, Count("tb_sys_template_label", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task TemplateCodes()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("code"));
+            var (target, targetSheet, _) = await NewTemplateAsync(Unique("codeT"));
+            var nodes = new[] { new { FromField = FieldId(sheet, "TAG"), DestField = FieldId(targetSheet, "TAG"), Seq = 0 } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", new { Owner = template, Name = "qr", State = true, Type = "QR", TemplateId = target, Nodes = nodes }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", new { Owner = template, Name = "bar", State = true, Type = "CODE128", TemplateId = target, Nodes = nodes }, expect: 201);
+            Assert.Equal(2, Count("tb_sys_template_code", "owner_id = @p0", template));
+            await Done(HttpMethod.Put, $"api/v1/templatecodes/{id}", new { Id = id, Owner = template, Name = "qr2", State = true, Type = "QR", TemplateId = target, Nodes = nodes });
+            Assert.Equal("qr2", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templatecodes/{id}")).Value<string>("name"));
+            await Done(HttpMethod.Delete, $"api/v1/templatecodes/{id}");
+            Assert.Equal(0, Count("tb_sys_template_code", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task TemplateConnects()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("con"));
+            var (target, targetSheet, _) = await NewTemplateAsync(Unique("conT"));
+            var nodes = new[] { new { FromField = FieldId(sheet, "TAG"), DestField = FieldId(targetSheet, "TAG"), Seq = 0 } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateconnects", new { Owner = template, Name = "open", Alias = "Open", TemplateId = target, State = true, Nodes = nodes, LinkNodes = nodes.Take(0) }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templateconnects", new { Owner = template, Name = "copy", Alias = "Copy", TemplateId = target, State = true, Nodes = nodes, LinkNodes = nodes.Take(0) }, expect: 201);
+            Assert.Equal(2, Count("tb_sys_template_connect", "owner_id = @p0 AND target_id = @p1", template, target));
+            await Done(HttpMethod.Put, $"api/v1/templateconnects/{id}", new { Id = id, Owner = template, Name = "open2", Alias = "Open", TemplateId = target, State = true, Nodes = nodes, LinkNodes = nodes.Take(0) });
+            Assert.Equal("open2", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateconnects/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Delete, $"api/v1/templateconnects/{id}");
+            Assert.Equal(0, Count("tb_sys_template_connect", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task TemplateLinks()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("lnk"));
+            var (target, targetSheet, _) = await NewTemplateAsync(Unique("lnkT"));
+            var nodes = new[] { new { FromField = FieldId(sheet, "TAG"), DestField = FieldId(targetSheet, "TAG"), Seq = 0 } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelinks", new { Owner = template, Name = "go", Alias = "Go", TemplateId = target, State = true, Nodes = nodes, FromField = FieldId(sheet, "TAG").ToString() }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templatelinks", new { Owner = template, Name = "see", Alias = "See", TemplateId = target, State = true, Nodes = nodes, FromField = FieldId(sheet, "TAG").ToString() }, expect: 201);
+            Assert.Equal(2, Count("tb_sys_template_hyperlink", "owner_id = @p0 AND target_id = @p1", template, target));
+            await Done(HttpMethod.Put, $"api/v1/templatelinks/{id}", new { Id = id, Owner = template, Name = "go2", Alias = "Go", TemplateId = target, State = true, Nodes = nodes, FromField = FieldId(sheet, "TAG").ToString() });
+            Assert.Equal("go2", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templatelinks/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Delete, $"api/v1/templatelinks/{id}");
+            Assert.Equal(0, Count("tb_sys_template_hyperlink", "id = @p0", id));
         }
     }
 }
