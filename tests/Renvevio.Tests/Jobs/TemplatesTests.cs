@@ -363,5 +363,35 @@ namespace Renvevio.Tests.Jobs
             await Done(HttpMethod.Delete, $"api/v1/templatelinks/{id}");
             Assert.Equal(0, Count("tb_sys_template_hyperlink", "id = @p0", id));
         }
+
+        [Fact]
+        public async Task TemplatePermissions()
+        {
+            var (from, _, _) = await NewTemplateAsync(Unique("perm"));
+            var (to1, _, _) = await NewTemplateAsync(Unique("permA"));
+            var (to2, _, _) = await NewTemplateAsync(Unique("permB"));
+            _host.Scalar("UPDATE tb_sys_template_permission SET is_export = 1 WHERE owner_id = @p0", from);
+            await Done(HttpMethod.Post, "api/v1/templatepermissions", new { FromTemplate = from, List = new[] { to1, to2 } });
+            Assert.Equal(2, Count("tb_sys_template_permission", "owner_id IN (@p0, @p1) AND is_export = 1", to1, to2));
+            var id = Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_permission WHERE owner_id = @p0", to1));
+            await Done(HttpMethod.Delete, $"api/v1/templatepermissions/{id}");
+            Assert.Equal(0, Count("tb_sys_template_permission", "id = @p0", id));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Delete, $"api/v1/templatepermissions/{id}"));
+            Assert.Equal(400, await StatusAsync(HttpMethod.Post, "api/v1/templatepermissions", new { FromTemplate = from }));
+        }
+
+        [Fact]
+        public async Task TemplateMobiles()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("mob"));
+            var mobile = await _host.CallAsync(HttpMethod.Get, $"api/v1/templatemobiles/{template}", designer: false);
+            Assert.False(mobile.Value<bool>("mobileState"));
+            mobile["mobileState"] = true;
+            mobile["mobileSubtitle"] = "on the phone";
+            await Done(HttpMethod.Put, $"api/v1/templatemobiles/{template}", mobile);
+            Assert.Equal(1, Count("tb_sys_template", "id = @p0 AND is_mobile_active AND mobile_subtitle = 'on the phone'", template));
+            Assert.True((await _host.CallAsync(HttpMethod.Get, $"api/v1/templatemobiles/{template}?type=1", designer: false)).Value<bool>("mobileState"));
+            Assert.Equal(400, await StatusAsync(HttpMethod.Get, "api/v1/templatemobiles/0"));
+        }
     }
 }
