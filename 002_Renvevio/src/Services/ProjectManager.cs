@@ -399,6 +399,10 @@ namespace Renvevio.Services
             {
                 await initContext.Database.ExecuteSqlRawAsync(history.GetInsertScript(new HistoryRow(id, version)));
             }
+            // The tables outside the model (tb_pub_*, tb_sys_temporary) with their rows, as the install migration has them.
+            var builder = new MigrationBuilder(workContext.Database.ProviderName);
+            (workContext.GetService<IDatabaseInitializer>() as Renvevio.Migrations.DatabaseInitOperations)?.Init(builder);
+            await workContext.GetService<IMigrationCommandExecutor>().ExecuteNonQueryAsync(workContext.GetService<IMigrationsSqlGenerator>().Generate(builder.Operations), workContext.GetService<IRelationalConnection>());
         }
 
         public Func<Task> CreateUpdateTaskFactory(IServiceScope scope, RenvevioProject project)

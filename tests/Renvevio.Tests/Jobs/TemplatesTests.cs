@@ -58,6 +58,11 @@ namespace Renvevio.Tests.Jobs
 
         private long Columns(string table) => Count("information_schema.columns", "table_name = @p0", table);
 
+        /// <summary>Adds the fields "title" (text) and "amount" (numeric) to a master sheet through api/v1/datasheets.</summary>
+        private async Task AddFieldsAsync(int template, int sheet)
+            => await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
+                new { Id = sheet, Owner = template, Type = (int)DataSheetType.Master, Children = new[] { Field("title", "B2"), Field("amount", "C2", 4) } });
+
         [Fact]
         public async Task TemplateMakesItsTable()
         {
@@ -108,8 +113,7 @@ namespace Renvevio.Tests.Jobs
         public async Task FormRecords()
         {
             var (template, sheet, table) = await NewTemplateAsync(Unique("form"));
-            await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
-                new { Id = sheet, Owner = template, Type = (int)DataSheetType.Master, Children = new[] { Field("title", "B2"), Field("amount", "C2", 4) } });
+            await AddFieldsAsync(template, sheet);
             Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/templates/{template}/forms/0"));
 
             using var scope = _host.Services.CreateScope();
@@ -392,6 +396,79 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(1, Count("tb_sys_template", "id = @p0 AND is_mobile_active AND mobile_subtitle = 'on the phone'", template));
             Assert.True((await _host.CallAsync(HttpMethod.Get, $"api/v1/templatemobiles/{template}?type=1", designer: false)).Value<bool>("mobileState"));
             Assert.Equal(400, await StatusAsync(HttpMethod.Get, "api/v1/templatemobiles/0"));
+        }
+
+        [Fact]
+        public async Task TemplateFormats()
+        {
+            var name = Unique("fmt");
+            var (template, sheet, _) = await NewTemplateAsync(name);
+            await AddFieldsAsync(template, sheet);
+            var filter = $"[{name}_主表].[amount] > 100";
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "big", State = true, Filter = filter, RawFilter = filter }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "small", State = true, Filter = $"[{name}_主表].[amount] < 1" }, expect: 201);
+            Assert.Equal(2, Count("tb_sys_template_style_action", "owner_id = @p0", template));
+            Assert.Equal(1, Count("tb_sys_template_style_action", "id = @p0 AND ast_filter IS NOT NULL", id));
+            Assert.Contains("amount", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateformats/{id}")).Value<string>("filter"));
+            await Done(HttpMethod.Put, $"api/v1/templateformats/{id}", new { Id = id, Owner = template, Name = "huge", State = true, Filter = $"[{name}_主表].[amount] > 1000" });
+            Assert.Equal(1, Count("tb_sys_template_style_action", "id = @p0 AND native_name = 'huge'", id));
+            // an unknown field in the filter is refused
+            Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "bad", State = true, Filter = $"[{name}_主表].[nothing] > 1" }));
+            await Done(HttpMethod.Delete, $"api/v1/templateformats/{id}");
+            Assert.Equal(0, Count("tb_sys_template_style_action", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task FieldConditions()
+        {
+            var name = Unique("fc");
+            var (template, sheet, _) = await NewTemplateAsync(name);
+            await AddFieldsAsync(template, sheet);
+            var field = Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_field WHERE owner_id = @p0 AND native_name = 'amount'", sheet));
+            object Condition(string title, string expression) => new { Owner = field, TableId = sheet, TemplateId = template, Name = title, State = true, Expression = expression, RawExpression = expression, AlertMessage = "too big" };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/fieldconditions", Condition("limit", $"[{name}_主表].[amount] > 100"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/fieldconditions", Condition("floor", $"[{name}_主表].[amount] < 0"), expect: 201);
+            Assert.Equal(2, Count("tb_sys_template_field_condition", "owner_id = @p0", field));
+            Assert.Equal(2, (await _host.CallAsync(HttpMethod.Get, $"api/v1/datafields/{field}/conditions", designer: false)).Count());
+            Assert.Equal("limit", (await _host.CallAsync(HttpMethod.Get, $"api/v1/fieldconditions/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Put, $"api/v1/fieldconditions/{id}", Condition("ceiling", $"[{name}_主表].[amount] > 1000"));
+            Assert.Equal(1, Count("tb_sys_template_field_condition", "id = @p0 AND condition_name = 'ceiling'", id));
+            await Done(HttpMethod.Delete, $"api/v1/fieldconditions/{id}");
+            Assert.Equal(0, Count("tb_sys_template_field_condition", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task Controls()
+        {
+            var name = Unique("ctl");
+            var (template, sheet, _) = await NewTemplateAsync(name);
+            await AddFieldsAsync(template, sheet);
+            object Control(string title, string filter, int id = 0) => new { Id = id, Owner = template, Name = title, State = true, Filter = filter, RawFilter = filter, Message = "refused", ApplyTime = 1 };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/controls", Control("positive", $"THIS.[{name}_主表].[amount] > 0"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/controls", Control("titled", $"THIS.[{name}_主表].[title] IS NOT NULL"), expect: 201);
+            Assert.Equal(2, Count("tb_sys_control", "owner_id = @p0 AND apply_time = 1", template));
+            Assert.Equal("positive", (await _host.CallAsync(HttpMethod.Get, $"api/v1/controls/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Put, $"api/v1/controls/{id}", Control("non-negative", $"THIS.[{name}_主表].[amount] >= 0", id));
+            Assert.Equal(1, Count("tb_sys_control", "id = @p0 AND control_name = 'non-negative'", id));
+            await Done(HttpMethod.Delete, $"api/v1/controls/{id}");
+            Assert.Equal(0, Count("tb_sys_control", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task Constraints()
+        {
+            var name = Unique("cst");
+            var (template, sheet, _) = await NewTemplateAsync(name);
+            await AddFieldsAsync(template, sheet);
+            object Constraint(string title, string filter, int id = 0) => new { Id = id, Owner = template, Name = title, State = true, Filter = filter, RawFilter = filter, Message = "refused" };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/constraints", Constraint("positive", $"THIS.[{name}_主表].[amount] > 0"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/constraints", Constraint("titled", $"THIS.[{name}_主表].[title] IS NOT NULL"), expect: 201);
+            Assert.Equal(2, Count("tb_sys_control", "owner_id = @p0 AND apply_time = 0", template));
+            Assert.Equal("positive", (await _host.CallAsync(HttpMethod.Get, $"api/v1/constraints/{id}", designer: false)).Value<string>("name"));
+            await Done(HttpMethod.Put, $"api/v1/constraints/{id}", Constraint("non-negative", $"THIS.[{name}_主表].[amount] >= 0", id));
+            Assert.Equal(1, Count("tb_sys_control", "id = @p0 AND control_name = 'non-negative'", id));
+            await Done(HttpMethod.Delete, $"api/v1/constraints/{id}");
+            Assert.Equal(0, Count("tb_sys_control", "id = @p0", id));
         }
     }
 }
