@@ -36,7 +36,7 @@ namespace Renvevio.Repository
         public async Task<DataFieldConditionEntity> GetFieldCondition(int id)
         {
             return await CurrentContext.Set<DataFieldConditionEntity>()
-                .AsQueryable()
+                .AsNoTracking()
                 .Where(e => e.Id == id)
                 .OrderBy(e => e.Seq)
                 .FirstOrDefaultAsync();

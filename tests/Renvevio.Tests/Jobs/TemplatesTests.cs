@@ -405,15 +405,15 @@ namespace Renvevio.Tests.Jobs
             var (template, sheet, _) = await NewTemplateAsync(name);
             await AddFieldsAsync(template, sheet);
             var filter = $"[{name}_主表].[amount] > 100";
-            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "big", State = true, Filter = filter, RawFilter = filter }, expect: 201)).Value<int>("id");
-            await _host.CallAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "small", State = true, Filter = $"[{name}_主表].[amount] < 1" }, expect: 201);
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "big", State = true, RawFilter = filter }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "small", State = true, RawFilter = $"[{name}_主表].[amount] < 1" }, expect: 201);
             Assert.Equal(2, Count("tb_sys_template_style_action", "owner_id = @p0", template));
             Assert.Equal(1, Count("tb_sys_template_style_action", "id = @p0 AND ast_filter IS NOT NULL", id));
-            Assert.Contains("amount", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateformats/{id}")).Value<string>("filter"));
-            await Done(HttpMethod.Put, $"api/v1/templateformats/{id}", new { Id = id, Owner = template, Name = "huge", State = true, Filter = $"[{name}_主表].[amount] > 1000" });
+            Assert.Contains("amount", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateformats/{id}")).Value<string>("rawFilter"));
+            await Done(HttpMethod.Put, $"api/v1/templateformats/{id}", new { Id = id, Owner = template, Name = "huge", State = true, RawFilter = $"[{name}_主表].[amount] > 1000" });
             Assert.Equal(1, Count("tb_sys_template_style_action", "id = @p0 AND native_name = 'huge'", id));
             // an unknown field in the filter is refused
-            Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "bad", State = true, Filter = $"[{name}_主表].[nothing] > 1" }));
+            Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "bad", State = true, RawFilter = $"[{name}_主表].[nothing] > 1" }));
             await Done(HttpMethod.Delete, $"api/v1/templateformats/{id}");
             Assert.Equal(0, Count("tb_sys_template_style_action", "id = @p0", id));
         }
