@@ -225,8 +225,9 @@ namespace Renvevio.Repository
 
         private async Task<string> CheckReferenceInDataViewUnion(DataSheetEntity sheet, DataFieldEntity field)
         {
+            // ViewCombineEntity keeps no owner column; the field's id alone names it in ReferenceFields.
             var entity = await CurrentContext.Set<ViewCombineEntity>().AsNoTracking()
-                .Where(e => e.Owner == sheet.Id && e.ReferenceFields.Contains($",{field.Id},"))
+                .Where(e => e.ReferenceFields.Contains($",{field.Id},"))
                 .Select(e => new ViewCombineEntity {Id = e.Id, Name = e.Name})
                 .FirstOrDefaultAsync();
 

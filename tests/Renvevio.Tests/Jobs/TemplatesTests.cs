@@ -53,7 +53,7 @@ namespace Renvevio.Tests.Jobs
         private async Task Done(HttpMethod method, string route, object body = null)
         {
             var response = await _host.SendAsync(method, route, body);
-            Assert.True(response.IsSuccessStatusCode, $"{method} {route} -> {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+            Assert.True(response.IsSuccessStatusCode, $"{method} {route} -> {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()} {_host.Errors.LastOrDefault()}");
         }
 
         private long Columns(string table) => Count("information_schema.columns", "table_name = @p0", table);
@@ -469,6 +469,27 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(1, Count("tb_sys_control", "id = @p0 AND control_name = 'non-negative'", id));
             await Done(HttpMethod.Delete, $"api/v1/constraints/{id}");
             Assert.Equal(0, Count("tb_sys_control", "id = @p0", id));
+        }
+
+        [Fact]
+        public async Task DataFields()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("df"));
+            await AddFieldsAsync(template, sheet);
+            var field = Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_field WHERE owner_id = @p0 AND native_name = 'title'", sheet));
+            var spec = (await _host.CallAsync(HttpMethod.Post, "api/v1/switchspecs", new { Name = Unique("dfs"), OpenValue = "Y", CloseValue = "N", State = true }, expect: 201)).Value<int>("id");
+            var type = (int)DataSpecification.Switch;
+            // the field takes a switch rule, and the rule now has a reference
+            await Done(HttpMethod.Put, $"api/v1/datafields/{field}/dataspec", new { Id = field, TemplateId = template, TableId = sheet, SpecId = spec, SpecType = type });
+            Assert.Equal(1, Count("tb_sys_template_field_spec", "id = @p0 AND spec_id = @p1 AND spec_type = @p2", field, spec, type));
+            Assert.Equal(spec, (await _host.CallAsync(HttpMethod.Get, $"api/v1/datafields/{field}/dataspec?specId={spec}&specType={type}")).Value<int>("specId"));
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/dataspecs/{spec}/reference?type={type}"), e => e.Value<int>("fieldId") == field);
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/datafields/{field}/summary", designer: false), e => e.Value<int>("type") == type);
+            Assert.Equal(204, await StatusAsync(HttpMethod.Get, $"api/v1/datafields/{field}/reference"));
+            await Done(HttpMethod.Delete, $"api/v1/datafields/{field}/dataspec?specId={spec}&specType={type}");
+            Assert.Equal(0, Count("tb_sys_template_field_spec", "id = @p0", field));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/datafields/{field}/dataspec?specId={spec}&specType={type}"));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Get, "api/v1/datafields/999999/reference"));
         }
     }
 }
