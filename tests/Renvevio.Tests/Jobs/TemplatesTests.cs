@@ -491,5 +491,38 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/datafields/{field}/dataspec?specId={spec}&specType={type}"));
             Assert.Equal(404, await StatusAsync(HttpMethod.Get, "api/v1/datafields/999999/reference"));
         }
+
+        /// <summary>A template with the fields "title" and "amount" and two rows in its table.</summary>
+        private async Task<(int Template, int Sheet, string SheetName, string Table)> TemplateWithRowsAsync(string name)
+        {
+            var (template, sheet, table) = await NewTemplateAsync(name);
+            await AddFieldsAsync(template, sheet);
+            string Column(string field) => (string)_host.Scalar("SELECT column_name FROM tb_sys_template_field WHERE owner_id = @p0 AND native_name = @p1", sheet, field);
+            foreach (var (rid, title, amount) in new[] { (1, "alpha", 10m), (2, "beta", 20m) })
+            {
+                _host.Scalar($"INSERT INTO \"{table}\" (\"RID\", \"{Column("title")}\", \"{Column("amount")}\") VALUES (@p0, @p1, @p2)", rid, title, amount);
+            }
+            return (template, sheet, name + "_主表", table);
+        }
+
+        [Fact]
+        public async Task ListSpecs()
+        {
+            var name = Unique("ls");
+            var (_, sheet, sheetName, table) = await TemplateWithRowsAsync(name);
+            object Column(string field, int seq) => new { Name = field, RawExpression = $"[{sheetName}].[{field}]", Seq = seq, OrderBy = seq == 0 ? 1 : 0 };
+            object List(string title, int id = 0) => new { Id = id, Name = title, State = true, Sources = new[] { new { TableId = sheet, TableName = table, NativeName = sheetName } }, Relations = new object[0], Columns = new[] { Column("title", 0), Column("amount", 1) } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/listspecs", List(name), expect: 201)).Value<int>("id");
+            Assert.Equal(1, Count("tb_sys_dataspec_list", "id = @p0", id));
+            Assert.Equal(2, Count("tb_sys_dataspec_list_field", "owner_id = @p0", id));
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/listspecs?pageSize=100"), e => e.Value<int>("id") == id);
+            Assert.Equal(2, (await _host.CallAsync(HttpMethod.Get, $"api/v1/listspecs/{id}", designer: false))["columns"].Count());
+            var output = await _host.CallAsync(HttpMethod.Post, $"api/v1/listspecs/{id}/output?pageIndex=1&pageSize=10", new JObject(), designer: false);
+            Assert.Contains("beta", output.ToString());
+            await Done(HttpMethod.Put, $"api/v1/listspecs/{id}", List(name + "x", id));
+            Assert.Equal(1, Count("tb_sys_dataspec_list", "id = @p0 AND list_name = @p1", id, name + "x"));
+            await Done(HttpMethod.Delete, $"api/v1/listspecs/{id}");
+            Assert.Equal(0, Count("tb_sys_dataspec_list", "id = @p0", id));
+        }
     }
 }
