@@ -524,5 +524,24 @@ namespace Renvevio.Tests.Jobs
             await Done(HttpMethod.Delete, $"api/v1/listspecs/{id}");
             Assert.Equal(0, Count("tb_sys_dataspec_list", "id = @p0", id));
         }
+
+        [Fact]
+        public async Task TreeSpecs()
+        {
+            var name = Unique("ts");
+            var (_, sheet, sheetName, table) = await TemplateWithRowsAsync(name);
+            object Column(string field, int seq, bool parent, bool child) => new { Name = field, RawExpression = $"[{sheetName}].[{field}]", Seq = seq, Parent = parent, Child = child, Show = true, Level = 1 };
+            object Tree(string title, int id = 0) => new { Id = id, Name = title, State = true, Sources = new[] { new { TableId = sheet, TableName = table, NativeName = sheetName } }, Relations = new object[0], Columns = new[] { Column("title", 0, false, true), Column("amount", 1, true, false) } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/treespecs", Tree(name), expect: 201)).Value<int>("id");
+            Assert.Equal(1, Count("tb_sys_dataspec_tree", "id = @p0 AND native_name = @p1", id, name));
+            Assert.Equal(2, Count("tb_sys_dataspec_tree_field", "owner_id = @p0", id));
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/treespecs?pageSize=100"), e => e.Value<int>("id") == id);
+            Assert.Equal(2, (await _host.CallAsync(HttpMethod.Get, $"api/v1/treespecs/{id}", designer: false))["columns"].Count());
+            Assert.Contains("alpha", (await _host.CallAsync(HttpMethod.Get, $"api/v1/treespecs/{id}/output?pageIndex=1&pageSize=10", designer: false)).ToString());
+            await Done(HttpMethod.Put, $"api/v1/treespecs/{id}", Tree(name + "x", id));
+            Assert.Equal(1, Count("tb_sys_dataspec_tree", "id = @p0 AND native_name = @p1", id, name + "x"));
+            await Done(HttpMethod.Delete, $"api/v1/treespecs/{id}");
+            Assert.Equal(0, Count("tb_sys_dataspec_tree", "id = @p0", id));
+        }
     }
 }
