@@ -7,7 +7,7 @@ namespace Renvevio.DomainModels
     /// </summary>
     public class WeiXinCodeQuery : WeiXinTokenQuery
     {
-        [JsonProperty("code")]
+        [JsonProperty("code"), Refit.AliasAs("code")]
         public string Code { get; set; }
 
     }

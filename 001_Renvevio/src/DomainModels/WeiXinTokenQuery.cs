@@ -7,10 +7,10 @@ namespace Renvevio.DomainModels
     /// </summary>
     public class WeiXinTokenQuery
     {
-        [JsonProperty("appid")]
+        [JsonProperty("appid"), Refit.AliasAs("appid")]
         public string AppId { get; set; }
 
-        [JsonProperty("secret")]
+        [JsonProperty("secret"), Refit.AliasAs("secret")]
         public string Secret { get; set; }
 
     }

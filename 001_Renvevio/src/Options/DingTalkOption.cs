@@ -3,12 +3,12 @@ using Newtonsoft.Json;
 namespace Renvevio.Options
 {
     /// <summary>
-    /// DingTalk settings; ApiHost has a default and is never serialized.
+    /// DingTalk settings; ApiHost has a default (the DINGTALK_SERVER_URL setting when it is set) and is never serialized.
     /// </summary>
     public class DingTalkOption
     {
         [JsonIgnore]
-        public string ApiHost { get; set; } = "https://oapi.dingtalk.com";
+        public string ApiHost { get; set; } = System.Environment.GetEnvironmentVariable("DINGTALK_SERVER_URL") ?? "https://oapi.dingtalk.com";
 
         [JsonProperty("corpId")]
         public string CorpId { get; set; }

@@ -29,9 +29,9 @@ namespace Renvevio.Options
         public int Type { get; set; }
 
         /// <summary>
-        /// ApiHost is not serialized, so the default host is always used after loading.
+        /// ApiHost is not serialized, so the default host (or the WEIXIN_SERVER_URL setting) is always used after loading.
         /// </summary>
         [JsonIgnore]
-        public string ApiHost { get; set; } = "https://api.weixin.qq.com";
+        public string ApiHost { get; set; } = System.Environment.GetEnvironmentVariable("WEIXIN_SERVER_URL") ?? "https://api.weixin.qq.com";
     }
 }

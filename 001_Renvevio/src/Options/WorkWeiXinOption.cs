@@ -21,9 +21,9 @@ namespace Renvevio.Options
         public int Type { get; set; }
 
         /// <summary>
-        /// ApiHost is not serialized and always starts from the default host.
+        /// ApiHost is not serialized and always starts from the default host (or the WORKWEIXIN_SERVER_URL setting).
         /// </summary>
         [JsonIgnore]
-        public string ApiHost { get; set; } = "https://qyapi.weixin.qq.com";
+        public string ApiHost { get; set; } = System.Environment.GetEnvironmentVariable("WORKWEIXIN_SERVER_URL") ?? "https://qyapi.weixin.qq.com";
     }
 }

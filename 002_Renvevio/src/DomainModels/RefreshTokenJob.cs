@@ -62,7 +62,7 @@ namespace Renvevio.DomainModels
                 logger?.LogInformation("Weixin token update action skipped due to option value is null or empty");
                 return;
             }
-            var api = RestService.For<IWeiXinApi>(option.ApiHost);
+            var api = RestService.For<IWeiXinApi>(option.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var tokenQuery = new WeiXinTokenQuery { AppId = option.AppId, Secret = option.AppSecret };
             var result = await api.GetAccessTokenAsync(tokenQuery, "client_credential");
             // A response fails if the token property is missing, or if "errcode" is present and
@@ -100,7 +100,7 @@ namespace Renvevio.DomainModels
                 logger?.LogInformation("WorkWeixin token update action skipped due to option value is null or empty");
                 return;
             }
-            var api = RestService.For<IWorkWeiXin>(option.ApiHost);
+            var api = RestService.For<IWorkWeiXin>(option.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var result = await api.GetAccessTokenAsync(option.CorpId, option.CorpSecret);
             if (!result.TryGetValue(PropertyAccessToken, out var token) || result.TryGetValue(PropertyErrorCode, out var code) && code.Value<int>() != 0)
             {
@@ -132,7 +132,7 @@ namespace Renvevio.DomainModels
                 logger?.LogInformation("DingTalk token update action skipped due to option value is null or empty");
                 return;
             }
-            var api = RestService.For<IDingTalkApi>(option.ApiHost);
+            var api = RestService.For<IDingTalkApi>(option.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var result = await api.GetAccessTokenAsync(option.AppKey, option.AppSecret);
             if (!result.TryGetValue(PropertyAccessToken, out var token) || result.TryGetValue(PropertyErrorCode, out var code) && code.Value<int>() != 0)
             {

@@ -42,7 +42,7 @@ namespace Renvevio.Services
                     // type.
                     if (await _repository.GetSettingAsync(SystemSetting.WeChat) is WeiXinOption options)
                     {
-                        var api = RestService.For<IWeiXinApi>(options.ApiHost);
+                        var api = RestService.For<IWeiXinApi>(options.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                         var query = new WeiXinCodeQuery { AppId = options.AppId, Secret = options.AppSecret, Code = code };
                         json = await api.GetAuthorizationAccessTokenAsync(query, "authorization_code");
                         if (json.TryGetValue("openid", out JToken value))
@@ -54,7 +54,7 @@ namespace Renvevio.Services
                 case EndPointType.AppWorkWeiXin:
                     if (await _repository.GetSettingAsync(SystemSetting.WorkWeXin) is WorkWeiXinOption woption)
                     {
-                        var api = RestService.For<IWorkWeiXin>(woption.ApiHost);
+                        var api = RestService.For<IWorkWeiXin>(woption.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                         // The stored token is reused for both the user-info and openid calls.
                         token = await _repository.GetSettingAsync(SystemSetting.WorkWeXinToken) as string;
                         json = await api.GetUserInfoAsync(code, token);
@@ -82,7 +82,7 @@ namespace Renvevio.Services
                         // secret.
                         if (client == "app")
                         {
-                            var api = RestService.For<IDingTalkApi>(doption.ApiHost);                            
+                            var api = RestService.For<IDingTalkApi>(doption.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));                            
                             json = await api.GetUserInfoAsync(code, token);
                             if (json.TryGetValue("userid", out JToken value))
                             {

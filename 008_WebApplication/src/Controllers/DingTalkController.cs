@@ -108,7 +108,7 @@ namespace WebApplication.Controllers
             {
                 // The token request goes to the host named in the submitted settings; the
                 // credentials are stored only if that host returns an access_token.
-                var api = RestService.For<IDingTalkApi>(setting.ApiHost);
+                var api = RestService.For<IDingTalkApi>(setting.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                 var response = await api.GetAccessTokenAsync(setting.AppKey, setting.AppSecret);
 
                 if (response.TryGetValue("access_token", out var t))

@@ -133,7 +133,7 @@ namespace WebApplication.Controllers
         {
             try
             {
-                var api = RestService.For<IWeiXinApi>(setting.ApiHost);
+                var api = RestService.For<IWeiXinApi>(setting.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                 var query = new WeiXinTokenQuery()
                 {
                     AppId = setting.AppId,

@@ -139,7 +139,7 @@ namespace WebApplication.Controllers
             {
                 // The credentials are checked by asking the given ApiHost for an access token;
                 // nothing is stored unless a token comes back.
-                var response = await RestService.For<IWorkWeiXin>(setting.ApiHost).GetAccessTokenAsync(setting.CorpId, setting.CorpSecret);
+                var response = await RestService.For<IWorkWeiXin>(setting.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer())).GetAccessTokenAsync(setting.CorpId, setting.CorpSecret);
                 if (response.TryGetValue("access_token", out var toeknObj))
                 {
                     string token = toeknObj.Value<string>();
