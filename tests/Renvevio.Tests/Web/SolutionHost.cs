@@ -227,13 +227,18 @@ namespace Renvevio.Tests.Web
             return await Client.SendAsync(request);
         }
 
-        /// <summary>Calls a route and reads its JSON answer, failing with the body when the status is not the one expected.</summary>
+        /// <summary>Calls a route and reads its JSON answer (plain text as a string), failing with the body when the status is not the one expected.</summary>
         public async Task<JToken> CallAsync(HttpMethod method, string route, object body = null, bool designer = true, int expect = 200)
         {
             var response = await SendAsync(method, route, body, designer);
             var text = await response.Content.ReadAsStringAsync();
             Assert.True((int)response.StatusCode == expect, $"{method} {route} -> {(int)response.StatusCode} {text} {string.Join(Environment.NewLine, Errors.TakeLast(3))}");
-            return string.IsNullOrWhiteSpace(text) ? null : JToken.Parse(text);
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return null;
+            }
+            // Some actions answer a plain string (an id, a message).
+            try { return JToken.Parse(text); } catch (Newtonsoft.Json.JsonReaderException) { return new JValue(text); }
         }
 
         public object Scalar(string sql, params object[] values)

@@ -29,7 +29,7 @@ namespace Renvevio.Tests.Web
             Assert.Equal((int)DatabaseState.Normal, _host.Project.Control.DatabaseState);
             Assert.True((long)_host.Scalar("SELECT count(*) FROM information_schema.tables WHERE table_schema = 'public' AND table_type = 'BASE TABLE'") >= 145);
 
-            var users = await _host.CallAsync(HttpMethod.Get, "api/v1/users", designer: false);
+            var users = await _host.CallAsync(HttpMethod.Get, "api/v1/users?brief=0", designer: false);
             Assert.Contains(users.SelectTokens("$..loginName"), e => e.Value<string>() == "admin");
             await _host.CallAsync(HttpMethod.Post, "api/v1/heart");
         }
@@ -64,6 +64,37 @@ namespace Renvevio.Tests.Web
             Assert.Equal(HttpStatusCode.OK, image.StatusCode);
             Assert.Equal("image/png", image.Content.Headers.ContentType.MediaType);
             Assert.Equal(HttpStatusCode.NoContent, (await _host.Client.GetAsync("api/v1/solutions/9/images")).StatusCode);
+        }
+
+        [Fact]
+        public async Task SolutionsListTheActiveSolutionAndItsLogInsWhileTheLicenceStaysRefused()
+        {
+            var list = JArray.Parse(await _host.Client.GetStringAsync("api/v1/solutions"));
+            Assert.Contains(list, e => e.Value<string>("id") == SolutionHost.Solution);
+            Assert.Equal("{}", await _host.Client.GetStringAsync($"api/v1/solutions/{SolutionHost.Solution}/logins?type=1"));
+            Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client.GetAsync($"api/v1/solutions/{SolutionHost.Solution}/logins?type=9")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client.GetAsync("api/v1/solutions/none/logins?type=1")).StatusCode);
+
+            // No licence ships and none is made: the licence helper refuses.
+            Assert.Equal(HttpStatusCode.InternalServerError, (await _host.Client.GetAsync("api/v1/licenses/1")).StatusCode);
+        }
+
+        [Fact]
+        public async Task TheAdministratorCanNotBeDeleted()
+        {
+            // The administrator check queries an array of role types (EF Core 3.1 reads it as Enumerable.Contains).
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/users/{_host.AdminId}", expect: 409);
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_user WHERE id = @p0", _host.AdminId));
+        }
+
+        [Fact]
+        public async Task ALockIsTakenForItsTypeAndANumericTypeIsRefused()
+        {
+            // The credential queries compare the lock's type, an enum, with an int column.
+            var token = (await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { Type = "Template", Target = 424242 })).Value<string>();
+            Assert.Equal(32, token.Length);
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_token WHERE target = 424242 AND type = @p0 AND user_id = @p1", (int)CredentialType.Template, _host.AdminId));
+            await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { Type = "1", Target = 424242 }, expect: 400);
         }
     }
 }
