@@ -61,13 +61,20 @@ namespace Renvevio.Tests.Jobs
             return Convert.ToHexString(sha1.ComputeHash(Encoding.UTF8.GetBytes(text)));
         }
 
-        /// <summary>The log-in route stops where it takes ILicenseHelper: the controller can't be made without a licence.</summary>
-        private async Task AssertLoginStopsAtLicenceAsync(string route, string code)
+        /// <summary>
+        /// The log-in routes stop where they take ILicenseHelper: AccountController can't be made
+        /// without a licence (LicenseHelper finds none), so they answer 500.
+        /// </summary>
+        private async Task AssertStopsAtLicenceAsync(string route, Dictionary<string, string> form)
         {
-            var response = await _host.Client.PostAsync(route, new FormUrlEncodedContent(new Dictionary<string, string> { ["sid"] = SolutionHost.Solution, ["client_id"] = "app", ["code"] = code }));
+            var seen = _host.Errors.Count;
+            var response = await _host.Client.PostAsync(route, new FormUrlEncodedContent(form));
             Assert.Equal(500, (int)response.StatusCode);
-            Assert.Contains(_host.Errors, e => e.Contains("Renvevio.Services.LicenseHelper..ctor"));
+            Assert.Contains(_host.Errors.Skip(seen), e => e.Contains("Renvevio.Services.LicenseHelper..ctor"));
         }
+
+        private Task AssertLoginStopsAtLicenceAsync(string route, string code)
+            => AssertStopsAtLicenceAsync(route, new Dictionary<string, string> { ["sid"] = SolutionHost.Solution, ["client_id"] = "app", ["code"] = code });
 
         /// <summary>What the log-in routes call after their licence: the external id of a log-in code.</summary>
         private async Task<string> OpenIdBehindLicenceAsync(string client, string code, EndPointType endPoint)
@@ -154,12 +161,14 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(3, (int)account["agentId"]);
             Assert.Equal(corpId, (string)(await AnonymousAsync("api/v1/workweixin/appid?sid=" + SolutionHost.Solution))["CorpId"]);
 
-            // The ticket comes from the solution's RefreshTokenJob, run now rather than in two hours.
+            // The ticket comes from the solution's RefreshTokenJob, which BackgroundSchedulerService
+            // schedules (StartNow, then every two hours) for the solutions active at start: run it now.
             var before = Setting(SystemSetting.WorkWeXinTicket);
             using (var scope = _host.Services.CreateScope())
             {
                 scope.ServiceProvider.GetRequiredService<ICurrentDbConnection>().Key = SolutionHost.Solution;
-                await scope.ServiceProvider.GetRequiredService<ICurrentScheduler>().SolutionInstance.TriggerJob(new JobKey("0", "RefreshTokenJob"));
+                var scheduler = scope.ServiceProvider.GetRequiredService<ICurrentScheduler>().SolutionInstance;
+                await scheduler.ScheduleJob(JobBuilder.Create<RefreshTokenJob>().Build(), TriggerBuilder.Create().StartNow().Build());
             }
             for (var i = 0; i < 100 && Setting(SystemSetting.WorkWeXinTicket) == before; i++)
             {
@@ -264,8 +273,7 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(registered, Convert.ToInt32(_host.Scalar("SELECT user_id FROM tb_sys_token WHERE hash = @p0 AND target = 1", sso["state"].ToString())));
 
             // The client then logs in with that state (api/v1/account/login/{id}), which takes ILicenseHelper.
-            var login = await _host.Client.PostAsync($"api/v1/account/login/{provider}", new FormUrlEncodedContent(new Dictionary<string, string> { ["sid"] = SolutionHost.Solution, ["state"] = sso["state"] }));
-            Assert.Equal(500, (int)login.StatusCode);
+            await AssertStopsAtLicenceAsync($"api/v1/account/login/{provider}", new Dictionary<string, string> { ["sid"] = SolutionHost.Solution, ["state"] = sso["state"] });
         }
     }
 }
