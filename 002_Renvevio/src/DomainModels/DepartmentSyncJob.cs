@@ -105,7 +105,7 @@ namespace Renvevio.DomainModels
                             // repository sync uses the same host the token came from.
                             request.ApiHost = options.ApiHost;
 
-                            var result = await RestService.For<IWorkWeiXin>(options.ApiHost).GetAccessTokenAsync(options.CorpId, options.CorpSecret).ConfigureAwait(false);
+                            var result = await RestService.For<IWorkWeiXin>(options.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer())).GetAccessTokenAsync(options.CorpId, options.CorpSecret).ConfigureAwait(false);
                             if (!result.TryGetValue("access_token", out var value))
                             {
                                 logger.LogError("get workweixin access token error");
@@ -135,7 +135,7 @@ namespace Renvevio.DomainModels
 
                             request.ApiHost = options.ApiHost;
 
-                            var result = await RestService.For<IDingTalkApi>(options.ApiHost).GetAccessTokenAsync(options.AppKey, options.AppSecret).ConfigureAwait(false);
+                            var result = await RestService.For<IDingTalkApi>(options.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer())).GetAccessTokenAsync(options.AppKey, options.AppSecret).ConfigureAwait(false);
                             if (!result.TryGetValue("access_token", out var value))
                             {
                                 logger.LogError("get dingtalk access token error");

@@ -196,7 +196,7 @@ namespace Renvevio.DomainModels
                         // send is attempted.
                         if (weiXinOption != null && weiXinApi is null)
                         {
-                            weiXinApi = RestService.For<IWeiXinApi>(weiXinOption.ApiHost);
+                            weiXinApi = RestService.For<IWeiXinApi>(weiXinOption.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                         }
 
                         //无接口或者已经发送成功或者openId为空
@@ -230,7 +230,7 @@ namespace Renvevio.DomainModels
                     {
                         if (workWeiXinOption != null && workWeiXinApi is null)
                         {
-                            workWeiXinApi = RestService.For<IWorkWeiXin>(workWeiXinOption.ApiHost);
+                            workWeiXinApi = RestService.For<IWorkWeiXin>(workWeiXinOption.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                         }
 
                         //无接口或者已经发送成功或者openId为空
@@ -257,7 +257,7 @@ namespace Renvevio.DomainModels
                     {
                         if (dingTalkOption != null && dingTalkApi is null)
                         {
-                            dingTalkApi = RestService.For<IDingTalkApi>(dingTalkOption.ApiHost);
+                            dingTalkApi = RestService.For<IDingTalkApi>(dingTalkOption.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                         }
 
                         //无接口或者已经发送成功或者openId为空

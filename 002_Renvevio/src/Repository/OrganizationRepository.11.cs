@@ -28,7 +28,7 @@ namespace Renvevio.Repository
 
             try
             {
-                IDingTalkApi dapi = RestService.For<IDingTalkApi>(request.ApiHost);
+                IDingTalkApi dapi = RestService.For<IDingTalkApi>(request.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
 
                 List<DepartmentEntity> departments = new(500);
                 List<UserEntity> users = new(10000);

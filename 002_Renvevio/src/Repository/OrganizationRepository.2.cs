@@ -756,7 +756,7 @@ namespace Renvevio.Repository
 
         public async Task<List<DepartmentEntity>> GetWorkWeChatDepartments(DepartmentSyncRequest request)
         {
-            var client = RestService.For<IWorkWeiXin>(request.ApiHost);
+            var client = RestService.For<IWorkWeiXin>(request.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var deptList = new List<DepartmentEntity>();
 
             int.TryParse(request.Root, out var root);
@@ -782,7 +782,7 @@ namespace Renvevio.Repository
 
         public async Task<List<DepartmentEntity>> GetDingTalkDepartments(DepartmentSyncRequest request)
         {
-            var client = RestService.For<IDingTalkApi>(request.ApiHost);
+            var client = RestService.For<IDingTalkApi>(request.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var deptList = new List<DepartmentEntity>();
 
             if (string.IsNullOrEmpty(request.Root))

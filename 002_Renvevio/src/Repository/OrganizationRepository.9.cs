@@ -37,7 +37,7 @@ namespace Renvevio.Repository
             OrgUnit treeRoot = null;
             try
             {
-                var client = RestService.For<IWorkWeiXin>(request.ApiHost);
+                var client = RestService.For<IWorkWeiXin>(request.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
                 var hrviewlist = new List<DepartmentEntity>();
                 var userviewlist = new List<UserEntity>();
                 var json_obj = await client.GetDepartmentListAsync(request.AccessToken, request.Root);

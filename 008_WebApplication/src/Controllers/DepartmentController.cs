@@ -665,7 +665,7 @@ namespace WebApplication.Controllers
                 AgentId = request.AgentId
             };
             request.ApiHost = setting.ApiHost;
-            var workWeChatApi = RestService.For<IWorkWeiXin>(setting.ApiHost);
+            var workWeChatApi = RestService.For<IWorkWeiXin>(setting.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var accessResult = await workWeChatApi.GetAccessTokenAsync(setting.CorpId, setting.CorpSecret);
             if (!accessResult.TryGetValue("access_token", out var token))
             {
@@ -722,7 +722,7 @@ namespace WebApplication.Controllers
             };
             request.ApiHost = setting.ApiHost;
 
-            var dingTalkApi = RestService.For<IDingTalkApi>(setting.ApiHost);
+            var dingTalkApi = RestService.For<IDingTalkApi>(setting.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var accessResult = await dingTalkApi.GetAccessTokenAsync(setting.AppKey, setting.AppSecret);
             if (!accessResult.TryGetValue("access_token", out var token))
             {
@@ -842,7 +842,7 @@ namespace WebApplication.Controllers
                 CorpSecret = request.CorpSecret
             };
             request.ApiHost = setting.ApiHost;
-            var workWeChatApi = RestService.For<IWorkWeiXin>(setting.ApiHost);
+            var workWeChatApi = RestService.For<IWorkWeiXin>(setting.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var accessResult = await workWeChatApi.GetAccessTokenAsync(setting.CorpId, setting.CorpSecret);
             if (!accessResult.TryGetValue("access_token", out var token))
             {
@@ -877,7 +877,7 @@ namespace WebApplication.Controllers
             };
             request.ApiHost = setting.ApiHost;
 
-            var dingTalkApi = RestService.For<IDingTalkApi>(setting.ApiHost);
+            var dingTalkApi = RestService.For<IDingTalkApi>(setting.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var accessResult = await dingTalkApi.GetAccessTokenAsync(setting.AppKey, setting.AppSecret);
             if (!accessResult.TryGetValue("access_token", out var token))
             {
