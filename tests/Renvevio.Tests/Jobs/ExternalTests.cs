@@ -104,7 +104,7 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
-        public async Task DingTalk_account_binds_with_a_token_the_server_issued_reads_and_removes()
+        public async Task DingTalkAccountBindsWithATokenTheServerIssuedReadsAndRemoves()
         {
             var key = Unique("ding");
             Server.AddApp(key, "right");
@@ -126,7 +126,7 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
-        public async Task WeiXin_account_binds_token_ticket_and_templates_signs_pages_and_removes()
+        public async Task WeiXinAccountBindsTokenTicketAndTemplatesSignsPagesAndRemoves()
         {
             var appId = Unique("wx");
             var template = Server.AddTemplate("message " + appId);
@@ -150,7 +150,7 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
-        public async Task WorkWeiXin_account_binds_refreshes_its_ticket_signs_pages_and_removes()
+        public async Task WorkWeiXinAccountBindsRefreshesItsTicketSignsPagesAndRemoves()
         {
             var corpId = Unique("ww");
             Server.AddApp(corpId, "right");
@@ -185,7 +185,7 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
-        public async Task DingTalk_login_stops_at_the_licence_and_behind_it_both_code_exchanges_find_the_user()
+        public async Task DingTalkLoginStopsAtTheLicenceAndBehindItBothCodeExchangesFindTheUser()
         {
             await BindDingTalkAsync(Unique("dk"), Unique("dl"));
             var user = Unique("du");
@@ -198,7 +198,7 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
-        public async Task WeChat_login_stops_at_the_licence_and_behind_it_the_code_gives_the_openid()
+        public async Task WeChatLoginStopsAtTheLicenceAndBehindItTheCodeGivesTheOpenid()
         {
             await BindWeiXinAsync(Unique("wl"));
             var user = Unique("wu");
@@ -211,7 +211,7 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
-        public async Task WorkWeChat_login_stops_at_the_licence_and_behind_it_the_code_gives_the_openid()
+        public async Task WorkWeChatLoginStopsAtTheLicenceAndBehindItTheCodeGivesTheOpenid()
         {
             await BindWorkWeiXinAsync(Unique("wc"));
             var user = Unique("wwu");
@@ -223,7 +223,7 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
-        public async Task WeChat_scheme_challenges_and_its_callback_registers_the_user_and_leaves_a_login_state()
+        public async Task WeChatSchemeChallengesAndItsCallbackRegistersTheUserAndLeavesALoginState()
         {
             var appId = Unique("ws");
             Server.AddApp(appId, "secret");

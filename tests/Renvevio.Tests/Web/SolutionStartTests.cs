@@ -2,8 +2,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
+using Renvevio.Infrastructure;
+using Renvevio.Interfaces;
 using Xunit;
 
 namespace Renvevio.Tests.Web
@@ -49,7 +52,14 @@ namespace Renvevio.Tests.Web
             }
             finally
             {
+                // The second program's stop shuts the solution's scheduler (one per solution key,
+                // its jobs kept in the database): the first host starts it again.
                 await again.DisposeAsync();
+                using var scope = _host.Services.GetRequiredService<IServiceScopeFactory>().CreateScope();
+                scope.ServiceProvider.GetRequiredService<ICurrentDbConnection>().Key = SolutionHost.Solution;
+                var manager = scope.ServiceProvider.GetRequiredService<IProjectManager>();
+                await manager.CreateShedulerShutdownTaskFactory(scope)();
+                await manager.CreateShedulerStartTaskFactory(scope, _host.Project)();
             }
         }
 
