@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
@@ -59,7 +58,7 @@ namespace Renvevio.Tests.Jobs
         private long Columns(string table) => Count("information_schema.columns", "table_name = @p0", table);
 
         /// <summary>Adds the fields "title" (text) and "amount" (numeric) to a master sheet through api/v1/datasheets.</summary>
-        private async Task AddFieldsAsync(int template, int sheet)
+        private async Task<JToken> AddFieldsAsync(int template, int sheet)
             => await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
                 new { Id = sheet, Owner = template, Type = (int)DataSheetType.Master, Children = new[] { Field("title", "B2"), Field("amount", "C2", 4) } });
 
@@ -83,11 +82,8 @@ namespace Renvevio.Tests.Jobs
             var name = Unique("ds");
             var (template, sheet, table) = await NewTemplateAsync(name);
             // fields added to the master sheet become columns of its table
-            var added = await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
-                new { Id = sheet, Owner = template, Type = (int)DataSheetType.Master, Name = name + "_主表", Children = new[] { Field("title", "B2"), Field("amount", "C2", 4) } });
-            Assert.Equal(2, added.Count());
-            var columns = Columns(table);
-            Assert.Equal(Count("tb_sys_template_field", "owner_id = @p0", sheet), columns);
+            Assert.Equal(2, (await AddFieldsAsync(template, sheet)).Count());
+            Assert.Equal(Count("tb_sys_template_field", "owner_id = @p0", sheet), Columns(table));
             var fields = await _host.CallAsync(HttpMethod.Get, $"api/v1/datasheets/{sheet}/datafields", designer: false);
             Assert.Contains(fields, e => e.Value<string>("name") == "amount");
             // a detail sheet of its own gets a table of its own
@@ -96,7 +92,8 @@ namespace Renvevio.Tests.Jobs
             var detailTable = detail.Value<string>("tableName");
             Assert.StartsWith("UDT_M_", detailTable);
             Assert.True(Columns(detailTable) > 1);
-            var list = await _host.CallAsync(HttpMethod.Get, $"api/v1/datasheets?pageIndex=1&pageSize=100&keywords={name}", designer: false);
+            var list = await _host.CallAsync(HttpMethod.Get, $"api/v1/datasheets?owner={template}&detail=true", designer: false);
+            Assert.Equal(new[] { sheet, detail.Value<int>("id") }, list.Select(e => e.Value<int>("id")));
             Assert.Equal(204, await StatusAsync(HttpMethod.Get, $"api/v1/datasheets/{sheet}/reference"));
             // a field whose name is taken, a sheet that does not exist
             Assert.Equal(409, await StatusAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet}/datafields",
@@ -281,7 +278,7 @@ namespace Renvevio.Tests.Jobs
         [Fact]
         public async Task TemplateClassifications()
         {
-            var (template, sheet, _) = await NewTemplateAsync(Unique("cls"));
+            var (template, _, _) = await NewTemplateAsync(Unique("cls"));
             var created = await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "by title" }, expect: 201);
             var id = created.Value<int>("id");
             await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "by amount" }, expect: 201);
