@@ -493,6 +493,7 @@ namespace WebApplication.Configurations
 
             CreateMap<DataFieldConditionEntity, DataFieldConditionResource>();
             CreateMap<DataFieldConditionEntity, ShortDataFieldConditionResource>();
+            CreateMap<ShortDataFieldConditionResource, DataFieldConditionEntity>();
             CreateMap<DataFieldConditionEntity, ShortDataFieldCondition>();
 
             #endregion
@@ -1045,6 +1046,7 @@ namespace WebApplication.Configurations
             CreateMap<SourceRelationResource, ControlSourceRelationEntity>()
                 .ForMember(d => d.Condition, opt => opt.MapFrom(s => RemoveHtmlTag(s.RawCondition)));
             CreateMap<ControlUpdateResource, ControlEntity>();
+            CreateMap<ControlEntity, ControlUpdateResource>();
 
             #endregion
 

@@ -184,7 +184,7 @@ namespace WebApplication.Controllers
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateStyle));
 
             UserContext user = ((UserPrincipal)this.HttpContext.User).Profile;
-            TemplateStyleActionEntity item = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id, tracking: true);
+            TemplateStyleActionEntity item = await _repository.GetEntityAsync<TemplateStyleActionEntity>(e => e.Id == id, tracking: false);
             item.Seq = seq;
             var error_details = await credential.Validate(user.Id, item.Owner, CredentialType.Template);
             if (error_details != null)

@@ -409,6 +409,9 @@ namespace Renvevio.Tests.Jobs
             Assert.Contains("amount", (await _host.CallAsync(HttpMethod.Get, $"api/v1/templateformats/{id}")).Value<string>("rawFilter"));
             await Done(HttpMethod.Put, $"api/v1/templateformats/{id}", new { Id = id, Owner = template, Name = "huge", State = true, RawFilter = $"[{name}_主表].[amount] > 1000" });
             Assert.Equal(1, Count("tb_sys_template_style_action", "id = @p0 AND native_name = 'huge'", id));
+            // moved behind the other format
+            await Done(HttpMethod.Put, $"api/v1/templateformats/{id}/seq?seq=1");
+            Assert.Equal(1, Count("tb_sys_template_style_action", "id = @p0 AND seq = 1", id));
             // an unknown field in the filter is refused
             Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/templateformats", new { Owner = template, Name = "bad", State = true, RawFilter = $"[{name}_主表].[nothing] > 1" }));
             await Done(HttpMethod.Delete, $"api/v1/templateformats/{id}");
@@ -447,6 +450,8 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("positive", (await _host.CallAsync(HttpMethod.Get, $"api/v1/controls/{id}", designer: false)).Value<string>("name"));
             await Done(HttpMethod.Put, $"api/v1/controls/{id}", Control("non-negative", $"THIS.[{name}_主表].[amount] >= 0", id));
             Assert.Equal(1, Count("tb_sys_control", "id = @p0 AND control_name = 'non-negative'", id));
+            await Done(HttpMethod.Patch, $"api/v1/controls/{id}", new JArray(new JObject { ["op"] = "replace", ["path"] = "/state", ["value"] = false }));
+            Assert.Equal(1, Count("tb_sys_control", "id = @p0 AND NOT is_active", id));
             await Done(HttpMethod.Delete, $"api/v1/controls/{id}");
             Assert.Equal(0, Count("tb_sys_control", "id = @p0", id));
         }
