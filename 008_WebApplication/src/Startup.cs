@@ -175,6 +175,7 @@ namespace WebApplication
                 return next();
             });
 
+            app.UseStaticFiles();
             app.UseRouting();
             app.UseCors();
             app.UseIdentityServer();

@@ -199,11 +199,10 @@ namespace Renvevio.Repository
 
             foreach (var item in list.Where(e => e.ParentId == parent.Id))
             {
+                item.FullName = $"{parent.FullName}/{item.Name}";
+                item.DeptPath = $"{parent.DeptPath}{item.Id}/";
                 if (item.Id != source)
                 {
-                    item.FullName = $"{parent.FullName}/{item.Name}";
-                    item.DeptPath = $"{parent.DeptPath}{item.Id}/";
-
                     var entry = CurrentContext.Entry(item);
                     entry.Property(e => e.DeptPath).IsModified = true;
                     entry.Property(e => e.FullName).IsModified = true;

@@ -154,7 +154,7 @@ namespace Renvevio.Repository
 
             // An empty sibling set gives maxSeq 0, so the first child gets Seq 1.
             var maxSeq = await query.Where(d => d.ParentId == entity.ParentId).OrderByDescending(d => d.Seq).Select(d => d.Seq).FirstOrDefaultAsync();
-            entity.Seq = maxSeq + 1;
+            entity.Seq = (maxSeq ?? 0) + 1;
 
             await AddAsync(entity);
         }
@@ -281,6 +281,9 @@ namespace Renvevio.Repository
             }).ToListAsync();
 
             UpdateRecursive(department.Id, departments.FirstOrDefault(e => e.Id == root), departments);
+            // The department itself is the tracked entity the caller saves: it takes its own new place too.
+            var self = departments.First(e => e.Id == department.Id);
+            (department.FullName, department.DeptPath) = (self.FullName, self.DeptPath);
         }
         public void DeleteDepartment(DepartmentEntity department)
         {

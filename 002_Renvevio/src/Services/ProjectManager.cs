@@ -86,7 +86,6 @@ namespace Renvevio.Services
                 project.Error = ex.Message;
                 return project;
             }
-            Add(project);
             return project;
         }
 
@@ -559,8 +558,8 @@ namespace Renvevio.Services
         }
 
         /// <summary>
-        /// Schedules the restore of the backup file on the solution's scheduler; the result tells
-        /// whether it was scheduled.
+        /// Schedules the restore of the backup file on the solution's scheduler; the result is null
+        /// when it was scheduled, else the reason it was not.
         /// </summary>
         public async Task<string> RestoreDatabaseAsync(IServiceProvider serviceProvider, BackUpObject backUpObject, RenvevioProject project)
         {
@@ -585,7 +584,7 @@ namespace Renvevio.Services
                 .Build();
             var trigger = TriggerBuilder.Create().WithIdentity(project.Key, RestoreJob.GroupName).StartNow().Build();
             await scheduler.ScheduleJob(job, trigger);
-            return "The restore has been scheduled.";
+            return null;
         }
         #endregion
 

@@ -69,6 +69,7 @@ namespace WebApplication.Configurations
             // apart from this placeholder.
             CreateMap<UserEntity, UserResource>().ForMember(u => u.Password, opt => opt.MapFrom(s => FakePassword.Value));
             CreateMap<UserEntity, ShortUserResource>();
+            CreateMap<UserEntity, UserUpdateResource>();
             CreateMap<UserEntity, UserImportResource>();
 
             #endregion
