@@ -22,7 +22,7 @@ namespace Renvevio.DomainModels
         public string DeptFullName { get; set; }
         [NotMapped]
         public string Code { get; set; }
-        // Not in tb_sys_role_org: filled by the permission list queries
+        // Not in tb_sys_role_org
         [NotMapped]
         public string Name { get; set; }
         [NotMapped]

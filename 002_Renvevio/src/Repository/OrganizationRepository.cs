@@ -104,12 +104,13 @@ namespace Renvevio.Repository
         public async Task<PagingResult<PermissionEntity>> GetPermissionList(PermissionPagingRequest request)
         {
             IQueryable<PermissionEntity> baseQuery = from permission in CurrentContext.Set<PermissionEntity>()
+                                                     join role in CurrentContext.Set<RoleEntity>() on permission.RoleId equals role.Id
+                                                     join dept in CurrentContext.Set<DepartmentEntity>() on permission.DeptId equals dept.Id
                                                      select new PermissionEntity
                                                      {
                                                          Id = permission.Id,
-                                                         Name = permission.Name,
-                                                         Law = permission.Law,
-                                                         Decription = permission.Decription
+                                                         RoleId = permission.RoleId, RoleName = role.Name,
+                                                         DeptId = permission.DeptId, DeptName = dept.Name, DeptFullName = dept.FullName
                                                      };
             return await SearchAsync(baseQuery, request);
         }
@@ -123,12 +124,13 @@ namespace Renvevio.Repository
             IQueryable<PermissionEntity> baseQuery = from permission in CurrentContext.Set<PermissionEntity>()
                                                      join up in innerQuery
                                                          on permission.Id equals up.PermissionId
+                                                     join role in CurrentContext.Set<RoleEntity>() on permission.RoleId equals role.Id
+                                                     join dept in CurrentContext.Set<DepartmentEntity>() on permission.DeptId equals dept.Id
                                                      select new PermissionEntity
                                                      {
                                                          Id = permission.Id,
-                                                         Name = permission.Name,
-                                                         Law = permission.Law,
-                                                         Decription = permission.Decription
+                                                         RoleId = permission.RoleId, RoleName = role.Name,
+                                                         DeptId = permission.DeptId, DeptName = dept.Name, DeptFullName = dept.FullName
                                                      };
             return await baseQuery.ToListAsync();
         }

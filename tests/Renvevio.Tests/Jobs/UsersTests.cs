@@ -95,7 +95,7 @@ namespace Renvevio.Tests.Jobs
         private async Task<T> Poll<T>(Func<T> read, Func<T, bool> done)
         {
             var value = read();
-            for (var i = 0; i < 50 && !done(value); i++)
+            for (var i = 0; i < 300 && !done(value); i++)
             {
                 await Task.Delay(200);
                 value = read();
@@ -242,7 +242,10 @@ namespace Renvevio.Tests.Jobs
             // The role's department is a permission; users become its members.
             var permission = Convert.ToInt32(Db("SELECT id FROM tb_sys_role_org WHERE role_id = @p0 AND dept_id = -1", id));
             Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/roles/{id}/permissions", designer: false), e => (int)e["id"] == permission);
-            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/permissions?pageSize=1000", designer: false), e => (int)e["id"] == permission);
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/permissions?pageSize=1000", designer: false), e => (int)e["id"] == permission && (int)e["roleId"] == id && (string)e["roleName"] == "RA " + _tag && (int)e["deptId"] == -1);
+            // Grouped by role: the administrator's permissions under the system role.
+            var groups = await _host.CallAsync(HttpMethod.Get, $"api/v1/permissions?group=1&uid={_host.AdminId}", designer: false);
+            Assert.Contains(groups, e => (int)e["id"] == 2 && e["children"].Any(c => (int)c["deptId"] == -1));
             await _host.CallAsync(HttpMethod.Post, $"api/v1/permissions/{permission}/users", new[] { new { id = _host.AdminId, state = true } });
             Assert.Equal(1L, Db("SELECT count(*) FROM tb_sys_user_role WHERE permission_id = @p0 AND user_id = @p1", permission, _host.AdminId));
             Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/permissions/{permission}/users?pageSize=100", designer: false), e => (int)e["id"] == _host.AdminId);

@@ -206,6 +206,7 @@ public static class RenvevioServiceCollectionExtensions
         services.AddScoped<SyncJob>();
         services.AddScoped<BackUpCreateJob>();
         services.AddScoped<BackUpJob>();
+        services.AddScoped<RestoreJob>();
         services.AddScoped<DepartmentSyncJob>();
         services.AddScoped<CronJobHeadJob>();
         services.AddScoped<WriteFormulaJob>();
