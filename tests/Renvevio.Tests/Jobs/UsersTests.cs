@@ -173,6 +173,8 @@ namespace Renvevio.Tests.Jobs
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/users/{id2}", expect: 204);
             Assert.Equal(true, Db("SELECT is_deleted FROM tb_sys_user WHERE id = @p0", id2));
+            await Expect(404, HttpMethod.Get, $"api/v1/users/{id2}", designer: false);
+            Assert.DoesNotContain(await _host.CallAsync(HttpMethod.Get, "api/v1/users?pageSize=1000", designer: false), e => (int)e["id"] == id2);
             await Expect(409, HttpMethod.Delete, $"api/v1/users/{_host.AdminId}");
         }
 
@@ -222,6 +224,17 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/users/{(int)user["id"]}", expect: 204);
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/departments/{idb}", expect: 204);
             Assert.Null(Db("SELECT id FROM tb_sys_dept WHERE id = @p0", idb));
+        }
+
+        [Fact]
+        public async Task Ldap_import_stops_at_System_DirectoryServices_off_Windows()
+        {
+            var departments = Db("SELECT count(*) FROM tb_sys_dept");
+            var request = new { address = "127.0.0.1:389/DC=users,DC=test", userName = "ldap" + _tag, password = "x", root = "DC=users,DC=test", rootName = "Users" };
+            Assert.Equal(HttpStatusCode.InternalServerError, (await _host.SendAsync(HttpMethod.Post, "api/v1/departments/-1/importldap", request)).StatusCode);
+            Assert.Contains(_host.Errors, e => e.Contains("PlatformNotSupportedException") && e.Contains("CheckLdapAsync"));
+            Assert.Equal(departments, Db("SELECT count(*) FROM tb_sys_dept"));
+            Assert.Null(Db("SELECT id FROM tb_sys_setting WHERE id = @p0", (int)SystemSetting.Ldap));
         }
 
         [Fact]

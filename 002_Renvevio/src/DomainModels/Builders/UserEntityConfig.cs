@@ -37,6 +37,8 @@ namespace Renvevio.DomainModels.Builders
             entityType.Property(e => e.CreateUser).HasColumn(_mapping, "create_user", DbType.Int32).IsRequired();
             entityType.Property(e => e.CreateDate).HasColumn(_mapping, "create_date", DbType.DateTime).IsRequired(false);
             entityType.HasIndex(e => e.LoginName);
+            // Deleted users are only flagged; the queries that still want them ignore this filter.
+            entityType.HasQueryFilter(e => !e.IsDeleted);
             entityType.HasKey(e => e.Id);
             entityType.Property(e => e.Id).ValueGeneratedNever();
             entityType.ToTable("tb_sys_user");
