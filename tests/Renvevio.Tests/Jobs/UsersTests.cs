@@ -292,6 +292,7 @@ namespace Renvevio.Tests.Jobs
             var added = await Console("POST", "api/v1/admin/solutions", new { name = "UsersX " + _tag, databaseType = (int)DatabaseProviderType.PostgreSql, connection });
             Assert.Equal(200, added.Status);
             var id = (string)JObject.Parse(added.Body)["id"];
+            Assert.Equal(409, (await Console("POST", "api/v1/admin/solutions", new { name = "UsersZ " + _tag, databaseType = (int)DatabaseProviderType.PostgreSql, connection })).Status);
             var manager = _host.Services.GetRequiredService<IProjectManager>();
             var solution = manager.Single(e => e.Id == id);
             Assert.False(solution.Control.AuthorizationState);
@@ -339,6 +340,9 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(400, (await Console("POST", "api/v1/admin/account", form: new Dictionary<string, string> { ["account"] = "root" })).Status);
 
             Assert.False((bool)JObject.Parse((await Console("GET", "api/v1/admin/settings/onlineoffice")).Body)["active"]);
+            // Kept in the config folder beside the program's (the program reads it back at its start).
+            Assert.Equal(200, (await Console("POST", "api/v1/admin/settings/onlineoffice", new { active = true, serverAddress = "http://127.0.0.1:9/office" + _tag })).Status);
+            Assert.Contains("office" + _tag, File.ReadAllText(Path.Combine("..", "config", "onlineoffice.json")));
         }
 
         [Fact]
@@ -377,12 +381,16 @@ namespace Renvevio.Tests.Jobs
         [Fact]
         public async Task System_and_work_settings()
         {
-            var strategy = new Renvevio.Options.AccountStrategy { Active = false };
+            // An active policy refuses a short password; the policy is left inactive as the seeding has it.
+            var strategy = new Renvevio.Options.AccountStrategy { Active = true };
             strategy.Password.RequiredLength = 9;
+            await _host.CallAsync(HttpMethod.Put, "api/v1/systemsettings/accountsecurity", strategy);
+            Assert.NotEmpty(await _host.CallAsync(HttpMethod.Post, "api/v1/systemsettings/verifysecurity", new { password = "abc" }, designer: false));
+            strategy.Active = false;
             await _host.CallAsync(HttpMethod.Put, "api/v1/systemsettings/accountsecurity", strategy);
             Assert.True(Convert.ToInt32(Db("SELECT length(bin_value) FROM tb_sys_setting WHERE id = @p0", (int)SystemSetting.AccountSecurity)) > 0);
             Assert.Equal(9, (int)(await _host.CallAsync(HttpMethod.Get, "api/v1/systemsettings/accountsecurity", designer: false))["password"]["length"]);
-            Assert.IsType<JArray>(await _host.CallAsync(HttpMethod.Post, "api/v1/systemsettings/verifysecurity", new { password = "abc" }, designer: false));
+            Assert.Empty(await _host.CallAsync(HttpMethod.Post, "api/v1/systemsettings/verifysecurity", new { password = "abc" }, designer: false));
             Assert.NotEmpty(await Expect(200, HttpMethod.Get, "api/v1/systemsettings/token?id=map", designer: false));
 
             await _host.CallAsync(HttpMethod.Put, "api/v1/worksettings?value=Work" + _tag);
