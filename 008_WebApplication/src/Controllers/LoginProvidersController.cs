@@ -378,10 +378,10 @@ namespace WebApplication.Controllers
                 return Ok(System.Linq.Enumerable.Empty<JObject>());
             }
 
-            // Addresses are built from the tenant key and identity name; Url.Action gives null
+            // Addresses are built from the solution key and identity name; Url.Action gives null
             // when no matching route exists.
             var area = "RouteProject";
-            var values = new { tenant = connection.Key, identity = entity.IdentityName };
+            var values = new { project = connection.Key, scheme = entity.IdentityName };
             var apis = new List<JObject>
             {
                 new JObject{["name"] = "web端地址",["address"] = Url.Action("RouteWeb", area, values)},

@@ -133,6 +133,8 @@ namespace Renvevio.Tests.Jobs
             Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/LoginProviders?pageSize=100"), e => (int)e["id"] == id);
             Assert.Equal("http://127.0.0.1:9/token", (string)(await _host.CallAsync(HttpMethod.Get, $"api/v1/LoginProviders/{id}"))["option"]["TokenEndpoint"]);
 
+            var api = await _host.CallAsync(HttpMethod.Get, $"api/v1/LoginProviders/{id}/apiinfo");
+            Assert.Equal($"/{SolutionHost.Solution}/web/{name}", (string)api[0]["address"]);
             // {project}/web/{scheme} challenges the provider's server.
             var challenge = await _host.SendAsync(HttpMethod.Get, $"{SolutionHost.Solution}/web/{name}");
             Assert.Equal(HttpStatusCode.Redirect, challenge.StatusCode);
