@@ -48,6 +48,8 @@ namespace WebApplication
 
         public void ConfigureServices(IServiceCollection services)
         {
+            // EPPlus 4 measures columns with System.Drawing, which off Windows needs libgdiplus and this switch.
+            System.AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
             services.Configure<DistributedIdOption>(Configuration.GetSection(nameof(DistributedIdOption)));
             services.Configure<TokenOption>(Configuration.GetSection(nameof(TokenOption)));
             services.Configure<OnlineOfficeOption>(Configuration.GetSection(nameof(OnlineOfficeOption)));

@@ -176,6 +176,9 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/users/{id2}", expect: 204);
             Assert.Equal(true, Db("SELECT is_deleted FROM tb_sys_user WHERE id = @p0", id2));
             await Expect(404, HttpMethod.Get, $"api/v1/users/{id2}", designer: false);
+            var template = await _host.SendAsync(HttpMethod.Get, "api/v1/users/importtemplate", designer: false);
+            Assert.Equal(HttpStatusCode.OK, template.StatusCode);
+            Assert.Equal(new byte[] { 0x50, 0x4B }, (await template.Content.ReadAsByteArrayAsync()).Take(2));
             Assert.DoesNotContain(await _host.CallAsync(HttpMethod.Get, "api/v1/users?pageSize=1000", designer: false), e => (int)e["id"] == id2);
             await Expect(409, HttpMethod.Delete, $"api/v1/users/{_host.AdminId}");
         }
