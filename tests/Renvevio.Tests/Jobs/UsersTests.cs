@@ -373,10 +373,16 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(409, (await Console("POST", $"api/v1/admin/backups/{solution}/manualrestore", new { path = "/nonexistent/" + _tag + ".bak" })).Status);
             var file = Path.Combine(Path.GetTempPath(), $"users_{_tag}.bak");
             File.WriteAllText(file, "backup");
-            var restores = Count(restored);
-            Assert.Equal(200, (await Console("POST", $"api/v1/admin/backups/{solution}/manualrestore", new { path = file })).Status);
-            Assert.NotEqual(restores, await Poll(() => Count(restored), c => c != restores));
-            File.Delete(file);
+            try
+            {
+                var restores = Count(restored);
+                Assert.Equal(200, (await Console("POST", $"api/v1/admin/backups/{solution}/manualrestore", new { path = file })).Status);
+                Assert.NotEqual(restores, await Poll(() => Count(restored), c => c != restores));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
 
             var log = await Console("GET", $"api/v1/admin/backups/{solution}/log");
             Assert.Contains(backupError, log.Body);
