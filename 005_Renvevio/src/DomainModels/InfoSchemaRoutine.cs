@@ -13,5 +13,6 @@ namespace Renvevio.DomainModels
         public string Schema { get; set; }
         public string Name { get; set; }
         public string Type { get; set; }
+        public string SpecificName { get; set; }
     }
 }

@@ -172,7 +172,7 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> UpdateLinkServer( int id, [FromBody] LinkServerResource resource )
         {
             // Object not existed check
-            var oldEntity = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : true );
+            var oldEntity = await _repository.GetEntityAsync<LinkedServerEntity>( e => e.Id == id, tracking : false );
             if ( oldEntity == null )
             {
                 return NotFound( _stringLocalizer.GetString( LoggingEvents.NotExist, CoreString.LinkServer ) );

@@ -191,7 +191,7 @@ namespace WebApplication.Controllers
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
             }
-            var procedure = await _repository.GetStoredProcedure(id, true);
+            var procedure = await _repository.GetStoredProcedure(id);
             var context = ((UserPrincipal)HttpContext.User).Profile;
             string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
             if (credential != null)

@@ -37,6 +37,10 @@ namespace Renvevio.DomainModels.Builders
                 .Property(e => e.Type)
                 .HasColumn(_mapping, "routine_type", DbType.String, size: 4000);
 
+            entityType
+                .Property(e => e.SpecificName)
+                .HasColumn(_mapping, "specific_name", DbType.String, size: 128);
+
 
             // Keyless because the view has no primary key.
             entityType.HasNoKey();

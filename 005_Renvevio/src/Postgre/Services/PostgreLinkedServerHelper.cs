@@ -43,7 +43,7 @@ namespace Renvevio.Postgre.Services
                 .Create((DatabaseServer)entity.Type)
                 .FromObject(entity)
                 .BuildDbConnection()
-                .QueryAsync("SELECT schema_name as 'CATALOG_NAME' FROM information_schema.SCHEMATA");
+                .QueryAsync("SELECT schema_name as \"CATALOG_NAME\" FROM information_schema.SCHEMATA");
 
             var cataLogNames = rows.Where(row => !string.IsNullOrWhiteSpace(row.CATALOG_NAME)).Select(row => row.CATALOG_NAME).Cast<string>();
             return ExcludeSystemDatabase(entity, cataLogNames).ToList();
