@@ -1,0 +1,221 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Renvevio.Tests.Web;
+using Xunit;
+
+namespace Renvevio.Tests.Jobs
+{
+    /// <summary>
+    /// Link servers (postgres_fdw to a second local database), stored procedures and API servers
+    /// with their calls, each through the program over HTTP.
+    /// </summary>
+    [Collection(nameof(SolutionHost))]
+    public class FilesLinkTests
+    {
+        private readonly SolutionHost _host;
+
+        public FilesLinkTests(SolutionHost host)
+        {
+            _host = host;
+        }
+
+        internal static void Execute(string database, string sql)
+        {
+            string Pg(string name, string fallback) => Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_" + name) ?? fallback;
+            using var connection = new NpgsqlConnection($"Host={Pg("HOST", "127.0.0.1")};Port={Pg("PORT", "5432")};Database={database};Username={Pg("USER", "postgres")};Password={Pg("PASSWORD", "postgres")};Pooling=false");
+            connection.Open();
+            using var command = new NpgsqlCommand(sql, connection);
+            command.ExecuteNonQuery();
+        }
+
+        private static object Link(string name, string native, int type = 30) => new
+        {
+            name, nativeName = native, type, server = Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_HOST") ?? "127.0.0.1",
+            port = int.Parse(Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_PORT") ?? "5432"), database = SolutionHost.Database + "_link",
+            loginName = Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_USER") ?? "postgres",
+            loginPassword = Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_PASSWORD") ?? "postgres"
+        };
+
+        [Fact]
+        public async Task LinkServerReadsTheSecondDatabasesTablesAndColumns()
+        {
+            var linkDb = SolutionHost.Database + "_link";
+            Execute("postgres", $"DROP DATABASE IF EXISTS \"{linkDb}\" WITH (FORCE)");
+            Execute("postgres", $"CREATE DATABASE \"{linkDb}\"");
+            Execute(linkDb, "CREATE TABLE lnk_item(id int PRIMARY KEY, title varchar(20), price numeric(10,2)); INSERT INTO lnk_item VALUES (1, 'pen', 2.5), (2, 'ink', 7)");
+            _host.Scalar("CREATE EXTENSION IF NOT EXISTS postgres_fdw");
+
+            var a = await _host.CallAsync(HttpMethod.Post, "api/v1/linkservers", Link("Files link A", "files_lnk_a"), expect: 201);
+            var c = await _host.CallAsync(HttpMethod.Post, "api/v1/linkservers", Link("Files link C", "files_lnk_c"), expect: 201);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/linkservers", Link("Files link A", "files_lnk_x"), expect: 409);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/linkservers", Link("Files link S", "files_lnk_s", 19), expect: 409);
+            int id = a.Value<int>("id"), cid = c.Value<int>("id");
+            var list = await _host.CallAsync(HttpMethod.Get, "api/v1/linkservers");
+            Assert.Contains(list, e => e.Value<string>("name") == "Files link C");
+            Assert.Equal("files_lnk_a,files_lnk_c", _host.Scalar("SELECT string_agg(srvname, ',' ORDER BY srvname) FROM pg_foreign_server WHERE srvname LIKE 'files_lnk_%'"));
+
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/linkservers/{id}/connection", Link("Files link A", "files_lnk_a"));
+            var catalogs = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/catalogs?name=a&nativeName=files_lnk_a&type=30&server=127.0.0.1&port=5432&loginName=postgres&loginPassword=postgres");
+            Assert.Contains(catalogs, e => e.Value<string>() == "public");
+            var objects = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/objects");
+            Assert.Contains(objects, e => e.Value<string>("name") == "lnk_item" && e.Value<string>("schema") == "public");
+            var preview = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/objects/0?tableName=lnk_item&schema=public");
+            var columns = preview["columns"].ToDictionary(e => e.Value<string>("columnName"), e => e.Value<string>("dataType"));
+            Assert.Equal("numeric(10,2)", columns["price"]);
+            Assert.Equal("character varying(20)", columns["title"]);
+
+            foreach (var column in preview["columns"])
+            {
+                column["state"] = true;
+            }
+            var registered = await _host.CallAsync(HttpMethod.Post, $"api/v1/linkservers/{id}/objects/0/registration",
+                new JObject { ["name"] = "lnk_item", ["nativeName"] = "Files linked items", ["schema"] = "public", ["columns"] = preview["columns"] }, expect: 201);
+            var table = (string)_host.Scalar("SELECT data_table FROM tb_sys_link_server_registration WHERE id = @p0", registered.Value<int>("id"));
+            Assert.Equal(9.5m, _host.Scalar($"SELECT sum(price) FROM {table}"));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{id}", expect: 409);
+
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/linkservers/{cid}", Link("Files link C2", "files_lnk_c"), expect: 204);
+            Assert.Equal("Files link C2", _host.Scalar("SELECT link_server_name FROM tb_sys_link_server WHERE id = @p0", cid));
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM pg_foreign_server WHERE srvname = 'files_lnk_c'"));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{cid}", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM pg_foreign_server WHERE srvname = 'files_lnk_c'"));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{cid}", expect: 404);
+        }
+
+        [Fact]
+        public async Task StoredProcedureIsSavedAndCalledWithItsParameters()
+        {
+            _host.Scalar("CREATE TABLE files_sp_note(name varchar(20), qty int)");
+            _host.Scalar("CREATE FUNCTION files_sp_note_add(p_name varchar, p_qty text) RETURNS void AS $$ INSERT INTO files_sp_note VALUES (p_name, p_qty::int) $$ LANGUAGE sql");
+            _host.Scalar("CREATE PROCEDURE files_sp_proc(p_a int) AS $$ SELECT p_a $$ LANGUAGE sql");
+            var listed = await _host.CallAsync(HttpMethod.Get, "api/v1/storedprocedures?filter=files");
+            Assert.Contains(listed, e => e.Value<string>("name") == "files_sp_proc");
+
+            // Saving needs the template's lock (credential) of the designer.
+            await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { type = "Template", target = 0 });
+            object Procedure(string name, string qty, int id = 0) => new
+            {
+                id, owner = 0, name, alias = "Files note", state = true,
+                storedProcedureParams = new[] { new { name = "p_name", type = "character varying", rawExpression = "pen" + qty }, new { name = "p_qty", type = "text", rawExpression = qty } }
+            };
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", Procedure("files_sp_note_add", "3"), expect: 201);
+            var other = await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = 0, name = "files_sp_proc", alias = "Files proc", state = true }, expect: 201);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = 0, name = "files_sp_proc", alias = "Files proc", state = true }, expect: 409);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = 0, name = "", alias = "Files proc", state = true }, expect: 400);
+            var id = created.Value<int>("id");
+            Assert.Equal("p_name:pen3,p_qty:3", _host.Scalar("SELECT string_agg(param_name || ':' || expression, ',' ORDER BY sort_order) FROM tb_sys_stored_procedure_param WHERE owner_id = @p0", id));
+
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/storedprocedures/{id}/invoke", new { });
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}", Procedure("files_sp_note_add", "4", id), expect: 204);
+            var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/storedprocedures/{id}");
+            Assert.Equal("4", read["storedProcedureParams"][1].Value<string>("rawExpression"));
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/storedprocedures/{id}/invoke", new { });
+            Assert.Equal("pen3:3,pen4:4", _host.Scalar("SELECT string_agg(name || ':' || qty, ',' ORDER BY qty) FROM files_sp_note"));
+
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}/state?state=0");
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/storedprocedures/{id}/invoke", new { }, expect: 409);
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/storedprocedures/{id}", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_stored_procedure_param WHERE owner_id = @p0", id));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/storedprocedures/{id}", expect: 404);
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_stored_procedure WHERE id = @p0", other.Value<int>("id")));
+        }
+
+        [Fact]
+        public async Task StoredProcedureParamsAreReadFromTheDatabase()
+        {
+            _host.Scalar("CREATE FUNCTION files_spp_fn(p_code varchar, p_count integer) RETURNS int AS $$ SELECT p_count $$ LANGUAGE sql");
+            var parameters = await _host.CallAsync(HttpMethod.Get, "api/v1/storedprocedureparams?name=files_spp_fn");
+            Assert.Equal(new[] { "p_code:character varying", "p_count:integer" }, parameters.Select(e => e.Value<string>("name") + ":" + e.Value<string>("type")));
+            Assert.Empty(await _host.CallAsync(HttpMethod.Get, "api/v1/storedprocedureparams"));
+        }
+
+        /// <summary>An HTTP server on a free 127.0.0.1 port that answers /items with the page asked for.</summary>
+        private static HttpListener ItemsServer(out string url)
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            url = $"http://127.0.0.1:{port}/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
+                    var page = context.Request.QueryString["page"] ?? "0";
+                    var body = context.Request.Url.AbsolutePath == "/items"
+                        ? new JObject { ["page"] = page, ["items"] = new JArray(new JObject { ["code"] = "A" + page, ["qty"] = 3 }, new JObject { ["code"] = "B" + page, ["qty"] = 5 }) }.ToString()
+                        : null;
+                    context.Response.StatusCode = body == null ? 404 : 200;
+                    var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
+                    await context.Response.OutputStream.WriteAsync(bytes);
+                    context.Response.Close();
+                }
+            });
+            return listener;
+        }
+
+        [Fact]
+        public async Task ApiServerCallsAnHttpServerAndMapsTheAnswerBack()
+        {
+            using var listener = ItemsServer(out var url);
+            object Server(string name) => new { name, apiToken = new { name = name + " token", type = 1, method = "GET", requestUri = url + "token", parameters = new object[0], mappings = new object[0] } };
+            var server = await _host.CallAsync(HttpMethod.Post, "api/v1/apiservers", Server("Files api A"), expect: 201);
+            var other = await _host.CallAsync(HttpMethod.Post, "api/v1/apiservers", Server("Files api B"), expect: 201);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/apiservers", Server("Files api A"), expect: 409);
+            var id = server.Value<string>("id");
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/apiservers"), e => e.Value<string>("name") == "Files api B");
+            Assert.Equal(url + "token", (await _host.CallAsync(HttpMethod.Get, $"api/v1/apiservers/{id}"))["apiToken"].Value<string>("requestUri"));
+
+            var call = new JObject
+            {
+                ["name"] = "Files items", ["method"] = "GET", ["requestUri"] = url + "items", ["collectionType"] = 0,
+                ["parameters"] = JArray.FromObject(new[] { new { name = "page", keyName = "page", type = 1, location = 3, state = true, defaultValue = "7" } }),
+                ["mappings"] = JArray.FromObject(new[] { new { name = "Code", location = "$.items[].code", type = 8 }, new { name = "Qty", location = "$.items[].qty", type = 6 } })
+            };
+            var schema = await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls/0/schema", call);
+            Assert.Contains(schema.SelectTokens("$..path"), e => e.Value<string>() == "$.items[].code");
+            var created = await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls", call, expect: 201);
+            var callId = created.Value<string>("id");
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/apiservers/{id}/apicalls"), e => e.Value<string>("id") == callId);
+
+            // Collected by the solution's scheduler into the call's table, one row an item.
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls/{callId}/collection", expect: 204);
+            var table = (string)_host.Scalar("SELECT table_name FROM tb_sys_template_table WHERE id = @p0", created.Value<int>("sheetId"));
+            var fields = created["mappings"].Select(e => (string)_host.Scalar("SELECT column_name FROM tb_sys_template_field WHERE id = @p0", e.Value<int>("fieldId"))).ToList();
+            object rows = null;
+            for (var i = 0; i < 50 && rows == null; i++)
+            {
+                await Task.Delay(200);
+                rows = _host.Scalar($"SELECT string_agg(\"{fields[0]}\" || ':' || \"{fields[1]}\", ',' ORDER BY 1) FROM \"{table}\"") as string;
+            }
+            Assert.Equal("A7:3,B7:5", rows);
+
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/apiservers/{id}", expect: 409);
+            created["name"] = "Files items 2";
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/apiservers/{id}/apicalls/{callId}", created, expect: 204);
+            Assert.Equal("Files items 2", _host.Scalar("SELECT native_name FROM tb_sys_template_table WHERE id = @p0", created.Value<int>("sheetId")));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/apiservers/{id}/apicalls/{callId}", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_api_call WHERE id = @p0", long.Parse(callId)));
+            var edited = await _host.CallAsync(HttpMethod.Get, $"api/v1/apiservers/{other.Value<string>("id")}");
+            edited["name"] = "Files api B2";
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/apiservers/{other.Value<string>("id")}", edited, expect: 204);
+            Assert.Equal("Files api B2", _host.Scalar("SELECT name FROM tb_sys_api_server WHERE id = @p0", other.Value<long>("id")));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/apiservers/{id}", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_api_server WHERE id = @p0", long.Parse(id)));
+            // api/v1/apicalls has no action of its own: the calls live under their server.
+            Assert.Equal(HttpStatusCode.NotFound, (await _host.SendAsync(HttpMethod.Get, "api/v1/apicalls")).StatusCode);
+        }
+    }
+}
