@@ -39,6 +39,8 @@ namespace Renvevio.Services
                 .Select(e => new IdentityUserTokenEntity
                 {
                     Id = e.Id,
+                    UserId = e.UserId,
+                    EndPoint = e.EndPoint,
                     LoginName = e.LoginName,
                     UserName = e.UserName,
                     LoginIP = e.LoginIP,

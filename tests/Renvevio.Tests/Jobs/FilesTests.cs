@@ -1,0 +1,172 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Renvevio.Tests.Web;
+using Xunit;
+
+namespace Renvevio.Tests.Jobs
+{
+    /// <summary>
+    /// Small files (kept in the database), large files (kept under the blob folder), documents,
+    /// the system log and the monitor of logged-in users.
+    /// </summary>
+    [Collection(nameof(SolutionHost))]
+    public class FilesTests
+    {
+        private readonly SolutionHost _host;
+
+        public FilesTests(SolutionHost host)
+        {
+            _host = host;
+        }
+
+        private static MultipartFormDataContent Upload(string name, byte[] bytes, string type)
+        {
+            var file = new ByteArrayContent(bytes);
+            file.Headers.ContentType = new MediaTypeHeaderValue(type);
+            return new MultipartFormDataContent { { file, "file", name } };
+        }
+
+        private static byte[] Bytes(int length, int seed) => Enumerable.Range(0, length).Select(i => (byte)((i * 31 + seed) % 251)).ToArray();
+
+        private static byte[] DataUrl(JToken answer, string type)
+        {
+            var text = answer.Value<string>();
+            Assert.StartsWith($"data: {type}; base64,", text);
+            return Convert.FromBase64String(text.Substring(text.IndexOf(',') + 1));
+        }
+
+        [Fact]
+        public async Task SmallFilesAreStoredInTheDatabaseAndReadBack()
+        {
+            var note = Bytes(3000, 1);
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/smallfiles?type=7", Upload("files-note.txt", note, "text/plain"), expect: 201);
+            var other = await _host.CallAsync(HttpMethod.Post, "api/v1/smallfiles?type=7", Upload("files-logo.png", Bytes(500, 2), "image/png"), expect: 201);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/smallfiles?type=7", Upload("files-big.bin", Bytes(1048577, 3), "application/octet-stream"), expect: 400);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/smallfiles?type=7", new MultipartFormDataContent { { new StringContent("x"), "field" } }, expect: 400);
+            var id = created.Value<int>("id");
+            Assert.StartsWith("files-note_", created.Value<string>("name"));
+            Assert.Equal(note, (byte[])_host.Scalar("SELECT file_content FROM tb_sys_smallfile WHERE id = @p0", id));
+
+            var list = await _host.CallAsync(HttpMethod.Get, "api/v1/smallfiles?type=7", designer: false);
+            Assert.Equal(new[] { id, other.Value<int>("id") }.OrderBy(e => e), list.Select(e => e.Value<int>("id")).Where(e => e == id || e == other.Value<int>("id")).OrderBy(e => e));
+            Assert.Equal(3000, (await _host.CallAsync(HttpMethod.Get, $"api/v1/smallfiles/{id}", designer: false)).Value<int>("size"));
+            Assert.Equal(note, DataUrl(await _host.CallAsync(HttpMethod.Get, $"api/v1/smallfiles/{id}/file", designer: false), "text/plain"));
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/smallfiles/{id}/file?type=8", designer: false, expect: 404);
+
+            var changed = Bytes(1200, 4);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/smallfiles/{id}", Upload("files-note2.txt", changed, "text/plain"), expect: 204);
+            Assert.Equal(changed, (byte[])_host.Scalar("SELECT file_content FROM tb_sys_smallfile WHERE id = @p0", id));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/smallfiles/{id}", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_smallfile WHERE id = @p0", id));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/smallfiles/{id}", expect: 404);
+        }
+
+        [Fact]
+        public async Task LargeFileIsUploadedInPartsAndReadBack()
+        {
+            // A file over the small files' 1M limit, posted whole.
+            var large = Bytes(3 * 1024 * 1024 + 17, 5);
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/fileobjects", Upload("files-large.bin", large, "application/octet-stream"), designer: false, expect: 201);
+            var id = created.Value<int>("id");
+            Assert.Equal(large.Length, Convert.ToInt32(_host.Scalar("SELECT file_size FROM tb_sys_largefile WHERE id = @p0", id)));
+            Assert.Equal(large, DataUrl(await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{id}/content", designer: false), "application/octet-stream"));
+
+            // In parts: empty records first, then each part put into its record.
+            var parts = await _host.CallAsync(HttpMethod.Post, "api/v1/fileobjects/identifier?n=2", designer: false);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/fileobjects/identifier?n=0", designer: false, expect: 400);
+            var part1 = Bytes(700 * 1024, 6);
+            var part2 = Bytes(900 * 1024, 7);
+            int p1 = parts[0].Value<int>(), p2 = parts[1].Value<int>();
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/fileobjects/{p1}", Upload("files-part.001", part1, "application/octet-stream"), designer: false, expect: 201);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/fileobjects/{p2}", Upload("files-part.002", part2, "application/octet-stream"), designer: false, expect: 201);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/fileobjects/{p2}", Upload("files-part.002", part2, "application/octet-stream"), designer: false, expect: 400);
+            Assert.Equal("files-part.001", (await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{p1}", designer: false)).Value<string>("name"));
+
+            var zip = await _host.SendAsync(HttpMethod.Post, $"api/v1/fileobjects/{p1}/zipcontent", new[] { p1, p2 }, designer: false);
+            Assert.Equal(HttpStatusCode.OK, zip.StatusCode);
+            using (var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync()))
+            {
+                using var joined = new MemoryStream();
+                foreach (var entry in archive.Entries.OrderBy(e => e.Name))
+                {
+                    using var stream = entry.Open();
+                    await stream.CopyToAsync(joined);
+                }
+                Assert.Equal(part1.Concat(part2), joined.ToArray());
+            }
+
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/fileobjects/{p2}", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_largefile WHERE id = @p0", p2));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/fileobjects/{p2}", expect: 409);
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{p2}", designer: false, expect: 404);
+        }
+
+        [Fact]
+        public async Task DocumentIsServedToAnEndUserWithEditPermission()
+        {
+            var doc = Bytes(20000, 8);
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/fileobjects", Upload("files-doc.docx", doc, "application/vnd.openxmlformats-officedocument.wordprocessingml.document"), designer: false, expect: 201);
+            var id = created.Value<int>("id");
+            // The administrator's permission (2) may edit the records of template 990100.
+            _host.Scalar("INSERT INTO tb_sys_template_permission (id, owner_id, permission_id, dept_id, modify_type, delete_type, view_type, view_filter_id) VALUES (990100, 990100, 2, 0, 10, 0, 10, 0)");
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Get, $"api/v1/documents/{id}?templateId=990101", designer: false)).StatusCode);
+            var response = await _host.SendAsync(HttpMethod.Get, $"api/v1/documents/{id}?templateId=990100", designer: false);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(doc, await response.Content.ReadAsByteArrayAsync());
+            Assert.Equal("files-doc.docx", response.Content.Headers.ContentDisposition.FileName);
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await _host.SendAsync(HttpMethod.Get, $"api/v1/documents/{id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _host.SendAsync(HttpMethod.Get, "api/v1/documents/x1", designer: false)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _host.SendAsync(HttpMethod.Get, "api/v1/documents/987654?templateId=990100", designer: false)).StatusCode);
+        }
+
+        [Fact]
+        public async Task LogsAreListedAndARangeIsDeleted()
+        {
+            await _host.CallAsync(HttpMethod.Post, "api/v1/cronjobs", new { name = "Files logged job", state = false, type = 1, triggers = new object[0], nodes = new object[0] }, expect: 201);
+            var logs = await _host.CallAsync(HttpMethod.Get, "api/v1/logs?sort=logDateTime|desc&pageSize=50", designer: false);
+            Assert.Contains(logs, e => e.Value<string>("objectName") == "Files logged job" && e.Value<int>("userId") == _host.AdminId);
+            Assert.Equal(7, (await _host.CallAsync(HttpMethod.Get, "api/v1/logs/structure", designer: false)).Count());
+
+            foreach (var day in new[] { "2001-03-04", "2001-05-06" })
+            {
+                _host.Scalar("INSERT INTO tb_sys_log (id, log_who, log_when, log_what, ref_type, ref_id) VALUES (@p0, @p1, @p2, 'files old', 0, 0)", Guid.NewGuid().ToString(), _host.AdminId, DateTime.Parse(day));
+            }
+            var all = (long)_host.Scalar("SELECT count(*) FROM tb_sys_log");
+            await _host.CallAsync(HttpMethod.Delete, "api/v1/logs", new { fromDate = "2001-01-01T00:00:00Z", toDate = "2001-12-31T00:00:00Z" });
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_log WHERE log_what = 'files old'"));
+            // The two old rows go; the delete itself is logged.
+            Assert.Equal(all - 1, _host.Scalar("SELECT count(*) FROM tb_sys_log"));
+            await _host.CallAsync(HttpMethod.Delete, "api/v1/logs", new { fromDate = "2001-01-01T00:00:00Z" }, designer: false, expect: 401);
+
+            var runtime = await _host.SendAsync(HttpMethod.Get, "api/v1/logs/runtime");
+            Assert.EndsWith("zip-compressed", runtime.Content.Headers.ContentType.MediaType);
+            using var archive = new ZipArchive(await runtime.Content.ReadAsStreamAsync());
+        }
+
+        [Fact]
+        public async Task MonitorListsLoginsAndKicksOneOut()
+        {
+            var token = Guid.NewGuid().ToString();
+            _host.Scalar("INSERT INTO tb_sys_identity_user_token (id, user_id, end_point, login_provider, name, value, remote_ip, create_date, expire_date) VALUES (@p0, @p1, 4, 'local', 'access_token', '', '127.0.0.9', now(), now() + interval '1 hour')", token, _host.AdminId);
+            var users = await _host.CallAsync(HttpMethod.Get, "api/v1/monitors/users?pageSize=100&refresh=true", designer: false);
+            var mine = Assert.Single(users, e => e.Value<string>("id") == token);
+            Assert.Equal(_host.AdminId, mine.Value<int>("userId"));
+            Assert.Equal(4, mine.Value<int>("endPoint"));
+            Assert.Equal("127.0.0.9", mine.Value<string>("remoteIp"));
+
+            var designer = (string)_host.Scalar("SELECT id FROM tb_sys_identity_user_token WHERE user_id = @p0 AND end_point = 2 LIMIT 1", _host.AdminId);
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/monitors/users?list={designer}", designer: false, expect: 409);
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/monitors/users?list={token}", designer: false);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_identity_user_token WHERE id = @p0", token));
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_identity_user_token WHERE id = @p0", designer));
+        }
+    }
+}
