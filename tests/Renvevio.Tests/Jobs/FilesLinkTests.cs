@@ -80,6 +80,17 @@ namespace Renvevio.Tests.Jobs
             var table = (string)_host.Scalar("SELECT data_table FROM tb_sys_link_server_registration WHERE id = @p0", registered.Value<int>("id"));
             Assert.Equal(9.5m, _host.Scalar($"SELECT sum(price) FROM {table}"));
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{id}", expect: 409);
+            var objectId = registered.Value<int>("id");
+            var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/objects/{objectId}");
+            Assert.True(read["columns"].All(e => e.Value<bool>("state")));
+            read["nativeName"] = "Files linked items 2";
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/linkservers/{id}/objects/{objectId}/registration", read);
+            Assert.Equal("Files linked items 2", _host.Scalar("SELECT native_name FROM tb_sys_template_table WHERE id = @p0", registered.Value<int>("sheetId")));
+            Assert.Equal(2L, _host.Scalar($"SELECT count(*) FROM {table}"));
+            // PostgreSQL's link servers read live; collecting into a table is not supported.
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/linkservers/{id}/objects/{objectId}/collection", expect: 409);
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{id}/objects/{objectId}/registration", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM information_schema.tables WHERE table_name = lower(@p0)", table));
 
             await _host.CallAsync(HttpMethod.Put, $"api/v1/linkservers/{cid}", Link("Files link C2", "files_lnk_c"), expect: 204);
             Assert.Equal("Files link C2", _host.Scalar("SELECT link_server_name FROM tb_sys_link_server WHERE id = @p0", cid));

@@ -133,7 +133,7 @@ namespace Renvevio.Postgre.Services
             string tableName = generator.GenerateNormalizedTableName(entity);
 
             var builder = new StringBuilder("DROP", 32);
-            builder.Append(" TABLE ");
+            builder.Append(" FOREIGN TABLE ");
             builder.Append(tableName);
             int result = 0;
             DbConnection conn = _dbContext.Database.GetDbConnection();
