@@ -1300,6 +1300,7 @@ namespace WebApplication.Configurations
             #region CronJob
 
             CreateMap<CronJobResource, CronJobEntity>();
+            CreateMap<ShortCronJobResource, CronJobEntity>();
             CreateMap<CronJobNodeResource, CronJobNodeEntity>();
             CreateMap<CronJobTriggerResource, CronJobTriggerEntity>();
 

@@ -68,6 +68,11 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("Files nightly 2", _host.Scalar("SELECT name FROM tb_sys_cronjob WHERE id = @p0", id));
             Assert.Equal("0 30 2 * * ?", _host.Scalar("SELECT cron_expression FROM tb_sys_qrtz_cron_triggers WHERE trigger_name = @p0", trigger.ToString()));
 
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/cronjobs/{id}/seq", new { seq = 5 });
+            Assert.True((int)_host.Scalar("SELECT seq FROM tb_sys_cronjob WHERE id = @p0", id) > (int)_host.Scalar("SELECT seq FROM tb_sys_cronjob WHERE id = @p0", other.Value<int>("id")));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/cronjobs/{id}/log", new { });
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_cronjob_log WHERE owner_id = @p0", id));
+
             await _host.CallAsync(HttpMethod.Put, $"api/v1/cronjobs/{id}/state?state=0");
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_qrtz_job_details WHERE job_name = @p0 AND job_group = 'CronJobHeadJob'", trigger.ToString()));
             Assert.Equal(false, _host.Scalar("SELECT is_active FROM tb_sys_cronjob WHERE id = @p0", id));
