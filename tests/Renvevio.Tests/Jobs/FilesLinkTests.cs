@@ -147,7 +147,12 @@ namespace Renvevio.Tests.Jobs
             Assert.Empty(await _host.CallAsync(HttpMethod.Get, "api/v1/storedprocedureparams"));
         }
 
-        /// <summary>An HTTP server on a free 127.0.0.1 port that answers /items with the page asked for.</summary>
+        private static int _tokens;
+
+        /// <summary>
+        /// An HTTP server on a free 127.0.0.1 port: /items answers the page asked for and the
+        /// X-Token header it got, /token a new token each time.
+        /// </summary>
         private static HttpListener ItemsServer(out string url)
         {
             var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
@@ -165,9 +170,12 @@ namespace Renvevio.Tests.Jobs
                     HttpListenerContext context;
                     try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
                     var page = context.Request.QueryString["page"] ?? "0";
-                    var body = context.Request.Url.AbsolutePath == "/items"
-                        ? new JObject { ["page"] = page, ["items"] = new JArray(new JObject { ["code"] = "A" + page, ["qty"] = 3 }, new JObject { ["code"] = "B" + page, ["qty"] = 5 }) }.ToString()
-                        : null;
+                    var body = context.Request.Url.AbsolutePath switch
+                    {
+                        "/items" => new JObject { ["page"] = page, ["token"] = context.Request.Headers["X-Token"], ["items"] = new JArray(new JObject { ["code"] = "A" + page, ["qty"] = 3 }, new JObject { ["code"] = "B" + page, ["qty"] = 5 }) }.ToString(),
+                        "/token" => new JObject { ["data"] = new JObject { ["access_token"] = "files-token-" + Interlocked.Increment(ref _tokens) } }.ToString(),
+                        _ => null
+                    };
                     context.Response.StatusCode = body == null ? 404 : 200;
                     var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
                     await context.Response.OutputStream.WriteAsync(bytes);
@@ -175,6 +183,43 @@ namespace Renvevio.Tests.Jobs
                 }
             });
             return listener;
+        }
+
+        private async Task<string> CollectAsync(string server, JToken call, string select, string expected)
+        {
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{server}/apicalls/{call.Value<string>("id")}/collection", expect: 204);
+            var table = (string)_host.Scalar("SELECT table_name FROM tb_sys_template_table WHERE id = @p0", call.Value<int>("sheetId"));
+            var fields = call["mappings"].Select(e => (string)_host.Scalar("SELECT column_name FROM tb_sys_template_field WHERE id = @p0", e.Value<int>("fieldId"))).ToArray();
+            string rows = null;
+            for (var i = 0; i < 50 && rows != expected; i++)
+            {
+                await Task.Delay(200);
+                rows = _host.Scalar(string.Format(select, fields.Select(e => $"\"{e}\"").Append($"\"{table}\"").ToArray())) as string;
+            }
+            return rows;
+        }
+
+        [Fact]
+        public async Task ApiServerTokenIsFetchedOnceAndSentWithTheCall()
+        {
+            using var listener = ItemsServer(out var url);
+            var server = await _host.CallAsync(HttpMethod.Post, "api/v1/apiservers", new
+            {
+                name = "Files api token", useToken = true,
+                apiToken = new { name = "Files token", type = 1, method = "GET", requestUri = url + "token", tokenPath = "$.data.access_token", expiresIn = 3600, parameters = new object[0], mappings = new object[0] }
+            }, expect: 201);
+            var id = server.Value<string>("id");
+            var call = await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls", new
+            {
+                name = "Files token items", method = "GET", requestUri = url + "items", collectionType = 1,
+                parameters = new[] { new { name = "token", keyName = "X-Token", type = 3, location = 2, state = true } },
+                mappings = new[] { new { name = "Token", location = "$.token", type = 8 }, new { name = "Code", location = "$.items[].code", type = 8 } }
+            }, expect: 201);
+
+            Assert.Equal("files-token-1:A0,files-token-1:B0", await CollectAsync(id, call, "SELECT string_agg({0} || ':' || {1}, ',' ORDER BY {1}) FROM {2}", "files-token-1:A0,files-token-1:B0"));
+            Assert.Equal("files-token-1", _host.Scalar("SELECT v.value FROM tb_sys_binding_var v JOIN tb_sys_api_server s ON s.binding_envid = v.owner WHERE s.id = @p0 AND v.name = 'token'", long.Parse(id)));
+            // CollectionType 1 appends; the stored token is sent again until it expires.
+            Assert.Equal("4:1", await CollectAsync(id, call, "SELECT count(*) || ':' || count(DISTINCT {0}) FROM {2}", "4:1"));
         }
 
         [Fact]
@@ -202,16 +247,7 @@ namespace Renvevio.Tests.Jobs
             Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/apiservers/{id}/apicalls"), e => e.Value<string>("id") == callId);
 
             // Collected by the solution's scheduler into the call's table, one row an item.
-            await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls/{callId}/collection", expect: 204);
-            var table = (string)_host.Scalar("SELECT table_name FROM tb_sys_template_table WHERE id = @p0", created.Value<int>("sheetId"));
-            var fields = created["mappings"].Select(e => (string)_host.Scalar("SELECT column_name FROM tb_sys_template_field WHERE id = @p0", e.Value<int>("fieldId"))).ToList();
-            object rows = null;
-            for (var i = 0; i < 50 && rows == null; i++)
-            {
-                await Task.Delay(200);
-                rows = _host.Scalar($"SELECT string_agg(\"{fields[0]}\" || ':' || \"{fields[1]}\", ',' ORDER BY 1) FROM \"{table}\"") as string;
-            }
-            Assert.Equal("A7:3,B7:5", rows);
+            Assert.Equal("A7:3,B7:5", await CollectAsync(id, created, "SELECT string_agg({0} || ':' || {1}, ',' ORDER BY {0}) FROM {2}", "A7:3,B7:5"));
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/apiservers/{id}", expect: 409);
             created["name"] = "Files items 2";
