@@ -443,6 +443,7 @@ namespace WebApplication.Configurations
             CreateMap<StoredProcedureEntity, StoredProcedureResource>()
                 .ForMember(u => u.Activities, opt => opt.MapFrom(s => s.ActivityId.TryParseAsInt32Array()));
             CreateMap<StoredProcedureParamEntity, StoredProcedureParamResource>();
+            CreateMap<StoredProcedureEntity, StoredProcedureUpdateResource>();
             CreateMap<ControlSourceRelationEntity, SourceRelationResource>();
             CreateMap<StoredProcedureEntity, ShortStoredProcedureResource>();
 

@@ -130,6 +130,12 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Post, $"api/v1/storedprocedures/{id}/invoke", new { });
             Assert.Equal("pen3:3,pen4:4", _host.Scalar("SELECT string_agg(name || ':' || qty, ',' ORDER BY qty) FROM files_sp_note"));
 
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}/seq", new { seq = 1 }, expect: 204);
+            Assert.Equal(1, _host.Scalar("SELECT seq FROM tb_sys_stored_procedure WHERE id = @p0", id));
+            var patch = new StringContent("[{\"op\":\"replace\",\"path\":\"/seq\",\"value\":0}]", Encoding.UTF8, "application/json-patch+json");
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/storedprocedures/{id}", patch, expect: 204);
+            Assert.Equal(0, _host.Scalar("SELECT seq FROM tb_sys_stored_procedure WHERE id = @p0", id));
+
             await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}/state?state=0");
             await _host.CallAsync(HttpMethod.Post, $"api/v1/storedprocedures/{id}/invoke", new { }, expect: 409);
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/storedprocedures/{id}", expect: 204);
