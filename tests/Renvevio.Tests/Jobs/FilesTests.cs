@@ -109,6 +109,33 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task LargeImageIsReadBackAsItsThumbnail()
+        {
+            var random = new Random(9);
+            using var bitmap = new SkiaSharp.SKBitmap(120, 90);
+            for (var x = 0; x < 120; x++)
+            {
+                for (var y = 0; y < 90; y++)
+                {
+                    bitmap.SetPixel(x, y, new SkiaSharp.SKColor((byte)random.Next(256), (byte)random.Next(256), (byte)random.Next(256)));
+                }
+            }
+            var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
+            Assert.True(png.Length > 7 * 1024);
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/fileobjects", Upload("files-photo.png", png, "image/png"), designer: false, expect: 201)).Value<int>("id");
+
+            // The 48x48 preview is written a second after the upload; until then the original is read.
+            SkiaSharp.SKBitmap read = null;
+            for (var i = 0; i < 30 && read?.Width != 48; i++)
+            {
+                await Task.Delay(200);
+                read = SkiaSharp.SKBitmap.Decode(DataUrl(await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{id}/content?size=48", designer: false), "image/png"));
+            }
+            Assert.Equal((48, 48), (read.Width, read.Height));
+            Assert.Equal(png, DataUrl(await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{id}/content", designer: false), "image/png"));
+        }
+
+        [Fact]
         public async Task DocumentIsServedToAnEndUserWithEditPermission()
         {
             var doc = Bytes(20000, 8);
@@ -139,11 +166,10 @@ namespace Renvevio.Tests.Jobs
             {
                 _host.Scalar("INSERT INTO tb_sys_log (id, log_who, log_when, log_what, ref_type, ref_id) VALUES (@p0, @p1, @p2, 'files old', 0, 0)", Guid.NewGuid().ToString(), _host.AdminId, DateTime.Parse(day));
             }
-            var all = (long)_host.Scalar("SELECT count(*) FROM tb_sys_log");
             await _host.CallAsync(HttpMethod.Delete, "api/v1/logs", new { fromDate = "2001-01-01T00:00:00Z", toDate = "2001-12-31T00:00:00Z" });
+            // The two old rows go; the job's row stays.
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_log WHERE log_what = 'files old'"));
-            // The two old rows go; the delete itself is logged.
-            Assert.Equal(all - 1, _host.Scalar("SELECT count(*) FROM tb_sys_log"));
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_log WHERE ref_name = 'Files logged job'"));
             await _host.CallAsync(HttpMethod.Delete, "api/v1/logs", new { fromDate = "2001-01-01T00:00:00Z" }, designer: false, expect: 401);
 
             var runtime = await _host.SendAsync(HttpMethod.Get, "api/v1/logs/runtime");
