@@ -129,7 +129,10 @@ namespace Renvevio.Tests.Jobs
             for (var i = 0; i < 30 && read?.Width != 48; i++)
             {
                 await Task.Delay(200);
-                read = SkiaSharp.SKBitmap.Decode(DataUrl(await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{id}/content?size=48", designer: false), "image/png"));
+                var bytes = DataUrl(await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{id}/content?size=48", designer: false), "image/png");
+                // A preview still being written does not decode yet.
+                using var codec = SkiaSharp.SKCodec.Create(new MemoryStream(bytes));
+                read = codec == null ? null : SkiaSharp.SKBitmap.Decode(codec);
             }
             Assert.Equal((48, 48), (read.Width, read.Height));
             Assert.Equal(png, DataUrl(await _host.CallAsync(HttpMethod.Get, $"api/v1/fileobjects/{id}/content", designer: false), "image/png"));
