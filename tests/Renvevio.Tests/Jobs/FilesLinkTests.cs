@@ -89,6 +89,11 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(2L, _host.Scalar($"SELECT count(*) FROM {table}"));
             // PostgreSQL's link servers read live; collecting into a table is not supported.
             await _host.CallAsync(HttpMethod.Post, $"api/v1/linkservers/{id}/objects/{objectId}/collection", expect: 409);
+            var collection = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/objects/{objectId}/collection");
+            Assert.False(collection.Value<bool>("collect"));
+            collection["collect"] = true;
+            collection["schedule"] = "0 0 1 * * ?";
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/linkservers/{id}/objects/{objectId}/collection", collection, expect: 409);
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{id}/objects/{objectId}/registration", expect: 204);
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM information_schema.tables WHERE table_name = lower(@p0)", table));
 
