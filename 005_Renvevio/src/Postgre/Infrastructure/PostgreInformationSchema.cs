@@ -69,8 +69,8 @@ namespace Renvevio.Postgre.Infrastructure
         public async Task<IList<StoredProcedureParamEntity>> GetProcedureParamAsync(IDbContextProvider contextProvider,
             string name)
         {
-            // Parameters are matched by routine name only (through the routines' specific names), so
-            // overloaded procedures with the same name have their parameters merged into one list.
+            // Parameters are matched by routine name only, so overloaded procedures with the same
+            // name have their parameters merged into one list.
             var specificNames = contextProvider.Context.Set<InfoSchemaRoutine>().Where(r => r.Name == name).Select(r => r.SpecificName);
             return await contextProvider.Context.Set<InfoSchemaParameter>().Where(c => specificNames.Contains(c.Name)).OrderBy(c => c.Seq)
                 .Select(c => new StoredProcedureParamEntity
