@@ -28,20 +28,21 @@ namespace Renvevio.Tests.Jobs
 
         internal static void Execute(string database, string sql)
         {
-            string Pg(string name, string fallback) => Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_" + name) ?? fallback;
             using var connection = new NpgsqlConnection($"Host={Pg("HOST", "127.0.0.1")};Port={Pg("PORT", "5432")};Database={database};Username={Pg("USER", "postgres")};Password={Pg("PASSWORD", "postgres")};Pooling=false");
             connection.Open();
             using var command = new NpgsqlCommand(sql, connection);
             command.ExecuteNonQuery();
         }
 
+        private static string Pg(string name, string fallback) => Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_" + name) ?? fallback;
+
         private static object Link(string name, string native, int type = 30) => new
         {
-            name, nativeName = native, type, server = Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_HOST") ?? "127.0.0.1",
-            port = int.Parse(Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_PORT") ?? "5432"), database = SolutionHost.Database + "_link",
-            loginName = Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_USER") ?? "postgres",
-            loginPassword = Environment.GetEnvironmentVariable("RENVEVIO_TEST_PG_PASSWORD") ?? "postgres"
+            name, nativeName = native, type, server = Pg("HOST", "127.0.0.1"), port = int.Parse(Pg("PORT", "5432")),
+            database = SolutionHost.Database + "_link", loginName = Pg("USER", "postgres"), loginPassword = Pg("PASSWORD", "postgres")
         };
+
+        private static readonly string LinkQuery = $"type=30&server={Pg("HOST", "127.0.0.1")}&port={Pg("PORT", "5432")}&loginName={Pg("USER", "postgres")}&loginPassword={Uri.EscapeDataString(Pg("PASSWORD", "postgres"))}";
 
         [Fact]
         public async Task LinkServerReadsTheSecondDatabasesTablesAndColumns()
@@ -62,8 +63,12 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("files_lnk_a,files_lnk_c", _host.Scalar("SELECT string_agg(srvname, ',' ORDER BY srvname) FROM pg_foreign_server WHERE srvname LIKE 'files_lnk_%'"));
 
             await _host.CallAsync(HttpMethod.Post, $"api/v1/linkservers/{id}/connection", Link("Files link A", "files_lnk_a"));
-            var catalogs = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/catalogs?name=a&nativeName=files_lnk_a&type=30&server=127.0.0.1&port=5432&loginName=postgres&loginPassword=postgres");
+            var catalogs = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/catalogs?name=a&nativeName=files_lnk_a&{LinkQuery}");
             Assert.Contains(catalogs, e => e.Value<string>() == "public");
+            // A server not yet stored (id 0): the databases of the connection given.
+            var databases = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/0/catalogs?name=a&nativeName=files_lnk_n&{LinkQuery}");
+            Assert.Contains(databases, e => e.Value<string>() == linkDb);
+            Assert.DoesNotContain(databases, e => e.Value<string>() == "postgres");
             var objects = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/objects");
             Assert.Contains(objects, e => e.Value<string>("name") == "lnk_item" && e.Value<string>("schema") == "public");
             var preview = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/objects/0?tableName=lnk_item&schema=public");
