@@ -267,9 +267,15 @@ namespace Renvevio.Tests.Jobs
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/apiservers/{id}", expect: 409);
             created["name"] = "Files items 2";
+            created["autoCollection"] = true;
+            created["cronExpression"] = "0 0 5 * * ?";
             await _host.CallAsync(HttpMethod.Put, $"api/v1/apiservers/{id}/apicalls/{callId}", created, expect: 204);
             Assert.Equal("Files items 2", _host.Scalar("SELECT native_name FROM tb_sys_template_table WHERE id = @p0", created.Value<int>("sheetId")));
+            Assert.Equal("0 0 5 * * ?", _host.Scalar("SELECT cron_expression FROM tb_sys_qrtz_cron_triggers WHERE trigger_name = @p0 AND trigger_group = 'ApiCallJob'", callId));
+            var table = _host.Scalar("SELECT table_name FROM tb_sys_template_table WHERE id = @p0", created.Value<int>("sheetId"));
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/apiservers/{id}/apicalls/{callId}", expect: 204);
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_qrtz_triggers WHERE trigger_name = @p0", callId));
+            Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM information_schema.tables WHERE table_name = @p0", table));
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_api_call WHERE id = @p0", long.Parse(callId)));
             var edited = await _host.CallAsync(HttpMethod.Get, $"api/v1/apiservers/{other.Value<string>("id")}");
             edited["name"] = "Files api B2";
