@@ -444,6 +444,7 @@ namespace WebApplication.Configurations
             CreateMap<StoredProcedureEntity, StoredProcedureResource>()
                 .ForMember(u => u.Activities, opt => opt.MapFrom(s => s.ActivityId.TryParseAsInt32Array()));
             CreateMap<StoredProcedureParamEntity, StoredProcedureParamResource>();
+            CreateMap<StoredProcedureEntity, StoredProcedureUpdateResource>();
             CreateMap<ControlSourceRelationEntity, SourceRelationResource>();
             CreateMap<StoredProcedureEntity, ShortStoredProcedureResource>();
 
@@ -1303,6 +1304,7 @@ namespace WebApplication.Configurations
             #region CronJob
 
             CreateMap<CronJobResource, CronJobEntity>();
+            CreateMap<ShortCronJobResource, CronJobEntity>();
             CreateMap<CronJobNodeResource, CronJobNodeEntity>();
             CreateMap<CronJobTriggerResource, CronJobTriggerEntity>();
 

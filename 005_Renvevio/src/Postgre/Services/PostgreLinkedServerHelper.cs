@@ -43,7 +43,7 @@ namespace Renvevio.Postgre.Services
                 .Create((DatabaseServer)entity.Type)
                 .FromObject(entity)
                 .BuildDbConnection()
-                .QueryAsync("SELECT schema_name as 'CATALOG_NAME' FROM information_schema.SCHEMATA");
+                .QueryAsync("SELECT schema_name as \"CATALOG_NAME\" FROM information_schema.SCHEMATA");
 
             var cataLogNames = rows.Where(row => !string.IsNullOrWhiteSpace(row.CATALOG_NAME)).Select(row => row.CATALOG_NAME).Cast<string>();
             return ExcludeSystemDatabase(entity, cataLogNames).ToList();
@@ -133,7 +133,7 @@ namespace Renvevio.Postgre.Services
             string tableName = generator.GenerateNormalizedTableName(entity);
 
             var builder = new StringBuilder("DROP", 32);
-            builder.Append(" TABLE ");
+            builder.Append(" FOREIGN TABLE ");
             builder.Append(tableName);
             int result = 0;
             DbConnection conn = _dbContext.Database.GetDbConnection();
