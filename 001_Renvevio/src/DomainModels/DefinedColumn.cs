@@ -23,9 +23,10 @@ namespace Renvevio.DomainModels
         State = 13,
         Tag = 14,
         StringTag = 15,
-        // 16+ inferred from callers: tree columns of context sheets and the write-formula link column
+        // 16+ inferred from callers: tree columns of context sheets; the write-formula link column is
+        // the object index (OBYID) the record executors match on beside RID
         Depth = 16,
         Seq = 17,
-        LinkId = 18
+        LinkId = Index
     }
 }

@@ -201,9 +201,9 @@ namespace Renvevio.Repository
 
             var querySpecification = new QuerySpecification { UniqueRowFilter = UniqueRowFilter.Distinct };
             querySpecification.SelectElements.Add(new SelectScalarExpression { Expression = selectRid });
-            // Only Main and Sub destination sheets carry a link-id column in the select list,
+            // Only Detail and Cross destination sheets carry a link-id column in the select list,
             // placed right after the record id. Readers that use positions depend on this order.
-            if (thisDestSheet.Type == (int)DataSheetType.Master || thisDestSheet.Type == (int)DataSheetType.Detail)
+            if (thisDestSheet.Type == (int)DataSheetType.Detail || thisDestSheet.Type == (int)DataSheetType.Cross)
             {
                 var columnLinked = new Identifier() { Value = columnNameLinked, QuoteType = QuoteType.DoubleQuote };
                 var selectLinkId = new ColumnReferenceExpression

@@ -129,7 +129,7 @@ namespace Renvevio.Postgre.Infrastructure
                 return;
 
             builder.AddRawParameter(recordParameter, new NpgsqlParameter(recordParameter, NpgsqlTypes.NpgsqlDbType.Integer) { Value = recordId });
-            await builder.Build().ExecuteNonQueryAsync(contextProvider.CreateParameterObject(null));
+            await builder.Build().ExecuteNonQueryAsync(contextProvider.CreateParameterObject(new Dictionary<string, object> { [recordParameter] = recordId }));
         }
 
         public void BuildSafeDeleteTableCommand(IDbContextProvider contextProvider, IEnumerable<string> names, IRelationalCommandBuilder builder)
