@@ -120,10 +120,10 @@ namespace Renvevio.DomainModels
         {
             if (_transactionOpened)
             {
-                // The commit task is not awaited and the flag is cleared at once, so the returned
-                // task is already complete before the commit finishes.
-                _connection.CurrentTransaction.CommitAsync(cancellation);
+                // The caller awaits the commit: a provider whose commit is truly asynchronous
+                // (Npgsql) keeps the connection busy until it ends.
                 _transactionOpened = false;
+                return _connection.CurrentTransaction.CommitAsync(cancellation);
             }
             return Task.CompletedTask;
         }
@@ -141,9 +141,9 @@ namespace Renvevio.DomainModels
         {
             if (_transactionOpened)
             {
-                // As with commit, the rollback task is not awaited before the flag is cleared.
-                _connection.CurrentTransaction.RollbackAsync(cancellation);
+                // As with commit, the caller awaits the rollback.
                 _transactionOpened = false;
+                return _connection.CurrentTransaction.RollbackAsync(cancellation);
             }
             return Task.CompletedTask;
         }

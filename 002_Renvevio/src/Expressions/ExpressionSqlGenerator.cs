@@ -672,9 +672,12 @@ namespace Renvevio.Expressions
             GenerateIdentifierWithoutCheck(node.Value);
         }
 
+        /// <summary>
+        /// The parser and the core's builders keep a literal as written, quotes (and N) included.
+        /// </summary>
         public override void ExplicitVisit(StringLiteral node)
         {
-            GenerateIdentifierWithoutCheck((node.IsNational ? "N'" : "'") + (node.Value ?? string.Empty).Replace("'", "''") + "'");
+            GenerateIdentifierWithoutCheck(node.Value ?? "''");
         }
 
         /// <summary>
