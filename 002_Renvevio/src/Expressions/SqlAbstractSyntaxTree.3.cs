@@ -165,7 +165,7 @@ namespace Renvevio.Expressions
 
                     // Only live fills that belong to this source are used; removed fills are
                     // dropped before matching by SourceId.
-                    var fillAssigned = entity.Fills.Where(e => e.RowState != ViewCombineEntity.RemovedState).ToList().Where(e => e.SourceId == source.Id);
+                    var fillAssigned = entity.Fills.Where(e => e.RowState != ViewCombineEntity.RemovedState).ToList().Where(e => e.SourceId == source.DataSheetId);
                     foreach (var item in fillAssigned)
                     {
                         // The target column must itself be live; a fill pointing at a removed or

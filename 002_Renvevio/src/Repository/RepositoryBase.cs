@@ -162,7 +162,7 @@ namespace Renvevio.Repository
                 sq = sq.Select(sheetSelector);
             }
             var datasheet = await sq.ToListAsync();
-            if (fieldSelector == null || !datasheet.Any())
+            if (!datasheet.Any())
             {
                 return datasheet;
             }
@@ -175,10 +175,10 @@ namespace Renvevio.Repository
             }
 
             // The ordering by Owner then Seq keeps each sheet's fields contiguous for the split
-            // below.
+            // below; without a selector the whole fields come back.
             fq = fq.OrderBy(e => e.Owner).ThenBy(e => e.Seq)
-                .Where(e => dslimit.Contains(e.Owner))
-                .Select(fieldSelector);
+                .Where(e => dslimit.Contains(e.Owner));
+            fq = fieldSelector != null ? fq.Select(fieldSelector) : fq;
 
             var fields = await fq.ToListAsync();
             // When no fields come back, every sheet still gets an empty Children list instead of
