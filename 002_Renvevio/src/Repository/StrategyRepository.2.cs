@@ -136,7 +136,6 @@ namespace Renvevio.Repository
                     var dataTable = new DataTable();
                     dataTable.Load(dataReader.DbDataReader);
                     dataSet.Tables.Add(dataTable);
-                    await dataReader.DbDataReader.NextResultAsync();
                     }
                 while (!dataReader.DbDataReader.IsClosed);
                 }

@@ -40,11 +40,11 @@ namespace Renvevio.Repository
                 .AsNoTracking<StrategyChartSourceRelationEntity>()
                 .Where(e => e.Owner == entity.Id)
                 .ToListAsync();
-            // Only bookmark-type links are loaded; if several exist, one is taken and the rest are
-            // ignored.
+            // Only the data-list link (type 1, as UpdateStrategyEntityAsync stores it) is loaded;
+            // if several exist, one is taken and the rest are ignored.
             entity.Action = await CurrentContext.Set<TemplateHyperLinkEntity>()
                 .AsNoTracking<TemplateHyperLinkEntity>()
-                .Where(e => e.Owner == entity.Id && e.HyperLinkType == (int)HyperLinkType.BookMarkLink)
+                .Where(e => e.Owner == entity.Id && e.HyperLinkType == (int)HyperLinkType.DataList)
                 .FirstOrDefaultAsync();
             // With no action there are no nodes or preview fields to load.
             if (entity.Action == null)
