@@ -483,6 +483,7 @@ namespace Renvevio.Repository
             {
                 foreach (var target in entity.Targets)
                 {
+                    await DecompressEntityAsync(target, 1);
                     var tuple = await GetStrategyLinkTargetForStrategyOutput(target, request, profile);
                     tuple.data.TableName = target.DestId.ToString();
                     dataSet.Add(tuple);
