@@ -189,8 +189,9 @@ namespace Renvevio.Repository
             for (var i = 0; i < dataColumns.Length; ++i)
             {
                 var parameter = insertCommand.CreateParameter();
-                parameter.DbType = DbType.Int32;
-                parameter.Value = dataValues[i];
+                // The workflow flag is a boolean column (bit on SQL Server, boolean on PostgreSQL).
+                parameter.DbType = dataColumns[i] == "ISINWF" ? DbType.Boolean : DbType.Int32;
+                parameter.Value = dataColumns[i] == "ISINWF" ? (object)(dataValues[i] != 0) : dataValues[i];
                 parameter.ParameterName = pg();
                 parameter.Direction = ParameterDirection.Input;
                 insertCommand.Parameters.Add(parameter);
@@ -220,9 +221,9 @@ namespace Renvevio.Repository
             }
 
             var builder = new StringBuilder("INSERT INTO ", 128);
-            builder.Append(destsheet.TableName)
+            builder.Append(sqlGeneratorHelper.DelimitIdentifier(destsheet.TableName))
                 .Append(" (")
-                .AppendJoin(',', columns)
+                .AppendJoin(',', columns.Select(sqlGeneratorHelper.DelimitIdentifier))
                 .Append(") ");
             builder.Append("VALUES (")
                 .AppendJoin(',', parameters)

@@ -143,6 +143,30 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task Writeformulas_add_and_delete_reports_of_another_template()
+        {
+            var from = await MakeSheetAsync(_host, "r", ("a", 10m));
+            var to = await MakeSheetAsync(_host, "t", ("z", 1m));
+            // Run by hand, the formula's own record (本报表) is the one the request carries.
+            var record = new JObject { [from.SheetId.ToString()] = new JArray(new JObject { [from.AmountFieldId.ToString()] = 30 }) };
+            object Report(WriteType type, string name, string filter) => new
+            {
+                Owner = from.TemplateId, Type = (int)WriteFormulaType.Update, Name = name, WriteType = (int)type, ApplyTime = (int)ApplyTiming.ManualExecute,
+                TargetId = to.TemplateId, State = true, RawFilter = filter, Relations = new object[0],
+                Columns = new[] { new { FieldId = to.AmountFieldId, RawExpression = "本报表." + from.Field("金额") } },
+            };
+
+            var add = (await _host.CallAsync(HttpMethod.Post, "api/v1/writeformulas", Report(WriteType.NewReport, "copy out", "本报表." + from.Field("金额") + " > 15"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/writeformulas/{add}/invoke?templateId={from.TemplateId}", record);
+            Assert.Equal(2L, _host.Scalar($"SELECT count(*) FROM \"{to.Table}\""));
+            Assert.Equal(false, _host.Scalar($"SELECT \"ISINWF\" FROM \"{to.Table}\" WHERE \"F_AMOUNT\" = 30"));
+
+            var delete = (await _host.CallAsync(HttpMethod.Post, "api/v1/writeformulas", Report(WriteType.DeleteReport, "remove", to.Field("金额") + " = 本报表." + from.Field("金额")), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/writeformulas/{delete}/invoke?templateId={from.TemplateId}", record);
+            Assert.Equal("z", _host.Scalar($"SELECT string_agg(\"F_NAME\", ',') FROM \"{to.Table}\""));
+        }
+
+        [Fact]
         public async Task Functions_list_the_expression_language_by_group()
         {
             var groups = await _host.CallAsync(HttpMethod.Get, "api/v1/functions", designer: false);
