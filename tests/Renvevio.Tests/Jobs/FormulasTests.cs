@@ -167,6 +167,41 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task Writeformulas_update_add_and_delete_rows_of_a_detail_sheet()
+        {
+            var s = await MakeSheetAsync(_host, "d", ("a", 10m));
+            var name = Unique("明细");
+            var detail = await _host.CallAsync(HttpMethod.Post, "api/v1/datasheets/0/datafields", new
+            {
+                Owner = s.TemplateId, Type = (int)DataSheetType.Detail, Name = name, SheetName = "Sheet1", TableRange = "A5:B6", State = true,
+                Children = new[] { new { Name = "数量", BaseType = (int)DataFieldType.Numeric, DataType = 4, FieldLength = 18, Scale = 2, RowState = RowState.Added, FieldRange = "A5" } },
+            });
+            var (sheet, table, field, column) = (detail.Value<int>("id"), detail.Value<string>("tableName"), detail["children"][0].Value<int>("id"), detail["children"][0].Value<string>("column"));
+            _host.Scalar($"INSERT INTO \"{table}\" (\"RID\", \"OBYID\", \"{column}\") VALUES (1, 1, 1), (1, 2, 2)");
+            string Rows() => _host.Scalar($"SELECT string_agg(\"OBYID\" || '=' || \"{column}\"::int, ',' ORDER BY \"OBYID\") FROM \"{table}\"")?.ToString();
+            async Task RunAsync(WriteType type)
+            {
+                var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/writeformulas", new
+                {
+                    Owner = s.TemplateId, Type = (int)WriteFormulaType.Update, Name = type.ToString(), WriteType = (int)type, ApplyTime = (int)ApplyTiming.ManualExecute,
+                    TargetId = sheet, State = true, RawFilter = $"[{name}].[数量] > 1", Relations = new object[0],
+                    Columns = new[] { new { FieldId = field, RawExpression = $"[{name}].[数量] * 10" } },
+                    Sources = new[] { new { TableId = sheet, TableName = table, NativeName = name } },
+                }, expect: 201)).Value<int>("id");
+                await _host.CallAsync(HttpMethod.Post, $"api/v1/writeformulas/{id}/invoke?templateId={s.TemplateId}", new { });
+            }
+
+            // A detail row is matched by its record and its row number (RID, OBYID).
+            await RunAsync(WriteType.UpdateRecord);
+            Assert.Equal("1=1,2=20", Rows());
+            await RunAsync(WriteType.AddRecord);
+            Assert.Equal(3, Rows().Split(',').Length);
+            Assert.EndsWith("=200", Rows());
+            await RunAsync(WriteType.DeleteRecord);
+            Assert.Equal("1=1", Rows());
+        }
+
+        [Fact]
         public async Task Functions_list_the_expression_language_by_group()
         {
             var groups = await _host.CallAsync(HttpMethod.Get, "api/v1/functions", designer: false);
