@@ -104,12 +104,13 @@ namespace Renvevio.Repository
         public async Task<PagingResult<PermissionEntity>> GetPermissionList(PermissionPagingRequest request)
         {
             IQueryable<PermissionEntity> baseQuery = from permission in CurrentContext.Set<PermissionEntity>()
+                                                     join role in CurrentContext.Set<RoleEntity>() on permission.RoleId equals role.Id
+                                                     join dept in CurrentContext.Set<DepartmentEntity>() on permission.DeptId equals dept.Id
                                                      select new PermissionEntity
                                                      {
                                                          Id = permission.Id,
-                                                         Name = permission.Name,
-                                                         Law = permission.Law,
-                                                         Decription = permission.Decription
+                                                         RoleId = permission.RoleId, RoleName = role.Name,
+                                                         DeptId = permission.DeptId, DeptName = dept.Name, DeptFullName = dept.FullName
                                                      };
             return await SearchAsync(baseQuery, request);
         }
@@ -123,12 +124,13 @@ namespace Renvevio.Repository
             IQueryable<PermissionEntity> baseQuery = from permission in CurrentContext.Set<PermissionEntity>()
                                                      join up in innerQuery
                                                          on permission.Id equals up.PermissionId
+                                                     join role in CurrentContext.Set<RoleEntity>() on permission.RoleId equals role.Id
+                                                     join dept in CurrentContext.Set<DepartmentEntity>() on permission.DeptId equals dept.Id
                                                      select new PermissionEntity
                                                      {
                                                          Id = permission.Id,
-                                                         Name = permission.Name,
-                                                         Law = permission.Law,
-                                                         Decription = permission.Decription
+                                                         RoleId = permission.RoleId, RoleName = role.Name,
+                                                         DeptId = permission.DeptId, DeptName = dept.Name, DeptFullName = dept.FullName
                                                      };
             return await baseQuery.ToListAsync();
         }
@@ -154,7 +156,7 @@ namespace Renvevio.Repository
 
             // An empty sibling set gives maxSeq 0, so the first child gets Seq 1.
             var maxSeq = await query.Where(d => d.ParentId == entity.ParentId).OrderByDescending(d => d.Seq).Select(d => d.Seq).FirstOrDefaultAsync();
-            entity.Seq = maxSeq + 1;
+            entity.Seq = (maxSeq ?? 0) + 1;
 
             await AddAsync(entity);
         }
@@ -281,6 +283,9 @@ namespace Renvevio.Repository
             }).ToListAsync();
 
             UpdateRecursive(department.Id, departments.FirstOrDefault(e => e.Id == root), departments);
+            // The department itself is the tracked entity the caller saves: it takes its own new place too.
+            var self = departments.First(e => e.Id == department.Id);
+            (department.FullName, department.DeptPath) = (self.FullName, self.DeptPath);
         }
         public void DeleteDepartment(DepartmentEntity department)
         {

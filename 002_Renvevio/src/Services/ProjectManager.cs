@@ -86,7 +86,6 @@ namespace Renvevio.Services
                 project.Error = ex.Message;
                 return project;
             }
-            Add(project);
             return project;
         }
 
@@ -399,6 +398,10 @@ namespace Renvevio.Services
             {
                 await initContext.Database.ExecuteSqlRawAsync(history.GetInsertScript(new HistoryRow(id, version)));
             }
+            // The tables outside the model (tb_pub_*, tb_sys_temporary) with their rows, as the install migration has them.
+            var builder = new MigrationBuilder(workContext.Database.ProviderName);
+            (workContext.GetService<IDatabaseInitializer>() as Renvevio.Migrations.DatabaseInitOperations)?.Init(builder);
+            await workContext.GetService<IMigrationCommandExecutor>().ExecuteNonQueryAsync(workContext.GetService<IMigrationsSqlGenerator>().Generate(builder.Operations), workContext.GetService<IRelationalConnection>());
         }
 
         public Func<Task> CreateUpdateTaskFactory(IServiceScope scope, RenvevioProject project)
@@ -559,8 +562,8 @@ namespace Renvevio.Services
         }
 
         /// <summary>
-        /// Schedules the restore of the backup file on the solution's scheduler; the result tells
-        /// whether it was scheduled.
+        /// Schedules the restore of the backup file on the solution's scheduler; the result is null
+        /// when it was scheduled, else the reason it was not.
         /// </summary>
         public async Task<string> RestoreDatabaseAsync(IServiceProvider serviceProvider, BackUpObject backUpObject, RenvevioProject project)
         {
@@ -585,7 +588,7 @@ namespace Renvevio.Services
                 .Build();
             var trigger = TriggerBuilder.Create().WithIdentity(project.Key, RestoreJob.GroupName).StartNow().Build();
             await scheduler.ScheduleJob(job, trigger);
-            return "The restore has been scheduled.";
+            return null;
         }
         #endregion
 

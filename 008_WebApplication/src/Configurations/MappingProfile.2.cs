@@ -69,6 +69,7 @@ namespace WebApplication.Configurations
             // apart from this placeholder.
             CreateMap<UserEntity, UserResource>().ForMember(u => u.Password, opt => opt.MapFrom(s => FakePassword.Value));
             CreateMap<UserEntity, ShortUserResource>();
+            CreateMap<UserEntity, UserUpdateResource>();
             CreateMap<UserEntity, UserImportResource>();
 
             #endregion
@@ -493,6 +494,7 @@ namespace WebApplication.Configurations
 
             CreateMap<DataFieldConditionEntity, DataFieldConditionResource>();
             CreateMap<DataFieldConditionEntity, ShortDataFieldConditionResource>();
+            CreateMap<ShortDataFieldConditionResource, DataFieldConditionEntity>();
             CreateMap<DataFieldConditionEntity, ShortDataFieldCondition>();
 
             #endregion
@@ -1045,6 +1047,7 @@ namespace WebApplication.Configurations
             CreateMap<SourceRelationResource, ControlSourceRelationEntity>()
                 .ForMember(d => d.Condition, opt => opt.MapFrom(s => RemoveHtmlTag(s.RawCondition)));
             CreateMap<ControlUpdateResource, ControlEntity>();
+            CreateMap<ControlEntity, ControlUpdateResource>();
 
             #endregion
 
