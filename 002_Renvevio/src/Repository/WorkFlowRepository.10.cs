@@ -295,10 +295,13 @@ namespace Renvevio.Repository
 
         public async Task AddWorkflowTaskLog(WorkFlowTaskLogEntity entity)
         {
-            if (string.IsNullOrEmpty(entity.Id))
+            if (!string.IsNullOrEmpty(entity.Id))
             {
-                entity.Id = Guid.NewGuid().ToString();
+                // A stored log the caller reuses is updated in place.
+                Update(entity);
+                return;
             }
+            entity.Id = Guid.NewGuid().ToString();
             await AddAsync(entity);
         }
 
@@ -604,7 +607,7 @@ namespace Renvevio.Repository
             return new WorkFlowTaskEntity
             {
                 Id = Guid.NewGuid().ToString(),
-                Type = current.Type,
+                Type = nextActivity.Type,
                 Name = nextActivity.Name,
                 InstanceId = current.InstanceId,
                 WorkFlowId = current.WorkFlowId,

@@ -50,15 +50,6 @@ namespace Renvevio.Repository
                     break;
 
                 case WorkflowTaskType.todo:
-                    if (parsed)
-                    {
-                        // Keeps only tasks that have a normal, non-circulation successor (a row
-                        // whose PrevId points back to them). A task with several such successors
-                        // appears once per successor.
-                        q = q.Join(EntityQuery<WorkFlowTaskEntity>().Where(e => e.Type != (int)WorkflowTaskType.circulation && e.State == (int)WorkflowTaskState.Pending),
-                            m => m.Id, p => p.PrevId, (m, p) => m);
-                    }
-
                     break;
 
                 case WorkflowTaskType.completed:

@@ -128,9 +128,8 @@ namespace Renvevio.Repository
             var newVkl = entity.LinkDataArray.Where(e => e.Id <= 0).ToList();
             if (newVkl.Any())
             {
-                // Temporary negative ids are reset to 0 so the database assigns the real key on
-                // insert.
-                newVkl.All(d => { d.Id = 0; return true; });
+                // Temporary negative ids are replaced from the id range the steps share.
+                foreach (var d in newVkl) d.Id = await generator.NextAsync();
                 await AddRangeAsync(newVkl);
             }
             var originDataTransfers =
@@ -158,7 +157,7 @@ namespace Renvevio.Repository
             var newVki = dataTransfers.Where(e => e.Id <= 0).ToList();
             if (newVki.Any())
             {
-                newVki.All(d => { d.Id = 0; return true; });
+                foreach (var d in newVki) d.Id = await generator.NextAsync();
                 await AddRangeAsync(newVki);
             }
 

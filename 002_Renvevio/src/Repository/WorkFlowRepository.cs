@@ -119,13 +119,10 @@ namespace Renvevio.Repository
             return new List<int>();
         }
 
-        /// <summary>
-        /// FirstOrDefault may yield null, and entity is used below without a check, so the
-        /// predicate must match a row.
-        /// </summary>
         public async Task<WorkFlowActivityEntity> QueryWorkFlowActivity(Expression<Func<WorkFlowActivityEntity, bool>> predicate)
         {
             var entity = await EntityQuery<WorkFlowActivityEntity>(true).Where(predicate).FirstOrDefaultAsync();
+            if (entity == null) return null;
             if (!string.IsNullOrWhiteSpace(entity.UserId))
             {
                 var users = Array.ConvertAll(entity.UserId.Split(",", StringSplitOptions.RemoveEmptyEntries), int.Parse);

@@ -53,7 +53,7 @@ namespace Renvevio.Services
                         case DataSheetType.Master:
                             // On add, the master schema includes all audit columns so they can be
                             // stamped below.
-                            columns.AddRange(new DefinedColumn[] { DefinedColumn.FillUid, DefinedColumn.FillOid, DefinedColumn.FiilDate, DefinedColumn.ModUid, DefinedColumn.ModDate, DefinedColumn.Workflow, DefinedColumn.Lock, DefinedColumn.State });
+                            columns.AddRange(new DefinedColumn[] { DefinedColumn.FillUid, DefinedColumn.FillOid, DefinedColumn.FiilDate, DefinedColumn.ModUid, DefinedColumn.ModDate, DefinedColumn.Workflow, DefinedColumn.Lock, DefinedColumn.State, DefinedColumn.Tag });
                             break;
                         case DataSheetType.Detail:
                             columns.Add(DefinedColumn.Index);

@@ -301,6 +301,7 @@ namespace WebApplication.Configurations
                 .ForMember(d => d.ParentId, opt => opt.MapFrom(s => s.Owner))
                 .ForMember(d => d.NodeType, opt => opt.MapFrom(s => "template"));
             CreateMap<WorkFlowEntity, WorkFlowResource>();
+            CreateMap<WorkFlowActivityAttribute, IdNameUnitResource>();
 
             // AlertUnit is seconds in the entity and hours in the resource; 874 multiplies by 3600
             // on the way back. A stored 7200 reads as 2, and 2 saves as 7200. If both members are
@@ -953,6 +954,7 @@ namespace WebApplication.Configurations
             #region WorkFlow
 
             CreateMap<WorkFlowResource, WorkFlowEntity>();
+            CreateMap<IdNameUnitResource, WorkFlowActivityAttribute>();
             // Key, Text, Fill and Loc are the resource's names for Id, Name, Color and Location,
             // the inverse of 277. Each area member is one list on the resource and is split here
             // into an id column and a name column by WorkFlowActivityId and WorkFlowActivityName.

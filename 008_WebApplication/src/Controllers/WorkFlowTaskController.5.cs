@@ -37,7 +37,7 @@ namespace WebApplication.Controllers
             }
 
             var profile = (UserPrincipal)HttpContext.User;
-            var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id);
+            var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id, tracking: true);
             if (entity == null)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WorkFlowTask));
