@@ -31,7 +31,7 @@ namespace Renvevio.Postgre.Services
 
 				{ "quartz.dataSource." + schedulerName + ".connectionString", connection.ConnectionString },
 				{ "quartz.dataSource." + schedulerName + ".provider", "Npgsql" },
-				{ "quartz.serializer.type", "binary" },
+				{ "quartz.serializer.type", "json" },
 				{ "quartz.scheduler.instanceName", schedulerName },
 
 			};

@@ -29,7 +29,7 @@ namespace Renvevio.SqlServer.Services
                 ["quartz.dataSource." + schedName + ".connectionString"] = connection.ConnectionString,
                 ["quartz.dataSource." + schedName + ".provider"] = "SqlServer",
 
-                ["quartz.serializer.type"] = "binary",
+                ["quartz.serializer.type"] = "json",
                 ["quartz.scheduler.instanceName"] = schedName,
             };
         }
