@@ -371,7 +371,7 @@ namespace Renvevio.Repository
             // receiver is marked.
             if (!markall && collection?.Any() == true)
             {
-                var limit = collection.AsQueryable();
+                var limit = collection.ToList();
 
                 query = query.Where(e => limit.Contains(e.Id));
             }

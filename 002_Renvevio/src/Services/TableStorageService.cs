@@ -1287,9 +1287,8 @@ namespace Renvevio.Services
             Func<DataSheetEntity, DataRowState, IEnumerable<DataRow>> selectSource, DataRowState state)
         {
             var commands = new List<ModificationCommand>();
-            var states = state == DataRowState.Modified
-                ? new[] { DataRowState.Deleted, DataRowState.Modified, DataRowState.Added }
-                : new[] { state };
+            var states = new[] { DataRowState.Deleted, DataRowState.Modified, DataRowState.Added }
+                .Where(e => state == DataRowState.Modified || state.HasFlag(e));
             foreach (var rowState in states)
             {
                 var ordered = rowState == DataRowState.Deleted

@@ -1,0 +1,268 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Renvevio.DomainModels;
+using Renvevio.Interfaces;
+using Renvevio.Tests.Web;
+using Xunit;
+
+namespace Renvevio.Tests.Jobs
+{
+    /// <summary>
+    /// Workflows (group 10): a workflow designed over a template's form, an instance started on a
+    /// form record, its tasks passed on and ended, and the user's task lists.
+    /// </summary>
+    [Collection(nameof(SolutionHost))]
+    public class WorkflowTests
+    {
+        private readonly SolutionHost _host;
+        public WorkflowTests(SolutionHost host) { _host = host; }
+
+        /// <summary>A template with one text field "title" on its master sheet, and a workflow start → check → end over it.</summary>
+        internal sealed class Design
+        {
+            public string Stamp, SheetName;
+            public int TemplateId, SheetId, FieldId, CategoryId, WorkflowId, StartId, CheckId, EndId;
+            public JObject Form(string title) => new JObject { [SheetId.ToString()] = new JArray(new JObject { [FieldId.ToString()] = title }) };
+        }
+
+        /// <summary>
+        /// The template is made through the program's repositories (no route creates templates yet);
+        /// its field through api/v1/credentials and api/v1/datasheets; the workflow through
+        /// api/v1/categorys and api/v1/workflows.
+        /// </summary>
+        internal static async Task<Design> DesignAsync(SolutionHost host, int messageTarget = 0)
+        {
+            var d = new Design { Stamp = Guid.NewGuid().ToString("N").Substring(0, 8) };
+            var templateCategory = await host.CallAsync(HttpMethod.Post, "api/v1/categorys", new { Name = "wft-" + d.Stamp, Type = (int)CategoryType.Template }, expect: 201);
+            using (var scope = host.Services.CreateScope())
+            {
+                var sp = scope.ServiceProvider;
+                sp.GetRequiredService<ICurrentDbConnection>().Key = SolutionHost.Solution;
+                var templates = sp.GetRequiredService<ITemplateRepository>();
+                var template = new TemplateEntity { Name = "wft-" + d.Stamp, Owner = templateCategory.Value<int>("id"), CreateUser = host.AdminId, CreateDate = DateTime.Now, LastModUser = host.AdminId, LastModDate = DateTime.Now };
+                await templates.AddTemplate(template, sp.GetRequiredService<ITemplateBuilder>());
+                await templates.UpdateTemplateTable(template.Children.Single());
+                Assert.True(await templates.SaveAsync() > 0);
+                d.TemplateId = template.Id;
+                d.SheetId = template.Children.Single().Id;
+                d.SheetName = template.Children.Single().Name;
+            }
+            // The designer takes the template's credential before changing its sheets.
+            await TicketAsync(host, CredentialType.Template, d.TemplateId, true);
+            var fields = await host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{d.SheetId}/datafields", new
+            {
+                Owner = d.TemplateId, Type = (int)DataSheetType.Master, Name = d.SheetName,
+                Children = new[] { new { Name = "title", BaseType = (int)DataFieldType.Text, DataType = 1, FieldLength = 50, FieldRange = "B2", RowState = 4 } }
+            });
+            d.FieldId = fields[0].Value<int>("id");
+
+            var category = await host.CallAsync(HttpMethod.Post, "api/v1/categorys", new { Name = "wfc-" + d.Stamp, Type = (int)CategoryType.WorkFlow }, expect: 201);
+            d.CategoryId = category.Value<int>("id");
+            var workflow = await host.CallAsync(HttpMethod.Post, "api/v1/workflows", new { Name = "wf-" + d.Stamp, Owner = d.CategoryId, TemplateId = d.TemplateId }, expect: 201);
+            d.WorkflowId = workflow.Value<int>("id");
+            var admin = new[] { new { Id = host.AdminId, Name = "admin" } };
+            // Activities and links carry temporary negative keys; the save gives them ids.
+            await host.CallAsync(HttpMethod.Put, $"api/v1/workflows/{d.WorkflowId}", new
+            {
+                Id = d.WorkflowId, Name = "wf-" + d.Stamp, Owner = d.CategoryId, TemplateId = d.TemplateId, State = true, Version = 1,
+                NodeDataArray = new object[]
+                {
+                    new { Key = -1, Text = "start", Type = (int)WorkflowActivityType.Head, TemplateId = d.TemplateId, IsTemplate = true, DealType = 1, User = admin, MessageTarget = messageTarget },
+                    new { Key = -2, Text = "check", Type = (int)WorkflowActivityType.Normal, TemplateId = d.TemplateId, IsTemplate = true, DealType = 1, User = admin,
+                        ForwardOption = (int)(WorkflowTaskOperation.FromSubmitToPaused | WorkflowTaskOperation.FromSubmitToEndedflow) },
+                    new { Key = -3, Text = "end", Type = (int)WorkflowActivityType.End, TemplateId = d.TemplateId, DealType = 1, User = admin, Auto = true },
+                },
+                LinkDataArray = new object[]
+                {
+                    new { Key = -4, Owner = d.WorkflowId, Text = "to check", From = -1, To = -2 },
+                    new { Key = -5, Owner = d.WorkflowId, Text = "to end", From = -2, To = -3 },
+                }
+            }, expect: 204);
+            var activities = await host.CallAsync(HttpMethod.Get, $"api/v1/workflows/{d.WorkflowId}/activities");
+            int Id(string name) => activities.Single(e => e.Value<string>("name") == name).Value<int>("id");
+            (d.StartId, d.CheckId, d.EndId) = (Id("start"), Id("check"), Id("end"));
+            return d;
+        }
+
+        /// <summary>Starts an instance on a new form record and passes the head task on to "check".</summary>
+        internal static async Task<(string InstanceId, string CheckTaskId, int RecordId)> StartAsync(SolutionHost host, Design d, string title)
+        {
+            var started = await host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks?workflowId={d.WorkflowId}&nextId={d.CheckId}", d.Form(title));
+            Assert.Equal(0, started.Value<int>("code"));
+            var recordId = started.Value<int>("recordId");
+            var instanceId = (string)host.Scalar("SELECT instance_id FROM tb_sys_workflow_task WHERE id = @p0", started.Value<string>("taskId"));
+            var checkTaskId = (string)host.Scalar("SELECT id FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1", instanceId, d.CheckId);
+            return (instanceId, checkTaskId, recordId);
+        }
+
+        /// <summary>A credential of the user on a target, from api/v1/credentials (answered as plain text).</summary>
+        internal static async Task<string> TicketAsync(SolutionHost host, CredentialType type, int target, bool designer)
+        {
+            var response = await host.SendAsync(HttpMethod.Post, "api/v1/credentials", new { Type = type.ToString(), Target = target }, designer);
+            var text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return text.Trim('"');
+        }
+
+        private static int Count(SolutionHost host, string sql, params object[] values) => Convert.ToInt32(host.Scalar(sql, values));
+
+        [Fact]
+        public async Task Workflows_are_designed_saved_and_read_back()
+        {
+            var d = await DesignAsync(_host);
+
+            var workflow = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflows/{d.WorkflowId}", designer: false);
+            Assert.Equal(new[] { "start", "check", "end" }, workflow["nodeDataArray"].Select(e => e.Value<string>("text")));
+            Assert.Equal(new[] { d.StartId, d.CheckId }, workflow["linkDataArray"].Select(e => e.Value<int>("from")));
+            Assert.Equal(3, Count(_host, "SELECT count(*) FROM tb_sys_workflow_activity WHERE owner_id = @p0", d.WorkflowId));
+            Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_workflow_direction WHERE owner_id = @p0 AND prev_id = @p1 AND next_id = @p2", d.WorkflowId, d.CheckId, d.EndId));
+            // Links take their ids from the range the workflow and its activities share.
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_direction d JOIN tb_sys_workflow_activity a ON a.id = d.id"));
+
+            var list = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflows?cid={d.CategoryId}", designer: false);
+            Assert.Equal("wf-" + d.Stamp, Assert.Single(list).Value<string>("name"));
+            var tree = await _host.CallAsync(HttpMethod.Get, "api/v1/workflowcategorys?type=0&workflow=1", designer: false);
+            var node = Assert.Single(tree, e => e.Value<int>("id") == d.CategoryId);
+            Assert.Equal(d.WorkflowId, Assert.Single(node["children"]).Value<int>("id"));
+
+            // The head activity, found by its workflow, with the users it names.
+            var head = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowactivitys/0?workflow={d.WorkflowId}", designer: false);
+            Assert.Equal(d.StartId, head.Value<int>("id"));
+            Assert.Equal(_host.AdminId, Assert.Single(head["user"]).Value<int>("id"));
+            // A link condition is checked by the parser.
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowdirections/{d.CheckId}", new { Key = 0, From = d.StartId, To = d.CheckId, RawCondition = $"[{d.SheetName}].[title] = 'a'" }, expect: 204);
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowdirections/{d.CheckId}", new { Key = 0, From = d.StartId, To = d.CheckId, RawCondition = "[title] = = 'a'" }, expect: 409);
+        }
+
+        [Fact]
+        public async Task Workflows_are_renamed_moved_and_deleted()
+        {
+            var d = await DesignAsync(_host);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/workflows", new { Name = "wf-" + d.Stamp, Owner = d.CategoryId }, expect: 409);
+
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflows/{d.WorkflowId}/attribute",
+                new { Id = d.WorkflowId, Name = "wf2-" + d.Stamp, Owner = d.CategoryId, TemplateId = d.TemplateId, State = false }, expect: 201);
+            Assert.Equal(false, _host.Scalar("SELECT is_active FROM tb_sys_workflow WHERE id = @p0", d.WorkflowId));
+            var patch = new[] { new { op = "replace", path = "/name", value = "wf3-" + d.Stamp } };
+            var patched = await _host.CallAsync(HttpMethod.Patch, $"api/v1/workflows/{d.WorkflowId}", patch);
+            Assert.Equal("wf3-" + d.Stamp, patched.Value<string>("name"));
+            var empty = new[] { new { op = "replace", path = "/name", value = "" } };
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/workflows/{d.WorkflowId}", empty, expect: 409);
+
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/workflows/{d.WorkflowId}", expect: 204);
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_activity WHERE owner_id = @p0", d.WorkflowId));
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_direction WHERE owner_id = @p0", d.WorkflowId));
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/workflows/{d.WorkflowId}", expect: 404);
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowactivitys/0?workflow={d.WorkflowId}", expect: 404);
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowactivitys/{d.CheckId}", expect: 404);
+        }
+
+        [Fact]
+        public async Task An_instance_starts_on_a_form_record_is_passed_on_and_ends()
+        {
+            var d = await DesignAsync(_host);
+            var (instanceId, checkTaskId, recordId) = await StartAsync(_host, d, "hello " + d.Stamp);
+
+            // The form record, the running instance, the finished head task and the pending check task.
+            Assert.Equal("hello " + d.Stamp, _host.Scalar($"SELECT \"UDF_S_{d.FieldId}\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
+            Assert.Equal(0, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
+            Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1", instanceId, d.StartId));
+            Assert.Equal($",{_host.AdminId},", _host.Scalar("SELECT executor FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+
+            var todo = await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/workflowtasks?type=todo", designer: false);
+            Assert.Contains(todo, e => e.Value<string>("id") == checkTaskId);
+            var running = await _host.CallAsync(HttpMethod.Get, "api/v1/workflowinstances?type=doing", designer: false);
+            Assert.Contains(running, e => e.Value<string>("id") == instanceId);
+            var schedule = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowtasks/{checkTaskId}/schedule", designer: false);
+            Assert.Equal(new[] { d.CheckId }, schedule["unfinished"].Select(e => e.Value<int>()));
+
+            // The handler reads the task, then submits it as the end of the flow.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/action?action=WorkflowRead", designer: false);
+            Assert.Equal((int)WorkflowTaskState.Processing, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            var ended = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks/{checkTaskId}?option=FromSubmitToEndedflow&opinion=ok", new JObject(), designer: false);
+            Assert.Equal(0, ended.Value<int>("code"));
+            Assert.Equal((int)WorkflowInstanceState.Finish, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
+            Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            Assert.Equal("ok", _host.Scalar("SELECT submission_opinion FROM tb_sys_workflow_task_log WHERE task_id = @p0 AND deal_type = @p1", checkTaskId, (int)WorkFlowTaskLogType.SubmitFinish));
+
+            todo = await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/workflowtasks?type=todo", designer: false);
+            Assert.DoesNotContain(todo, e => e.Value<string>("id") == checkTaskId);
+            var completed = await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/workflowtasks?type=completed", designer: false);
+            Assert.Contains(completed, e => e.Value<string>("id") == checkTaskId);
+        }
+
+        [Fact]
+        public async Task A_task_is_passed_to_the_end_activity_which_closes_the_instance()
+        {
+            var d = await DesignAsync(_host);
+            var (instanceId, checkTaskId, recordId) = await StartAsync(_host, d, "second " + d.Stamp);
+            // Changing the record of a task asks for the record's credential.
+            var form = d.Form("changed " + d.Stamp);
+            form[d.SheetId.ToString()][0]["id"] = recordId;
+            form["ticket"] = await TicketAsync(_host, CredentialType.Report, recordId, false);
+            var passed = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks?id={checkTaskId}&nextId={d.EndId}", form, designer: false);
+            Assert.Equal(0, passed.Value<int>("code"));
+
+            Assert.Equal("changed " + d.Stamp, _host.Scalar($"SELECT \"UDF_S_{d.FieldId}\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
+            Assert.Equal((int)WorkflowInstanceState.Finish, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
+            Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1 AND status = @p2 AND flowend = 1", instanceId, d.EndId, (int)WorkflowTaskState.Finished));
+        }
+
+        [Fact]
+        public async Task Task_lists_name_their_kind_and_the_user_they_belong_to()
+        {
+            var d = await DesignAsync(_host);
+            var (instanceId, checkTaskId, _) = await StartAsync(_host, d, "lists " + d.Stamp);
+            var startTaskId = (string)_host.Scalar("SELECT id FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1", instanceId, d.StartId);
+
+            async Task<string[]> List(string type) =>
+                (await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/workflowtasks?type={type}&pageSize=500", designer: false)).Select(e => e.Value<string>("id")).ToArray();
+            Assert.Contains(checkTaskId, await List("todo"));
+            Assert.DoesNotContain(startTaskId, await List("todo"));
+            Assert.Contains(startTaskId, await List("done"));
+            Assert.Contains(startTaskId, await List("myunfinished"));
+            Assert.Contains(startTaskId, await List("completed"));
+            Assert.Contains(startTaskId, await List("initiated"));
+            Assert.DoesNotContain(checkTaskId, await List("circulation"));
+            var workflows = await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/workflows/task?type=initiated", designer: false);
+            Assert.Contains(workflows, e => e.Value<int>("id") == d.WorkflowId);
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await _host.SendAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/workflowtasks?type=nosuch", designer: false)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _host.SendAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId + 1000}/workflowtasks?type=todo", designer: false)).StatusCode);
+        }
+
+        [Fact]
+        public async Task Deleting_an_instance_removes_its_tasks_and_form_record()
+        {
+            var d = await DesignAsync(_host);
+            var (instanceId, _, recordId) = await StartAsync(_host, d, "gone " + d.Stamp);
+
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/workflowinstances/{instanceId}", designer: false);
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0", instanceId));
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
+            Assert.Equal(0, Count(_host, $"SELECT count(*) FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/workflowinstances/{instanceId}", designer: false, expect: 404);
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowinstances/{instanceId}/form", designer: false, expect: 404);
+            await _host.CallAsync(HttpMethod.Get, "api/v1/workflowinstances/not-a-guid/form", designer: false, expect: 400);
+        }
+
+        [Fact]
+        public async Task Starting_needs_a_link_to_the_next_activity()
+        {
+            var d = await DesignAsync(_host);
+            // No link leads from start to end: the start is saved, paused, and nothing goes on.
+            var answer = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks?workflowId={d.WorkflowId}&nextId={d.EndId}", d.Form("nolink"));
+            Assert.Equal(-1, answer.Value<int>("code"));
+            var taskId = answer.Value<string>("taskId") ?? (string)_host.Scalar("SELECT id FROM tb_sys_workflow_task WHERE workflow_id = @p0", d.WorkflowId);
+            Assert.Equal((int)WorkflowTaskState.ProcessingPaused, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", taskId));
+            Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE workflow_id = @p0", d.WorkflowId));
+            // A workflow that does not exist has no head activity.
+            await _host.CallAsync(HttpMethod.Post, "api/v1/workflowtasks?workflowId=999999", d.Form("none"), expect: 404);
+        }
+    }
+}
