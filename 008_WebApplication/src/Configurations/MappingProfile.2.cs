@@ -506,13 +506,14 @@ namespace WebApplication.Configurations
 
             #region Warning
 
-            // Receiver is stored as text and read as an int array; 1015 writes it back with
-            // TryToJson.
+            // Receiver is stored as comma-separated text, as the warning job reads it, and read as
+            // an int array.
             CreateMap<WarningEntity, WarningResource>()
                 .ForMember(u => u.Receiver, opt => opt.MapFrom(s => s.Receiver.TryParseAsInt32Array()));
             CreateMap<WarningSourceEntity, SourceTableResource>();
             CreateMap<WarningSourceRelationEntity, SourceRelationResource>();
             CreateMap<WarningEntity, ShortWarningResource>();
+            CreateMap<WarningEntity, WarningUpdateResource>();
             CreateMap<WarningFieldEntity, WarningFieldResource>();
 
             #endregion
@@ -1113,7 +1114,7 @@ namespace WebApplication.Configurations
             #region Warning
 
             CreateMap<WarningResource, WarningEntity>()
-                .ForMember(d => d.Receiver, opt => opt.MapFrom(s => s.Receiver.TryToJson()))
+                .ForMember(d => d.Receiver, opt => opt.MapFrom(s => s.Receiver == null ? null : string.Join(",", s.Receiver)))
                 .ForMember(d => d.Filter, opt => opt.MapFrom(s => RemoveHtmlTag(s.RawFilter)));
             CreateMap<SourceTableResource, WarningSourceEntity>();
             CreateMap<SourceRelationResource, WarningSourceRelationEntity>()

@@ -1,0 +1,155 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.AspNetCore.TestHost;
+using Newtonsoft.Json.Linq;
+using Renvevio.Tests.Web;
+using Xunit;
+
+namespace Renvevio.Tests.Jobs
+{
+    /// <summary>
+    /// Messages and warnings (group 14): the messages a workflow leaves, warnings over a form's
+    /// sheet, template e-mails, and the SignalR notification hub.
+    /// </summary>
+    [Collection(nameof(SolutionHost))]
+    public class WorkflowMessagesTests
+    {
+        private readonly SolutionHost _host;
+        public WorkflowMessagesTests(SolutionHost host) { _host = host; }
+
+        private int Count(string sql, params object[] values) => Convert.ToInt32(_host.Scalar(sql, values));
+
+        [Fact]
+        public async Task A_workflow_step_leaves_a_message_that_is_read_marked_and_deleted()
+        {
+            // The start activity has a message target: passing it on leaves the handler a message.
+            var d = await WorkflowTests.DesignAsync(_host, messageTarget: 1);
+            var (_, checkTaskId, recordId) = await WorkflowTests.StartAsync(_host, d, "message " + d.Stamp);
+            var messageId = (string)_host.Scalar("SELECT id FROM tb_sys_message WHERE receiver = @p0 AND template_id = @p1", _host.AdminId, d.TemplateId);
+            Assert.NotNull(messageId);
+
+            var list = await _host.CallAsync(HttpMethod.Get, "api/v1/messages?pageSize=100", designer: false);
+            Assert.Contains(list, e => e.Value<string>("id") == messageId);
+            var message = await _host.CallAsync(HttpMethod.Get, $"api/v1/messages/{messageId}", designer: false);
+            Assert.Equal(recordId, message.Value<int>("recordId"));
+            Assert.Equal("wft-" + d.Stamp, message.Value<string>("templateName"));
+
+            await _host.CallAsync(HttpMethod.Post, "api/v1/messages/mark", new[] { messageId }, designer: false);
+            Assert.Equal(1, Count("SELECT status FROM tb_sys_message WHERE id = @p0", messageId));
+            await _host.CallAsync(HttpMethod.Delete, "api/v1/messages", new[] { messageId }, designer: false, expect: 204);
+            Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_message WHERE id = @p0", messageId));
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/messages/{messageId}", designer: false, expect: 404);
+        }
+
+        [Fact]
+        public async Task A_client_on_the_hub_is_notified_when_its_task_is_urged()
+        {
+            var d = await WorkflowTests.DesignAsync(_host);
+            var (_, checkTaskId, _) = await WorkflowTests.StartAsync(_host, d, "urge " + d.Stamp);
+
+            var server = _host.Host.GetTestServer();
+            await using var hub = new HubConnectionBuilder()
+                .WithUrl(new Uri(server.BaseAddress, "api/v1/notification"), o =>
+                {
+                    o.HttpMessageHandlerFactory = _ => server.CreateHandler();
+                    o.AccessTokenProvider = () => Task.FromResult(_host.WebToken);
+                    o.Transports = HttpTransportType.LongPolling;
+                }).Build();
+            var notified = new TaskCompletionSource<bool>();
+            hub.On("ReceiveNotification", () => notified.TrySetResult(true));
+            await hub.StartAsync();
+
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/urge", designer: false);
+            Assert.True(await Task.WhenAny(notified.Task, Task.Delay(TimeSpan.FromSeconds(10))) == notified.Task, "no notification");
+            Assert.NotNull(_host.Scalar("SELECT last_urge FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+        }
+
+        [Fact]
+        public async Task Warnings_are_scheduled_read_run_and_removed()
+        {
+            var d = await WorkflowTests.DesignAsync(_host);
+            var (_, _, recordId) = await WorkflowTests.StartAsync(_host, d, "warn " + d.Stamp);
+            object Warning(string name, string cron) => new
+            {
+                Name = name, State = true, Receiver = new[] { _host.AdminId }, CronExpression = cron, Message = "look " + d.Stamp,
+                Columns = new[] { new { FieldName = "title", FieldType = 1, RawExpression = $"[{d.SheetName}].[title]", Seq = 1 } },
+                Sources = new[] { new { TableId = d.SheetId, TableName = d.SheetName, NativeName = d.SheetName } },
+                Relations = new object[0]
+            };
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/warnings", Warning("w-" + d.Stamp, "0 0 1 * * ?"), expect: 201);
+            var id = created.Value<int>("id");
+            Assert.Equal(_host.AdminId.ToString(), _host.Scalar("SELECT receiver FROM tb_sys_warning WHERE id = @p0", id));
+            Assert.Equal(1, Count("SELECT count(*) FROM tb_sys_qrtz_triggers WHERE trigger_name = @p0 AND trigger_group = 'WarningJob'", id.ToString()));
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Post, "api/v1/warnings", Warning("w-" + d.Stamp, "0 0 1 * * ?"))).StatusCode);
+
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, "api/v1/warnings?pageSize=100", designer: false), e => e.Value<int>("id") == id);
+            var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/warnings/{id}", designer: false);
+            Assert.Equal(new[] { _host.AdminId }, read["receiver"].Select(e => e.Value<int>()));
+            var output = await _host.CallAsync(HttpMethod.Get, $"api/v1/warnings/{id}/output", designer: false);
+            Assert.Equal("warn " + d.Stamp, Assert.Single(output).Value<string>("title"));
+
+            // Running it leaves each receiver a warning message.
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/warnings/{id}/invoke", designer: false, expect: 204);
+            Assert.Equal("look " + d.Stamp, _host.Scalar("SELECT content FROM tb_sys_message WHERE record_id = @p0 AND receiver = @p1 AND type = 1", id, _host.AdminId));
+
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/warnings/{id}", new JObject(JObject.FromObject(Warning("w2-" + d.Stamp, "0 0 2 * * ?"))) { ["id"] = id }, expect: 204);
+            Assert.Equal("w2-" + d.Stamp, _host.Scalar("SELECT warning_name FROM tb_sys_warning WHERE id = @p0", id));
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/warnings/{id}", new[] { new { op = "replace", path = "/state", value = false } }, expect: 204);
+            Assert.Equal(false, _host.Scalar("SELECT is_active FROM tb_sys_warning WHERE id = @p0", id));
+
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/warnings/{id}", expect: 204);
+            Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_warning WHERE id = @p0", id));
+            Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_qrtz_triggers WHERE trigger_name = @p0 AND trigger_group = 'WarningJob'", id.ToString()));
+            Assert.Equal(HttpStatusCode.NotFound, (await _host.SendAsync(HttpMethod.Get, $"api/v1/warnings/{id}")).StatusCode);
+        }
+
+        [Fact]
+        public async Task A_warning_without_receivers_is_refused()
+        {
+            var d = await WorkflowTests.DesignAsync(_host);
+            var response = await _host.SendAsync(HttpMethod.Post, "api/v1/warnings", new
+            {
+                Name = "w-" + d.Stamp, State = true, CronExpression = "0 0 1 * * ?", Message = "nobody",
+                Columns = new[] { new { FieldName = "title", FieldType = 1, RawExpression = $"[{d.SheetName}].[title]", Seq = 1 } },
+                Sources = new[] { new { TableId = d.SheetId, TableName = d.SheetName, NativeName = d.SheetName } }, Relations = new object[0]
+            });
+            Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+            Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_warning WHERE warning_name = @p0", "w-" + d.Stamp));
+        }
+
+        [Fact]
+        public async Task Template_emails_are_made_read_changed_and_removed()
+        {
+            var d = await WorkflowTests.DesignAsync(_host);
+            object Email(string name) => new
+            {
+                Owner = d.TemplateId, Name = name, State = true, RawSubject = "subject", RawBody = $"[{d.SheetName}].[title]",
+                Address = new[] { new { Id = _host.AdminId, Name = "admin" } }, Copy = new object[0], Activities = new[] { d.CheckId }
+            };
+            var created = await _host.CallAsync(HttpMethod.Post, "api/v1/templateemails", Email("m-" + d.Stamp), expect: 201);
+            var id = created.Value<int>("id");
+            Assert.Equal(d.TemplateId, Count("SELECT owner_id FROM tb_sys_template_email WHERE id = @p0", id));
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Post, "api/v1/templateemails", Email("m-" + d.Stamp))).StatusCode);
+
+            var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/templateemails/{id}", designer: false);
+            Assert.Equal(_host.AdminId, Assert.Single(read["address"]).Value<int>("id"));
+            Assert.Equal(new[] { d.CheckId }, read["activities"].Select(e => e.Value<int>()));
+            var output = await _host.CallAsync(HttpMethod.Post, $"api/v1/templateemails/{id}/output", new JObject(), designer: false);
+            Assert.Equal(_host.AdminId, Assert.Single(output["user"]).Value<int>("id"));
+
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{id}", new JObject(JObject.FromObject(Email("m2-" + d.Stamp))) { ["id"] = id });
+            Assert.Equal("m2-" + d.Stamp, _host.Scalar("SELECT email_name FROM tb_sys_template_email WHERE id = @p0", id));
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{id}/state?state=0");
+            Assert.Equal(false, _host.Scalar("SELECT is_active FROM tb_sys_template_email WHERE id = @p0", id));
+
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/templateemails/{id}");
+            Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_template_email WHERE id = @p0", id));
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/templateemails/{id}", designer: false, expect: 404);
+        }
+    }
+}
