@@ -1599,7 +1599,10 @@ namespace WebApplication.Controllers
             [FromServices]IPasswordValidator passwordValidator,
             [FromServices]IServiceProvider serviceProvider)
         {
-            if(!(connection["account.register"] is Renvevio.Options.AccountRegisterOptions accountRegister) || !accountRegister.Enable)
+            connection.Key = request.Sid;
+            // The solution's self-registration switch is its "register" annotation (the local login provider's).
+            var accountRegister = new Renvevio.Options.AccountRegisterOptions { Enable = connection["register"] is true };
+            if(!accountRegister.Enable)
             {
                 return NotFound();
             }
@@ -1721,6 +1724,7 @@ namespace WebApplication.Controllers
                 }
                 //insert token into db
                 await credentialRepository.Add(0, user.Id, CredentialType.RegisterActivation, code, TimeSpan.FromMinutes(5));
+                await credentialRepository.SaveAsync();
             }catch(Exception e){
                 _logger.LogError(e, "Send password reset email error.");
             }

@@ -6,6 +6,10 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using netDumbster.smtp;
+using Renvevio.DomainModels;
+using Renvevio.Interfaces;
 using Newtonsoft.Json.Linq;
 using Renvevio.Tests.Web;
 using Xunit;
@@ -150,6 +154,52 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/templateemails/{id}");
             Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_template_email WHERE id = @p0", id));
             await _host.CallAsync(HttpMethod.Get, $"api/v1/templateemails/{id}", designer: false, expect: 404);
+        }
+
+        /// <summary>
+        /// The mail the program sends (the account activation of a self-registered user) reaches an
+        /// SMTP server on loopback. The settings it reads: the solution's system mailbox (the
+        /// tb_sys_email row of owner 0: address, password, SMTP host and port) and the local login
+        /// provider's registration switch, set through api/v1/LoginProviders.
+        /// </summary>
+        [Fact]
+        public async Task A_registering_user_gets_the_activation_mail_and_activates()
+        {
+            using var smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
+            var crypto = _host.Services.GetRequiredService<ICryptographyAlgorithmFactory>();
+            if (Count("SELECT count(*) FROM tb_sys_email WHERE owner_id = 0") == 0)
+            {
+                _host.Scalar("INSERT INTO tb_sys_email (id, owner_id, name, email_address, credential, smtp_host, smtp_port) SELECT coalesce(max(id), 0) + 1, 0, @p0, @p1, @p2, @p3, 0 FROM tb_sys_email",
+                    "system", "system@renvevio.test", crypto.HashEncryptString("system@renvevio.test", "mail-secret"), "127.0.0.1");
+            }
+            _host.Scalar("UPDATE tb_sys_email SET smtp_port = @p0 WHERE owner_id = 0", smtp.Configuration.Port);
+            if (Count("SELECT count(*) FROM tb_sys_login_provider WHERE type = 0") == 0)
+            {
+                _host.Scalar("INSERT INTO tb_sys_login_provider (id, identity_name, name, type, is_active, supported_entry, is_registration, dept_id, role_id) SELECT coalesce(max(id), 0) + 1, 'local', 'local', 0, true, 0, false, 0, 0 FROM tb_sys_login_provider");
+            }
+            var provider = Count("SELECT id FROM tb_sys_login_provider WHERE type = 0");
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/LoginProviders/{provider}", new
+            {
+                identityName = "local", name = "local", type = 0, state = true, registration = true, option = new JObject(),
+                deptId = Count("SELECT min(id) FROM tb_sys_dept"), roleId = Count("SELECT min(id) FROM tb_sys_role")
+            });
+
+            var name = "reg" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var registered = await _host.Client.PostAsync("api/v1/users/register", new StringContent(
+                new JObject { ["name"] = name, ["password"] = "Reg-" + name + "-9x!", ["email"] = name + "@renvevio.test", ["sid"] = SolutionHost.Solution }.ToString(),
+                System.Text.Encoding.UTF8, "application/json"));
+            Assert.True(registered.IsSuccessStatusCode, await registered.Content.ReadAsStringAsync() + string.Join("\n", _host.Errors.TakeLast(3)));
+
+            var userId = Count("SELECT id FROM tb_sys_user WHERE login_name = @p0 AND is_active = false", name);
+            var code = (string)_host.Scalar("SELECT hash FROM tb_sys_token WHERE target = @p0 AND type = @p1", userId, (int)CredentialType.RegisterActivation);
+            var mail = Assert.Single(smtp.ReceivedEmail, e => e.ToAddresses.Any(a => a.Address == name + "@renvevio.test"));
+            Assert.Equal("system@renvevio.test", mail.FromAddress.Address);
+            Assert.Contains(code, string.Join("\n", mail.MessageParts.Select(e => e.BodyData)));
+
+            var activated = await _host.Client.PostAsync("api/v1/users/activation", new StringContent(
+                new JObject { ["sid"] = SolutionHost.Solution, ["code"] = code }.ToString(), System.Text.Encoding.UTF8, "application/json"));
+            Assert.True(activated.IsSuccessStatusCode, await activated.Content.ReadAsStringAsync());
+            Assert.Equal(true, _host.Scalar("SELECT is_active FROM tb_sys_user WHERE id = @p0", userId));
         }
     }
 }
