@@ -232,6 +232,7 @@ namespace Renvevio.Interfaces
         /// <param name="id">工作流Id</param>
         /// <param name="list">更新的工作流权限集合</param>
         Task UpdateWorkFlowPermission(int id, IList<IdNameUnitResource> list);
+        Task GrabPermissionAsync(IList<IdNameUnitResource> list, int id);
 
         /// <summary>
         /// 获取流转信息

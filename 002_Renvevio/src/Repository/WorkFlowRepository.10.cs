@@ -436,14 +436,17 @@ namespace Renvevio.Repository
             foreach (var id in list)
             {
                 var task = tasks.FirstOrDefault(e => e.Id == id);
-                // A task that is missing, already in the state, or not given to the user is
-                // returned as failed.
-                if (task == null || task.State == (int)state || task.ExecUser == null || !task.ExecUser.Contains(suid))
+                // A task that is missing, not in the state before this one (waiting before being
+                // processed, processed before waiting again), or not given to the user is returned
+                // as failed.
+                if (task == null || task.State != (int)(state == WorkflowTaskState.Processing ? WorkflowTaskState.Pending : WorkflowTaskState.Processing) || task.ExecUser == null || !task.ExecUser.Contains(suid))
                 {
                     failed.Add(id);
                     continue;
                 }
                 task.State = (int)state;
+                // The user takes the task being processed, and gives it back when it waits again.
+                task.DealUser = state == WorkflowTaskState.Processing ? uid : 0;
             }
             await CurrentContext.SaveChangesAsync();
             return failed;

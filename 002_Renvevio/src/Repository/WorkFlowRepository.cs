@@ -164,11 +164,12 @@ namespace Renvevio.Repository
 
         public async Task<IList<IdNameUnitResource>> GetWorkFlowPermission(int id)
         {
-            var ids = await EntityQuery<WorkFlowPermissionEntity>(true).Where(e => e.WorkFlowId == id).Select(e => e.RoleId).ToArrayAsync();
-            return await EntityQuery<RoleEntity>(false).Where(e => ids.Contains(e.Id)).Select(e => new IdNameUnitResource
+            // The workflow holds role permissions (role and department), named by their role.
+            var ids = await EntityQuery<WorkFlowPermissionEntity>(true).Where(e => e.WorkFlowId == id).Select(e => e.PermissionId).ToArrayAsync();
+            return await EntityQuery<PermissionEntity>(false).Where(e => ids.Contains(e.Id)).Join(EntityQuery<RoleEntity>(false), e => e.RoleId, r => (int?)r.Id, (e, r) => new IdNameUnitResource
             {
                 Id = e.Id,
-                Name = e.Name
+                Name = r.Name
             }).ToListAsync();
         }
         /// <summary>

@@ -431,7 +431,7 @@ namespace WebApplication.Controllers
             {
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
-            await _repository.UpdateWorkFlowPermission(id, request.Permission);
+            await _repository.GrabPermissionAsync(request.Permission, id);
             LogEntity log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Permission), ObjectId = id };
             await _repository.AddSystemLog(log, null);
             if (await _repository.SaveAsync() <= 0)

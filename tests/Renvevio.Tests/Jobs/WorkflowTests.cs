@@ -264,5 +264,61 @@ namespace Renvevio.Tests.Jobs
             // A workflow that does not exist has no head activity.
             await _host.CallAsync(HttpMethod.Post, "api/v1/workflowtasks?workflowId=999999", d.Form("none"), expect: 404);
         }
+
+        [Fact]
+        public async Task Workflow_permissions_name_the_roles_given()
+        {
+            var d = await DesignAsync(_host);
+            // The roles' permissions (a role over all departments) are what a workflow is given.
+            var permission = Count(_host, "SELECT min(id) FROM tb_sys_role_org WHERE dept_id = -1");
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflows/{d.WorkflowId}/permissions", new { Permission = new[] { new { Id = permission } } });
+            Assert.Equal(permission, Count(_host, "SELECT permission_id FROM tb_sys_workflow_permission WHERE workflow_id = @p0", d.WorkflowId));
+            var given = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflows/{d.WorkflowId}/permissions", designer: false);
+            Assert.Equal(permission, Assert.Single(given).Value<int>("id"));
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflows/{d.WorkflowId}/permissions", new { Permission = new object[0] });
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_permission WHERE workflow_id = @p0", d.WorkflowId));
+        }
+
+        [Fact]
+        public async Task A_task_saves_its_form_and_waits()
+        {
+            var d = await DesignAsync(_host);
+            var (_, checkTaskId, recordId) = await StartAsync(_host, d, "save " + d.Stamp);
+            var form = d.Form("saved " + d.Stamp);
+            form[d.SheetId.ToString()][0]["id"] = recordId;
+            form["ticket"] = await TicketAsync(_host, CredentialType.Report, recordId, false);
+            var saved = await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}", form, designer: false);
+            Assert.Equal(recordId, saved.Value<int>("r1"));
+            Assert.Equal("saved " + d.Stamp, _host.Scalar($"SELECT \"UDF_S_{d.FieldId}\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
+            Assert.Equal((int)WorkflowTaskState.ProcessingPaused, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            // The ticket is used up.
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}", form, designer: false)).StatusCode);
+        }
+
+        [Fact]
+        public async Task Tasks_waiting_for_the_user_are_passed_on_in_a_batch()
+        {
+            var d = await DesignAsync(_host);
+            var (instanceId, checkTaskId, _) = await StartAsync(_host, d, "batch " + d.Stamp);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/workflowtasks/batch", new[] { checkTaskId }, designer: false);
+            Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            Assert.Equal((int)WorkflowInstanceState.Finish, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
+            // A task no longer waiting is not taken again.
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Post, "api/v1/workflowtasks/batch", new[] { checkTaskId }, designer: false)).StatusCode);
+        }
+
+        [Fact]
+        public async Task Clearing_a_workflows_data_removes_its_instances_and_records()
+        {
+            var d = await DesignAsync(_host);
+            var (instanceId, _, recordId) = await StartAsync(_host, d, "clear " + d.Stamp);
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/workflows/{d.WorkflowId}/data");
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_instance WHERE owner_id = @p0", d.WorkflowId));
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0", instanceId));
+            Assert.Equal(0, Count(_host, $"SELECT count(*) FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
+            // Once the designer lets the workflow go, its data is no longer the designer's to clear.
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/workflows/{d.WorkflowId}/editlock", new int[0]);
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Delete, $"api/v1/workflows/{d.WorkflowId}/data")).StatusCode);
+        }
     }
 }
