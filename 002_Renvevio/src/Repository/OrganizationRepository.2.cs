@@ -199,11 +199,10 @@ namespace Renvevio.Repository
 
             foreach (var item in list.Where(e => e.ParentId == parent.Id))
             {
+                item.FullName = $"{parent.FullName}/{item.Name}";
+                item.DeptPath = $"{parent.DeptPath}{item.Id}/";
                 if (item.Id != source)
                 {
-                    item.FullName = $"{parent.FullName}/{item.Name}";
-                    item.DeptPath = $"{parent.DeptPath}{item.Id}/";
-
                     var entry = CurrentContext.Entry(item);
                     entry.Property(e => e.DeptPath).IsModified = true;
                     entry.Property(e => e.FullName).IsModified = true;
@@ -756,7 +755,7 @@ namespace Renvevio.Repository
 
         public async Task<List<DepartmentEntity>> GetWorkWeChatDepartments(DepartmentSyncRequest request)
         {
-            var client = RestService.For<IWorkWeiXin>(request.ApiHost);
+            var client = RestService.For<IWorkWeiXin>(request.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var deptList = new List<DepartmentEntity>();
 
             int.TryParse(request.Root, out var root);
@@ -782,7 +781,7 @@ namespace Renvevio.Repository
 
         public async Task<List<DepartmentEntity>> GetDingTalkDepartments(DepartmentSyncRequest request)
         {
-            var client = RestService.For<IDingTalkApi>(request.ApiHost);
+            var client = RestService.For<IDingTalkApi>(request.ApiHost, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             var deptList = new List<DepartmentEntity>();
 
             if (string.IsNullOrEmpty(request.Root))
