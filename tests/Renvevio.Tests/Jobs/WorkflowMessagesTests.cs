@@ -97,6 +97,10 @@ namespace Renvevio.Tests.Jobs
             var output = await _host.CallAsync(HttpMethod.Get, $"api/v1/warnings/{id}/output", designer: false);
             Assert.Equal("warn " + d.Stamp, Assert.Single(output).Value<string>("title"));
 
+            var export = await _host.SendAsync(HttpMethod.Get, $"api/v1/warnings/{id}/export", designer: false);
+            Assert.Equal(HttpStatusCode.OK, export.StatusCode);
+            Assert.Equal(new byte[] { 0x50, 0x4B }, (await export.Content.ReadAsByteArrayAsync()).Take(2));
+
             // Running it leaves each receiver a warning message.
             await _host.CallAsync(HttpMethod.Post, $"api/v1/warnings/{id}/invoke", designer: false, expect: 204);
             Assert.Equal("look " + d.Stamp, _host.Scalar("SELECT content FROM tb_sys_message WHERE record_id = @p0 AND receiver = @p1 AND type = 1", id, _host.AdminId));
