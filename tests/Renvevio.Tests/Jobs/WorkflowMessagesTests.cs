@@ -107,6 +107,11 @@ namespace Renvevio.Tests.Jobs
 
             await _host.CallAsync(HttpMethod.Put, $"api/v1/warnings/{id}", new JObject(JObject.FromObject(Warning("w2-" + d.Stamp, "0 0 2 * * ?"))) { ["id"] = id }, expect: 204);
             Assert.Equal("w2-" + d.Stamp, _host.Scalar("SELECT warning_name FROM tb_sys_warning WHERE id = @p0", id));
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/warnings/{id}/check", Warning("w3-" + d.Stamp, "0 0 3 * * ?"));
+            // A new place among the others, at most after the last.
+            var others = Count("SELECT count(*) FROM tb_sys_warning WHERE id <> @p0", id);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/warnings/{id}/seq", new { Seq = 5 }, expect: 204);
+            Assert.Equal(Math.Min(5, others), Count("SELECT seq FROM tb_sys_warning WHERE id = @p0", id));
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/warnings/{id}", new[] { new { op = "replace", path = "/state", value = false } }, expect: 204);
             Assert.Equal(false, _host.Scalar("SELECT is_active FROM tb_sys_warning WHERE id = @p0", id));
 
@@ -152,6 +157,11 @@ namespace Renvevio.Tests.Jobs
 
             await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{id}", new JObject(JObject.FromObject(Email("m2-" + d.Stamp))) { ["id"] = id });
             Assert.Equal("m2-" + d.Stamp, _host.Scalar("SELECT email_name FROM tb_sys_template_email WHERE id = @p0", id));
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/templateemails/{id}/check", Email("m3-" + d.Stamp));
+            // Moved behind a second e-mail of the template.
+            var second = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateemails", Email("m0-" + d.Stamp), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{id}/seq", new { Owner = d.TemplateId, Seq = 1 });
+            Assert.Equal(new[] { second, id }, new[] { 0, 1 }.Select(seq => Count("SELECT id FROM tb_sys_template_email WHERE owner_id = @p0 AND seq = @p1", d.TemplateId, seq)));
             await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{id}/state?state=0");
             Assert.Equal(false, _host.Scalar("SELECT is_active FROM tb_sys_template_email WHERE id = @p0", id));
 
