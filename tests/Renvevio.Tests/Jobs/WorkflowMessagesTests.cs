@@ -183,10 +183,10 @@ namespace Renvevio.Tests.Jobs
             var crypto = _host.Services.GetRequiredService<ICryptographyAlgorithmFactory>();
             if (Count("SELECT count(*) FROM tb_sys_email WHERE owner_id = 0") == 0)
             {
-                _host.Scalar("INSERT INTO tb_sys_email (id, owner_id, name, email_address, credential, smtp_host, smtp_port) SELECT coalesce(max(id), 0) + 1, 0, @p0, @p1, @p2, @p3, 0 FROM tb_sys_email",
-                    "system", "system@renvevio.test", crypto.HashEncryptString("system@renvevio.test", "mail-secret"), "127.0.0.1");
+                _host.Scalar("INSERT INTO tb_sys_email (id, owner_id, smtp_port) SELECT coalesce(max(id), 0) + 1, 0, 0 FROM tb_sys_email");
             }
-            _host.Scalar("UPDATE tb_sys_email SET smtp_port = @p0 WHERE owner_id = 0", smtp.Configuration.Port);
+            _host.Scalar("UPDATE tb_sys_email SET name = @p0, email_address = @p1, credential = @p2, smtp_host = @p3, smtp_port = @p4 WHERE owner_id = 0",
+                "system", "system@renvevio.test", crypto.HashEncryptString("system@renvevio.test", "mail-secret"), "127.0.0.1", smtp.Configuration.Port);
             if (Count("SELECT count(*) FROM tb_sys_login_provider WHERE type = 0") == 0)
             {
                 _host.Scalar("INSERT INTO tb_sys_login_provider (id, identity_name, name, type, is_active, supported_entry, is_registration, dept_id, role_id) SELECT coalesce(max(id), 0) + 1, 'local', 'local', 0, true, 0, false, 0, 0 FROM tb_sys_login_provider");
