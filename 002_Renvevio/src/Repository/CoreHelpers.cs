@@ -40,8 +40,8 @@ namespace Renvevio.DomainModels
     public static class CoreStringExtensions
     {
         /// <summary>
-        /// The whole numbers of a comma-separated list, in order; entries that are not numbers
-        /// are left out, and null or empty text gives an empty list.
+        /// The whole numbers of a comma-separated list or a category's "/" path, in order; entries
+        /// that are not numbers are left out, and null or empty text gives an empty list.
         /// </summary>
         public static List<int> SplitAndParseNumber(this string text)
         {
@@ -49,7 +49,7 @@ namespace Renvevio.DomainModels
             {
                 return new List<int>();
             }
-            return text.Split(',', StringSplitOptions.RemoveEmptyEntries)
+            return text.Split(new[] { ',', '/' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(e => int.TryParse(e.Trim(), out var value) ? (int?)value : null)
                 .Where(e => e.HasValue)
                 .Select(e => e.Value)

@@ -119,6 +119,7 @@ namespace Renvevio.Tests.Jobs
             var workflow = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflows/{d.WorkflowId}", designer: false);
             Assert.Equal(new[] { "start", "check", "end" }, workflow["nodeDataArray"].Select(e => e.Value<string>("text")));
             Assert.Equal(new[] { d.StartId, d.CheckId }, workflow["linkDataArray"].Select(e => e.Value<int>("from")));
+            Assert.Equal(new[] { -1, d.CategoryId }, workflow["categoryPath"].Select(e => e.Value<int>()));
             Assert.Equal(3, Count(_host, "SELECT count(*) FROM tb_sys_workflow_activity WHERE owner_id = @p0", d.WorkflowId));
             Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_workflow_direction WHERE owner_id = @p0 AND prev_id = @p1 AND next_id = @p2", d.WorkflowId, d.CheckId, d.EndId));
             // Links take their ids from the range the workflow and its activities share.
