@@ -302,6 +302,7 @@ namespace WebApplication.Configurations
                 .ForMember(d => d.ParentId, opt => opt.MapFrom(s => s.Owner))
                 .ForMember(d => d.NodeType, opt => opt.MapFrom(s => "template"));
             CreateMap<WorkFlowEntity, WorkFlowResource>();
+            CreateMap<WorkFlowActivityAttribute, IdNameUnitResource>();
 
             // AlertUnit is seconds in the entity and hours in the resource; 874 multiplies by 3600
             // on the way back. A stored 7200 reads as 2, and 2 saves as 7200. If both members are
@@ -508,13 +509,14 @@ namespace WebApplication.Configurations
 
             #region Warning
 
-            // Receiver is stored as text and read as an int array; 1015 writes it back with
-            // TryToJson.
+            // Receiver is stored as comma-separated text, as the warning job reads it, and read as
+            // an int array.
             CreateMap<WarningEntity, WarningResource>()
                 .ForMember(u => u.Receiver, opt => opt.MapFrom(s => s.Receiver.TryParseAsInt32Array()));
             CreateMap<WarningSourceEntity, SourceTableResource>();
             CreateMap<WarningSourceRelationEntity, SourceRelationResource>();
             CreateMap<WarningEntity, ShortWarningResource>();
+            CreateMap<WarningEntity, WarningUpdateResource>();
             CreateMap<WarningFieldEntity, WarningFieldResource>();
 
             #endregion
@@ -956,6 +958,7 @@ namespace WebApplication.Configurations
             #region WorkFlow
 
             CreateMap<WorkFlowResource, WorkFlowEntity>();
+            CreateMap<IdNameUnitResource, WorkFlowActivityAttribute>();
             // Key, Text, Fill and Loc are the resource's names for Id, Name, Color and Location,
             // the inverse of 277. Each area member is one list on the resource and is split here
             // into an id column and a name column by WorkFlowActivityId and WorkFlowActivityName.
@@ -1115,7 +1118,7 @@ namespace WebApplication.Configurations
             #region Warning
 
             CreateMap<WarningResource, WarningEntity>()
-                .ForMember(d => d.Receiver, opt => opt.MapFrom(s => s.Receiver.TryToJson()))
+                .ForMember(d => d.Receiver, opt => opt.MapFrom(s => s.Receiver == null ? null : string.Join(",", s.Receiver)))
                 .ForMember(d => d.Filter, opt => opt.MapFrom(s => RemoveHtmlTag(s.RawFilter)));
             CreateMap<SourceTableResource, WarningSourceEntity>();
             CreateMap<SourceRelationResource, WarningSourceRelationEntity>()
