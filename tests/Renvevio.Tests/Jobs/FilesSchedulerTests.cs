@@ -84,6 +84,7 @@ namespace Renvevio.Tests.Jobs
         [Fact]
         public async Task BackgroundSchedulerStartsTheSolutionsJobsAndBackUpIsRefusedOnPostgreSql()
         {
+            var before = (long)_host.Scalar("SELECT count(*) FROM tb_sys_log WHERE ref_type = 20000");
             var start = DateTime.Now.AddSeconds(5).ToString("yyyy-MM-ddTHH:mm:ss");
             _host.Scalar("INSERT INTO tb_sys_setting (id, value) VALUES (20000, @p0) ON CONFLICT (id) DO UPDATE SET value = excluded.value",
                 $"{{\"Path\":\"/tmp\",\"State\":true,\"StartTime\":\"{start}\",\"Interval\":24,\"KeepTime\":7}}");
@@ -103,8 +104,8 @@ namespace Renvevio.Tests.Jobs
 
             // BackUpCreateJob schedules BackUpJob from setting 20000; the backup itself is SQL
             // Server's BACKUP DATABASE, so on PostgreSQL it is refused and the refusal is logged.
-            var logged = await WaitAsync(() => _host.Scalar("SELECT count(*) FROM tb_sys_log WHERE ref_type = 20000"), v => (long)v > 0);
-            Assert.Equal(1L, logged);
+            var logged = await WaitAsync(() => _host.Scalar("SELECT count(*) FROM tb_sys_log WHERE ref_type = 20000"), v => (long)v > before);
+            Assert.Equal(before + 1, logged);
             Assert.Contains(_host.Errors, e => e.Contains("Backup is not supported for database type"));
         }
     }

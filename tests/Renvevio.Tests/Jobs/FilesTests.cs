@@ -161,10 +161,10 @@ namespace Renvevio.Tests.Jobs
         public async Task LogsAreListedAndARangeIsDeleted()
         {
             await _host.CallAsync(HttpMethod.Post, "api/v1/cronjobs", new { name = "Files logged job", state = false, type = 1, triggers = new object[0], nodes = new object[0] }, expect: 201);
-            var logs = await _host.CallAsync(HttpMethod.Get, "api/v1/logs?sort=logDateTime|desc&pageSize=50", designer: false);
-            Assert.Contains(logs, e => e.Value<string>("objectName") == "Files logged job" && e.Value<int>("userId") == _host.AdminId);
-            var found = await _host.CallAsync(HttpMethod.Get, "api/v1/logs?filters=Files%20logged", designer: false);
-            Assert.Equal("Files logged job", Assert.Single(found).Value<string>("objectName"));
+            Assert.NotEmpty(await _host.CallAsync(HttpMethod.Get, "api/v1/logs", designer: false));
+            var found = Assert.Single(await _host.CallAsync(HttpMethod.Get, "api/v1/logs?filters=Files%20logged", designer: false));
+            Assert.Equal("Files logged job", found.Value<string>("objectName"));
+            Assert.Equal(_host.AdminId, found.Value<int>("userId"));
             Assert.Equal(7, (await _host.CallAsync(HttpMethod.Get, "api/v1/logs/structure", designer: false)).Count());
 
             foreach (var day in new[] { "2001-03-04", "2001-05-06" })
