@@ -45,10 +45,10 @@ namespace Renvevio.DomainModels
         ByCondition = 5,
         ThisUnit = 6,
         ThisUnitAndSub = 7,
-        // Appended from the callers, inferred: template scope bounds and the operator-limit category
-        SCOPE_SELF = 8,
-        SCOPE_REPORT = 9,
-        SCOPE_ADMIN = 10,
+        // Appended from the callers: the bounds of the scopes a template permission stores (All .. ThisUnitAndSub)
+        SCOPE_SELF = All,
+        SCOPE_REPORT = ThisUnitAndSub,
+        SCOPE_ADMIN = ThisUnitAndSub,
         Category = 11
     }
 

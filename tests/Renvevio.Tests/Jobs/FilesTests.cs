@@ -145,7 +145,7 @@ namespace Renvevio.Tests.Jobs
             var created = await _host.CallAsync(HttpMethod.Post, "api/v1/fileobjects", Upload("files-doc.docx", doc, "application/vnd.openxmlformats-officedocument.wordprocessingml.document"), designer: false, expect: 201);
             var id = created.Value<int>("id");
             // The administrator's permission (2) may edit the records of template 990100.
-            _host.Scalar("INSERT INTO tb_sys_template_permission (id, owner_id, permission_id, dept_id, modify_type, delete_type, view_type, view_filter_id) VALUES (990100, 990100, 2, 0, 10, 0, 10, 0)");
+            _host.Scalar("INSERT INTO tb_sys_template_permission (id, owner_id, permission_id, dept_id, modify_type, delete_type, view_type, view_filter_id) VALUES (990100, 990100, 2, 0, 1, 0, 1, 0)");
             Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Get, $"api/v1/documents/{id}?templateId=990101", designer: false)).StatusCode);
             var response = await _host.SendAsync(HttpMethod.Get, $"api/v1/documents/{id}?templateId=990100", designer: false);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -242,6 +242,9 @@ namespace Renvevio.Tests.Jobs
         {
             var d = await DesignAsync(_host);
             var (instanceId, _, recordId) = await StartAsync(_host, d, "gone " + d.Stamp);
+            // The instance's form is read by those whose permission views the template's records.
+            var form = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowinstances/{instanceId}/form", designer: false);
+            Assert.Contains("gone " + d.Stamp, form.ToString());
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/workflowinstances/{instanceId}", designer: false);
             Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0", instanceId));
