@@ -51,6 +51,13 @@ namespace Renvevio.Tests.Core
             Assert.Equal("tb_order.amount > 100 AND tb_order.customer = @p0 OR tb_order.customer = @p0",
                 command.CommandText);
             Assert.Equal(new[] { "p0" }, command.Parameters.Select(p => p.InvariantName));
+
+            // T-SQL functions that PostgreSQL knows under another name are called by that name.
+            var functions = tree.Parser.Parse("ISNULL([订单].[金额], 0) > LEN([订单].[客户])", (int)ParserRuleType.SearchCondition);
+            var functionContext = tree.CreateContext().WithModel(new[] { sheet });
+            Assert.Empty(tree.Resolver.Resolve(functionContext.WithAstNode(functions)));
+            tree.Translator.Translate(functions, functionContext);
+            Assert.Equal("COALESCE(tb_order.amount, 0) > LENGTH(tb_order.customer)", functionContext.RelationalCommandBuilder.Build().CommandText);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Renvevio.Postgre.Infrastructure
 {
     /// <summary>
     /// The functions a formula may call, keyed by their SqlFunctionType id
-    /// (the blocks below 5000; formulas are written in T-SQL, whatever the database). The product's own functions
+    /// (the blocks below 5000; formulas are written in T-SQL, whatever the database, and DbName is what PostgreSQL calls). The product's own functions
     /// (5000 upward) live in the database and are not listed here.
     /// </summary>
     public class PostgreDbFunctionMapping : IDbFunctionMapping
@@ -21,6 +21,23 @@ namespace Renvevio.Postgre.Infrastructure
             [SqlFunctionType.Boolif] = "IIF",
         };
 
+        /// <summary>
+        /// PostgreSQL's names for the functions it knows under another name, with the same arguments.
+        /// </summary>
+        private static readonly IReadOnlyDictionary<SqlFunctionType, string> s_dbNames = new Dictionary<SqlFunctionType, string>
+        {
+            [SqlFunctionType.Isnull] = "COALESCE",
+            [SqlFunctionType.Len] = "LENGTH",
+            [SqlFunctionType.Getdate] = "NOW",
+            [SqlFunctionType.Sysdatetime] = "NOW",
+            [SqlFunctionType.Ceiling] = "CEIL",
+            [SqlFunctionType.Char] = "CHR",
+            [SqlFunctionType.Stdev] = "STDDEV_SAMP",
+            [SqlFunctionType.Stdevp] = "STDDEV_POP",
+            [SqlFunctionType.Var] = "VAR_SAMP",
+            [SqlFunctionType.Varp] = "VAR_POP",
+        };
+
         private readonly IReadOnlyDictionary<int, DbFunctionObject> _functions;
 
         public PostgreDbFunctionMapping()
@@ -30,7 +47,7 @@ namespace Renvevio.Postgre.Infrastructure
                 .Select(e =>
                 {
                     var name = s_names.TryGetValue(e, out var n) ? n : e.ToString().ToUpperInvariant();
-                    return new DbFunctionObject { Id = (int)e, Name = name, DbName = name, AliasName = name };
+                    return new DbFunctionObject { Id = (int)e, Name = name, DbName = s_dbNames.TryGetValue(e, out var db) ? db : name, AliasName = name };
                 })
                 .ToDictionary(e => e.Id);
         }
