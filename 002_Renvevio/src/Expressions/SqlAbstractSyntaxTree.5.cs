@@ -65,9 +65,9 @@ namespace Renvevio.Expressions
             {
                 Column = importantColumn,
                 AssignmentKind = AssignmentKind.Equals,
-                NewValue = new IntegerLiteral
+                NewValue = new StringLiteral
                 {
-                    Value = "1",
+                    Value = "'1'",
                 },
             };
 
@@ -78,6 +78,7 @@ namespace Renvevio.Expressions
             // Only rows for which the function call over the lock column and 0 does not give 1 are
             // updated. A row that this statement has already set to 1 therefore fails the check on
             // the next run.
+            // The lock column is a bit (SQL Server) or a boolean (PostgreSQL): '1' and '0' are read as either.
             var missingImportantCondition = new BooleanComparisonExpression
             {
                 FirstExpression = new FunctionCall
@@ -86,15 +87,15 @@ namespace Renvevio.Expressions
                     Parameters = new List<ScalarExpression>
                     {
                         importantColumn,
-                        new IntegerLiteral
+                        new StringLiteral
                         {
-                            Value = "0",
+                            Value = "'0'",
                         }
                     }
                 },
-                SecondExpression = new IntegerLiteral
+                SecondExpression = new StringLiteral
                 {
-                    Value = "1",
+                    Value = "'1'",
                 },
                 ComparisonType = BooleanComparisonType.NotEqualToBrackets,
             };

@@ -59,7 +59,7 @@ namespace Renvevio.Repository
             });
 
             // 策略附带节点数据
-            var destFields = new List<DataFieldEntity>();
+            var destFields = destMaster.Children.Where(e => e.NormalizedId == (int)DefinedColumn.Id || e.NormalizedId == (int)DefinedColumn.FillUid || e.NormalizedId == (int)DefinedColumn.FiilDate).ToList();
             if (entity.Action.PreviewFields != null && entity.Action.PreviewFields.Any())
             {
                 // Preview columns follow the master sheet's field order, not the order of
@@ -104,13 +104,8 @@ namespace Renvevio.Repository
                 var value = param.SelectToken(string.Format("$.{0}", column.Id));
                 if (value == null) continue;
 
-                // Several nodes may target one field; the mapping is added once, as a string
-                // mapping, while each node still adds its own equality filter.
-                if (!parasmterMap.ContainsKey(field.Id))
-                {
-                    parasmterMap.Add(field.Id, _sqlExpressionBuilder.ExpressionFactory.FindMapping(typeof(string)));
-                }
-
+                // Several nodes may target one field; each node adds its own equality filter, typed
+                // by the field (the builder's mapping for its base type).
                 filter.Add(new PredicateParam(column.Id.ToString(), PredicateOperation.Equal, value.Value<string>(), field.Id));
             }
 

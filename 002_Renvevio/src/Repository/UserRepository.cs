@@ -981,8 +981,8 @@ namespace Renvevio.Repository
         }
 
         /// <summary>
-        /// Strategies shown on the front end. The second condition accepts any strategy with
-        /// FrontDisplay set, so the permission list does not narrow the result.
+        /// Strategies shown on the front end: those a permission of the user's links with
+        /// FrontDisplay set (the flag is kept on the link, tb_sys_strategy_permission).
         /// </summary>
         public async Task<IList<StrategyEntity>> GetUserStrategy(int id, Expression<Func<StrategyEntity, bool>> predicate)
         {
@@ -993,10 +993,10 @@ namespace Renvevio.Repository
             }
 
             var userPermission = await CurrentContext.Set<UserPermissionEntity>().Where(e => e.UserId == id).Select(e => e.PermissionId).ToListAsync();
-            var strategyIds = await CurrentContext.Set<StrategyPermissionEntity>().Where(e => userPermission.Contains(e.PermissionId)).Select(e => e.StrategyId).Distinct().ToListAsync();
+            var strategyIds = await CurrentContext.Set<StrategyPermissionEntity>().Where(e => userPermission.Contains(e.PermissionId) && e.FrontDisplay).Select(e => e.StrategyId).Distinct().ToListAsync();
 
             var r = from s in query
-                    where (strategyIds.Contains(s.Id) && s.FrontDisplay == true) || CurrentContext.Set<StrategyEntity>().Any(e => e.Id == s.Id && e.FrontDisplay == true)
+                    where strategyIds.Contains(s.Id)
                     select s;
             return await r.ToListAsync();
         }

@@ -572,6 +572,8 @@ namespace WebApplication.Configurations
             CreateMap<StrategyPermissionEntity, StrategyPermissionResource>();
             CreateMap<StrategyPermissionGroup, StrategyPermissionGroupResource>();
 
+            CreateMap<StrategyEntity, ShortStrategyResource>();
+
             CreateMap<StrategyEntity, MixUserStrategyTreeNodeResource>()
                 .ForMember(d => d.ParentId, opt => opt.MapFrom(s => s.Owner))
                 .ForMember(d => d.NodeType, opt => opt.MapFrom(s => "strategy"));

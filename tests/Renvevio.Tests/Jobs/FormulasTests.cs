@@ -221,6 +221,9 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Post, "api/v1/commands/0/check", new { Owner = s.TemplateId, Type = (int)SelfCommandType.Query, RawFilter = filter });
             var unknown = await _host.SendAsync(HttpMethod.Post, "api/v1/commands/0/check", new { Owner = s.TemplateId, Type = (int)SelfCommandType.Query, RawFilter = $"[{s.Name}].[没有] > 15" });
             Assert.Equal(HttpStatusCode.Conflict, unknown.StatusCode);
+            // A lock command (Update) is checked by running it: the records its filter picks get the (boolean) lock.
+            await _host.CallAsync(HttpMethod.Post, "api/v1/commands/0/check", new { Owner = s.TemplateId, Type = (int)SelfCommandType.Update, RawFilter = filter });
+            Assert.Equal("a:-,b:true", _host.Scalar($"SELECT string_agg(\"F_NAME\" || ':' || coalesce(\"LOCKSTATE\"::text, '-'), ',' ORDER BY \"F_NAME\") FROM \"{s.Table}\""));
 
             // A stored command (the template's lock filter, whose route is the templates group's),
             // parsed and kept as the program keeps it.
@@ -379,13 +382,29 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("b,c|a", string.Join("|", output[chart.ToString()].Select(e => string.Join(",", e["source"].Select(r => r[0])))));
             var list = await _host.CallAsync(HttpMethod.Get, $"api/v1/strategys/{id}/datalist/{dataList}/output?pageIndex=1&pageSize=10", designer: false);
             Assert.Equal(2, list.Count());
+            // The data list's forms: the target template's records (id, filler, date), all of them while the action has no nodes.
+            var forms = await _host.CallAsync(HttpMethod.Post, $"api/v1/strategys/{id}/datalist/{dataList}/forms", new { }, designer: false);
+            Assert.Equal(new[] { 1, 2, 3 }, forms["data"].Select(r => r.Value<int>("rid")).OrderBy(e => e));
+
+            // On the user's front end once a permission of theirs links it with FrontDisplay.
+            var permission = (int)_host.Scalar("SELECT permission_id FROM tb_sys_user_role WHERE user_id = @p0 LIMIT 1", _host.AdminId);
+            Assert.DoesNotContain(await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/strategys", designer: false), e => e.Value<int>("id") == id);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/strategys/{id}/permissions", new { Permission = new[] { new { FrontDisplay = true,
+                RoleId = (int)_host.Scalar("SELECT role_id FROM tb_sys_role_org WHERE id = @p0", permission), DeptId = new[] { (int)_host.Scalar("SELECT dept_id FROM tb_sys_role_org WHERE id = @p0", permission) } } } });
+            Assert.Equal(true, _host.Scalar("SELECT is_front_display FROM tb_sys_strategy_permission WHERE strategy_id = @p0 AND permission_id = @p1", id, permission));
+            Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{_host.AdminId}/strategys", designer: false), e => e.Value<int>("id") == id);
 
             var read = (JObject)await _host.CallAsync(HttpMethod.Get, $"api/v1/strategys/{id}", designer: false);
             Assert.Equal(s.TemplateId, read["dataLists"][0]["action"].Value<int>("templateId"));
             read["links"] = JArray.FromObject(new[] { new { Seq = 1, Name = "联动", SourceId = chart, TargetId = 0, State = true,
                 Targets = new[] { new { Seq = 1, DestId = dataList, TargetType = 2, RawFilter = s.Field("名称") + " = 'a'",
                     Nodes = new[] { new { Seq = 1, FromField = s.Field("金额"), DestField = 1, DestName = "金额" } } } } } });
+            var amount = read["dataLists"][0]["columns"][1].Value<int>("id");
+            read["dataLists"][0]["action"]["nodes"] = JArray.FromObject(new[] { new { Seq = 1, FromField = amount, DestField = s.AmountFieldId } });
             await _host.CallAsync(HttpMethod.Put, $"api/v1/strategys/{id}", read, expect: 201);
+            // A node picks the forms whose field equals the row's value (a number compared as a number).
+            forms = await _host.CallAsync(HttpMethod.Post, $"api/v1/strategys/{id}/datalist/{dataList}/forms", new JObject { [amount.ToString()] = "20" }, designer: false);
+            Assert.Equal(2, forms["data"].Single().Value<int>("rid"));
             var link = (await _host.CallAsync(HttpMethod.Get, $"api/v1/strategys/{id}", designer: false))["links"][0].Value<int>("id");
             var linked = await _host.CallAsync(HttpMethod.Post, $"api/v1/strategys/{id}/link/{link}/output", new { }, designer: false);
             Assert.Equal(10m, linked[dataList.ToString()]["source"][0][0].Value<decimal>());
