@@ -50,6 +50,13 @@ namespace Renvevio.Repository
                     break;
 
                 case WorkflowTaskType.todo:
+#if FOREIGN_DATA_LAYER // a successor's state named in a status enum that exists nowhere; the todo list is the user's own tasks
+                    if (parsed)
+                    {
+                        q = q.Join(EntityQuery<WorkFlowTaskEntity>().Where(e => e.Type != (int)WorkflowTaskType.circulation && e.State == (int)WorkflowTaskStatus.Normal),
+                            m => m.Id, p => p.PrevId, (m, p) => m);
+                    }
+#endif
                     break;
 
                 case WorkflowTaskType.completed:
