@@ -50,7 +50,7 @@ namespace Renvevio.DomainModels
                 {
                     var defaultPivotDate = new DateTime(2000, 1, 1);
 
-                    var pivotdate = context.MergedJobDataMap.GetDateTime("p0_pivot");
+                    context.MergedJobDataMap.TryGetDateTimeValueFromString("p0_pivot", out var pivotdate);
 
                     // A pivot that is missing or unparsable reads as an earlier date, so it falls
                     // back to the default floor.

@@ -42,9 +42,9 @@ namespace Renvevio.DomainModels
                     .Where(e => e.State == pending && e.AlertUnit > 0) //在办理中的，且打开了提醒设置的任务
                     .Where(e =>
                     //当前时间 < 上次通知 + 提醒间隔  则 不提醒
-                    (e.LastPrompt == null || now.AddSeconds(-e.AlertUnit) > e.LastPrompt)
-                    && ((e.AlertDay > 0 && now.AddHours(-e.AlertDay) > e.CreateDate) //及时提醒
-                        || (e.DeadDay > 0 && now.AddHours(-e.DeadDay) > e.CreateDate) //逾期提醒
+                    (e.LastPrompt == null || now > e.LastPrompt.Value.AddSeconds(e.AlertUnit))
+                    && ((e.AlertDay > 0 && now > e.CreateDate.AddHours(e.AlertDay)) //及时提醒
+                        || (e.DeadDay > 0 && now > e.CreateDate.AddHours(e.DeadDay)) //逾期提醒
                     ))
                     //避免不必要的错误，这里的字段列表只提供过滤功能和提醒的过滤，以便注册 LastPrompt 修改
                     .Select(e => new WorkFlowTaskEntity

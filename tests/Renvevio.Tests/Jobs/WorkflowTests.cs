@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Quartz;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
 using Renvevio.Tests.Web;
@@ -323,6 +324,30 @@ namespace Renvevio.Tests.Jobs
             // Once the designer lets the workflow go, its data is no longer the designer's to clear.
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/workflows/{d.WorkflowId}/editlock", new int[0]);
             Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Delete, $"api/v1/workflows/{d.WorkflowId}/data")).StatusCode);
+        }
+
+        [Fact]
+        public async Task Scheduled_jobs_remind_due_tasks_and_queue_automatic_ones()
+        {
+            var d = await DesignAsync(_host);
+            var (_, dueTaskId, _) = await StartAsync(_host, d, "due " + d.Stamp);
+            var (_, autoTaskId, _) = await StartAsync(_host, d, "auto " + d.Stamp);
+            _host.Scalar("UPDATE tb_sys_workflow_task SET alert_unit = 60, dead_day = 1, create_date = create_date - interval '2 hours' WHERE id = @p0", dueTaskId);
+            _host.Scalar("UPDATE tb_sys_workflow_activity SET is_auto = true WHERE id = @p0", d.CheckId);
+            using var scope = _host.Services.CreateScope();
+            scope.ServiceProvider.GetRequiredService<ICurrentDbConnection>().Key = SolutionHost.Solution;
+            var scheduler = scope.ServiceProvider.GetRequiredService<ICurrentScheduler>().SolutionInstance;
+            // The prompt job (run every 6 minutes) marks a task past its deadline and reminds its handler.
+            await scheduler.ScheduleJob(JobBuilder.Create<WorkflowJob>().Build(), TriggerBuilder.Create().StartNow().Build());
+            for (var i = 0; i < 100 && _host.Scalar("SELECT last_prompt FROM tb_sys_workflow_task WHERE id = @p0", dueTaskId) is DBNull; i++) await Task.Delay(100);
+            Assert.Equal(true, _host.Scalar("SELECT is_expired FROM tb_sys_workflow_task WHERE id = @p0", dueTaskId));
+            Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_message m JOIN tb_sys_workflow_task t ON m.send_time = t.last_prompt WHERE t.id = @p0 AND m.receiver = @p1 AND m.sender = 0", dueTaskId, _host.AdminId));
+            // The factory job (every 7 minutes, no pivot at its first run) queues a job per pending task of an automatic activity.
+            await scheduler.ScheduleJob(JobBuilder.Create<WorkflowAutoFactoryJob>().Build(), TriggerBuilder.Create().StartNow().Build());
+            var queued = new JobKey(autoTaskId, WorkflowAutoJob.GroupName);
+            for (var i = 0; i < 100 && !await scheduler.CheckExists(queued); i++) await Task.Delay(100);
+            await scheduler.DeleteJob(new JobKey(dueTaskId, WorkflowAutoJob.GroupName));
+            Assert.True(await scheduler.DeleteJob(queued), string.Join("\n", _host.Errors.TakeLast(3)));
         }
     }
 }
