@@ -141,7 +141,7 @@ namespace Renvevio.Tests.Jobs
             var d = await WorkflowTests.DesignAsync(_host);
             object Email(string name) => new
             {
-                Owner = d.TemplateId, Name = name, State = true, RawSubject = "subject", RawBody = $"[{d.SheetName}].[title]",
+                Owner = d.TemplateId, Name = name, State = true, RawSubject = "subject", RawBody = $"this.[{d.SheetName}].[title]",
                 Address = new[] { new { Id = _host.AdminId, Name = "admin" } }, Copy = new object[0], Activities = new[] { d.CheckId }
             };
             var created = await _host.CallAsync(HttpMethod.Post, "api/v1/templateemails", Email("m-" + d.Stamp), expect: 201);
@@ -152,8 +152,13 @@ namespace Renvevio.Tests.Jobs
             var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/templateemails/{id}", designer: false);
             Assert.Equal(_host.AdminId, Assert.Single(read["address"]).Value<int>("id"));
             Assert.Equal(new[] { d.CheckId }, read["activities"].Select(e => e.Value<int>()));
-            var output = await _host.CallAsync(HttpMethod.Post, $"api/v1/templateemails/{id}/output", new JObject(), designer: false);
+            // The body of a record's mail, and without a record that of the form data sent (a preview).
+            var (_, _, recordId) = await WorkflowTests.StartAsync(_host, d, "mail " + d.Stamp);
+            var output = await _host.CallAsync(HttpMethod.Post, $"api/v1/templateemails/{id}/output?reportId={recordId}", new JObject(), designer: false);
             Assert.Equal(_host.AdminId, Assert.Single(output["user"]).Value<int>("id"));
+            Assert.Equal("mail " + d.Stamp, Assert.Single(output["data"]).Value<string>("body"));
+            output = await _host.CallAsync(HttpMethod.Post, $"api/v1/templateemails/{id}/output", d.Form("preview " + d.Stamp), designer: false);
+            Assert.Equal("preview " + d.Stamp, Assert.Single(output["data"]).Value<string>("body"));
 
             await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{id}", new JObject(JObject.FromObject(Email("m2-" + d.Stamp))) { ["id"] = id });
             Assert.Equal("m2-" + d.Stamp, _host.Scalar("SELECT email_name FROM tb_sys_template_email WHERE id = @p0", id));

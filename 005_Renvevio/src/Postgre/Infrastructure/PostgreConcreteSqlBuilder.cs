@@ -178,8 +178,8 @@ namespace Renvevio.Postgre.Infrastructure
         /// </summary>
         private static void AddKeyColumns(DataSheetEntity sheet, string tableName, CreateTableOperation createTable, DataTable table)
         {
-            var rid = sheet.Children.FirstOrDefault(e => e.NormalizedId == 1)?.Column ?? "rid";
-            var oby = sheet.Children.FirstOrDefault(e => e.NormalizedId == 2)?.Column ?? "obyid";
+            var rid = sheet.Children.FirstOrDefault(e => e.NormalizedId == 1)?.Column ?? "RID";
+            var oby = sheet.Children.FirstOrDefault(e => e.NormalizedId == 2)?.Column ?? "OBYID";
 
             foreach (var name in new[] { rid, oby })
             {
