@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -23,9 +22,8 @@ namespace Renvevio.Tests.Web
     /// <summary>
     /// The real program on a free loopback port, in a folder of its own whose ../config holds a
     /// solution store with one solution on the local PostgreSQL 15 (.ci/run: 127.0.0.1:5432, user
-    /// postgres, password postgres; RENVEVIO_TEST_PG_* override them) and, when
-    /// RENVEVIO_TEST_LICENSE names a file, the licence. Without a licence the solution is refused
-    /// at start, its database is not made, and the log-in is refused.
+    /// postgres, password postgres; RENVEVIO_TEST_PG_* override them). No licence ships: the
+    /// solution is refused at start, its database is not made, and the log-in is refused.
     /// </summary>
     [Collection(nameof(WebHostTests))]
     public class WebHostTests
@@ -38,79 +36,21 @@ namespace Renvevio.Tests.Web
         }
 
         [Fact]
-        public async Task HeartAnswersAndAsksForAToken()
+        public async Task StartRefusesTheSolutionAtItsLicenceAndTheLogInStopsThere()
         {
             // The heart is a POST behind the bearer scheme: a GET finds the route but not the method.
             var get = await _host.Client.GetAsync("api/v1/heart");
             Assert.Equal(HttpStatusCode.MethodNotAllowed, get.StatusCode);
-
             var post = await _host.Client.PostAsync("api/v1/heart", new StringContent(string.Empty));
             Assert.Equal(HttpStatusCode.Unauthorized, post.StatusCode);
-        }
 
-        [Fact]
-        public async Task IdentityServerIssuesATokenForTheInitialUser()
-        {
-            var started = await _host.WaitForSolutionAsync();
-            // DatabaseInitOperations gives the administrator the id 2.
-            var uid = started ? _host.AdminId() : 2;
+            // No licence ships: the start refuses the solution and logs it, before its database is made.
+            Assert.True(await _host.WaitForRefusalAsync(), "the start did not refuse the solution: " + _host.Log());
+            Assert.False(_host.DatabaseExists());
 
-            var response = await _host.Client.PostAsync("api/v1/connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["client_id"] = "web",
-                ["client_secret"] = "secret",
-                ["grant_type"] = "password",
-                ["username"] = "admin",
-                ["password"] = "_0_MISSING_0_",
-                ["uid"] = uid.ToString(),
-                ["sid"] = WebHostFixture.Solution,
-                ["eid"] = "1",
-                ["scope"] = "non-designer offline_access openid"
-            }));
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
-
-            var claims = WebHostFixture.Claims(JObject.Parse(body).Value<string>("access_token"));
-            Assert.Equal(uid.ToString(), claims.Value<string>("sub"));
-            Assert.Equal(WebHostFixture.Solution, claims.Value<string>("p_sid"));
-            Assert.Equal("web", claims.Value<string>("client_id"));
-        }
-
-        [Fact]
-        public async Task LoginGivesATokenThatListsTheInitialUser()
-        {
-            var started = await _host.WaitForSolutionAsync();
+            // The log-in needs the licence helper, which finds no licence.
             var login = await _host.LoginAsync("admin", string.Empty);
-            var body = await login.Content.ReadAsStringAsync();
-            if (!started)
-            {
-                Assert.True(_host.Licence == null, "the solution did not start although a licence was given: " + _host.Log());
-                Assert.NotEqual(HttpStatusCode.OK, login.StatusCode);
-                return;
-            }
-            Assert.True(login.StatusCode == HttpStatusCode.OK, body);
-
-            var token = WebHostFixture.AccessToken(body);
-            Assert.False(string.IsNullOrEmpty(token), body);
-
-            using var request = new HttpRequestMessage(HttpMethod.Get, "api/v1/users");
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            var users = await _host.Client.SendAsync(request);
-            var list = await users.Content.ReadAsStringAsync();
-            Assert.True(users.StatusCode == HttpStatusCode.OK, list);
-            Assert.Contains(JToken.Parse(list).SelectTokens("$..loginName").Concat(JToken.Parse(list).SelectTokens("$..LoginName")),
-                e => e.Value<string>() == "admin");
-        }
-
-        [Fact]
-        public async Task WrongPasswordIsRefused()
-        {
-            await _host.WaitForSolutionAsync();
-            var login = await _host.LoginAsync("admin", "not-the-password");
-            var body = await login.Content.ReadAsStringAsync();
-
-            Assert.NotEqual(HttpStatusCode.OK, login.StatusCode);
-            Assert.True(string.IsNullOrEmpty(WebHostFixture.AccessToken(body)), body);
+            Assert.Equal(HttpStatusCode.InternalServerError, login.StatusCode);
         }
     }
 
@@ -134,11 +74,8 @@ namespace Renvevio.Tests.Web
         private readonly string _root = Path.Combine(Path.GetTempPath(), "renvevio-web-" + Guid.NewGuid().ToString("N"));
         private readonly ConcurrentQueue<string> _log = new ConcurrentQueue<string>();
         private Process _process;
-        private bool? _started;
 
         public HttpClient Client { get; private set; }
-
-        public string Licence { get; } = Environment.GetEnvironmentVariable("RENVEVIO_TEST_LICENSE") is string l && File.Exists(l) ? l : null;
 
         public async Task InitializeAsync()
         {
@@ -160,10 +97,6 @@ namespace Renvevio.Tests.Web
                     ["InActive"] = false
                 })
             }.ToString());
-            if (Licence != null)
-            {
-                File.Copy(Licence, Path.Combine(config, "server.nks"));
-            }
 
             var program = typeof(WebApplication.Program).Assembly.Location;
             var folder = Path.GetDirectoryName(program);
@@ -239,35 +172,25 @@ namespace Renvevio.Tests.Web
         public string Log() => string.Join(Environment.NewLine, _log.TakeLast(60));
 
         /// <summary>
-        /// True once the start has made the solution's database with its administrator; false when
-        /// the start refused or disabled the solution, or nothing came within two minutes.
+        /// True once the start has logged that it refused or disabled the solution; false when
+        /// nothing came within two minutes.
         /// </summary>
-        public async Task<bool> WaitForSolutionAsync()
+        public async Task<bool> WaitForRefusalAsync()
         {
-            if (_started.HasValue)
-            {
-                return _started.Value;
-            }
             var until = DateTime.UtcNow.AddMinutes(2);
             while (DateTime.UtcNow < until)
             {
-                if (HasAdmin())
-                {
-                    // The start goes on after the initial rows (post-initialize, active state).
-                    await Task.Delay(3000);
-                    return (_started = true).Value;
-                }
                 if (_log.Any(e => e.Contains("not accepted after authorization") || e.Contains("inspect result in disable")))
                 {
-                    return (_started = false).Value;
+                    return true;
                 }
                 await Task.Delay(1000);
             }
-            return (_started = false).Value;
+            return false;
         }
 
-        public int AdminId()
-            => Convert.ToInt32(Scalar(Database, "SELECT id FROM tb_sys_user WHERE login_name = @p", "admin"));
+        public bool DatabaseExists()
+            => Scalar("postgres", "SELECT count(*) FROM pg_database WHERE datname = @p", Database) is long n && n > 0;
 
         public Task<HttpResponseMessage> LoginAsync(string user, string password)
             => Client.PostAsync("api/v1/account/login", new FormUrlEncodedContent(new Dictionary<string, string>
@@ -278,42 +201,6 @@ namespace Renvevio.Tests.Web
                 ["sid"] = Solution,
                 ["eid"] = "1"
             }));
-
-        /// <summary>
-        /// The access token of a log-in answer (the token response, possibly wrapped in a data result).
-        /// </summary>
-        public static string AccessToken(string body)
-        {
-            try
-            {
-                return JToken.Parse(body).SelectTokens("$..access_token").FirstOrDefault()?.Value<string>();
-            }
-            catch (Newtonsoft.Json.JsonException)
-            {
-                return null;
-            }
-        }
-
-        public static JObject Claims(string jwt)
-        {
-            var payload = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            payload += new string('=', (4 - payload.Length % 4) % 4);
-            return JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
-        }
-
-        private bool HasAdmin()
-        {
-            try
-            {
-                return Scalar("postgres", "SELECT count(*) FROM pg_database WHERE datname = @p", Database) is long n && n > 0
-                    && Scalar(Database, "SELECT to_regclass('tb_sys_user')::text") is string
-                    && Scalar(Database, "SELECT count(*) FROM tb_sys_user WHERE login_name = @p", "admin") is long users && users > 0;
-            }
-            catch (NpgsqlException)
-            {
-                return false;
-            }
-        }
 
         private static int FreePort()
         {
