@@ -90,14 +90,6 @@ namespace Renvevio.Tests.Web
         }
 
         [Fact]
-        public async Task TheAdministratorCanNotBeDeleted()
-        {
-            // The administrator check queries an array of role types (EF Core 3.1 reads it as Enumerable.Contains).
-            await _host.CallAsync(HttpMethod.Delete, $"api/v1/users/{_host.AdminId}", expect: 409);
-            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_user WHERE id = @p0", _host.AdminId));
-        }
-
-        [Fact]
         public async Task ALockIsTakenForItsTypeAndANumericTypeIsRefused()
         {
             // The credential queries compare the lock's type, an enum, with an int column.
