@@ -49,6 +49,10 @@ namespace Renvevio.Repository
             if (entity != null)
             {
                 entity.Columns = await EntityQuery<InformationFieldEntity>(tracking).Where(e => e.Owner == id).OrderBy(e => e.Seq).ThenBy(e => e.Id).ToListAsync();
+                // Receiver holds comma-separated user ids; the map reads their names from ReceiverName.
+                var receivers = ParseReceivers(entity.Receiver);
+                entity.ReceiverName = await CurrentContext.Set<UserEntity>().AsNoTracking().Where(e => receivers.Contains(e.Id))
+                    .Select(e => new IdNameUnitEntity { Id = e.Id, Name = e.Name }).ToListAsync();
             }
             return entity;
         }

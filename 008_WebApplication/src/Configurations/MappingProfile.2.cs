@@ -545,7 +545,8 @@ namespace WebApplication.Configurations
                 .ForMember(d => d.ParentId, opt => opt.MapFrom(s => s.Owner))
                 .ForMember(d => d.NodeType, opt => opt.MapFrom(s => "strategy"));
 
-            CreateMap<StrategyEntity, StrategyUpdateResource>();
+            CreateMap<StrategyEntity, StrategyUpdateResource>()
+                .ForMember(d => d.ParentId, opt => opt.MapFrom(s => s.Owner));
 
             CreateMap<StrategyChartEntity, StrategyChartResource>();
 

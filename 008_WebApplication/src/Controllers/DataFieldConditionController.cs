@@ -250,7 +250,8 @@ namespace WebApplication.Controllers
             var user = ((UserPrincipal)HttpContext.User).Profile;
             request.Id = id;
             var entity = _mapper.Map<DataFieldConditionEntity>(request);
-            var conflictMessage = await _credential.Validate(user.Id, entity.Owner, CredentialType.Template);
+            var stored = await _repository.GetFieldCondition(id);
+            var conflictMessage = await _credential.Validate(user.Id, stored.TemplateId, CredentialType.Template);
             if (conflictMessage != null)
             {
                 return Conflict(conflictMessage);

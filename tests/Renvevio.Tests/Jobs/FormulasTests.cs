@@ -259,6 +259,10 @@ namespace Renvevio.Tests.Jobs
             Assert.NotNull(_host.Scalar("SELECT ast_query FROM tb_sys_information WHERE id = @p0", id));
 
             var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/informations/{id}", designer: false);
+            Assert.Equal(_host.AdminId, read["receiver"].Single().Value<int>("id"));
+            // What GET returned, saved back, keeps the receivers.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/informations/{id}", read, expect: 204);
+            Assert.Equal(_host.AdminId.ToString(), _host.Scalar("SELECT receiver FROM tb_sys_information WHERE id = @p0", id));
             Assert.Equal(s.Table, read.Value<string>("targetName"));
             Assert.Contains(s.Field("金额"), read.Value<string>("rawFilter"));
             Assert.Equal(id, (await _host.CallAsync(HttpMethod.Get, $"api/v1/informations?owner={s.TemplateId}&timing={(int)ApplyTiming.AfterSaving}", designer: false)).Single().Value<int>("id"));
@@ -360,6 +364,11 @@ namespace Renvevio.Tests.Jobs
             var s = await MakeSheetAsync(_host, "s", ("a", 10m), ("b", 20m), ("c", 30m));
             var category = (await _host.CallAsync(HttpMethod.Post, "api/v1/strategycategorys", new { ParentId = 0, Name = Unique("类") }, expect: 201)).Value<int>("id");
             var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/strategys", new { Owner = category, Name = Unique("策略"), State = true }, expect: 201)).Value<int>("id");
+            // Renamed, then moved behind a sibling, the strategy stays in its category.
+            await _host.CallAsync(HttpMethod.Post, "api/v1/strategys", new { Owner = category, Name = Unique("策略"), State = true }, expect: 201);
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/strategys/{id}", new[] { new { op = "replace", path = "/name", value = Unique("策略") } });
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/strategys/{id}", new[] { new { op = "replace", path = "/seq", value = 1 } });
+            Assert.Equal($"{category} 1", _host.Scalar("SELECT owner_id || ' ' || seq FROM tb_sys_strategy WHERE id = @p0", id));
             object Data(string filter) => new
             {
                 Seq = 1, IndexId = "s1", RawFilter = filter, Sources = new[] { Source(s) }, Relations = new object[0], SortOrders = new object[0],

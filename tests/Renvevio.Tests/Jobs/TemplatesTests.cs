@@ -433,8 +433,17 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("limit", (await _host.CallAsync(HttpMethod.Get, $"api/v1/fieldconditions/{id}", designer: false)).Value<string>("name"));
             await Done(HttpMethod.Put, $"api/v1/fieldconditions/{id}", Condition("ceiling", $"[{name}_主表].[amount] > 1000"));
             Assert.Equal(1, Count("tb_sys_template_field_condition", "id = @p0 AND condition_name = 'ceiling'", id));
+            // A row sent back as listed, moved behind the other condition.
+            var row = (JObject)(await _host.CallAsync(HttpMethod.Get, $"api/v1/datafields/{field}/conditions", designer: false)).First(e => e.Value<int>("id") == id);
+            row["seq"] = 1;
+            await Done(HttpMethod.Put, $"api/v1/fieldconditions/{id}/seq", row);
+            Assert.Equal(1, Count("tb_sys_template_field_condition", "id = @p0 AND seq = 1", id));
             await Done(HttpMethod.Delete, $"api/v1/fieldconditions/{id}");
             Assert.Equal(0, Count("tb_sys_template_field_condition", "id = @p0", id));
+            // The condition left belongs to a template whose credential the designer no longer holds.
+            var other = Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_field_condition WHERE owner_id = @p0", field));
+            _host.Scalar("DELETE FROM tb_sys_token WHERE target = @p0 AND type = @p1", template, (int)CredentialType.Template);
+            Assert.Equal(409, await StatusAsync(HttpMethod.Put, $"api/v1/fieldconditions/{other}/seq", new { Id = other, Owner = field, Seq = 0 }));
         }
 
         [Fact]
