@@ -11,6 +11,7 @@ namespace Renvevio.Resources {
         public DateTime ExpireDate { get; set; }
         public int EndPoint { get; set; }
         public int UserId { get; set; }
+        public string LoginName { get; set; }
         public string UserName { get; set; }
         public string RemoteIp { get; set; }
         public bool Expired { get; set; }

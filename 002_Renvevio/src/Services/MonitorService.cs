@@ -34,6 +34,8 @@ namespace Renvevio.Services
             // The total is counted before paging so it reflects all matching rows, not just one
             // page.
             var total = await query.CountAsync();
+            // LoginName and UserName are not stored with the token: they are read from its user.
+            var users = this.EntityQuery<UserEntity>(false).IgnoreQueryFilters();
 
             var items = await query.ApplySort(request.Sort, _mappingContainer.Resolve<Renvevio.Resources.IdentityUserTokenResource, IdentityUserTokenEntity>())
                 .Select(e => new IdentityUserTokenEntity
@@ -41,8 +43,8 @@ namespace Renvevio.Services
                     Id = e.Id,
                     UserId = e.UserId,
                     EndPoint = e.EndPoint,
-                    LoginName = e.LoginName,
-                    UserName = e.UserName,
+                    LoginName = users.Where(u => u.Id == e.UserId).Select(u => u.LoginName).FirstOrDefault(),
+                    UserName = users.Where(u => u.Id == e.UserId).Select(u => u.Name).FirstOrDefault(),
                     LoginIP = e.LoginIP,
                     LoginAt = e.LoginAt,
                     LogoutAt = e.LogoutAt,

@@ -192,6 +192,7 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(_host.AdminId, mine.Value<int>("userId"));
             Assert.Equal(4, mine.Value<int>("endPoint"));
             Assert.Equal("127.0.0.9", mine.Value<string>("remoteIp"));
+            Assert.Equal(_host.Scalar("SELECT login_name || ':' || user_name FROM tb_sys_user WHERE id = @p0", _host.AdminId), mine.Value<string>("loginName") + ":" + mine.Value<string>("userName"));
 
             var designer = (string)_host.Scalar("SELECT id FROM tb_sys_identity_user_token WHERE user_id = @p0 AND end_point = 2 LIMIT 1", _host.AdminId);
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/monitors/users?list={designer}", designer: false, expect: 409);
