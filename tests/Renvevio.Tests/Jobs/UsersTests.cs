@@ -172,6 +172,8 @@ namespace Renvevio.Tests.Jobs
             Assert.Contains(list, e => (int)e["id"] == id2 && (string)e["loginName"] == "u2_" + _tag);
             var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{id1}", designer: false);
             Assert.Equal(new[] { -1 }, read["deptPath"].ToObject<int[]>());
+            // A user without a photo gets the placeholder avatar.
+            Assert.StartsWith("data: image/png; base64,iVBOR", (string)await _host.CallAsync(HttpMethod.Get, $"api/v1/users/{id1}/avatar", designer: false));
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/users/{id2}", expect: 204);
             Assert.Equal(true, Db("SELECT is_deleted FROM tb_sys_user WHERE id = @p0", id2));
@@ -404,6 +406,23 @@ namespace Renvevio.Tests.Jobs
             Assert.Empty(await _host.CallAsync(HttpMethod.Post, "api/v1/systemsettings/verifysecurity", new { password = "abc" }, designer: false));
             Assert.NotEmpty(await Expect(200, HttpMethod.Get, "api/v1/systemsettings/token?id=map", designer: false));
 
+            // Before any save, and after "default", the work name and the banner are the built-in ones
+            // (the banner's file of the web root set aside, the blank image of the resources).
+            Db("DELETE FROM tb_sys_smallfile WHERE base_type = 1");
+            var banner = Path.Combine(_host.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>().WebRootPath, "images", "default", "image2.png");
+            File.Move(banner, banner + ".aside");
+            try
+            {
+                Assert.Equal("工作台", (string)(await _host.CallAsync(HttpMethod.Get, "api/v1/worksettings", designer: false))["name"]);
+                Assert.StartsWith("data: image/png; base64,", await Expect(200, HttpMethod.Get, "api/v1/worksettings/images", designer: false));
+                await _host.CallAsync(HttpMethod.Post, "api/v1/worksettings/default");
+                Assert.Equal("工作台", (string)(await _host.CallAsync(HttpMethod.Get, "api/v1/worksettings", designer: false))["name"]);
+                Assert.StartsWith("data:image/png;base64,iVBOR", System.Text.Encoding.ASCII.GetString((byte[])Db("SELECT file_content FROM tb_sys_smallfile WHERE base_type = 1 AND file_type = 'image/png'")));
+            }
+            finally
+            {
+                File.Move(banner + ".aside", banner);
+            }
             await _host.CallAsync(HttpMethod.Put, "api/v1/worksettings?value=Work" + _tag);
             Assert.Equal(1L, Db("SELECT count(*) FROM tb_sys_smallfile WHERE base_type = 1 AND file_name = @p0", "Work" + _tag));
             Assert.Equal("Work" + _tag, (string)(await _host.CallAsync(HttpMethod.Get, "api/v1/worksettings", designer: false))["name"]);
