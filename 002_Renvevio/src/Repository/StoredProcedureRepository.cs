@@ -171,7 +171,7 @@ namespace Renvevio.Repository
                 }
                 dict[parameter.Name.TrimStart('@')] = sb.ToString();
             }
-            await ExecuteAsync(CurrentContext.GetService<IRelationalConnection>(), entity.Name, param);
+            await ExecuteAsync(CurrentContext, entity.Name, param, entity.StoredProcedureParams);
             _logger.LogInformation($"Invoke stored procedure {entity.Name} by {profile?.Id}, param {string.Join(",", dict)}");
         }
 
@@ -218,7 +218,7 @@ namespace Renvevio.Repository
                         }
                     }
                 }
-                await ExecuteAsync(workScope.DbContextService.GetService<IRelationalConnection>(), entity.Name, param);
+                await ExecuteAsync(workScope.DbContextService, entity.Name, param, parameters);
                 return null;
             }
             catch (Exception ex)
@@ -228,12 +228,22 @@ namespace Renvevio.Repository
             }
         }
 
-        private static async Task ExecuteAsync(IRelationalConnection connection, string name, object param)
+        /// <summary>
+        /// On PostgreSQL a procedure is run by CALL (Npgsql sends CommandType.StoredProcedure as
+        /// SELECT * FROM name(...), which PostgreSQL refuses for a procedure), each parameter cast
+        /// to its declared type, as the values come as text.
+        /// </summary>
+        private static async Task ExecuteAsync(DbContext context, string name, object param, IEnumerable<StoredProcedureParamEntity> parameters)
         {
+            var connection = context.GetService<IRelationalConnection>();
+            var postgre = context.Database.ProviderName == "Npgsql.EntityFrameworkCore.PostgreSQL";
+            var sql = postgre
+                ? $"CALL {name}({string.Join(", ", (parameters ?? Enumerable.Empty<StoredProcedureParamEntity>()).Select(e => "@" + e.Name.TrimStart('@') + (string.IsNullOrEmpty(e.Type) ? "" : "::" + e.Type)))})"
+                : name;
             await connection.OpenAsync(default);
             try
             {
-                await connection.DbConnection.ExecuteAsync(name, param, connection.CurrentTransaction?.GetDbTransaction(), null, CommandType.StoredProcedure);
+                await connection.DbConnection.ExecuteAsync(sql, param, connection.CurrentTransaction?.GetDbTransaction(), null, postgre ? CommandType.Text : CommandType.StoredProcedure);
             }
             finally
             {

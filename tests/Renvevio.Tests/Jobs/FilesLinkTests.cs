@@ -114,17 +114,18 @@ namespace Renvevio.Tests.Jobs
         public async Task StoredProcedureIsSavedAndCalledWithItsParameters()
         {
             _host.Scalar("CREATE TABLE files_sp_note(name varchar(20), qty int)");
-            _host.Scalar("CREATE FUNCTION files_sp_note_add(p_name varchar, p_qty text) RETURNS void AS $$ INSERT INTO files_sp_note VALUES (p_name, p_qty::int) $$ LANGUAGE sql");
+            _host.Scalar("CREATE PROCEDURE files_sp_note_add(p_name varchar, p_qty int) AS $$ INSERT INTO files_sp_note VALUES (p_name, p_qty) $$ LANGUAGE sql");
             _host.Scalar("CREATE PROCEDURE files_sp_proc(p_a int) AS $$ SELECT p_a $$ LANGUAGE sql");
             var listed = await _host.CallAsync(HttpMethod.Get, "api/v1/storedprocedures?filter=files");
             Assert.Contains(listed, e => e.Value<string>("name") == "files_sp_proc");
+            Assert.Contains(listed, e => e.Value<string>("name") == "files_sp_note_add");
 
             // Saving needs the template's lock (credential) of the designer.
             await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { type = "Template", target = 0 });
             object Procedure(string name, string qty, int id = 0) => new
             {
                 id, owner = 0, name, alias = "Files note", state = true,
-                storedProcedureParams = new[] { new { name = "p_name", type = "character varying", rawExpression = "pen" + qty }, new { name = "p_qty", type = "text", rawExpression = qty } }
+                storedProcedureParams = new[] { new { name = "p_name", type = "character varying", rawExpression = "pen" + qty }, new { name = "p_qty", type = "integer", rawExpression = qty } }
             };
             var created = await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", Procedure("files_sp_note_add", "3"), expect: 201);
             var other = await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = 0, name = "files_sp_proc", alias = "Files proc", state = true }, expect: 201);
@@ -152,6 +153,14 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_stored_procedure_param WHERE owner_id = @p0", id));
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/storedprocedures/{id}", expect: 404);
             Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_stored_procedure WHERE id = @p0", other.Value<int>("id")));
+
+            // A template action's step calls the procedure with the values of the form's record.
+            var d = await WorkflowTests.DesignAsync(_host);
+            var (_, _, record) = await WorkflowTests.StartAsync(_host, d, "pen7");
+            var step = new { type = 3, actionName = "files_sp_note_add", parameters = new[] { new { name = "p_name", type = "character varying", rawExpression = $"[{d.SheetName}].[title]" }, new { name = "p_qty", type = "integer", rawExpression = "7" } } };
+            var action = await _host.CallAsync(HttpMethod.Post, "api/v1/templateactions", new { owner = d.TemplateId, name = "note", alias = "Note", state = true, position = 1, nodes = new[] { step } }, expect: 201);
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/templateactions/{action.Value<int>("id")}/invoke?uid={_host.AdminId}&templateId={d.TemplateId}&records={record}", new { }, designer: false);
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM files_sp_note WHERE name = 'pen7' AND qty = 7"));
         }
 
         [Fact]
