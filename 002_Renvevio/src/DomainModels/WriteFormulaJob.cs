@@ -5,6 +5,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
 using Quartz;
 using Renvevio.Infrastructure;
 using Renvevio.Interfaces;
@@ -257,6 +258,7 @@ namespace Renvevio.DomainModels
                 }
                 workScope.WorkContextProvider.Config(p =>
                 {
+                    p.Param = new JObject();
                     p.TemplateId = formula.Owner;
                     p.RecordId = 0;
                     p.ActivityId = 0;

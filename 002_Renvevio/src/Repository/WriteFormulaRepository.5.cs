@@ -202,8 +202,8 @@ namespace Renvevio.Repository
 
             var id = destSheetAlias.GenerateNormalizedColumnName(DefinedColumn.Id);
             var updateUser = destSheetAlias.GenerateNormalizedColumnName(DefinedColumn.ModUid);
-            var destTableName = new Identifier() { Value = destSheet.TableName, QuoteType = QuoteType.NotQuoted };
-            var idIdentifier = new Identifier() { Value = id, QuoteType = QuoteType.NotQuoted };
+            var destTableName = new Identifier() { Value = destSheet.TableName, QuoteType = QuoteType.DoubleQuote };
+            var idIdentifier = new Identifier() { Value = id, QuoteType = QuoteType.DoubleQuote };
 
             var destMultiPartIdentifier = new MultiPartIdentifier();
             destMultiPartIdentifier.Identifiers.Add(destTableName);
@@ -231,7 +231,7 @@ namespace Renvevio.Repository
                 // The update-user column is added only for types 1 and 2.
                 if (destSheet.Type == 1 || destSheet.Type == 2) // 1: MasterSheet 2: GroupSheet
                 {
-                    var updateUserIdentifier = new Identifier() { Value = updateUser, QuoteType = QuoteType.NotQuoted };
+                    var updateUserIdentifier = new Identifier() { Value = updateUser, QuoteType = QuoteType.DoubleQuote };
 
                     // テーブル
                     var tableUpdateUserMultiPartIdentifier = new MultiPartIdentifier();
@@ -263,7 +263,7 @@ namespace Renvevio.Repository
                     {
                         // The alias is set on the shared AST package expression itself, so the
                         // field's cached expression now carries this column name.
-                        selectScalarExpression.ColumnName = new IdentifierOrValueExpression() { Identifier = new Identifier() { Value = dataField.Id.ToString(), QuoteType = QuoteType.NotQuoted } };
+                        selectScalarExpression.ColumnName = new IdentifierOrValueExpression() { Identifier = new Identifier() { Value = dataField.Id.ToString(), QuoteType = QuoteType.DoubleQuote } };
                         querySpecification.SelectElements.Add(selectScalarExpression);
                     }
                 }
@@ -391,8 +391,8 @@ namespace Renvevio.Repository
             // table name and Id drive the FROM and the join, and First throws when that owner has
             // no type 0 sheet.
             var destMasterSheet = dataSheets.First(e => e.Owner == destSheet.Owner && e.Type == 0);
-            var destTableName = new Identifier() { Value = destMasterSheet.TableName, QuoteType = QuoteType.NotQuoted };
-            var idIdentifier = new Identifier() { Value = id, QuoteType = QuoteType.NotQuoted };
+            var destTableName = new Identifier() { Value = destMasterSheet.TableName, QuoteType = QuoteType.DoubleQuote };
+            var idIdentifier = new Identifier() { Value = id, QuoteType = QuoteType.DoubleQuote };
 
             var destMultiPartIdentifier = new MultiPartIdentifier();
             destMultiPartIdentifier.Identifiers.Add(destTableName);
@@ -424,7 +424,7 @@ namespace Renvevio.Repository
                     var selectScalarExpression = field.AstPackage().Expression as SelectScalarExpression;
                     if (selectScalarExpression != null)
                     {
-                        selectScalarExpression.ColumnName = new IdentifierOrValueExpression() { Identifier = new Identifier() { Value = dataField.Id.ToString(), QuoteType = QuoteType.NotQuoted } };
+                        selectScalarExpression.ColumnName = new IdentifierOrValueExpression() { Identifier = new Identifier() { Value = dataField.Id.ToString(), QuoteType = QuoteType.DoubleQuote } };
                         querySpecification.SelectElements.Add(selectScalarExpression);
                     }
                 }

@@ -103,9 +103,10 @@ namespace Renvevio.Services
       return (null, null);
     }
 
-    private Regex CreateChineseFunctionNameRegex()
-    {
-      var dictFunction = new Dictionary<SqlFunctionType, string>
+    /// <summary>
+    /// The Chinese names of the formula functions; the function mappings give them as aliases.
+    /// </summary>
+    public static readonly IReadOnlyDictionary<SqlFunctionType, string> ChineseFunctionNames = new Dictionary<SqlFunctionType, string>
             {
                 // 统计函数
                 { SqlFunctionType.Isnull, "空值转替换值" },
@@ -178,7 +179,9 @@ namespace Renvevio.Services
                 { SqlFunctionType.StringToDate , "字符转日期"},
             };
 
-      var regStr = string.Join('|', dictFunction
+    private Regex CreateChineseFunctionNameRegex()
+    {
+      var regStr = string.Join('|', ChineseFunctionNames
           .Select(e => string.Format("(?<f{0}>{1})", (int)e.Key, e.Value))) + @"\s*\(";
       return new Regex(regStr);
 

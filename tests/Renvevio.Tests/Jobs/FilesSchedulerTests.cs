@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Renvevio.DomainModels;
 using Renvevio.Tests.Web;
 using WebApplication.Services;
 using Xunit;
@@ -79,6 +80,24 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/cronjobs/{id}", expect: 204);
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_cronjob_node WHERE owner_id = @p0", id));
             await _host.CallAsync(HttpMethod.Get, $"api/v1/cronjobs/{id}/log", expect: 404);
+
+            // Two steps run two write formulas, the second of the scheduled (CronJob) type: each doubles its row.
+            var s = await FormulasTests.MakeSheetAsync(_host, "c", ("a", 10m), ("b", 20m));
+            async Task<int> FormulaAsync(string name, WriteFormulaType type) => (await _host.CallAsync(HttpMethod.Post, "api/v1/writeformulas",
+                FormulasTests.Formula(s, name, s.Field("名称") + $" = '{name}'", type), expect: 201)).Value<int>("id");
+            var steps = await _host.CallAsync(HttpMethod.Post, "api/v1/cronjobs", new
+            {
+                name = "Files steps " + Guid.NewGuid().ToString("N").Substring(0, 6), state = false, type = 1,
+                triggers = new[] { new { type = 1, startTime = "2020-01-01T00:00:00", cronExpression = "0 0 5 * * ?" } },
+                nodes = new[]
+                {
+                    new { name = "a", type = 0, state = true, seq = 0, targetId = await FormulaAsync("a", WriteFormulaType.Update) },
+                    new { name = "b", type = 0, state = true, seq = 1, targetId = await FormulaAsync("b", WriteFormulaType.CronJob) },
+                }
+            }, expect: 201);
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/cronjobs/{steps.Value<int>("id")}/invoke");
+            Assert.Equal(4, (await WaitAsync(() => _host.CallAsync(HttpMethod.Get, $"api/v1/cronjobs/{steps.Value<int>("id")}/log").Result, l => l.Count() >= 4)).Count());
+            Assert.Equal("a=20,b=40", _host.Scalar($"SELECT string_agg(\"F_NAME\" || '=' || \"F_AMOUNT\", ',' ORDER BY \"F_NAME\") FROM \"{s.Table}\""));
         }
 
         [Fact]

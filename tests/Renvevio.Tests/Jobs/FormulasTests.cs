@@ -26,7 +26,7 @@ namespace Renvevio.Tests.Jobs
         /// <summary>A template whose master sheet has 名称 (text) and 金额 (numeric), its table and records.</summary>
         internal sealed class Sheet
         {
-            public int TemplateId, SheetId, AmountFieldId;
+            public int TemplateId, SheetId, NameFieldId, AmountFieldId;
             public string Table, Name;
             public string Field(string field) => $"[{Name}].[{field}]";
         }
@@ -69,7 +69,7 @@ namespace Renvevio.Tests.Jobs
                 host.Scalar($"INSERT INTO \"{sheet.TableName}\" (\"RID\", \"F_NAME\", \"F_AMOUNT\", \"FILLUSERID\", \"FILLDATE\") VALUES (@p0, @p1, @p2, @p3, now())", ++rid, name, amount, host.AdminId);
             }
             await LockAsync(host, "Template", template.Id);
-            return new Sheet { TemplateId = template.Id, SheetId = sheet.Id, AmountFieldId = fields[1].Id, Table = sheet.TableName, Name = sheet.Name };
+            return new Sheet { TemplateId = template.Id, SheetId = sheet.Id, NameFieldId = fields[0].Id, AmountFieldId = fields[1].Id, Table = sheet.TableName, Name = sheet.Name };
         }
 
         /// <summary>The designer's lock on an object (api/v1/credentials); its key releases it.</summary>
@@ -86,9 +86,9 @@ namespace Renvevio.Tests.Jobs
 
         private static object Source(Sheet s) => new { TableId = s.SheetId, TableName = s.Table, NativeName = s.Name };
 
-        private static object Formula(Sheet s, string name, string filter) => new
+        internal static object Formula(Sheet s, string name, string filter, WriteFormulaType type = WriteFormulaType.Update) => new
         {
-            Owner = s.TemplateId, Type = (int)WriteFormulaType.Update, Name = name, WriteType = (int)WriteType.UpdateRecord,
+            Owner = s.TemplateId, Type = (int)type, Name = name, WriteType = (int)WriteType.UpdateRecord,
             ApplyTime = (int)ApplyTiming.ManualExecute, TargetId = s.SheetId, State = true, RawFilter = filter,
             Columns = new[] { new { FieldId = s.AmountFieldId, RawExpression = s.Field("金额") + " * 2" } },
             Sources = new[] { Source(s) }, Relations = new object[0],
@@ -119,6 +119,14 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Post, $"api/v1/writeformulas/{id}/invoke?templateId={s.TemplateId}", new { });
             Assert.Equal(40m, Amount(s, "b"));
             Assert.Equal("double b", _host.Scalar("SELECT formula_name FROM tb_sys_update_formula WHERE id = @p0", id));
+
+            // The functions go by their Chinese names too (四舍五入 is ROUND, 转大写 UPPER).
+            read = await _host.CallAsync(HttpMethod.Get, $"api/v1/writeformulas/{id}");
+            read["columns"][0]["rawExpression"] = "四舍五入(" + s.Field("金额") + " / 3, 1)";
+            ((JArray)read["columns"]).Add(new JObject { ["fieldId"] = s.NameFieldId, ["rawExpression"] = "转大写(" + s.Field("名称") + ")" });
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/writeformulas/{id}", read);
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/writeformulas/{id}/invoke?templateId={s.TemplateId}", new { });
+            Assert.Equal(13.3m, Amount(s, "B"));
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/writeformulas/{id}", expect: 204);
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_update_formula_field WHERE owner_id = @p0", id));

@@ -4,6 +4,7 @@ using System.Linq;
 using Zennemex.Renvevio.Sql;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
+using Renvevio.Services;
 
 namespace Renvevio.Postgre.Infrastructure
 {
@@ -47,17 +48,17 @@ namespace Renvevio.Postgre.Infrastructure
                 .Select(e =>
                 {
                     var name = s_names.TryGetValue(e, out var n) ? n : e.ToString().ToUpperInvariant();
-                    return new DbFunctionObject { Id = (int)e, Name = name, DbName = s_dbNames.TryGetValue(e, out var db) ? db : name, AliasName = name };
+                    return new DbFunctionObject { Id = (int)e, Name = name, DbName = s_dbNames.TryGetValue(e, out var db) ? db : name, AliasName = SqlTextRegexTranslator.ChineseFunctionNames.TryGetValue(e, out var alias) ? alias : name };
                 })
                 .ToDictionary(e => e.Id);
         }
 
         /// <summary>
-        /// The id of the function of that name, or 0 when there is none.
+        /// The id of the function of that name or alias, or 0 when there is none.
         /// </summary>
         public int Match(string name, StringComparison comparison)
         {
-            return _functions.Values.FirstOrDefault(e => string.Equals(e.Name, name, comparison))?.Id ?? 0;
+            return _functions.Values.FirstOrDefault(e => string.Equals(e.Name, name, comparison) || string.Equals(e.AliasName, name, comparison))?.Id ?? 0;
         }
 
         public DbFunctionObject GetFunction(int id)
