@@ -879,6 +879,7 @@ namespace Renvevio.Repository
                 sheets = await GetTemplateSheetAndFields(e => e.Owner == templateId);
             }
             var used = new List<DataSheetEntity>();
+            var runtime = DbContextProvider.RuntimeSqlGenerationHelper;
             var condition = Regex.Replace(flow.Condition, @"\[([^\]]+)\]\s*\.\s*\[([^\]]+)\]", m =>
             {
                 var sheet = sheets.FirstOrDefault(e => e.Name == m.Groups[1].Value);
@@ -891,7 +892,7 @@ namespace Renvevio.Repository
                 {
                     used.Add(sheet);
                 }
-                return $"{sheet.TableName}.{field.Column}";
+                return runtime.DelimitIdentifier(field.Column, sheet.TableName);
             });
             if (!used.Any())
             {
@@ -902,11 +903,11 @@ namespace Renvevio.Repository
                 }
                 used.Add(main);
             }
-            sb.Append("SELECT COUNT(1) FROM ").AppendJoin(", ", used.Select(e => e.TableName));
-            sb.Append(" WHERE ").Append(used[0].TableName).Append(".RID = @rid");
+            sb.Append("SELECT COUNT(1) FROM ").AppendJoin(", ", used.Select(e => runtime.DelimitIdentifier(e.TableName)));
+            sb.Append(" WHERE ").Append(runtime.DelimitIdentifier("RID", used[0].TableName)).Append(" = @rid");
             foreach (var other in used.Skip(1))
             {
-                sb.Append(" AND ").Append(used[0].TableName).Append(".RID = ").Append(other.TableName).Append(".RID");
+                sb.Append(" AND ").Append(runtime.DelimitIdentifier("RID", used[0].TableName)).Append(" = ").Append(runtime.DelimitIdentifier("RID", other.TableName));
             }
             sb.Append(" AND (").Append(condition).Append(')');
             command.CommandText = sb.ToString();

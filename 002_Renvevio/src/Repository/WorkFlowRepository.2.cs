@@ -52,7 +52,7 @@ namespace Renvevio.Repository
                 var rid = command.CreateParameter();
                 rid.ParameterName = "rid";
                 rid.Value = context.WorkFlowTask.ReportId;
-                rid.DbType = DbType.String;
+                rid.DbType = DbType.Int32;
                 rid.Direction = ParameterDirection.Input;
                 command.Parameters.Add(rid);
 

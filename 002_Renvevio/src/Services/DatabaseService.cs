@@ -253,15 +253,15 @@ namespace Renvevio.Services
             builder.Append("UPDATE ")
                    .Append(sqlGenerationHelper.DelimitIdentifier(name))
                    .Append(" SET ")
-                   .Append(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.Tag))
+                   .Append(sqlGenerationHelper.DelimitIdentifier(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.Tag)))
                    .Append(" = ")
                    .Append(sqlGenerationHelper.GenerateParameterName(param_1))
                    .Append(" WHERE ")
-                   .Append(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id))
+                   .Append(sqlGenerationHelper.DelimitIdentifier(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.Id)))
                    .Append(" = ")
                    .Append(sqlGenerationHelper.GenerateParameterName(param_0))
                    .Append(" AND ")
-                   .Append(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.Tag))
+                   .Append(sqlGenerationHelper.DelimitIdentifier(objectNameGenerator.GenerateNormalizedColumnName(DefinedColumn.Tag)))
                    .Append(" <> ")
                    .Append(sqlGenerationHelper.GenerateParameterName(param_1));
 

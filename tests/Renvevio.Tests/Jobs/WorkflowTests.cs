@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -23,11 +24,14 @@ namespace Renvevio.Tests.Jobs
         private readonly SolutionHost _host;
         public WorkflowTests(SolutionHost host) { _host = host; }
 
-        /// <summary>A template with one text field "title" on its master sheet, and a workflow start → check → end over it.</summary>
+        /// <summary>
+        /// A template with one text field "title" on its master sheet, and a workflow start → check → end over it;
+        /// a condition on the title may guard the link to end, and another the link from check to a carbon copy step "copy".
+        /// </summary>
         internal sealed class Design
         {
             public string Stamp, SheetName;
-            public int TemplateId, SheetId, FieldId, CategoryId, WorkflowId, StartId, CheckId, EndId;
+            public int TemplateId, SheetId, FieldId, CategoryId, WorkflowId, StartId, CheckId, EndId, CopyId;
             public JObject Form(string title) => new JObject { [SheetId.ToString()] = new JArray(new JObject { [FieldId.ToString()] = title }) };
         }
 
@@ -36,7 +40,7 @@ namespace Renvevio.Tests.Jobs
         /// its field through api/v1/credentials and api/v1/datasheets; the workflow through
         /// api/v1/categorys and api/v1/workflows.
         /// </summary>
-        internal static async Task<Design> DesignAsync(SolutionHost host, int messageTarget = 0)
+        internal static async Task<Design> DesignAsync(SolutionHost host, int messageTarget = 0, string condition = null, string copyCondition = null)
         {
             var d = new Design { Stamp = Guid.NewGuid().ToString("N").Substring(0, 8) };
             var templateCategory = await host.CallAsync(HttpMethod.Post, "api/v1/categorys", new { Name = "wft-" + d.Stamp, Type = (int)CategoryType.Template }, expect: 201);
@@ -67,26 +71,33 @@ namespace Renvevio.Tests.Jobs
             var workflow = await host.CallAsync(HttpMethod.Post, "api/v1/workflows", new { Name = "wf-" + d.Stamp, Owner = d.CategoryId, TemplateId = d.TemplateId }, expect: 201);
             d.WorkflowId = workflow.Value<int>("id");
             var admin = new[] { new { Id = host.AdminId, Name = "admin" } };
+            string Title(string predicate) => predicate == null ? null : $"[{d.SheetName}].[title] {predicate}";
+            var nodes = new List<object>
+            {
+                new { Key = -1, Text = "start", Type = (int)WorkflowActivityType.Head, TemplateId = d.TemplateId, IsTemplate = true, DealType = 1, User = admin, MessageTarget = messageTarget },
+                new { Key = -2, Text = "check", Type = (int)WorkflowActivityType.Normal, TemplateId = d.TemplateId, IsTemplate = true, DealType = 1, User = admin,
+                    ForwardOption = (int)(WorkflowTaskOperation.FromSubmitToPaused | WorkflowTaskOperation.FromSubmitToEndedflow) },
+                new { Key = -3, Text = "end", Type = (int)WorkflowActivityType.End, TemplateId = d.TemplateId, DealType = 1, User = admin, Auto = true },
+            };
+            var links = new List<object>
+            {
+                new { Key = -4, Owner = d.WorkflowId, Text = "to check", From = -1, To = -2 },
+                new { Key = -5, Owner = d.WorkflowId, Text = "to end", From = -2, To = -3, RawCondition = Title(condition) },
+            };
+            if (copyCondition != null)
+            {
+                nodes.Add(new { Key = -6, Text = "copy", Type = (int)WorkflowActivityType.CarbonCopy, TemplateId = d.TemplateId, DealType = 1, User = admin });
+                links.Add(new { Key = -7, Owner = d.WorkflowId, Text = "to copy", From = -2, To = -6, RawCondition = Title(copyCondition) });
+            }
             // Activities and links carry temporary negative keys; the save gives them ids.
             await host.CallAsync(HttpMethod.Put, $"api/v1/workflows/{d.WorkflowId}", new
             {
                 Id = d.WorkflowId, Name = "wf-" + d.Stamp, Owner = d.CategoryId, TemplateId = d.TemplateId, State = true, Version = 1,
-                NodeDataArray = new object[]
-                {
-                    new { Key = -1, Text = "start", Type = (int)WorkflowActivityType.Head, TemplateId = d.TemplateId, IsTemplate = true, DealType = 1, User = admin, MessageTarget = messageTarget },
-                    new { Key = -2, Text = "check", Type = (int)WorkflowActivityType.Normal, TemplateId = d.TemplateId, IsTemplate = true, DealType = 1, User = admin,
-                        ForwardOption = (int)(WorkflowTaskOperation.FromSubmitToPaused | WorkflowTaskOperation.FromSubmitToEndedflow) },
-                    new { Key = -3, Text = "end", Type = (int)WorkflowActivityType.End, TemplateId = d.TemplateId, DealType = 1, User = admin, Auto = true },
-                },
-                LinkDataArray = new object[]
-                {
-                    new { Key = -4, Owner = d.WorkflowId, Text = "to check", From = -1, To = -2 },
-                    new { Key = -5, Owner = d.WorkflowId, Text = "to end", From = -2, To = -3 },
-                }
+                NodeDataArray = nodes, LinkDataArray = links
             }, expect: 204);
             var activities = await host.CallAsync(HttpMethod.Get, $"api/v1/workflows/{d.WorkflowId}/activities");
-            int Id(string name) => activities.Single(e => e.Value<string>("name") == name).Value<int>("id");
-            (d.StartId, d.CheckId, d.EndId) = (Id("start"), Id("check"), Id("end"));
+            int Id(string name) => activities.SingleOrDefault(e => e.Value<string>("name") == name)?.Value<int>("id") ?? 0;
+            (d.StartId, d.CheckId, d.EndId, d.CopyId) = (Id("start"), Id("check"), Id("end"), Id("copy"));
             return d;
         }
 
@@ -201,7 +212,8 @@ namespace Renvevio.Tests.Jobs
         [Fact]
         public async Task A_task_is_passed_to_the_end_activity_which_closes_the_instance()
         {
-            var d = await DesignAsync(_host);
+            // The carbon copy step is given a copy when the record, as the task saves it, meets its link's condition.
+            var d = await DesignAsync(_host, copyCondition: "LIKE 'changed%'");
             var (instanceId, checkTaskId, recordId) = await StartAsync(_host, d, "second " + d.Stamp);
             // Changing the record of a task asks for the record's credential.
             var form = d.Form("changed " + d.Stamp);
@@ -213,6 +225,7 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("changed " + d.Stamp, _host.Scalar($"SELECT \"UDF_S_{d.FieldId}\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
             Assert.Equal((int)WorkflowInstanceState.Finish, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
             Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1 AND status = @p2 AND flowend = 1", instanceId, d.EndId, (int)WorkflowTaskState.Finished));
+            Assert.Equal($",{_host.AdminId},", _host.Scalar("SELECT executor FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1", instanceId, d.CopyId));
         }
 
         [Fact]
@@ -289,6 +302,9 @@ namespace Renvevio.Tests.Jobs
         {
             var d = await DesignAsync(_host);
             var (_, checkTaskId, recordId) = await StartAsync(_host, d, "save " + d.Stamp);
+            // A mark a failed formula left on the record is cleared by the actions after the save.
+            var tag = $"SELECT \"TAG\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0";
+            _host.Scalar($"UPDATE \"UDT_S_{d.SheetId}\" SET \"TAG\" = 1 WHERE \"RID\" = @p0", recordId);
             var form = d.Form("saved " + d.Stamp);
             form[d.SheetId.ToString()][0]["id"] = recordId;
             form["ticket"] = await TicketAsync(_host, CredentialType.Report, recordId, false);
@@ -296,6 +312,8 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(recordId, saved.Value<int>("r1"));
             Assert.Equal("saved " + d.Stamp, _host.Scalar($"SELECT \"UDF_S_{d.FieldId}\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
             Assert.Equal((int)WorkflowTaskState.ProcessingPaused, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            for (var i = 0; i < 100 && Count(_host, tag, recordId) != 0; i++) await Task.Delay(100);
+            Assert.Equal(0, Count(_host, tag, recordId));
             // The ticket is used up.
             Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}", form, designer: false)).StatusCode);
         }
@@ -303,11 +321,15 @@ namespace Renvevio.Tests.Jobs
         [Fact]
         public async Task Tasks_waiting_for_the_user_are_passed_on_in_a_batch()
         {
-            var d = await DesignAsync(_host);
-            var (instanceId, checkTaskId, _) = await StartAsync(_host, d, "batch " + d.Stamp);
-            await _host.CallAsync(HttpMethod.Post, "api/v1/workflowtasks/batch", new[] { checkTaskId }, designer: false);
+            // The link to end is taken by records whose title begins with "go".
+            var d = await DesignAsync(_host, condition: "LIKE 'go%'");
+            var (instanceId, checkTaskId, _) = await StartAsync(_host, d, "go " + d.Stamp);
+            var (stayInstanceId, stayTaskId, _) = await StartAsync(_host, d, "stay " + d.Stamp);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/workflowtasks/batch", new[] { checkTaskId, stayTaskId }, designer: false);
             Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
             Assert.Equal((int)WorkflowInstanceState.Finish, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
+            Assert.Equal((int)WorkflowTaskState.Pending, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", stayTaskId));
+            Assert.Equal(0, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1", stayInstanceId, d.EndId));
             // A task no longer waiting is not taken again.
             Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Post, "api/v1/workflowtasks/batch", new[] { checkTaskId }, designer: false)).StatusCode);
         }
@@ -347,7 +369,22 @@ namespace Renvevio.Tests.Jobs
             var queued = new JobKey(autoTaskId, WorkflowAutoJob.GroupName);
             for (var i = 0; i < 100 && !await scheduler.CheckExists(queued); i++) await Task.Delay(100);
             await scheduler.DeleteJob(new JobKey(dueTaskId, WorkflowAutoJob.GroupName));
-            Assert.True(await scheduler.DeleteJob(queued), string.Join("\n", _host.Errors.TakeLast(3)));
+            Assert.True(await scheduler.CheckExists(queued), string.Join("\n", _host.Errors.TakeLast(3)));
+            // Run now, with a workflow designer to act as, the queued job passes the task on to end and saves.
+            var designers = $"api/v1/permissions/{(int)DefaultRoles.WorkFlowDesigner}/users";
+            await _host.CallAsync(HttpMethod.Post, designers, new[] { new { id = _host.AdminId, state = true } });
+            try
+            {
+                await scheduler.RescheduleJob(new TriggerKey(autoTaskId, WorkflowAutoJob.GroupName), TriggerBuilder.Create().WithIdentity(autoTaskId, WorkflowAutoJob.GroupName).ForJob(queued).StartNow().Build());
+                var status = "SELECT status FROM tb_sys_workflow_task WHERE id = @p0";
+                for (var i = 0; i < 100 && Count(_host, status, autoTaskId) != (int)WorkflowTaskState.Finished; i++) await Task.Delay(100);
+                Assert.True((int)WorkflowTaskState.Finished == Count(_host, status, autoTaskId), string.Join("\n", _host.Errors.TakeLast(3)));
+                Assert.Equal(d.EndId, Count(_host, "SELECT activity_id FROM tb_sys_workflow_task WHERE prev_id = @p0", autoTaskId));
+            }
+            finally
+            {
+                await _host.CallAsync(HttpMethod.Post, designers, new[] { new { id = _host.AdminId, state = false } });
+            }
         }
     }
 }
