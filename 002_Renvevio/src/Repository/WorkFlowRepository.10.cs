@@ -876,7 +876,7 @@ namespace Renvevio.Repository
             var sheets = context.DataSheets;
             if (sheets == null || !sheets.Any())
             {
-                sheets = await GetTemplateSheetAndFields(e => e.Owner == templateId);
+                sheets = await GetTemplateSheetAndFieldsAsync(e => e.Owner == templateId);
             }
             var used = new List<DataSheetEntity>();
             var runtime = DbContextProvider.RuntimeSqlGenerationHelper;

@@ -94,6 +94,7 @@ namespace Renvevio.Services
             masterRow[ObjectNameGen(DefinedColumn.Workflow)] = workflow;
             masterRow[ObjectNameGen(DefinedColumn.Lock)] = 1;
             masterRow[ObjectNameGen(DefinedColumn.State)] = 0;
+            masterRow[ObjectNameGen(DefinedColumn.Tag)] = 0;
             if (masterTable.Rows.Count < 1)
             {
                 masterTable.Rows.Add(masterRow);

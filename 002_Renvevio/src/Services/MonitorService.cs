@@ -37,8 +37,9 @@ namespace Renvevio.Services
             // LoginName and UserName are not stored with the token: they are read from its user.
             var users = this.EntityQuery<UserEntity>(false).IgnoreQueryFilters();
 
-            var items = await query.ApplySort(request.Sort, _mappingContainer.Resolve<Renvevio.Resources.IdentityUserTokenResource, IdentityUserTokenEntity>())
-                .Select(e => new IdentityUserTokenEntity
+            // The sort keys name UserName and ExpireDate, which the token row does not hold: the
+            // rows are sorted after the projection that binds them.
+            var items = await query.Select(e => new IdentityUserTokenEntity
                 {
                     Id = e.Id,
                     UserId = e.UserId,
@@ -50,7 +51,11 @@ namespace Renvevio.Services
                     LogoutAt = e.LogoutAt,
                     AuthenticationProperties = e.AuthenticationProperties,
                     Expires = e.Expires,
+                    RemoteIp = e.RemoteIp,
+                    CreateDate = e.CreateDate,
+                    ExpireDate = e.Expires,
                 })
+                .ApplySort(request.Sort, _mappingContainer.Resolve<Renvevio.Resources.IdentityUserTokenResource, IdentityUserTokenEntity>())
                 .Skip(request.PageSize * (request.PageIndex - 1))
                 .Take(request.PageSize)
                 .ToListAsync();

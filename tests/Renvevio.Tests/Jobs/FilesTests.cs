@@ -194,6 +194,24 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("127.0.0.9", mine.Value<string>("remoteIp"));
             Assert.Equal(_host.Scalar("SELECT login_name || ':' || user_name FROM tb_sys_user WHERE id = @p0", _host.AdminId), mine.Value<string>("loginName") + ":" + mine.Value<string>("userName"));
 
+            // Two logins of two new users, the first before the second by every sort key, each key read ascending and descending.
+            var stamp = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var first = Guid.NewGuid().ToString();
+            var second = Guid.NewGuid().ToString();
+            foreach (var (id, n) in new[] { (first, 1), (second, 2) })
+            {
+                var user = await _host.CallAsync(HttpMethod.Post, "api/v1/users", new { name = $"mon{n} {stamp}", loginName = $"mon{n}_{stamp}", deptId = -1 }, expect: 201);
+                _host.Scalar("INSERT INTO tb_sys_identity_user_token (id, user_id, end_point, login_provider, name, value, remote_ip, create_date, expire_date) VALUES (@p0, @p1, @p2, 'local', 'access_token', '', @p3, now() + @p2 * interval '1 minute', now() + @p2 * interval '1 hour')",
+                    id, user.Value<int>("id"), n + 3, "127.0.0." + n);
+            }
+            foreach (var key in new[] { "userId", "userName", "createDate", "remoteIp", "endPoint", "expired" })
+            {
+                var ascending = (await _host.CallAsync(HttpMethod.Get, $"api/v1/monitors/users?pageSize=100&refresh=true&sort={key}", designer: false)).Select(e => e.Value<string>("id")).ToList();
+                var descending = (await _host.CallAsync(HttpMethod.Get, $"api/v1/monitors/users?pageSize=100&refresh=true&sort={key} desc", designer: false)).Select(e => e.Value<string>("id")).ToList();
+                Assert.True(ascending.IndexOf(first) < ascending.IndexOf(second), key);
+                Assert.True(descending.IndexOf(first) > descending.IndexOf(second), key);
+            }
+
             var designer = (string)_host.Scalar("SELECT id FROM tb_sys_identity_user_token WHERE user_id = @p0 AND end_point = 2 LIMIT 1", _host.AdminId);
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/monitors/users?list={designer}", designer: false, expect: 409);
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/monitors/users?list={token}", designer: false);

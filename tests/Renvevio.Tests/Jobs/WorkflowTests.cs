@@ -301,10 +301,19 @@ namespace Renvevio.Tests.Jobs
         public async Task A_task_saves_its_form_and_waits()
         {
             var d = await DesignAsync(_host);
+            // A formula that fails after the first save of a new record marks the record.
+            var failing = await _host.CallAsync(HttpMethod.Post, "api/v1/writeformulas", new
+            {
+                Owner = d.TemplateId, Type = (int)WriteFormulaType.Update, Name = "fails " + d.Stamp, WriteType = (int)WriteType.UpdateRecord,
+                ApplyTime = (int)ApplyTiming.AfterSaving, TargetId = d.SheetId, State = true, Relations = new object[0],
+                Columns = new[] { new { FieldId = d.FieldId, RawExpression = $"1 / (LEN([{d.SheetName}].[title]) * 0)" } },
+                Sources = new[] { new { TableId = d.SheetId, TableName = $"UDT_S_{d.SheetId}", NativeName = d.SheetName } },
+            }, expect: 201);
             var (_, checkTaskId, recordId) = await StartAsync(_host, d, "save " + d.Stamp);
-            // A mark a failed formula left on the record is cleared by the actions after the save.
             var tag = $"SELECT \"TAG\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0";
-            _host.Scalar($"UPDATE \"UDT_S_{d.SheetId}\" SET \"TAG\" = 1 WHERE \"RID\" = @p0", recordId);
+            Assert.Equal(1, Count(_host, tag, recordId));
+            // The mark is cleared by the actions after the next save.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/writeformulas/{failing.Value<int>("id")}/state?state=0", designer: false);
             var form = d.Form("saved " + d.Stamp);
             form[d.SheetId.ToString()][0]["id"] = recordId;
             form["ticket"] = await TicketAsync(_host, CredentialType.Report, recordId, false);
@@ -351,9 +360,11 @@ namespace Renvevio.Tests.Jobs
         [Fact]
         public async Task Scheduled_jobs_remind_due_tasks_and_queue_automatic_ones()
         {
-            var d = await DesignAsync(_host);
+            // The automatic step takes the one of its conditional directions that the record meets.
+            var d = await DesignAsync(_host, condition: "LIKE 'go%'", copyCondition: "NOT LIKE 'go%'");
             var (_, dueTaskId, _) = await StartAsync(_host, d, "due " + d.Stamp);
-            var (_, autoTaskId, _) = await StartAsync(_host, d, "auto " + d.Stamp);
+            var (_, autoTaskId, _) = await StartAsync(_host, d, "go " + d.Stamp);
+            var (_, stayTaskId, _) = await StartAsync(_host, d, "stay " + d.Stamp);
             _host.Scalar("UPDATE tb_sys_workflow_task SET alert_unit = 60, dead_day = 1, create_date = create_date - interval '2 hours' WHERE id = @p0", dueTaskId);
             _host.Scalar("UPDATE tb_sys_workflow_activity SET is_auto = true WHERE id = @p0", d.CheckId);
             using var scope = _host.Services.CreateScope();
@@ -375,11 +386,14 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Post, designers, new[] { new { id = _host.AdminId, state = true } });
             try
             {
-                await scheduler.RescheduleJob(new TriggerKey(autoTaskId, WorkflowAutoJob.GroupName), TriggerBuilder.Create().WithIdentity(autoTaskId, WorkflowAutoJob.GroupName).ForJob(queued).StartNow().Build());
                 var status = "SELECT status FROM tb_sys_workflow_task WHERE id = @p0";
-                for (var i = 0; i < 100 && Count(_host, status, autoTaskId) != (int)WorkflowTaskState.Finished; i++) await Task.Delay(100);
-                Assert.True((int)WorkflowTaskState.Finished == Count(_host, status, autoTaskId), string.Join("\n", _host.Errors.TakeLast(3)));
-                Assert.Equal(d.EndId, Count(_host, "SELECT activity_id FROM tb_sys_workflow_task WHERE prev_id = @p0", autoTaskId));
+                foreach (var (taskId, next) in new[] { (autoTaskId, d.EndId), (stayTaskId, d.CopyId) })
+                {
+                    await scheduler.RescheduleJob(new TriggerKey(taskId, WorkflowAutoJob.GroupName), TriggerBuilder.Create().WithIdentity(taskId, WorkflowAutoJob.GroupName).ForJob(new JobKey(taskId, WorkflowAutoJob.GroupName)).StartNow().Build());
+                    for (var i = 0; i < 100 && Count(_host, status, taskId) != (int)WorkflowTaskState.Finished; i++) await Task.Delay(100);
+                    Assert.True((int)WorkflowTaskState.Finished == Count(_host, status, taskId), string.Join("\n", _host.Errors.TakeLast(3)));
+                    Assert.Equal(next, Count(_host, "SELECT activity_id FROM tb_sys_workflow_task WHERE prev_id = @p0", taskId));
+                }
             }
             finally
             {
