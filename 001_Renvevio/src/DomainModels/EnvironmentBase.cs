@@ -64,6 +64,10 @@ namespace Renvevio.DomainModels
                     break;
                 }
                 head = expression.IndexOf('{', tail);
+                if (head < 0)
+                {
+                    builder.Append(expression.AsSpan(tail));
+                }
             }
 
             return builder.ToString();
