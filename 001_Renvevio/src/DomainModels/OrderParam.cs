@@ -25,8 +25,9 @@ namespace Renvevio.DomainModels
             var query = new List<OrderParam>();
             if (!string.IsNullOrEmpty(input))
             {
-                foreach (var field in input.Split(','))
+                foreach (var entry in input.Split(','))
                 {
+                    var field = entry.Trim();
                     if (!string.IsNullOrWhiteSpace(field))
                     {
                         int pos = field.IndexOfAny(new char[] { ' ', '|' });
