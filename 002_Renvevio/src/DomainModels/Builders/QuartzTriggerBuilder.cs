@@ -103,8 +103,8 @@ namespace Renvevio.DomainModels.Builders
             // The foreign key uses the job columns, not the trigger key. ClientSetNull only clears
             // tracked references in memory and leaves the database to act on delete.
             entityType.HasOne<QuartzJobDetail>()
-                .WithOne()
-                .HasForeignKey(typeof(QuartzTrigger), new[] { "SchedName", "JobName", "JobGroup" })
+                .WithMany()
+                .HasForeignKey(new[] { "SchedName", "JobName", "JobGroup" })
                 .OnDelete(DeleteBehavior.ClientSetNull)
                 .HasConstraintName("FK_QRTZ_TRIGGERS_QRTZ_JOB_DETAILS");
             
