@@ -45,16 +45,15 @@ namespace Renvevio.DomainModels
 
                 foreach (var job in jobList)
                 {
-                    // Only triggers whose start time has already passed are registered; later ones
-                    // are picked up by a later run.
-                    var triggerlist = await context2.Set<CronJobTriggerEntity>().AsNoTracking().Where(e => e.Owner == job.Id && e.StartTime <= DateTime.Now).ToListAsync();
+                    // For recurring tasks only triggers whose start time has already passed are
+                    // registered; later ones are picked up by a later run. One-time tasks load all.
+                    var triggerlist = await context2.Set<CronJobTriggerEntity>().AsNoTracking().Where(e => e.Owner == job.Id && (job.Type == (int)CronJobType.Onetime || e.StartTime <= DateTime.Now)).ToListAsync();
                     foreach (var item in triggerlist)
                     {
                         if (job.Type == (int)CronJobType.Onetime)
                         {
                             // A one-time task is skipped when its start time is earlier than ten
-                            // seconds from now, which, given the filter above, covers every
-                            // one-time trigger loaded here.
+                            // seconds from now.
                             if (item.StartTime < DateTime.Now.AddSeconds(10))
                             {
                                 _logger.LogInformation($"cron job -{job.Id} has expired");
