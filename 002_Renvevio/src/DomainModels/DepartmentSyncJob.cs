@@ -66,7 +66,7 @@ namespace Renvevio.DomainModels
                 // schedule is stopped rather than left running.
                 if (request is null)
                 {
-                    await _cronJobRepository.UpdateExecutionStateAsync(cronJob.Id, ExecuteState.Stopped).ConfigureAwait(false);
+                    await _cronJobRepository.UpdateExecutionStateAsync(id, ExecuteState.Stopped).ConfigureAwait(false);
                     await _cronJobRepository.SaveAsync().ConfigureAwait(false);
                 }
                 else
