@@ -96,6 +96,13 @@ namespace Renvevio.DomainModels
                             continue;
                         }
                     }
+                    if (item == null)
+                    {
+                        if (templateId == 0)
+                            break;
+                        templateId = 0;
+                        continue;
+                    }
                     templateId = item.Owner;
                     if (item.AstCommand != null)
                     {
