@@ -185,6 +185,8 @@ namespace Renvevio.DomainModels
                                              .TakeWhile(e => e.UserId == message.Receiver)
                                              .ToList();
 
+                    try
+                    {
                     #region 发送微信消息
 
                     var weiXinOpenId = targetClaims.FirstOrDefault(e => e.ClaimType == "wechat_open_id");
@@ -278,10 +280,16 @@ namespace Renvevio.DomainModels
                     }
 
                     #endregion
+                    }
+                    catch (Exception ex)
+                    {
+                        // Channel bits set before the error are kept and recorded below.
+                        logger?.LogWarning(ex, "Send message {MessageId} error", message.Id);
+                    }
 
-                    // A receiver with no claims at all can never be reached, so the flag is
+                    // A receiver with no channel claim can never be reached, so the flag is
                     // replaced outright with Completed instead of OR-ed.
-                    if (!targetClaims.Any())
+                    if (!targetClaims.Any(c => c.ClaimType == "wechat_open_id" || c.ClaimType == "work_wechat_open_id" || c.ClaimType == "ding_talk_open_id"))
                     {
                         flag = (int)MessageSendFlag.Completed;
                     }
