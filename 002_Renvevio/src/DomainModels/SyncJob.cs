@@ -120,13 +120,13 @@ namespace Renvevio.DomainModels
                     {
                         return GetDataAsync(entity, linkServer)();
                     },
-                    TaskContinuationOptions.NotOnFaulted).Unwrap();
+                    TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
 
                 task = task.ContinueWith(task =>
                     {
                         return WriteXmlAsync()();
                     },
-                    TaskContinuationOptions.NotOnFaulted).Unwrap();
+                    TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
             }
 
             if ((state & SyncStateType.Read) == 0)
@@ -135,18 +135,18 @@ namespace Renvevio.DomainModels
                     {
                         return ReadXmlAsync(entity)();
                     },
-                    TaskContinuationOptions.NotOnFaulted).Unwrap();
+                    TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
             }
 
             task = task.ContinueWith(task =>
                 {
                     return ClearDataAsync()();
                 },
-                TaskContinuationOptions.NotOnFaulted).Unwrap();
+                TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
 
             task = task.ContinueWith(task => { _dbConnection.Dispose(); });
 
-            fullTask.Wait();
+            await task;
 
             _logger.LogInformation($"sync data start , entity id-{entity.Id}");
         }
@@ -281,7 +281,7 @@ namespace Renvevio.DomainModels
                                     {
                                         row[column.ColumnName] =
                                             Convert.ToDateTime(_dataTable.Rows[j][column.ColumnName])
-                                                .ToString("yyyy-MM-ddTHH:mm:ssZ");
+                                                .ToString("yyyy-MM-ddTHH:mm:ss");
                                     }
                                     else
                                     {
@@ -558,6 +558,11 @@ namespace Renvevio.DomainModels
             if (r.IsMatch(typestring))
             {
                 return typeof(byte);
+            }
+
+            if (typestring.Contains("TIMESTAMP"))
+            {
+                return typeof(DateTime);
             }
 
             r = new Regex("binary|rowversion|timestamp|varbinary", RegexOptions.IgnoreCase);
