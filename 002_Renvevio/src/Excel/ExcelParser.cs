@@ -45,6 +45,11 @@ namespace Renvevio.Excel
                 }
 
                 var dimension = worksheet.Dimension;
+                if (dimension == null)
+                {
+                    _logger.LogError("Worksheet is empty");
+                    return (_stringLocalizer.GetString(MessageId.WorkbookEmpty), null);
+                }
                 var topLeft = dimension.Start;
                 var bottomRight = dimension.End;
                 var cells = worksheet.Cells;
@@ -122,7 +127,7 @@ namespace Renvevio.Excel
                 foreach (var sheet in dataSheets.Where(e => e.Type == (int)DataSheetType.Detail).Prepend(masterSheetEntity))
                 {
                     var worksheet = excelPackage.Workbook.Worksheets.FirstOrDefault(e => e.Name == sheet.Name);
-                    if (worksheet == null)
+                    if (worksheet == null || worksheet.Dimension == null)
                     {
                         if (sheet == masterSheetEntity)
                         {
