@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json.Linq;
 using Renvevio.DomainModels;
@@ -42,7 +43,7 @@ namespace Renvevio.Expressions
       if (p.Type == ParameterType.Controller)
       {
         baseType = (int) DataFieldType.Integer;
-        columnToken = Source.SelectToken("$.*[0].id") as JValue;
+        columnToken = Source.SelectTokens("$.*[0].id").FirstOrDefault() as JValue;
       }
       else if (p.Type == ParameterType.DataSet)
       {
