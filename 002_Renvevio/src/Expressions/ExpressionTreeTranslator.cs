@@ -91,8 +91,8 @@ namespace Renvevio.Expressions
                 CommandBuilder.Append(replacement);
 
                 GenerateSymbol(Zennemex.Renvevio.Sql.SqlTokenType.LeftParenthesis);
-                // For Count with no parameters, the closing parenthesis is written here, and then
-                // another one after the empty list, which gives "count(* ))".
+                // For Count with no parameters, the closing parenthesis is written here and the
+                // method returns, which gives "count(* )".
                 if (node.FunctionId == (int)Zennemex.Renvevio.Sql.SqlTokenType.Count)
                 {
                     GenerateKeywordAndSpace(Zennemex.Renvevio.Sql.SqlTokenType.Star);
@@ -100,6 +100,7 @@ namespace Renvevio.Expressions
                     if (node.Parameters.Count <= 0)
                     {
                         GenerateSymbol(Zennemex.Renvevio.Sql.SqlTokenType.RightParenthesis);
+                        return;
                     }
                 }
 
