@@ -153,9 +153,9 @@ namespace Renvevio.Expressions
                     if (token.Type == JTokenType.Boolean || (nullable &&  token.Type == JTokenType.Null))
                     {
                         parameter.DbType = DbType.Boolean;
-                        // A nullable Bool given JSON null binds as false, not DBNull, unlike every
+                        // A nullable Bool given JSON null binds as DBNull, like every
                         // other type here.
-                        parameter.Value = token.Type != JTokenType.Null && token.Value<bool>();
+                        parameter.Value = token.Type != JTokenType.Null ? (object)token.Value<bool>() : DBNull.Value;
                       
                     }
                     else
