@@ -94,9 +94,9 @@ namespace Renvevio.Expressions
             // Inserts before the first source of equal or lower priority, so the new source wins
             // ties. Example: priorities [3,0] with a new 0 give [3,new,0].
             var index = Sources.FindIndex(e => e.Priority <= source.Priority);
-            // FindIndex returns -1 when every source has higher priority, and Max turns that into
-            // index 0, placing the lowest-priority source first and breaking the descending order.
-            Sources.Insert(Math.Max(0, index), source);
+            // FindIndex returns -1 when every source has higher priority, and the new source is
+            // then appended last, keeping the descending order.
+            Sources.Insert(index < 0 ? Sources.Count : index, source);
         }
     }
 }
