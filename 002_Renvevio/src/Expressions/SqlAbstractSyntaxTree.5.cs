@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Renvevio.DomainModels;
 using Zennemex.Renvevio.Sql.Ast;
@@ -204,7 +205,7 @@ namespace Renvevio.Expressions
                 Expression = targetColumn,
             };
 
-            // The subquery keeps only tokens of individual scope whose expiry column equals the
+            // The subquery keeps only tokens of individual scope whose expiry column is later than the
             // build-time timestamp. Both conditions go through the same combiner and flag as the
             // outer WHERE.
             var rowsCondition = new List<BooleanExpression>();
@@ -217,13 +218,13 @@ namespace Renvevio.Expressions
             });
             
             // The timestamp is taken when the tree is built, not when the statement runs. It is
-            // converted to local time and formatted by the current culture. The quotes are
-            // embedded in the literal value itself.
+            // UTC, as the credentials store their expiry, and formatted in an invariant ISO 8601
+            // form. The quotes are embedded in the literal value itself.
             rowsCondition.Add(new BooleanComparisonExpression
             {
                 FirstExpression = expiredColumn,
-                SecondExpression = new StringLiteral {Value = $"'{DateTime.UtcNow.ToLocalTime()}'"},
-                ComparisonType = BooleanComparisonType.Equals,
+                SecondExpression = new StringLiteral {Value = $"'{DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)}'"},
+                ComparisonType = BooleanComparisonType.GreaterThan,
             });
 
             var rowsExceptionQuery = new ScalarSubquery();
