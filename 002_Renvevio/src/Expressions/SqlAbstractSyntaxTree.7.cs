@@ -256,13 +256,13 @@ namespace Renvevio.Expressions
 
                 // With no existing WHERE, the root node would have a null left side, so only the
                 // chain of comparisons is used.
-                var condition = root.FirstExpression is null ? root.SecondExpression : root;
+                var condition = root.SecondExpression is null ? root.FirstExpression : (root.FirstExpression is null ? root.SecondExpression : root);
                 var where = query.WhereClause ?? new WhereClause();
                 where.SearchCondition = condition;
 
                 // The query is given a new WhereClause only when it had none; an existing one was
                 // updated in place.
-                if (where != query.WhereClause)
+                if (where != query.WhereClause && condition is not null)
                 {
                     query.WhereClause = where;
                 }
