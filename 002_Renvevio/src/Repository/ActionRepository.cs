@@ -244,8 +244,8 @@ public class ActionRepository : RepositoryBase, IActionRepository
         entity.Nodes.ForEach((e) =>
         {
             e.Id = generator.Next();
-            // Nodes take the template's Owner, and Seq is renumbered from 0 in list order.
-            e.Owner = entity.Owner;
+            // Nodes take the new action's Id as Owner, and Seq is renumbered from 0 in list order.
+            e.Owner = entity.Id;
             e.Seq = seq++;
         });
 
