@@ -408,14 +408,18 @@ namespace Renvevio.Repository
                 dataRow[mapping.FieldId.ToString()] = json.SelectToken(mapping.Location);
             }
 
-            // With no nested mappings the seed row is never added, so a call that maps only
-            // top-level fields returns zero rows.
+            // With no nested mappings the seed row itself is the only row, so a call that maps
+            // only top-level fields returns one row.
             if (dictionary.Any())
             {
                 // The traversal starts at the shallowest depth group with level 1, which selects
                 // the first path segment.
                 var orderItem = dictionary.OrderBy(e => e.Key).ToList().First();
                 BuildApiCallDataTable(json, dictionary, orderItem.Key, level, dataRow, dataTable);
+            }
+            else if (first.Any())
+            {
+                dataTable.Rows.Add(dataRow);
             }
 
             await Task.CompletedTask;
