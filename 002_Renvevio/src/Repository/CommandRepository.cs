@@ -158,6 +158,10 @@ namespace Renvevio.Repository
 
                     entity.AstPackage().Having = filterFragment;
                 }
+                else
+                {
+                    entity.AstPackage().Having = null;
+                }
 
                 // The combined query is built only after both fragments have been parsed and
                 // resolved. An early return on a parse or resolve error leaves Query unchanged,
@@ -587,6 +591,7 @@ namespace Renvevio.Repository
             // With a stored filter, the WHERE becomes (filter) combined with "primary key = key",
             // so only the one record can be updated. Without a stored filter, the update keeps
             // whatever WHERE it already had and is not narrowed to the key.
+            var oldWhere = update.WhereClause;
             var filterFragment = entity.AstPackage().Where as BooleanExpression;
             if (filterFragment != null)
             {
@@ -630,8 +635,8 @@ namespace Renvevio.Repository
                         }
                     };
 
-                    // The WhereClause on the cached statement is replaced, not copied, so the
-                    // entity's stored update keeps this key-bound WHERE after the call.
+                    // The WhereClause on the cached statement is replaced for this run, and the
+                    // original WHERE is put back after execution.
                     update.WhereClause = criteria;
                 }
             }
@@ -679,6 +684,8 @@ namespace Renvevio.Repository
                 Logger.LogWarning(ex, "Failed to execute report schedule lock command");
                 error = Localizer.GetString(LoggingEvents.CheckExpressionFailed, ex.Message);
             }
+
+            update.WhereClause = oldWhere;
 
             // The count is always 0 here. Only the error string reports the outcome.
             return (0, error);
@@ -760,8 +767,10 @@ namespace Renvevio.Repository
                 TableName = e.TableName,
                 NativeName = e.Name,
             }).ToList();
-            // The FROM clause is rebuilt on the cached query, and this replaces whatever FROM the
-            // stored statement had.
+            // The FROM clause is rebuilt on the cached query for this run. The stored FROM and
+            // WHERE are kept and put back after execution.
+            var oldFrom = query.FromClause;
+            var oldWhere = query.WhereClause;
             query.FromClause = SqlAbstractSyntaxTree.BuildFromExpression(joins, sources, sheets, entity.Id);
 
             var filterFragment = entity.AstPackage().Where as BooleanExpression;
@@ -831,6 +840,9 @@ namespace Renvevio.Repository
                 Logger.LogWarning(ex, "Failed to execute report schedule lock command");
                 error = Localizer.GetString(LoggingEvents.CheckExpressionFailed, ex.Message);
             }
+
+            query.FromClause = oldFrom;
+            query.WhereClause = oldWhere;
 
             return (count, error);
         }
