@@ -107,9 +107,8 @@ namespace Renvevio.Repository
                 else
                 {
                     // A value of the wrong type still produces an entity, with a null BinaryValue,
-                    // so an upsert clears the stored configuration. A null obj throws here,
-                    // because GetType is called on it.
-                    _logger?.LogInformation($"Convert parameter {obj.GetType()} is not type of {typeof(T)}");
+                    // so an upsert clears the stored configuration. A null obj clears it the same way.
+                    _logger?.LogInformation($"Convert parameter {obj?.GetType()} is not type of {typeof(T)}");
                 }
 
                 var entity = new SettingEntity
