@@ -199,9 +199,9 @@ namespace Renvevio.Repository
             // removed. Stubs carrying just the Id are enough to mark them deleted.
             var removeNodes = originNodeIds.Except(entity.Nodes.Where(e => e.Id != 0).Select(e => e.Id)).ToList();
             RemoveRange(removeNodes.Select(id => new CronJobNodeEntity() { Id = id }));
-            // A removed node's TargetId is used to delete its salary write-formula and that
+            // A removed write-formula node's TargetId is used to delete its salary write-formula and that
             // formula's fields, sources and relations.
-            var writeFormulaNodeIds = originNodes.Where(e => removeNodes.Contains(e.Id)).Select(e => e.TargetId).ToHashSet();
+            var writeFormulaNodeIds = originNodes.Where(e => removeNodes.Contains(e.Id) && e.Type == (int)CronJobType.WriteFormula).Select(e => e.TargetId).ToHashSet();
             await DeleteCronJobWriteFormulaAsync(writeFormulaNodeIds);
 
             // Only ids that already belong to this job are updated. A nonzero id from another
