@@ -154,7 +154,7 @@ namespace Renvevio.Repository
                 if (!string.IsNullOrWhiteSpace(entity.SpecFilter))
                 {
                     // The filter has to parse to a boolean expression. The run condition below
-                    // only has to parse, but it is stored only after its identifiers resolve.
+                    // has to parse to one too, and it is stored only after its identifiers resolve.
                     var filter = _sqlAbstractSyntaxTree.Parser.Parse(entity.SpecFilter, 2, null) as BooleanExpression;
                     if (filter != null)
                     {
@@ -175,7 +175,7 @@ namespace Renvevio.Repository
                 }
                 if (!string.IsNullOrWhiteSpace(entity.ExeCondition))
                 {
-                    var condition = _sqlAbstractSyntaxTree.Parser.Parse(entity.ExeCondition, 2, null);
+                    var condition = _sqlAbstractSyntaxTree.Parser.Parse(entity.ExeCondition, 2, null) as BooleanExpression;
                     if (condition == null)
                     {
                         var msg = _localizer.GetString(LoggingEvents.ParseExpressionFailed, "执行条件");
