@@ -83,15 +83,15 @@ namespace Renvevio.Repository
                 case ReferenceType.WorkFlowSetting: owner = await CurrentContext.Set<WorkFlowValueSettingEntity>().Where(e => e.SheetId == sheet.Id && e.FieldId == field.Id).Select(e => e.Owner).ToListAsync(); break;
                 case ReferenceType.MenuRelvant: 
                     deleteQuery = from c in CurrentContext.Set<MenuRelvant>().Where(e => e.SheetId == sheet.Id && e.FieldId == field.Id) from e in CurrentContext.Set<MenuRelvant>().Where(e => e.Owner == c.Owner && e.FieldId != field.Id) select e.Owner;
-                    CurrentContext.RemoveRange(await deleteQuery.ToListAsync());
+                    CurrentContext.RemoveRange(await CurrentContext.Set<MenuRelvant>().Where(e => deleteQuery.Contains(e.Owner) && e.FieldId != field.Id).ToListAsync());
                     owner = await CurrentContext.Set<MenuRelvant>().Where(e => e.SheetId == sheet.Id && e.FieldId == field.Id).Select(e => e.Owner).ToListAsync(); break;
                 case ReferenceType.SheetRelvant:
                     deleteQuery = from c in CurrentContext.Set<SheetRelvant>().Where(e => e.SheetId == sheet.Id && e.FieldId == field.Id) from e in CurrentContext.Set<SheetRelvant>().Where(e => e.Owner == c.Owner && e.FieldId != field.Id) select e.Owner;
-                    CurrentContext.RemoveRange(await deleteQuery.ToListAsync());
+                    CurrentContext.RemoveRange(await CurrentContext.Set<SheetRelvant>().Where(e => deleteQuery.Contains(e.Owner) && e.FieldId != field.Id).ToListAsync());
                     owner = await CurrentContext.Set<SheetRelvant>().Where(e => e.SheetId == sheet.Id && e.FieldId == field.Id).Select(e => e.Owner).ToListAsync(); break;
                 case ReferenceType.Register:
                     deleteQuery = from c in CurrentContext.Set<RegisterEntity>().Where(e => e.ConditonSheet == sheet.Id && e.ConditonField == field.Id) from e in CurrentContext.Set<RegisterEntity>().Where(e => e.Owner == c.Owner && e.ConditonField != field.Id) select e.Owner;
-                    CurrentContext.RemoveRange(await deleteQuery.ToListAsync());
+                    CurrentContext.RemoveRange(await CurrentContext.Set<RegisterEntity>().Where(e => deleteQuery.Contains(e.Owner) && e.ConditonField != field.Id).ToListAsync());
                     owner = await CurrentContext.Set<RegisterEntity>().Where(e => e.ConditonSheet == sheet.Id && e.ConditonField == field.Id).Select(e => e.Owner).ToListAsync(); break;
                 case ReferenceType.QueryFormula:
                     QueryFormulaEntity entity = await CurrentContext.Set<QueryFormulaEntity>().Where(e => e.ConditonSheet == sheet.Id && e.ConditonField == field.Id).Select(e => new QueryFormulaEntity { Id = e.Id, Name = e.Name }).FirstOrDefaultAsync();
