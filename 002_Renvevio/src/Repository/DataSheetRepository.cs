@@ -200,6 +200,7 @@ namespace Renvevio.Repository
                 var activity = await EntityQuery<WorkFlowActivityEntity>(false).Where(e => e.TemplateId == sheet.Owner).Select(e => new WorkFlowActivityEntity
                 {
                     Id = e.Id,
+                    Owner = e.Owner,
                     OperAreaId = e.OperAreaId,
                     ViewAreaId = e.ViewAreaId,
                     NoteAreaId = e.NoteAreaId,
@@ -213,7 +214,7 @@ namespace Renvevio.Repository
                     if (ids.Intersect(ground).Any())
                     {
                         // 满足转移条件
-                        owner = val.Id;
+                        owner = val.Owner;
                         break;
                     }
                 }
