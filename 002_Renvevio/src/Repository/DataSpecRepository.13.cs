@@ -44,9 +44,9 @@ namespace Renvevio.Repository
                 await CurrentContext.Set<DataSpecSerialLogEntity>().AddAsync(latest);
                 await CurrentContext.SaveChangesAsync();
                 // Another request may have inserted a counter for the same owner and period at the
-                // same time. If more than one row now exists, this request removes its own row and
+                // same time. If more than one active row now exists, this request removes its own row and
                 // fails, so that only one counter survives.
-                if (await logs.CountAsync() > 1)
+                if (await logs.CountAsync(e => e.State) > 1)
                 {
                     await logs.Where(e => e.Id == latest.Id).DeleteAsync();
                     throw new Exception("Create serial counter concurrent conflict");
