@@ -27,7 +27,7 @@ namespace Renvevio.Repository
                                                              TableName = s.Name,
                                                              FieldId = e.Id
                                                          }) ;
-            entities = entities.OrderBy(e => e.Id);
+            entities = entities.OrderBy(e => e.FieldId);
             // The count covers all pages, so it is taken before Skip and Take.
             var count = await entities.CountAsync();
 
@@ -53,7 +53,7 @@ namespace Renvevio.Repository
                                                           TableName = s.Name,
                                                           FieldId = e.Id
                                                       });
-            entities = entities.OrderBy(e => e.Id);
+            entities = entities.OrderBy(e => e.FieldId);
             // The total is taken before paging, so it reflects every matching reference, not just
             // this page.
             int count = await entities.CountAsync();
@@ -99,7 +99,7 @@ namespace Renvevio.Repository
                                    Id = e.SpecId,
                                    Name = t.Name,
                                    TableName = s.Name,
-                                   FieldId = list.FirstOrDefault(),
+                                   FieldId = e.Id,
                                }).FirstOrDefaultAsync();
             if (query != null)
             {
@@ -122,7 +122,7 @@ namespace Renvevio.Repository
                                                             TableName = s.Name,
                                                             FieldId = e.Id
                                                         });
-            entities = entities.OrderBy(e => e.Id);
+            entities = entities.OrderBy(e => e.FieldId);
             var count = await entities.CountAsync();
 
             var skip = Math.Max(0, (request.PageIndex - 1) * request.PageSize);
@@ -144,7 +144,7 @@ namespace Renvevio.Repository
                                                            TableName = s.Name,
                                                            FieldId = e.Id
                                                        });
-            entities = entities.OrderBy(e => e.Id);
+            entities = entities.OrderBy(e => e.FieldId);
             var count = await entities.CountAsync();
 
             var skip = Math.Max(0, (request.PageIndex - 1) * request.PageSize);
