@@ -118,6 +118,7 @@ namespace Renvevio.Repository
             {
                 root.Top = new Zennemex.Renvevio.Sql.Ast.TopClause(total);
             }
+            root.SelectClause.Expressions.Add(new SelectScalarExpression("Id"));
             foreach (var item in entity.Columns)
             {
               
@@ -175,7 +176,7 @@ namespace Renvevio.Repository
             var def = entity.OrderFields.FirstOrDefault();
             if (def != null)
             {
-                // Order 1 passes no sort direction, while every other value asks for Ascending
+                // Order 1 passes no sort direction, while every other value asks for Descending
                 // explicitly.
                 if (def.Order == 1)
                 {
@@ -186,7 +187,7 @@ namespace Renvevio.Repository
                 {
                     orderBy = new Zennemex.Renvevio.Sql.Ast.OrderByClause(new Zennemex.Renvevio.Sql.Ast.OrderByItem(
                         new Zennemex.Renvevio.Sql.Ast.IdentifierExpression(new Zennemex.Renvevio.Sql.Ast.Identifier(string.Format(CultureInfo.InvariantCulture,"C{0}",def.ColumnIds.FirstOrDefault()))),
-                        Zennemex.Renvevio.Sql.Ast.SortOrder.Ascending));
+                        Zennemex.Renvevio.Sql.Ast.SortOrder.Descending));
                 }
                  
                 root.OrderByClause = orderBy;
@@ -206,7 +207,7 @@ namespace Renvevio.Repository
                 await cmd.Connection.OpenAsync(cancellationToken);
             }
 
-            var reader = await cmd.ExecuteReaderAsync(cancellationToken);
+            using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
             while (reader.Read())
             {
                 ExpandoObject expando = new ExpandoObject();
@@ -230,15 +231,18 @@ namespace Renvevio.Repository
                     // column id.
                     if (list.Count == 1)
                     {
-                        var v = await reader.IsDBNullAsync(reader.GetOrdinal($"C{list.First()}"), cancellationToken)
+                        var ordinal = Enumerable.Range(0, reader.FieldCount)
+                            .Where(i => string.Equals(reader.GetName(i), $"C{list.First()}", StringComparison.OrdinalIgnoreCase))
+                            .DefaultIfEmpty(-1).First();
+                        var v = ordinal < 0 || await reader.IsDBNullAsync(ordinal, cancellationToken)
                             ? null
-                            : reader.GetValue(reader.GetOrdinal($"C{list.First()}"));
+                            : reader.GetValue(ordinal);
 
                         var fieldSpec = await this.CurrentContext.Set<TemplateFieldSpecEntity>().FindAsync(f.Id);
 
-                        // File fields are never added to the SELECT list, so the GetOrdinal call
-                        // above finds their column only when another field already selected the
-                        // same C column.
+                        // File fields are never added to the SELECT list, so the lookup above
+                        // finds their column only when another field already selected the
+                        // same C column, and otherwise gives null.
                         if (fieldSpec.Type == (int)DataFieldType.Attachment)
                         {
                             // The column id is parsed as a long and used as a DataSheetEntity Id;
@@ -367,7 +371,7 @@ namespace Renvevio.Repository
 
                     root.SelectClause.Expressions
                     .Add(ExpressionFactory.FragmentScalarExpression(
-                        $"(SELECT File FROM DataSheetEntity WHERE DataSheetEntity.Id = DataSheetEntity.C{item.Id}) AS Attachment{item.Id}"));
+                        $"(SELECT f.File FROM DataSheetEntity f WHERE f.Id = DataSheetEntity.C{item.ColumnIds.FirstOrDefault()}) AS Attachment{item.Id}"));
                 }
             }
 
@@ -393,7 +397,7 @@ namespace Renvevio.Repository
                 {
                     orderBy = new Zennemex.Renvevio.Sql.Ast.OrderByClause(new Zennemex.Renvevio.Sql.Ast.OrderByItem(
                         new Zennemex.Renvevio.Sql.Ast.IdentifierExpression(new Zennemex.Renvevio.Sql.Ast.Identifier(string.Format(CultureInfo.InvariantCulture,"C{0}",def.ColumnIds.FirstOrDefault()))),
-                        Zennemex.Renvevio.Sql.Ast.SortOrder.Ascending));
+                        Zennemex.Renvevio.Sql.Ast.SortOrder.Descending));
                 }
                  
                 root.OrderByClause = orderBy;
