@@ -153,8 +153,8 @@ namespace Renvevio.Repository
                 var currentCode = GetSerialSignature(entity, now);
 
                 // The whole read, allocate and write-back block runs again up to three more times
-                // on any exception. Result and request flags are not cleared between tries, so
-                // values collected before a failure remain in the list.
+                // on any exception. The result list, record id and requested amount are reset at
+                // the start of each try; request flags are not cleared.
                 var all = Policy.Handle<Exception>()
                     .RetryAsync(3, (e, i) =>
                     {
@@ -169,6 +169,10 @@ namespace Renvevio.Repository
 
                 await all.ExecuteAsync(async () =>
                 {
+                    result.Clear();
+                    recordId = request.RecordId.GetValueOrDefault();
+                    immutableNum = request.Num;
+
                     var query = CurrentContext.Set<DataSpecSerialLogEntity>().AsQueryable();
 
                     // Counters and released numbers are kept per owner and per period code. A new
@@ -190,11 +194,11 @@ namespace Renvevio.Repository
 
                         var set = await setQuery.FirstOrDefaultAsync();
 
-                        // With nothing released, counting starts from zero. This overrides the
-                        // value taken from the log just above.
+                        // With nothing released, counting continues from the value taken from
+                        // the log just above.
                         if (set == null)
                         {
-                            firstValue = default;
+                            firstValue = log?.CurrentNo ?? default;
                         }
                         else
                         {
@@ -252,13 +256,10 @@ namespace Renvevio.Repository
                                                  .Where(e => e.Owner == entity.Id &&
                                                   e.PeriodicCode == currentCode && e.RecordId == recordId).DeleteAsync();
 
-                                    var update = UpdateAsync(new DataSpecSerialLogEntity
-                                    {
-                                        Owner = entity.Id,
-                                        PeriodicCode = currentCode,
-                                        RecordId = recordId,
-                                        Quantity = 0
-                                    });
+                                    await remove;
+
+                                    var update = query.Where(e => e.RecordId == recordId)
+                                                 .UpdateAsync(p => new DataSpecSerialLogEntity { Quantity = 0 });
 
                                     await Task.WhenAll(remove, update);
                                 }
@@ -451,8 +452,8 @@ namespace Renvevio.Repository
                                 // the requested amount.
                                 if (logItem.CurrentNo <= 0)
                                 {
-                                    editNotReuse.Add(CurrentContext.Set<DataSpecSerialLogEntity>()
-                                                               .Where(e => e.Id == logItem.Id).DeleteAsync());
+                                    await CurrentContext.Set<DataSpecSerialLogEntity>()
+                                                               .Where(e => e.Id == logItem.Id).DeleteAsync();
                                     continue;
                                 }
                                 editNotReuse.Add(UpdateAsync(DataSpecRepositoryExtension.NewSerialLog(logItem, 0, recordId)));
@@ -509,7 +510,11 @@ namespace Renvevio.Repository
                             {
                                 var all1 = query.Where(p => p.RecordId != log.RecordId).DeleteAsync();
 
+                                await all1;
+
                                 var all2 = query.Where(p => p.RecordId == log.RecordId).UpdateAsync(p => new DataSpecSerialLogEntity { Quantity = p.Quantity + immutableNum });
+
+                                await all2;
 
                                 var all3 = CurrentContext.Set<DataSpecSerialSetEntity>()
                                                         .AsQueryable().Where(e => e.Owner == entity.Id &&
@@ -597,6 +602,7 @@ namespace Renvevio.Repository
                             await Task.WhenAll(writeBackList.Where(c => (recordId != 0 && c.RecordId != recordId) || c.State != result.Count).OrderBy(e => e.RecordId)
                                                 .Select(e => UpdateAsync(new DataSpecSerialSetEntity
                                                 {
+                                                    Id = e.Id,
                                                     RecordId = recordId,
                                                     PeriodicCode = currentCode,
                                                     Owner = entity.Id,
