@@ -48,15 +48,15 @@ namespace Renvevio.Repository
                 FetchExpression = new IntegerLiteral { Value = "1" }
             };
 
-            var expContext = entity.Attribute<ExpressionContext>();
-            Check.NotNull(expContext, nameof(expContext));
-            // Translation happens while the temporary clauses are in place, so the built command
-            // carries the one-row limit.
-            _sqlAbstractSyntaxTree.Translator.Translate(query, expContext);
-
             string error = null;
             try
             {
+                var expContext = entity.Attribute<ExpressionContext>();
+                Check.NotNull(expContext, nameof(expContext));
+                // Translation happens while the temporary clauses are in place, so the built command
+                // carries the one-row limit.
+                _sqlAbstractSyntaxTree.Translator.Translate(query, expContext);
+
                 var command = expContext.RelationalCommandBuilder.Build();
                 var dbParams = DbContextProvider.CreateParameterObject(command.Parameters
                     .ToDictionary(e => e.InvariantName, e => (object)expContext.ParameterValueProvider));
@@ -87,7 +87,7 @@ namespace Renvevio.Repository
 
         private void BuildClassFilterExpression(ExpressionContext context, QuerySpecification query, IReadOnlyCollection<DataSpecListFieldEntity> filterColumns, string[] classfilter)
         {
-            if (!filterColumns.Any() || (classfilter != null && classfilter.Length < 1))
+            if (!filterColumns.Any() || classfilter == null || classfilter.Length < 1)
             {
                 return;
             }
