@@ -41,7 +41,7 @@ namespace Renvevio.Repository
             // Page numbers start at 1. Example: PageIndex 3 with PageSize 20 skips 40 rows. A
             // PageIndex of 0 or less is clamped to skip 0.
             var skip = Math.Max(0, (request.PageIndex - 1) * request.PageSize);
-            var items = await query.Skip(skip).Take(request.PageSize).ToListAsync();
+            var items = await query.OrderBy(e => e.Id).Skip(skip).Take(request.PageSize).ToListAsync();
             return new PagingResult<LargeFileEntity>(request.PageIndex, request.PageSize, total, items);
         }
 
