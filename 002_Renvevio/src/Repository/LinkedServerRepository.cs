@@ -324,7 +324,7 @@ namespace Renvevio.Repository
                 {
                     // New fields continue after the highest existing Seq, and removed fields count
                     // too. For example, a max of 7 gives 8 and 9 to two new fields.
-                    var fieldSeq = dataSheet.Children.Max(e => e.Seq);
+                    var fieldSeq = dataSheet.Children.Select(e => e.Seq).DefaultIfEmpty(-1).Max();
                     var generator = CreateGenerator<DataFieldEntity>(addFields.Count);
                     foreach (var field in addFields)
                     {
