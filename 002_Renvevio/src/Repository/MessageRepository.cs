@@ -264,14 +264,14 @@ namespace Renvevio.Repository
             var mapping = new Dictionary<DataFieldEntity, int>();
 
             // {tablename}.[{field}]
-            var regex = new Regex(@"(this\.)|(本报表\.)?\[(?<tn>[^\]]+)\]\.\[(?<fn>[^\]]+)\]",
+            var regex = new Regex(@"(this\.|本报表\.)?\[(?<tn>[^\]]+)\]\.\[(?<fn>[^\]]+)\]",
                 RegexOptions.IgnoreCase);
 
             foreach (var column in formula.Columns)
             {
                 var match = regex.Match(column.Expression);
 
-                if (null == match || !match.Groups.ContainsKey("tn") || !match.Groups.ContainsKey("fn"))
+                if (null == match || !match.Success || !match.Groups.ContainsKey("tn") || !match.Groups.ContainsKey("fn"))
                 {
                     continue;
                 }
@@ -280,10 +280,10 @@ namespace Renvevio.Repository
 
                 var field = add.Children.FirstOrDefault(e => e.Name == fieldName);
 
-                if (null != field)
+                if (null != field && !mapping.ContainsKey(field))
                 {
                     // Every column naming one field gets the same field instance, so a second
-                    // column naming that field makes Add throw.
+                    // column naming that field is skipped.
                     mapping.Add(field, column.FieldId);
                 }
             }
