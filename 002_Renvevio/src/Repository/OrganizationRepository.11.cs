@@ -202,6 +202,12 @@ namespace Renvevio.Repository
 
                     if (userLoginMapping.TryGetValue(obj.User.LoginName, out UserEntity user))
                     {
+                        user.Name = obj.User.Name;
+
+                        user.Email = obj.User.Email;
+
+                        user.Mobile = obj.User.Mobile;
+
                         obj.User = user;
 
                         obj.User.State = true;
@@ -225,6 +231,8 @@ namespace Renvevio.Repository
 
                     if (deptOpenMapping.TryGetValue(obj.Department.DingTalkId, out DepartmentEntity department))
                     {
+                        department.Name = obj.Department.Name;
+
                         obj.Department = department;
 
                         obj.Department.State = true;
@@ -278,7 +286,8 @@ namespace Renvevio.Repository
                 {
                     if (userDeptMapping.TryGetValue(self.User.Id, out UserOrgEntity userOrg))
                     {
-                        if (userOrg.DeptId != parent.Department.Id)
+                        // Without the department sync a new department is never inserted, so the link stays.
+                        if (userOrg.DeptId != parent.Department.Id && (request.SyncDept || deptDictionary.ContainsKey(parent.Department.Id)))
                         {
                             userOrg.DeptId = parent.Department.Id;
 
@@ -364,6 +373,13 @@ namespace Renvevio.Repository
             {
                 if (addUserOrgs.Any())
                 {
+                    if (!request.SyncDept)
+                    {
+                        HashSet<int> newDeptIds = addDeptList.Select(d => d.Department.Id).ToHashSet();
+
+                        addUserOrgs.ForEach(e => { if (newDeptIds.Contains(e.DeptId)) e.DeptId = -1; });
+                    }
+
                     IValueGenerator<int> generator = CreateGenerator<UserOrgEntity>(addUserOrgs.Count);
 
                     addUserOrgs.ForEach(e => e.Id = generator.Next());

@@ -301,6 +301,7 @@ namespace Renvevio.Repository
                 {
                     user.State = true;
                     user.IsDeleted = false;
+                    user.Name = unit.User.Name;
                     unit.User = user;
                     unit.State = DataRowState.Modified;
                     updateUserList.Add(unit);
@@ -316,6 +317,7 @@ namespace Renvevio.Repository
                 if (deptOpenMapping.TryGetValue(unit.Department.WorkWeChatId ?? string.Empty, out var dept))
                 {
                     dept.State = true;
+                    dept.Name = unit.Department.Name;
                     unit.Department = dept;
                     unit.State = DataRowState.Modified;
                     updateDeptList.Add(unit);
