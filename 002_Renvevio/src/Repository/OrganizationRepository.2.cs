@@ -151,7 +151,7 @@ namespace Renvevio.Repository
             // exist nowhere.
             await RemovePermissionAsync(list);
 #if REPEATED_PIECE
-            var arr = await CurrentContext.Set<RolePermissionEntity>().Where(e => list.Contains(e.PermissionId)).Select(e => e.RoleId).ToListAsync();
+            var arr = await CurrentContext.Set<RolePermissionEntity>().Where(e => list.Contains(e.PermissionId)).Select(e => e.Id).ToListAsync();
 
             await DeleteRangeAsync<PermissionEntity>(list.Select(e => new object[] { e }));
 
@@ -299,7 +299,7 @@ namespace Renvevio.Repository
                 return Tuple.Create<object, string, string>(null, "未匹配到组织", null);
             }
 
-            if (departments.Any(e => !e.Name.EndsWith("部")))
+            if (departments.Any(e => e.Name.EndsWith("部")))
             {
                 return Tuple.Create<object, string, string>(null, "导入的组织不能是部门", null);
             }
@@ -368,7 +368,6 @@ namespace Renvevio.Repository
             }
 
             var depList = await this.GetAllDepartmentsAsync();
-            departments = depList.ToList();
 
             foreach (var item in departments.Where(e => e.ParentId < 0))
             {
@@ -507,7 +506,6 @@ namespace Renvevio.Repository
             }
 
             var depList = await this.GetAllDepartmentsAsync();
-            departments = depList.ToList();
 
             foreach (var item in departments.Where(e => e.ParentId < 0))
             {
@@ -648,7 +646,6 @@ namespace Renvevio.Repository
             }
 
             var depList = await this.GetAllDepartmentsAsync();
-            departments = depList.ToList();
 
             foreach (var item in departments.Where(e => e.ParentId < 0))
             {
@@ -722,9 +719,10 @@ namespace Renvevio.Repository
             var userName = request.UserName;
             var userPassword = request.Password;
 
-            DirectorySearcher mySearcher = new DirectorySearcher(host)
+            using var searchRoot = new DirectoryEntry(host, userName, userPassword);
+            using DirectorySearcher mySearcher = new DirectorySearcher(host)
             {
-                SearchRoot = new DirectoryEntry(host, userName, userPassword),
+                SearchRoot = searchRoot,
                 Filter = "(&(objectClass=organizationalUnit))"
             };
             mySearcher.PropertiesToLoad.Add("objectClass");
@@ -735,11 +733,11 @@ namespace Renvevio.Repository
             try
             {
                 mySearcher.SearchScope = SearchScope.OneLevel;
-                var FindAllResult = mySearcher.FindAll();
+                using var FindAllResult = mySearcher.FindAll();
                 var departments = new List<DepartmentEntity>();
                 foreach (SearchResult result in FindAllResult)
                 {
-                    DirectoryEntry entry = result.GetDirectoryEntry();
+                    using DirectoryEntry entry = result.GetDirectoryEntry();
                     departments.Add(new DepartmentEntity { Code = entry.Guid.ToString(), Name = entry.Properties["name"][0].ToString() });
                 }
                 await Task.CompletedTask;
