@@ -56,8 +56,8 @@ namespace Renvevio.Repository
                     .Where(h => list.Contains(h.p.Id) && (h.p.DeptId!= -1 || h.r.Type ==0))
                     .Select(h => h.p);
 
-                var lst = CurrentContext.Set<UserPermissionEntity>().Where(p => list.Contains(p.PermissionId));
-                var tlst = CurrentContext.Set<TemplatePermissionEntity>().Where(e => list.Contains(e.PermissionId));
+                var lst = CurrentContext.Set<UserPermissionEntity>().Where(p => permissionDelete.Select(d => d.Id).Contains(p.PermissionId));
+                var tlst = CurrentContext.Set<TemplatePermissionEntity>().Where(e => permissionDelete.Select(d => d.Id).Contains(e.PermissionId));
                 // Stubs carrying only Id mark the rows for deletion by key without loading them.
                 // Links are queued before the permissions that they reference.
                 RemoveRange(tlst.Select(e => new TemplatePermissionEntity { Id = e.Id }));
