@@ -46,7 +46,7 @@ namespace Renvevio.Repository
             // or UserOrg UserId therefore stops the sync before anything is saved.
             var deptOpenMapping = await dbcontext.Set<DepartmentEntity>().Where(e => e.LdapId != null).ToDictionaryAsync(e => e.LdapId);
             var userOpenMapping = await dbcontext.Set<UserEntity>().Where(e => e.OpenId != null).ToDictionaryAsync(e => e.OpenId);
-            var userLoginMapping = await dbcontext.Set<UserEntity>().Where(e => e.OpenId != null).ToDictionaryAsync(e => e.LoginName);
+            var userLoginMapping = await dbcontext.Set<UserEntity>().Where(e => e.LoginName != null).ToDictionaryAsync(e => e.LoginName);
             var userDeptMapping = await dbcontext.Set<UserOrgEntity>().ToDictionaryAsync(e => e.UserId);
 
             var addDeptList = new List<OrgUnit>();
@@ -307,17 +307,16 @@ namespace Renvevio.Repository
             syncResult.Departments.RemovedRows += await RemoveCollectionAsync<DepartmentEntity>(e =>
                     removeDeptSet.Contains(e.Id) || (e.Id <= 0 && !limitset.Contains(e.Id)));
 
-            // A claim's user is selected when the user is not in the snapshot or has a Source
-            // other than 1. A user with Source 1 is selected only if a claim was queued for them
-            // in this run.
+            // A claim's user is selected only when the snapshot holds the user with Source 1 and
+            // users were synced in this run without including that user.
             bool findOwner(int userId)
             {              
                 // The Source value 1 set during the user pass is what this check reads.
                 if (userDictionary.TryGetValue(userId, out var user) && user.Source == 1)
                     //数据库中有记录，被搜索结果排除了，这种情况需要删
                     if (userDictionary.TryGetValue(userId, out var dbUser))
-                        return addUserClaims.Any(e => e.UserId == userId);
-                return true;
+                        return request.SyncUser && !collection.Any(e => e.Type == OrgUnitType.User && e.User.Id == userId);
+                return false;
             }
             var userClaimsMapping = await dbcontext.Set<IdentityUserClaimEntity>().ToDictionaryAsync(e => e.Id);
             var claimUserSet = userClaimsMapping.Where(e => findOwner(e.Value.UserId)).Select(e => e.Value.UserId).ToHashSet();
