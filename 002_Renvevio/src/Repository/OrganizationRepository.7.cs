@@ -138,6 +138,16 @@ namespace Renvevio.Repository
                     if (userOpenMapping.TryGetValue(guid, out var user) ||
                         (userLoginMapping.TryGetValue(loginName, out user) && (user.IsDeleted || string.IsNullOrEmpty(user.LdapId))))
                     {
+                        if (!userOpenMapping.ContainsKey(guid))
+                        {
+                            user.IsDeleted = false;
+                            addUserClaims.Add(new IdentityUserClaimEntity { UserId = user.Id, ClaimType = "ldap_id", ClaimValue = guid });
+                        }
+
+                        user.Name = unit.User.Name;
+                        user.Email = unit.User.Email;
+                        user.Mobile = unit.User.Mobile;
+
                         unit.User = user;
                         unit.State = DataRowState.Modified;
                         updateUserList.Add(unit);
@@ -161,6 +171,7 @@ namespace Renvevio.Repository
                     }
                     else
                     {
+                        unit.Department.Name = deptName;
                         updateDeptList.Add(unit);
                     }
                 }
