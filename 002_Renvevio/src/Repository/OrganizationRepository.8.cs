@@ -147,6 +147,10 @@ namespace Renvevio.Repository {
 
                                 dept.Code = dept.Code ?? Guid.NewGuid().ToString();
                                 dept.WorkWeChatId = u.Id.ToString();
+                                if (deptDictionary.TryGetValue(dept.Id, out var storedDept)) {
+                                    dept.CreateUser = storedDept.CreateUser;
+                                    dept.CreateDate = storedDept.CreateDate;
+                                }
                             }
                         }
                         break;
@@ -177,7 +181,11 @@ namespace Renvevio.Repository {
                                     user.Signature = itm.Signature;
                                     user.Password = itm.Password;
                                     user.IsDeleted = false;
+                                    user.CreateUser = itm.CreateUser;
+                                    user.CreateDate = itm.CreateDate;
                                     itm.Source = 3;
+                                    if (userDictionary.TryGetValue(itm.Id, out var storedUser))
+                                        storedUser.Source = 3;
                                 }
                                 // A claim is added only when the user was not found by directory
                                 // id. This covers new users and users matched only by login name,
