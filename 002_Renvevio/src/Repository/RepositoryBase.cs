@@ -465,14 +465,14 @@ namespace Renvevio.Repository
                         // so every matching relation is updated.
                         relations.Where(e => e.LeftTableId == source.TableId || e.RightTableId == source.TableId).All(e =>
                         {
-                            // When a relation joins a table to itself, only the left side is
+                            // When a relation joins a table to itself, both sides are
                             // updated.
                             if (e.LeftTableId == source.TableId)
                             {
                                 e.LeftTableName = source.TableName;
                                 e.LeftNativeName = source.NativeName;
                             }
-                            else if (e.RightTableId == source.TableId)
+                            if (e.RightTableId == source.TableId)
                             {
                                 e.RightTableName = source.TableName;
                                 e.RightNativeName = source.NativeName;
