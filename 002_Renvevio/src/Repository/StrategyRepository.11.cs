@@ -111,7 +111,6 @@ namespace Renvevio.Repository
 
                 using (RelationalDataReader reader = await command.ExecuteReaderAsync(cmdParam))
                 {
-                    await reader.ReadAsync();
                     data.Load(reader.DbDataReader);
                 }
 
