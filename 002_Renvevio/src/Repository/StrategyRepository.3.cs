@@ -41,6 +41,7 @@ namespace Renvevio.Repository
             var dataListColumns = await CurrentContext.Set<StrategyChartSourceFieldEntity>().AsNoTracking().Where(e => dataListIds.Contains(e.Owner)).ToListAsync();
             var dataListSources = await CurrentContext.Set<StrategyChartSourceTableEntity>().AsNoTracking().Where(e => dataListIds.Contains(e.Owner)).ToListAsync();
             var dataListRelations = await CurrentContext.Set<StrategyChartSourceRelationEntity>().AsNoTracking().Where(e => dataListIds.Contains(e.Owner)).ToListAsync();
+            var dataListOrders = await CurrentContext.Set<StrategyChartSourceSortOrderEntity>().AsNoTracking().Where(e => dataListIds.Contains(e.Owner)).ToListAsync();
             // Only hyperlinks of type 1 are the actions attached to data lists. Other types owned
             // by the same ids are left out and are never deleted here.
             var hyperLinks = await CurrentContext.Set<TemplateHyperLinkEntity>().AsNoTracking().Where(e => dataListIds.Contains(e.Owner) && e.HyperLinkType == 1).ToListAsync();
@@ -83,10 +84,11 @@ namespace Renvevio.Repository
             generateSeq += addDataSpecs.Count;
             generateSeq += addLinks.Count + addLinks.Aggregate(0, (n, c) => n + c.Targets.Count + c.Targets.Select(s => s.Nodes).Aggregate(c.Targets.Count(s => s.Nodes != null), (m, f) => m + f.Count));
             generateSeq = updateLinks.Aggregate(generateSeq, (n, c) => n + c.Targets.Count(e => e.Id <= 0) + (c.Targets.Select(s => s.Nodes).Aggregate(c.Targets.Count(s => s.Nodes != null), (m, f) => m + f.Count(e => e.Id <= 0))));
-            generateSeq += addDataLists.Count + addDataLists.Aggregate(0, (n, e) => n + e.Columns.Count + e.Sources.Count + e.Relations.Count);
+            generateSeq += addDataLists.Count + addDataLists.Aggregate(0, (n, e) => n + e.Columns.Count + e.Sources.Count + e.Relations.Count + e.SortOrders.Count);
             generateSeq = updateDataLists.Aggregate(generateSeq, (n, c) => n + c.Columns.Count(e => e.Id <= 0)
             + c.Sources.Count(e => e.Id <= 0)
-            + c.Relations.Count(e => e.Id <= 0));
+            + c.Relations.Count(e => e.Id <= 0)
+            + c.SortOrders.Count(e => e.Id == 0));
             // Hyperlink actions and their nodes draw ids from a separate generator of their own,
             // so they are counted apart from generateSeq. Each new data list counts one for its
             // action plus all its nodes; each kept data list counts only its nodes with Id <= 0.
@@ -621,17 +623,20 @@ namespace Renvevio.Repository
             var removeDataListColumnList = new List<int> { };
             var removeDataListSourceList = new List<int> { };
             var removeDataListRelationList = new List<int> { };
+            var removeDataListOrderList = new List<int> { };
             var removeHyperLinkNodeList = new List<int> { };
             var updateDataListList = new List<StrategyChartSourceEntity> { };
             var updateHyperLinkList = new List<TemplateHyperLinkEntity> { };
             var updateDataListColumnList = new List<StrategyChartSourceFieldEntity> { };
             var updateDataListSourceList = new List<StrategyChartSourceTableEntity> { };
             var updateDataListRelationList = new List<StrategyChartSourceRelationEntity> { };
+            var updateDataListOrderList = new List<StrategyChartSourceSortOrderEntity> { };
             var updateHyperLinkNodeList = new List<TemplateHyperLinkNodeEntity> { };
             var updateDataListIds = updateDataLists.Select(e => e.Id).ToList();
             var originDataListColumnList = dataListColumns.Where(e => updateDataListIds.Contains(e.Owner)).ToList();
             var originDataListSourceList = dataListSources.Where(e => updateDataListIds.Contains(e.Owner)).ToList();
             var originDataListRelationList = dataListRelations.Where(e => updateDataListIds.Contains(e.Owner)).ToList();
+            var originDataListOrderList = dataListOrders.Where(e => updateDataListIds.Contains(e.Owner)).ToList();
             var originHyperLinkList = hyperLinks.Where(e => updateDataListIds.Contains(e.Owner)).ToList();
             var originHyperLinkListIds = originHyperLinkList.Select(e => e.Id);
             var originHyperLinkNodeList = hyperLinkNodes.Where(e => originHyperLinkListIds.Contains(e.Owner)).ToList();
@@ -697,9 +702,22 @@ namespace Renvevio.Repository
                     await AddRangeAsync(addDataListRelationList);
                 }
 
+                var addDataListOrderList = dataList.SortOrders.Where(e => e.Id == 0).ToList();
+                if (addDataListOrderList.Any())
+                {
+                    addDataListOrderList.All(e =>
+                    {
+                        e.Id = generator.Next();
+                        e.Owner = dataListId;
+                        return true;
+                    });
+                    await AddRangeAsync(addDataListOrderList);
+                }
+
                 var originColumns = originDataListColumnList.Where(e => e.Owner == dataListId).Select(e => e.Id).ToList();
                 var originSources = originDataListSourceList.Where(e => e.Owner == dataListId).Select(e => e.Id).ToList();
                 var originRelations = originDataListRelationList.Where(e => e.Owner == dataListId).Select(e => e.Id).ToList();
+                var originOrders = originDataListOrderList.Where(e => e.Owner == dataListId).Select(e => e.Id).ToList();
                 // Stored nodes are matched through the action id the request carries for this data
                 // list.
                 var originHyperLinkNodes = originHyperLinkNodeList.Where(e => e.Owner == dataList.Action.Id).Select(e => e.Id).ToList();
@@ -711,6 +729,8 @@ namespace Renvevio.Repository
                 updateDataListSourceList.AddRange(dataList.Sources.Where(e => originSources.Contains(e.Id)));
                 removeDataListRelationList.AddRange(originRelations.Except(dataList.Relations.Where(e => e.Id != 0 && e.Owner == dataListId).Select(e => e.Id)));
                 updateDataListRelationList.AddRange(dataList.Relations.Where(e => originRelations.Contains(e.Id)));
+                removeDataListOrderList.AddRange(originOrders.Except(dataList.SortOrders.Where(e => e.Id != 0 && e.Owner == dataListId).Select(e => e.Id)));
+                updateDataListOrderList.AddRange(dataList.SortOrders.Where(e => originOrders.Contains(e.Id)));
                 // A stored hyperlink node is deleted unless an incoming node with a non-zero id
                 // still refers to it under the same action.
                 removeHyperLinkNodeList.AddRange(originHyperLinkNodes.Except(dataList.Action.Nodes.Where(e => e.Id != 0 && e.Owner == dataList.Action.Id).Select(e => e.Id)));
@@ -724,6 +744,7 @@ namespace Renvevio.Repository
             UpdateRange(updateDataListColumnList);
             UpdateRange(updateDataListSourceList);
             UpdateRange(updateDataListRelationList);
+            UpdateRange(updateDataListOrderList);
             UpdateRange(updateDataListList);
             UpdateRange(updateHyperLinkList);
             UpdateRange(updateHyperLinkNodeList);
@@ -739,14 +760,17 @@ namespace Renvevio.Repository
             var removeDataListColumns = dataListColumns.Where(e => removeDataLists.Contains(e.Owner));
             var removeDataListSources = dataListSources.Where(e => removeDataLists.Contains(e.Owner));
             var removeDataListRelations = dataListRelations.Where(e => removeDataLists.Contains(e.Owner));
+            var removeDataListOrders = dataListOrders.Where(e => removeDataLists.Contains(e.Owner));
 
             removeDataListColumnList.AddRange(removeDataListColumns.Select(e => e.Id));
             removeDataListSourceList.AddRange(removeDataListSources.Select(e => e.Id));
             removeDataListRelationList.AddRange(removeDataListRelations.Select(e => e.Id));
+            removeDataListOrderList.AddRange(removeDataListOrders.Select(e => e.Id));
             removeHyperLinkNodeList.AddRange(removeHyperLinkNodes.Select(e => e.Id));
             RemoveRange(removeDataListColumnList.Select(e => new StrategyChartSourceFieldEntity { Id = e }));
             RemoveRange(removeDataListSourceList.Select(e => new StrategyChartSourceTableEntity { Id = e }));
             RemoveRange(removeDataListRelationList.Select(e => new StrategyChartSourceRelationEntity { Id = e }));
+            RemoveRange(removeDataListOrderList.Select(e => new StrategyChartSourceSortOrderEntity { Id = e }));
             RemoveRange(removeHyperLinkNodeList.Select(e => new TemplateHyperLinkNodeEntity { Id = e }));
 
             RemoveRange(removeDataLists.Select(e => new StrategyChartSourceEntity { Id = e }));

@@ -40,6 +40,10 @@ namespace Renvevio.Repository
                 .AsNoTracking<StrategyChartSourceRelationEntity>()
                 .Where(e => e.Owner == entity.Id)
                 .ToListAsync();
+            entity.SortOrders = await CurrentContext.Set<StrategyChartSourceSortOrderEntity>()
+                .AsNoTracking<StrategyChartSourceSortOrderEntity>()
+                .Where(e => e.Owner == entity.Id)
+                .ToListAsync();
             // Only the data-list link (type 1, as UpdateStrategyEntityAsync stores it) is loaded;
             // if several exist, one is taken and the rest are ignored.
             entity.Action = await CurrentContext.Set<TemplateHyperLinkEntity>()
