@@ -260,9 +260,10 @@ namespace Renvevio.Repository
                 }
             }
             // With no original condition the seed node would be an AND with a null left side, so
-            // only its right side is used. If neither side is set, the query's WHERE clause is
+            // only its right side is used. If no filter was added, the query's WHERE clause is
             // left unchanged.
-            var searchCondition = whereClause.FirstExpression != null ? whereClause : whereClause.SecondExpression;
+            var searchCondition = whereClause.SecondExpression == null ? null
+                : whereClause.FirstExpression != null ? whereClause : whereClause.SecondExpression;
             if (searchCondition != null)
             {
                 query.WhereClause = new WhereClause()
