@@ -99,9 +99,9 @@ namespace Renvevio.Repository
                 try
                 {
                     var param = JObject.Parse((string)request.Param);
-                    var paramName = expContext.ParameterNameGenerator.GenerateNext();
                     foreach (var jProperty in param.Properties())
                     {
+                        var paramName = expContext.ParameterNameGenerator.GenerateNext();
                         // Each "[name]" placeholder is swapped textually for a parameter reference
                         // before parsing, so the JSON value travels as a bound string parameter
                         // and is never spliced into the SQL text.
@@ -155,6 +155,7 @@ namespace Renvevio.Repository
             catch (Exception e)
             {
                 _logger.LogWarning(e, $"Failed to execute strategy link command");
+                throw;
             }
 
             return (tableData, 0);
