@@ -225,10 +225,10 @@ namespace Renvevio.Repository
 
                         // Rows whose PermissionId no longer appears in the group are deleted. New
                         // PermissionIds are added.
-                        var removeItems = currentPermission.Where(e => !group.Items.Select(f => f.PermissionId).Contains(e.PermissionId)).ToList();
+                        var removeItems = currentPermission.Where(e => e.RoleId == group.RoleId && e.DeptId == deptId && !group.Items.Where(f => f.DeptId == deptId).Select(f => f.PermissionId).Contains(e.PermissionId)).ToList();
                         RemoveRange(removeItems.ToArray());
 
-                        var addItems = group.Items.Where(e => !currentPermission.Select(f => f.PermissionId).Contains(e.PermissionId)).ToList();
+                        var addItems = group.Items.Where(e => e.DeptId == deptId && !currentIds.Contains(e.PermissionId)).ToList();
                         Add(addItems.ToArray());
                     }
                 }
