@@ -122,7 +122,7 @@ namespace Renvevio.Repository
                 // an existing layout. For example, 2 new layouts with 3 and 1 fields plus 2 new
                 // fields in an updated layout give 2 + 4 + 2 = 8.
                 var count = addHistoryLayouts.Aggregate(addHistoryLayouts.Count, (n, e) => n + e.Fields.Count);
-                count = updateHistoryLayouts.Aggregate(count, (n, c) => n + c.Fields.Count(e => e.Id == 0));
+                count = updateHistoryLayouts.Aggregate(count, (n, c) => n + c.Fields.Count(e => e.Id <= 0));
                 // A new history style also needs an ID from the same block.
                 if (entity.History.Id == 0)
                 {
