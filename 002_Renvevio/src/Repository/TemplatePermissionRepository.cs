@@ -477,7 +477,7 @@ namespace Renvevio.Repository
                     // Groups whose departments had no row yet are moved to the added set and still
                     // carry their unmatched departments. They keep the filter id they may have
                     // just received, so the added pass does not create a second command for them.
-                    condition1.AddRange(kvs.Values.Where(e=>e.DeptGroup?.Count>0).Select(e=>{e.RowState = (int)DataRowState.Added;return e;}));
+                    condition1.AddRange(kvs.Values.Distinct().Where(e=>e.DeptGroup?.Count>0).Select(e=>{e.RowState = (int)DataRowState.Added;return e;}));
                 }
             }
 
@@ -496,10 +496,10 @@ namespace Renvevio.Repository
                         group.ViewFilterId = command.Id = await idGenerator.NextAsync();
                         Add(command);
                     }
-                    else
+                    else if (group.ViewFilterCommand == null)
                     {
-                        // A group with no command, or with an id already set by the modified pass,
-                        // is set to 0 here. Rows it creates therefore have no filter.
+                        // A group with no command is set to 0 here. Rows it creates therefore have
+                        // no filter.
                         group.ViewFilterId = 0;
                     }
 
