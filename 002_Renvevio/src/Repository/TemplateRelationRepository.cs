@@ -92,18 +92,19 @@ namespace Renvevio.Repository
         public async Task UpdateTemplateConnectAsync(TemplateConnectEntity entity)
         {
             // 若要求连接的来源模块和目的模块发生变化，则删除全部连接节点
-            if(await this.CurrentContext.Set<TemplateConnectEntity>().AnyAsync(e => e.Id == entity.Id && e.TemplateId != entity.TemplateId))
+            var templateChanged = await this.CurrentContext.Set<TemplateConnectEntity>().AnyAsync(e => e.Id == entity.Id && e.TemplateId != entity.TemplateId);
+            if(templateChanged)
             {
                 var dbNodes = this.CurrentContext.Set<TemplateConnectNodeEntity>().AsQueryable().Where(e => e.Owner == entity.Id);
                 RemoveRange(dbNodes.Select(e => new TemplateConnectNodeEntity { Id = e.Id })); // 仅设置key即可
             }
 
             // 移除未定义的节点， 或待删除的节点
-            var rejectNodes = entity.Nodes.Where(e => e.Id >0 && (e.RowState == RowState.Deleted || e.FromField <=0 || !(e.DestField > 0)));
+            var rejectNodes = entity.Nodes.Where(e => !templateChanged && e.Id >0 && (e.RowState == RowState.Deleted || e.FromField <=0 || !(e.DestField > 0)));
             RemoveRange(rejectNodes);
 
             // 更新节点
-            var modifyNodes = entity.Nodes.Where(e => e.RowState == RowState.Modified && e.Id > 0 && e.FromField >0 && e.DestField>0);
+            var modifyNodes = entity.Nodes.Where(e => !templateChanged && e.RowState == RowState.Modified && e.Id > 0 && e.FromField >0 && e.DestField>0);
             UpdateRange(modifyNodes);
 
             // 新增过滤器
