@@ -228,14 +228,14 @@ namespace Renvevio.Repository {
 
             var info = entity.ExpressionInfo();
             const DomainModels.ExpressionPart expression = 
-                DomainModels.ExpressionPart.Condition
+                DomainModels.ExpressionPart.Query
+                | DomainModels.ExpressionPart.Condition
                 | DomainModels.ExpressionPart.Where
                 | DomainModels.ExpressionPart.Having;
 
             SqlAbstractSyntaxTree.DecompressExpression(info, expression);
             var package = entity.AstPackage();
-            // Unlike the query formula, Condition is not part of this filter list, and Query is
-            // not in the decompressed set.
+            // Unlike the query formula, Condition is not part of this filter list.
             var filter = new List<dynamic> { package.Where, package.Having };
             filter.AddRange(entity.Relations.Select(e => e.AstPackage().Condition));
             filter.AddRange(entity.Columns.Select(e => e.AstPackage().Expression));
