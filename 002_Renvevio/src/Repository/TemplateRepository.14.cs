@@ -100,7 +100,7 @@ namespace Renvevio.Repository
 
             fields.TryGetValue(TemplateConstant.Fields.Informant, out var informant);
 
-            result.Informant = !informant.Hide.GetValueOrDefault();
+            result.Informant = informant != null && !informant.Hide.GetValueOrDefault();
 
             fields.TryGetValue(TemplateConstant.Fields.Department, out var department);
 
@@ -108,7 +108,7 @@ namespace Renvevio.Repository
 
             fields.TryGetValue(TemplateConstant.Fields.FillInData, out var fillInData);
 
-            result.FillInData = !fillInData.Hide.GetValueOrDefault();
+            result.FillInData = fillInData != null && !fillInData.Hide.GetValueOrDefault();
 
             fields.TryGetValue(TemplateConstant.Fields.LastEditUser, out var lastEditUser);
 
@@ -116,7 +116,7 @@ namespace Renvevio.Repository
 
             fields.TryGetValue(TemplateConstant.Fields.LastEditDate, out var lastEdtiDate);
 
-            result.LastEditDate = !lastEdtiDate.Hide.GetValueOrDefault();
+            result.LastEditDate = lastEdtiDate != null && !lastEdtiDate.Hide.GetValueOrDefault();
 
             return result;
         }
