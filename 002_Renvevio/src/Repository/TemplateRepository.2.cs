@@ -211,6 +211,7 @@ namespace Renvevio.Repository
                         var field = oldSheetEntities.FirstOrDefault(e => e.TableName == operation.Table).Children.FirstOrDefault(e => e.Column == operation.Name);
                         (DbType oldDbType, object oldDefaultValue) = GetDefaultValueOfField(field);
                         (DbType newDbType, object newDefaultValue) = GetDefaultValueOfField(operation);
+                        var altered = false;
                         try
                         {
                             //1.2.1.1先把该字段在tag表的值更新为null
@@ -234,6 +235,7 @@ namespace Renvevio.Repository
                             //1.2.1.2执行修改字段类型
                             var up = sqlGenerator.Generate(new AlterColumnOperation[] { operation });
                             await executor.ExecuteNonQueryAsync(up, connection);
+                            altered = true;
                         }
                         catch (Exception ex)
                         {
@@ -241,21 +243,24 @@ namespace Renvevio.Repository
                         }
                         finally
                         {
-                            var cmdBuilder = builderFactory.Create();
-                            var paramValue = paramGenerator.GenerateNext();
-                            cmdBuilder.AddParameter(new RawExpressionParameter(paramValue, newDbType, newDefaultValue));
-                            paramValues.Clear();
-                            paramValues.Add(paramValue, newDefaultValue);
+                            if (altered)
+                            {
+                                var cmdBuilder = builderFactory.Create();
+                                var paramValue = paramGenerator.GenerateNext();
+                                cmdBuilder.AddParameter(new RawExpressionParameter(paramValue, newDbType, newDefaultValue));
+                                paramValues.Clear();
+                                paramValues.Add(paramValue, newDefaultValue);
 
-                            cmdBuilder.Append("UPDATE ")
-                                        .Append(helper.DelimitIdentifier(operation.Table))
-                                        .Append(" SET ")
-                                        .Append(helper.DelimitIdentifier(operation.Name) + " = " + helper.GenerateParameterName(paramValue))
-                                        .Append(" WHERE ")
-                                        .Append(helper.DelimitIdentifier(operation.Name) + " IS NULL");
+                                cmdBuilder.Append("UPDATE ")
+                                            .Append(helper.DelimitIdentifier(operation.Table))
+                                            .Append(" SET ")
+                                            .Append(helper.DelimitIdentifier(operation.Name) + " = " + helper.GenerateParameterName(paramValue))
+                                            .Append(" WHERE ")
+                                            .Append(helper.DelimitIdentifier(operation.Name) + " IS NULL");
 
-                            var parameterObject = new RelationalCommandParameterObject(conn, paramValues, null, dbContext, logger);
-                            await cmdBuilder.Build().ExecuteNonQueryAsync(parameterObject);
+                                var parameterObject = new RelationalCommandParameterObject(conn, paramValues, null, dbContext, logger);
+                                await cmdBuilder.Build().ExecuteNonQueryAsync(parameterObject);
+                            }
                         }
                     }
                 }
