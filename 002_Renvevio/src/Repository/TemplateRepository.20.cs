@@ -125,7 +125,7 @@ namespace Renvevio.Repository
             var sql = "select distinct TemplateId from [renveVio].[Control] where  CAST([Id] AS INTEGER) in (select Id from SearchLookup where CAST(RelatedId  AS INTEGER)=@relatedId2)";
             // The keyword goes in as a SQL parameter. Both Id columns are cast to integer before
             // comparing, so rows are matched by value.
-            var idDictionary = await QueryDynamicAsync(sql, new { relatedId2 = keywords });
+            var idDictionary = await QueryDynamicAsync(sql, new { relatedId2 = int.TryParse(keywords, out var relatedId) ? relatedId : (int?)null });
             var controlIds = idDictionary.Select(x => x.TemplateId).ToArray();
 
             var predicateByLookups = PredicateBuilder.New<TemplateEntity>(x => controlIds.Contains(x.Id));
@@ -175,9 +175,9 @@ namespace Renvevio.Repository
 
             foreach (var change in changes)
             {
-                // The indexer throws if no spec was built for this TableId. Specs come from the
-                // same list, so every change has one.
-                Dictionary<string, List<int>> spec = changeDictionary[change.TableId];
+                // The indexer throws if no spec was built for this change. Specs come from the
+                // same list, keyed by position, so every change has one.
+                Dictionary<string, List<int>> spec = changeDictionary[changes.IndexOf(change)];
                 oldValue = change.OldValue;
                 templateId = id;
 
@@ -188,6 +188,8 @@ namespace Renvevio.Repository
                 // procedures of the template. It compares counts only, not the ids themselves.
                 bool fullControls = spec["writeControl"].Count == (await FullControls(templateId)).Count;
                 bool fullSPs = spec["writeSP"].Count == (await FullSPs(templateId)).Count;
+                bool writeControls = fullControls || listSpecLimit.Contains(0) || dropSpecLimit.IntersectCount(listSpecLimit) > 0;
+                bool writeSPs = fullSPs || listSpecLimit.Contains(0) || dropSpecLimit.IntersectCount(listSpecLimit) > 0;
 
                 switch (change.NameType)
                 {
@@ -222,7 +224,7 @@ namespace Renvevio.Repository
                             await _context.Controls
                                 .Where(x => x.TemplateId == templateId
                                             && x.Name == oldValue
-                                            && write(x.Filters, fullControls, listSpecLimit, dropSpecLimit))
+                                            && ((x.Filters & (int)CheckType.Add) != 0 || (x.Filters & (int)CheckType.Edit) != 0) && writeControls)
                                 .UpdateAsync(x => new ControlEntity { Name = newValue });
                         }
                         break;
@@ -234,7 +236,7 @@ namespace Renvevio.Repository
                             await _context.Controls
                                 .Where(x => x.TemplateId == templateId
                                             && x.Alias == oldValue
-                                            && write(x.Filters, fullControls, listSpecLimit, dropSpecLimit))
+                                            && ((x.Filters & (int)CheckType.Add) != 0 || (x.Filters & (int)CheckType.Edit) != 0) && writeControls)
                                 .UpdateAsync(x => new ControlEntity { Alias = newValue });
                         }
                         break;
@@ -246,7 +248,7 @@ namespace Renvevio.Repository
                             await _context.StoredProcedures
                                 .Where(x => x.TemplateId == templateId
                                             && x.Name == oldValue
-                                            && write(x.Filters, fullSPs, listSpecLimit, dropSpecLimit))
+                                            && ((x.Filters & (int)CheckType.Add) != 0 || (x.Filters & (int)CheckType.Edit) != 0) && writeSPs)
                                 .UpdateAsync(x => new StoredProcedureEntity { Name = newValue });
                         }
                         break;
@@ -258,7 +260,7 @@ namespace Renvevio.Repository
                             await _context.StoredProcedures
                                 .Where(x => x.TemplateId == templateId
                                             && x.Alias == oldValue
-                                            && write(x.Filters, fullSPs, listSpecLimit, dropSpecLimit))
+                                            && ((x.Filters & (int)CheckType.Add) != 0 || (x.Filters & (int)CheckType.Edit) != 0) && writeSPs)
                                 .UpdateAsync(x => new StoredProcedureEntity { Alias = newValue });
                         }
                         break;
@@ -272,9 +274,9 @@ namespace Renvevio.Repository
         }
 
         /// <summary>
-        /// Builds one spec per change, keyed by TableId. Every spec starts with all of its named
-        /// lists present and empty, so later lookups by these keys cannot miss. Two changes with
-        /// the same TableId make Dictionary.Add throw.
+        /// Builds one spec per change, keyed by the change's position in the list. Every spec
+        /// starts with all of its named lists present and empty, so later lookups by these keys
+        /// cannot miss.
         /// </summary>
         private async Task<Dictionary<int, Dictionary<string, List<int>>>> GetChangeDictionaryAsync(IReadOnlyList<NameChangeInfo> list)
         {
@@ -460,7 +462,7 @@ namespace Renvevio.Repository
                         break;
                 }
 
-                changeDictionary.Add(tableId, spec);
+                changeDictionary.Add(changeDictionary.Count, spec);
             }
 
             return changeDictionary;
