@@ -364,11 +364,11 @@ namespace Renvevio.Repository
                 int fieldSeq = 0;
                 // Modified sheets continue numbering after the highest existing field Seq, and the
                 // query filters are ignored so hidden fields count too. Added sheets start at 1.
-                // MaxAsync throws if a modified sheet has no fields yet.
+                // A modified sheet with no fields yet starts at 1.
                 if (entity.RowState == (int)DataRowState.Modified)
                 {
                     fieldSeq = await EntityQuery<DataFieldEntity>(false).IgnoreQueryFilters()
-                        .Where(e => e.Owner == entity.Id).MaxAsync(e => e.Seq);
+                        .Where(e => e.Owner == entity.Id).MaxAsync(e => (int?)e.Seq) ?? 0;
                 }
                 
                 IValueGenerator<int> fieldGenerator = CreateGenerator<DataFieldEntity>(addQuantity);
