@@ -152,7 +152,10 @@ namespace Renvevio.Repository
             // the caller instead of being thrown.
             try
             {
-                await conn.ExecuteScalarAsync<object>(sqlBuilder.ToString());
+                using (var reader = await conn.ExecuteReaderAsync(sqlBuilder.ToString()))
+                {
+                    while (reader.Read()) { }
+                }
             }
             catch (Exception ex)
             {
