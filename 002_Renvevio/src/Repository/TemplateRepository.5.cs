@@ -139,7 +139,7 @@ namespace Renvevio.Repository
                 // The record itself is read through the template's Formula-type data sheet, which
                 // supplies the table name passed to GetFormMetaEntityAsync.
                 var datasheet = await EntityQuery<DataSheetEntity>(false).Where(e => e.Owner == templateId && e.Type == (int)DataSheetType.Formula).FirstOrDefaultAsync();
-                var meta_data = string.IsNullOrEmpty(datasheet.TableName) ?
+                var meta_data = string.IsNullOrEmpty(datasheet?.TableName) ?
                     null : await GetFormMetaEntityAsync(datasheet, recordId);
                 // A record that cannot be loaded is denied rather than falling back to the
                 // template-level check.
