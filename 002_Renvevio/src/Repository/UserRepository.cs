@@ -1125,6 +1125,7 @@ namespace Renvevio.Repository
                     CreateDate = user.CreateDate
                 };
                 item.Id = await generator.NextAsync();
+                await AddAsync(item);
                 permission.Add(item);
             }
 
