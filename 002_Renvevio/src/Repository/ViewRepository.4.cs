@@ -175,9 +175,8 @@ namespace Renvevio.Repository
                 foreach (var addView in addViews)
                 {
                     int viewId = addView.Id;
-                    // Columns of a new sub-view are given ids and stored only when at least one
-                    // has an expression; otherwise none of them is added.
-                    if (addView.Columns.Any(e => !string.IsNullOrEmpty(e.Expression)))
+                    // Columns of a new sub-view are given ids and stored whenever it has any.
+                    if (addView.Columns.Any())
                     {
                         foreach (var vnc in addView.Columns)
                         {
