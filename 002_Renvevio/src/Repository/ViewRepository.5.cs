@@ -181,7 +181,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
                                            .AppendLine();
         _sqlAbstractSyntaxTree.Translator.Translate(query, expContext);
         // Only building and running the CREATE VIEW command is caught; a failure is logged as a
-        // warning and not rethrown, so callers can't tell a created view from a failed one. The
+        // warning and rethrown to the caller. The
         // drop above runs outside this block, so after a failed create the old view is already
         // gone.
         try
@@ -197,6 +197,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
         catch (Exception e)
         {
             _logger.LogWarning(e, "Create|Alter view " + entity.Name + " failed ");
+            throw;
         }
     }
 
@@ -242,6 +243,7 @@ internal partial class ViewRepository : RepositoryBase, IViewRepository
         catch (Exception e)
         {
             _logger.LogWarning(e, "Create|Alter Union view " + entity.Name + " failed ");
+            throw;
         }
     }
 
