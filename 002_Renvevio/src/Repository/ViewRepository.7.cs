@@ -48,7 +48,7 @@ namespace Renvevio.Repository
                     Column = e.Column
                 }).ToListAsync();
 
-            // The connection is opened on the context's own connection and is not closed here.
+            // The connection is opened on the context's own connection and closed after reading.
             var conn = (DbContextProvider.Context.Database.GetDbConnection());
             await conn.OpenAsync();
 
@@ -67,6 +67,7 @@ namespace Renvevio.Repository
                     columnMapping[reader["COLUMNNAME"].ToString()] = reader["DATATYPE"].ToString();
                 }
                 reader.Close();
+                await conn.CloseAsync();
             }
 
             foreach (var r in fields)
@@ -278,6 +279,10 @@ namespace Renvevio.Repository
                     last = binary.SecondQueryExpression;
                 }
                 if (last is QuerySpecification)
+                {
+                    break;
+                }
+                else if (!(last is BinaryQueryExpression))
                 {
                     break;
                 }
