@@ -54,6 +54,10 @@ namespace Renvevio.Repository
                 query = query.AsNoTracking();
             }
             var entity = await query.Where(e => e.Id == id).FirstOrDefaultAsync();
+            if (entity == null)
+            {
+                return null;
+            }
 
             var columns = CurrentContext.Set<WarningFieldEntity>().AsQueryable();
             if (tracking == false)
@@ -61,8 +65,7 @@ namespace Renvevio.Repository
                 columns = columns.AsNoTracking();
             }
 
-            // Throws if no warning has this id, because FirstOrDefaultAsync returns null and
-            // Columns is set on that null.
+            // When no warning has this id, null has already been returned above.
             entity.Columns = await columns.Where(e => e.Owner == id).ToListAsync();
 
             var sources = CurrentContext.Set<WarningSourceEntity>().AsQueryable();
@@ -525,7 +528,7 @@ namespace Renvevio.Repository
                 // that is not an integer throws FormatException inside the try. The warning is
                 // then logged and msgNum stays 0, but the earlier DeleteAsync has already removed
                 // the old messages.
-                var receiver = entity.Receiver.Trim(' ', ',').Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+                var receiver = entity.Receiver.Trim(' ', ',').Split(',', StringSplitOptions.RemoveEmptyEntries).Where(s => !string.IsNullOrWhiteSpace(s)).Select(int.Parse).ToList();
                 // The ids are filtered against existing users, so unknown receiver ids are skipped
                 // silently and no message is created for them.
                 var rcvs = await CurrentContext.Set<UserEntity>().AsQueryable().Where(e => receiver.Contains(e.Id)).Select(e => new UserEntity { Id = e.Id }).ToListAsync();
