@@ -40,13 +40,14 @@ namespace Renvevio.Repository
             var removeActivitys = originActivityIds.Except(oldCommandIds);
             // A kept step whose submitted AutoCommandId is 0 has lost its command, so the stored
             // command row is removed.
-            RemoveRange(originActivities.Where(e =>
+            var lostCommandIds = originActivities.Where(e =>
                     e.AutoCommandId > 0 && entity.NodeDataArray.Any(r => r.Id == e.Id && r.AutoCommandId == 0))
-                .Select(e => new CommandEntity { Id = e.AutoCommandId }));
+                .Select(e => e.AutoCommandId).Distinct().ToList();
+            RemoveRange(lostCommandIds.Select(id => new CommandEntity { Id = id }));
             RemoveRange(removeActivitys.Select(id => new WorkFlowActivityEntity {Id = id}));
 
             var currentCommandIds = entity.NodeDataArray.Where(e => e.AutoCommandId > 0).Select(e => e.AutoCommandId).ToList();
-            var removeCommands = originCommandIds.Except(currentCommandIds);
+            var removeCommands = originCommandIds.Except(currentCommandIds).Except(lostCommandIds);
             RemoveRange(removeCommands.Select(e => new CommandEntity { Id = e }));
 
             // Commands already stored are updated in place and keep their original creation
