@@ -19,10 +19,10 @@ namespace Renvevio.Repository
             // User id 1 is treated as admin and skips both creator and executor visibility
             // filters.
             var isAdmin = UserId ==  1;
-            // For non-admins the outer query further requires Creator == UserId, so being only the
-            // executor on the flag side is not enough to see an instance.
+            // For non-admins the outer query further requires the user to be the creator or the
+            // executor, matching the visibility condition on the flag side.
             if (!isAdmin)
-                q = q.Where(e => e.Creator == UserId);
+                q = q.Where(e => e.Creator == UserId || e.Executor == UserId);
 
             // Instances are selected through their per-company flag rows; the flag query carries
             // the name, category and visibility filters and is applied as an IN subquery on the
