@@ -96,7 +96,7 @@ namespace Renvevio.Repository
                     break;
                 case (int)DataFieldType.Boolean:
                     col.DataType = typeof(bool);
-                    col.DefaultValue = "0";
+                    col.DefaultValue = false;
                     break;
                 // Field kinds without a mapping throw rather than yield an untyped column.
                 default: throw new ArgumentOutOfRangeException(nameof(field.BaseType));
