@@ -174,6 +174,14 @@ namespace Renvevio.Repository
                 }
             }
 
+            if (!paras.Any())
+            {
+                //未生成有效过滤条件
+                dbCommand.CommandText = string.Empty;
+                dbCommand.Parameters.Clear();
+                return;
+            }
+
             builder.Append(helper.StatementTerminator);
 
             // The text is taken from the builder only once both clauses are complete, and the
@@ -228,7 +236,10 @@ namespace Renvevio.Repository
                 if (row[computeColumn].Equals(1)
                     && row.RowState is DataRowState.Unchanged or DataRowState.Added)
                 {
-                    row.SetAdded();
+                    if (row.RowState == DataRowState.Unchanged)
+                    {
+                        row.SetAdded();
+                    }
                     countRowAdd++;
                 }
             }
@@ -259,7 +270,7 @@ namespace Renvevio.Repository
             // An existing OBYID column is reused. Otherwise it is added so the insert has a source
             // column for the position number.
             var indexColumn = dataTable.Columns["OBYID"] ?? dataTable.Columns.Add("OBYID", typeof(int));
-            foreach (DataRow row in dataTable.Rows)
+            foreach (DataRow row in dataTable.Rows.Cast<DataRow>().ToList())
             {
                 if (row.RowState == DataRowState.Added)
                 {
@@ -287,7 +298,7 @@ namespace Renvevio.Repository
                             indexOfRecord = 0;
                         }
 
-                        index = indexOfRecord + 1;
+                        index = indexOfRecord;
                     }
 
                     // The index is pre-incremented and then cached, so the dictionary always holds
