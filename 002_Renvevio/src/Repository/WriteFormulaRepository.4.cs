@@ -27,7 +27,7 @@ namespace Renvevio.Repository
         private String ExecuteDeleteRecordCommand(WriteFormulaEntity entity, DbDataAdapter adapter, DataTable dataTable)
         {
             Logger.LogInformation($"Execute update formula action formula.id={entity.Id}, formula.writetype={(WriteType)entity.WriteType} datatable.rows.count={dataTable?.Rows.Count}");
-            if (dataTable == null || dataTable.Rows.Count <= 0 || dataTable.Columns.Count <= 0)
+            if (dataTable == null || dataTable.Rows.Count <= 0 || dataTable.Columns.Count < 2)
             {
                 Logger.LogWarning("Delete parameter table is null or empty, action stoped");
                 // Null is also the success value, so an empty input counts as nothing to delete
