@@ -77,11 +77,13 @@ namespace Renvevio.Services
         }
 
         /// <summary>
-        /// A plain insert with no check for an existing grant with the same key, so storing the
-        /// same key twice leaves two documents.
+        /// Any grant already stored under the same key is removed before the insert, so storing
+        /// the same key twice leaves one document.
         /// </summary>
         public Task StoreAsync(PersistedGrant grant)
         {
+            _store.Database.GetCollection<PersistedGrant>(GrantCollectionName)
+                .DeleteMany(x => x.Key == grant.Key);
             var bsonId = _store.Database.GetCollection<PersistedGrant>(GrantCollectionName)
                 .Insert(grant);
             _logger.LogInformation($"Store grants with key={grant.Key}, bsonId={bsonId}");
