@@ -107,7 +107,7 @@ namespace Renvevio.Services
             [typeof(DataSpecSerialEntity)] = SerialSpecificationMaxSeq,
             [typeof(DataSpecListEntity)] = ListSpecificationMaxSeq,
             [typeof(DataSpecComboEntity)] = DropSpecificationMaxSeq,
-            [typeof(DataSpecCheckEntity)] = CheckSpecificationMaxSeq,
+            [typeof(DataSpecCheckEntity)] = DropSpecificationMaxSeq,
             [typeof(LinkedServerEntity)] = LinkServerMaxSeq,
 
             [typeof(QueryFormulaEntity)] = QueryFormulaMaxSeq,
@@ -124,6 +124,7 @@ namespace Renvevio.Services
             [typeof(StrategyEntity)] = StrategyMaxSeq,
 
             [typeof(InformationEntity)] = InformationMaxSeq,
+            [typeof(TemplateLabelEntity)] = InformationMaxSeq,
 
             [typeof(TemplateMobileStyleEntity)] = TemplateMobileMaxSeq,
 
@@ -239,7 +240,8 @@ namespace Renvevio.Services
             return max;
         }
         /// <summary>
-        /// Combo specifications and their nodes share one id range.
+        /// Combo specifications and their nodes share one id range with check specifications and
+        /// their nodes.
         /// </summary>
         private static async Task<int> DropSpecificationMaxSeq(DbContext context)
         {
@@ -248,7 +250,7 @@ namespace Renvevio.Services
             var count2 = await context.Set<DataSpecComboNodeEntity>().Where(e => e.Id > max).MaxAsync(e => (int?)e.Id);
             max = Math.Max(max, count2 ?? 0);
 
-            return max;
+            return Math.Max(max, await CheckSpecificationMaxSeq(context));
         }
 
         /// <summary>
@@ -476,7 +478,7 @@ namespace Renvevio.Services
         }
 
         /// <summary>
-        /// Information records and their fields share one id range.
+        /// Information records and their fields share one id range with template labels.
         /// </summary>
         private static async Task<int> InformationMaxSeq(DbContext context)
         {
@@ -485,6 +487,8 @@ namespace Renvevio.Services
             var max = count1 ?? 0;
             var count2 = await context.Set<InformationFieldEntity>().Where(e => e.Id > max).MaxAsync(e => (int?)e.Id);
             max = Math.Max(max, count2 ?? 0);
+            var count3 = await context.Set<TemplateLabelEntity>().Where(e => e.Id > max).MaxAsync(e => (int?)e.Id);
+            max = Math.Max(max, count3 ?? 0);
 
             return max;
         }
