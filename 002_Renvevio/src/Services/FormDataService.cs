@@ -205,7 +205,7 @@ namespace Renvevio.Services
                     {
                         // A null or negative scale is treated as 0. Rounding is away from zero:
                         // 2.5 with scale 0 becomes 3, and -2.5 becomes -3.
-                        int decimals = Math.Max(0, Math.Min(28, field.Scale ?? 0));
+                        int decimals = Math.Max(0, Math.Min(15, field.Scale ?? 0));
                         dest[column] = Math.Round(valueNum, decimals, MidpointRounding.AwayFromZero);
                     }
                     else
@@ -269,8 +269,8 @@ namespace Renvevio.Services
                 {
                     var rowOutput = tableOutput.NewRow();
                     // All is used here as a loop. The lambda always returns true, so every field
-                    // is visited, and fields of an unknown type are left unset.
-                    sheet.Children.All(field => { ConvertDataFieldValue(field, rowInput, rowOutput); return true; });
+                    // owned by the sheet is visited, and fields of an unknown type are left unset.
+                    sheet.Children.Where(e => e.Owner == sheet.Id).All(field => { ConvertDataFieldValue(field, rowInput, rowOutput); return true; });
                     if (custom)
                     {
                         // Matrix input rows must carry "row" and "col" columns.
@@ -314,7 +314,7 @@ namespace Renvevio.Services
                 {
                     var rowOutput = tableOutput.NewRow();
                     rowOutput[outputPrimary] = rowInput[inputPrimary];
-                    sheet.Children.All(field => { ConvertDataFieldValue(field, rowInput, rowOutput); return true; });
+                    sheet.Children.Where(e => e.Owner == sheet.Id).All(field => { ConvertDataFieldValue(field, rowInput, rowOutput); return true; });
                     if (custom)
                     {
                         rowOutput[ColumnName(DefinedColumn.RIndex)] = rowInput["row"];
