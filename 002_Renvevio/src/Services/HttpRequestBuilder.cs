@@ -57,7 +57,7 @@ namespace Renvevio.Services
                 }
 
                 string value = await GetValueAsync(param);
-                request.Headers.Add(param.KeyName, value);
+                request.Headers.TryAddWithoutValidation(param.KeyName, value);
             }
 
             // content (body)
