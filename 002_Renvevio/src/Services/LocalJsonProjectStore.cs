@@ -41,8 +41,8 @@ namespace Renvevio.Services
         }
 
         /// <summary>
-        /// Returns an empty list when the file is missing, unreadable or malformed, because every
-        /// exception is swallowed; entries failing TryParseSolution are dropped silently.
+        /// Returns an empty list when the file is missing; read or parse failures are logged and
+        /// rethrown; entries failing TryParseSolution are dropped silently.
         /// </summary>
         public IList<Options.Solution> GetSolutions()
         {
@@ -71,8 +71,10 @@ namespace Renvevio.Services
                 }
 
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                _logger.LogWarning(exception, "Load solutions from file {0} failed.", _config);
+                throw;
             }
             return values;
         }
@@ -117,9 +119,9 @@ namespace Renvevio.Services
         {
             LoadConfiguration();
             // The key is spliced into a JSONPath filter unescaped, so a key containing a single
-            // quote will not match or will make the path invalid; SelectToken also throws if
-            // several entries share the key.
-            if (_configuration?.SelectToken(string.Format("$[?(@.Key=='{0}')]", solution.Key)) is JToken jOrigin)
+            // quote will not match or will make the path invalid; only the first of several
+            // entries sharing the key is moved.
+            if (_configuration?.SelectTokens(string.Format("$[?(@.Key=='{0}')]", solution.Key)).FirstOrDefault() is JToken jOrigin)
             {
                 var originIndex = _configuration.IndexOf(jOrigin);
                 // Seq is clamped into the current bounds, e.g. with 4 entries Seq 9 becomes index
@@ -147,7 +149,7 @@ namespace Renvevio.Services
         public Task RemoveAsync(Options.Solution solution)
         {
             LoadConfiguration();
-            if (_configuration?.SelectToken(string.Format("$[?(@.Key=='{0}')]", solution.Key)) is JToken jTarget)
+            if (_configuration?.SelectTokens(string.Format("$[?(@.Key=='{0}')]", solution.Key)).FirstOrDefault() is JToken jTarget)
             {
                 _configuration.Remove(jTarget);
                 SaveConfiguration();
