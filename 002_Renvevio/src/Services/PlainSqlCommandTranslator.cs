@@ -154,7 +154,7 @@ namespace Renvevio.Services
         /// <param name="source">源SQ字符串</param>
         public string TransSqlLikeOperator(string source)
         {
-            source = Regex.Replace(source, @"\s*LIKE\s*", " LIKE ", RegexOptions.IgnoreCase);
+            source = Regex.Replace(source, @"\s*\bLIKE\b\s*", " LIKE ", RegexOptions.IgnoreCase);
             if (source.IndexOf("LIKE", StringComparison.Ordinal) <= -1)
             {
                 return source;
@@ -180,7 +180,7 @@ namespace Renvevio.Services
             }
             resultTempString += source.Substring(lastIndex);
 
-            var lm = new Regex(@"\s*LIKE\s*'\s*%?\s*\S+\s*%?\s*'\s*");
+            var lm = new Regex(@"\s*\bLIKE\s*'\s*%?\s*\S+\s*%?\s*'\s*");
             foreach (Match m in lm.Matches(resultTempString))
             {
                 var value = m.Value;
@@ -400,6 +400,7 @@ namespace Renvevio.Services
                                    Id = sheet.Id,
                                    Type = sheet.Type,
                                    Name = sheet.Name,
+                                   TableName = sheet.TableName,
                                    ExtType = sheet.ExtType,
                                    Children = new List<DataFieldEntity>
                                               {
