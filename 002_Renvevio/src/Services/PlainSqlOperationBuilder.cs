@@ -87,7 +87,7 @@ namespace Renvevio.Services
                             Name = field.Column,
                             Table = sheet.TableName,
                             ClrType = typeof(DateTime),
-                            IsNullable = true
+                            IsNullable = !field.PrimaryKey
                         });
                         createColumn = true;
                         break;
@@ -138,8 +138,8 @@ namespace Renvevio.Services
                         break;
                 }
 
-                // Only Text and Number fields can join the key, because the other types never set
-                // createColumn. A Bool flagged as a key gets a non-null column but is left out of
+                // Only Text, Number and Datetime fields can join the key, because the other types never
+                // set createColumn. A Bool flagged as a key gets a non-null column but is left out of
                 // the key.
                 if (field.PrimaryKey && createColumn)
                     primaryKeys.Add(field.Column);
@@ -250,8 +250,9 @@ namespace Renvevio.Services
 
             // 将删除的字段统一进行处理, 删除涉及数据, 因此不做容错处理
             bool dropPrimary = false;
+            int firstOperation = operations.Count;
             // Deletions are added before modifications and additions. Within this method, dropping
-            // old columns therefore always runs first.
+            // old columns therefore runs before other column changes; only a key drop goes ahead.
             foreach (var field in fields.Where(f=>f.RowState == (int)DataRowState.Deleted))
             {
                 operations.Add(new DropColumnOperation()
@@ -318,19 +319,6 @@ namespace Renvevio.Services
                             };
                             operations.Add(op);
                         }
-                        if (field.Unique == true)
-                        {
-                            var op2 = new AddUniqueConstraintOperation
-                            {
-                                Table = sheet.TableName,
-                                Name = keyName,
-                                Columns = new string[] { field.Column }
-                            };
-                            AddCheckedOperation add = new AddCheckedOperation(op2);
-                            add.FailedEvent += (s, a) => field.Unique = false;
-                            operations.Add(add);
-                        }
-
                         addPrimary |= !old.PrimaryKey && field.PrimaryKey;
                         // If a column stays in the key but its type, length or scale changes, the
                         // key is dropped and recreated. Many databases refuse to alter a column
@@ -400,6 +388,19 @@ namespace Renvevio.Services
                                     IsNullable = true
                                 });
                                 break;
+                        }
+
+                        if (field.Unique == true)
+                        {
+                            var op2 = new AddUniqueConstraintOperation
+                            {
+                                Table = sheet.TableName,
+                                Name = keyName,
+                                Columns = new string[] { field.Column }
+                            };
+                            AddCheckedOperation add = new AddCheckedOperation(op2);
+                            add.FailedEvent += (s, a) => field.Unique = false;
+                            operations.Add(add);
                         }
                     }
                 }
@@ -475,7 +476,7 @@ namespace Renvevio.Services
 
             // 删除主键
             if (changePrimary || dropPrimary || (addPrimary && oldFields.Values.Any(e => e.PrimaryKey == true)))
-                operations.Add(new DropPrimaryKeyOperation
+                operations.Insert(firstOperation, new DropPrimaryKeyOperation
                 {
                     Table = sheet.TableName,
                     Name = _objectNameGenerator.GeneratePrimaryKeyName(sheet.TableName)
@@ -550,7 +551,7 @@ namespace Renvevio.Services
                     });
                 }
                 // 删除字段
-                foreach (var field in sheet.Children.Where(f => f.RowState == (int)DataRowState.Deleted))
+                foreach (var field in (sheet.Children ?? Enumerable.Empty<DataFieldEntity>()).Where(f => f.RowState == (int)DataRowState.Deleted))
                 {
                     operations.Add(new DropColumnOperation
                     {
