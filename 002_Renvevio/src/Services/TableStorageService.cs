@@ -91,7 +91,8 @@ namespace Renvevio.Services
             string error = null;
             // The returned record id is the RID of the first row of the first table. It is
             // replaced by -1 on any failure.
-            var recordId = Convert.ToInt32(dataSet.Tables[0].Rows[0]["RID"]);
+            var recordId = Convert.ToInt32(dataSet.Tables[0].Rows[0]["RID",
+                dataSet.Tables[0].Rows[0].RowState == DataRowState.Deleted ? DataRowVersion.Original : DataRowVersion.Default]);
             var affectRows = 0;
             var conn = _provider.Context.GetService<IRelationalConnection>();
             IDbContextTransaction transaction = null;
@@ -820,15 +821,12 @@ namespace Renvevio.Services
                         var deptMatch = new ExtSqlColumnExpression(0, deptPath, queryContext.Dept, 0);
                         var deptLikeOrPredicate = _sqlExpressionBuilder.BuildLeftMatchPredicate(context, deptMatch,
                             userPermission.DeptPathSet);
-                        if (deptLikeOrPredicate == null)
+                        if (deptLikeOrPredicate != null)
                         {
-                            // When the department-path predicate cannot be built, the method
-                            // leaves without applying any restriction, including the user and
-                            // department sets already collected.
-                            return;
+                            // When the department-path predicate cannot be built, it is skipped
+                            // and the other collected conditions still apply.
+                            predicates.Add(deptLikeOrPredicate);
                         }
-
-                        predicates.Add(deptLikeOrPredicate);
                     }
 
                     if (userPermission.ViewCommands.Any())
