@@ -41,7 +41,7 @@ namespace Renvevio.Services
         {
             string profileId = principal.FindFirst(e => e.Type == "sub")?.Value;
             string tenantId = principal.FindFirst(e => e.Type == "p_sid")?.Value;
-            string clientId = principal.FindFirst(e => e.Type == "client_id").Value;
+            string clientId = principal.FindFirst(e => e.Type == "client_id")?.Value;
             // Known client ids map to platform codes 1, 2 and 4, and any other client id gives 0.
             // For example, tenant "ABC", client "designer" and subject "42" give the key
             // "abc/2/42".
@@ -61,7 +61,7 @@ namespace Renvevio.Services
 
             // The tenant is lowercased so keys match whatever casing the claim uses. The subject
             // keeps its casing.
-            return $"{tenantId.ToLower()}/{platform}/{profileId}";            
+            return $"{tenantId?.ToLower()}/{platform}/{profileId}";            
         }
 
         public void Config(UserContext context)
