@@ -35,8 +35,8 @@ namespace Renvevio.Services
                 new ConcurrentDictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
 
             /// <summary>
-            /// Shared by every category and accessed without locking, so only the dictionaries are
-            /// concurrent here.
+            /// Shared by every category and accessed under a lock on itself, since it is not a
+            /// concurrent collection.
             /// </summary>
             private readonly HashSet<string> _solutionSet =
                 new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
@@ -73,10 +73,13 @@ namespace Renvevio.Services
                 string canonicalString;
 
 
-                if (!_solutionSet.TryGetValue(value, out canonicalString))
+                lock (_solutionSet)
                 {
-                    _solutionSet.Add(value);
-                    canonicalString = value;
+                    if (!_solutionSet.TryGetValue(value, out canonicalString))
+                    {
+                        _solutionSet.Add(value);
+                        canonicalString = value;
+                    }
                 }
 
                 int hashValue;
