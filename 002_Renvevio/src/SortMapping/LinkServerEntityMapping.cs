@@ -26,10 +26,10 @@ namespace Renvevio.SortMapping
                                  {
                                      new MappedProperty
                                      {
-                                         // Revert is true only for NativeName here, so this key
-                                         // sorts in the flipped direction from the others.
+                                         // Revert is false for NativeName here, so this key
+                                         // sorts in the same direction as the others.
                                          Name = "NativeName",
-                                         Revert = true
+                                         Revert = false
                                      },
                                  },
                        ["Name"] =new List<MappedProperty>
