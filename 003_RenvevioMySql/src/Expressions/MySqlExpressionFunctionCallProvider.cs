@@ -104,7 +104,7 @@ namespace Renvevio.MySql.Expressions
                        SqlExpressionFactory.Fragment(part),
                        leftDateFormatFunc,
                        rightDateFormatFunc
-                   }, typeof(DateTime)
+                   }, typeof(int)
                 );
 
             return result;
