@@ -35,6 +35,12 @@ namespace Renvevio.MySql.Expressions
                     GenerateIdentifier("LIMIT");
                     GenerateSpaceAndFragmentIfNotNull(qry.FetchExpression);
                 }
+                else
+                {
+                    // MySQL needs a LIMIT before OFFSET; the largest unsigned BIGINT stands for "all rows".
+                    GenerateIdentifier("LIMIT");
+                    GenerateSpaceAndIdentifier("18446744073709551615");
+                }
                 GenerateSpaceAndIdentifier("OFFSET");
                 GenerateSpaceAndFragmentIfNotNull(qry.OffsetExpression);
 
