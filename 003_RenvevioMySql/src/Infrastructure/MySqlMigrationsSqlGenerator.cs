@@ -19,8 +19,8 @@ using Renvevio.Interfaces;
 namespace Renvevio.MySql.Infrastructure
 {
     /// <summary>
-    /// Turns migration operations into MySQL statements, folding every add, alter and drop column
-    /// operation into one ALTER TABLE statement.
+    /// Turns migration operations into MySQL statements, folding the add, alter and drop column
+    /// operations of each table into one ALTER TABLE statement.
     /// </summary>
     public class MySqlMigrationsSqlGenerator : MigrationsSqlGenerator, IExtendMigrationSqlGenerator, IMigrationsSqlGenerator
     {
@@ -36,7 +36,7 @@ namespace Renvevio.MySql.Infrastructure
         {
             Check.NotNull(operations, "operations");
             MigrationCommandListBuilder migrationCommandListBuilder = new MigrationCommandListBuilder(Dependencies);
-            // Drops come first, then alters, then adds; within the single ALTER TABLE this order
+            // Drops come first, then alters, then adds; within each table's ALTER TABLE this order
             // is kept, so a column can be dropped and re-added under the same name.
             List<MigrationOperation> allColumnOps = operations.OfType<DropColumnOperation>().Cast<MigrationOperation>().Concat(operations.OfType<AlterColumnOperation>()).Concat(operations.OfType<AddColumnOperation>())
                 .ToList();
@@ -50,7 +50,8 @@ namespace Renvevio.MySql.Infrastructure
                 {
                     if (!isAlterColumnOpsGenerated)
                     {
-                        Generate(allColumnOps, model, migrationCommandListBuilder);
+                        foreach (var tableOps in allColumnOps.GroupBy(ColumnOpTable))
+                            Generate(tableOps.ToList(), model, migrationCommandListBuilder);
                         isAlterColumnOpsGenerated = true;
                     }
                 }
@@ -233,6 +234,21 @@ namespace Renvevio.MySql.Infrastructure
         protected virtual void ColumnDefinition(AlterColumnOperation operation, IModel model, MigrationCommandListBuilder builder)
         {
             ColumnDefinition(operation.Schema, operation.Table, operation.Name, operation, model, builder);
+        }
+
+        private static (string Schema, string Table) ColumnOpTable(MigrationOperation operation)
+        {
+            switch (operation)
+            {
+                case DropColumnOperation drop:
+                    return (drop.Schema, drop.Table);
+                case AlterColumnOperation alter:
+                    return (alter.Schema, alter.Table);
+                case AddColumnOperation add:
+                    return (add.Schema, add.Table);
+                default:
+                    return (null, null);
+            }
         }
 
     }
