@@ -4,9 +4,7 @@ namespace Renvevio.MySql.Migrations
     using Microsoft.EntityFrameworkCore.Metadata;
     using Microsoft.EntityFrameworkCore.Migrations;
 
-    [DbContext(typeof(MySqlDbContext))]
-    [Migration("20200117074259_Update236")]
-    public class Update236 : Migration
+    public partial class Update236 : Migration
     {
         /// <summary>
         /// Only Up is defined here, so this migration provides no step that drops the table.
