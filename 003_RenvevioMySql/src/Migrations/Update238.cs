@@ -6,7 +6,7 @@ namespace Renvevio.MySql.Migrations
 
     [DbContext(typeof(MySqlDbContext))]
     [Migration("20200314024138_Update238")]
-    public class Update238 : Migration
+    public partial class Update238 : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {
