@@ -202,12 +202,13 @@ namespace Renvevio.MySql.Services
                 await conn.ExecuteAsync(dropTable.ToString());
                 await conn.ExecuteAsync(sqlCmd.ToString());
                 // Table is set only when both statements succeed. On failure the error is logged
-                // and swallowed, and Table keeps its earlier value.
+                // and rethrown, and Table keeps its earlier value.
                 entity.Table = tableName;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Create link server object data table faided");
+                throw;
             }
             finally
             {

@@ -228,6 +228,7 @@ namespace Renvevio.Postgre.Services
             catch (Exception e)
             {
                 _logger.LogError(e, "Create link server object data table faided");
+                throw;
             }
             finally
             {
