@@ -131,9 +131,9 @@ pOwner.GetColumnName());
                 // unclaimed rows would come back too.
                 sql = String.Format(
 @"START TRANSACTION;
-CREATE TEMPORARY TABLE `t` (SELECT `{1}` FROM `{0}` WHERE `{9}` = {{0}} AND `{10}` = {{1}} AND `{11}` > {{2}} AND `{6}` = {{3}});
+CREATE TEMPORARY TABLE `t` (SELECT `{1}` FROM `{0}` WHERE `{9}` = {{0}} AND `{10}` = {{1}} AND `{11}` > {{2}} AND `{6}` = {{3}} ORDER BY `{11}` LIMIT {{4}});
 UPDATE `{0}`,`t` SET `{2}` = {{5}}, `{3}` = {{6}}, `{4}` = {{7}}, `{5}` = {{8}}, `{6}` = {{9}}, `{7}` = {{10}}, `{8}` = {{11}}
-WHERE  `{0}`.`{1}` = `t`.`{1}` AND `{6}` = {{3}} ORDER BY `{11}` LIMIT {{4}};
+WHERE  `{0}`.`{1}` = `t`.`{1}` AND `{6}` = {{3}};
 COMMIT;
 SELECT `{0}`.* FROM `{0}` JOIN `t` ON `{0}`.`{1}` = `t`.`{1}` WHERE `{6}` = {{9}} ORDER BY `{11}` LIMIT {{4}};
 DROP TEMPORARY TABLE `t`;", tableName, pId.GetColumnName(), pUserId.GetColumnName(), pTemplateId.GetColumnName(), pFieldId.GetColumnName(),
