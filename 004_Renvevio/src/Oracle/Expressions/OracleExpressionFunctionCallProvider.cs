@@ -93,7 +93,7 @@ namespace Renvevio.Oracle.Expressions
                 SqlExpressionFactory.Fragment(part),
                 sqlExpressions,
                 exp
-            }, typeof(DateTime), null);
+            }, typeof(int), null);
         }
     }
 }
