@@ -89,9 +89,9 @@ namespace Renvevio.Oracle.Infrastructure
                     await conn.OpenAsync(cancellationToken);
                 }
 
-                var transaction = conn.BeginTransaction();
-                var adapter = this._factory.CreateDataAdapter();
-                var cmd = conn.CreateCommand();
+                using var transaction = conn.BeginTransaction();
+                using var adapter = this._factory.CreateDataAdapter();
+                using var cmd = conn.CreateCommand();
                 cmd.CommandType = CommandType.Text;
                 cmd.Transaction = transaction;
                 var columns = new List<string>();
@@ -130,7 +130,7 @@ namespace Renvevio.Oracle.Infrastructure
                 // must match the Oracle columns.
                 sb.Append($"INSERT INTO {_helper.DelimitIdentifier(destinationTableName.ToUpper())} ")
                     .Append("(")
-                    .AppendJoin(',', columns.Select(e => _helper.DelimitIdentifier(e)).ToList())
+                    .AppendJoin(',', columns.Select(e => _helper.DelimitIdentifier(DestinationColumnName(source.Columns[e]))).ToList())
                     .Append(")")
                     .Append(" VALUES ")
                     .Append("(")
@@ -146,10 +146,10 @@ namespace Renvevio.Oracle.Infrastructure
             }
             catch (Exception)
             {
-
+                throw;
             }
-            // Any exception in the body is caught and dropped, so this method always completes
-            // without error.
+            // Any exception in the body rolls back the uncommitted transaction and is rethrown
+            // to the caller.
             await Task.CompletedTask;
         }
 
@@ -224,7 +224,7 @@ namespace Renvevio.Oracle.Infrastructure
                 var sb = new StringBuilder();
                 sb.Append($"INSERT INTO {_helper.DelimitIdentifier(destinationTableName.ToUpper())} ")
                     .Append("(")
-                    .AppendJoin(',', columns.Select(e => _helper.DelimitIdentifier(e)).ToList())
+                    .AppendJoin(',', columns.Select(e => _helper.DelimitIdentifier(DestinationColumnName(source[0].Table.Columns[e]))).ToList())
                     .Append(")")
                     .Append(" VALUES ")
                     .Append("(")
@@ -237,7 +237,7 @@ namespace Renvevio.Oracle.Infrastructure
             }
             catch (Exception)
             {
-                // Unlike the DataTable overloads, a failure here rolls back the transaction and
+                // As in the DataTable overloads, a failure here rolls back the transaction and
                 // rethrows to the caller.
                 await guard.TryRollbackAsync(default);
                 throw;
@@ -258,9 +258,9 @@ namespace Renvevio.Oracle.Infrastructure
                     conn.Open();
                 }
 
-                var transaction = conn.BeginTransaction();
-                var adapter = this._factory.CreateDataAdapter();
-                var cmd = conn.CreateCommand();
+                using var transaction = conn.BeginTransaction();
+                using var adapter = this._factory.CreateDataAdapter();
+                using var cmd = conn.CreateCommand();
                 cmd.CommandType = CommandType.Text;
                 cmd.Transaction = transaction;
                 var columns = new List<string>();
@@ -292,7 +292,7 @@ namespace Renvevio.Oracle.Infrastructure
                 var sb = new StringBuilder();
                 sb.Append($"INSERT INTO {_helper.DelimitIdentifier(destinationTableName.ToUpper())} ")
                     .Append("(")
-                    .AppendJoin(',', columns.Select(e => _helper.DelimitIdentifier(e)).ToList())
+                    .AppendJoin(',', columns.Select(e => _helper.DelimitIdentifier(DestinationColumnName(source.Columns[e]))).ToList())
                     .Append(")")
                     .Append(" VALUES ")
                     .Append("(")
@@ -306,7 +306,7 @@ namespace Renvevio.Oracle.Infrastructure
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
 
@@ -323,6 +323,12 @@ namespace Renvevio.Oracle.Infrastructure
         private string DelimitIdentifier(string e)
         {
             return _helper.DelimitIdentifier(e);
+        }
+
+        private string DestinationColumnName(DataColumn column)
+        {
+            var destination = _mappings.Where(e => e.SourceOrdinal == column.Ordinal && !String.IsNullOrEmpty(e.DestinationColumn)).Select(e => e.DestinationColumn).FirstOrDefault();
+            return destination ?? column.ColumnName;
         }
 
         private sealed class OracleBulkScope : IDisposable
