@@ -37,13 +37,13 @@ WHERE ""tb_sys_strategy"".""id"" = ""s"".""id"");");
             // The ids are captured in a table before any delete so the field, source and relation
             // rows can still be matched after their formula rows are gone. Only formulas with
             // write_type 3 that no type 0 cronjob id refers to are removed.
-            migrationBuilder.Sql(@"CREATE TABLE tmp_id AS SELECT ""id"" FROM ""tb_sys_update_formula"" WHERE ""write_type"" = 3 AND ""id"" NOT IN (select ""id"" from ""tb_sys_cronjob"" where ""type"" = 0);
-DELETE FROM ""tb_sys_update_formula"" WHERE  ""id"" IN (SELECT ""id"" FROM tmp_id);
-DELETE FROM ""tb_sys_update_formula_field"" WHERE ""owner_id"" IN (SELECT ""id"" FROM tmp_id);
-DELETE FROM ""tb_sys_update_formula_source"" WHERE ""owner_id"" IN (SELECT ""id"" FROM tmp_id);
-DELETE FROM ""tb_sys_update_formula_relation"" WHERE ""owner_id"" IN (SELECT ""id"" FROM tmp_id);
+            migrationBuilder.Sql(@"CREATE TABLE tmp_id AS SELECT ""id"" FROM ""tb_sys_update_formula"" WHERE ""write_type"" = 3 AND ""id"" NOT IN (select ""id"" from ""tb_sys_cronjob"" where ""type"" = 0)");
+            migrationBuilder.Sql(@"DELETE FROM ""tb_sys_update_formula"" WHERE  ""id"" IN (SELECT ""id"" FROM tmp_id)");
+            migrationBuilder.Sql(@"DELETE FROM ""tb_sys_update_formula_field"" WHERE ""owner_id"" IN (SELECT ""id"" FROM tmp_id)");
+            migrationBuilder.Sql(@"DELETE FROM ""tb_sys_update_formula_source"" WHERE ""owner_id"" IN (SELECT ""id"" FROM tmp_id)");
+            migrationBuilder.Sql(@"DELETE FROM ""tb_sys_update_formula_relation"" WHERE ""owner_id"" IN (SELECT ""id"" FROM tmp_id)");
 
-DROP TABLE tmp_id;");
+            migrationBuilder.Sql(@"DROP TABLE tmp_id");
         }
     }
 }
