@@ -58,7 +58,16 @@ namespace Renvevio.Oracle.Services
 
             var sql = BuildLinkServerObjectSelectCommand(entity, request);
 
-            var result = await _dbContext.Database.GetDbConnection().QueryAsync(sql.ToString());
+            var conn = BuildDatabaseConnection(entity);
+            IEnumerable<dynamic> result;
+            try
+            {
+                result = await conn.QueryAsync(sql.ToString());
+            }
+            finally
+            {
+                conn.Close();
+            }
 
             var registrations = await _dbContext.Set<LinkServerObjectRegistration>().Where(e => e.Owner == entity.Id)
                 .ToListAsync();
