@@ -17,7 +17,7 @@ namespace Renvevio.DomainModels
         /// Maximum character length of the parameter, mapped from a column that is null for
         /// non-character types.
         /// </summary>
-        public long Length { get; set; }
+        public long? Length { get; set; }
         public int Seq { get; set; }
         public string Type { get; set; }
     }

@@ -37,8 +37,8 @@ namespace Renvevio.DomainModels.Builders
                 .Property(e => e.ParameterName)
                 .HasColumn(_mapping, "parameter_name", DbType.String, size: 128);
 
-            // This column is null for parameters that are not character types, while the property
-            // is a non-nullable long.
+            // This column is null for parameters that are not character types, so the property is
+            // a nullable long.
             entityType
                 .Property(e => e.Length)
                 .HasColumn(_mapping, "character_maximum_length", DbType.Int64);
