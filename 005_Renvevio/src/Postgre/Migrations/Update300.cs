@@ -70,7 +70,7 @@ namespace Renvevio.Postgre.Migrations
 
             migrationBuilder.AddColumn<bool>("is_unpause", "tb_sys_workflow_activity", "bool", null, null, false, null, true);
 
-            migrationBuilder.Sql("UPDATE tb_sys_workflow_activity SET is_unpause = 0;", false);
+            migrationBuilder.Sql("UPDATE tb_sys_workflow_activity SET is_unpause = false;", false);
 
             migrationBuilder.Sql("ALTER TABLE tb_sys_workflow_activity ALTER COLUMN is_unpause SET NOT NULL;", false);
 
@@ -110,7 +110,7 @@ namespace Renvevio.Postgre.Migrations
 
             migrationBuilder.AddColumn<string>("unhandle_message", "tb_sys_template_connect", "varchar", null, 1000, false, null, true);
 
-            migrationBuilder.Sql("UPDATE tb_sys_template_connect SET connect_mode_flag = 0, connect_mode_type = 0, history_enable = 0,open_type = 0;", false);
+            migrationBuilder.Sql("UPDATE tb_sys_template_connect SET connect_mode_flag = 0, connect_mode_type = 0, history_enable = false,open_type = 0;", false);
 
             migrationBuilder.Sql("ALTER TABLE tb_sys_template_connect ALTER COLUMN connect_mode_flag SET NOT NULL;", false);
 
