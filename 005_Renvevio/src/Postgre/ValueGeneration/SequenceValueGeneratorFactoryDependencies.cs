@@ -219,8 +219,8 @@ namespace Renvevio.Postgre.ValueGeneration
         }
 
         /// <summary>
-        /// Inserts the row with the seed, or on an existing id adds the block to its Seq; in both
-        /// cases the resulting Seq is returned.
+        /// Inserts the row with the seed, or on an existing id sets Seq to the larger of Seq plus
+        /// the block and the seed; in both cases the resulting Seq is returned.
         /// </summary>
         private string BuildUpsertCommand(DbContext context) {
             var helper = SqlGenerationHelper;
@@ -256,9 +256,9 @@ namespace Renvevio.Postgre.ValueGeneration
               .Append(" DO UPDATE ")
               .Append(" SET ")
               .Append(helper.DelimitIdentifier(seqProperty.GetColumnName()))
-              .Append("=")
+              .Append("=GREATEST(")
               .Append(helper.DelimitIdentifier(seqProperty.GetColumnName(), tableName))
-              .Append("+{4}")
+              .Append("+{4}, {1})")
               .Append(",")
               .Append(helper.DelimitIdentifier(updateTimeProperty.GetColumnName()))
               .Append("= {3} ,")
