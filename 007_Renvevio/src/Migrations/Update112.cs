@@ -494,9 +494,8 @@ IF OBJECT_ID('tb_sys_update_formula_json_group', 'U') is not null DROP TABLE tb_
 
             // Seeds three id sequences at the current highest id of their source tables, or at 100
             // when a table is empty. The IF NOT EXISTS checks keep any row that already exists, so
-            // a rerun never resets a counter. update_version starts at the smallest int value. The
-            // second argument, true, suppresses the migration transaction, so this batch runs
-            // outside it.
+            // a rerun never resets a counter. update_version starts at the smallest int value. This
+            // batch runs inside the migration transaction with the other steps.
             migrationBuilder.Sql(
 @"
 DECLARE @vid INT = 100;
@@ -523,7 +522,7 @@ VALUES(3003, @tid, GETUTCDATE(),-2147483648);
 IF NOT EXISTS(SELECT * FROM tb_sys_sequence WHERE id = 3004)
 INSERT INTO tb_sys_sequence(id,seq,update_time, update_version)
 VALUES(3004, @fid, GETUTCDATE(),-2147483648);
-", true
+"
             );
 
             // Runs after all column changes so the views are built against the final table shape.
