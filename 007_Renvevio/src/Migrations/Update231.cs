@@ -238,10 +238,10 @@ namespace Renvevio.Migrations
                 schema: "dbo");
 
             // Adds one summary row per seeded symbol, with ids continuing from the current
-            // maximum. If the summary table is empty, MAX returns null and every new id is null.
+            // maximum. If the summary table is empty, the new ids start from 1.
             // The sequence with id 2000 is advanced by 5 to match the five inserted rows, so later
             // ids handed out from it skip past them.
-            migrationBuilder.Sql("declare @maxId int = 0;\r\nselect @maxId = MAX(id) from tb_sys_dataspec_summary\r\n\r\ninsert tb_sys_dataspec_summary(id, base_type, spec_id, spec_name)\r\nvalues(@maxId + 1, 9, 101, N\'星星\'),\r\n(@maxId + 2, 9, 102, N\'笑脸\'),\r\n(@maxId + 3, 9, 103, N\'爱心\'),\r\n(@maxId + 4, 9, 104, N\'奖章\'),\r\n(@maxId + 5, 9, 105, N\'赞\')\r\n\r\nupdate tb_sys_sequence set seq += 5, update_version += 1 where id = 2000");
+            migrationBuilder.Sql("declare @maxId int = 0;\r\nselect @maxId = ISNULL(MAX(id), 0) from tb_sys_dataspec_summary\r\n\r\ninsert tb_sys_dataspec_summary(id, base_type, spec_id, spec_name)\r\nvalues(@maxId + 1, 9, 101, N\'星星\'),\r\n(@maxId + 2, 9, 102, N\'笑脸\'),\r\n(@maxId + 3, 9, 103, N\'爱心\'),\r\n(@maxId + 4, 9, 104, N\'奖章\'),\r\n(@maxId + 5, 9, 105, N\'赞\')\r\n\r\nupdate tb_sys_sequence set seq += 5, update_version += 1 where id = 2000");
 
             // Rewrites every user (base_type 5) or department (base_type 6) column in the template
             // tables into JSON of the form {"data":[{"name":"<old text>","id":<n>}]}. The id comes
