@@ -26,7 +26,7 @@ namespace Renvevio.Migrations
 
             migrationBuilder.AlterColumn<string>(name: "spec_id", table: "tb_sys_template_field", type: "nvarchar(1024)", maxLength: 1024, nullable: false, schema: "dbo", oldClrType: typeof(int), oldType: "int");
 
-            migrationBuilder.AddColumn<int>(name: "data_option", table: "tb_sys_template_field", type: "int", nullable: false, schema: "dbo");
+            migrationBuilder.AddColumn<int>(name: "data_option", table: "tb_sys_template_field", type: "int", nullable: false, defaultValue: 0, schema: "dbo");
 
             migrationBuilder.AlterColumn<string>(name: "full_path", table: "tb_sys_dept", type: "varchar(500)", maxLength: 500, nullable: false, schema: "dbo", oldClrType: typeof(string), oldType: "nvarchar(2000)", oldMaxLength: 2000);
 
