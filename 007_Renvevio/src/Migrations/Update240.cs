@@ -40,9 +40,9 @@ namespace Renvevio.Migrations
             migrationBuilder.AddColumn<bool>("is_prompt", "tb_sys_workflow_activity", "bit", schema: "dbo", nullable: true);
             // These are added nullable first, so they can be filled before being made not null.
             migrationBuilder.AddColumn<bool>("is_urge", "tb_sys_workflow_activity", "bit", schema: "dbo", nullable: true);
-            // Only rows with a positive id are set here. The two ALTERs below need every row in
+            // Every row is set here. The two ALTERs below need every row in
             // the table to be non-null.
-            migrationBuilder.Sql("UPDATE [tb_sys_workflow_activity] SET [is_prompt] = 0, [is_urge] = 0 WHERE [id] > 0;");
+            migrationBuilder.Sql("UPDATE [tb_sys_workflow_activity] SET [is_prompt] = 0, [is_urge] = 0;");
             migrationBuilder.Sql("ALTER TABLE [tb_sys_workflow_activity] ALTER COLUMN [is_prompt] bit not null;");
             // Each ALTER handles one column and must follow the UPDATE above.
             migrationBuilder.Sql("ALTER TABLE [tb_sys_workflow_activity] ALTER COLUMN [is_urge] bit not null;");
@@ -67,7 +67,7 @@ namespace Renvevio.Migrations
             migrationBuilder.AddColumn<string>("normalized_name", "tb_sys_template_field", "nvarchar(64)", maxLength: 64, schema: "dbo", nullable: true);
             // A single UPDATE fills all four int columns and copies column_name into
             // normalized_name. It must run before the four ALTERs that follow.
-            migrationBuilder.Sql("UPDATE [tb_sys_template_field] SET [normalized_name] = [column_name], [db_access] = 0, [db_option] = 0, [db_type] = 0, [normalized_id] = 0 WHERE [id] > 0");
+            migrationBuilder.Sql("UPDATE [tb_sys_template_field] SET [normalized_name] = [column_name], [db_access] = 0, [db_option] = 0, [db_type] = 0, [normalized_id] = 0");
             migrationBuilder.Sql("ALTER TABLE [tb_sys_template_field] ALTER COLUMN [db_access] int not null;");
             migrationBuilder.Sql("ALTER TABLE [tb_sys_template_field] ALTER COLUMN [db_option] int not null;");
             migrationBuilder.Sql("ALTER TABLE [tb_sys_template_field] ALTER COLUMN [db_type] int not null;");
