@@ -67,13 +67,13 @@ namespace Renvevio.SqlServer.Infrastructure
             var query = ctx.Set<InfoSchemaParameter>().Where(e => e.SpecificName == name);
 
             // Parameters are matched by specific name only, so same-named procedures in different
-            // schemas are merged; a mode of "INOUT" sets neither IsInput nor IsOutput.
+            // schemas are merged; a mode of "INOUT" sets both IsInput and IsOutput.
             List<StoredProcedureParamEntity> queryResult = await query.Select(e => new StoredProcedureParamEntity
             {
                 Name = e.ParameterName,
                 Length = e.CharacterMaximumLength,
-                IsInput = e.ParameterMode == "IN" ? true : false,
-                IsOutput = e.ParameterMode == "OUT" ? true : false,
+                IsInput = e.ParameterMode == "IN" || e.ParameterMode == "INOUT" ? true : false,
+                IsOutput = e.ParameterMode == "OUT" || e.ParameterMode == "INOUT" ? true : false,
                 Type = e.DataType,
                 Seq = e.OrdinalPosition,
                 PageTypeKey = e.Udt_Name
