@@ -181,6 +181,7 @@ namespace Renvevio.SqlServer.Services
             catch (Exception e)
             {
                 _logger.LogError(e, "Create link server object data view faided");
+                throw;
             }
             finally
             {
@@ -224,6 +225,7 @@ namespace Renvevio.SqlServer.Services
             catch (Exception e)
             {
                 _logger.LogError(e, "Create link server object data table faided");
+                throw;
             }
             finally
             {
@@ -250,7 +252,7 @@ namespace Renvevio.SqlServer.Services
             }
             var linkserver = await _dbContext.Set<LinkedServerEntity>().AsQueryable().Where(e => e.Id == entity.Owner).Select(e => e.NativeName).FirstOrDefaultAsync();
             var DropCmd = entity.View;
-            var sqlCmd = new StringBuilder("ALTER VIEW " + DropCmd + " AS SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + "')");
+            var sqlCmd = new StringBuilder("ALTER VIEW " + DropCmd + " AS SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + " " + entity.Filter + "')");
             _logger.LogInformation($"Alter link server object view command {sqlCmd}");
             var conn = _dbContext.Database.GetDbConnection();
             try
@@ -260,6 +262,7 @@ namespace Renvevio.SqlServer.Services
             catch (Exception e)
             {
                 _logger.LogError(e, "Alter link server object data view faided");
+                throw;
             }
             finally
             {
@@ -275,8 +278,9 @@ namespace Renvevio.SqlServer.Services
             {
                 var tmp = sheet.Children.FirstOrDefault(e => e.Column == column.ColumnName);
                 if (tmp != null)
-                    cmd.Append("ALTER TABLE " + tableName + " DROP COLUMN " + tmp.Column + ";");
-                cmd.Append("ALTER TABLE " + tableName + " ADD " + column.ColumnName + " " + column.Type + " NULL;");
+                    cmd.Append("ALTER TABLE " + tableName + " ALTER COLUMN " + tmp.Column + " " + column.Type + " NULL;");
+                else
+                    cmd.Append("ALTER TABLE " + tableName + " ADD " + column.ColumnName + " " + column.Type + " NULL;");
             }
             foreach (var field in sheet.Children)
             {
@@ -292,6 +296,7 @@ namespace Renvevio.SqlServer.Services
             catch (Exception e)
             {
                 _logger.LogError(e, "Alter link server object data table faided");
+                throw;
             }
             finally
             {
@@ -399,6 +404,7 @@ namespace Renvevio.SqlServer.Services
                         "NUMERIC_PRECISION AS [Precision]",
                         "NUMERIC_SCALE AS Scale"
                     });
+                    where = "table_schema = ''" + EscapeRemoteLiteral(entity, schema) + "'' and table_name = ''" + EscapeRemoteLiteral(entity, tableName) + "''";
                     break;
 
                 case DatabaseServer.Oracle:
@@ -443,6 +449,7 @@ namespace Renvevio.SqlServer.Services
                         "NUMERIC_PRECISION AS Precision",
                         "NUMERIC_SCALE AS Scale"
                     });
+                    where = "TABLE_SCHEMA = ''" + EscapeRemoteLiteral(entity, schema) + "'' and TABLE_NAME = ''" + EscapeRemoteLiteral(entity, tableName) + "''";
                     break;
 
                 default:
@@ -633,7 +640,7 @@ namespace Renvevio.SqlServer.Services
 
             foreach (var obj in columns)
             {
-                if (obj.DataType.Contains("char"))
+                if (obj.DataType.ToLowerInvariant().Contains("char"))
                     obj.DataType = $"{obj.DataType}({obj.DataLength})";
                 else if (regexNumeric.IsMatch(obj.DataType))
                     obj.DataType = $"{obj.DataType}({obj.Precision},{obj.Scale})";
