@@ -273,7 +273,7 @@ namespace Renvevio.SqlServer.ValueGeneration
             .Append("UPDATE SET ")
             .Append(builder.DelimitIdentifier(prmSeq.GetColumnName(), targetAlias)).Append(" = ")
             .Append("(CASE WHEN ").Append(builder.DelimitIdentifier(prmSeq.GetColumnName(), sourceAlias))
-            .Append(" > ").Append(builder.DelimitIdentifier(prmSeq.GetColumnName(), targetAlias))
+            .Append(" > ").Append(builder.DelimitIdentifier(prmSeq.GetColumnName(), targetAlias)).Append(" + {4}")
             .Append(" THEN ").Append(builder.DelimitIdentifier(prmSeq.GetColumnName(), sourceAlias))
             .Append(" ELSE ").Append(builder.DelimitIdentifier(prmSeq.GetColumnName(), targetAlias))
             .Append(" + {4} END)").Append(',')
