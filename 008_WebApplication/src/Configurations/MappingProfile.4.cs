@@ -14,12 +14,12 @@ namespace WebApplication.Configurations
         public MappingProfile()
         {
             CreateMap<WriteFormulaDomainModel, WriteFormulaEntity>();
-            // The ToList calls turn the source sequences into lists before they are assigned to
-            // the entity.
+            // The string.Join calls turn the source sequences into comma-separated strings before
+            // they are assigned to the entity.
             CreateMap<DomainModels.WorkFlowActivityDomainModel, WorkFlowActivityEntity>()
-                .ForMember(dest => dest.ShowFormula, opt => opt.MapFrom(e => e.ShowFormula.ToList()))
-                .ForMember(dest => dest.Formula, opt => opt.MapFrom(e => e.Formula.ToList()))
-                .ForMember(dest => dest.FunctionColumn, opt => opt.MapFrom(e => e.FunctionColumn.ToList()));
+                .ForMember(dest => dest.ShowFormula, opt => opt.MapFrom(e => string.Join(",", e.ShowFormula)))
+                .ForMember(dest => dest.Formula, opt => opt.MapFrom(e => string.Join(",", e.Formula)))
+                .ForMember(dest => dest.FunctionColumn, opt => opt.MapFrom(e => string.Join(",", e.FunctionColumn)));
 
             // Copying a workflow into a run view resets the run state: no run ID, not published,
             // not draft, and an empty version.
@@ -44,7 +44,7 @@ namespace WebApplication.Configurations
                 .ForMember(dest => dest.WriteFormulaItems, opt => opt.MapFrom(e => e.ActivityIdList.Trim(new char[] { ' ', ',' }).Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList()));
 
             CreateMap<WorkFlowActivityEntity, WorkFlowActivityResource>()
-                .ForMember(dest => dest.ShowFormula, opt => opt.MapFrom(e => e.Formula.Trim(new char[] { ' ', ',' }).Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList()))
+                .ForMember(dest => dest.ShowFormula, opt => opt.MapFrom(e => e.ShowFormula.Trim(new char[] { ' ', ',' }).Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList()))
                 .ForMember(dest => dest.Formula, opt => opt.MapFrom(e => e.Formula.Trim(new char[] { ' ', ',' }).Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList()))
                 .ForMember(dest => dest.FunctionColumn, opt => opt.MapFrom(e => e.FunctionColumn.Trim(new char[] { ' ', ',' }).Split(",", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList()));
 
@@ -58,8 +58,7 @@ namespace WebApplication.Configurations
 
             // A stored zero means no field is set, so it reaches the client as null rather than 0.
             CreateMap<ClassificationNodeEntity, ClassificationNodeResource>()
-                .ForMember(s => s.ValueFieldId, opt=> opt.MapFrom(s => s.ValueFieldId == 0 ? (int?)null : s.ValueFieldId ));
-            CreateMap<ClassificationNodeEntity, ClassificationNodeResource>()
+                .ForMember(s => s.ValueFieldId, opt=> opt.MapFrom(s => s.ValueFieldId == 0 ? (int?)null : s.ValueFieldId ))
                 .ForMember(s => s.OrderFieldId, opt=> opt.MapFrom(s => s.OrderFieldId == 0 ? (int?)null : s.OrderFieldId ));
 
             // Nodes are grouped by their Type value. A node whose Type is neither Input nor
