@@ -222,9 +222,8 @@ namespace WebApplication.Controllers.Admin
                 
                 scope = scopeFactory.CreateScope();
                 scope.ServiceProvider.GetService<Renvevio.Interfaces.ICurrentDbConnection>().Inject(target);
-                // TryProcessForLocalDb is given the existing project, while the scope and
-                // InspectAsync use the new target.
-                await _projectManager.TryProcessForLocalDb(scope, pro);
+                // TryProcessForLocalDb, the scope and InspectAsync all use the new target.
+                await _projectManager.TryProcessForLocalDb(scope, target);
                 await _projectManager.InspectAsync(scope, target);
                 _projectManager.Update(target);
                 scope.Dispose();
