@@ -71,9 +71,9 @@ namespace WebApplication.Controllers
         public EndPointType GetDetailEndPoint()
         {
             EndPointType endpoint;
-            // The numeric eid takes precedence, and client_id is consulted only when this parse
-            // fails.
-            if (Enum.TryParse(EndPoint.ToString(), true, out endpoint))
+            // The numeric eid takes precedence, and client_id is consulted only when it does not
+            // name a defined member.
+            if (Enum.TryParse(EndPoint.ToString(), true, out endpoint) && Enum.IsDefined(typeof(EndPointType), endpoint))
                 return endpoint;
 
             switch (Client)
