@@ -441,14 +441,17 @@ namespace WebApplication.Controllers
             JToken tempJson;
             if (json is JArray jArray)
             {
-                tempJson = Enumerable.First(jArray);
+                tempJson = jArray.First;
                 node.Path = "$[]";
             }
             else
             {
                 tempJson = json;
             }
-            BuildApiCallSchema(tempJson, node);
+            if (tempJson is JObject)
+            {
+                BuildApiCallSchema(tempJson, node);
+            }
             return Ok(node.Children);
         }
 
@@ -494,7 +497,7 @@ namespace WebApplication.Controllers
                         tempNode.Type = (int)temp.Type;
                         tempNode.Path = node.Path + "." + item.Key + "[]";
                         node.Children.Add(tempNode);
-                        if (temp.HasValues)
+                        if (temp is JObject && temp.HasValues)
                         {
                             BuildApiCallSchema(temp, tempNode);
                         }
