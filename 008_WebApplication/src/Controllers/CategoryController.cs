@@ -316,6 +316,10 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> GetTreeOfCategoryAndRole(int id, [FromQuery]int recursion, [FromQuery]int fetchnode)
         {
             var (filter, root) = await GetCategoryFilter(CategoryType.Role, id, recursion);
+            if (id > 0 && recursion == 1 && root == null)
+            {
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
+            }
 
             IList<CategoryEntity> categorys = await _repository.GetEntityListAsync(filter);
             if (root != null)
@@ -353,6 +357,10 @@ namespace WebApplication.Controllers
         public async Task<IActionResult> GetTreeOfStrategy(int id, [FromQuery]int recursion, [FromQuery]int fetchnode)
         {
             var (filter, root) = await GetCategoryFilter(CategoryType.Strategy, id, recursion);
+            if (id > 0 && recursion == 1 && root == null)
+            {
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
+            }
 
             IList<CategoryEntity> categorys = await _repository.GetEntityListAsync(filter);
             if (root != null)
@@ -454,13 +462,13 @@ namespace WebApplication.Controllers
             else if (id > 0)
             {
                 // The root is loaded only when the id matches this type. With recursion == 1, a
-                // null result makes the FullPath read below throw.
+                // null result is returned as a null root for the caller to report.
                 entity = await _repository.GetEntityAsync<CategoryEntity>(e => e.Id == id && e.Type == type);
                 if (recursion != 1)
                 {
                     filter = e => e.Type == type && e.ParentId == id;
                 }
-                else
+                else if (entity != null)
                 {
                     var path = entity.FullPath;
                     // Descendants are matched by FullPath prefix, and the root itself is excluded
