@@ -155,8 +155,9 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
             var entity = _mapper.Map<ControlEntity>(controlResource);
+            entity.Id = id;
 
-            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == entity.Id)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
+            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == entity.Id && e.Owner == entity.Owner)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
 
             var error = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (error != null) return Conflict(error);
@@ -217,7 +218,7 @@ namespace WebApplication.Controllers
         [HttpPut("{id}/seq")]
         public async Task<IActionResult> UpdateConstraintSeq(int id, [FromBody] ControlUpdateResource request)
         {
-            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
+            if (!await _repository.CheckConflictAsync<ControlEntity>(e => e.Id == id && e.ApplyTime <= 0 && e.Owner == request.Owner)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 

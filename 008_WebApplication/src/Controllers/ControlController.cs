@@ -200,7 +200,8 @@ namespace WebApplication.Controllers
             }
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<ControlEntity>(controlResource);
-            Expression<Func<ControlEntity, bool>> expression = e => e.Id == entity.Id;
+            entity.Id = id;
+            Expression<Func<ControlEntity, bool>> expression = e => e.Id == entity.Id && e.ApplyTime > 0 && e.Owner == entity.Owner;
             var conflict = await _repository.CheckConflictAsync(expression);
             if (!conflict)
             {
@@ -310,6 +311,11 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             request.Id = id;
             var entity = _mapper.Map<ControlEntity>(request);
+            Expression<Func<ControlEntity, bool>> expression3 = e => e.Id == id && e.ApplyTime > 0 && e.Owner == entity.Owner;
+            if (!await _repository.CheckConflictAsync(expression3))
+            {
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Control));
+            }
 
             //凭证
             var report = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
