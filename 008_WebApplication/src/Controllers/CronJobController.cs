@@ -196,9 +196,10 @@ namespace WebApplication.Controllers
             };
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
-            // The stored record is identified by the body's Id, not the route id. The route id is
-            // only used for the existence and running checks.
+            // The route id overrides any Id in the body, so the checks and the update target the
+            // same record.
             var entity = _mapper.Map<CronJobEntity>(cronJobResource);
+            entity.Id = id;
             Expression<Func<CronJobEntity, bool>> predicate3 = e => e.Id != entity.Id && e.Name == entity.Name;
 
             if (await _repository.CheckConflictAsync(predicate3))
@@ -394,18 +395,16 @@ namespace WebApplication.Controllers
                 await _scheduler.Start();
             }
 
-            // Only triggers whose StartTime is already at or before now are scheduled; triggers
-            // with a later StartTime are skipped on this pass.
-            var triggers = entity.Triggers.Where(e => e.StartTime <= DateTime.Now).ToList();
+            // For recurring jobs only triggers whose StartTime is already at or before now are
+            // scheduled; triggers with a later StartTime are skipped on this pass. Type 0 takes all.
+            var triggers = entity.Triggers.Where(e => entity.Type == 0 || e.StartTime <= DateTime.Now).ToList();
             foreach (var item in triggers)
             {
 
                 if(entity.Type == 0)
                 {
-                    // For Type 0 a trigger is also skipped when its StartTime is earlier than now
-                    // plus 10 seconds. Combined with the filter above, which keeps only StartTime
-                    // at or before now, every trigger meets this test, so Type 0 jobs never get a
-                    // cron trigger here.
+                    // For Type 0 a trigger is skipped when its StartTime is earlier than now plus
+                    // 10 seconds.
                     if(item.StartTime < DateTime.Now.AddSeconds(10))
                     {
                         continue;
