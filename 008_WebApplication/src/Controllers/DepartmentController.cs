@@ -166,6 +166,7 @@ namespace WebApplication.Controllers
         /// </summary>
         /// <param name="id">机构 Id</param>
         /// <param name="resource">机构编辑用实体</param>
+        [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         [HttpPut("{id}")]
         public async Task<IActionResult> UpdateDepartment(int id, [FromBody] DepartmentResource resource)
         {
@@ -176,6 +177,10 @@ namespace WebApplication.Controllers
 
             resource.Id = id;
             var entity = _mapper.Map<DepartmentEntity>(resource);
+
+            // PUT does not move a department (PATCH does, with its checks): the stored parent is
+            // kept, so FullName, DeptPath and the name check follow the parent it really has.
+            entity.ParentId = (await _repository.GetEntityAsync<DepartmentEntity>(e => e.Id == id))?.ParentId;
 
             // 检测重名
             if (await _repository.CheckConflictAsync<DepartmentEntity>(e =>
@@ -252,6 +257,19 @@ namespace WebApplication.Controllers
                 {
                     return Conflict(_stringLocalizer.GetString(LoggingEvents.EmptyConflict,
                     CoreString.Department));
+                }
+                if (patchDepartment.ParentId != entity.ParentId)
+                {
+                    var targetParent = await _repository.GetDepartmentByIdAsync(patchDepartment.ParentId);
+                    if (targetParent == null)
+                    {
+                        return NotFound(_stringLocalizer.GetString(LoggingEvents.DefaultNotExist, CoreString.Department));
+                    }
+                    if (targetParent.DeptPath.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
+                                    .Any(s => s == entity.Id.ToString()))
+                    {
+                        return Conflict(_stringLocalizer.GetString(LoggingEvents.NotChangeCategoryToSubset, CoreString.Department));
+                    }
                 }
                 log = new LogEntity
                 {
