@@ -295,6 +295,7 @@ namespace WebApplication.Controllers
             return NoContent();
         }
 
+        [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         [HttpPut("{id}/state")]
         public async Task<IActionResult> UpdateInformationState(int id, [FromQuery] int state)
         {
@@ -302,6 +303,13 @@ namespace WebApplication.Controllers
             if (!await _repository.CheckConflictAsync(predicate))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
+            }
+            var information = await _repository.GetInformationEntityAsync(id);
+            var profile = ((UserPrincipal)HttpContext.User).Profile;
+            string conflict = await _credential.Validate(profile.Id, information.Owner, CredentialType.Template);
+            if (conflict != null)
+            {
+                return Conflict(conflict);
             }
             await _repository.PatchInformationAsync(id, state);
             await _repository.SaveAsync();
