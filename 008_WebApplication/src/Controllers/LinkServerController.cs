@@ -190,7 +190,7 @@ namespace WebApplication.Controllers
             // Name conflict
             if ( !string.IsNullOrWhiteSpace( entity.Name ) )
             {
-                if ( await _repository.CheckConflictAsync<LinkedServerEntity>( e => e.Id != entity.Id && e.Name == entity.Name ) )
+                if ( await _repository.CheckConflictAsync<LinkedServerEntity>( e => e.Id != id && e.Name == entity.Name ) )
                     return Conflict( _stringLocalizer.GetString( LoggingEvents.NameConflict, CoreString.LinkServer ) );
             }
 
@@ -776,6 +776,7 @@ namespace WebApplication.Controllers
             }
 
             //restore columns
+            entity.Id    = oldEntity.Id;
             entity.View  = oldEntity.View;
             entity.Table = oldEntity.Table;
 
