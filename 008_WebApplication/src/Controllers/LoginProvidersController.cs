@@ -185,7 +185,16 @@ namespace WebApplication.Controllers
 
             // Forces the route id onto the resource so the mapping cannot change the key.
             resource.Id = entity.Id;
+            var oldIdentityName = entity.IdentityName;
             _mapper.Map(resource, entity);
+
+            if (!string.IsNullOrEmpty(entity.IdentityName) && entity.IdentityName != oldIdentityName)
+            {
+                if (await _repository.CheckConflictAsync<LoginProviderEntity>(e => e.Id != entity.Id && e.IdentityName == entity.IdentityName))
+                {
+                    return Conflict(_localizer.GetString(MessageId.NameConflict, MessageId.LoginProviderIdentity));
+                }
+            }
 
             if (entity.Registration)
             {
