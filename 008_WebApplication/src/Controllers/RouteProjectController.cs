@@ -203,8 +203,8 @@ namespace WebApplication.Controllers
                     var phone = ticket.Principal.FindFirst(ClaimTypes.MobilePhone);
                     user = new UserEntity {
                         Id = 0,
-                        LoginName = mail?.Value ?? name.Value,
-                        Name = name.Value,
+                        LoginName = mail?.Value ?? name?.Value ?? claimValue,
+                        Name = name?.Value ?? mail?.Value ?? claimValue,
                         Email = mail?.Value,
                         Mobile = phone?.Value,
                         State = true,
