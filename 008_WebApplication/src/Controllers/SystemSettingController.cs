@@ -83,6 +83,11 @@ namespace WebApplication.Controllers
       var index = file.FileName.LastIndexOf('.');
       index = Math.Max(0, index);
       var format = file.FileName.Substring(index);
+      var allowedFormats = new[] { ".png", ".jpg", ".jpeg", ".gif", ".bmp", ".ico", ".webp" };
+      if (!allowedFormats.Contains(format.ToLowerInvariant()))
+      {
+        return BadRequest();
+      }
 
       string name;
       switch (type)
@@ -258,7 +263,7 @@ namespace WebApplication.Controllers
       }
       catch
       {
-        return new JObject();
+        throw;
       }
     }
 
