@@ -174,8 +174,13 @@ namespace WebApplication.Controllers
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateConnect));
             }
             // Step 2. update
+            connectResource.Id = id;
             var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<TemplateConnectEntity>(connectResource);
+            if (!await _repository.CheckConflictAsync<TemplateConnectEntity>(e => e.Id == id && e.Owner == entity.Owner))
+            {
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateConnect));
+            }
             var confict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (confict != null)
             {
@@ -224,6 +229,10 @@ namespace WebApplication.Controllers
             request.Id = id;
             var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<TemplateConnectEntity>(request);
+            if (!await _repository.CheckConflictAsync<TemplateConnectEntity>(e => e.Id == id && e.Owner == entity.Owner))
+            {
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateConnect));
+            }
             var confict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (confict != null)
             {
@@ -239,12 +248,20 @@ namespace WebApplication.Controllers
             return Ok();
         }
 
+        [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         [HttpPut("{id}/state")]
         public async Task<IActionResult> UpdateTemplateConnectState(int id, [FromQuery] int state)
         {
             if (!await _repository.CheckConflictAsync<TemplateConnectEntity>(e => e.Id == id))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateConnect));
+            }
+            var current = await _repository.GetTemplateConnectAsync(id);
+            var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
+            var confict = await _credential.Validate(profile.Id, current.Owner, CredentialType.Template);
+            if (confict != null)
+            {
+                return Conflict(confict);
             }
             await _repository.PatchTemplateConnectAsync(id, state);
             await _repository.SaveAsync();
