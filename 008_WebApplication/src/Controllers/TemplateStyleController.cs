@@ -121,7 +121,7 @@ namespace WebApplication.Controllers
                 return Conflict(error_details);
 
             Expression<Func<TemplateStyleActionEntity, bool>> exp = e => e.Id != item.Id && e.Name == item.Name && e.Owner == item.Owner;
-            if (item.Id == 0 && await _repository.CheckConflictAsync(exp))
+            if (await _repository.CheckConflictAsync(exp))
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.TemplateStyle));
 
             error_details = await _repository.ParseEntityAsync(item);
