@@ -201,9 +201,13 @@ namespace WebApplication.Controllers
             user.Id = id;
             var entity = _mapper.Map<UserEntity>(user);
 
-            if (entity.Password != null)
+            if (!string.IsNullOrEmpty(entity.Password))
             {
                 entity.Password = passwordHasher.HashPassword(entity.Password);
+            }
+            else
+            {
+                entity.Password = null;
             }
 
             entity.CreateUser = userContextAccessor.UserContext.Id;
@@ -214,7 +218,7 @@ namespace WebApplication.Controllers
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.NameConflict, CoreString.User));
             }
 
-            var emailChanged = !string.IsNullOrEmpty(entity.Email) || !await _repository.CheckConflictAsync<UserEntity>(e => e.Id == id && e.Email != entity.Email);
+            var emailChanged = await _repository.CheckConflictAsync<UserEntity>(e => e.Id == id && e.Email != entity.Email);
             if(emailChanged){
                 var email = await _repository.GetEntityAsync<EmailEntity>(e => e.Owner == id, e => new EmailEntity{ Id = e.Id });
                 if(email != null) _repository.Remove(email);
@@ -641,6 +645,11 @@ namespace WebApplication.Controllers
         [HttpPut("{id}/avatar", Name = "UpdateUserAvatar")]
         public async Task<IActionResult> UpdateUserAvatar(int id)
         {
+            var user = HttpContext.User as UserPrincipal;
+            if(id != user.Profile.Id && !HttpContext.IsDesigner()){
+                return BadRequest();
+            }
+
             var file = Request?.Form.Files.FirstOrDefault();
             if (file == null) return Ok();
 
@@ -1727,6 +1736,7 @@ namespace WebApplication.Controllers
                 await credentialRepository.SaveAsync();
             }catch(Exception e){
                 _logger.LogError(e, "Send password reset email error.");
+                return _stringLocalizer.GetString(LoggingEvents.SystemMailInvaliad);
             }
 
             return null;
