@@ -195,7 +195,9 @@ namespace WebApplication.Controllers
             // The old definition is read before UpdateViewAsync so that
             // UpdateTableFieldReferenceAsync can compare the old field references with the new
             // ones.
-            var oldViewEntity = await _repository.GetViewAsync(e => e.Id == id);
+            var oldViewEntity = await _repository.GetViewAsync(e => e.Id == entity.Id);
+            if (oldViewEntity == null)
+                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.View));
 
             await _repository.UpdateViewAsync(entity, profile);
             await _repository.CompressEntityAsync(entity);
