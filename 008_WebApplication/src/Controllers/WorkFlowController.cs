@@ -165,6 +165,7 @@ namespace WebApplication.Controllers
             }
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<WorkFlowEntity>(request);
+            entity.Id = id;
             entity.LastModDate = DateTime.Now;
             entity.LastModUser = profile.Id;
             entity.WorkFlowChart = string.Empty;
@@ -239,6 +240,7 @@ namespace WebApplication.Controllers
                 return action;
             }
             var entity = _mapper.Map<WorkFlowEntity>(resource);
+            entity.Id = id;
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             entity.LastModDate = DateTime.Now;
             entity.LastModUser = profile.Id;
