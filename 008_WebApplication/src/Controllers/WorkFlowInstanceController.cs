@@ -148,6 +148,12 @@ namespace WebApplication.Controllers
         [HttpGet("{id}/{step}/info")]
         public async Task<IActionResult> GetDynamicActivityInfo(string id, int step)
         {
+            //has permission view this workflow?
+            var context = ((UserPrincipal)HttpContext.User).Profile;
+            string suid = $",{context.Id},";
+            var r = await _repository.CheckAdministratorPermissionAsync(context.Id);
+            if(!r) r = await _repository.CheckConflictAsync<WorkFlowTaskEntity>(e => e.InstanceId == id && e.ExecUser.Contains(suid));
+            if(!r) return Conflict(_stringLocalizer.GetString(LoggingEvents.ViewByPermissionConflict, CoreString.WorkFlow));
             var result = await _repository.GetWorkflowStepInfoAsync(e => e.InstanceId == id && e.ActivityId == step && e.State != (int)WorkflowTaskState.Finished);
             return Ok(result);
         }
