@@ -40,13 +40,15 @@ namespace WebApplication.Controllers
             // Declared outside the try so the finally block can put the collected ids back to
             // Undefined, even after an exception.
             List<string> taskIds = null;
+            List<string> exists = null;
+            var i = 0;
             var profile = ((UserPrincipal) HttpContext.User).Profile;
             try
             {
                 // Only the ids not returned here go on to processing. The returned ids stay in
                 // taskIds, so they are counted as failed and reset in the finally block.
                 taskIds = await _repository.ChangeTaskStateAsync(profile.Id, WorkflowTaskState.Processing, list);
-                var exists = list.Except(taskIds).ToList();
+                exists = list.Except(taskIds).ToList();
                 // If every id was returned, nothing is left to process. The finally block still
                 // resets the returned ids before the Conflict reply goes out.
                 if (!exists.Any())
@@ -61,7 +63,7 @@ namespace WebApplication.Controllers
                 workScope.UserContextAccessor.Config(profile);
                 // The update task is built once and run again for each task that has formulas.
                 var task = _databaseService.BuildUpdateTask(workScope);
-                for (var i = 0; i < exists.Count; i++)
+                for (i = 0; i < exists.Count; i++)
                 {
                     // The shared context is reused across tasks, so per-task fields are reset
                     // before each task is used.
@@ -99,8 +101,7 @@ namespace WebApplication.Controllers
                     // next-step check below.
                     context.Request.NextId = 0;
 
-                    if (templates.TryGetValue(curTask.TemplateId, out var dataSheets))
-                        context.DataSheets = dataSheets;
+                    context.DataSheets = templates.TryGetValue(curTask.TemplateId, out var dataSheets) ? dataSheets : null;
                     if (context.DataSheets == null)
                     {
                         await GetTemplateInformation();
@@ -177,6 +178,8 @@ namespace WebApplication.Controllers
             {
                 // The exception is logged and not rethrown, so the reply still reports counts.
                 _logger.LogWarning(e, "Exception thrown in BatchProcessTask");
+                if (exists != null)
+                    taskIds.AddRange(exists.Skip(i).Except(taskIds).ToList());
             }
             finally
             {
@@ -187,7 +190,7 @@ namespace WebApplication.Controllers
             }
 
             var total = list.Count;
-            var failed = taskIds?.Count ?? 0;
+            var failed = taskIds?.Count ?? total;
             var succeeded = total - failed;
             return Ok(_stringLocalizer.GetRawString(LoggingEvents.TaskBatchResult, total, succeeded, failed));
         }
