@@ -95,7 +95,7 @@ namespace WebApplication.Controllers
                 {
                     // The "data:image/png;base64," prefix is removed before the text is turned
                     // into bytes, so the response does not repeat it.
-                    files = System.Text.Encoding.Default.GetBytes(Properties.Resources.image2.Replace("data:image/png;base64,", ""));
+                    files = Convert.FromBase64String(Properties.Resources.image2.Replace("data:image/png;base64,", ""));
                 }
 
                 fileType = ImageType;
@@ -259,9 +259,9 @@ namespace WebApplication.Controllers
             }
             else
             {
-                // Unlike GetImage, the resource text is used here with its data-URI prefix left in
-                // place.
-                bytes = System.Text.Encoding.Default.GetBytes(Properties.Resources.image2);
+                // As in GetImage, the data-URI prefix is removed and the resource text is decoded
+                // into the image bytes.
+                bytes = Convert.FromBase64String(Properties.Resources.image2.Replace("data:image/png;base64,", ""));
             }
 
             if (image == null)
@@ -302,7 +302,7 @@ namespace WebApplication.Controllers
             {
                 // The logo falls back to the banner resource (image2), because no logo resource is
                 // used here.
-                files2 = System.Text.Encoding.Default.GetBytes(Properties.Resources.image2);
+                files2 = Convert.FromBase64String(Properties.Resources.image2.Replace("data:image/png;base64,", ""));
             }
 
             if (logo == null)
