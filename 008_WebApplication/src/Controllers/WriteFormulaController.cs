@@ -174,7 +174,7 @@ namespace WebApplication.Controllers
             if (formulaResource == null || !ModelState.IsValid) return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<WriteFormulaEntity>(formulaResource);
-            Expression<Func<WriteFormulaEntity, bool>> condition = e => e.Id == entity.Id;
+            Expression<Func<WriteFormulaEntity, bool>> condition = e => e.Id == entity.Id && e.Owner == entity.Owner;
             if (!await _repository.CheckConflictAsync(condition)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WriteFormula));
             var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (conflict != null && entity.Type != (int)WriteFormulaType.CronJob) return Conflict(conflict);
@@ -236,11 +236,16 @@ namespace WebApplication.Controllers
             return NoContent();
         }
 
+        [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         [HttpPut("{id}/state")]
         public async Task<IActionResult> UpdateWriteFormulaState(int id, [FromQuery] int state)
         {
             Expression<Func<WriteFormulaEntity, bool>> condition = e => e.Id == id;
             if (!await _repository.CheckConflictAsync(condition)) return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.WriteFormula));
+            var entity = await _repository.GetWriteFormulaEntityAsync(id).ConfigureAwait(continueOnCapturedContext: false);
+            var profile = ((Models.UserPrincipal)HttpContext.User).Profile;
+            var conflict = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
+            if (conflict != null && entity.Type != (int)WriteFormulaType.CronJob) return Conflict(conflict);
             await _repository.PatchWriteFormulaAsync(id, state);
             await _repository.SaveAsync();
             return Ok();
