@@ -19,8 +19,11 @@ namespace WebApplication.IdentityServer
                 case "ClaimsProviderIdentityToken":
                 case "ClaimsProviderAccessToken":
                 default:
-                    var sid = new Claim("p_sid", context.ValidatedRequest.Raw.Get("sid"));
-                    context.IssuedClaims.Add(sid);
+                    var sid = context.ValidatedRequest.Raw.Get("sid");
+                    if (!string.IsNullOrWhiteSpace(sid))
+                    {
+                        context.IssuedClaims.Add(new Claim("p_sid", sid));
+                    }
 
                     var eid = context.ValidatedRequest.Raw.Get("eid");
                     if (!string.IsNullOrWhiteSpace(eid))
