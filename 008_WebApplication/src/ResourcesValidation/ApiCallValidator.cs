@@ -27,10 +27,10 @@ namespace WebApplication.ResourcesValidation
                     .NotEmpty()
                     .WithMessage("字段映射不能为空");
 
-                // Mappings is not checked for null before this runs, so a null collection reaches
-                // NoDuplicates.
+                // The duplicate check only runs when Mappings is present, so a null collection
+                // never reaches NoDuplicates.
                 RuleFor(o => o.Mappings)
-                    .Must(NoDuplicates).WithMessage("字段映射中存在同名列");
+                    .Must(NoDuplicates).WithMessage("字段映射中存在同名列").When(o => o.Mappings != null);
 
                 RuleForEach(o => o.Mappings).SetValidator(new ApiCallMappingValidator());
             });
