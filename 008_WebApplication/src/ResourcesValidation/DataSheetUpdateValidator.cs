@@ -28,7 +28,7 @@ namespace WebApplication.ResourcesValidation
             RuleFor(o => o.Type).InclusiveBetween(0, 2).WithName("数据表类型").WithMessage("{PropertyName}非法");
             RuleFor(o => o.Children).NotEmpty().WithName("数据字段").WithMessage("{PropertyName}不能为空");
             RuleForEach(o => o.Children).SetValidator(new DataFieldAddValidator());
-            RuleFor(o => o.Children).Must(NoDuplicates).WithMessage("数据字段不能包含重复的定义名称");
+            RuleFor(o => o.Children).Must(NoDuplicates).When(o => o.Children != null).WithMessage("数据字段不能包含重复的定义名称");
         }
 
         /// <summary>
