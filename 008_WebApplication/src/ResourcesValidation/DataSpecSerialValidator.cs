@@ -28,7 +28,7 @@ namespace WebApplication.ResourcesValidation
                 RuleFor(o => o.Rules).Must(TimeRules).WithMessage("时间规则不能多于一个");
                 RuleFor(o => o.Rules).Must(CountRules).WithMessage("计数规则必须仅有一个");
                 // The length is read from the single Type 1 rule that CountRules requires.
-                RuleFor(o => o.Rules.First(e => e.Type == 1).SeqLength).GreaterThan(0).WithMessage("流水号位数需大于0");
+                RuleFor(o => o.Rules.First(e => e.Type == 1).SeqLength).GreaterThan(0).WithMessage("流水号位数需大于0").When(o => o.Rules.Any(e => e.Type == 1));
             });
         }
         public bool TimeRules(IList<DataSpecSerialRuleResource> nodes)
