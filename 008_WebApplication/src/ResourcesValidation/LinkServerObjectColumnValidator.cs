@@ -37,7 +37,7 @@ namespace WebApplication.ResourcesValidation
             // The names come from nameof, so renaming an enum member changes what is rejected
             // here.
             var regex = new Regex(ValidationInternal.LinkObjectColumnType, RegexOptions.IgnoreCase);
-            return !regex.IsMatch(typeString);
+            return typeString != null && !regex.IsMatch(typeString);
         }
     }
 }
