@@ -26,8 +26,8 @@ namespace WebApplication.ResourcesValidation
 
                  RuleForEach(o => o.Relations).SetValidator(new SourceRelationValidator());
 
-                 // The inner When repeats the outer condition and adds no further restriction.
-                 RuleFor(o => o.Relations).Must(NoDuplicates).When(o => o.From <= 0)
+                 // The inner When repeats the outer condition and also skips a missing relations list.
+                 RuleFor(o => o.Relations).Must(NoDuplicates).When(o => o.From <= 0 && o.Relations != null)
                         .WithMessage("关联关系不允许包含重复项");
 
                  RuleFor(o => o.RawFilter).MaximumLength(4000)
