@@ -44,10 +44,11 @@ namespace WebApplication.ResourcesValidation
             var array = new System.Collections.Generic.HashSet<string>();
             // Add returns false on a repeated name, so All stops at the first duplicate; e.g.
             // names A, B, A fail, and zero qualifying nodes also fail.
-            return nodes.Where(e => e.RowState != 8 && e.FromField > 0).All(e => array.Add(e.DestFieldName)) && array.Count > 0;
+            return nodes != null && nodes.Where(e => e.RowState != 8 && e.FromField > 0).All(e => array.Add(e.DestFieldName)) && array.Count > 0;
         }
         private bool NoDuplicateMapping(IList<TemplateCodeNodeResource> nodes)
         {
+            if (nodes == null) return false;
             var hashSet = new System.Collections.Generic.HashSet<int>(nodes.Count);
             // Only nodes with both FromField and DestField above 0 count; with none of them the
             // check fails.
