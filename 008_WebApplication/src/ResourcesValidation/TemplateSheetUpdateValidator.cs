@@ -13,8 +13,8 @@ namespace WebApplication.ResourcesValidation
             RuleFor(o => o.Sheets).NotNull().NotEmpty().WithName("数据表集合").WithMessage("{PropertyName}内容不可为空");
             RuleForEach(o => o.Sheets).SetValidator(new DataSheetValidator());
             // Duplicate check is case-sensitive and counts two null names as duplicates; it still
-            // runs when the list is null, so NoDuplicateName needs a non-null list.
-            RuleFor(o => o.Sheets).Must(NoDuplicateName).WithMessage("数据集合中存在相同的表名称");
+            // is skipped when the list is null, so NoDuplicateName always gets a non-null list.
+            RuleFor(o => o.Sheets).Must(NoDuplicateName).When(o => o.Sheets != null).WithMessage("数据集合中存在相同的表名称");
         }
 
         public bool NoDuplicateName(IList<DataSheetResource> list)
