@@ -10,9 +10,10 @@ namespace WebApplication.ResourcesValidation
         {
             RuleFor(o => o.Name).NotEmpty().WithName("视图字段").WithMessage("{PropertyName}不可为空");
             RuleFor(o => o.Name).MaximumLength(24).WithName("视图字段").WithMessage("{PropertyName}最多{MaxLength}个字符");
-            // No null guard; a null Name reaches Regex.IsMatch, which throws
-            // ArgumentNullException, while NotEmpty alone would report it.
-            RuleFor(o => o.Name).Must(NoInvalidSymbol).WithMessage("视图字段不能包含非法字符，只能包含汉字、字母和数字");
+            // A null Name is skipped here, since Regex.IsMatch would throw
+            // ArgumentNullException, and NotEmpty alone reports it.
+            RuleFor(o => o.Name).Must(NoInvalidSymbol).WithMessage("视图字段不能包含非法字符，只能包含汉字、字母和数字")
+                .When(o => o.Name != null);
             // Blank expressions are skipped; non-blank ones are capped at 4000 characters.
             RuleFor(o => o.RawExpression).MaximumLength(4000).WithName("输出表达式").WithMessage("{PropertyName}最多{MaxLength}个字符")
                 .When(o => { return !string.IsNullOrWhiteSpace(o.RawExpression); });
