@@ -31,7 +31,7 @@ namespace WebApplication.ResourcesValidation
 
             // Guarded so the per-node rules run only when the array has items; an empty array is
             // reported by the rule above.
-            When(o => o.NodeDataArray.Any(), () =>
+            When(o => o.NodeDataArray != null && o.NodeDataArray.Any(), () =>
             {
                 RuleForEach(o => o.NodeDataArray)
                     .SetValidator(new WorkFlowActivityValidator());
@@ -49,13 +49,13 @@ namespace WebApplication.ResourcesValidation
                 .WithName("流程流向")
                 .WithMessage("{PropertyName}不能重复");
 
-            When(o => o.LinkDataArray.Any(), () =>
+            When(o => o.LinkDataArray != null && o.LinkDataArray.Any(), () =>
             {
                 RuleForEach(o => o.LinkDataArray)
                   .SetValidator(new WorkFlowDirectionValidator());
             });
 
-            When(o => o.LinkDataArray.Any(), () =>
+            When(o => o.LinkDataArray != null && o.LinkDataArray.Any(), () =>
             {
                 // A link from a node to itself is rejected here; longer loops are not rejected by
                 // this rule.
@@ -94,6 +94,8 @@ namespace WebApplication.ResourcesValidation
         /// </summary>
         public bool NoDuplicates(IList<WorkFlowDirectionResource> directions)
         {
+            if (directions == null) return true;
+
             var exists = new List<KeyValuePair<int, int>>(directions.Count);
 
             foreach (var direction in directions)
