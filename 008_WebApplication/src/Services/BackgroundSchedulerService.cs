@@ -90,6 +90,10 @@ namespace WebApplication.Services
                 renvevio.Key = item.Key;
                 var currentScheduler = scope.ServiceProvider.GetService<ICurrentScheduler>();
                 var scheduler = currentScheduler.SolutionInstance;
+                if (scheduler == null)
+                {
+                    continue;
+                }
                 var dbContext = scope.ServiceProvider.GetService<IDbContextProvider>().Context;
                 // Cleanup runs before Start so the scheduler never sees trigger or job rows owned
                 // by other scheduler names.
