@@ -21,7 +21,7 @@ namespace SoldaTro
         {
             board = new Bitmap(size.Width, size.Height);
             graphics = Graphics.FromImage(board);
-            graphics.Clear(Color.Gray);
+            graphics.Clear(Color.White);
         }
 
         public void drawLine(Point startPoint, float width, int strokeWidth, int angle = 0, DashStyle dashStyle = DashStyle.Solid)
