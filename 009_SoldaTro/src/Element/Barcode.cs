@@ -72,7 +72,7 @@ namespace SoldaTro.Element
                 return barcodeWriter.Write(text);
             }catch
             {
-                return barcodeWriter.Write("123");
+                throw;
             }
         }
     }
