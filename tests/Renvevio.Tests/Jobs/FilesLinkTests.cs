@@ -60,6 +60,9 @@ namespace Renvevio.Tests.Jobs
             int id = a.Value<int>("id"), cid = c.Value<int>("id");
             var list = await _host.CallAsync(HttpMethod.Get, "api/v1/linkservers");
             Assert.Contains(list, e => e.Value<string>("name") == "Files link C");
+            // sorted by native name, ascending as asked
+            var sorted = await _host.CallAsync(HttpMethod.Get, "api/v1/linkservers?sort=NativeName&filter=files_lnk_");
+            Assert.Equal(new[] { "Files link A", "Files link C" }, sorted.Select(e => e.Value<string>("name")).Where(e => e == "Files link A" || e == "Files link C"));
             Assert.Equal("files_lnk_a,files_lnk_c", _host.Scalar("SELECT string_agg(srvname, ',' ORDER BY srvname) FROM pg_foreign_server WHERE srvname LIKE 'files_lnk_%'"));
 
             await _host.CallAsync(HttpMethod.Post, $"api/v1/linkservers/{id}/connection", Link("Files link A", "files_lnk_a"));
@@ -104,6 +107,8 @@ namespace Renvevio.Tests.Jobs
 
             await _host.CallAsync(HttpMethod.Put, $"api/v1/linkservers/{cid}", Link("Files link C2", "files_lnk_c"), expect: 204);
             Assert.Equal("Files link C2", _host.Scalar("SELECT link_server_name FROM tb_sys_link_server WHERE id = @p0", cid));
+            // Saved again under its own name, with no id in the body: the server is no conflict of itself.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/linkservers/{cid}", Link("Files link C2", "files_lnk_c"), expect: 204);
             Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM pg_foreign_server WHERE srvname = 'files_lnk_c'"));
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{cid}", expect: 204);
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM pg_foreign_server WHERE srvname = 'files_lnk_c'"));
@@ -199,6 +204,7 @@ namespace Renvevio.Tests.Jobs
                     {
                         "/items" => new JObject { ["page"] = page, ["token"] = context.Request.Headers["X-Token"], ["items"] = new JArray(new JObject { ["code"] = "A" + page, ["qty"] = 3 }, new JObject { ["code"] = "B" + page, ["qty"] = 5 }) }.ToString(),
                         "/token" => new JObject { ["data"] = new JObject { ["access_token"] = "files-token-" + Interlocked.Increment(ref _tokens) } }.ToString(),
+                        "/empty" => "[]",
                         _ => null
                     };
                     context.Response.StatusCode = body == null ? 404 : 200;
@@ -265,8 +271,12 @@ namespace Renvevio.Tests.Jobs
                 ["parameters"] = JArray.FromObject(new[] { new { name = "page", keyName = "page", type = 1, location = 3, state = true, defaultValue = "7" } }),
                 ["mappings"] = JArray.FromObject(new[] { new { name = "Code", location = "$.items[].code", type = 8 }, new { name = "Qty", location = "$.items[].qty", type = 6 } })
             };
+            // A call without mappings is refused, not a server error.
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls", new { name = "Files no mappings", method = "GET", requestUri = url + "items" }, expect: 400);
             var schema = await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls/0/schema", call);
             Assert.Contains(schema.SelectTokens("$..path"), e => e.Value<string>() == "$.items[].code");
+            // An answer that is an empty list has no fields to offer, and is no server error.
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls/0/schema", new JObject { ["name"] = "Files empty", ["method"] = "GET", ["requestUri"] = url + "empty", ["parameters"] = new JArray(), ["mappings"] = new JArray() }, expect: 204);
             var created = await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls", call, expect: 201);
             var callId = created.Value<string>("id");
             Assert.Contains(await _host.CallAsync(HttpMethod.Get, $"api/v1/apiservers/{id}/apicalls"), e => e.Value<string>("id") == callId);

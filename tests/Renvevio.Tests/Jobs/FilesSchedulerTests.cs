@@ -107,6 +107,17 @@ namespace Renvevio.Tests.Jobs
             var start = DateTime.Now.AddSeconds(5).ToString("yyyy-MM-ddTHH:mm:ss");
             _host.Scalar("INSERT INTO tb_sys_setting (id, value) VALUES (20000, @p0) ON CONFLICT (id) DO UPDATE SET value = excluded.value",
                 $"{{\"Path\":\"/tmp\",\"State\":true,\"StartTime\":\"{start}\",\"Interval\":24,\"KeepTime\":7}}");
+            // A one-time task starting later, and a pending message to a receiver whose only claim is
+            // no message channel (an LDAP id).
+            var once = await _host.CallAsync(HttpMethod.Post, "api/v1/cronjobs", new
+            {
+                name = "Files once " + Guid.NewGuid().ToString("N").Substring(0, 6), state = true, type = 0,
+                triggers = new[] { new { type = 1, startTime = DateTime.Now.AddDays(1).ToString("yyyy-MM-ddTHH:mm:ss"), cronExpression = "0 0 3 * * ?" } },
+                nodes = new[] { new { name = "once step", type = 0, state = true, seq = 0, targetId = 990003 } }
+            }, expect: 201);
+            var message = Guid.NewGuid().ToString();
+            _host.Scalar("INSERT INTO tb_sys_identity_user_claim (id, user_id, claim_type, claim_value) VALUES (990101, 990101, 'ldap_id', 'files-ldap')");
+            _host.Scalar("INSERT INTO tb_sys_message (id, sender, receiver, type, status, send_time, template_id, record_id, content, send_flag) VALUES (@p0, 0, 990101, 0, 0, now(), 0, 0, 'files', 0)", message);
 
             // The service starts the schedulers of the solutions active at its start; this one
             // became active behind the licence afterwards, so a second instance is run for it.
@@ -120,6 +131,10 @@ namespace Renvevio.Tests.Jobs
             var cleaned = await WaitAsync(() => _host.Scalar("SELECT prev_fire_time FROM tb_sys_qrtz_triggers WHERE trigger_group = 'CleanSerialLogJob'"), v => v is long t && t > 0);
             Assert.True(cleaned is long && (long)cleaned > 0);
             Assert.DoesNotContain(_host.Errors, e => e.Contains("clean serial log", StringComparison.OrdinalIgnoreCase));
+            // CronJobCreateJob schedules the one-time task's later trigger; SendMessageJob completes
+            // the message that no channel can reach.
+            Assert.Equal(1L, await WaitAsync(() => _host.Scalar("SELECT count(*) FROM tb_sys_qrtz_triggers WHERE trigger_name = @p0 AND trigger_group = 'CronJobHeadJob'", once["triggers"][0].Value<int>("id").ToString()), v => (long)v == 1));
+            Assert.Equal(7, await WaitAsync(() => _host.Scalar("SELECT send_flag FROM tb_sys_message WHERE id = @p0", message), v => (int)v == 7));
 
             // BackUpCreateJob schedules BackUpJob from setting 20000; the backup itself is SQL
             // Server's BACKUP DATABASE, so on PostgreSQL it is refused and the refusal is logged.

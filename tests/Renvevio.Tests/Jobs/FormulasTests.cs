@@ -143,7 +143,7 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_update_formula WHERE owner_id = @p0", s.TemplateId));
 
             var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/writeformulas", Formula(s, "all", null), expect: 201)).Value<int>("id");
-            await _host.CallAsync(HttpMethod.Put, $"api/v1/writeformulas/{id}/state?state=0", designer: false);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/writeformulas/{id}/state?state=0");
             Assert.Equal(false, _host.Scalar("SELECT is_active FROM tb_sys_update_formula WHERE id = @p0", id));
             var disabled = await _host.SendAsync(HttpMethod.Post, $"api/v1/writeformulas/{id}/invoke?templateId={s.TemplateId}", new { });
             Assert.Equal(HttpStatusCode.Conflict, disabled.StatusCode);
@@ -205,6 +205,8 @@ namespace Renvevio.Tests.Jobs
             await RunAsync(WriteType.AddRecord);
             Assert.Equal(3, Rows().Split(',').Length);
             Assert.EndsWith("=200", Rows());
+            // the added row takes the number after the record's last one
+            Assert.Equal("1=1,2=20,3=200", Rows());
             await RunAsync(WriteType.DeleteRecord);
             Assert.Equal("1=1", Rows());
         }
@@ -418,7 +420,14 @@ namespace Renvevio.Tests.Jobs
                     Nodes = new[] { new { Seq = 1, FromField = s.Field("金额"), DestField = 1, DestName = "金额" } } } } } });
             var amount = read["dataLists"][0]["columns"][1].Value<int>("id");
             read["dataLists"][0]["action"]["nodes"] = JArray.FromObject(new[] { new { Seq = 1, FromField = amount, DestField = s.AmountFieldId } });
+            // A sort order added to the kept data list is stored.
+            read["dataLists"][0]["sortOrders"] = JArray.FromObject(new[] { new { FieldId = s.AmountFieldId, SheetId = s.SheetId, OrderBy = 1 } });
             await _host.CallAsync(HttpMethod.Put, $"api/v1/strategys/{id}", read, expect: 201);
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_strategy_chart_source_sort_order WHERE owner_id = @p0", dataList));
+            // It is read back, so saving the strategy as read keeps it.
+            read = (JObject)await _host.CallAsync(HttpMethod.Get, $"api/v1/strategys/{id}", designer: false);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/strategys/{id}", read, expect: 201);
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_strategy_chart_source_sort_order WHERE owner_id = @p0", dataList));
             // A node picks the forms whose field equals the row's value (a number compared as a number).
             forms = await _host.CallAsync(HttpMethod.Post, $"api/v1/strategys/{id}/datalist/{dataList}/forms", new JObject { [amount.ToString()] = "20" }, designer: false);
             Assert.Equal(2, forms["data"].Single().Value<int>("rid"));

@@ -148,6 +148,21 @@ namespace Renvevio.Tests.Jobs
 
             Assert.Equal(1, await storage.DeleteAsync(sheets, new[] { recordId }));
             Assert.Equal(0, Count($"\"{table}\"", "\"RID\" = @p0", recordId));
+
+            // a numeric field with more than 15 decimals is saved, not refused by the rounding
+            var (template2, sheet2, table2) = await NewTemplateAsync(Unique("form"));
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{sheet2}/datafields", new { Id = sheet2, Owner = template2, Type = (int)DataSheetType.Master,
+                Children = new[] { new { Name = "rate", FieldRange = "B2", DataType = 4, BaseType = (int)DataFieldType.Numeric, FieldLength = 30, Scale = 18, RowState = (int)RowState.Added } } });
+            var sheets2 = await sp.GetRequiredService<ITemplateRepository>().GetTemplateSheetAndFieldsAsync(e => e.Owner == template2,
+                e => new DataSheetEntity { Id = e.Id, Owner = e.Owner, TableName = e.TableName, Name = e.Name, Type = e.Type },
+                e => new DataFieldEntity { Id = e.Id, Owner = e.Owner, Column = e.Column, Name = e.Name, BaseType = e.BaseType, FieldLength = e.FieldLength, Scale = e.Scale, PrimaryKey = e.PrimaryKey });
+            var rate = sheets2.Single().Children.Single(e => e.Name == "rate");
+            var input2 = new System.Data.DataSet();
+            input2.Tables.Add(sheet2.ToString()).Columns.Add(rate.Id.ToString());
+            input2.Tables[0].Rows.Add("0.25");
+            var (recordId2, _, error2) = await storage.SaveChangesAsync(sheets2, await forms.ProcessAddFormAsync(sheets2, input2, profile), System.Data.DataRowState.Added);
+            Assert.True(recordId2 > 0, error2);
+            Assert.Equal(0.25m, Convert.ToDecimal(_host.Scalar($"SELECT \"{rate.Column}\" FROM \"{table2}\" WHERE \"RID\" = @p0", recordId2)));
         }
 
         [Fact]
@@ -210,6 +225,8 @@ namespace Renvevio.Tests.Jobs
             await Done(HttpMethod.Put, $"api/v1/serialspecs/{id}", new { Id = id, Name = name + "x", Prefix = "SN", SeqLength = 4, SeqStart = 1, State = true });
             Assert.Equal(1, Count("tb_sys_dataspec_serial", "id = @p0 AND serial_name = @p1", id, name + "x"));
             Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/serialspecs", new { Name = name + "x", SeqLength = 4 }));
+            // advanced mode without its counter rule is refused, not a server error
+            Assert.Equal(400, await StatusAsync(HttpMethod.Post, "api/v1/serialspecs", new { Name = name + "y", Advanced = true, Rules = new[] { new { Type = 2 } } }));
             await Done(HttpMethod.Delete, $"api/v1/serialspecs/{id}");
             Assert.Equal(0, Count("tb_sys_dataspec_serial", "id = @p0", id));
             Assert.Equal(404, await StatusAsync(HttpMethod.Get, $"api/v1/serialspecs/{id}/output"));

@@ -163,6 +163,10 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Put, $"api/v1/users/{id1}", new { name = "U1b " + _tag, loginName = "u1_" + _tag, deptId = -1, mobile = "42", state = true }, expect: 204);
             Assert.Equal("42", Db("SELECT mobile FROM tb_sys_user WHERE id = @p0", id1));
             Assert.Equal(true, Db("SELECT is_active FROM tb_sys_user WHERE id = @p0", id1));
+            // The empty password a read gives back keeps the stored one.
+            var hash = Db("SELECT password FROM tb_sys_user WHERE id = @p0", id1);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/users/{id1}", new { name = "U1b " + _tag, loginName = "u1_" + _tag, password = "", deptId = -1, mobile = "42", state = true }, expect: 204);
+            Assert.Equal(hash, Db("SELECT password FROM tb_sys_user WHERE id = @p0", id1));
 
             // Disabling and enabling is a patch of State.
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/users/{id1}", new[] { new { op = "replace", path = "/State", value = false } }, expect: 204);
@@ -217,6 +221,13 @@ namespace Renvevio.Tests.Jobs
             int ida = (int)a["id"], idb = (int)b["id"];
             // Each new department is placed after its siblings.
             Assert.True((int)b["seq"] > (int)a["seq"] && (int)a["seq"] > 0);
+
+            // PUT edits the name and code; a parentId sent with it does not move the department.
+            var root = (string)Db("SELECT dept_name FROM tb_sys_dept WHERE id = -1");
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/departments/{idb}", new { parentId = ida, name = "DB2 " + _tag, code = "DB" + _tag }, expect: 204);
+            Assert.Equal($"-1 -1/{idb}/ {root}/DB2 {_tag}", Db("SELECT parent_id || ' ' || full_path || ' ' || dept_full_name FROM tb_sys_dept WHERE id = @p0", idb));
+            // The root is saved without a parentId (it has none to send).
+            await _host.CallAsync(HttpMethod.Put, "api/v1/departments/-1", new { name = root, code = (string)Db("SELECT dept_number FROM tb_sys_dept WHERE id = -1") }, expect: 204);
 
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/departments/{idb}", new[] { new { op = "replace", path = "/ParentId", value = ida } });
             Assert.Equal($"-1/{ida}/{idb}/", Db("SELECT full_path FROM tb_sys_dept WHERE id = @p0", idb));
@@ -414,10 +425,10 @@ namespace Renvevio.Tests.Jobs
             try
             {
                 Assert.Equal("工作台", (string)(await _host.CallAsync(HttpMethod.Get, "api/v1/worksettings", designer: false))["name"]);
-                Assert.StartsWith("data: image/png; base64,", await Expect(200, HttpMethod.Get, "api/v1/worksettings/images", designer: false));
+                Assert.StartsWith("data: image/png; base64,iVBOR", await Expect(200, HttpMethod.Get, "api/v1/worksettings/images", designer: false));
                 await _host.CallAsync(HttpMethod.Post, "api/v1/worksettings/default");
                 Assert.Equal("工作台", (string)(await _host.CallAsync(HttpMethod.Get, "api/v1/worksettings", designer: false))["name"]);
-                Assert.StartsWith("data:image/png;base64,iVBOR", System.Text.Encoding.ASCII.GetString((byte[])Db("SELECT file_content FROM tb_sys_smallfile WHERE base_type = 1 AND file_type = 'image/png'")));
+                Assert.StartsWith("iVBOR", Convert.ToBase64String((byte[])Db("SELECT file_content FROM tb_sys_smallfile WHERE base_type = 1 AND file_type = 'image/png'")));
             }
             finally
             {

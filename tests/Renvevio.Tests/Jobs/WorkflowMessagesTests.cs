@@ -119,6 +119,7 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_warning WHERE id = @p0", id));
             Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_qrtz_triggers WHERE trigger_name = @p0 AND trigger_group = 'WarningJob'", id.ToString()));
             Assert.Equal(HttpStatusCode.NotFound, (await _host.SendAsync(HttpMethod.Get, $"api/v1/warnings/{id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _host.SendAsync(HttpMethod.Get, $"api/v1/warnings/{id}/output", designer: false)).StatusCode);
         }
 
         [Fact]

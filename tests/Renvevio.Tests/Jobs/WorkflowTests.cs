@@ -147,6 +147,11 @@ namespace Renvevio.Tests.Jobs
             var head = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowactivitys/0?workflow={d.WorkflowId}", designer: false);
             Assert.Equal(d.StartId, head.Value<int>("id"));
             Assert.Equal(_host.AdminId, Assert.Single(head["user"]).Value<int>("id"));
+            // An activity that shows a field of the sheet makes its workflow a reference of the sheet.
+            _host.Scalar("UPDATE tb_sys_workflow_activity SET oper_area_id = @p0 WHERE id = @p1", d.FieldId.ToString(), d.CheckId);
+            var reference = await _host.SendAsync(HttpMethod.Get, $"api/v1/datasheets/{d.SheetId}/reference");
+            Assert.Equal(HttpStatusCode.Conflict, reference.StatusCode);
+            Assert.Contains("wf-" + d.Stamp, await reference.Content.ReadAsStringAsync());
             // A link condition is checked by the parser.
             await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowdirections/{d.CheckId}", new { Key = 0, From = d.StartId, To = d.CheckId, RawCondition = $"[{d.SheetName}].[title] = 'a'" }, expect: 204);
             await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowdirections/{d.CheckId}", new { Key = 0, From = d.StartId, To = d.CheckId, RawCondition = "[title] = = 'a'" }, expect: 409);
@@ -313,7 +318,7 @@ namespace Renvevio.Tests.Jobs
             var tag = $"SELECT \"TAG\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0";
             Assert.Equal(1, Count(_host, tag, recordId));
             // The mark is cleared by the actions after the next save.
-            await _host.CallAsync(HttpMethod.Put, $"api/v1/writeformulas/{failing.Value<int>("id")}/state?state=0", designer: false);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/writeformulas/{failing.Value<int>("id")}/state?state=0");
             var form = d.Form("saved " + d.Stamp);
             form[d.SheetId.ToString()][0]["id"] = recordId;
             form["ticket"] = await TicketAsync(_host, CredentialType.Report, recordId, false);
