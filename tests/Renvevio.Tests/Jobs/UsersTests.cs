@@ -17,7 +17,7 @@ using Xunit;
 namespace Renvevio.Tests.Jobs
 {
     /// <summary>
-    /// Log-in and accounts, users and organization, the console, the routes (issue #13).
+    /// Log-in and accounts, users and organization, the console, the routes.
     /// </summary>
     [Collection(nameof(SolutionHost))]
     public class UsersTests
