@@ -108,7 +108,7 @@ namespace Renvevio.Repository
             return await CurrentContext.Set<DataSpecSerialRuleEntity>().AsQueryable()
                 .Where(s => s.Owner == entity.Id).ToListAsync();
         }
-#if FOREIGN_DATA_LAYER // written against serial columns and helpers that exist nowhere (RightVal, Format, SpecStates ...); GetSerialNumber stands in DataSpecRepository.7.cs
+#if FOREIGN_DATA_LAYER // written against serial columns and helpers that exist nowhere (RightVal, Format, SpecStates ...); GetSerialNumber stands in DataSpecRepository.SerialNumbersAndListParsing.cs
         /// <summary>
         /// 取得不重复的流水号
         /// </summary>
