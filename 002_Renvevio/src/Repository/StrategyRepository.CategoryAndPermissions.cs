@@ -58,7 +58,7 @@ namespace Renvevio.Repository
 
 #if FOREIGN_DATA_LAYER // written against another entity model (TargetReportEntity, StrategyEntity.Template,
         // StrategyLinkEntity.DataTableChart, SchemaRelationType); no interface member, no caller.
-        // GetStrategyEntityAsync (StrategyRepository.4.cs) loads a strategy in this model.
+        // GetStrategyEntityAsync (StrategyRepository.EntitiesAndDataLists.cs) loads a strategy in this model.
         public async Task<StrategyEntity> GetStrategyAsync(System.Linq.Expressions.Expression<Func<StrategyEntity, bool>> predicate)
         {
             var entity = await EntityQuery<StrategyEntity>().Where(predicate).FirstOrDefaultAsync();

@@ -285,7 +285,7 @@ namespace Renvevio.Repository
                 })
                 .ToList();
         }
-#if REPEATED_PIECE // repeat of StrategyRepository.10.cs, which fits StrategyPermissionGroup
+#if REPEATED_PIECE // repeat of StrategyRepository.PermissionUpdate.cs, which fits StrategyPermissionGroup
         /// <summary>
         /// A group with SystemId &gt; 0 becomes a single role item; any other group contributes its
         /// Users. Rows not matched by any item are removed, unmatched items are added, and matched
