@@ -39,7 +39,7 @@ namespace Renvevio.Repository
         public async Task<PagingResult<UserEntity>> GetUserList(UserPagingRequest request)
         {
             // The department's users, paged and filtered as the request says, are read by
-            // QueryOrgUsers (OrganizationRepository.4.cs); this copy's SearchAsync/PagingParam
+            // QueryOrgUsers (OrganizationRepository.UserQuery.cs); this copy's SearchAsync/PagingParam
             // exist nowhere.
             return await QueryOrgUsers(request);
 #if REPEATED_PIECE

@@ -7,7 +7,7 @@ namespace Renvevio.Repository
     /// </summary>
     public partial class OrganizationRepository : RepositoryBase, IOrganizationRepository
     {
-#if REPEATED_PIECE // repeat of OrgUnitType in OrganizationRepository.3.cs
+#if REPEATED_PIECE // repeat of OrgUnitType in OrganizationRepository.UnitTree.cs
         /// <summary>
         /// Tells department entries from user entries when reading the company directory.
         /// </summary>

@@ -147,7 +147,7 @@ namespace Renvevio.Repository
         public async Task DeletePermissionList(int[] list)
         {
             // The permissions and the rows that hold them are removed by RemovePermissionAsync
-            // (OrganizationRepository.5.cs); this copy's RolePermissionEntity/DeleteRangeAsync
+            // (OrganizationRepository.Permissions.cs); this copy's RolePermissionEntity/DeleteRangeAsync
             // exist nowhere.
             await RemovePermissionAsync(list);
 #if REPEATED_PIECE
@@ -162,7 +162,7 @@ namespace Renvevio.Repository
         public async Task<bool> CheckSystemPermissionAsync(Expression<Func<PermissionEntity, bool>> predicate)
         {
             // True for a system (cross-department) permission, which callers refuse to delete:
-            // AnyPermissionAsync (OrganizationRepository.5.cs); this copy reads a
+            // AnyPermissionAsync (OrganizationRepository.Permissions.cs); this copy reads a
             // RolePermissionEntity that exists nowhere.
             return await AnyPermissionAsync(predicate);
 #if REPEATED_PIECE
@@ -280,7 +280,7 @@ namespace Renvevio.Repository
         public async Task<Tuple<object, string, string>> SyncDepartmentsFromLDAPAsync(DepartmentSyncRequest request, UserContext profile)
         {
             // Callers read Item2 as an error (null on success) and Item3 as the CSV log name;
-            // that is what Upsync (OrganizationRepository.7.cs) returns. This copy is written against
+            // that is what Upsync (OrganizationRepository.LdapSync.cs) returns. This copy is written against
             // members that exist nowhere (GetAllDepartmentsAsync, SueecssCount, request.Channel ...).
             return await Upsync(request, profile);
 #if REPEATED_PIECE
@@ -431,7 +431,7 @@ namespace Renvevio.Repository
         public async Task<Tuple<object, string, string>> SyncDepartmentsFromWorkWeChatAsync(DepartmentSyncRequest request, UserContext profile)
         {
             // Callers read Item2 as an error (null on success) and Item3 as the CSV log name;
-            // that is what SyncWorkWeixin (OrganizationRepository.9.cs) returns. This copy is written against
+            // that is what SyncWorkWeixin (OrganizationRepository.WorkWeixinSync.cs) returns. This copy is written against
             // members that exist nowhere (GetAllDepartmentsAsync, SueecssCount, request.Channel ...).
             return await SyncWorkWeixin(profile, request);
 #if REPEATED_PIECE
@@ -571,7 +571,7 @@ namespace Renvevio.Repository
         public async Task<Tuple<object, string, string>> SyncDepartmentsFromDingTalkAsync(DepartmentSyncRequest request, UserContext profile)
         {
             // Callers read Item2 as an error (null on success) and Item3 as the CSV log name;
-            // that is what SyncUserDataAsync (OrganizationRepository.11.cs) returns. This copy is written against
+            // that is what SyncUserDataAsync (OrganizationRepository.DingTalkSync.cs) returns. This copy is written against
             // members that exist nowhere (GetAllDepartmentsAsync, SueecssCount, request.Channel ...).
             return await SyncUserDataAsync(request, profile);
 #if REPEATED_PIECE

@@ -326,7 +326,7 @@ namespace Renvevio.Repository
             return new Tuple<object, string, string>(syncResult, null, null);
         }
 
-#if REPEATED_PIECE // moved, with the members the directory syncs read, to OrganizationRepository.3.cs
+#if REPEATED_PIECE // moved, with the members the directory syncs read, to OrganizationRepository.UnitTree.cs
         public enum OrgUnitType
         {
             Dept, User
@@ -337,7 +337,7 @@ namespace Renvevio.Repository
         /// </summary>
         public class OrgUnit
         {
-            // From the directory-reading piece (OrganizationRepository.3.cs): the constructor and
+            // From the directory-reading piece (OrganizationRepository.UnitTree.cs): the constructor and
             // SubUnits, created only on first access and never null.
             readonly static Func<IList<OrgUnit>> Factory = () => new List<OrgUnit>();
             readonly Lazy<IList<OrgUnit>> _childUnits = new Lazy<IList<OrgUnit>>(Factory);

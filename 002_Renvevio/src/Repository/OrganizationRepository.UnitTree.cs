@@ -416,7 +416,7 @@ namespace Renvevio.Repository
         /// </summary>
         public class OrgUnit
         {
-            // From the directory-reading piece (OrganizationRepository.3.cs): the constructor and
+            // From the directory-reading piece (OrganizationRepository.UnitTree.cs): the constructor and
             // SubUnits, created only on first access and never null.
             readonly static Func<IList<OrgUnit>> Factory = () => new List<OrgUnit>();
             readonly Lazy<IList<OrgUnit>> _childUnits = new Lazy<IList<OrgUnit>>(Factory);
@@ -467,7 +467,7 @@ namespace Renvevio.Repository
 
             public OrgUnit Owner { get; set; }
 
-            // Read by the directory sync (OrganizationRepository.7.cs): the entry's class and its
+            // Read by the directory sync (OrganizationRepository.LdapSync.cs): the entry's class and its
             // attribute values (the first of each), which ConvertToOrgUnit fills.
             public OrgObjectClass ObjectClass => Type == OrgUnitType.Dept ? OrgObjectClass.OrganizationalUnit : OrgObjectClass.User;
 
