@@ -1,5 +1,5 @@
 // Stand-in for the document database a submitted workflow task reports its settled record to
-// (DocDatabase.RecordSettledIndex in WorkFlowTaskController.6). That component is not part of the
+// (DocDatabase.RecordSettledIndex in WorkFlowTaskController.Submit). That component is not part of the
 // program: this keeps the index in memory, per data source; nothing in the program reads it.
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
