@@ -170,7 +170,7 @@ namespace Renvevio.SqlServer.Services
             var dropTable = new StringBuilder("IF EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[dbo].[" + tableName + "]') and OBJECTPROPERTY(id,N'IsTable') = 1)  DROP TABLE " + tableName);
             _logger.LogInformation($"Drop link server object table command {dropTable}");
             var linkserver = await _dbContext.Set<LinkedServerEntity>().AsQueryable().Where(e => e.Id == entity.Owner).Select(e => e.NativeName).FirstOrDefaultAsync();
-            var sqlCmd = new StringBuilder("CREATE VIEW " + viewName + " AS SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + " " + entity.Filter + "')");
+            var sqlCmd = new StringBuilder("CREATE VIEW " + viewName + " AS SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + " " + entity.Filter?.Replace("'", "''") + "')");
             _logger.LogInformation($"Create link server object view command {sqlCmd}");
             var conn = _dbContext.Database.GetDbConnection();
             try
@@ -252,7 +252,7 @@ namespace Renvevio.SqlServer.Services
             }
             var linkserver = await _dbContext.Set<LinkedServerEntity>().AsQueryable().Where(e => e.Id == entity.Owner).Select(e => e.NativeName).FirstOrDefaultAsync();
             var DropCmd = entity.View;
-            var sqlCmd = new StringBuilder("ALTER VIEW " + DropCmd + " AS SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + " " + entity.Filter + "')");
+            var sqlCmd = new StringBuilder("ALTER VIEW " + DropCmd + " AS SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + " " + entity.Filter?.Replace("'", "''") + "')");
             _logger.LogInformation($"Alter link server object view command {sqlCmd}");
             var conn = _dbContext.Database.GetDbConnection();
             try
@@ -322,7 +322,7 @@ namespace Renvevio.SqlServer.Services
                 mappingColumns.Add(mcol);
             }
             var linkserver = await _dbContext.Set<LinkedServerEntity>().AsNoTracking().Where(e => e.Id == entity.Owner).Select(e => e.NativeName).FirstOrDefaultAsync();
-            var sqlCmd = new StringBuilder(" SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + " " + entity.Filter + "')");
+            var sqlCmd = new StringBuilder(" SELECT " + string.Join(',', queryColumns) + " FROM OPENQUERY(" + linkserver + ", 'SELECT " + string.Join(',', mappingColumns) + " FROM " + entity.Schema + "." + entity.Name + " " + entity.Filter?.Replace("'", "''") + "')");
             entity.Select = sqlCmd.ToString();
             _dbContext.Update(entity);
         }
