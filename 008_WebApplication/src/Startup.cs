@@ -99,6 +99,7 @@ namespace WebApplication
 
             services.AddSignalR();
 
+            Config.Secret = Configuration.GetValue("IdentityServerOption:Secret", Config.Secret);
             services.AddIdentityServer(options =>
                 {
                     options.Events.RaiseErrorEvents = true;

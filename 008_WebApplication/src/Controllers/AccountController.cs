@@ -564,7 +564,7 @@ namespace WebApplication.Controllers
             var tokenRequest = new TokenRequest
             {
                 ClientId = login.Client,
-                ClientSecret = "secret",
+                ClientSecret = Config.Secret,
                 GrantType = "refresh_token",
             };
             tokenRequest.Parameters["refresh_token"] = login.RefreshToken;
@@ -759,7 +759,7 @@ namespace WebApplication.Controllers
                 var request = new TokenRevocationRequest
                 {
                     ClientId = client,
-                    ClientSecret = "secret",
+                    ClientSecret = Config.Secret,
                     Token = token,
                     TokenTypeHint = IdentityModel.OidcConstants.TokenTypes.AccessToken
                 };
@@ -816,7 +816,7 @@ namespace WebApplication.Controllers
             var tokenRequest = new TokenRequest
             {
                 ClientId = login.Client,
-                ClientSecret = "secret",
+                ClientSecret = Config.Secret,
                 GrantType = "password"
             };
             tokenRequest.Parameters["username"] = entity.LoginName;

@@ -9,7 +9,7 @@ namespace WebApplication.IdentityServer
         public const string Web = "web";
         public const string App = "app";
         public const string Console = "console";
-        public const string Secret = "secret";
+        public static string Secret = "secret"; // set from the setting IdentityServerOption:Secret at start
         public const string NonDesigner = "non-designer";
 
         public static IEnumerable<IdentityResource> GetIdentityResources()
@@ -33,7 +33,7 @@ namespace WebApplication.IdentityServer
             };
         }
 
-        private static Secret RenvevioSecret = new Secret("secret".Sha256());
+        private static Secret RenvevioSecret => new Secret(Secret.Sha256());
 
         private static readonly ICollection<Scope> RenvevioScopes = new List<Scope>
         {

@@ -51,6 +51,15 @@ namespace Renvevio.Tests.Web
             // The log-in needs the licence helper, which finds no licence.
             var login = await _host.LoginAsync("admin", string.Empty);
             Assert.Equal(HttpStatusCode.InternalServerError, login.StatusCode);
+
+            // The clients' secret is the setting IdentityServerOption:Secret, which the fixture sets.
+            async Task<HttpStatusCode> Token(string secret) => (await _host.Client.PostAsync("api/v1/connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["client_id"] = "web", ["client_secret"] = secret, ["grant_type"] = "password", ["username"] = "admin",
+                ["password"] = "_0_MISSING_0_", ["uid"] = "1", ["sid"] = WebHostFixture.Solution, ["eid"] = "1", ["scope"] = "non-designer"
+            }))).StatusCode;
+            Assert.Equal(HttpStatusCode.BadRequest, await Token("secret"));
+            Assert.Equal(HttpStatusCode.OK, await Token(WebHostFixture.ClientSecret));
         }
     }
 
@@ -61,6 +70,7 @@ namespace Renvevio.Tests.Web
     public sealed class WebHostFixture : IAsyncLifetime
     {
         public const string Solution = "web";
+        public const string ClientSecret = "web-host-secret";
         private const string Database = "renvevio_web_host";
 
         private static string Setting(string name, string fallback)
@@ -127,6 +137,7 @@ namespace Renvevio.Tests.Web
                 start.ArgumentList.Add("--depsfile");
                 start.ArgumentList.Add(Path.ChangeExtension(tests, ".deps.json"));
             }
+            start.Environment["IdentityServerOption__Secret"] = ClientSecret;
             start.ArgumentList.Add(program);
             start.ArgumentList.Add("--urls");
             start.ArgumentList.Add($"http://127.0.0.1:{port}");
