@@ -153,6 +153,11 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             string ip = editToken?.Value<string>() ?? string.Empty;
 
+            if (entity.DealUser != profile.Id && (entity.ExecUser == null || entity.ExecUser.IndexOf(FormatTaskExecutor(profile.Id), StringComparison.Ordinal) < 0))
+            {
+                return Conflict(_stringLocalizer.GetString(LoggingEvents.TaskNoPermission));
+            }
+
             if (mode == ValidateMode.Modification &&
                 !await _credentialRepository.ValidateAndRemove(profile.Id, entity.ReportId, CredentialType.Report, ip))
             {

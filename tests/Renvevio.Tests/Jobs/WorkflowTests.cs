@@ -333,6 +333,28 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task A_task_without_a_record_is_saved_only_by_its_user()
+        {
+            var d = await DesignAsync(_host);
+            var (_, checkTaskId, _) = await StartAsync(_host, d, "own " + d.Stamp);
+            var other = _host.AdminId + 1000;
+            var task = "UPDATE tb_sys_workflow_task SET executor = @p1, deal_user = @p2, report_id = 0 WHERE id = @p0";
+            var records = $"SELECT count(*) FROM \"UDT_S_{d.SheetId}\"";
+            // A task given to another user, with no record yet, is not saved by the caller.
+            _host.Scalar(task, checkTaskId, $",{other},", other);
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}", d.Form("not mine " + d.Stamp), designer: false)).StatusCode);
+            Assert.Equal(1, Count(_host, records));
+            Assert.Equal(other, Count(_host, "SELECT deal_user FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            Assert.Equal((int)WorkflowTaskState.Pending, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            // Given to the caller, it is saved as a new record.
+            _host.Scalar(task, checkTaskId, $",{_host.AdminId},", 0);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}", d.Form("mine " + d.Stamp), designer: false);
+            Assert.Equal(2, Count(_host, records));
+            Assert.Equal(_host.AdminId, Count(_host, "SELECT deal_user FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            Assert.Equal((int)WorkflowTaskState.ProcessingPaused, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+        }
+
+        [Fact]
         public async Task Tasks_waiting_for_the_user_are_passed_on_in_a_batch()
         {
             // The link to end is taken by records whose title begins with "go".
