@@ -166,7 +166,7 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
-            Expression<Func<ClassificationEntity, bool>> condition = e => e.Id == id;
+            Expression<Func<ClassificationEntity, bool>> condition = e => e.Id == id && e.Owner == classificationResource.Owner;
             if (!await _repository.CheckConflictAsync<ClassificationEntity>(condition))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Classification));
@@ -175,6 +175,7 @@ namespace WebApplication.Controllers
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
             var entity = _mapper.Map<ClassificationEntity>(classificationResource);
+            entity.Id = id;
 
             var validation = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (validation != null)
@@ -214,7 +215,7 @@ namespace WebApplication.Controllers
         [HttpPut("{id}/seq", Name = "UpdateClassificationSeq")]
         public async Task<IActionResult> UpdateClassificationSeq(int id, [FromBody] ClassificationResource request)
         {
-            Expression<Func<ClassificationEntity, bool>> condition = e => e.Id == id;
+            Expression<Func<ClassificationEntity, bool>> condition = e => e.Id == id && e.Owner == request.Owner;
             if (!await _repository.CheckConflictAsync<ClassificationEntity>(condition))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Classification));

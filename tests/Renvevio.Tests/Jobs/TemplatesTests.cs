@@ -309,6 +309,24 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task TemplateClassificationsKeepTheirOwner()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("clsO"));
+            var (other, _, _) = await NewTemplateAsync(Unique("clsP"));
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "mine" }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "mine too" }, expect: 201);
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = other, Name = "theirs" }, expect: 201)).Value<int>("id");
+            // a body naming another owner, or another classification, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateclassifications/{id}", new { Id = id, Owner = other, Name = "moved" }));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateclassifications/{id}/seq", new { Id = id, Owner = other, Seq = 1 }));
+            Assert.Equal(1, Count("tb_sys_classification_node", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templateclassifications/{id}", new { Id = theirs, Owner = template, Name = "renamed" });
+            Assert.Equal(1, Count("tb_sys_classification_node", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_classification_node", "id = @p0 AND native_name = 'theirs'", theirs));
+            await Done(HttpMethod.Put, $"api/v1/templateclassifications/{id}/seq", new { Id = id, Owner = template, Seq = 1 });
+        }
+
+        [Fact]
         public async Task TemplateActions()
         {
             var (template, _, _) = await NewTemplateAsync(Unique("act"));
