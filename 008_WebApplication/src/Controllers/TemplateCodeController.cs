@@ -130,11 +130,12 @@ namespace WebApplication.Controllers
 			if (resource == null || !ModelState.IsValid)
 				return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
-			if (!await _repository.CheckConflictAsync<TemplateCodeEntity>(e => e.Id == id))
+			if (!await _repository.CheckConflictAsync<TemplateCodeEntity>(e => e.Id == id && e.Owner == resource.Owner))
 				return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Template));
 
 			var context = ((Models.UserPrincipal)HttpContext.User).Profile;
 			var entity = _mapper.Map<TemplateCodeEntity>(resource);
+			entity.Id = id;
 
 			var conflict = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
 			if (conflict != null) return Conflict(conflict);
@@ -165,7 +166,7 @@ namespace WebApplication.Controllers
 		[HttpPut("{id}/seq", Name = "UpdateTemplateCodeSeq")]
 		public async Task<IActionResult> UpdateTemplateCodeSeq(int id, [FromBody] TemplateCodeResource resource)
 		{
-			if (!await _repository.CheckConflictAsync<TemplateCodeEntity>(e => e.Id == id))
+			if (!await _repository.CheckConflictAsync<TemplateCodeEntity>(e => e.Id == id && e.Owner == resource.Owner))
 				return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Template));
 
 			resource.Id = id;

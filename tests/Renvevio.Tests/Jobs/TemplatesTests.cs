@@ -327,6 +327,26 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task TemplateCodesKeepTheirOwner()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("codeO"));
+            var (other, otherSheet, _) = await NewTemplateAsync(Unique("codeP"));
+            var nodes = new[] { new { FromField = FieldId(sheet, "TAG"), DestField = FieldId(otherSheet, "TAG"), Seq = 0 } };
+            object Code(int owner, string name, int id = 0) => new { Id = id, Owner = owner, Name = name, State = true, Type = "QR", TemplateId = other, Nodes = nodes };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", Code(template, "mine"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", Code(template, "mine too"), expect: 201);
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", Code(other, "theirs"), expect: 201)).Value<int>("id");
+            // a body naming another owner, or another code, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatecodes/{id}", Code(other, "moved", id)));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatecodes/{id}/seq", Code(other, "mine", id)));
+            Assert.Equal(1, Count("tb_sys_template_code", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templatecodes/{id}", Code(template, "renamed", theirs));
+            Assert.Equal(1, Count("tb_sys_template_code", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_template_code", "id = @p0 AND native_name = 'theirs'", theirs));
+            await Done(HttpMethod.Put, $"api/v1/templatecodes/{id}/seq", Code(template, "mine", id));
+        }
+
+        [Fact]
         public async Task TemplateActions()
         {
             var (template, _, _) = await NewTemplateAsync(Unique("act"));
