@@ -146,13 +146,14 @@ namespace WebApplication.Controllers
         {
             if (resource == null || !ModelState.IsValid) return BadRequest(_localizer.GetString(LoggingEvents.ParameterError));
 
-            Expression<Func<TemplateLabelEntity, bool>> idValidation = e => e.Id == id;
+            Expression<Func<TemplateLabelEntity, bool>> idValidation = e => e.Id == id && e.Owner == resource.Owner;
 
             bool existed = await _repository.CheckConflictAsync(idValidation);
             if (!existed) return NotFound(_localizer.GetString(LoggingEvents.NotExist, c.TemplateLabel));
 
             var requestor = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<TemplateLabelEntity>(resource);
+            entity.Id = id;
 
             var conflictMessage = await _credential.Validate(requestor.Id, entity.Owner, CredentialType.Template);
             if (conflictMessage != null) return Conflict(conflictMessage);

@@ -347,6 +347,22 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task TemplateLabelsKeepTheirOwner()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("lblO"));
+            var (other, _, _) = await NewTemplateAsync(Unique("lblP"));
+            object Label(int owner, string name, int id = 0) => new { Id = id, Owner = owner, Name = name, State = true, Origin = "{}", Option = "{}" };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelabels", Label(template, "mine"), expect: 201)).Value<int>("id");
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelabels", Label(other, "theirs"), expect: 201)).Value<int>("id");
+            // a body naming another owner, or another label, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatelabels/{id}", Label(other, "moved", id)));
+            Assert.Equal(1, Count("tb_sys_template_label", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templatelabels/{id}", Label(template, "renamed", theirs));
+            Assert.Equal(1, Count("tb_sys_template_label", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_template_label", "id = @p0 AND native_name = 'theirs'", theirs));
+        }
+
+        [Fact]
         public async Task TemplateActions()
         {
             var (template, _, _) = await NewTemplateAsync(Unique("act"));
