@@ -147,13 +147,14 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
-            if (!await _repository.CheckConflictAsync<TemplateActionEntity>(e => e.Id == id))
+            if (!await _repository.CheckConflictAsync<TemplateActionEntity>(e => e.Id == id && e.Owner == resource.Owner))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
             var entity = _mapper.Map<TemplateActionEntity>(resource);
+            entity.Id = id;
             
             var msg = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (msg != null)
@@ -183,7 +184,7 @@ namespace WebApplication.Controllers
         [HttpPut("{id}/seq", Name = "UpdateTemplateActionSeq")]
         public async Task<IActionResult> UpdateTemplateActionSeq(int id, [FromBody] ShortTemplateActionResource resource)
         {
-            if (!await _repository.CheckConflictAsync<TemplateActionEntity>(e => e.Id == id))
+            if (!await _repository.CheckConflictAsync<TemplateActionEntity>(e => e.Id == id && e.Owner == resource.Owner))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateAction));
             }

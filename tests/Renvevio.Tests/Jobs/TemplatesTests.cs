@@ -363,6 +363,24 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task TemplateActionsKeepTheirOwner()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("actO"));
+            var (other, _, _) = await NewTemplateAsync(Unique("actP"));
+            object Act(int owner, string name, int id = 0) => new { Id = id, Owner = owner, Name = name, Alias = name, State = true, Position = 1 };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateactions", Act(template, "mine"), expect: 201)).Value<int>("id");
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateactions", Act(other, "theirs"), expect: 201)).Value<int>("id");
+            // a body naming another owner, or another action, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateactions/{id}", Act(other, "moved", id)));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateactions/{id}/seq", new { Id = id, Owner = other, Seq = 0 }));
+            Assert.Equal(1, Count("tb_sys_template_action", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templateactions/{id}", Act(template, "renamed", theirs));
+            Assert.Equal(1, Count("tb_sys_template_action", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_template_action", "id = @p0 AND native_name = 'theirs'", theirs));
+            await Done(HttpMethod.Put, $"api/v1/templateactions/{id}/seq", new { Id = id, Owner = template, Seq = 0 });
+        }
+
+        [Fact]
         public async Task TemplateActions()
         {
             var (template, _, _) = await NewTemplateAsync(Unique("act"));
