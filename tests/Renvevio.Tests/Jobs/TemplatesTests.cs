@@ -309,6 +309,78 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task TemplateClassificationsKeepTheirOwner()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("clsO"));
+            var (other, _, _) = await NewTemplateAsync(Unique("clsP"));
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "mine" }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = template, Name = "mine too" }, expect: 201);
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateclassifications", new { Owner = other, Name = "theirs" }, expect: 201)).Value<int>("id");
+            // a body naming another owner, or another classification, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateclassifications/{id}", new { Id = id, Owner = other, Name = "moved" }));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateclassifications/{id}/seq", new { Id = id, Owner = other, Seq = 1 }));
+            Assert.Equal(1, Count("tb_sys_classification_node", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templateclassifications/{id}", new { Id = theirs, Owner = template, Name = "renamed" });
+            Assert.Equal(1, Count("tb_sys_classification_node", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_classification_node", "id = @p0 AND native_name = 'theirs'", theirs));
+            await Done(HttpMethod.Put, $"api/v1/templateclassifications/{id}/seq", new { Id = id, Owner = template, Seq = 1 });
+        }
+
+        [Fact]
+        public async Task TemplateCodesKeepTheirOwner()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("codeO"));
+            var (other, otherSheet, _) = await NewTemplateAsync(Unique("codeP"));
+            var nodes = new[] { new { FromField = FieldId(sheet, "TAG"), DestField = FieldId(otherSheet, "TAG"), Seq = 0 } };
+            object Code(int owner, string name, int id = 0) => new { Id = id, Owner = owner, Name = name, State = true, Type = "QR", TemplateId = other, Nodes = nodes };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", Code(template, "mine"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", Code(template, "mine too"), expect: 201);
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatecodes", Code(other, "theirs"), expect: 201)).Value<int>("id");
+            // a body naming another owner, or another code, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatecodes/{id}", Code(other, "moved", id)));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatecodes/{id}/seq", Code(other, "mine", id)));
+            Assert.Equal(1, Count("tb_sys_template_code", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templatecodes/{id}", Code(template, "renamed", theirs));
+            Assert.Equal(1, Count("tb_sys_template_code", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_template_code", "id = @p0 AND native_name = 'theirs'", theirs));
+            await Done(HttpMethod.Put, $"api/v1/templatecodes/{id}/seq", Code(template, "mine", id));
+        }
+
+        [Fact]
+        public async Task TemplateLabelsKeepTheirOwner()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("lblO"));
+            var (other, _, _) = await NewTemplateAsync(Unique("lblP"));
+            object Label(int owner, string name, int id = 0) => new { Id = id, Owner = owner, Name = name, State = true, Origin = "{}", Option = "{}" };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelabels", Label(template, "mine"), expect: 201)).Value<int>("id");
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelabels", Label(other, "theirs"), expect: 201)).Value<int>("id");
+            // a body naming another owner, or another label, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatelabels/{id}", Label(other, "moved", id)));
+            Assert.Equal(1, Count("tb_sys_template_label", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templatelabels/{id}", Label(template, "renamed", theirs));
+            Assert.Equal(1, Count("tb_sys_template_label", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_template_label", "id = @p0 AND native_name = 'theirs'", theirs));
+        }
+
+        [Fact]
+        public async Task TemplateActionsKeepTheirOwner()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("actO"));
+            var (other, _, _) = await NewTemplateAsync(Unique("actP"));
+            object Act(int owner, string name, int id = 0) => new { Id = id, Owner = owner, Name = name, Alias = name, State = true, Position = 1 };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateactions", Act(template, "mine"), expect: 201)).Value<int>("id");
+            var theirs = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateactions", Act(other, "theirs"), expect: 201)).Value<int>("id");
+            // a body naming another owner, or another action, than the stored one's
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateactions/{id}", Act(other, "moved", id)));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templateactions/{id}/seq", new { Id = id, Owner = other, Seq = 0 }));
+            Assert.Equal(1, Count("tb_sys_template_action", "id = @p0 AND owner_id = @p1 AND native_name = 'mine'", id, template));
+            await Done(HttpMethod.Put, $"api/v1/templateactions/{id}", Act(template, "renamed", theirs));
+            Assert.Equal(1, Count("tb_sys_template_action", "id = @p0 AND native_name = 'renamed'", id));
+            Assert.Equal(1, Count("tb_sys_template_action", "id = @p0 AND native_name = 'theirs'", theirs));
+            await Done(HttpMethod.Put, $"api/v1/templateactions/{id}/seq", new { Id = id, Owner = template, Seq = 0 });
+        }
+
+        [Fact]
         public async Task TemplateActions()
         {
             var (template, _, _) = await NewTemplateAsync(Unique("act"));
