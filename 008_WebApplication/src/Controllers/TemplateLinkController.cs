@@ -196,7 +196,7 @@ namespace WebApplication.Controllers
             if (connectResource == null || !ModelState.IsValid)
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
 
-            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == (int)HyperLinkType.HyperLink))
+            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.HyperLinkType == (int)HyperLinkType.HyperLink && e.Owner == connectResource.Owner))
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             var profile = ((UserPrincipal)HttpContext.User).Profile;
