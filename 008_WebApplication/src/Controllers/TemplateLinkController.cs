@@ -261,7 +261,7 @@ namespace WebApplication.Controllers
         [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         public async Task<IActionResult> UpdateTemplateLinkSeq(int id, [FromBody] ShortTemplateConnectResource request)
         {
-            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id))
+            if (!await _repository.CheckConflictAsync<TemplateHyperLinkEntity>(e => e.Id == id && e.Owner == request.Owner))
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.TemplateLink));
 
             request.Id = id;

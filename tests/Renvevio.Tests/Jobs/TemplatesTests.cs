@@ -383,6 +383,25 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task TemplateLinkKeepsItsOwner()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("lnkO"));
+            var (other, otherSheet, _) = await NewTemplateAsync(Unique("lnkP"));
+            var nodes = new[] { new { FromField = FieldId(sheet, "TAG"), DestField = FieldId(otherSheet, "TAG"), Seq = 0 } };
+            object Link(int owner, string name) => new { Owner = owner, Name = name, Alias = "Go", TemplateId = other, State = true, Nodes = nodes, FromField = FieldId(sheet, "TAG").ToString() };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelinks", Link(template, "go"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templatelinks", Link(template, "see"), expect: 201);
+            // an update or a seq update naming another template as owner finds no such link
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatelinks/{id}", Link(other, "went")));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatelinks/{id}/seq", new { Id = id, Owner = other, Seq = 1 }));
+            Assert.Equal(1, Count("tb_sys_template_hyperlink", "id = @p0 AND owner_id = @p1 AND native_name = 'go' AND seq = 0", id, template));
+            // with its own owner both go through
+            await Done(HttpMethod.Put, $"api/v1/templatelinks/{id}/seq", new { Id = id, Owner = template, Seq = 1 });
+            await Done(HttpMethod.Put, $"api/v1/templatelinks/{id}", Link(template, "went"));
+            Assert.Equal(1, Count("tb_sys_template_hyperlink", "id = @p0 AND native_name = 'went' AND seq = 1", id));
+        }
+
+        [Fact]
         public async Task TemplatePermissions()
         {
             var (from, _, _) = await NewTemplateAsync(Unique("perm"));
