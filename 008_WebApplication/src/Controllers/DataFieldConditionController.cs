@@ -241,7 +241,7 @@ namespace WebApplication.Controllers
         [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         public async Task<IActionResult> UpdateFieldConditionSeq(int id, [FromBody] ShortDataFieldConditionResource request)
         {
-            Expression<Func<DataFieldConditionEntity, bool>> predicate = e => e.Id == id;
+            Expression<Func<DataFieldConditionEntity, bool>> predicate = e => e.Id == id && e.Owner == request.Owner;
             if (!await _repository.CheckConflictAsync(predicate))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.DataFieldCondition));

@@ -483,6 +483,21 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task FieldConditionKeepsItsField()
+        {
+            var name = Unique("fcO");
+            var (template, sheet, _) = await NewTemplateAsync(name);
+            await AddFieldsAsync(template, sheet);
+            int FieldOf(string native) => Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_field WHERE owner_id = @p0 AND native_name = @p1", sheet, native));
+            object Condition(string field, string title) => new { Owner = FieldOf(field), TableId = sheet, TemplateId = template, Name = title, State = true, Expression = $"[{name}_主表].[amount] > 100", RawExpression = $"[{name}_主表].[amount] > 100" };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/fieldconditions", Condition("amount", "limit"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/fieldconditions", Condition("title", "first"), expect: 201);
+            // a seq update naming another field as owner finds no such condition, and that field's conditions keep their order
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/fieldconditions/{id}/seq", new { Id = id, Owner = FieldOf("title"), Seq = 0 }));
+            Assert.Equal(1, Count("tb_sys_template_field_condition", "owner_id = @p0 AND seq = 0", FieldOf("title")));
+        }
+
+        [Fact]
         public async Task Controls()
         {
             var name = Unique("ctl");
