@@ -112,7 +112,7 @@ namespace WebApplication.Controllers
             }
             if (id != 0)
             {
-                var checkSheet = await _templateRepository.CheckConflictAsync<DataSheetEntity>(e => e.Id == id);
+                var checkSheet = await _templateRepository.CheckConflictAsync<DataSheetEntity>(e => e.Id == id && e.Owner == updateResource.Owner);
 
                 if (!checkSheet)
                 {

@@ -498,6 +498,18 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task DataSheetKeepsItsTemplate()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("dsO"));
+            var (other, otherSheet, _) = await NewTemplateAsync(Unique("dsP"));
+            // fields sent for another template's sheet, naming this template as owner: no such sheet
+            Assert.Equal(404, await StatusAsync(HttpMethod.Post, $"api/v1/datasheets/{otherSheet}/datafields",
+                new { Id = otherSheet, Owner = template, Type = (int)DataSheetType.Master, Children = new[] { Field("title", "B2") } }));
+            Assert.Equal(0, Count("tb_sys_template_field", "owner_id = @p0 AND native_name = 'title'", otherSheet));
+            Assert.Equal(2, (await AddFieldsAsync(other, otherSheet)).Count());
+        }
+
+        [Fact]
         public async Task Controls()
         {
             var name = Unique("ctl");
