@@ -455,6 +455,25 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task TemplateLinkKeepsItsOwner()
+        {
+            var (template, sheet, _) = await NewTemplateAsync(Unique("lnkO"));
+            var (other, otherSheet, _) = await NewTemplateAsync(Unique("lnkP"));
+            var nodes = new[] { new { FromField = FieldId(sheet, "TAG"), DestField = FieldId(otherSheet, "TAG"), Seq = 0 } };
+            object Link(int owner, string name) => new { Owner = owner, Name = name, Alias = "Go", TemplateId = other, State = true, Nodes = nodes, FromField = FieldId(sheet, "TAG").ToString() };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/templatelinks", Link(template, "go"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/templatelinks", Link(template, "see"), expect: 201);
+            // an update or a seq update naming another template as owner finds no such link
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatelinks/{id}", Link(other, "went")));
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/templatelinks/{id}/seq", new { Id = id, Owner = other, Seq = 1 }));
+            Assert.Equal(1, Count("tb_sys_template_hyperlink", "id = @p0 AND owner_id = @p1 AND native_name = 'go' AND seq = 0", id, template));
+            // with its own owner both go through
+            await Done(HttpMethod.Put, $"api/v1/templatelinks/{id}/seq", new { Id = id, Owner = template, Seq = 1 });
+            await Done(HttpMethod.Put, $"api/v1/templatelinks/{id}", Link(template, "went"));
+            Assert.Equal(1, Count("tb_sys_template_hyperlink", "id = @p0 AND native_name = 'went' AND seq = 1", id));
+        }
+
+        [Fact]
         public async Task TemplatePermissions()
         {
             var (from, _, _) = await NewTemplateAsync(Unique("perm"));
@@ -533,6 +552,33 @@ namespace Renvevio.Tests.Jobs
             var other = Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_field_condition WHERE owner_id = @p0", field));
             _host.Scalar("DELETE FROM tb_sys_token WHERE target = @p0 AND type = @p1", template, (int)CredentialType.Template);
             Assert.Equal(409, await StatusAsync(HttpMethod.Put, $"api/v1/fieldconditions/{other}/seq", new { Id = other, Owner = field, Seq = 0 }));
+        }
+
+        [Fact]
+        public async Task FieldConditionKeepsItsField()
+        {
+            var name = Unique("fcO");
+            var (template, sheet, _) = await NewTemplateAsync(name);
+            await AddFieldsAsync(template, sheet);
+            int FieldOf(string native) => Convert.ToInt32(_host.Scalar("SELECT id FROM tb_sys_template_field WHERE owner_id = @p0 AND native_name = @p1", sheet, native));
+            object Condition(string field, string title) => new { Owner = FieldOf(field), TableId = sheet, TemplateId = template, Name = title, State = true, Expression = $"[{name}_主表].[amount] > 100", RawExpression = $"[{name}_主表].[amount] > 100" };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/fieldconditions", Condition("amount", "limit"), expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Post, "api/v1/fieldconditions", Condition("title", "first"), expect: 201);
+            // a seq update naming another field as owner finds no such condition, and that field's conditions keep their order
+            Assert.Equal(404, await StatusAsync(HttpMethod.Put, $"api/v1/fieldconditions/{id}/seq", new { Id = id, Owner = FieldOf("title"), Seq = 0 }));
+            Assert.Equal(1, Count("tb_sys_template_field_condition", "owner_id = @p0 AND seq = 0", FieldOf("title")));
+        }
+
+        [Fact]
+        public async Task DataSheetKeepsItsTemplate()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("dsO"));
+            var (other, otherSheet, _) = await NewTemplateAsync(Unique("dsP"));
+            // fields sent for another template's sheet, naming this template as owner: no such sheet
+            Assert.Equal(404, await StatusAsync(HttpMethod.Post, $"api/v1/datasheets/{otherSheet}/datafields",
+                new { Id = otherSheet, Owner = template, Type = (int)DataSheetType.Master, Children = new[] { Field("title", "B2") } }));
+            Assert.Equal(0, Count("tb_sys_template_field", "owner_id = @p0 AND native_name = 'title'", otherSheet));
+            Assert.Equal(2, (await AddFieldsAsync(other, otherSheet)).Count());
         }
 
         [Fact]
