@@ -235,7 +235,8 @@ namespace WebApplication.Controllers
 
             var context = ((UserPrincipal)HttpContext.User).Profile;
             var procedure = _mapper.Map<StoredProcedureEntity>(resource);
-            if (!await _repository.CheckConflictAsync<StoredProcedureEntity>(e => e.Id == procedure.Id))
+            procedure.Id = id;
+            if (!await _repository.CheckConflictAsync<StoredProcedureEntity>(e => e.Id == procedure.Id && e.Owner == procedure.Owner))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
             }
