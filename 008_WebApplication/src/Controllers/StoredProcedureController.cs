@@ -320,6 +320,10 @@ namespace WebApplication.Controllers
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
             }
+            var context = ((UserPrincipal)HttpContext.User).Profile;
+            string credential = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
+            if (credential != null)
+                return Conflict(credential);
             var corpUpdate = _mapper.Map<StoredProcedureUpdateResource>(entity);
             patchDoc.ApplyTo(corpUpdate);
             _mapper.Map(corpUpdate, entity);
@@ -330,7 +334,6 @@ namespace WebApplication.Controllers
             }
 
             await _repository.PatchStoredProcedure(entity);
-            var context = ((UserPrincipal)HttpContext.User).Profile;
             
             await _repository.AddSystemLog(new LogEntity
             {

@@ -169,6 +169,27 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task StoredProcedureIsChangedOnlyUnderItsStoredTemplate()
+        {
+            await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { type = "Template", target = 0 });
+            var d = await WorkflowTests.DesignAsync(_host);
+            await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = 0, name = "files_sp_first", alias = "Files first", state = true }, expect: 201);
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = d.TemplateId, name = "files_sp_own", alias = "Files own", state = true }, expect: 201)).Value<int>("id");
+            string Stored() => (string)_host.Scalar("SELECT table_id || ':' || alias_name || ':' || seq FROM tb_sys_stored_procedure WHERE id = @p0", id);
+            var stored = Stored();
+
+            // Sent under another template than its own, the procedure is not found.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}", new { id, owner = 0, name = "files_sp_own", alias = "Files moved", state = true }, expect: 404);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}/seq", new { seq = 1 }, expect: 404);
+            // Without the lock of its template, a patch is refused.
+            var key = (await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { type = "Template", target = d.TemplateId })).Value<string>();
+            await _host.CallAsync(HttpMethod.Delete, $"api/v1/credentials/{key}");
+            var patch = new StringContent("[{\"op\":\"replace\",\"path\":\"/seq\",\"value\":1}]", Encoding.UTF8, "application/json-patch+json");
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/storedprocedures/{id}", patch, expect: 409);
+            Assert.Equal(stored, Stored());
+        }
+
+        [Fact]
         public async Task StoredProcedureParamsAreReadFromTheDatabase()
         {
             _host.Scalar("CREATE FUNCTION files_spp_fn(p_code varchar, p_count integer) RETURNS int AS $$ SELECT p_count $$ LANGUAGE sql");
