@@ -146,12 +146,13 @@ namespace WebApplication.Controllers
         {
             if (resource == null || !ModelState.IsValid) { return BadRequest(_localizer.GetString(LoggingEvents.ParameterError)); }
 
-            Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
+            Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id && e.Owner == resource.Owner;
             if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
 
             //檢查資料完整性 檢查企業防火牆
             UserContext profile = ((UserPrincipal)HttpContext.User).Profile;
             TemplateEmailEntity entity = _mapper.Map<TemplateEmailEntity>(resource);
+            entity.Id = id;
             string message = await _credential.Validate(profile.Id, entity.Owner, CredentialType.Template);
             if (message != null) { return Conflict(message); }
 
