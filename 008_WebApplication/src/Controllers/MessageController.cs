@@ -67,9 +67,10 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
+            var user = ((UserPrincipal)HttpContext.User).Profile;
             var message = await _repository.GetMessageAsync(id);
             
-            if (message == null)
+            if (message == null || message.Receiver != user.Id)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
