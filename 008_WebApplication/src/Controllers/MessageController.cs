@@ -148,14 +148,14 @@ namespace WebApplication.Controllers
         [HttpGet("{id}/output", Name = "GetMessageOutput")]
         public async Task<IActionResult> GetMessageOutput(string id)
         {
+            var user = ((UserPrincipal)HttpContext.User).Profile;
             var message = await _repository.GetMessageAsync(id);
 
-            if (message == null)
+            if (message == null || message.Receiver != user.Id)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
 
-            var user = ((UserPrincipal)HttpContext.User).Profile;
             var table = await _repository.GetMessageDataAsync(message, user);
             
             var setting = new JsonSerializerSettings()
