@@ -89,9 +89,10 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
+            var user = ((UserPrincipal)HttpContext.User).Profile;
             var message = await _repository.GetMessageAsync(id);
             
-            if (message == null)
+            if (message == null || message.Receiver != user.Id)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
@@ -102,7 +103,6 @@ namespace WebApplication.Controllers
 
             await _repository.UpdateMessageStatusAsync(message);
 
-            var user = ((UserPrincipal)HttpContext.User).Profile;
             await _repository.AddSystemLog(new LogEntity()
             {
                 Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Information)
