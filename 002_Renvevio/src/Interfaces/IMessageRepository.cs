@@ -14,7 +14,7 @@ namespace Renvevio.Interfaces
         Task<PagingResult<MessageEntity>> GetMessageListAsync(MessagePagingRequest request);
         Task<MessageEntity> GetMessageAsync(string id);
         Task UpdateMessageStatusAsync(MessageEntity entity);
-        Task DeleteMessageAsync(IList<string> list);
+        Task DeleteMessageAsync(int uid, IList<string> list);
         /// <summary>
         /// The profile supplies the user context that the message data is read under.
         /// </summary>

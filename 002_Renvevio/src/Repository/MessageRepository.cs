@@ -186,12 +186,12 @@ namespace Renvevio.Repository
             await Task.CompletedTask;
         }
 
-        public async Task DeleteMessageAsync(IList<string> list)
+        public async Task DeleteMessageAsync(int uid, IList<string> list)
         {
             var set = CurrentContext.Set<MessageEntity>();
 
             // Id-only stubs, so the rows are not loaded in full before removal.
-            var filters = set.AsQueryable().Where(e => list.Contains(e.Id)).Select(s => new MessageEntity()
+            var filters = set.AsQueryable().Where(e => e.Receiver == uid && list.Contains(e.Id)).Select(s => new MessageEntity()
             {
                 Id = s.Id,
             });

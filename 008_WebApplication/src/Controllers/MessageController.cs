@@ -129,9 +129,9 @@ namespace WebApplication.Controllers
                 return NoContent();
             }
 
-            await _repository.DeleteMessageAsync(list);
-
             var user = ((UserPrincipal)HttpContext.User).Profile;
+            await _repository.DeleteMessageAsync(user.Id, list);
+
             await _repository.AddSystemLog(new LogEntity()
             {
                 Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Information)

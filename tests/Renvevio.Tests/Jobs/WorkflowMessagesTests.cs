@@ -51,6 +51,31 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task A_message_is_read_changed_and_deleted_only_by_its_receiver()
+        {
+            string Message(int receiver)
+            {
+                var id = Guid.NewGuid().ToString("N");
+                _host.Scalar("INSERT INTO tb_sys_message (id, sender, receiver, type, status, send_time, template_id, record_id, send_flag) VALUES (@p0, @p1, @p2, 0, 0, now(), 0, 0, 0)", id, _host.AdminId, receiver);
+                return id;
+            }
+            var own = Message(_host.AdminId);
+            var other = Message(_host.AdminId + 1);
+            var read = new[] { new { op = "replace", path = "/status", value = 1 } };
+
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/messages/{own}", read, designer: false, expect: 204);
+            Assert.Equal(1, Count("SELECT status FROM tb_sys_message WHERE id = @p0", own));
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/messages/{own}/output", designer: false);
+            // Another user's message is not found, and a delete naming it leaves it.
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/messages/{other}", designer: false, expect: 404);
+            await _host.CallAsync(HttpMethod.Get, $"api/v1/messages/{other}/output", designer: false, expect: 404);
+            await _host.CallAsync(HttpMethod.Patch, $"api/v1/messages/{other}", read, designer: false, expect: 404);
+            await _host.CallAsync(HttpMethod.Delete, "api/v1/messages", new[] { own, other }, designer: false, expect: 204);
+            Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_message WHERE id = @p0", own));
+            Assert.Equal(1, Count("SELECT count(*) FROM tb_sys_message WHERE id = @p0 AND status = 0", other));
+        }
+
+        [Fact]
         public async Task A_client_on_the_hub_is_notified_when_its_task_is_urged()
         {
             var d = await WorkflowTests.DesignAsync(_host);
@@ -174,6 +199,29 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/templateemails/{id}");
             Assert.Equal(0, Count("SELECT count(*) FROM tb_sys_template_email WHERE id = @p0", id));
             await _host.CallAsync(HttpMethod.Get, $"api/v1/templateemails/{id}", designer: false, expect: 404);
+        }
+
+        [Fact]
+        public async Task A_template_email_is_changed_only_as_the_record_of_its_route_and_template()
+        {
+            var d = await WorkflowTests.DesignAsync(_host);
+            var other = await WorkflowTests.DesignAsync(_host);
+            JObject Email(WorkflowTests.Design t, string name) => JObject.FromObject(new
+            {
+                Owner = t.TemplateId, Name = name, State = true, RawSubject = "subject", RawBody = $"this.[{t.SheetName}].[title]",
+                Address = new[] { new { Id = _host.AdminId, Name = "admin" } }, Copy = new object[0], Activities = new[] { t.CheckId }
+            });
+            var first = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateemails", Email(d, "m-" + d.Stamp), expect: 201)).Value<int>("id");
+            var second = (await _host.CallAsync(HttpMethod.Post, "api/v1/templateemails", Email(d, "n-" + d.Stamp), expect: 201)).Value<int>("id");
+            string Stored() => (string)_host.Scalar("SELECT string_agg(email_name || ':' || seq, ',' ORDER BY id) FROM tb_sys_template_email WHERE owner_id = @p0", d.TemplateId);
+
+            // The e-mail changed is the one of the route, not the one the body names.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{second}", new JObject(Email(d, "n2-" + d.Stamp)) { ["id"] = first });
+            Assert.Equal(new[] { "m-" + d.Stamp, "n2-" + d.Stamp }, new[] { first, second }.Select(e => (string)_host.Scalar("SELECT email_name FROM tb_sys_template_email WHERE id = @p0", e)));
+            // Sent under another template than its own, the e-mail is not found.
+            var stored = Stored();
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{first}", new JObject(Email(other, "m3-" + d.Stamp)) { ["id"] = first }, expect: 404);
+            Assert.Equal(stored, Stored());
         }
 
         /// <summary>
