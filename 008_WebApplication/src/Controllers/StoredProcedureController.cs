@@ -288,10 +288,7 @@ namespace WebApplication.Controllers
             var context = ((UserPrincipal)HttpContext.User).Profile;
             request.Id = id;
             var procedure = _mapper.Map<StoredProcedureEntity>(request);
-            if (!await _repository.CheckConflictAsync<StoredProcedureEntity>(e => e.Id == id && e.Owner == procedure.Owner))
-            {
-                return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
-            }
+            procedure.Owner = (await _repository.GetStoredProcedure(id)).Owner;
             string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
             if (credential != null)
                 return Conflict(credential);

@@ -180,13 +180,18 @@ namespace Renvevio.Tests.Jobs
 
             // Sent under another template than its own, the procedure is not found.
             await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}", new { id, owner = 0, name = "files_sp_own", alias = "Files moved", state = true }, expect: 404);
-            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}/seq", new { seq = 1 }, expect: 404);
             // Without the lock of its template, a patch is refused.
             var key = (await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { type = "Template", target = d.TemplateId })).Value<string>();
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/credentials/{key}");
             var patch = new StringContent("[{\"op\":\"replace\",\"path\":\"/seq\",\"value\":1}]", Encoding.UTF8, "application/json-patch+json");
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/storedprocedures/{id}", patch, expect: 409);
             Assert.Equal(stored, Stored());
+
+            // A new order is given among the procedures of its own template.
+            await _host.CallAsync(HttpMethod.Post, "api/v1/credentials", new { type = "Template", target = d.TemplateId });
+            var next = (await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = d.TemplateId, name = "files_sp_next", alias = "Files next", state = true }, expect: 201)).Value<int>("id");
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{next}/seq", new { seq = 0 }, expect: 204);
+            Assert.Equal(1, Convert.ToInt32(_host.Scalar("SELECT seq FROM tb_sys_stored_procedure WHERE id = @p0", id)));
         }
 
         [Fact]
