@@ -67,9 +67,10 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
+            var user = ((UserPrincipal)HttpContext.User).Profile;
             var message = await _repository.GetMessageAsync(id);
             
-            if (message == null)
+            if (message == null || message.Receiver != user.Id)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
@@ -88,9 +89,10 @@ namespace WebApplication.Controllers
                 return BadRequest(_stringLocalizer.GetString(LoggingEvents.ParameterError));
             }
 
+            var user = ((UserPrincipal)HttpContext.User).Profile;
             var message = await _repository.GetMessageAsync(id);
             
-            if (message == null)
+            if (message == null || message.Receiver != user.Id)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
@@ -101,7 +103,6 @@ namespace WebApplication.Controllers
 
             await _repository.UpdateMessageStatusAsync(message);
 
-            var user = ((UserPrincipal)HttpContext.User).Profile;
             await _repository.AddSystemLog(new LogEntity()
             {
                 Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.Information)
@@ -128,9 +129,9 @@ namespace WebApplication.Controllers
                 return NoContent();
             }
 
-            await _repository.DeleteMessageAsync(list);
-
             var user = ((UserPrincipal)HttpContext.User).Profile;
+            await _repository.DeleteMessageAsync(user.Id, list);
+
             await _repository.AddSystemLog(new LogEntity()
             {
                 Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.Information)
@@ -147,14 +148,14 @@ namespace WebApplication.Controllers
         [HttpGet("{id}/output", Name = "GetMessageOutput")]
         public async Task<IActionResult> GetMessageOutput(string id)
         {
+            var user = ((UserPrincipal)HttpContext.User).Profile;
             var message = await _repository.GetMessageAsync(id);
 
-            if (message == null)
+            if (message == null || message.Receiver != user.Id)
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Information));
             }
 
-            var user = ((UserPrincipal)HttpContext.User).Profile;
             var table = await _repository.GetMessageDataAsync(message, user);
             
             var setting = new JsonSerializerSettings()

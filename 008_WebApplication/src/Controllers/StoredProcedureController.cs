@@ -235,7 +235,8 @@ namespace WebApplication.Controllers
 
             var context = ((UserPrincipal)HttpContext.User).Profile;
             var procedure = _mapper.Map<StoredProcedureEntity>(resource);
-            if (!await _repository.CheckConflictAsync<StoredProcedureEntity>(e => e.Id == procedure.Id))
+            procedure.Id = id;
+            if (!await _repository.CheckConflictAsync<StoredProcedureEntity>(e => e.Id == procedure.Id && e.Owner == procedure.Owner))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
             }
@@ -287,6 +288,7 @@ namespace WebApplication.Controllers
             var context = ((UserPrincipal)HttpContext.User).Profile;
             request.Id = id;
             var procedure = _mapper.Map<StoredProcedureEntity>(request);
+            procedure.Owner = (await _repository.GetStoredProcedure(id)).Owner;
             string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
             if (credential != null)
                 return Conflict(credential);
@@ -315,6 +317,10 @@ namespace WebApplication.Controllers
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
             }
+            var context = ((UserPrincipal)HttpContext.User).Profile;
+            string credential = await _credential.Validate(context.Id, entity.Owner, CredentialType.Template);
+            if (credential != null)
+                return Conflict(credential);
             var corpUpdate = _mapper.Map<StoredProcedureUpdateResource>(entity);
             patchDoc.ApplyTo(corpUpdate);
             _mapper.Map(corpUpdate, entity);
@@ -325,7 +331,6 @@ namespace WebApplication.Controllers
             }
 
             await _repository.PatchStoredProcedure(entity);
-            var context = ((UserPrincipal)HttpContext.User).Profile;
             
             await _repository.AddSystemLog(new LogEntity
             {
