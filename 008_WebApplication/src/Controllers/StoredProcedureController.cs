@@ -356,13 +356,19 @@ namespace WebApplication.Controllers
         /// <response code="200">Ok</response>
         /// <response code="404">Not Found</response>
         [HttpPut("{id}/state")]
+        [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         public async Task<IActionResult> UpdateStoredProcedureState(int id, [FromQuery]int state)
         {
             if (!await _repository.CheckConflictAsync<StoredProcedureEntity>(e => e.Id == id))
             {
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.StoredProcedure));
             }
-            
+            var procedure = await _repository.GetStoredProcedure(id);
+            var context = ((UserPrincipal)HttpContext.User).Profile;
+            string credential = await _credential.Validate(context.Id, procedure.Owner, CredentialType.Template);
+            if (credential != null)
+                return Conflict(credential);
+
             await _repository.PatchStoredProcedureAsync(id, state);
             await _repository.SaveAsync();
 

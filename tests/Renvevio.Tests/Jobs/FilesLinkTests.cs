@@ -175,7 +175,7 @@ namespace Renvevio.Tests.Jobs
             var d = await WorkflowTests.DesignAsync(_host);
             await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = 0, name = "files_sp_first", alias = "Files first", state = true }, expect: 201);
             var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/storedprocedures", new { owner = d.TemplateId, name = "files_sp_own", alias = "Files own", state = true }, expect: 201)).Value<int>("id");
-            string Stored() => (string)_host.Scalar("SELECT table_id || ':' || alias_name || ':' || seq FROM tb_sys_stored_procedure WHERE id = @p0", id);
+            string Stored() => (string)_host.Scalar("SELECT table_id || ':' || alias_name || ':' || seq || ':' || is_active FROM tb_sys_stored_procedure WHERE id = @p0", id);
             var stored = Stored();
 
             // Sent under another template than its own, the procedure is not found.
@@ -185,6 +185,8 @@ namespace Renvevio.Tests.Jobs
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/credentials/{key}");
             var patch = new StringContent("[{\"op\":\"replace\",\"path\":\"/seq\",\"value\":1}]", Encoding.UTF8, "application/json-patch+json");
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/storedprocedures/{id}", patch, expect: 409);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}/state?state=0", expect: 409);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/storedprocedures/{id}/state?state=0", designer: false, expect: 401);
             Assert.Equal(stored, Stored());
 
             // A new order is given among the procedures of its own template.
