@@ -181,7 +181,7 @@ namespace WebApplication.Controllers
         [TypeFilter(typeof(DesignerFilterAttribute), IsReusable = true)]
         public async Task<IActionResult> UpdateTemplateEmailSeq(int id, [FromBody] ShortTemplateEmailResource request)
         {
-            Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id;
+            Expression<Func<TemplateEmailEntity, bool>> exist = e => e.Id == id && e.Owner == request.Owner;
             if (!await _repository.CheckConflictAsync(exist)) { return NotFound(_localizer.GetString(LoggingEvents.NotExist, CoreString.TemplateEmail)); }
             request.Id = id;
 

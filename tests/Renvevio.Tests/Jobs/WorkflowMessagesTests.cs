@@ -221,7 +221,10 @@ namespace Renvevio.Tests.Jobs
             // Sent under another template than its own, the e-mail is not found.
             var stored = Stored();
             await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{first}", new JObject(Email(other, "m3-" + d.Stamp)) { ["id"] = first }, expect: 404);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{second}/seq", new { Id = second, Owner = other.TemplateId, Seq = 0 }, expect: 404);
             Assert.Equal(stored, Stored());
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/templateemails/{second}/seq", new { Id = second, Owner = d.TemplateId, Seq = 0 });
+            Assert.Equal($"m-{d.Stamp}:1,n2-{d.Stamp}:0", Stored());
         }
 
         /// <summary>
