@@ -115,6 +115,8 @@ namespace Renvevio.Tests.Jobs
                 triggers = new[] { new { type = 1, startTime = DateTime.Now.AddDays(1).ToString("yyyy-MM-ddTHH:mm:ss"), cronExpression = "0 0 3 * * ?" } },
                 nodes = new[] { new { name = "once step", type = 0, state = true, seq = 0, targetId = 990003 } }
             }, expect: 201);
+            // Saving it already schedules its later trigger.
+            Assert.Equal(1L, _host.Scalar("SELECT count(*) FROM tb_sys_qrtz_triggers WHERE trigger_name = @p0 AND trigger_group = 'CronJobHeadJob'", once["triggers"][0].Value<int>("id").ToString()));
             var message = Guid.NewGuid().ToString();
             _host.Scalar("INSERT INTO tb_sys_identity_user_claim (id, user_id, claim_type, claim_value) VALUES (990101, 990101, 'ldap_id', 'files-ldap')");
             _host.Scalar("INSERT INTO tb_sys_message (id, sender, receiver, type, status, send_time, template_id, record_id, content, send_flag) VALUES (@p0, 0, 990101, 0, 0, now(), 0, 0, 'files', 0)", message);
