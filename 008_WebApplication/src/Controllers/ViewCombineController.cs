@@ -151,15 +151,16 @@ namespace WebApplication.Controllers
         {
             var profile = ((UserPrincipal)HttpContext.User).Profile;
 
-            // The edit lock is checked against resource.Id from the body, not the route id. A
-            // non-null result is the lock holder's message and ends the request with 409.
-            var conflict = await credentialRepository.Validate(profile.Id, resource.Id, CredentialType.DataView);
+            // The edit lock is checked against the route id, which also overrides any Id in the
+            // body. A non-null result is the lock holder's message and ends the request with 409.
+            var conflict = await credentialRepository.Validate(profile.Id, id, CredentialType.DataView);
             if (conflict != null)
             {
                 return Conflict(conflict);
             }
 
             var entity = _mapper.Map<ViewCombineEntity>(resource);
+            entity.Id = id;
 
             // CheckConflictAsync is used here as an existence test: false means no view has this
             // id.

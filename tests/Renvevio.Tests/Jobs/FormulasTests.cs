@@ -351,6 +351,12 @@ namespace Renvevio.Tests.Jobs
 
             var key = await LockAsync(_host, "DataView", id);
             await _host.CallAsync(HttpMethod.Put, $"api/v1/viewcombines/{id}", read, expect: 204);
+            // The view changed is the one of the route, also when the body names none.
+            var distinct = (JObject)read.DeepClone();
+            distinct["id"] = 0;
+            distinct["distinct"] = true;
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/viewcombines/{id}", distinct, expect: 204);
+            Assert.Equal(true, _host.Scalar("SELECT is_distinct FROM tb_sys_combine_view WHERE id = @p0", id));
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/credentials/{key}");
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/viewcombines/{id}", expect: 204);
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_combine_view WHERE id = @p0", id));
