@@ -588,12 +588,10 @@ namespace Renvevio.Repository
             var update = select.UpdateSpecification;
             Check.NotNull(update, nameof(update));
 
-            // With a stored filter, the WHERE becomes (filter) combined with "primary key = key",
-            // so only the one record can be updated. Without a stored filter, the update keeps
-            // whatever WHERE it already had and is not narrowed to the key.
+            // The WHERE becomes (filter) combined with "primary key = key", or "primary key = key"
+            // alone without a stored filter, so only the one record can be updated.
             var oldWhere = update.WhereClause;
             var filterFragment = entity.AstPackage().Where as BooleanExpression;
-            if (filterFragment != null)
             {
                 var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
                 // Only a target that is a plain table reference can be narrowed. For any other
@@ -620,18 +618,19 @@ namespace Renvevio.Repository
                     // text can only ever be an optional minus sign and digits.
                     IntegerLiteral keyLiteral = new IntegerLiteral() { Value = key.ToString() };
 
+                    BooleanExpression keyCondition = new BooleanComparisonExpression()
+                    {
+                        ComparisonType = BooleanComparisonType.Equals,
+                        FirstExpression = primaryKeyColumnReference,
+                        SecondExpression = keyLiteral,
+                    };
                     var criteria = new WhereClause()
                     {
-                        SearchCondition = new BooleanBinaryExpression()
+                        SearchCondition = filterFragment == null ? keyCondition : new BooleanBinaryExpression()
                         {
                             TokenId = 7,
                             FirstExpression = filterFragment,
-                            SecondExpression = new BooleanComparisonExpression()
-                            {
-                                ComparisonType = BooleanComparisonType.Equals,
-                                FirstExpression = primaryKeyColumnReference,
-                                SecondExpression = keyLiteral,
-                            }
+                            SecondExpression = keyCondition,
                         }
                     };
 
@@ -774,7 +773,6 @@ namespace Renvevio.Repository
             query.FromClause = SqlAbstractSyntaxTree.BuildFromExpression(joins, sources, sheets, entity.Id);
 
             var filterFragment = entity.AstPackage().Where as BooleanExpression;
-            if (filterFragment != null)
             {
                 var nameGenerator = DbContextProvider.GetService<INameGeneratorFactory>().CreateObjectNameGenerator();
                 {
@@ -796,24 +794,24 @@ namespace Renvevio.Repository
 
                     IntegerLiteral keyLiteral = new IntegerLiteral() { Value = key.ToString() };
 
+                    BooleanExpression keyCondition = new BooleanComparisonExpression()
+                    {
+                        ComparisonType = BooleanComparisonType.Equals,
+                        FirstExpression = primaryKeyColumnReference,
+                        SecondExpression = keyLiteral,
+                    };
                     var criteria = new WhereClause()
                     {
-                        SearchCondition = new BooleanBinaryExpression()
+                        SearchCondition = filterFragment == null ? keyCondition : new BooleanBinaryExpression()
                         {
                             TokenId = 7,
                             FirstExpression = filterFragment,
-                            SecondExpression = new BooleanComparisonExpression()
-                            {
-                                ComparisonType = BooleanComparisonType.Equals,
-                                FirstExpression = primaryKeyColumnReference,
-                                SecondExpression = keyLiteral,
-                            }
+                            SecondExpression = keyCondition,
                         }
                     };
 
                     // As with the update path, the cached query's WHERE is overwritten with the
-                    // key-bound condition. Without a stored filter, no key condition is added, so
-                    // the count covers all rows the stored WHERE allows.
+                    // key-bound condition, the key alone without a stored filter.
                     query.WhereClause = criteria;
                 }
             }

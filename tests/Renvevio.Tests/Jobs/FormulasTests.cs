@@ -256,6 +256,24 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task Commands_run_for_one_record_count_and_lock_only_that_record()
+        {
+            var s = await MakeSheetAsync(_host, "k", ("a", 10m), ("b", 20m));
+            using var scope = _host.Services.GetRequiredService<IServiceScopeFactory>().CreateScope();
+            scope.ServiceProvider.GetRequiredService<ICurrentDbConnection>().Key = SolutionHost.Solution;
+            var commands = scope.ServiceProvider.GetRequiredService<ICommandRepository>();
+            // Commands without a filter (only a having part), run for record 2 (b).
+            var having = $"HAVING SUM({s.Field("金额")}) > 15";
+            var count = new CommandEntity { Owner = s.TemplateId, TemplateId = s.TemplateId, Type = (int)SelfCommandType.Query, Filter = having };
+            Assert.Null(await commands.ParseEntityAsync(count));
+            Assert.Equal((1, (string)null), await commands.ExecuteCommandEntityAstAsync(count, 2));
+            var lockCommand = new CommandEntity { Owner = s.TemplateId, TemplateId = s.TemplateId, Type = (int)SelfCommandType.Update, Filter = having };
+            Assert.Null(await commands.ParseEntityAsync(lockCommand));
+            Assert.Null((await commands.ExecuteCommandEntityAstAsync(lockCommand, 2)).message);
+            Assert.Equal("a:-,b:true", _host.Scalar($"SELECT string_agg(\"F_NAME\" || ':' || coalesce(\"LOCKSTATE\"::text, '-'), ',' ORDER BY \"F_NAME\") FROM \"{s.Table}\""));
+        }
+
+        [Fact]
         public async Task Informations_are_checked_on_the_table_kept_and_read_back()
         {
             var s = await MakeSheetAsync(_host, "i", ("a", 10m), ("b", 20m));
