@@ -278,10 +278,10 @@ namespace Renvevio.Repository
             // query the same way the real fetch does.
             expContext.WithOption(new ExpressionContextOption(false, false, false));
 
-            _sqlAbstractSyntaxTree.Translator.Translate(queryExpression, expContext);
-
             try
             {
+                _sqlAbstractSyntaxTree.Translator.Translate(queryExpression, expContext);
+
                 var relationalBuilder = expContext.RelationalCommandBuilder;
                 var relationalCommand = relationalBuilder.Build();
 
@@ -296,7 +296,7 @@ namespace Renvevio.Repository
             }
             catch (Exception e)
             {
-                // Any failure, from building the command through reading, becomes the returned
+                // Any failure, from translating the query through reading, becomes the returned
                 // message. A null result means the query ran.
                 error = e.Message;
             }

@@ -157,10 +157,10 @@ namespace Renvevio.Repository
             };
             var expContext = entity.Attribute<ExpressionContext>();
             Check.NotNull(expContext, nameof(expContext));
-            _sqlAbstractSyntaxTree.Translator.Translate(query, expContext);
             string error = null;
             try
             {
+                _sqlAbstractSyntaxTree.Translator.Translate(query, expContext);
                 var command = expContext.RelationalCommandBuilder.Build();
                 // Each command parameter gets its invariant name mapped to the context's
                 // ParameterValueProvider, and that becomes the parameter object for the run.

@@ -672,6 +672,18 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task Specs_whose_query_does_not_translate_are_refused_with_the_error()
+        {
+            var (_, sheet, sheetName, table) = await TemplateWithRowsAsync(Unique("tr"));
+            var filter = $"[{sheetName}].[title] IN (SELECT [{sheetName}].[title] FROM 本报表.[{sheetName}])";
+            var combo = new { Name = Unique("c"), SourceType = true, TableId = sheet, ValueFieldId = FieldId(sheet, (string)_host.Scalar("SELECT column_name FROM tb_sys_template_field WHERE owner_id = @p0 AND native_name = 'title'", sheet)), State = true, RawFilter = filter };
+            Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/combospecs", combo));
+            var tree = new { Name = Unique("t"), State = true, RawFilter = filter, Sources = new[] { new { TableId = sheet, TableName = table, NativeName = sheetName } }, Relations = new object[0],
+                Columns = new[] { new { Name = "title", RawExpression = $"[{sheetName}].[title]", Seq = 0, Child = true, Show = true, Level = 1 } } };
+            Assert.Equal(409, await StatusAsync(HttpMethod.Post, "api/v1/treespecs", tree));
+        }
+
+        [Fact]
         public async Task TreeSpecs()
         {
             var name = Unique("ts");
