@@ -1,4 +1,6 @@
 using System.Linq;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
@@ -58,6 +60,11 @@ namespace Renvevio.Tests.Core
             Assert.Empty(tree.Resolver.Resolve(functionContext.WithAstNode(functions)));
             tree.Translator.Translate(functions, functionContext);
             Assert.Equal("COALESCE(tb_order.amount, 0) > LENGTH(tb_order.customer)", functionContext.RelationalCommandBuilder.Build().CommandText);
+
+            // The day of the month is PostgreSQL's 'day' date part.
+            var calls = scope.ServiceProvider.GetRequiredService<IDbContextProvider>().Context.GetService<IExpressionFunctionCallProvider>();
+            var day = calls.GetExpression(SqlExpFunction.DateTimeDay, new[] { calls.SqlExpressionFactory.Fragment("tb_order.date") });
+            Assert.Equal("'day'", Assert.IsType<SqlFragmentExpression>(day.Arguments[0]).Sql);
         }
     }
 }

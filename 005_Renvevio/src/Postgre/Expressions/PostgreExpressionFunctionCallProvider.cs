@@ -44,11 +44,10 @@ namespace Renvevio.Postgre.Expressions
 
                     break;
 
-                // The part passed here is 'month', the same as for Month.
                 case SqlExpFunction.DateTimeDay:
 
                     result = CreateDatePartFunction(
-                        "'month'",
+                        "'day'",
                         Check.NotEmpty(arguments, nameof(arguments)));
 
                     break;
