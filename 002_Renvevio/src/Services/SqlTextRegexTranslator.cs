@@ -181,8 +181,8 @@ namespace Renvevio.Services
 
     private Regex CreateChineseFunctionNameRegex()
     {
-      var regStr = string.Join('|', ChineseFunctionNames
-          .Select(e => string.Format("(?<f{0}>{1})", (int)e.Key, e.Value))) + @"\s*\(";
+      var regStr = "(?:" + string.Join('|', ChineseFunctionNames
+          .Select(e => string.Format("(?<f{0}>{1})", (int)e.Key, e.Value))) + @")(?=\s*\()";
       return new Regex(regStr);
 
     }

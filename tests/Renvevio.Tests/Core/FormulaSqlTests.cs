@@ -4,12 +4,23 @@ using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
+using Renvevio.Services;
+using Zennemex.Renvevio.Sql;
 using Xunit;
 
 namespace Renvevio.Tests.Core
 {
     public class FormulaSqlTests
     {
+        /// <summary>Function names are found only before their parenthesis, the longest one that fits.</summary>
+        [Fact]
+        public void Function_names_in_formula_text_are_found_whole()
+        {
+            var translator = new SqlTextRegexTranslator();
+            var found = translator.AnalyseFunction("[订单].[日期] > 日期加减([订单].[日期], 1) AND 计数排重 ([订单].[客户]) > 1").Select(translator.GetFunctionMatchInfo);
+            Assert.Equal(new[] { ((int)SqlFunctionType.DateOffset, "日期加减"), ((int)SqlFunctionType.CnCountDistinct, "计数排重") }, found);
+        }
+
         /// <summary>
         /// A filter formula through the core's parser, resolver and the PostgreSQL translator, with
         /// the services built as the web host builds them. Making the SQL needs the solution's
