@@ -190,6 +190,7 @@ namespace Renvevio.Services
     private Regex CreateSystemVariableRegex()
     {
       return new Regex(string.Join('|', _lazyVariable.Value
+          .OrderByDescending(p => p.Value.Length)
           .Select(p => "(?<" + p.Key + ">" + @"系统变量\." + p.Value + ")")), RegexOptions.IgnoreCase);
     }
 
