@@ -181,8 +181,8 @@ namespace Renvevio.Services
 
     private Regex CreateChineseFunctionNameRegex()
     {
-      var regStr = string.Join('|', ChineseFunctionNames
-          .Select(e => string.Format("(?<f{0}>{1})", (int)e.Key, e.Value))) + @"\s*\(";
+      var regStr = "(?:" + string.Join('|', ChineseFunctionNames
+          .Select(e => string.Format("(?<f{0}>{1})", (int)e.Key, e.Value))) + @")(?=\s*\()";
       return new Regex(regStr);
 
     }
@@ -190,6 +190,7 @@ namespace Renvevio.Services
     private Regex CreateSystemVariableRegex()
     {
       return new Regex(string.Join('|', _lazyVariable.Value
+          .OrderByDescending(p => p.Value.Length)
           .Select(p => "(?<" + p.Key + ">" + @"系统变量\." + p.Value + ")")), RegexOptions.IgnoreCase);
     }
 

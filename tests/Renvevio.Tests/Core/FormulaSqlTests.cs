@@ -1,13 +1,27 @@
 using System.Linq;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Renvevio.DomainModels;
 using Renvevio.Interfaces;
+using Renvevio.Services;
+using Zennemex.Renvevio.Sql;
 using Xunit;
 
 namespace Renvevio.Tests.Core
 {
     public class FormulaSqlTests
     {
+        /// <summary>Function names are found only before their parenthesis, the longest one that fits.</summary>
+        [Fact]
+        public void Function_names_in_formula_text_are_found_whole()
+        {
+            var translator = new SqlTextRegexTranslator();
+            var found = translator.AnalyseFunction("[订单].[日期] > 日期加减([订单].[日期], 1) AND 计数排重 ([订单].[客户]) > 1").Select(translator.GetFunctionMatchInfo);
+            Assert.Equal(new[] { ((int)SqlFunctionType.DateOffset, "日期加减"), ((int)SqlFunctionType.CnCountDistinct, "计数排重") }, found);
+            Assert.Equal("系统变量.当前日期时间", translator.AnalyseSystemVariable("[订单].[日期] < 系统变量.当前日期时间").Single().Value);
+        }
+
         /// <summary>
         /// A filter formula through the core's parser, resolver and the PostgreSQL translator, with
         /// the services built as the web host builds them. Making the SQL needs the solution's
@@ -58,6 +72,11 @@ namespace Renvevio.Tests.Core
             Assert.Empty(tree.Resolver.Resolve(functionContext.WithAstNode(functions)));
             tree.Translator.Translate(functions, functionContext);
             Assert.Equal("COALESCE(tb_order.amount, 0) > LENGTH(tb_order.customer)", functionContext.RelationalCommandBuilder.Build().CommandText);
+
+            // The day of the month is PostgreSQL's 'day' date part.
+            var calls = scope.ServiceProvider.GetRequiredService<IDbContextProvider>().Context.GetService<IExpressionFunctionCallProvider>();
+            var day = calls.GetExpression(SqlExpFunction.DateTimeDay, new[] { calls.SqlExpressionFactory.Fragment("tb_order.date") });
+            Assert.Equal("'day'", Assert.IsType<SqlFragmentExpression>(day.Arguments[0]).Sql);
         }
     }
 }
