@@ -62,7 +62,9 @@ namespace Renvevio.DomainModels
                 }
                 var sheet = await repository.GetApiCallFakeSheet(entity);
                 // CollectionType 0 truncates the table before loading, replacing its contents; any
-                // other value appends.
+                // other value appends. Truncation and load share one transaction, so a failed load
+                // keeps the existing data.
+                using var transaction = await dbContext.Database.BeginTransactionAsync();
                 if (entity.CollectionType == 0)
                 {
                     var sqlGenerator = dbContext.GetService<IConcreteSqlBuilder>();
@@ -76,7 +78,7 @@ namespace Renvevio.DomainModels
                 var bulkCopier = dbContext.GetService<ISqlBulkCopy>();
                 // Result columns are named by field id and are renamed to the field's column name,
                 // so the bulk copy maps them by column name; a field with no matching result
-                // column makes the lookup return null and the job fails.
+                // column makes the lookup return null and the job fails, rolling the truncation back.
                 foreach (var field in sheet.Children)
                 {
                     var dataColumn = data.Columns[field.Id.ToString()];
@@ -84,6 +86,7 @@ namespace Renvevio.DomainModels
                     bulkCopier.AddColumnMapping(new BulkCopyColumnMapping(dataColumn.Ordinal, field.Column));
                 }
                 await bulkCopier.WriteToServerAsync(data, sheet.TableName);
+                await transaction.CommitAsync();
 
                 _logger.LogInformation($"api job execute success for entity-{id}");
             }

@@ -203,7 +203,7 @@ namespace Renvevio.Tests.Jobs
             Assert.Empty(await _host.CallAsync(HttpMethod.Get, "api/v1/storedprocedureparams"));
         }
 
-        private static int _tokens;
+        private static int _tokens, _onces;
 
         /// <summary>
         /// An HTTP server on a free 127.0.0.1 port: /items answers the page asked for and the
@@ -231,6 +231,7 @@ namespace Renvevio.Tests.Jobs
                         "/items" => new JObject { ["page"] = page, ["token"] = context.Request.Headers["X-Token"], ["items"] = new JArray(new JObject { ["code"] = "A" + page, ["qty"] = 3 }, new JObject { ["code"] = "B" + page, ["qty"] = 5 }) }.ToString(),
                         "/token" => new JObject { ["data"] = new JObject { ["access_token"] = "files-token-" + Interlocked.Increment(ref _tokens) } }.ToString(),
                         "/empty" => "[]",
+                        "/once" => new JObject { ["items"] = new JArray(new JObject { ["code"] = Interlocked.Increment(ref _onces) == 1 ? "A" : "B\0" }) }.ToString(),
                         _ => null
                     };
                     context.Response.StatusCode = body == null ? 404 : 200;
@@ -277,6 +278,26 @@ namespace Renvevio.Tests.Jobs
             Assert.Equal("files-token-1", _host.Scalar("SELECT v.value FROM tb_sys_binding_var v JOIN tb_sys_api_server s ON s.binding_envid = v.owner WHERE s.id = @p0 AND v.name = 'token'", long.Parse(id)));
             // CollectionType 1 appends; the stored token is sent again until it expires.
             Assert.Equal("4:1", await CollectAsync(id, call, "SELECT count(*) || ':' || count(DISTINCT {0}) FROM {2}", "4:1"));
+        }
+
+        [Fact]
+        public async Task ApiCallThatReplacesKeepsItsTableWhenTheLoadFails()
+        {
+            using var listener = ItemsServer(out var url);
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/apiservers", new { name = "Files api replace", apiToken = new { name = "Files replace token", type = 1, method = "GET", requestUri = url + "token", parameters = new object[0], mappings = new object[0] } }, expect: 201)).Value<string>("id");
+            var call = await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls", new
+            {
+                name = "Files replace items", method = "GET", requestUri = url + "once", collectionType = 0, parameters = new object[0],
+                mappings = new[] { new { name = "Code", location = "$.items[].code", type = 8 } }
+            }, expect: 201);
+            Assert.Equal("A", await CollectAsync(id, call, "SELECT string_agg({0}, ',') FROM {1}", "A"));
+
+            // The second answer holds a NUL, which PostgreSQL refuses: the load fails after the
+            // truncation, and the table keeps the rows of the first run.
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/apiservers/{id}/apicalls/{call.Value<string>("id")}/collection", expect: 204);
+            for (var i = 0; i < 50 && (long)_host.Scalar("SELECT count(*) FROM tb_sys_qrtz_job_details WHERE job_name = @p0", call.Value<string>("id")) > 0; i++)
+                await Task.Delay(200);
+            Assert.Equal(1L, _host.Scalar($"SELECT count(*) FROM \"{_host.Scalar("SELECT table_name FROM tb_sys_template_table WHERE id = @p0", call.Value<int>("sheetId"))}\""));
         }
 
         [Fact]
