@@ -27,8 +27,8 @@ namespace Renvevio.Repository
     {
         private static readonly Dictionary<TimeSpanType, TimeSpan> TimeSpans;
         /// <summary>
-        /// Salt appended to every token before hashing. It is computed once per process, so a hash
-        /// made here is reproducible only while the salt stays the same.
+        /// Salt appended to every token before hashing. It is derived from the OS version and
+        /// processor count only, so it stays the same across restarts and processes of a machine.
         /// </summary>
         private static readonly string DisturbanceFactor;
         private readonly System.Security.Cryptography.HashAlgorithm _hashAlgorithm;
@@ -80,9 +80,9 @@ namespace Renvevio.Repository
             DefaultThreshold = HalfWorkingDay;
             var str = Environment.OSVersion.ToString();
             var n = Environment.ProcessorCount;
-            // string.GetHashCode is randomized per process on .NET Core, so this value changes on
-            // every restart, and tokens issued before a restart no longer validate after it.
-            var f = (str + n).GetHashCode();
+            // A fixed fold of the text, not string.GetHashCode, which is randomized per process on
+            // .NET Core: tokens issued before a restart still validate after it.
+            var f = (str + n).Aggregate(17, (h, c) => unchecked(h * 31 + c));
             DisturbanceFactor = f.ToString();
         }
 
