@@ -63,7 +63,8 @@ namespace Renvevio.Repository {
             }
 
             // 区分新增与更新的数据
-            foreach (var u in collection) {
+            // Units the caller marked Deleted keep that state, so step 6 removes them.
+            foreach (var u in collection.Where(e => e.State != DataRowState.Deleted)) {
                 switch (u.Type) {
                     case OrgUnitType.Dept:
                         if (deptOpenMapping.TryGetValue(u.Id as string, out var dept)) {
