@@ -77,13 +77,11 @@ namespace Renvevio.Repository
                 {
                     var destinationProperty = propertyMappingValue[i];
 
-                    // A reverted property sorts opposite to the requested direction.
-                    if (destinationProperty.Revert)
-                    {
-                        sortDescending = !sortDescending;
-                    }
+                    // A reverted property sorts opposite to the requested direction; the flip is its
+                    // own and does not carry over to the key's other properties.
+                    var descending = sortDescending != destinationProperty.Revert;
 
-                    query = query.OrderBy(destinationProperty.Name + (sortDescending ? " descending" : " ascending"));
+                    query = query.OrderBy(destinationProperty.Name + (descending ? " descending" : " ascending"));
                 }
             }
 
