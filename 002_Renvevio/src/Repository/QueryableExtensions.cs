@@ -45,8 +45,10 @@ namespace Renvevio.Repository
             // Empty entries are dropped, so "name,,date" sorts by name and date only.
             var sortFields = sort.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-            // Fields are applied last to first, so the first listed field gets the final OrderBy
-            // call and becomes the primary ordering.
+            // Fields are walked last to first and each ordering is put in front of those already
+            // taken, so the first listed field leads; one OrderBy call applies them all, since a
+            // later OrderBy would replace the earlier ones instead of following them.
+            var ordering = string.Empty;
             foreach (var sortField in Enumerable.Reverse(sortFields))
             {
                 var trimmedField = sortField.Trim();
@@ -72,7 +74,7 @@ namespace Renvevio.Repository
                 }
 
                 // One client key can map to several entity properties; walking them backwards lets
-                // the first mapped property end up as the primary ordering.
+                // the first mapped property end up in front of the key's others.
                 for (int i = propertyMappingValue.Count - 1; i >= 0; i--)
                 {
                     var destinationProperty = propertyMappingValue[i];
@@ -81,11 +83,11 @@ namespace Renvevio.Repository
                     // own and does not carry over to the key's other properties.
                     var descending = sortDescending != destinationProperty.Revert;
 
-                    query = query.OrderBy(destinationProperty.Name + (descending ? " descending" : " ascending"));
+                    ordering = destinationProperty.Name + (descending ? " descending" : " ascending") + (ordering.Length > 0 ? ", " + ordering : string.Empty);
                 }
             }
 
-            return query;
+            return ordering.Length > 0 ? query.OrderBy(ordering) : query;
         }
 
         /// <summary>

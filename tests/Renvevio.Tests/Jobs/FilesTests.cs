@@ -211,6 +211,12 @@ namespace Renvevio.Tests.Jobs
                 Assert.True(ascending.IndexOf(first) < ascending.IndexOf(second), key);
                 Assert.True(descending.IndexOf(first) > descending.IndexOf(second), key);
             }
+            // A second sort key orders the logins the first key ties.
+            var (early, late) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+            foreach (var (id, n) in new[] { (early, 1), (late, 2) })
+                _host.Scalar("INSERT INTO tb_sys_identity_user_token (id, user_id, end_point, login_provider, name, value, remote_ip, create_date, expire_date) VALUES (@p0, @p1, 7, 'local', 'access_token', '', '127.0.0.7', now() + @p2 * interval '1 minute', now() + interval '1 hour')", id, _host.AdminId, n);
+            foreach (var (sort, before) in new[] { ("endPoint,createDate", early), ("endPoint,createDate desc", late) })
+                Assert.Equal(before, (await _host.CallAsync(HttpMethod.Get, $"api/v1/monitors/users?pageSize=100&refresh=true&sort={sort}", designer: false)).Select(e => e.Value<string>("id")).First(e => e == early || e == late));
 
             var designer = (string)_host.Scalar("SELECT id FROM tb_sys_identity_user_token WHERE user_id = @p0 AND end_point = 2 LIMIT 1", _host.AdminId);
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/monitors/users?list={designer}", designer: false, expect: 409);
