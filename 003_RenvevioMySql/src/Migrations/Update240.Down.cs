@@ -81,6 +81,10 @@ namespace Renvevio.MySql.Migrations
                 name: "seq",
                 table: "tb_sys_dataspec_summary");
 
+            migrationBuilder.DropColumn(
+                name: "name",
+                table: "tb_sys_email");
+
             // Rows whose deal_date is null must be filled or removed before this runs, because
             // MySQL will not make the column NOT NULL while nulls remain.
             migrationBuilder.AlterColumn<DateTime>(
