@@ -19,6 +19,7 @@ namespace Renvevio.Repository
         QueryObject = 0x1,
         FilterObject = 0x2,
         SubjectObject = 0x4,
+        BodyObject = 0x8,
     }
 
     /// <summary>

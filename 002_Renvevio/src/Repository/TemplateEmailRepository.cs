@@ -168,7 +168,7 @@ public class TemplateEmailRepository : RepositoryBase, ITemplateEmailRepository
             var timecost = _stopwatch.ElapsedMilliseconds - timestart;
             Logger.LogInformation($"Decompress subject object finished, timecost=[{timecost}ms]");
         }
-        if ((part & (int)ExpressionPartFlag.SubjectObject) != 0 && entity.AstBody != null)
+        if ((part & (int)ExpressionPartFlag.BodyObject) != 0 && entity.AstBody != null)
         {
             var obj = SqlAbstractSyntaxTree.DecompressFromXmlBinary<SqlExpressions>(entity.AstBody);
             entity.ObjectBody = obj.Fragment;
