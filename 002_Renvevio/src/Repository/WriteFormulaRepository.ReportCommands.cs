@@ -48,8 +48,9 @@ namespace Renvevio.Repository
 
             var tagMarkValue = 1;
 
-            // SetAdded only works on Unchanged or Modified rows, so rows already Added or Deleted
-            // are skipped here. Marked rows become inserts on the next Update.
+            // SetAdded only works on Unchanged rows, so a Modified row accepts its changes first
+            // (keeping its current values); rows already Added or Deleted are skipped here. Marked
+            // rows become inserts on the next Update.
             foreach (DataRow row in dataTable.Rows)
             {
                 // Equals is used because the cell is boxed; an untagged row holds DBNull, which
@@ -57,6 +58,7 @@ namespace Renvevio.Repository
                 if (row[tag].Equals(tagMarkValue)
                     && (row.RowState == DataRowState.Unchanged || row.RowState == DataRowState.Modified))
                 {
+                    row.AcceptChanges();
                     row.SetAdded();
                 }
             }
