@@ -62,10 +62,10 @@ namespace Renvevio.Services
                 var jRowAdd0 = jToken1 as JObject; // 新增的数据
                 // Neither first row exists, so there is nothing to normalise for this sheet.
                 if (jRow0 == null && jRowAdd0 == null) continue;
-                // Fields with Scale null or 0 are validated as integers elsewhere, so only scaled
-                // floats are rewritten here.
+                // Fields with Scale null or 0 are validated as integers, so their whole floats are
+                // the ones rewritten here.
                 foreach (var field in sheet.Children.Where(e => e.BaseType == (int) DataFieldType.Numeric
-                                                                && e.Scale != null && e.Scale > 0))
+                                                                && (e.Scale == null || e.Scale < 1)))
                 {
                     var key = field.Id.ToString();
                     var jProp = jRow0?.Property(key);
