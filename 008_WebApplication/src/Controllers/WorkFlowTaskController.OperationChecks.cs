@@ -189,15 +189,16 @@ namespace WebApplication.Controllers
         }
 
         /// <summary>
-        /// Rolls a task back one step. It returns (false, null) without changes for Or activities,
-        /// otherwise (true, the task returned by the repository). The follow-up work is chained
-        /// onto tail in order.
+        /// Rolls a task back one step. It returns (false, null, tail) without changes for Or
+        /// activities, otherwise (true, the task returned by the repository, tail). The follow-up
+        /// work is chained onto tail in order, and the extended chain is handed back as the third
+        /// item for the caller to go on from.
         /// </summary>
-        private async Task<(bool, WorkFlowTaskEntity)> FallBackWorkflowTask(WorkFlowTaskEntity entity, WorkFlowActivityEntity activity, IWorkScope workScope, Task tail, Dictionary<int, IList<DataSheetEntity>> templateCache)
+        private async Task<(bool, WorkFlowTaskEntity, Task)> FallBackWorkflowTask(WorkFlowTaskEntity entity, WorkFlowActivityEntity activity, IWorkScope workScope, Task tail, Dictionary<int, IList<DataSheetEntity>> templateCache)
         {
             if (activity.DealType == (int)WorkflowActivityProcessType.Preemptive)
             {
-                return (false, null);
+                return (false, null, tail);
             }
             var workContext = workScope.WorkContextProvider;
             // When the work context points at a different template or record, the context's record
@@ -243,7 +244,7 @@ namespace WebApplication.Controllers
             // The repository rollback is awaited directly and does not wait for the chained tail
             // work.
             var targetTask = await _repository.RollbackWorkflowTask(entity);
-            return (true, targetTask);
+            return (true, targetTask, tail);
         }
 
         /// <summary>

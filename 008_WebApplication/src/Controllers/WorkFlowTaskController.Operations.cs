@@ -247,6 +247,7 @@ namespace WebApplication.Controllers {
 						case WorkflowTaskOperation.Backward:
 						case WorkflowTaskOperation.FromSubmitToBackward: {
 								var isBack = await FallBackWorkflowTask(entity, activity, workScope, tail, templateCache);
+								tail = isBack.Item3;
 								if (isBack.Item1) {
 									target = isBack.Item2;
 									result.Message = _stringLocalizer.GetRawString(LoggingEvents.WorkflowTaskBackward);
@@ -257,6 +258,7 @@ namespace WebApplication.Controllers {
 						case WorkflowTaskOperation.Backhead:
 						case WorkflowTaskOperation.FromSubmitToBackhead: {
 								var isBack = await FallBackWorkflowTask(entity, activity, workScope, tail, templateCache);
+								tail = isBack.Item3;
 								//注：驳回到上一步操作与回退到上一步操作会有所不同，
 								//当退回到上一步的环节是开始节点类型时，不再回退。
 								while (isBack.Item1 && isBack.Item2 != null) {
@@ -264,6 +266,7 @@ namespace WebApplication.Controllers {
 									var prevActivity = workFlow.NodeDataArray.FirstOrDefault(e => e.Id == prevEntity.ActivityId);
 									if (prevActivity == null || prevActivity.Type == (short)WorkflowActivityType.Head) break;
 									else isBack = await FallBackWorkflowTask(prevEntity, prevActivity, workScope, tail, templateCache);
+									tail = isBack.Item3;
 								}
 								if (isBack.Item1) {
 									target = isBack.Item2;

@@ -234,6 +234,31 @@ namespace Renvevio.Tests.Jobs
         }
 
         [Fact]
+        public async Task A_task_taken_back_returns_to_the_start_after_its_rollback_formula()
+        {
+            var d = await DesignAsync(_host);
+            // A formula of the check step that runs before a rollback renames the record.
+            var formula = await _host.CallAsync(HttpMethod.Post, "api/v1/writeformulas", new
+            {
+                Owner = d.TemplateId, Type = (int)WriteFormulaType.Update, Name = "back " + d.Stamp, WriteType = (int)WriteType.UpdateRecord,
+                ApplyTime = (int)ApplyTiming.BeforeRollback, TargetId = d.SheetId, State = true, Relations = new object[0],
+                Columns = new[] { new { FieldId = d.FieldId, RawExpression = "'taken back'" } },
+                Sources = new[] { new { TableId = d.SheetId, TableName = $"UDT_S_{d.SheetId}", NativeName = d.SheetName } },
+            }, expect: 201);
+            _host.Scalar("UPDATE tb_sys_update_formula SET is_in_workflow = true, activity_id = @p1 WHERE id = @p0", formula.Value<int>("id"), d.CheckId.ToString());
+            _host.Scalar("UPDATE tb_sys_workflow_activity SET is_back = true, deal_type = @p1 WHERE id = @p0", d.CheckId, (int)WorkflowActivityProcessType.Countersign);
+            var (instanceId, checkTaskId, recordId) = await StartAsync(_host, d, "back " + d.Stamp);
+
+            var back = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks/{checkTaskId}?option=Backward", new JObject(), designer: false);
+            Assert.Equal(0, back.Value<int>("code"));
+            Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
+            Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1 AND status = @p2", instanceId, d.StartId, (int)WorkflowTaskState.Pending));
+            var title = $"SELECT \"UDF_S_{d.FieldId}\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0";
+            for (var i = 0; i < 50 && !"taken back".Equals(_host.Scalar(title, recordId)); i++) await Task.Delay(100);
+            Assert.Equal("taken back", _host.Scalar(title, recordId));
+        }
+
+        [Fact]
         public async Task Task_lists_name_their_kind_and_the_user_they_belong_to()
         {
             var d = await DesignAsync(_host);
