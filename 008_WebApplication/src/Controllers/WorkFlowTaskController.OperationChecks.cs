@@ -202,11 +202,12 @@ namespace WebApplication.Controllers
             }
             var workContext = workScope.WorkContextProvider;
             // When the work context points at a different template or record, the context's record
-            // is deleted first. Earlier chained work must finish before the delete runs, so tail
-            // is awaited beforehand. The serial number refresh is then queued after the delete.
+            // is deleted first. Earlier chained work sets the context and must finish before the
+            // context is compared and the delete runs, so tail is awaited beforehand. The serial
+            // number refresh is then queued after the delete.
+            await tail;
             if (entity.TemplateId != workContext.TemplateId || entity.ReportId != workContext.RecordId)
             {
-                await tail;
                 templateCache.TryGetValue(workContext.TemplateId, out var clearing);
                 await _tableStorage.DeleteAsync(clearing, new List<int> { workContext.RecordId });
                 var serialAction = _databaseService.BuildSerialNumberUpdateTask(workScope, 0);

@@ -251,6 +251,8 @@ namespace Renvevio.Tests.Jobs
 
             var back = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks/{checkTaskId}?option=Backward", new JObject(), designer: false);
             Assert.Equal(0, back.Value<int>("code"));
+            // The record stays with the instance.
+            Assert.Equal(1, Count(_host, $"SELECT count(*) FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0", recordId));
             Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
             Assert.Equal(1, Count(_host, "SELECT count(*) FROM tb_sys_workflow_task WHERE instance_id = @p0 AND activity_id = @p1 AND status = @p2", instanceId, d.StartId, (int)WorkflowTaskState.Pending));
             var title = $"SELECT \"UDF_S_{d.FieldId}\" FROM \"UDT_S_{d.SheetId}\" WHERE \"RID\" = @p0";
