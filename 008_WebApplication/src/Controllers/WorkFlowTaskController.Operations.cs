@@ -76,10 +76,9 @@ namespace WebApplication.Controllers {
 				//退回指定节点不会执行子表单的修改操作
 				var skipFormAction = (WorkflowTaskOperation.FromSubmitToBackward | WorkflowTaskOperation.Backhead | WorkflowTaskOperation.FromSubmitToBackhead | WorkflowTaskOperation.Backward).HasFlag(operation) && activity.Type == (short)WorkflowActivityType.Transfer;
 				// Insert applies when a start activity has no task yet, or when the task has a
-				// template but no report (ReportId <= 0). Everything else validates as Update. The
-				// && binds before ||, so a null entity at a non-start activity reaches
-				// entity.ReportId.
-				var validMod = entity == null && activity.Type == (short)WorkflowActivityType.Head || entity.ReportId <= 0 && entity.TemplateId > 0 ? ValidateMode.Creation : ValidateMode.Modification;
+				// template but no report (ReportId <= 0). Everything else, a null entity at a
+				// non-start activity among them, validates as Update.
+				var validMod = entity == null && activity.Type == (short)WorkflowActivityType.Head || entity?.ReportId <= 0 && entity.TemplateId > 0 ? ValidateMode.Creation : ValidateMode.Modification;
 				if (skipFormAction) {
 					_logger.LogInformation($"Form action skipped for transfer activity with back operation, activity.Id={activity.Id}, operation={operation}");
 				}
