@@ -480,11 +480,11 @@ namespace Renvevio.Repository
                                             {
                                                 if (DateTime.Compare(DateTime.Now, value) > 0)
                                                 {
-                                                    result.Rows.Add(column.ColumnName, ((DateTime)row[column]).ToString("yyyy-MM-dd"), "AS_D" + column.ColumnName);
+                                                    result.Rows.Add(column.ColumnName, value.ToString("yyyy-MM-dd"), "AS_D" + column.ColumnName);
                                                 }
                                                 else
                                                 {
-                                                    result.Rows.Add(column.ColumnName, ((DateTime)row[column]).ToString("f"));
+                                                    result.Rows.Add(column.ColumnName, value.ToString("f"));
                                                 }
                                             }
                                         }
