@@ -495,10 +495,10 @@ namespace Renvevio.Repository
                                     }
                                     else
                                     {
-                                        // This lookup always finds a match, because every
-                                        // remaining column came from the template field list.
-                                        var column1 = columns.First(e => e.Column == column.ColumnName);
-                                        switch (column1.Type)
+                                        // Every remaining column but RID came from the template
+                                        // field list; RID finds no field and adds no row.
+                                        var column1 = columns.FirstOrDefault(e => e.Column == column.ColumnName);
+                                        switch (column1?.Type)
                                         {
                                             case (int)DataFieldType.Text:
                                                 // The value carries a $V placeholder that refers to
