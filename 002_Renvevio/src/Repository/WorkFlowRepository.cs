@@ -394,9 +394,10 @@ namespace Renvevio.Repository
                             table.Columns.Add("ACTION_USER", typeof(string));
                             foreach (var item in columns)
                             {
-                                // Any field type other than string or numeric is typed as
-                                // DateTime, and this includes integer and float fields.
-                                table.Columns.Add(item.Column, item.Type == (short)DataFieldType.Text ? typeof(string) : item.Type == (short)DataFieldType.Numeric ? typeof(float) : typeof(DateTime));
+                                // Only date-time fields are typed as DateTime; any field type
+                                // other than string, numeric or date-time, integer and decimal
+                                // fields among them, is typed as string.
+                                table.Columns.Add(item.Column, item.Type == (short)DataFieldType.Text ? typeof(string) : item.Type == (short)DataFieldType.Numeric ? typeof(float) : item.Type == (short)DataFieldType.Datetime ? typeof(DateTime) : typeof(string));
                             }
                             while (reader.Read())
                             {
