@@ -517,7 +517,7 @@ namespace Renvevio.Repository
                                                 break;
                                             case (int)DataFieldType.Numeric:
                                                 result.Rows.Add(column.ColumnName, row[column].ToString() + $"$V('{dt}_DISPLAY')", "AS_D" + column.ColumnName);
-                                                result.Rows.Add($"{column.ColumnName}_DISPLAY", string.Format("{0:N}", float.Parse(row[column].ToString())));
+                                                result.Rows.Add($"{column.ColumnName}_DISPLAY", float.TryParse(row[column].ToString(), out var number) ? string.Format("{0:N}", number) : row[column].ToString());
                                                 break;
                                             case (int)DataFieldType.Integer:
                                                 result.Rows.Add(column.ColumnName, row[column].ToString());
