@@ -115,8 +115,10 @@ namespace Renvevio.Repository
             //补齐
             if (opinionList.Count < 2)
                 opinionList.AddRange(Enumerable.Repeat(0, 2 - opinionList.Count));
-            // Only the head sheet is searched, because recordId is the id of a head record.
+            // Only the head sheet is searched, because recordId is the id of a head record. A
+            // template with no head sheet has no such record, so the table comes back empty.
             var sheet = sheetEntities.FirstOrDefault(e => e.Type == (int)DataSheetType.Master);
+            if (sheet == null) return new DataTable();
             var opinionField = sheet?.Children.FirstOrDefault(e => e.Id == opinionList.First());
             var resultField = sheet?.Children.FirstOrDefault(e => e.Id == opinionList.Last());
             var commandBuilderFactory = DbContextProvider.RuntimeSqlGenerationHelper;
