@@ -177,12 +177,14 @@ namespace Renvevio.Repository
             if (curTask != null)
             {
                 // A null ImgPath leaves stored images untouched; an empty one deletes the task's
-                // files without adding a new one.
+                // image without adding a new one.
                 if (translatedTask.ImgPath != null)
                 {
-                    // This delete has no Origin filter, so it removes every file of the task,
-                    // including Origin 1 attachments, before the image is re-added.
-                    await Delete<WorkFlowTaskFileEntity>(e => e.TaskId == curTask.Id && e.InstanceId == curTask.InstanceId);
+                    // The task's Origin 0 image rows are removed before the image is re-added;
+                    // Origin 1 attachments only when a non-empty originFiles list resubmits them
+                    // below.
+                    await Delete<WorkFlowTaskFileEntity>(e => e.TaskId == curTask.Id && e.InstanceId == curTask.InstanceId &&
+                                                        (e.Origin == 0 || translatedTask.originFiles != null && translatedTask.originFiles.Length > 0));
                     if (translatedTask.ImgPath.Length > 0)
                         await Add(new WorkFlowTaskFileEntity
                         {
