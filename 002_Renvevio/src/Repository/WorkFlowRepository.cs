@@ -394,9 +394,10 @@ namespace Renvevio.Repository
                             table.Columns.Add("ACTION_USER", typeof(string));
                             foreach (var item in columns)
                             {
-                                // Any field type other than string or numeric is typed as
-                                // DateTime, and this includes integer and float fields.
-                                table.Columns.Add(item.Column, item.Type == (short)DataFieldType.Text ? typeof(string) : item.Type == (short)DataFieldType.Numeric ? typeof(float) : typeof(DateTime));
+                                // Only date-time fields are typed as DateTime; any field type
+                                // other than string, numeric or date-time, integer and decimal
+                                // fields among them, is typed as string.
+                                table.Columns.Add(item.Column, item.Type == (short)DataFieldType.Text ? typeof(string) : item.Type == (short)DataFieldType.Numeric ? typeof(float) : item.Type == (short)DataFieldType.Datetime ? typeof(DateTime) : typeof(string));
                             }
                             while (reader.Read())
                             {
@@ -480,11 +481,11 @@ namespace Renvevio.Repository
                                             {
                                                 if (DateTime.Compare(DateTime.Now, value) > 0)
                                                 {
-                                                    result.Rows.Add(column.ColumnName, ((DateTime)row[column]).ToString("yyyy-MM-dd"), "AS_D" + column.ColumnName);
+                                                    result.Rows.Add(column.ColumnName, value.ToString("yyyy-MM-dd"), "AS_D" + column.ColumnName);
                                                 }
                                                 else
                                                 {
-                                                    result.Rows.Add(column.ColumnName, ((DateTime)row[column]).ToString("f"));
+                                                    result.Rows.Add(column.ColumnName, value.ToString("f"));
                                                 }
                                             }
                                         }
@@ -495,10 +496,10 @@ namespace Renvevio.Repository
                                     }
                                     else
                                     {
-                                        // This lookup always finds a match, because every
-                                        // remaining column came from the template field list.
-                                        var column1 = columns.First(e => e.Column == column.ColumnName);
-                                        switch (column1.Type)
+                                        // Every remaining column but RID came from the template
+                                        // field list; RID finds no field and adds no row.
+                                        var column1 = columns.FirstOrDefault(e => e.Column == column.ColumnName);
+                                        switch (column1?.Type)
                                         {
                                             case (int)DataFieldType.Text:
                                                 // The value carries a $V placeholder that refers to
@@ -516,7 +517,7 @@ namespace Renvevio.Repository
                                                 break;
                                             case (int)DataFieldType.Numeric:
                                                 result.Rows.Add(column.ColumnName, row[column].ToString() + $"$V('{dt}_DISPLAY')", "AS_D" + column.ColumnName);
-                                                result.Rows.Add($"{column.ColumnName}_DISPLAY", string.Format("{0:N}", float.Parse(row[column].ToString())));
+                                                result.Rows.Add($"{column.ColumnName}_DISPLAY", float.TryParse(row[column].ToString(), out var number) ? string.Format("{0:N}", number) : row[column].ToString());
                                                 break;
                                             case (int)DataFieldType.Integer:
                                                 result.Rows.Add(column.ColumnName, row[column].ToString());

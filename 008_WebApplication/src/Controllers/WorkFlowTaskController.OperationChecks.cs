@@ -189,23 +189,25 @@ namespace WebApplication.Controllers
         }
 
         /// <summary>
-        /// Rolls a task back one step. It returns (false, null) without changes for Or activities,
-        /// otherwise (true, the task returned by the repository). The follow-up work is chained
-        /// onto tail in order.
+        /// Rolls a task back one step. It returns (false, null, tail) without changes for Or
+        /// activities, otherwise (true, the task returned by the repository, tail). The follow-up
+        /// work is chained onto tail in order, and the extended chain is handed back as the third
+        /// item for the caller to go on from.
         /// </summary>
-        private async Task<(bool, WorkFlowTaskEntity)> FallBackWorkflowTask(WorkFlowTaskEntity entity, WorkFlowActivityEntity activity, IWorkScope workScope, Task tail, Dictionary<int, IList<DataSheetEntity>> templateCache)
+        private async Task<(bool, WorkFlowTaskEntity, Task)> FallBackWorkflowTask(WorkFlowTaskEntity entity, WorkFlowActivityEntity activity, IWorkScope workScope, Task tail, Dictionary<int, IList<DataSheetEntity>> templateCache)
         {
             if (activity.DealType == (int)WorkflowActivityProcessType.Preemptive)
             {
-                return (false, null);
+                return (false, null, tail);
             }
             var workContext = workScope.WorkContextProvider;
             // When the work context points at a different template or record, the context's record
-            // is deleted first. Earlier chained work must finish before the delete runs, so tail
-            // is awaited beforehand. The serial number refresh is then queued after the delete.
+            // is deleted first. Earlier chained work sets the context and must finish before the
+            // context is compared and the delete runs, so tail is awaited beforehand. The serial
+            // number refresh is then queued after the delete.
+            await tail;
             if (entity.TemplateId != workContext.TemplateId || entity.ReportId != workContext.RecordId)
             {
-                await tail;
                 templateCache.TryGetValue(workContext.TemplateId, out var clearing);
                 await _tableStorage.DeleteAsync(clearing, new List<int> { workContext.RecordId });
                 var serialAction = _databaseService.BuildSerialNumberUpdateTask(workScope, 0);
@@ -243,7 +245,7 @@ namespace WebApplication.Controllers
             // The repository rollback is awaited directly and does not wait for the chained tail
             // work.
             var targetTask = await _repository.RollbackWorkflowTask(entity);
-            return (true, targetTask);
+            return (true, targetTask, tail);
         }
 
         /// <summary>

@@ -76,10 +76,9 @@ namespace WebApplication.Controllers {
 				//退回指定节点不会执行子表单的修改操作
 				var skipFormAction = (WorkflowTaskOperation.FromSubmitToBackward | WorkflowTaskOperation.Backhead | WorkflowTaskOperation.FromSubmitToBackhead | WorkflowTaskOperation.Backward).HasFlag(operation) && activity.Type == (short)WorkflowActivityType.Transfer;
 				// Insert applies when a start activity has no task yet, or when the task has a
-				// template but no report (ReportId <= 0). Everything else validates as Update. The
-				// && binds before ||, so a null entity at a non-start activity reaches
-				// entity.ReportId.
-				var validMod = entity == null && activity.Type == (short)WorkflowActivityType.Head || entity.ReportId <= 0 && entity.TemplateId > 0 ? ValidateMode.Creation : ValidateMode.Modification;
+				// template but no report (ReportId <= 0). Everything else, a null entity at a
+				// non-start activity among them, validates as Update.
+				var validMod = entity == null && activity.Type == (short)WorkflowActivityType.Head || entity?.ReportId <= 0 && entity.TemplateId > 0 ? ValidateMode.Creation : ValidateMode.Modification;
 				if (skipFormAction) {
 					_logger.LogInformation($"Form action skipped for transfer activity with back operation, activity.Id={activity.Id}, operation={operation}");
 				}
@@ -247,6 +246,7 @@ namespace WebApplication.Controllers {
 						case WorkflowTaskOperation.Backward:
 						case WorkflowTaskOperation.FromSubmitToBackward: {
 								var isBack = await FallBackWorkflowTask(entity, activity, workScope, tail, templateCache);
+								tail = isBack.Item3;
 								if (isBack.Item1) {
 									target = isBack.Item2;
 									result.Message = _stringLocalizer.GetRawString(LoggingEvents.WorkflowTaskBackward);
@@ -257,6 +257,7 @@ namespace WebApplication.Controllers {
 						case WorkflowTaskOperation.Backhead:
 						case WorkflowTaskOperation.FromSubmitToBackhead: {
 								var isBack = await FallBackWorkflowTask(entity, activity, workScope, tail, templateCache);
+								tail = isBack.Item3;
 								//注：驳回到上一步操作与回退到上一步操作会有所不同，
 								//当退回到上一步的环节是开始节点类型时，不再回退。
 								while (isBack.Item1 && isBack.Item2 != null) {
@@ -264,6 +265,7 @@ namespace WebApplication.Controllers {
 									var prevActivity = workFlow.NodeDataArray.FirstOrDefault(e => e.Id == prevEntity.ActivityId);
 									if (prevActivity == null || prevActivity.Type == (short)WorkflowActivityType.Head) break;
 									else isBack = await FallBackWorkflowTask(prevEntity, prevActivity, workScope, tail, templateCache);
+									tail = isBack.Item3;
 								}
 								if (isBack.Item1) {
 									target = isBack.Item2;
