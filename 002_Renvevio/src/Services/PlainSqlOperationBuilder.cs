@@ -472,6 +472,19 @@ namespace Renvevio.Services
                         });
                         break;
                 }
+
+                if (field.Unique == true)
+                {
+                    var op = new AddUniqueConstraintOperation
+                    {
+                        Table = sheet.TableName,
+                        Name = _objectNameGenerator.GenerateAlterKeyName(sheet.Id, field.Id),
+                        Columns = new string[] { field.Column }
+                    };
+                    AddCheckedOperation add = new AddCheckedOperation(op);
+                    add.FailedEvent += (s, a) => field.Unique = false;
+                    operations.Add(add);
+                }
             }
 
             // 删除主键

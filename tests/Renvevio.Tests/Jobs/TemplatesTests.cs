@@ -701,5 +701,21 @@ namespace Renvevio.Tests.Jobs
             await Done(HttpMethod.Delete, $"api/v1/treespecs/{id}");
             Assert.Equal(0, Count("tb_sys_dataspec_tree", "id = @p0", id));
         }
+
+        [Fact]
+        public async Task UniqueFieldsGetTheirUniqueConstraint()
+        {
+            var (template, _, _) = await NewTemplateAsync(Unique("uq"));
+            object Code(string name) => new[] { new { Name = name, FieldRange = "B5", DataType = 2, BaseType = (int)DataFieldType.Text, FieldLength = 50, Unique = true, RowState = (int)RowState.Added } };
+            var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/datasheets/0/datafields",
+                new { Owner = template, Type = (int)DataSheetType.Detail, Name = Unique("detail"), Children = Code("code") })).Value<int>("id");
+            // the field added later to the sheet too
+            await _host.CallAsync(HttpMethod.Post, $"api/v1/datasheets/{id}/datafields", new { Id = id, Owner = template, Type = (int)DataSheetType.Detail, Children = Code("code2") });
+            foreach (var name in new[] { "code", "code2" })
+            {
+                var field = _host.Scalar("SELECT id FROM tb_sys_template_field WHERE owner_id = @p0 AND native_name = @p1", id, name);
+                Assert.Equal(1, Count("pg_constraint", "contype = 'u' AND conname = @p0", $"AK_{id}_{field}"));
+            }
+        }
     }
 }
