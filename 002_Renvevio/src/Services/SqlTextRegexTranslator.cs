@@ -213,7 +213,7 @@ namespace Renvevio.Services
 
     private Regex CreateTableFieldNameRegex()
     {
-      return new Regex(@"(this\.)|(本报表\.)?\[(?<tn>[^\]]+)\]\.\[(?<fn>[^\]]+)\]", RegexOptions.IgnoreCase);
+      return new Regex(@"(this\.|本报表\.)?\[(?<tn>[^\]]+)\]\.\[(?<fn>[^\]]+)\]", RegexOptions.IgnoreCase);
     }
 
     private Lazy<IReadOnlyDictionary<string, string>> _lazyVariable => new Lazy<IReadOnlyDictionary<string, string>>(() =>

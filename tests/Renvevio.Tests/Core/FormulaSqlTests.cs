@@ -20,6 +20,7 @@ namespace Renvevio.Tests.Core
             var found = translator.AnalyseFunction("[订单].[日期] > 日期加减([订单].[日期], 1) AND 计数排重 ([订单].[客户]) > 1").Select(translator.GetFunctionMatchInfo);
             Assert.Equal(new[] { ((int)SqlFunctionType.DateOffset, "日期加减"), ((int)SqlFunctionType.CnCountDistinct, "计数排重") }, found);
             Assert.Equal("系统变量.当前日期时间", translator.AnalyseSystemVariable("[订单].[日期] < 系统变量.当前日期时间").Single().Value);
+            Assert.Equal(("订单", "日期"), translator.GetDataFieldMatchInfo(translator.AnalyseDataField("this.[订单].[日期] > 1").Single()));
         }
 
         /// <summary>
