@@ -78,6 +78,7 @@ namespace Renvevio.Tests.Core
             var calls = scope.ServiceProvider.GetRequiredService<IDbContextProvider>().Context.GetService<IExpressionFunctionCallProvider>();
             var day = calls.GetExpression(SqlExpFunction.DateTimeDay, new[] { calls.SqlExpressionFactory.Fragment("tb_order.date") });
             Assert.Equal("'day'", Assert.IsType<SqlFragmentExpression>(day.Arguments[0]).Sql);
+            Assert.Equal(typeof(double), day.Type);
         }
     }
 }

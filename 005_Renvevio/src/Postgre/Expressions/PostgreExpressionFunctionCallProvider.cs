@@ -146,12 +146,12 @@ namespace Renvevio.Postgre.Expressions
             var args = arguments.Prepend(
                 SqlExpressionFactory.Fragment(part));
 
-            // The result is typed int although PostgreSQL returns a double precision value from
-            // DATE_PART; the value is converted on read.
+            // The result is typed double, as PostgreSQL returns a double precision value from
+            // DATE_PART (seconds keep their fraction).
             return base.SqlExpressionFactory.Function(
                 "DATE_PART",
                 args,
-                typeof(int),
+                typeof(double),
                 null);
         }
 
