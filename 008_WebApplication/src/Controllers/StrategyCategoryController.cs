@@ -262,12 +262,12 @@ namespace WebApplication.Controllers
                 return NotFound(_stringLocalizer.GetString(LoggingEvents.NotExist, CoreString.Category));
             }
             // A category can only be deleted when it has neither child categories nor strategies
-            // of Type 3; both cases return the same message.
+            // of any type; both cases return the same message.
             if (await _repository.CheckConflictAsync<CategoryEntity>(predicate: e => e.ParentId == entity.Id && e.Type == 3))
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.CategoryHasChildrenNode));
             }
-            if (await _repository.CheckConflictAsync<StrategyEntity>(predicate: e => e.Owner == entity.Id && e.Type == 3))
+            if (await _repository.CheckConflictAsync<StrategyEntity>(predicate: e => e.Owner == entity.Id))
             {
                 return Conflict(_stringLocalizer.GetString(LoggingEvents.CategoryHasChildrenNode));
             }

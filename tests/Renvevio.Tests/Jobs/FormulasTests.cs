@@ -400,6 +400,8 @@ namespace Renvevio.Tests.Jobs
             var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/strategys", new { Owner = category, Name = Unique("策略"), State = true }, expect: 201)).Value<int>("id");
             // Renamed, then moved behind a sibling, the strategy stays in its category.
             await _host.CallAsync(HttpMethod.Post, "api/v1/strategys", new { Owner = category, Name = Unique("策略"), State = true }, expect: 201);
+            // A category that holds strategies is not deleted.
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Delete, $"api/v1/strategycategorys/{category}")).StatusCode);
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/strategys/{id}", new[] { new { op = "replace", path = "/name", value = Unique("策略") } });
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/strategys/{id}", new[] { new { op = "replace", path = "/seq", value = 1 } });
             Assert.Equal($"{category} 1", _host.Scalar("SELECT owner_id || ' ' || seq FROM tb_sys_strategy WHERE id = @p0", id));
