@@ -189,7 +189,7 @@ namespace WebApplication.Controllers
             if (conflict != null) return Conflict(conflict);
             await _repository.UpdateWriteFormula(entity);
             await _repository.CompressUpdateFormulaEntityAsync(entity);
-            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectDelete, CoreString.WriteFormula), ObjectId = entity.Id, ObjectName = entity.Name };
+            var log = new LogEntity { Operation = _stringLocalizer.GetString(CoreString.OpObjectUpdate, CoreString.WriteFormula), ObjectId = entity.Id, ObjectName = entity.Name };
             await _repository.AddSystemLog(log);
             if (await _repository.SaveAsync() <= 0) return this.ServerError(_stringLocalizer.GetString(LoggingEvents.UpdateServerError, CoreString.WriteFormula));
             _logger.LogInformation("WriteFormula {id} {name} update by {uid} {username} in {solution}", entity.Id, entity.Name,

@@ -130,6 +130,8 @@ namespace Renvevio.Tests.Jobs
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/writeformulas/{id}", expect: 204);
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_update_formula_field WHERE owner_id = @p0", id));
+            // The updates and the delete are logged as two operations.
+            Assert.Equal(2L, _host.Scalar("SELECT count(DISTINCT log_what) FROM tb_sys_log WHERE ref_id = @p0 AND ref_name = 'double b'", id));
         }
 
         [Fact]
