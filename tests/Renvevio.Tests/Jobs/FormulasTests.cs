@@ -130,6 +130,8 @@ namespace Renvevio.Tests.Jobs
 
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/writeformulas/{id}", expect: 204);
             Assert.Equal(0L, _host.Scalar("SELECT count(*) FROM tb_sys_update_formula_field WHERE owner_id = @p0", id));
+            // The updates and the delete are logged as two operations.
+            Assert.Equal(2L, _host.Scalar("SELECT count(DISTINCT log_what) FROM tb_sys_log WHERE ref_id = @p0 AND ref_name = 'double b'", id));
         }
 
         [Fact]
@@ -400,6 +402,8 @@ namespace Renvevio.Tests.Jobs
             var id = (await _host.CallAsync(HttpMethod.Post, "api/v1/strategys", new { Owner = category, Name = Unique("策略"), State = true }, expect: 201)).Value<int>("id");
             // Renamed, then moved behind a sibling, the strategy stays in its category.
             await _host.CallAsync(HttpMethod.Post, "api/v1/strategys", new { Owner = category, Name = Unique("策略"), State = true }, expect: 201);
+            // A category that holds strategies is not deleted.
+            Assert.Equal(HttpStatusCode.Conflict, (await _host.SendAsync(HttpMethod.Delete, $"api/v1/strategycategorys/{category}")).StatusCode);
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/strategys/{id}", new[] { new { op = "replace", path = "/name", value = Unique("策略") } });
             await _host.CallAsync(HttpMethod.Patch, $"api/v1/strategys/{id}", new[] { new { op = "replace", path = "/seq", value = 1 } });
             Assert.Equal($"{category} 1", _host.Scalar("SELECT owner_id || ' ' || seq FROM tb_sys_strategy WHERE id = @p0", id));
