@@ -50,7 +50,7 @@ namespace Renvevio.Tests.Jobs
             var linkDb = SolutionHost.Database + "_link";
             Execute("postgres", $"DROP DATABASE IF EXISTS \"{linkDb}\" WITH (FORCE)");
             Execute("postgres", $"CREATE DATABASE \"{linkDb}\"");
-            Execute(linkDb, "CREATE TABLE lnk_item(id int PRIMARY KEY, title varchar(20), price numeric(10,2)); INSERT INTO lnk_item VALUES (1, 'pen', 2.5), (2, 'ink', 7)");
+            Execute(linkDb, "CREATE TABLE lnk_item(id int PRIMARY KEY, title varchar(20), price numeric(10,2), note varchar, amount numeric); INSERT INTO lnk_item VALUES (1, 'pen', 2.5, 'blue', 1.25), (2, 'ink', 7, 'black', 2)");
             _host.Scalar("CREATE EXTENSION IF NOT EXISTS postgres_fdw");
 
             var a = await _host.CallAsync(HttpMethod.Post, "api/v1/linkservers", Link("Files link A", "files_lnk_a"), expect: 201);
@@ -78,6 +78,9 @@ namespace Renvevio.Tests.Jobs
             var columns = preview["columns"].ToDictionary(e => e.Value<string>("columnName"), e => e.Value<string>("dataType"));
             Assert.Equal("numeric(10,2)", columns["price"]);
             Assert.Equal("character varying(20)", columns["title"]);
+            // Without a length or precision the type is written bare.
+            Assert.Equal("character varying", columns["note"]);
+            Assert.Equal("numeric", columns["amount"]);
 
             foreach (var column in preview["columns"])
             {
@@ -87,6 +90,7 @@ namespace Renvevio.Tests.Jobs
                 new JObject { ["name"] = "lnk_item", ["nativeName"] = "Files linked items", ["schema"] = "public", ["columns"] = preview["columns"] }, expect: 201);
             var table = (string)_host.Scalar("SELECT data_table FROM tb_sys_link_server_registration WHERE id = @p0", registered.Value<int>("id"));
             Assert.Equal(9.5m, _host.Scalar($"SELECT sum(price) FROM {table}"));
+            Assert.Equal("blue:1.25,black:2", _host.Scalar($"SELECT string_agg(note || ':' || amount, ',' ORDER BY id) FROM {table}"));
             await _host.CallAsync(HttpMethod.Delete, $"api/v1/linkservers/{id}", expect: 409);
             var objectId = registered.Value<int>("id");
             var read = await _host.CallAsync(HttpMethod.Get, $"api/v1/linkservers/{id}/objects/{objectId}");

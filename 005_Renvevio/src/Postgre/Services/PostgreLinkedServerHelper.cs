@@ -450,11 +450,11 @@ namespace Renvevio.Postgre.Services
 
             foreach (var column in columns)
             {
-                if (column.DataType.Contains("char"))
+                if (column.DataType.Contains("char") && column.DataLength != null)
                 {
                     column.DataType = string.Format("{0}({1})", column.DataType, column.DataLength);
                 }
-                else if (typeRecord.IsMatch(column.DataType))
+                else if (typeRecord.IsMatch(column.DataType) && column.Precision != null)
                 {
                     column.DataType = string.Format("{0}({1},{2})", column.DataType, column.Precision, column.Scale);
                 }
