@@ -781,7 +781,7 @@ namespace WebApplication.Controllers
             entity.Table = oldEntity.Table;
 
             var oldSheet = await _repository.GetLinkServerObjectFakeSheet( oldEntity );
-            var sheet    = oldSheet;
+            var sheet    = await _repository.GetLinkServerObjectFakeSheet( oldEntity );
 
             // Object name conflict
             if ( sheet != null && await _repository.CheckConflictAsync<DataSheetEntity>( e => e.Id != sheet.Id && ( e.Name == entity.NativeName || e.TableName == entity.View || e.TableName == entity.Table) ) )
