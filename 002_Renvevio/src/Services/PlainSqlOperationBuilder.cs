@@ -197,7 +197,7 @@ namespace Renvevio.Services
                 });
             }
 
-            // Only Oid fields get unique constraints here. The constraint name comes from the
+            // Only ordinary fields (NormalizedId 0) get unique constraints here. The constraint name comes from the
             // sheet and field ids rather than the table name, so it stays stable when the sheet is
             // renamed.
             foreach(var field in fields.Where( e => e.NormalizedId == 0 && e.Unique==true))
