@@ -327,11 +327,11 @@ namespace WebApplication.Controllers {
 				if (context.MetaData != null) {
 					for (var index = 0; index < columns.Length; index++) {
 						// Each key is "r" followed by the numeric value of the column enum. These
-						// keys are added to resultObject, but the response returns result.
+						// keys are added to resultObject, which the response returns.
 						resultObject.Add($"r{((int)columns[index]).ToString()}", JToken.FromObject(context.MetaData.Rows[0][index]));
 					}
 				}
-				return Ok(result);
+				return Ok(resultObject);
 			}
 			finally {
 				// Disposal is chained after every queued continuation, so the work scope stays

@@ -202,8 +202,13 @@ namespace Renvevio.Tests.Jobs
             // The handler reads the task, then submits it as the end of the flow.
             await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/action?action=WorkflowRead", designer: false);
             Assert.Equal((int)WorkflowTaskState.Processing, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
-            var ended = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks/{checkTaskId}?option=FromSubmitToEndedflow&opinion=ok", new JObject(), designer: false);
+            // The form is saved with the task, and the answer carries the record's fixed columns.
+            var endForm = d.Form("ended " + d.Stamp);
+            endForm[d.SheetId.ToString()][0]["id"] = recordId;
+            endForm["ticket"] = await TicketAsync(_host, CredentialType.Report, recordId, false);
+            var ended = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks/{checkTaskId}?option=FromSubmitToEndedflow&opinion=ok", endForm, designer: false);
             Assert.Equal(0, ended.Value<int>("code"));
+            Assert.Equal(recordId, ended.Value<int>($"r{(int)DefinedColumn.Id}"));
             Assert.Equal((int)WorkflowInstanceState.Finish, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
             Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
             Assert.Equal("ok", _host.Scalar("SELECT submission_opinion FROM tb_sys_workflow_task_log WHERE task_id = @p0 AND deal_type = @p1", checkTaskId, (int)WorkFlowTaskLogType.SubmitFinish));
