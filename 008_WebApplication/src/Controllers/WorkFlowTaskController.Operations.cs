@@ -358,9 +358,9 @@ namespace WebApplication.Controllers {
 
 		[HttpPut("{id}/urge")]
 		public async Task<IActionResult> PushWorkflowTask(string id, [FromServices] INotificationHubProxy hubProxy) {
-			// A task is loaded only when it has never been urged, or when LastUrge is earlier than
-			// now plus 5 minutes. Otherwise, nothing is sent and the response is still Ok.
-			var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id && (e.LastUrge == null || DateTime.Now.AddMinutes(5) > e.LastUrge),
+			// A task is loaded only when it has never been urged, or when LastUrge is more than 5
+			// minutes ago. Otherwise, nothing is sent and the response is still Ok.
+			var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id && (e.LastUrge == null || DateTime.Now.AddMinutes(-5) > e.LastUrge),
 				e => new WorkFlowTaskEntity { Id = e.Id, InstanceId = e.InstanceId, LastUrge = e.LastUrge }, true);
 			if (entity != null) {
 				var users = await _repository.PushWorkflowTaskAsync(entity);

@@ -198,6 +198,11 @@ namespace Renvevio.Tests.Jobs
             Assert.Contains(running, e => e.Value<string>("id") == instanceId);
             var schedule = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowtasks/{checkTaskId}/schedule", designer: false);
             Assert.Equal(new[] { d.CheckId }, schedule["unfinished"].Select(e => e.Value<int>()));
+            // A second urge within five minutes sends nothing and leaves the urge time as it was.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/urge", designer: false);
+            var urged = _host.Scalar("SELECT last_urge FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/urge", designer: false);
+            Assert.Equal(urged, _host.Scalar("SELECT last_urge FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
 
             // The handler reads the task, then submits it as the end of the flow.
             await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/action?action=WorkflowRead", designer: false);
