@@ -42,8 +42,10 @@ namespace Renvevio.Repository
             base.Repository.AddValue(entity, false);
 
             var innerList = new List<int> { 0 };
+            var newList = new List<int> { 0 };
             // Walks the links breadth-first from the start (Previous == 0); innerList holds
-            // original ids, so children match against ids from before renumbering. The loop runs
+            // original ids, so children match against ids from before renumbering, and newList
+            // the ids they were given, which each child takes as its Previous. The loop runs
             // at most directions.Count passes and stops when no new ids were found.
             for (int i = 0; i < entity.Count - 1 && i < innerList.Count; i++)
             {
@@ -55,6 +57,8 @@ namespace Renvevio.Repository
                         // whose Previous points at this one would never match.
                         innerList.Add(dir.Id);
                         dir.Id = generator.Next();
+                        newList.Add(dir.Id);
+                        dir.Previous = newList[i];
                         dir.Owner = entity.Id;
                         // Root links were already put in the list above, so this keeps them from
                         // being added twice.
