@@ -230,7 +230,7 @@ namespace Renvevio.Repository
             // Runs after the previous pass on purpose: parent.Department.Id is only final once new
             // departments have taken ids from the sequence, and a new child would otherwise get a
             // parent id of 0.
-            VisitUnitTree(serchRoot, (OrgUnit unit, OrgUnit parent, int manager) =>
+            VisitUnitTree(serchRoot, (OrgUnit parent, OrgUnit unit, int manager) =>
             {
                 if (unit.Department != null)
                 {
