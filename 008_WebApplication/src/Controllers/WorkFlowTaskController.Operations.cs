@@ -327,11 +327,11 @@ namespace WebApplication.Controllers {
 				if (context.MetaData != null) {
 					for (var index = 0; index < columns.Length; index++) {
 						// Each key is "r" followed by the numeric value of the column enum. These
-						// keys are added to resultObject, but the response returns result.
+						// keys are added to resultObject, which the response returns.
 						resultObject.Add($"r{((int)columns[index]).ToString()}", JToken.FromObject(context.MetaData.Rows[0][index]));
 					}
 				}
-				return Ok(result);
+				return Ok(resultObject);
 			}
 			finally {
 				// Disposal is chained after every queued continuation, so the work scope stays
@@ -358,9 +358,9 @@ namespace WebApplication.Controllers {
 
 		[HttpPut("{id}/urge")]
 		public async Task<IActionResult> PushWorkflowTask(string id, [FromServices] INotificationHubProxy hubProxy) {
-			// A task is loaded only when it has never been urged, or when LastUrge is earlier than
-			// now plus 5 minutes. Otherwise, nothing is sent and the response is still Ok.
-			var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id && (e.LastUrge == null || DateTime.Now.AddMinutes(5) > e.LastUrge),
+			// A task is loaded only when it has never been urged, or when LastUrge is more than 5
+			// minutes ago. Otherwise, nothing is sent and the response is still Ok.
+			var entity = await _repository.GetEntityAsync<WorkFlowTaskEntity>(e => e.Id == id && (e.LastUrge == null || DateTime.Now.AddMinutes(-5) > e.LastUrge),
 				e => new WorkFlowTaskEntity { Id = e.Id, InstanceId = e.InstanceId, LastUrge = e.LastUrge }, true);
 			if (entity != null) {
 				var users = await _repository.PushWorkflowTaskAsync(entity);

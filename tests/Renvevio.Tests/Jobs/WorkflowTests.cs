@@ -198,12 +198,22 @@ namespace Renvevio.Tests.Jobs
             Assert.Contains(running, e => e.Value<string>("id") == instanceId);
             var schedule = await _host.CallAsync(HttpMethod.Get, $"api/v1/workflowtasks/{checkTaskId}/schedule", designer: false);
             Assert.Equal(new[] { d.CheckId }, schedule["unfinished"].Select(e => e.Value<int>()));
+            // A second urge within five minutes sends nothing and leaves the urge time as it was.
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/urge", designer: false);
+            var urged = _host.Scalar("SELECT last_urge FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId);
+            await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/urge", designer: false);
+            Assert.Equal(urged, _host.Scalar("SELECT last_urge FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
 
             // The handler reads the task, then submits it as the end of the flow.
             await _host.CallAsync(HttpMethod.Put, $"api/v1/workflowtasks/{checkTaskId}/action?action=WorkflowRead", designer: false);
             Assert.Equal((int)WorkflowTaskState.Processing, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
-            var ended = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks/{checkTaskId}?option=FromSubmitToEndedflow&opinion=ok", new JObject(), designer: false);
+            // The form is saved with the task, and the answer carries the record's fixed columns.
+            var endForm = d.Form("ended " + d.Stamp);
+            endForm[d.SheetId.ToString()][0]["id"] = recordId;
+            endForm["ticket"] = await TicketAsync(_host, CredentialType.Report, recordId, false);
+            var ended = await _host.CallAsync(HttpMethod.Post, $"api/v1/workflowtasks/{checkTaskId}?option=FromSubmitToEndedflow&opinion=ok", endForm, designer: false);
             Assert.Equal(0, ended.Value<int>("code"));
+            Assert.Equal(recordId, ended.Value<int>($"r{(int)DefinedColumn.Id}"));
             Assert.Equal((int)WorkflowInstanceState.Finish, Count(_host, "SELECT status FROM tb_sys_workflow_instance WHERE id = @p0", instanceId));
             Assert.Equal((int)WorkflowTaskState.Finished, Count(_host, "SELECT status FROM tb_sys_workflow_task WHERE id = @p0", checkTaskId));
             Assert.Equal("ok", _host.Scalar("SELECT submission_opinion FROM tb_sys_workflow_task_log WHERE task_id = @p0 AND deal_type = @p1", checkTaskId, (int)WorkFlowTaskLogType.SubmitFinish));
