@@ -155,8 +155,8 @@ namespace Renvevio.Repository
 
         /// <summary>
         /// Moves every field in the list onto one shared rule. The rule comes from the first row
-        /// found with a negative SpecId among those fields. If there is no such row, the method
-        /// returns without changing anything.
+        /// found with a negative SpecId among those fields; only rows of that row's SpecType are
+        /// moved. If there is no such row, the method returns without changing anything.
         /// </summary>
         public async Task SwapReferenceAsync(IList<int> list)
         {
@@ -168,9 +168,9 @@ namespace Renvevio.Repository
                 return;
             }
             // Rows are loaded with tracking, so setting SpecId here is persisted by the save
-            // below. Every row for the listed fields is rewritten, whatever its SpecType.
+            // below. Rows of the listed fields with another SpecType keep their own spec.
             await (from e in CurrentContext.Set<TemplateFieldSpecEntity>()
-                   where list.Contains(e.Id)
+                   where list.Contains(e.Id) && e.SpecType == item.SpecType
                    select e)
                   .ForEachAsync(e => e.SpecId = item.SpecId);
             // Nothing is written until this save, so all of the reassignments are stored together.
