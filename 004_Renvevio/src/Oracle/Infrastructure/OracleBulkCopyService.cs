@@ -27,8 +27,8 @@ namespace Renvevio.Oracle.Infrastructure
         private readonly IDbProviderFactory _factory;
         private readonly ISqlGenerationHelper _helper;
         /// <summary>
-        /// Only mappings keyed by source ordinal decide which columns are inserted; a source column
-        /// with no mapping for its ordinal is left out of the INSERT and gets no parameter.
+        /// With no mappings every source column is inserted; otherwise a source column that no
+        /// mapping names, by its name or its ordinal, is left out of the INSERT and gets no parameter.
         /// </summary>
         private readonly ICollection<BulkCopyColumnMapping> _mappings = new List<BulkCopyColumnMapping>();
         /// <summary>
@@ -97,9 +97,8 @@ namespace Renvevio.Oracle.Infrastructure
                 var columns = new List<string>();
                 foreach (DataColumn item in source.Columns)
                 {
-                    // True when at least one mapping has this column's ordinal, so a column is
-                    // inserted only when it is mapped by position.
-                    if (!_mappings.All(e => e.SourceOrdinal != item.Ordinal))
+                    // True when there are no mappings or one of them names this column.
+                    if (_mappings.Count == 0 || _mappings.Any(e => IsSourceOf(e, item)))
                     {
                         var param = _factory.CreateParameter();
                         param.ParameterName = item.ColumnName;
@@ -176,7 +175,7 @@ namespace Renvevio.Oracle.Infrastructure
                 // here and every row is expected to come from that same table.
                 foreach (DataColumn item in source[0].Table.Columns)
                 {
-                    if (!_mappings.All(e => e.SourceOrdinal != item.Ordinal))
+                    if (_mappings.Count == 0 || _mappings.Any(e => IsSourceOf(e, item)))
                     {
                         var param = _factory.CreateParameter();
                         param.ParameterName = item.ColumnName;
@@ -266,7 +265,7 @@ namespace Renvevio.Oracle.Infrastructure
                 var columns = new List<string>();
                 foreach (DataColumn item in source.Columns)
                 {
-                    if (!_mappings.All(e => e.SourceOrdinal != item.Ordinal))
+                    if (_mappings.Count == 0 || _mappings.Any(e => IsSourceOf(e, item)))
                     {
                         var param = _factory.CreateParameter();
                         param.ParameterName = item.ColumnName;
@@ -327,8 +326,16 @@ namespace Renvevio.Oracle.Infrastructure
 
         private string DestinationColumnName(DataColumn column)
         {
-            var destination = _mappings.Where(e => e.SourceOrdinal == column.Ordinal && !String.IsNullOrEmpty(e.DestinationColumn)).Select(e => e.DestinationColumn).FirstOrDefault();
+            var destination = _mappings.Where(e => IsSourceOf(e, column) && !String.IsNullOrEmpty(e.DestinationColumn)).Select(e => e.DestinationColumn).FirstOrDefault();
             return destination ?? column.ColumnName;
+        }
+
+        /// <summary>
+        /// AddColumnMapping keeps the source name when there is one, else the ordinal.
+        /// </summary>
+        private static bool IsSourceOf(BulkCopyColumnMapping mapping, DataColumn column)
+        {
+            return String.IsNullOrEmpty(mapping.SourceColumn) ? mapping.SourceOrdinal == column.Ordinal : mapping.SourceColumn == column.ColumnName;
         }
 
         private sealed class OracleBulkScope : IDisposable
