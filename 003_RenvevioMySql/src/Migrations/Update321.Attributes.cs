@@ -5,8 +5,6 @@ using Microsoft.Extensions.Logging;
 using Renvevio.MySql.Models;
 
 namespace Renvevio.MySql.Migrations{
-    [DbContext(typeof(MySqlDbContext))]
-    [Migration("20210108000000_Update321")]
     public partial class Update321 : Migration
     {
     }

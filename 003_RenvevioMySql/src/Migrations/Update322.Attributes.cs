@@ -6,8 +6,6 @@ using Pomelo.EntityFrameworkCore.MySql.Metadata;
 
 namespace Renvevio.MySql.Migrations
 {
-    [DbContext(typeof(MySqlDbContext))]
-    [Migration("20210129000000_Update322")]
     public partial class Update322 : Migration
     {
     }

@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Renvevio.Oracle.Migrations
 {
-    [DbContext(typeof(OracleDbContext))]
-    [Migration("20210108000000_Update321")]
     public partial class Update321 : Migration
     {
         /// <summary>
